@@ -135,7 +135,7 @@ namespace TelviVia
                     // is answered; dwelling guards and other jobs are left alone.
                     if (!_duties.TryGetValue(id, out Duty duty) || duty.Intent.Kind != BlacksiteJobKind.Guard ||
                         !_manifest._guardDuty.TryGetValue(id, out BlacksiteGuardDuty guard) ||
-                        (guard.Phase != BlacksiteGuardPhase.Travel && guard.Phase != BlacksiteGuardPhase.Look) ||
+                        (guard.Phase != BlacksiteGuardPhase.Walk && guard.Phase != BlacksiteGuardPhase.Look) ||
                         guard.Index < 0 || guard.Index >= _patrolLoop.Count ||
                         !BlacksitePatrolPolicy.AppliesDeath(_patrolLoop.Count, false) ||
                         !_manifest._patrolPoints.TryGetValue(id, out Vector3 current) ||

@@ -14,6 +14,8 @@ using TelviVia.Contracts.WasteDisposal;
 using TelviVia.Contracts.Whistleblower;
 using TelviVia.Escalations.BlacksiteRetrieval;
 using TelviVia.Escalations.Congregation;
+using TelviVia.Experience.Diagnostics;
+using TelviVia.Facility.Interior;
 using TelviVia.Facility.Lockdown;
 using ZENRIRIXCore;
 using ZENRIRIXCore.Diagnostics;
@@ -68,6 +70,8 @@ internal static class ContractsBootstrap
     internal static ConfigEntry<float> QuotaDeathPenaltyRecoveryBonus;
     internal static ConfigEntry<string> QuotaHazardPayPercentByWeather;
     internal static ConfigEntry<float> ReportSpeed;
+    internal static ConfigEntry<float> DungeonSizeSoftCap;
+    internal static ConfigEntry<bool> PestLeverFirstPersonDiagnostics;
     internal static ConfigEntry<bool> ShipMonitorText;
     internal static ConfigEntry<ContractCardMode> ContractCardDisplay;
     internal static ConfigEntry<ContractCardStyle> ContractCardStyleConfig;
@@ -85,6 +89,7 @@ internal static class ContractsBootstrap
     internal static SurveyBalanceConfig SurveyBalance;
     internal static PestControlBalanceConfig PestControlBalance;
     internal static ShadowRaidBalanceConfig ShadowRaidBalance;
+    internal static DefuseBalanceConfig DefuseBalance;
     internal static PayloadBalanceConfig PayloadBalance;
     internal static WasteDisposalBalanceConfig WasteDisposalBalance;
     internal static ContainmentBalanceConfig ContainmentBalance;
@@ -270,6 +275,7 @@ internal static class ContractsBootstrap
         SurveyBalance = new SurveyBalanceConfig(Config);
         PestControlBalance = new PestControlBalanceConfig(Config);
         ShadowRaidBalance = new ShadowRaidBalanceConfig(Config);
+        DefuseBalance = new DefuseBalanceConfig(Config);
         PayloadBalance = new PayloadBalanceConfig(Config);
         WasteDisposalBalance = new WasteDisposalBalanceConfig(Config);
         ContainmentBalance = new ContainmentBalanceConfig(Config);
@@ -345,6 +351,10 @@ internal static class ContractsBootstrap
         // without a restart. The null guard gives false if the provider is called while the entry
         // is unset.
         CoreDiagnostics.DetailedPlacementRejectLoggingProvider = () => InteriorPlacementDetailedRejectLogging?.Value ?? false;
+        DungeonSizeSoftCap = Config.Bind("Diagnostics", "Dungeon Size Soft Cap", 0f,
+            "Host only. When above 0, a dungeon size multiplier larger than this is lowered to it before the facility generates. 0 leaves the size as the moon sets it.");
+        PestLeverFirstPersonDiagnostics = Config.Bind("Diagnostics", "Pest Control Lever First Person Diagnostics", false,
+            "Client only. During a Pest Control lever throw, logs samples of the first-person arms: renderer, animator layer state and offset from the camera. Leave false for normal play.");
         ShadowRaidDebugEnabled = Config.Bind("Diagnostics", "Shadow Raid Debug Logging", false,
             "Enables rate-limited Shadow Raid and Blacksite Retrieval UAT diagnostics.");
         BlacksiteUatOutputMuted = Config.Bind("Diagnostics", "Blacksite UAT Output Muted", false,
@@ -473,6 +483,12 @@ internal static class ContractsBootstrap
         _harmony.PatchAll(typeof(MoonContractScrapGrabStatsPatch));
         _harmony.PatchAll(typeof(MoonContractEnemyHitStatsPatch));
         _harmony.PatchAll(typeof(MoonContractEnemyKillStatsPatch));
+        _harmony.PatchAll(typeof(DungeonGenerationWatchdogGeneratePatch));
+        _harmony.PatchAll(typeof(DungeonGenerationWatchdogRuntimePatch));
+        _harmony.PatchAll(typeof(DungeonGenerationWatchdogLifecyclePatches));
+        _harmony.PatchAll(typeof(DungeonGenerationWatchdogDisconnectPatch));
+        LocalInputStateWatchdog.Initialize(Config, Logger, _harmony);
+        EnemyPathLosCallerCapture.Initialize(Config, Logger);
         PayloadPushPatches.EnsureApplied();
         ContainmentBreachDirector.EnsureInstance();
         // Sound and audio loads run as coroutines on the plugin's host object, so they may finish

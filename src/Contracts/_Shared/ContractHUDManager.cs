@@ -19,6 +19,7 @@ using TelviVia.Core.Compatibility;
 using TelviVia.Experience.Fonts;
 using TelviVia.Experience.UITheme;
 using TelviVia.Escalations._Shared;
+using ZENRIRIXCore.Modules.Hud;
 
 namespace TelviVia.Contracts._Shared
 {
@@ -704,7 +705,7 @@ namespace TelviVia.Contracts._Shared
         var setting = TelviVia.Bootstrap.ContractsBootstrap.ContractCardStyleConfig;
         // A missing config entry falls back to the stock style.
         var target = ContractCardStyleSettings.Resolve(
-            (ContractCardStyle?)((int?)setting?.Value) ?? ContractCardStyleSettings.Stock,
+            (ContractCardStyle?)((int?)setting?.Value) ?? ContractCardStyleSettings.Default,
             ContractCardStyleSettings.Preview,
             _themeBinding.Card.IsThemed);
         if (target == _presentationTarget)
@@ -1415,7 +1416,7 @@ namespace TelviVia.Contracts._Shared
     /// </summary>
     private void OnCardSettled()
     {
-        _objectiveText.alpha = ContractHudArrival.ContentVisible(_isSettled, includeContent: true) ? 1f : 0f;
+        _objectiveText.alpha = ContractHudArrival.ContentVisible(_isSettled, available: true) ? 1f : 0f;
         _objectiveText.maxVisibleCharacters = 0;
         _settledAt = Time.unscaledTime;
         if (!ContractHudStyleMotion.FlickersOnSettle(_presentation))
@@ -1476,12 +1477,12 @@ namespace TelviVia.Contracts._Shared
             && !CollapseBracketSegments(now))
         {
             // Every bracket was gone already, so the fade follows the flicker immediately.
-            delay -= ContractHudStyleMotion.HideCollapse;
+            delay -= ContractHudStyleMotion.BracketGrowSeconds;
         }
 
         // The flicker is placed to end exactly at the fade. A delay shorter than the flicker
         // starts it at once.
-        var flickerAt = now + Mathf.Max(0f, delay - ContractHudStyleMotion.FlickerDuration);
+        var flickerAt = now + Mathf.Max(0f, delay - ContractHudStyleMotion.FlickerSeconds);
         var end = now + delay;
         // A shell torn down mid-wait ends the chrome without touching the flicker.
         while (Time.unscaledTime < flickerAt && _canvasGroup != null)
@@ -1757,7 +1758,7 @@ namespace TelviVia.Contracts._Shared
             return;
         }
         var elapsed = now - _flickerStart;
-        if (elapsed >= ContractHudStyleMotion.FlickerDuration)
+        if (elapsed >= ContractHudStyleMotion.FlickerSeconds)
         {
             CancelFlicker();
             return;
@@ -1827,7 +1828,7 @@ namespace TelviVia.Contracts._Shared
             color = Color.Lerp(
                 _chromeAccent,
                 _cardGlowFailure ? ContractUiTheme.Danger : ContractUiTheme.White,
-                _cardGlow * ContractHudCoroutines.GlowColourBlend);
+                _cardGlow * ContractHudRowFeedback.GlowStrength);
             // The accent's alpha is kept, so the flash changes hue and not opacity.
             color.a = _chromeAccent.a;
         }
@@ -4107,7 +4108,7 @@ namespace TelviVia.Contracts._Shared
         RebuildCardInks();
         RefreshChromeAccent();
         // An inks-only repaint skips the theme and layout passes.
-        if (ContractHudSkinPolicy.RepaintPath(_cardRect != null) == ContractHudRepaintPath.InksOnly)
+        if (ContractHudSkinPolicy.RepaintPath(_cardRect != null) == ContractHudSkinRepaint.None)
         {
             return;
         }
@@ -4246,6 +4247,38 @@ namespace TelviVia.Contracts._Shared
             _restyleRemeasurePending = true;
         }
         UpdateReservedPromptTop();
+    }
+
+    /// <summary>
+    /// The shown card's world corners, for overlays that follow the card; false while no card is
+    /// shown.
+    /// </summary>
+    internal static bool TryGetCardWorldCorners(Vector3[] corners)
+    {
+        var hud = Instance;
+        if (hud == null || !hud._isShowing || hud._cardRect == null || corners == null || corners.Length < 4)
+        {
+            return false;
+        }
+        hud._cardRect.GetWorldCorners(corners);
+        return true;
+    }
+
+    /// <summary>
+    /// The alert belt's world corners while the belt shows a line; false otherwise.
+    /// </summary>
+    internal static bool TryGetAlertBeltWorldCorners(Vector3[] corners)
+    {
+        var hud = Instance;
+        var belt = hud != null && hud._isShowing && hud._alertBelt.IsActive
+            ? hud._alertBelt.Root as RectTransform
+            : null;
+        if (belt == null || corners == null || corners.Length < 4)
+        {
+            return false;
+        }
+        belt.GetWorldCorners(corners);
+        return true;
     }
 
     internal static void EnsureInstance()

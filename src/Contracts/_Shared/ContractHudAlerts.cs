@@ -139,7 +139,7 @@ namespace TelviVia.Contracts._Shared
             }
             text.Append(state ?? objective.Text ?? string.Empty);
             // Counts only appear on validation objectives with more than one step, as " 2/5".
-            if (objective.Kind == MoonObjectiveKind.Validation && objective.Total > 1)
+            if (objective.Kind == MoonContractObjectiveKind.Action && objective.Total > 1)
             {
                 text.Append(' ').Append(objective.Complete).Append('/').Append(objective.Total);
             }
@@ -336,12 +336,12 @@ namespace TelviVia.Contracts._Shared
             {
                 return wasActive ? ContractHudBeltCues.Hide : ContractHudBeltCues.None;
             }
-            ContractHudBeltCues cues = wasActive ? ContractHudBeltCues.None : ContractHudBeltCues.Enter;
+            ContractHudBeltCues cues = wasActive ? ContractHudBeltCues.None : ContractHudBeltCues.Show;
             // Warning is added only alongside a message cue, so a lethal line that stays unchanged
             // is quiet here.
             if (!wasActive || messageChanged || (isLethal && !wasLethal))
             {
-                cues |= isLethal ? ContractHudBeltCues.Warning | ContractHudBeltCues.Message : ContractHudBeltCues.Message;
+                cues |= isLethal ? ContractHudBeltCues.Warning | ContractHudBeltCues.Escalate : ContractHudBeltCues.Escalate;
             }
             return cues;
         }

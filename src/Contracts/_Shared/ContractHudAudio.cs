@@ -1,6 +1,7 @@
 using System;
 using UnityEngine;
 using TelviVia.Bootstrap;
+using TelviVia.Escalations._Shared;
 
 namespace TelviVia.Contracts._Shared;
 
@@ -173,6 +174,12 @@ internal static class ContractHudAudioPolicy
     internal static bool TransitionAudible(bool visibleOnPoll, bool hiddenSinceLastPoll)
             => visibleOnPoll && !hiddenSinceLastPoll;
     // Arrived outranks Failed, which outranks Advanced.
+    // The escalation band's cue: a calm notice ticks like an advance, a sharper one warns.
+    internal static ContractHudAudioKind ForEscalation(EscalationAnnouncementTone tone) =>
+        tone == EscalationAnnouncementTone.Calm
+            ? ContractHudAudioKind.EscalationAdvanced
+            : ContractHudAudioKind.EscalationArrived;
+
     internal static bool TryBeltCue(ContractHudBeltEdges edges, out ContractHudAudioKind kind)
     {
         if ((edges & ContractHudBeltEdges.Arrived) != 0)

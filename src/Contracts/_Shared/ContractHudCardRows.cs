@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using TelviVia.Experience.UITheme;
+using ZENRIRIXCore.Modules.Hud;
 
 namespace TelviVia.Contracts._Shared
 {
@@ -103,7 +104,7 @@ namespace TelviVia.Contracts._Shared
         {
             // Salvage is checked before the blackout pair and selection, so it wins even when
             // objectives are present.
-            if (displayed == MoonContractType.Salvage)
+            if (displayed == MoonContractType.None)
             {
                 rows.Add(Row(Salvage));
                 return Step(Salvage, null);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using TelviVia.Experience.UITheme;
+using ZENRIRIXCore.Modules.Hud;
 
 namespace TelviVia.Contracts._Shared;
 

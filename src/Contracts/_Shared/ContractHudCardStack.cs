@@ -35,7 +35,7 @@ namespace TelviVia.Contracts._Shared
             Voided = false;
             TitleStruck = false;
 
-            if (displayed == MoonContractType.Salvage)
+            if (displayed == MoonContractType.None)
             {
                 _main.Add(ContractHudCardRows.Salvage);
                 return;

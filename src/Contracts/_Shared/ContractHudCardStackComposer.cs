@@ -227,8 +227,8 @@ namespace TelviVia.Contracts._Shared
             {
                 case ContractHudStackLine.Title:
                     return TitleIconUnits + TitleIconGapUnits;
-                case ContractHudStackLine.BoostHeader:
-                case ContractHudStackLine.BoostRow:
+                case ContractHudStackLine.SubHeader:
+                case ContractHudStackLine.SubRow:
                     return SubRowIndentUnits;
                 default:
                     return RowIndentUnits;

@@ -151,7 +151,7 @@ namespace TelviVia.Contracts._Shared
         /// With a borrowed sprite the frame draws as a sliced image; without
         /// one it draws its own rounded ring, its stroke 4.5 pixels at a
         /// 1080-pixel screen height.
-        public override void OnPopulateMesh(VertexHelper vh)
+        protected override void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
             if (_styleHidden)

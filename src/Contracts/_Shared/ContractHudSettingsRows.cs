@@ -2,6 +2,7 @@ using System;
 using TelviVia.Experience.UITheme;
 using ZENRIRIXCore.Diagnostics;
 using ZENRIRIXCore.Modules;
+using ZENRIRIXCore.Modules.Hud;
 
 namespace TelviVia.Contracts._Shared;
 

@@ -43,7 +43,7 @@ namespace TelviVia.Contracts._Shared
     /// <summary>
     /// Presentation has Themed in addition to the three card styles.
     /// </summary>
-    internal enum ContractCardPresentation { Themed, Framed, Minimal, Bracket }
+    internal enum ContractCardPresentation { Themed, Framed, Minimal, Bracket, Off }
     internal enum ContractCardStyle { Framed, Minimal, Bracket }
 
     /// <summary>
@@ -94,7 +94,6 @@ namespace TelviVia.Contracts._Shared
     [Flags]
     internal enum ContractHudBeltEdges { None = 0, LineAdded = 1, Arrived = 2, Advanced = 4, Failed = 8 }
 
-    internal enum ContractHudRowCue { None, Progress, Complete, Fail }
     internal enum ContractHudSectionsOnlyClose { Keep, Fade, Immediate }
     internal enum ContractHudSideKind { Optional, Fault }
     internal enum ContractHudSideStage { Hidden, Shown, Recovered, Fading, Collapsed }

@@ -7,13 +7,9 @@ using BepInEx.Bootstrap;
 using HarmonyLib;
 using UnityEngine;
 using UnityEngine.UI;
-using TelviVia.Audio;
 using TelviVia.Contracts;
-using TelviVia.Contracts.Portal;
 using TelviVia.Experience.UITheme;
-using TelviVia.Moons;
 using TelviVia.Bootstrap;
-using TelviVia.UI.RoundEnd;
 using ZENRIRIXCore.Modules.Experience.Audio;
 using ZENRIRIXCore.Modules.Hud;
 using TMPro;
@@ -145,7 +141,7 @@ internal static partial class ContractPerformanceReportUi
 					assembly.Animated,
 					assembly.FooterTexts),
 					boxes.Count,
-					unlitStepsOnly: false));
+					false));
 			}
 			else
 			{
@@ -322,27 +318,33 @@ internal static partial class ContractPerformanceReportUi
 
 	private static IEnumerator RunSpritePrewarm(string reason)
 	{
-		var hud = _prewarmHud;
 		var steps = new List<Action>();
-		var queued = hud != null &&
-			PerformanceReportSurfaceSprites.TryQueueRetentionSteps(hud, steps);
-		// A failed queue still commits with zero steps, so the warmup state advances and reaches
-		// Finish.
-		var stepCount = queued ? (uint)steps.Count : 0u;
-		if (!PerformanceReportSpriteWarmup.Shared.TryCommit(stepCount))
+		// A screen that is not ready leaves the pass unfinished, so the next idle window retries.
+		if (!TryQueueSpritePrewarm(HUDManager.Instance, steps))
 		{
+			PerformanceReportSpriteWarmup.Shared.EndPrewarm(false);
 			yield break;
 		}
 
-		if (stepCount != 0u)
+		// One frame's budget at a time; a report taking the screen stops the pass at once.
+		var completed = false;
+		while (PerformanceReportSpriteWarmup.Shared.ShouldContinuePrewarm(IsReportPresentationActive))
 		{
-			yield return PerformanceReportSurfaceSprites.RunRetentionSteps(
-				steps,
-				(ulong)PerformanceReportSpriteWarmup.Shared.Generation,
-				() => !IsReportPresentationActive && PerformanceReportSpriteWarmup.Shared.IsCurrent);
+			if (PerformanceReportSpriteWarmup.Shared.RunFrame(steps))
+			{
+				completed = true;
+				break;
+			}
+
+			yield return null;
 		}
-		// Reached after all steps run or after a zero-step commit. Only a refused commit skips it.
-		PerformanceReportSpriteWarmup.Shared.Finish();
+
+		PerformanceReportSpriteWarmup.Shared.EndPrewarm(completed);
+		if (TelviVia.Bootstrap.ContractsBootstrap.PerformanceTimingLogging?.Value ?? false)
+		{
+			TelviVia.Bootstrap.ContractsBootstrap.Log?.LogInfo(PerformanceReportSpriteWarmup.Shared.DescribePrewarm(
+				reason, completed ? null : PrewarmReportTookScreenReason));
+		}
 	}
 
 	private static bool TryQueueSpritePrewarm(
@@ -517,7 +519,7 @@ internal static partial class ContractPerformanceReportUi
 		}
 
 		// An explicit valence always wins over the kind-based rules below.
-		if (box.Valence != ReportValence.Neutral)
+		if (box.Valence != ReportValence.Auto)
 		{
 			return box.Valence;
 		}
@@ -878,7 +880,7 @@ internal static partial class ContractPerformanceReportUi
 	/// Resets the note rect's offsets from the captured original through the shared
 	/// layout rule, undoing the padding vanilla adds on each size refit.
 	/// </summary>
-	private static void ReclaimNoteRectPadding(TMP_Text note)
+	private static void ReclaimNoteRectPadding(TextMeshProUGUI note)
 	{
 		if (note == null || !NoteLabelStates.TryGetValue(note, out var state))
 		{

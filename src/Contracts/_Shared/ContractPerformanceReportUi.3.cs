@@ -152,9 +152,9 @@ internal static partial class ContractPerformanceReportUi
             blockTopY,
             blockBottomY,
             reportHeight,
-            minGap: 15f,
-            minTop: 56f,
-            minReportHeight: 110f,
+            15f,
+            56f,
+            110f,
             keepBlockAboveLower,
             footerCapY,
             footerLines);

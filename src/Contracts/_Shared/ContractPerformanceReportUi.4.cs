@@ -7,9 +7,8 @@ using UnityEngine.UI;
 using TMPro;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
-using TelviVia.Experience.Client;
-using TelviVia.Experience.UI.AI;
 using TelviVia.Experience.UITheme;
+using ZENRIRIXCore.Modules.Hud;
 
 namespace TelviVia.Contracts._Shared
 {

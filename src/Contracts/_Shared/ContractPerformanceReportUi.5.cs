@@ -6,9 +6,6 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using TelviVia.Bootstrap;
-using TelviVia.Contracts._Shared.Contracts;
-using TelviVia.Contracts.Hooks;
-using TelviVia.Contracts.Types;
 using TelviVia.Experience.Fonts;
 
 namespace TelviVia.Contracts._Shared
@@ -959,7 +956,7 @@ namespace TelviVia.Contracts._Shared
                 return null;
             }
 
-            for (var current = meter.rectTransform; current != null; current = current.parent)
+            for (var current = meter.rectTransform; current != null; current = current.parent as RectTransform)
             {
                 // The walk climbs from the meter and returns the nearest ancestor that holds the
                 // meter, the level text and the XP counter.

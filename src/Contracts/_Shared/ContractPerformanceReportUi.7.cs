@@ -7,6 +7,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TelviVia.Bootstrap;
 using TelviVia.Experience.UITheme;
+using ZENRIRIXCore.Modules.Hud;
 
 namespace TelviVia.Contracts._Shared
 {

@@ -477,7 +477,7 @@ namespace TelviVia.Contracts._Shared {
                 // cue.
                 _host.Play(string.Equals(box.ValueOverride, "FAILURE",
                         System.StringComparison.Ordinal)
-                    ? PerformanceReportCue.Failure : PerformanceReportCue.Each);
+                    ? PerformanceReportCue.Failure : PerformanceReportCue.Reveal);
                 yield return RevealCell(index);
                 _cells.Activate(index);
 
@@ -554,7 +554,7 @@ namespace TelviVia.Contracts._Shared {
                 }
                 _cells.SetValue(index, finalGrade);
                 _host.Play(string.Equals(finalGrade, "F", System.StringComparison.OrdinalIgnoreCase)
-                    ? PerformanceReportCue.Failure : PerformanceReportCue.Emphasis);
+                    ? PerformanceReportCue.Failure : PerformanceReportCue.Grade);
             }
 
             /// <summary>

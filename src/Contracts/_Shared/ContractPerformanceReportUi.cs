@@ -3,6 +3,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using TelviVia.Experience.UITheme;
+using ZENRIRIXCore.Modules.Hud;
 
 namespace TelviVia.Contracts._Shared;
 
@@ -105,7 +106,7 @@ internal static partial class ContractPerformanceReportUi
     private static Color CellChromeColor => PerformanceReportInks.Dim;
 
     private static Color DirectionArrowColor(bool pointsUp) =>
-        PerformanceReportInks.Value(pointsUp ? ReportValence.QuotaIncreased : ReportValence.QuotaDecreased);
+        PerformanceReportInks.Value(pointsUp ? ReportValence.Penalty : ReportValence.Benefit);
 
     private const int CellsStage = 1;
     private const int NotesStage = 2;
@@ -245,7 +246,7 @@ internal static partial class ContractPerformanceReportUi
         {
             var timingLevel = AssemblyTiming.Level(
                 TelviVia.Bootstrap.ContractsBootstrap.PerformanceTimingLogging?.Value ?? false);
-            if (timingLevel != PerformanceReportLogLevel.Off)
+            if (timingLevel != PerformanceReportLogLevel.None)
             {
                 var timing = AssemblyTiming.Describe(PerformanceReportSpriteWarmup.Shared.ReportReadbacks);
                 if (timingLevel == PerformanceReportLogLevel.Warning)

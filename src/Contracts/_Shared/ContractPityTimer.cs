@@ -36,7 +36,7 @@ namespace TelviVia.Contracts._Shared
 
             // An Unavailable reading keeps the last key and inside flag, so the timer keeps
             // running on the previous reading instead of resetting.
-            if (input.Reading != ContractPityReading.Unavailable && !ApplyReading(input))
+            if (input.Reading != ContractPityReading.NotSampled && !ApplyReading(input))
             {
                 return Phase;
             }

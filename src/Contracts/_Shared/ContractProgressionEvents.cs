@@ -675,7 +675,7 @@ public static class ContractProgressionEvents
             {
                 SchemaVersion = CurrentSchemaVersion,
                 EventId = ContractProgressionEventIds.ContractResolved(roundId, contractName, succeeded, playerClientId),
-                Kind = succeeded ? ContractProgressionEventKind.ContractSucceeded : ContractProgressionEventKind.ContractFailed,
+                Kind = succeeded ? ContractProgressionEventKind.ContractCompleted : ContractProgressionEventKind.ContractFailed,
                 PlayerClientId = playerClientId,
                 ContractId = contractName,
                 ContractType = contractName,

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.Audio;
-using TelviVia.Core.Compat;
 
 namespace TelviVia.Contracts._Shared;
 

@@ -1,6 +1,7 @@
 using UnityEngine;
 using UnityEngine.UI;
 using TelviVia.Experience.UITheme;
+using ZENRIRIXCore.Modules.Hud;
 
 namespace TelviVia.Contracts._Shared;
 

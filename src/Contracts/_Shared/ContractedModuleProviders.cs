@@ -47,7 +47,7 @@ namespace TelviVia.Contracts._Shared
             public void RefreshAssignments(string reason)
             {
                 // Refreshes from the shared modules neither log nor touch the quota.
-                MoonContractState.RefreshAssignments(reason, emitLogs: false, updateQuota: false);
+                MoonContractState.RefreshAssignments(reason, false, false);
             }
 
             public bool TryGetByLevelIndex(int levelIndex, out MoonAssignmentPresentation presentation)

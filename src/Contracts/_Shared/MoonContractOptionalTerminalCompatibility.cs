@@ -4,7 +4,6 @@ using System.Reflection;
 using HarmonyLib;
 using UnityEngine;
 using TelviVia.Bootstrap;
-using TelviVia.Contracts.Disruption;
 using ZENRIRIXCore.Interop;
 using ZENRIRIXCore.Moons;
 

@@ -9,7 +9,6 @@ using TMPro;
 using Unity.Netcode;
 using UnityEngine;
 using TelviVia.Bootstrap;
-using TelviVia.Contracts.Alert;
 using TelviVia.Contracts.BlackoutAudit;
 using TelviVia.Contracts.PestControl;
 using TelviVia.Contracts.ShadowRaid;
@@ -17,7 +16,6 @@ using TelviVia.Contracts.Survey;
 using TelviVia.Escalations._Shared;
 using TelviVia.Facility.Interior.Placement.Authored;
 using TelviVia.Experience.UITheme;
-using TelviVia.Pricing;
 
 namespace TelviVia.Contracts._Shared
 {
@@ -39,7 +37,7 @@ namespace TelviVia.Contracts._Shared
             MoonContractState.ResetRunState();
             // overrideCurrent replaces the contract already assigned, so each ship-ready cycle
             // draws new contracts.
-            MoonContractState.RefreshAssignments("ship ready to land", persist: true, overrideCurrent: true);
+            MoonContractState.RefreshAssignments("ship ready to land", true, true);
             MoonContractRoundEndState.SettleReportLeftPending();
             MoonContractRoundEndState.AbandonPerformanceReport("ship ready to land", false, true);
             ContractPerformanceReportUi.StartSpritePrewarm("ship ready to land");
@@ -51,7 +49,7 @@ namespace TelviVia.Contracts._Shared
         {
             // This refresh is not persisted. The newly routed level's contract is then locked, so
             // it cannot change before landing.
-            MoonContractState.RefreshAssignments("level route changed", persist: false);
+            MoonContractState.RefreshAssignments("level route changed", false);
             var level = StartOfRound.Instance?.currentLevel;
             if (level != null)
             {
@@ -109,7 +107,7 @@ namespace TelviVia.Contracts._Shared
             MoonContractRoundEndState.CaptureSideObjectiveSnapshot("ship leave");
             // Leaving the moon resets run state but keeps the route lock, so the routed moon's
             // contract stays fixed.
-            MoonContractState.ResetRunState(preserveRouteLock: true);
+            MoonContractState.ResetRunState(true);
             MoonContractState.NoteForcedContractShipLeft();
         }
 
@@ -252,7 +250,7 @@ namespace TelviVia.Contracts._Shared
             // Put the original flows back first, then force the blackout power state on the floor
             // that has just been generated.
             Restore();
-            MoonContractState.ForceCurrentBlackoutPowerOff("floor generated", includeAlarms: true);
+            MoonContractState.ForceCurrentBlackoutPowerOff("floor generated", true);
         }
 
         [HarmonyFinalizer]
@@ -640,7 +638,7 @@ namespace TelviVia.Contracts._Shared
         [HarmonyPrefix]
         static void Prefix(StartOfRound __instance, int bodiesInsured, int connectedPlayersOnServer)
         {
-            ContractHUDManager.Instance?.Hide(playAnimation: true);
+            ContractHUDManager.Instance?.Hide(immediate: false);
             ShadowRaidContract.RemoveReturnedDrillsFromShip("end game");
             SurveyDroneItem.DestroyLocalPlayerBeacons();
             SurveyDroneItem.RemoveAll("end game");

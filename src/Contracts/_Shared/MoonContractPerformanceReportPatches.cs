@@ -26,7 +26,7 @@ internal static class MoonContractPrePerformanceReportPatch
     {
         MoonContractUpgradesXpUiDelayPatch.RetryApplyIfNeeded();
         MoonContractRoundEndState.CaptureCurrentOutcomeIfMissing("fill endgame stats");
-        MoonContractRoundEndState.ApplyEndOfRoundEffects(showPopups: false);
+        MoonContractRoundEndState.ApplyEndOfRoundEffects(false);
         MoonContractRoundEndState.BeginPerformanceReportDelayIfNeeded(
             __instance,
             "fill endgame stats prefix");

@@ -93,7 +93,7 @@ internal static class MoonContractShipMonitor
             showMonitorText,
             _wrote,
             _vanillaPending,
-            leaving && DaysLeftPopupReplayGate.MonitorLeaseHolds(leaveRendering: true),
+            leaving && DaysLeftPopupReplayGate.MonitorLeaseHolds(narrowed: true),
             leaving && text.enabled);
         if (!step.Write)
         {
@@ -106,7 +106,7 @@ internal static class MoonContractShipMonitor
         }
 
         MoonContractType contract = MoonContractState.GetCurrentContract();
-        bool noContract = contract == MoonContractType.Unassigned && MoonContractState.IsNoContractLevel(level);
+        bool noContract = contract == MoonContractType.None && MoonContractState.IsNoContractLevel(level);
         char riskTier = MoonContractState.GetCurrentRiskTier();
         LevelWeatherType weather = level.currentWeather;
         int pestCapturesRequired = contract == MoonContractType.PestControl

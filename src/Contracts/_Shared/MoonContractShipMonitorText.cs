@@ -13,7 +13,7 @@ namespace TelviVia.Contracts._Shared
         private const string RewardColor = "#FFFFFF";
 
         internal static string Reward(string rewardSummary)
-            => ContractEffectSummaryFit.Shorten(rewardSummary, ShipMonitorWidth, twoLastRewards: true);
+            => ContractEffectSummaryFit.Shorten(rewardSummary, ShipMonitorWidth, more: true);
 
         // Used when more than one capture is required; a single capture keeps the
         // contract's own objective line.

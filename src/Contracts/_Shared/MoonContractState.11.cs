@@ -5,8 +5,6 @@ using System.Diagnostics;
 using System.Linq;
 using System.Text;
 using DunGen;
-using TelviVia.Contracts.Blackout;
-using TelviVia.Contracts.Broadcast;
 using TelviVia.Contracts.Survey;
 using TelviVia.Contracts.Whistleblower;
 using TelviVia.Bootstrap;
@@ -15,10 +13,7 @@ using ZENRIRIXCore.Day;
 using ZENRIRIXCore.Diagnostics;
 using ZENRIRIXCore.Moons;
 using ZENRIRIXCore.Survivor;
-using TelviVia.Escalations.BlackoutBreaker;
 using TelviVia.Escalations.BlacksiteRetrieval;
-using TelviVia.Escalations.EnemyReportContained;
-using TelviVia.Escalations.InfectionContainment;
 using UnityEngine;
 
 namespace TelviVia.Contracts._Shared
@@ -460,6 +455,16 @@ namespace TelviVia.Contracts._Shared
             else
                 ContractsBootstrap.Log?.LogWarning(
                     "[MoonContracts] Whistleblower spawn returned no WhistleblowerEnemyAI component.");
+        }
+
+        // The level's indoor spawn entry that an index spawn picks, as RoundManager reads it; null
+        // when the index is outside the list.
+        internal static EnemyType ResolveLevelEnemyType(RoundManager round, int enemyIndex)
+        {
+            var enemies = round?.currentLevel?.Enemies;
+            if (enemies == null || enemyIndex < 0 || enemyIndex >= enemies.Count)
+                return null;
+            return enemies[enemyIndex]?.enemyType;
         }
 
         internal static bool ShouldAllowWhistleblowerSpawn(EnemyType enemyType)

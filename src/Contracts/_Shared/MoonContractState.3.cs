@@ -488,7 +488,7 @@ internal static partial class MoonContractState
         bool firstUnit = init.PlannerUnit++ == 0;
         // Step returns the new mark, so the next unit is timed from the end of this one.
         init.PlannerUnitStart = BlackoutInitMeter.Step(
-            firstUnit ? BlackoutInitTiming.Phase.PlannerPrepare : BlackoutInitTiming.Phase.PlannerUnit,
+            firstUnit ? BlackoutInitTiming.Phase.PlannerPrepare : BlackoutInitTiming.Phase.Planner,
             firstUnit ? "planner.prepare" : "planner",
             init.Attempt,
             init.PlannerUnitStart);

@@ -702,7 +702,7 @@ namespace TelviVia.Contracts._Shared
 
         private static int GetBlackoutAmbientFlickerIntervalSecondsForCurrentMoon()
         {
-            ContractRiskTier tier = GetCurrentRiskTier();
+            char tier = GetCurrentRiskTier();
             // The configured interval is held to 20 to 180 seconds whatever the config says.
             return Mathf.Clamp(ContractsBootstrap.BlackoutBalance.ForRisk(tier).AmbientFlickerIntervalSeconds.Value, 20, 180);
         }

@@ -5,22 +5,15 @@ using System.Linq;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts.BlackoutAudit;
 using TelviVia.Contracts.ContainmentBreach;
-using TelviVia.Contracts.Containment;
 using TelviVia.Contracts.Lgu;
 using TelviVia.Contracts.ShadowRaid;
 using TelviVia.Contracts.Survey;
 using TelviVia.Contracts.Whistleblower;
 using TelviVia.Escalations._Shared;
 using TelviVia.Escalations.BlacksiteRetrieval;
-using TelviVia.Facility.Exit;
 using TelviVia.Facility.Interior;
 using TelviVia.Facility.Interior.Placement.Authored;
-using TelviVia.Facility.Interior.Placement.Authored.Records;
 using TelviVia.Facility.Lockdown;
-using TelviVia.Facility.Utility;
-using TelviVia.Facility.Utility.FloodDrainage;
-using TelviVia.Facility.Utility.PowerSabotage;
-using TelviVia.Facility.VisualReport;
 using ZENRIRIXCore.Modules.Quota;
 using ZENRIRIXCore.Moons;
 using GameNetcodeStuff;
@@ -673,7 +666,7 @@ namespace TelviVia.Contracts._Shared
                 }
 
                 string dungeonName = GetDungeonFlowName(round, entry.id);
-                ContractEligibilityResult eligibility =
+                ContractEligibilityDecision eligibility =
                     EvaluateContractEligibility(level, contract, rollInputs, dungeonName, false);
                 if (!eligibility.Allowed)
                 {

@@ -783,8 +783,8 @@ internal static partial class MoonContractState
 
     internal static int GetBlackoutBreakerCountForCurrentMoon()
     {
-        string risk = GetCurrentRiskTier();
-        BlackoutAuditBalanceConfig config = ContractsBootstrap.BlackoutBalance.ForRisk(risk);
+        char risk = GetCurrentRiskTier();
+        BlackoutBalanceConfig.RiskConfig config = ContractsBootstrap.BlackoutBalance.ForRisk(risk);
         // The configured count is always kept between 1 and 3.
         return Mathf.Clamp(config.BreakerCount.Value, 1, 3);
     }

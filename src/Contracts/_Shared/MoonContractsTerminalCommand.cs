@@ -188,7 +188,7 @@ internal static class MoonContractsTerminalCommand
         {
             // Runs before reading levels so the rows reflect the current assignments; empty
             // current slots are not stamped.
-            MoonContractState.RefreshAssignments("contracts command", forceReroll: false, stampCurrentEmpty: false);
+            MoonContractState.RefreshAssignments("contracts command", force: false, clearLocks: false);
             var levels = EligibleLevels();
             var bareNames = levels.Select(level => MoonContractCatalogueFormatter.NumberlessMoonName(level.PlanetName)).ToList();
             var rows = new List<MoonContractCommandRow>(levels.Count);

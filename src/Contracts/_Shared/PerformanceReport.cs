@@ -157,26 +157,6 @@ internal sealed class PerformanceReportAssemblyTiming
 }
 
 /// <summary>
-/// Which vanilla clip a report cue plays.
-/// </summary>
-internal enum PerformanceReportClip
-{
-    ComputerTalk,
-    ComputerBeep4,
-    ComputerBeep9,
-    LevelUp,
-    LevelDown,
-    TipsHUD2,
-}
-
-internal enum PerformanceReportCue
-{
-    Settle,
-    Grade,
-    Failure,
-}
-
-/// <summary>
 /// The report's audio policy: the clip each cue plays, its volume, and
 /// peak-limited boosting of clip samples.
 /// </summary>

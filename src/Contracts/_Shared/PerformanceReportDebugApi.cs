@@ -14,7 +14,7 @@ public static class PerformanceReportDebugApi
 
         // Six cells maps to the First variant and five to the Second.
         return PerformanceReportPreview.Show(
-            cells == 6 ? PerformanceReportPreviewVariant.First : PerformanceReportPreviewVariant.Second);
+            cells == 6 ? PerformanceReportPreviewVariant.SixCells : PerformanceReportPreviewVariant.FiveCells);
     }
 
     public static string ClosePreview() => PerformanceReportPreview.Close();

@@ -1,5 +1,6 @@
 using TelviVia.Experience.UITheme;
 using UnityEngine;
+using ZENRIRIXCore.Modules.Hud;
 
 namespace TelviVia.Contracts._Shared;
 

@@ -4,6 +4,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TelviVia.Bootstrap;
 using TelviVia.Experience.UITheme;
+using ZENRIRIXCore.Modules.Hud;
 
 namespace TelviVia.Contracts._Shared
 {
@@ -86,7 +87,7 @@ namespace TelviVia.Contracts._Shared
         /// </summary>
         internal static void QueuePrewarmSteps(Transform animatorRoot, Transform cleanupRoot, List<Action> steps)
         {
-            bool styleTierActive = UiTheme.CurrentPreset != UiThemePreset.Vanilla;
+            bool styleTierActive = UiTheme.CurrentPreset != HudColorPreset.GameOrange;
             HashSet<int> queuedTextures = new HashSet<int>();
 
             if (styleTierActive && animatorRoot != null)

@@ -88,6 +88,58 @@ namespace TelviVia.Contracts._Shared
                 Players[player.Key] = player.Value;
         }
 
+        // One player's note block, header first: the survival line, then the XP rows ranked
+        // highest first (or, with none, the company block's own second line), then a coroner joke
+        // when it still fits. Lines stop at MaxNoteLines or at the height limit. Empty when only
+        // the header would remain, so the caller keeps the stock note.
+        internal static List<string> ComposeNotes(
+            int playerIndex,
+            IEnumerable<PerformanceReportNoteEntry> candidates,
+            string companyNoteBlock,
+            string foreignNote,
+            Func<string, float> blockHeight,
+            float maxHeight)
+        {
+            var companyNotes = new List<PerformanceReportNoteEntry>();
+            if (candidates != null)
+                companyNotes.AddRange(candidates);
+
+            var rows = new List<PerformanceReportNoteEntry>();
+            if (Players.TryGetValue(playerIndex, out Snapshot snapshot))
+                rows.AddRange(snapshot.Sources);
+            foreach (var note in companyNotes)
+                if (!note.IsSurvivalFact && note.Amount > 0 && note.Label.Length > 0)
+                    rows.Add(note);
+            // Insertion sort keeps the first of equal rows first.
+            for (int i = 1; i < rows.Count; i++)
+                for (int j = i; j > 0 && Outranks(rows[j], rows[j - 1]); j--)
+                    (rows[j], rows[j - 1]) = (rows[j - 1], rows[j]);
+
+            var lines = new List<string> { NotesHeader };
+            float oneLineHeight = blockHeight(NotesHeader);
+            AddNoteLine(lines, SurvivalFactLine(companyNotes, foreignNote), blockHeight, maxHeight);
+            if (rows.Count == 0)
+                AddNoteLine(lines, SecondLineWithoutLedger(companyNoteBlock, companyNotes), blockHeight, maxHeight);
+            var shown = new HashSet<string>(StringComparer.Ordinal);
+            foreach (var row in rows)
+                if (shown.Add(row.Label))
+                    AddNoteLine(lines, SourceNoteLine(row, blockHeight, oneLineHeight), blockHeight, maxHeight);
+            AppendJoke(lines, CoronerJoke(foreignNote), blockHeight, maxHeight);
+
+            if (lines.Count == 1)
+                lines.Clear();
+            return lines;
+        }
+
+        // Adds a body line while fewer than MaxNoteLines are used and the block still fits.
+        private static void AddNoteLine(List<string> lines, string line, Func<string, float> blockHeight, float limit)
+        {
+            if (string.IsNullOrEmpty(line) || lines.Count - 1 >= MaxNoteLines
+                || blockHeight(string.Join("\n", lines) + "\n" + line) > limit)
+                return;
+            lines.Add(line);
+        }
+
         // Shortens the label at word boundaries until the row fits one line or no word
         // boundary remains.
         private static string SourceNoteLine(PerformanceReportNoteEntry source, Func<string, float> blockHeight, float oneLineHeight)

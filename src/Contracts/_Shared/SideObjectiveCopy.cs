@@ -1,4 +1,3 @@
-using TelviVia.Relay;
 
 namespace TelviVia.Contracts._Shared;
 

@@ -167,7 +167,7 @@ internal static class SideObjectiveWesleyInteriorSource
                 var prop = PropScratch[i];
                 // Spawned-enemy objectives track the whole prop. Other objectives highlight only
                 // its renderers.
-                SideObjectiveSight.AddProp(prop, renderersOnly: !spawnedSubject);
+                SideObjectiveSight.AddProp(prop, allowPointTarget: spawnedSubject);
                 if (spawnedSubject)
                 {
                     // For spawned-enemy objectives, the enemy types the prop's spawners can summon
@@ -327,7 +327,7 @@ internal static class SideObjectiveWesleyInteriorSource
         while (Credits.TryTakeStep(reading.Count, reading.Required, out var step))
         {
             ContractProgressionEvents.PublishSideObjectiveStepCompleted(
-                CreditSource, reading.Entry, displayName, step, ContractProgressionEventIds.Unattributed);
+                CreditSource, reading.Entry, displayName, step, ContractProgressionEventIds.UnknownPlayerClientId);
         }
 
         if (reading.Completed && Credits.TryTakeCompletion())
@@ -370,7 +370,7 @@ internal static class SideObjectiveWesleyInteriorSource
         // A dead or uncontrolled local player is never credited.
         if (player == null || !player.isPlayerControlled || player.isPlayerDead)
         {
-            return ContractProgressionEventIds.Unattributed;
+            return ContractProgressionEventIds.UnknownPlayerClientId;
         }
 
         ActorRoots.Clear();
@@ -393,7 +393,7 @@ internal static class SideObjectiveWesleyInteriorSource
             controller.transform);
         // The roots list is cleared again so that no Transforms are held between calls.
         ActorRoots.Clear();
-        return attributable ? player.actualClientId : ContractProgressionEventIds.Unattributed;
+        return attributable ? player.actualClientId : ContractProgressionEventIds.UnknownPlayerClientId;
     }
 
     private static NetworkBehaviour EnsureController(float now)
@@ -693,10 +693,10 @@ internal static class SideObjectiveWesleyInteriorSource
     }
 
     private static string _scope = string.Empty;
-    private static ulong _rewardHolder = ContractProgressionEventIds.Unattributed;
+    private static ulong _rewardHolder = ContractProgressionEventIds.UnknownPlayerClientId;
     private static readonly SideObjectiveCreditLedger Credits = new();
-    private static ulong _lastStepActor = ContractProgressionEventIds.Unattributed;
-    private static ulong _caseOpener = ContractProgressionEventIds.Unattributed;
+    private static ulong _lastStepActor = ContractProgressionEventIds.UnknownPlayerClientId;
+    private static ulong _caseOpener = ContractProgressionEventIds.UnknownPlayerClientId;
     private static readonly System.Collections.Generic.List<Transform> ActorRoots = new(16);
     private static readonly System.Collections.Generic.List<Component> PropScratch = new(16);
     private static readonly System.Collections.Generic.List<MonoBehaviour> BehaviourScratch = new(16);

@@ -1,5 +1,3 @@
-using TelviVia.Escalations.BlacksiteRetrieval.Types;
-
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {
     /// <summary>
@@ -30,10 +28,10 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
     internal readonly struct BlacksiteActivityLine
     {
-        internal BlacksiteActivityLine(string text, bool lethal)
+        internal BlacksiteActivityLine(string text, bool active = false)
         {
             Text = text;
-            Lethal = lethal;
+            Lethal = active;
         }
 
         internal string Text { get; }
@@ -81,7 +79,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
             BlacksiteActivityStatus execution = FromMissionState(missionState);
             // A recall order forces Withdrawing even when the mission state still shows progress.
-            if (squadOrderKind == (int)BlacksiteOrderKind.RecallHome) return BlacksiteActivityStatus.Withdrawing;
+            if (squadOrderKind == (int)BlacksiteSquadOrderKind.Extract) return BlacksiteActivityStatus.Withdrawing;
             BlacksiteActivityStatus order = FromOrderKind(squadOrderKind);
             // The order only replaces the mission tier when it ranks further along. Example:
             // mission Deploying (2) with a search order (4) shows Searching.
@@ -117,10 +115,10 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
         private static BlacksiteActivityStatus FromOrderKind(int squadOrderKind)
         {
-            if (squadOrderKind == (int)BlacksiteOrderKind.AssaultDestination)
+            if (squadOrderKind == (int)BlacksiteSquadOrderKind.Infiltrate)
                 return BlacksiteActivityStatus.Breaching;
-            if (squadOrderKind == (int)BlacksiteOrderKind.SearchTargetArea
-                || squadOrderKind == (int)BlacksiteOrderKind.SweepCleanup)
+            if (squadOrderKind == (int)BlacksiteSquadOrderKind.SearchLastKnown
+                || squadOrderKind == (int)BlacksiteSquadOrderKind.TrackDrive)
                 return BlacksiteActivityStatus.Searching;
             return BlacksiteActivityStatus.None;
         }

@@ -5,7 +5,6 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using TelviVia.Escalations.LanderVisuals;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval;
 
@@ -564,7 +563,7 @@ internal sealed class BlacksiteCombatController
 		case BlacksiteWeaponState.FiringBurst:
 			// Ticks release a scheduled shot without the animation event. Whether the first round
 			// may go unarmed is decided by the policy.
-			if (BlacksiteCombatPolicy.CanReleaseScheduledShot(Time.time, _nextShotAt, _shotsRemaining == _burstSize, armed: false))
+			if (BlacksiteCombatPolicy.CanReleaseScheduledShot(Time.time, _nextShotAt, _shotsRemaining == _burstSize, animationEvent: false))
 			{
 				FireShotEvent();
 			}
@@ -723,7 +722,7 @@ internal sealed class BlacksiteCombatController
 			return true;
 		}
 		_soldier.HoldForCombatAction(0.2f);
-		TraceDecision((CurrentState == BlacksiteWeaponState.Reloading) ? BlacksiteFireReadiness.Reloading : ((CurrentState == BlacksiteWeaponState.Recovering) ? BlacksiteFireReadiness.Recovering : ((CurrentState != BlacksiteWeaponState.FiringBurst) ? ((CurrentState != BlacksiteWeaponState.GrenadeCommitted) ? BlacksiteFireReadiness.NoLineOfSight : BlacksiteFireReadiness.Grenading) : BlacksiteFireReadiness.Firing)));
+		TraceDecision((CurrentState == BlacksiteWeaponState.Reloading) ? BlacksiteFireReadiness.Reloading : ((CurrentState == BlacksiteWeaponState.Recovering) ? BlacksiteFireReadiness.Recovering : ((CurrentState != BlacksiteWeaponState.FiringBurst) ? ((CurrentState != BlacksiteWeaponState.GrenadeCommitted) ? BlacksiteFireReadiness.LostSight : BlacksiteFireReadiness.GrenadeCommitted) : BlacksiteFireReadiness.Firing)));
 		return true;
 	}
 
@@ -785,7 +784,7 @@ internal sealed class BlacksiteCombatController
 
 	internal void NotifyShotAnimationEvent()
 	{
-		if (CurrentState == BlacksiteWeaponState.FiringBurst && BlacksiteCombatPolicy.CanReleaseScheduledShot(Time.time, _nextShotAt, _shotsRemaining == _burstSize, armed: true))
+		if (CurrentState == BlacksiteWeaponState.FiringBurst && BlacksiteCombatPolicy.CanReleaseScheduledShot(Time.time, _nextShotAt, _shotsRemaining == _burstSize, animationEvent: true))
 		{
 			FireShotEvent();
 		}
@@ -887,7 +886,7 @@ internal sealed class BlacksiteCombatController
 		}
 		if (CurrentState == BlacksiteWeaponState.Disabled || CurrentState == BlacksiteWeaponState.Reloading || CurrentState == BlacksiteWeaponState.GrenadeCommitted)
 		{
-			TraceDecision((CurrentState == BlacksiteWeaponState.Disabled) ? BlacksiteFireReadiness.Disabled : ((CurrentState == BlacksiteWeaponState.Reloading) ? BlacksiteFireReadiness.Reloading : BlacksiteFireReadiness.Grenading));
+			TraceDecision((CurrentState == BlacksiteWeaponState.Disabled) ? BlacksiteFireReadiness.Disabled : ((CurrentState == BlacksiteWeaponState.Reloading) ? BlacksiteFireReadiness.Reloading : BlacksiteFireReadiness.GrenadeCommitted));
 			return;
 		}
 		ResolveCaptorShot();
@@ -918,7 +917,7 @@ internal sealed class BlacksiteCombatController
 		}
 		else if (!visible || !hasLineOfSight)
 		{
-			TraceDecision(repositionActive ? BlacksiteFireReadiness.Repositioning : (approachBlocked ? BlacksiteFireReadiness.ApproachBlocked : BlacksiteFireReadiness.NoLineOfSight));
+			TraceDecision(repositionActive ? BlacksiteFireReadiness.Repositioning : (approachBlocked ? BlacksiteFireReadiness.ApproachBlocked : BlacksiteFireReadiness.LostSight));
 		}
 		else if (!IsAcquisitionRampComplete())
 		{
@@ -938,7 +937,7 @@ internal sealed class BlacksiteCombatController
 		else
 		{
 			BlacksiteFireReadiness aimReadiness = _soldier.GetCombatAimReadiness(aimPoint, out var _, out var _);
-			if (BlacksiteCombatPolicy.Outcome(aimReadiness) != BlacksiteCombatOutcome.Fire)
+			if (BlacksiteCombatPolicy.Outcome(aimReadiness) != BlacksiteEngagementOutcome.Firing)
 			{
 				TraceDecision(aimReadiness);
 			}
@@ -1372,7 +1371,7 @@ internal sealed class BlacksiteCombatController
 		// attempt 1.5 s out.
 		if (!alignedAtRelease || !lineAtRelease || (_lastPlayerContact != null && !IsValidPlayer(_lastPlayerContact)))
 		{
-			TraceDecision(((_lastPlayerContact != null) && !IsValidPlayer(_lastPlayerContact)) ? BlacksiteFireReadiness.NoTarget : (lineAtRelease ? _soldier.GetCombatAimReadiness(aimPoint, out var _, out var _) : BlacksiteFireReadiness.NoLineOfSight));
+			TraceDecision(((_lastPlayerContact != null) && !IsValidPlayer(_lastPlayerContact)) ? BlacksiteFireReadiness.NoTarget : (lineAtRelease ? _soldier.GetCombatAimReadiness(aimPoint, out var _, out var _) : BlacksiteFireReadiness.LostSight));
 			float deferred = 0f;
 			if (!lineAtRelease)
 			{
@@ -1727,7 +1726,7 @@ internal sealed class BlacksiteCombatController
 		// Cover search stays blocked until 1.45 s after the commit ends, so the soldier does not
 		// pick a new position straight after arriving.
 		_nextCoverSearchAt = _repositionCommittedUntil + 1.45f;
-		_soldier.Navigator.ApplyCombatApproachProfile(new BlacksiteApproachProfile(0.2f, 0.8f, Vector3.zero, desire: false, shareTarget: false));
+		_soldier.Navigator.ApplyCombatApproachProfile(new BlacksiteApproachProfile(0.2f, 0.8f, Vector3.zero, requiresFacing: false, operatorLane: false));
 		_soldier.SetCombatDestination(destination);
 		RefreshFiringWalkSpeed();
 	}
@@ -1998,7 +1997,7 @@ internal sealed class BlacksiteCombatController
 		int collidersAndRooms = ((StartOfRound.Instance != null) ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : (-1));
 		Vector3[] routePoints;
 		string reason;
-		return BlacksiteLandingGeometry.WalkRoute(((Component)_soldier).transform, start, destination, collidersAndRooms, out routePoints, out reason, doorsSealed: false);
+		return BlacksiteLandingGeometry.WalkRoute(((Component)_soldier).transform, start, destination, collidersAndRooms, out routePoints, out reason);
 	}
 
 	private Vector3 ResolveTargetRelativeCenter(Vector3 targetPoint, float distance)
@@ -2193,7 +2192,7 @@ internal sealed class BlacksiteCombatController
 	private bool IsOtherCombatContact(BlacksiteWorldRow row, out EnemyAI enemy)
 	{
 		enemy = row.Subject as EnemyAI;
-		if (row.Source == BlacksiteWorldSource.Own && row.Class == BlacksiteWorldClass.Monster && enemy != null && enemy != _enemyTarget && IsValidEnemy(enemy) && _soldier.ContactEngageable(enemy))
+		if (row.Source == BlacksiteWorldSource.Saw && row.Class == BlacksiteWorldClass.Monster && enemy != null && enemy != _enemyTarget && IsValidEnemy(enemy) && _soldier.ContactEngageable(enemy))
 		{
 			return !BlacksiteThreatAdapterRegistry.EngagementRefusedFor(enemy);
 		}

@@ -46,20 +46,20 @@ internal sealed class BlacksiteCourierDroneLink
         _resolver = new BlacksiteSoftBridgeResolver(
             ApiTypeFullName,
             new[] { CandidateAssemblyName },
-            omitSupportedProtocolInLine: false,
-            activeLogVerb: "is loaded",
-            supportedProtocolVersion: SupportedProtocolVersion,
-            resolveRetryIntervalSeconds: ResolveRetryIntervalSeconds,
-            maximumResolveAttempts: MaximumResolveAttempts,
-            logFeature: "Courier drone targeting",
-            notLoadedReason: CandidateAssemblyName + " is not loaded",
-            bindFailureDescription: CandidateAssemblyName +
+            nameEveryMatch: false,
+            loadedVerb: "is loaded",
+            protocol: SupportedProtocolVersion,
+            retrySeconds: ResolveRetryIntervalSeconds,
+            maximumAttempts: MaximumResolveAttempts,
+            feature: "Courier drone targeting",
+            absent: CandidateAssemblyName + " is not loaded",
+            budgetSpent: CandidateAssemblyName +
                                     " did not load within " +
                                     MaximumResolveAttempts +
                                     " throttled lookups",
             info: info,
             warning: warning,
-            onReset: ClearBindings);
+            onInert: ClearBindings);
     }
 
     internal bool IsBound => _bound;

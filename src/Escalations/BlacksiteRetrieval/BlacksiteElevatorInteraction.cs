@@ -435,7 +435,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             }
 
             task.FailureReason = arrived ? null : reason;
-            task.TransitionTo(arrived ? BlacksiteInteractionPhase.Completed : BlacksiteInteractionPhase.Failed);
+            task.TransitionTo(arrived ? BlacksiteInteractionPhase.Complete : BlacksiteInteractionPhase.Failed);
             return arrived ? BlacksiteInteractionTickResult.Complete : BlacksiteInteractionTickResult.Failed;
         }
 

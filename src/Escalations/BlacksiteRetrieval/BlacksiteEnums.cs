@@ -94,6 +94,7 @@ internal enum BlacksiteBoardingFact : byte
 
 internal enum BlacksiteBodyProfile : byte
 {
+    None,
     Humanoid,
     GroundCrawler,
     Flyer,
@@ -215,7 +216,8 @@ internal enum BlacksiteDecisionCause : byte
     Phase,
     Stimulus,
     Transfer,
-    Exclusive
+    Exclusive,
+    Heartbeat
 }
 
 internal enum BlacksiteDeckBake : byte
@@ -408,7 +410,8 @@ internal enum BlacksiteHolderRelease
 internal enum BlacksiteIdleFacingMode
 {
     Settle,
-    TurnNow
+    TurnNow,
+    None
 }
 
 internal enum BlacksiteIdleGoal : byte
@@ -489,7 +492,8 @@ internal enum BlacksiteJobKind
     Escort,
     Rally,
     PlayerResponse,
-    Backup
+    Backup,
+    PullLever
 }
 
 internal enum BlacksiteJobPhase
@@ -606,7 +610,8 @@ internal enum BlacksiteObjectiveCloseCause
     Unreachable,
     RoundEnded,
     NoDeliverablePose,
-    NoCartRoute
+    NoCartRoute,
+    ObjectDestroyed
 }
 
 internal enum BlacksiteObjectiveWithdrawal
@@ -690,6 +695,7 @@ internal enum BlacksitePreparationUnit
 
 internal enum BlacksiteReleaseCause : byte
 {
+    None,
     PlanRefused,
     NoProgress,
     Threat,
@@ -699,7 +705,10 @@ internal enum BlacksiteReleaseCause : byte
     PortalRefused,
     Delivered,
     HolderLost,
-    ApproachRefused
+    ApproachRefused,
+    Unreachable,
+    MissionEnded,
+    ResponsibilityChange
 }
 
 internal enum BlacksiteRepositionReason
@@ -808,6 +817,7 @@ internal enum BlacksiteRouteGap : byte
 
 internal enum BlacksiteRouteLegKind : byte
 {
+    None,
     Walk,
     Entrance,
     ElevatorCar,
@@ -826,7 +836,9 @@ internal enum BlacksiteShipCrossingKind : byte
     RopeDescend,
     RopeAscend,
     LipDrop,
-    LadderUp
+    LadderUp,
+    Hover,
+    RingStep
 }
 
 internal enum BlacksiteShipMaterialStage
@@ -869,7 +881,11 @@ internal enum BlacksiteSoldierReactionKind : byte
     Explosion,
     DirectDamage,
     Stun,
-    EnemyCollision
+    EnemyCollision,
+    BoardingFlinch,
+    DamageDirection,
+    ShoutWhileInjured,
+    CarcassDisturbed
 }
 
 internal enum BlacksiteSoldierTacticalRole : byte
@@ -926,7 +942,12 @@ internal enum BlacksiteSquadOrderKind : byte
     EscortCarrier,
     Extract,
     Board,
-    Hold
+    Hold,
+    Support,
+    Idle,
+    Route,
+    SupportRendezvous,
+    Recover
 }
 
 internal enum BlacksiteStallOwner
@@ -1027,7 +1048,11 @@ internal enum BlacksiteTraversalKind : byte
     LadderUp,
     LadderDown,
     Jump = 6,
-    JumpRunning
+    JumpRunning,
+    RopeLadder,
+    HoverLadder,
+    LargeLeapLeft,
+    LargeLeapRight
 }
 
 internal enum BlacksiteUnreachableRetarget : byte
@@ -1140,4 +1165,12 @@ internal enum MaskedGrabStep : byte
     Release,
     Convert,
     Forget
+}
+
+/// <summary>
+/// Values of the replicated rope direction byte: 0 is off the rope.
+/// </summary>
+internal enum BlacksiteRopeDirection : sbyte
+{
+    Holstered
 }

@@ -97,7 +97,7 @@ internal static class BlacksiteExtractionSequence
         BlacksiteDepartureVerdict verdict = BlacksiteDepartureVerdict.AllBoarded;
         for (int i = 0; i < living.Length; i++)
         {
-            if (living[i] == BlacksiteBoardingFact.None)
+            if (living[i] == BlacksiteBoardingFact.Boarded)
                 continue;
             if (living[i] != BlacksiteBoardingFact.Stranded)
                 return BlacksiteDepartureVerdict.Hold;

@@ -179,7 +179,7 @@ internal static class BlacksiteHardDriveObjectiveService
             // While the mission state is still Unknown, an untouched drive is latched as
             // AtExpectedTarget even beyond the radius; after that only the distance decides.
             if (expectedTargetDistance <= ExpectedTargetRadius
-                || mission.DriveState == BlacksiteHardDriveState.Unknown)
+                || mission.DriveState == BlacksiteHardDriveState.Missing)
             {
                 driveState = BlacksiteHardDriveState.AtExpectedTarget;
                 if (expectedTargetDistance > ExpectedTargetRadius

@@ -715,7 +715,7 @@ internal static class BlacksiteLandingGeometry
         }
         if (vetted.Count == 0) return null;
         vetted.Sort((a, b) => a.Key.CompareTo(b.Key));
-        var traveller = BlacksiteTraveller.Soldier();
+        var traveller = BlacksiteTraveller.Soldier(true);
         return point =>
         {
             foreach (var exit in vetted)
@@ -750,7 +750,7 @@ internal static class BlacksiteLandingGeometry
     /// </summary>
     internal static bool TryConnectedPath(Vector3 from, Vector3 start, Vector3 to, Vector3 end, int mask, NavMeshPath path, int areaMask = -1)
     {
-        var traveller = BlacksiteTraveller.Soldier(areaMask: areaMask);
+        var traveller = BlacksiteTraveller.Soldier(true, areaMask);
         if (BlacksiteReachability.Walk(in traveller, start, end, path).Reachable) return true;
         // The upper point is used only when it differs from the original one; otherwise the retry
         // would repeat the direct walk.

@@ -141,7 +141,7 @@ internal sealed class BlacksiteLinkCrossing(
     internal bool OnLadder => _segment < _ladderTop;
 
     internal static bool ShipCrossingTakesHands(BlacksiteShipCrossingKind kind, BlacksiteLadderPhase phase) =>
-        kind == BlacksiteShipCrossingKind.LadderUp ? phase >= BlacksiteLadderPhase.GrabRungs
+        kind == BlacksiteShipCrossingKind.LadderUp ? phase >= BlacksiteLadderPhase.Mounting
         : kind != BlacksiteShipCrossingKind.LipDrop;
 
     internal bool Tick(Transform actor, float delta)

@@ -294,7 +294,7 @@ internal readonly struct BlacksiteSquadAssignment
             IsPlayerResponse,
             TargetOutside,
             Approach,
-            holdPositionExact: true,
+            hasDutyKind: true,
             Kind,
             Pace);
     }

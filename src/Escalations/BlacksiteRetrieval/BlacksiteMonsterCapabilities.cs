@@ -3,62 +3,6 @@ using System.Runtime.CompilerServices;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval;
 
-/// <summary>The behavioural facet a monster actually exposes.</summary>
-internal enum BlacksiteBodyProfile { Unknown = 0, Tall, Medium, Crouched, Low, GroundCrawler, Hazard, Giant, Ceiling }
-
-/// <summary>The strike reach assigned once at the capability boundary.</summary>
-[System.Flags]
-internal enum BlacksiteWeaponReach
-{
-    /// <summary>
-    /// Flag values must stay distinct single bits so reaches can be combined and masked, as
-    /// HittableBy does with Tall.
-    /// </summary>
-    None = 0,
-    Tall = 1 << 0,
-    Medium = 1 << 1,
-    Crouched = 1 << 2,
-    Low = 1 << 3,
-    Giant = 1 << 4,
-    Ceiling = 1 << 5,
-    /// <summary>
-    /// Any covers the four standing heights only. Giant and Ceiling must be added explicitly where
-    /// they are wanted.
-    /// </summary>
-    Any = Tall | Medium | Crouched | Low
-}
-
-/// <summary>The verification level of a truthful implementation.</summary>
-internal enum BlacksiteMonsterSupportLevel
-{
-    /// <summary>
-    /// Unsupported is zero, so a row that leaves Support unset counts as unsupported.
-    /// </summary>
-    Unsupported = 0,
-    NativeVisibleThreat,
-    NativeEnemyCollision,
-    ContactHazard,
-    ExplicitStateAdapter,
-    AvoidUnlessHostile
-}
-
-/// <summary>Where an attack's promise and collider agree.</summary>
-internal enum BlacksiteAttackWindow
-{
-    /// <summary>
-    /// Undeclared is zero and is the value of any row that does not set an attack window.
-    /// </summary>
-    Undeclared = 0,
-    NativeState,
-    AnimationEvent,
-    ContactScan,
-    NativeHook,
-    PredatorCapture
-}
-
-/// <summary>A finite authoritative footprint already owned by the monster.</summary>
-internal enum BlacksiteHazardFootprintKind { None = 0, Slime, Coil, Hive }
-
 /// <summary>
 /// The authoritative blacksite capability table: the single source of truth for
 /// what the integration treats as a native visible threat.
@@ -224,9 +168,9 @@ internal static class BlacksiteMonsterCapabilities
         BlacksiteWeaponReach reach = For(enemy).HittableBy;
         if (enemy.enemyType != null && !enemy.enemyType.canBeStunned)
         {
-            // Clears only the Tall bit. For Any (Tall|Medium|Crouched|Low, 0b1111) this leaves
-            // Medium|Crouched|Low (0b1110). A row with None stays None.
-            return reach & ~BlacksiteWeaponReach.Tall;
+            // Clears only the Baton bit. For Any (Baton|Rifle) this leaves Rifle. A row with None
+            // stays None.
+            return reach & ~BlacksiteWeaponReach.Baton;
         }
         return reach;
     }

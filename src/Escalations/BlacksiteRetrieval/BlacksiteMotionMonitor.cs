@@ -322,7 +322,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval {
             // A body counts as agent-driven only when the agent writes it and
             // no traversal forbids it from stopping.
             bool bodyIsAgent =
-                navigator.BodyWriter == BlacksiteBodyWriter.AgentDriven
+                navigator.BodyWriter == BlacksiteBodyWriter.Agent
                 && (interactions == null
                     || !interactions.TraversalForbidsStop);
             BlacksiteCommitmentKind kind = KindOf(

@@ -443,7 +443,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             {
                 return BlacksiteSpeedOwner.None;
             }
-            if (sample.BodyWriter != BlacksiteBodyWriter.None || sample.DwellUntil > sample.Now)
+            if (sample.BodyWriter != BlacksiteBodyWriter.Agent || sample.DwellUntil > sample.Now)
             {
                 return BlacksiteSpeedOwner.Hold;
             }

@@ -18,7 +18,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         /// outcomes.
         /// </summary>
         internal bool MotionUnderway() =>
-            Outcome == BlacksiteMotionOutcome.MotionStarted
+            Outcome == BlacksiteMotionOutcome.Moving
             || Outcome == BlacksiteMotionOutcome.Arrived
             || Outcome == BlacksiteMotionOutcome.OwnedByMotor
             || (Outcome == BlacksiteMotionOutcome.Blocked && Reason == HazardDiscReason);

@@ -106,7 +106,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 		{
 			lockAnchor = Vector3.zero;
 			bounds = null;
-			if (mission == null || kind != BlacksiteObjectiveKind.SignalObject)
+			if (mission == null || kind != BlacksiteObjectiveKind.ShadowDrive)
 			{
 				return false;
 			}

@@ -6,7 +6,6 @@ using Unity.Netcode;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
 using TelviVia.Contracts.ShadowRaid;
-using TelviVia.Escalations.Alerts;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {
@@ -95,7 +94,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             // Only a live ShadowRaid mission in the Clearing state offers an override target.
             if (mission == null || mission.IsTerminal
                 || mission.Contract != MoonContractType.ShadowRaid
-                || mission.DriveState != ShadowRaidObjectiveState.Clearing) return false;
+                || mission.DriveState != BlacksiteHardDriveState.AtExpectedTarget) return false;
 
             var container = BreachContainerController.FindByNetworkId(
                 mission.ExpectedTargetNetworkId);

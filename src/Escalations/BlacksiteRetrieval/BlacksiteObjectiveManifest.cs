@@ -77,7 +77,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
             // The facing is stored as a direction (facing - point). Without an approach profile
             // the reach radius falls back to 0.65.
             return new BlacksiteMemberOrder(
-                new BlacksiteSquadOrder(0, kind, BlacksiteFormationKind.Around, point, facing - point, 0f, 0f, false, false, default(Vector3)),
+                new BlacksiteSquadOrder(0, kind, BlacksiteFormationKind.SpreadSecurity, point, facing - point, 0f, 0f, false, false, default(Vector3)),
                 point,
                 facing,
                 1.1f,
@@ -192,6 +192,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
         Pose,
         Pending,
         NoDeliverablePose,
+        Blocked,
     }
 }
 

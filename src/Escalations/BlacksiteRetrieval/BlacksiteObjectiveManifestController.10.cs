@@ -317,7 +317,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 }
 
                 var order = new BlacksiteSquadOrder(0, kind,
-                    BlacksiteFormationKind.ObjectiveHandlingWedge, aim, aim - soldier.transform.position);
+                    BlacksiteFormationKind.InteractionStack, aim, aim - soldier.transform.position);
                 var member = new BlacksiteMemberOrder(order, aim, approach.HasValue ? approach.FacingPoint : aim,
                     CustodyReachDistance, approach.HasValue ? approach.ReachRadius : 0.45f,
                     carrying, approach);

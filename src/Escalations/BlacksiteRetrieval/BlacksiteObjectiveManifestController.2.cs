@@ -11,8 +11,6 @@ using UnityEngine.AI;
 using UnityEngine.UI;
 using TelviVia.Contracts;
 using TelviVia.Contracts.Payload;
-using TelviVia.Core.Scaling;
-using TelviVia.Core.Utility;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval;
 internal sealed partial class BlacksiteObjectiveManifestController
@@ -123,7 +121,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 	/// </summary>
 	private void ReleaseCarriedRecord(int index, BlacksiteSoldierAI carrier, Vector3 point, Vector3 position, bool loading, bool containerCargo, string dropReason, string logSuffix)
 	{
-		Release(index, BlacksiteReleaseCause.LoadedAboard, dropReason, null, rearm: false, point, loading ? BlacksiteObjectivePhase.Loaded : BlacksiteObjectivePhase.Staged);
+		Release(index, BlacksiteReleaseCause.Delivered, dropReason, null, rearm: false, point, loading ? BlacksiteObjectivePhase.Loaded : BlacksiteObjectivePhase.Staged);
 		BlacksiteObjectiveSnapshot value = Records[index];
 		value.ContainerCargo = containerCargo;
 		value.Position = position;
@@ -207,7 +205,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 			Vector3 vector5 = leverPose.position + leverPose.forward;
 			// Ensures access before the soldier is sent toward the lever.
 			Ship.EnsureAccessServer();
-			order = BlacksiteSquadPlanner.MakeOrder(BlacksiteSquadOrderKind.RecoverDrive, leverPose.position, vector5, new BlacksiteApproachProfile(0.8f, 1.5f, vector5, validate: true, preferLateral: true));
+			order = BlacksiteSquadPlanner.MakeOrder(BlacksiteSquadOrderKind.RecoverDrive, leverPose.position, vector5, new BlacksiteApproachProfile(0.8f, 1.5f, vector5, requiresFacing: true, operatorLane: true));
 			return true;
 		}
 		if (blacksiteObjectiveSnapshot.Phase == BlacksiteObjectivePhase.Reserved)
@@ -233,7 +231,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 		Vector3 vector = ((payloadCartController != null) ? cartLeg.OrderGoal : CargoDeliveryPoint(blacksiteObjectiveSnapshot));
 		// A leg that crosses gets the default approach profile. Other legs use a
 		// lateral-preferring profile aimed at the goal.
-		order = BlacksiteSquadPlanner.MakeOrder(blacksiteObjectiveSnapshot.ContainerCargo ? BlacksiteSquadOrderKind.RecoverDrive : BlacksiteSquadOrderKind.Extract, vector, blacksiteObjectiveSnapshot.Position, cartLeg.Crosses ? default(BlacksiteApproachProfile) : new BlacksiteApproachProfile(0.8f, 1.5f, vector, validate: false, preferLateral: true));
+		order = BlacksiteSquadPlanner.MakeOrder(blacksiteObjectiveSnapshot.ContainerCargo ? BlacksiteSquadOrderKind.RecoverDrive : BlacksiteSquadOrderKind.Extract, vector, blacksiteObjectiveSnapshot.Position, cartLeg.Crosses ? default(BlacksiteApproachProfile) : new BlacksiteApproachProfile(0.8f, 1.5f, vector, requiresFacing: false, operatorLane: true));
 		return true;
 	}
 
@@ -247,9 +245,9 @@ internal sealed partial class BlacksiteObjectiveManifestController
 			// Loose items get a tight approach (0.3 to 0.8) that is validated against the item's
 			// position. Carts use the handle approach instead.
 			item = PickupApproach(r, soldier);
-			item2 = new BlacksiteApproachProfile(0.3f, 0.8f, r.Position, validate: true, preferLateral: true);
+			item2 = new BlacksiteApproachProfile(0.3f, 0.8f, r.Position, requiresFacing: true, operatorLane: true);
 		}
-		else if (TryHandleApproach(r, cart, soldier, out item) == HandleApproach.Approach)
+		else if (TryHandleApproach(r, cart, soldier, out item) == HandleApproach.Pose)
 		{
 			// If the handle approach result is not Approach, the default profile is kept along
 			// with whatever point TryHandleApproach gave back.
@@ -360,7 +358,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 			// Progress is measured as the horizontal distance from the cart's magnet point to the
 			// dock. Height changes do not count as progress.
 			Vector3 vector = Vector3.ProjectOnPlane(ship.DockPose.position - cart.MagnetPoint.position, Vector3.up);
-			value.Tick(Time.time, BlacksiteJobPhase.MagnetPull, vector.magnitude, 0.05f);
+			value.Tick(Time.time, BlacksiteJobPhase.Load, vector.magnitude, 0.05f);
 			// After 16 observations without at least 0.05 of progress, the cart is written off.
 			if (value.ObservesWithoutProgress >= 16f)
 			{

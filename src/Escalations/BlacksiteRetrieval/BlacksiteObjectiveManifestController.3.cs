@@ -51,8 +51,8 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             new Dictionary<ulong, MeshApplication>();
         private readonly Dictionary<ulong, Transform> _radarIconsHidden =
             new Dictionary<ulong, Transform>();
-        private readonly Dictionary<ulong, (ulong Pair, float At)> _pickupAt =
-            new Dictionary<ulong, (ulong Pair, float At)>();
+        private readonly Dictionary<ulong, (ulong Carrier, float ReadyAt)> _pickupAt =
+            new Dictionary<ulong, (ulong Carrier, float ReadyAt)>();
         private readonly Dictionary<ulong, float> _retryAt = new Dictionary<ulong, float>();
         private float _startedAt = -1f;
         private int _candidatePathFrame = -1;
@@ -322,7 +322,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 Phase = BlacksiteObjectivePhase.Available,
                 Slot = kind == BlacksiteObjectiveKind.ShadowDrive ? 4 : Records.Count,
                 Position = obj.transform.position,
-                Outside = BlacksiteWorld.Outside(obj)
+                Outside = BlacksiteWorld.Outside(obj, false)
             });
             BlacksiteDiagnostics.Log(
                 "Objective",
@@ -396,7 +396,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             }
             // Before the Releasing state only the planner runs: there is no return rule, no
             // reservations, and the start clock is not set.
-            if (_mission.MissionState < BlacksiteRetrievalMissionState.Releasing)
+            if (_mission.MissionState < BlacksiteRetrievalMissionState.Deploying)
             {
                 using var sample = new MoonContractTimingScope("Blacksite.Mission.Objectives.Planner");
                 Planner.Tick(Time.time);

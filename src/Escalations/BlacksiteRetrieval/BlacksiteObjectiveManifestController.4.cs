@@ -261,10 +261,10 @@ internal sealed partial class BlacksiteObjectiveManifestController
             // FinalApproach applies only outside and within 5 m of the goal. Waiting for traversal
             // takes precedence over both other phases.
             var phase = carrier.IsWaitingForTraversal
-                ? BlacksiteJobPhase.WaitingForTraversal
+                ? BlacksiteJobPhase.Waiting
                 : carrier.isOutside && Vector3.Distance(carrier.transform.position, goal) < 5f
-                ? BlacksiteJobPhase.FinalApproach
-                : BlacksiteJobPhase.WalkingToApproach;
+                ? BlacksiteJobPhase.Approach
+                : BlacksiteJobPhase.Travel;
             var cartHas = cart != null && cart.TryFollowNpcServer(carrier);
             var leg = cartHas ? CartLeg(record, cart) : default;
             // A planned cart leg wins. Otherwise an indoor carrier heads for the main entrance

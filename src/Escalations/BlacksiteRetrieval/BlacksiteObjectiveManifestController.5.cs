@@ -4,7 +4,6 @@ using GameNetcodeStuff;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
-using TelviVia.Contracts.Objective;
 using TelviVia.Contracts.Payload;
 using TelviVia.Bootstrap;
 
@@ -425,7 +424,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             BlacksiteJobPhase phase = BlacksiteObjectivePolicy.ShouldReleaseHolder(
                     soldier.IsWaitingForTraversal,
                     soldier.IsObjectiveCombatActive,
-                    soldier.HasCommittedJobTraversal) == BlacksiteObjectiveHolderAction.Continue
+                    soldier.HasCommittedJobTraversal) == BlacksiteHolderRelease.Keep
                 ? BlacksiteJobPhase.Waiting
                 : !sameWorld || distance > 6f
                 ? BlacksiteJobPhase.Travel
@@ -506,7 +505,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             string rejection = _lastPickupRejection.TryGetValue(r.ObjectId, out string text) ? text : "none";
             Records[index] = r;
             Release(index,
-                BlacksiteReleaseCause.ApproachUnreachable,
+                BlacksiteReleaseCause.ApproachRefused,
                 $"no pickup access at the published point in {attempts} observes, last rejection={rejection}",
                 null,
                 true);
@@ -536,7 +535,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 // Closed by facility lockdown.
                 Release(
                     index,
-                    BlacksiteReleaseCause.EntranceSealed,
+                    BlacksiteReleaseCause.PortalRefused,
                     evidence,
                     null,
                     false,
@@ -545,7 +544,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             }
             else
             {
-                Release(index, BlacksiteReleaseCause.ApproachUnreachable, evidence, null, false);
+                Release(index, BlacksiteReleaseCause.ApproachRefused, evidence, null, false);
             }
 
             return true;
@@ -564,7 +563,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (carrierIndex >= 0)
             {
                 if (member.HasCommittedJobTraversal) return true;
-                Release(carrierIndex, BlacksiteReleaseCause.ApproachUnreachable, "carrier " + reason, null, false);
+                Release(carrierIndex, BlacksiteReleaseCause.ApproachRefused, "carrier " + reason, null, false);
                 return true;
             }
             for (int i = 0; i < Records.Count; i++)
@@ -578,7 +577,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     BlacksiteObjectivePolicy.ShouldReleaseHolder(
                         member.IsWaitingForTraversal,
                         member.IsObjectiveCombatActive,
-                        member.HasCommittedJobTraversal) == BlacksiteObjectiveHolderAction.Continue)
+                        member.HasCommittedJobTraversal) == BlacksiteHolderRelease.Keep)
                 {
                     return true;
                 }

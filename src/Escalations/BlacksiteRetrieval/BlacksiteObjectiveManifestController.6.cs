@@ -15,8 +15,6 @@ using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using ZENRIRIXBloodFX;
-using TelviVia.Features.ToolkitReinforcements;
-using TelviVia.Patches;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {
@@ -150,7 +148,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         private static BlacksiteMemberOrder PlayerOrder(BlacksiteWorldRow row, Vector3 point, Vector3 facing)
         {
             var squad = new BlacksiteSquadOrder(row.Revision, row.InSight ? BlacksiteSquadOrderKind.Contact : BlacksiteSquadOrderKind.SearchLastKnown,
-                BlacksiteFormationKind.Wedge, row.Position, facing - point, row.Confidence(Time.time),
+                BlacksiteFormationKind.LooseWedge, row.Position, facing - point, row.Confidence(Time.time),
                 Mathf.Min(24f, row.Age(Time.time) * 0.8f));
             var approach = new BlacksiteApproachProfile(0.5f, 0.8f, facing, false, false);
             return new BlacksiteMemberOrder(squad, point, facing, 1.8f, 0.8f, false, true, row.Outside, approach,
@@ -358,7 +356,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             _routeLeadGoalMissed = false;
             // A room advance is noted only when a goal is newly taken, not on every renewal.
             if (!held && _routeHasLeadGoal)
-                Planner.NoteRoomAdvance(lead.NetworkObjectId, isStall: false);
+                Planner.NoteRoomAdvance(lead.NetworkObjectId, stall: false);
         }
 
         internal void ReleaseLeadGoal(BlacksiteSoldierAI member)

@@ -5,7 +5,6 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using TelviVia.Shared;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {
@@ -317,7 +316,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 // Avoid O(l) reachability checks per candidate on large maps with many scrap pieces.
                 if (inspected >= cap * 4) break;
                 inspected++;
-                var traveller = BlacksiteTraveller.Soldier();
+                var traveller = BlacksiteTraveller.Soldier(false);
                 if (!BlacksiteReachability.Route(in traveller,
                         ReachabilityOrigin(prop.transform.position, false), prop.transform.position).Reachable) continue;
                 Add(prop.NetworkObject, BlacksiteObjectiveKind.Salvage); claimed++;

@@ -7,8 +7,6 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using TelviVia.Bootstrap;
-using TelviVia.Contracts.Core.InstanceMission;
-using TelviVia.Contracts.Core.ObjectiveAlert;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {

@@ -52,7 +52,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 EndPatrolDuty(soldier);
                 var committedMotion = soldier.IsObjectiveCombatActive || soldier.Navigator.HasCommittedMotion
                     || soldier.ReplicatedStunned || soldier.SelectedBehaviour == BlacksiteBehaviour.Evade;
-                var discretionary = Discretionary(duty.Intent.Item1);
+                var discretionary = BlacksiteSquadPlannerRules.Discretionary(duty.Intent.Item1);
                 // A shift of more than 0.6 m since the last observation counts as movement. The
                 // idle clock restarts, so only a body standing still for the full 4 seconds gets a
                 // new choice.

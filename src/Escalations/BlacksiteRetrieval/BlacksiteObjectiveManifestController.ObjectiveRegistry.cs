@@ -351,7 +351,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             containerOpen = "none";
             if (record.Kind == BlacksiteObjectiveKind.Payload) return "Handle";
             if (record.Kind == BlacksiteObjectiveKind.Witness) return "Witness";
-            if (record.Kind != BlacksiteObjectiveKind.Item) return "Item";
+            if (record.Kind != BlacksiteObjectiveKind.ShadowDrive) return "Item";
             BreachContainerController container = BreachContainerController.FindByNetworkId(_mission.ExpectedTargetNetworkId);
             ShadowRaidCargoCrate secondaryCrate = Resolve(_mission.SecondaryTargetNetworkId)?.GetComponent<ShadowRaidCargoCrate>();
             // A locked primary container takes precedence over the secondary crate. A goal is
@@ -406,7 +406,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 BlacksiteTraveller.Soldier(holder),
                 holder.transform.position,
                 standing.Value,
-                requiredWorldOutside: ObjectiveWorld(record));
+                goalOutside: ObjectiveWorld(record));
         }
 
         private void EscalateUnreachable(BlacksiteObjectiveSnapshot record, BlacksiteRaidJob job, BlacksiteSoldierAI holder, in BlacksiteRouteVerdict route, Vector3? standing)

@@ -95,7 +95,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (!barrier)
             {
                 loadTarget = Resolve(record.ObjectId)?.transform;
-                var crate = record.Kind == BlacksiteObjectiveKind.MonsterTwin
+                var crate = record.Kind == BlacksiteObjectiveKind.ShadowDrive
                     ? Resolve(_mission.SecondaryTargetNetworkId)?
                         .GetComponent<TelviVia.Contracts.ShadowRaid.ShadowRaidCargoCrate>()
                     : null;
@@ -119,7 +119,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -1;
             var self = Resolve(record.ObjectId);
             Transform excludedRoot = null, cratePhysical = null;
-            if (record.Kind == BlacksiteObjectiveKind.MonsterTwin)
+            if (record.Kind == BlacksiteObjectiveKind.ShadowDrive)
             {
                 excludedRoot = TelviVia.Contracts.ShadowRaid.BreachContainerController
                     .FindByNetworkId(_mission.ExpectedTargetNetworkId)?.transform;
@@ -513,8 +513,8 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (float.IsPositiveInfinity(bestCost))
             {
                 _planningBlocked[objectId] = _blockedSupport[objectId] =
-                    shortlistExhausted ? BlacksiteBlockedCause.PlanningBudgetExhausted
-                                       : BlacksiteBlockedCause.NoNavigableAlternative;
+                    shortlistExhausted ? BlacksiteBlockedCause.PlanningBudget
+                                       : BlacksiteBlockedCause.NoReachableCandidate;
             }
             else
             {

@@ -3,12 +3,6 @@ using TelviVia.Contracts._Shared;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval;
 
-internal enum BlacksitePreparationOwner
-{
-    Planning,
-    Navigation
-}
-
 /// <summary>Owns the shared preparation slice for one frame and keeps the planning/navigation lanes fairly interleaved.</summary>
 internal sealed class BlacksitePreparationLane
 {

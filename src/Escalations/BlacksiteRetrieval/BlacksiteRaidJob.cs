@@ -79,7 +79,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             _assigned = false; _observed = false; ObservesWithoutProgress = 0;
             return Result = completed
                 ? BlacksiteJobResult.Completed
-                : BlacksiteJobResult.Failed;
+                : BlacksiteJobResult.LocalFailure;
         }
 
         internal BlacksiteJobResult FinishUnreachable()

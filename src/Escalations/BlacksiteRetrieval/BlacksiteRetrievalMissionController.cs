@@ -162,7 +162,7 @@ internal sealed class BlacksiteRetrievalMissionController : NetworkBehaviour
     /// </summary>
     internal bool IsInitialized => _initialized.Value
         && BlacksiteRetrievalRules.IsContractEligible(Contract);
-    internal bool IsTerminal => Outcome != BlacksiteRetrievalOutcome.InProgress;
+    internal bool IsTerminal => Outcome != BlacksiteRetrievalOutcome.Pending;
     /// <summary>
     /// Clients always get null here; server code creates the director lazily if InitializeServer
     /// has not yet run.
@@ -428,9 +428,9 @@ internal sealed class BlacksiteRetrievalMissionController : NetworkBehaviour
         if (held == _witnessHeldLocal) return;
         _witnessHeldLocal = held;
         if (held)
-            ContractHudAlerts.Post("WITNESS TAKEN", WitnessTakenAlertSeconds, danger: true);
+            ContractHudAlerts.Post("WITNESS TAKEN", WitnessTakenAlertSeconds, lethal: true);
         else if (WitnessIsLoose(witness))
-            ContractHudAlerts.Post("WITNESS FREE", WitnessFreeAlertSeconds, danger: false);
+            ContractHudAlerts.Post("WITNESS FREE", WitnessFreeAlertSeconds, lethal: false);
     }
 
     internal bool InitializeServer(MoonContractType contract)
@@ -447,7 +447,7 @@ internal sealed class BlacksiteRetrievalMissionController : NetworkBehaviour
         _initialized.Value = true;
         _missionState.Value = (int)BlacksiteRetrievalMissionState.Scheduled;
         _driveState.Value = (int)BlacksiteHardDriveState.Missing;
-        _outcome.Value = (int)BlacksiteRetrievalOutcome.InProgress;
+        _outcome.Value = (int)BlacksiteRetrievalOutcome.Pending;
         _expectedTargetId.Value = 0UL;
         _secondaryTargetId.Value = 0UL;
         _driveId.Value = 0UL;
@@ -494,7 +494,7 @@ internal sealed class BlacksiteRetrievalMissionController : NetworkBehaviour
 
     private void ChooseEntranceUpFrontServer(Vector3 outsideMainEntrance)
     {
-        var primary = BlacksiteEntranceInteraction.FindBestEntrance(outsideMainEntrance, true);
+        var primary = BlacksiteEntranceInteraction.FindBestEntrance(outsideMainEntrance, true, 0, true);
         if (primary == null) return;
         bool primaryOk = BlacksiteEntranceInteraction.TryResolveExitEndpoint(primary, out _, out var primaryInside, out var primaryCause);
         bool objectiveKnown = TryGetInteriorObjectivePoint(out var objective);
@@ -652,7 +652,7 @@ internal sealed class BlacksiteRetrievalMissionController : NetworkBehaviour
 
         // Drive state and carrier are recorded in these early phases, but they do not drive
         // mission-state changes.
-        if (MissionState == BlacksiteRetrievalMissionState.None
+        if (MissionState == BlacksiteRetrievalMissionState.Scheduled
             || MissionState == BlacksiteRetrievalMissionState.Inbound
             || MissionState == BlacksiteRetrievalMissionState.Deploying)
             return;
@@ -735,19 +735,19 @@ internal sealed class BlacksiteRetrievalMissionController : NetworkBehaviour
     {
         // Only applies while the drive state is None; a tracked drive state owns the mission
         // state.
-        if (DriveState == BlacksiteHardDriveState.None)
+        if (DriveState == BlacksiteHardDriveState.Missing)
             SetMissionStateServer(BlacksiteRetrievalMissionState.ApproachingExpectedDrive);
     }
 
     internal void MarkOverridingServer()
     {
-        if (DriveState == BlacksiteHardDriveState.None)
+        if (DriveState == BlacksiteHardDriveState.Missing)
             SetMissionStateServer(BlacksiteRetrievalMissionState.Overriding);
     }
 
     internal void MarkInspectingServer()
     {
-        if (DriveState == BlacksiteHardDriveState.None)
+        if (DriveState == BlacksiteHardDriveState.Missing)
             SetMissionStateServer(BlacksiteRetrievalMissionState.Inspecting);
     }
 
@@ -776,7 +776,7 @@ internal sealed class BlacksiteRetrievalMissionController : NetworkBehaviour
     internal void ResolveServer(BlacksiteRetrievalOutcome outcome)
     {
         // An outcome is set at most once; InProgress is never accepted as an outcome.
-        if (!IsServer || outcome == BlacksiteRetrievalOutcome.InProgress || IsTerminal) return;
+        if (!IsServer || outcome == BlacksiteRetrievalOutcome.Pending || IsTerminal) return;
 
         var previousMission = MissionState;
         var previousOutcome = Outcome;
@@ -795,7 +795,7 @@ internal sealed class BlacksiteRetrievalMissionController : NetworkBehaviour
 
             // Every outcome other than Recovered or Denied maps to Failed.
             default:
-                _missionState.Value = (int)BlacksiteRetrievalMissionState.Failed;
+                _missionState.Value = (int)BlacksiteRetrievalMissionState.Aborted;
                 break;
         }
 
@@ -823,7 +823,7 @@ internal sealed class BlacksiteRetrievalMissionController : NetworkBehaviour
                 line.Lethal);
         }
 
-        return new MoonContractObjective(row.Label, row.Progress);
+        return new MoonContractObjective(row.Label, row.Progress, 1);
     }
 
     private void SetMissionStateServer(BlacksiteRetrievalMissionState state)

@@ -8,7 +8,7 @@ internal static class BlacksiteRetrievalRules
     /// </summary>
     internal static bool IsContractEligible(MoonContractType contract)
     {
-        return BlacksiteContractModes.Mode(contract) != BlacksiteContractMode.None;
+        return BlacksiteContractModes.Mode(contract) != BlacksiteContractMode.Excluded;
     }
     internal static bool IsContractReadyToSchedule(MoonContractType contract, bool contractResolved)
     {

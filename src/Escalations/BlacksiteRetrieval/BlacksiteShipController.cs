@@ -5,6 +5,7 @@ using BepInEx.Logging;
 using GameNetcodeStuff;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
+using TelviVia.Contracts.ContractList;
 using TelviVia.Contracts.Payload;
 using TelviVia.Contracts.ShadowRaid;
 using TelviVia.Escalations._Shared;
@@ -872,7 +873,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
     {
         var trigger = BlacksiteShipPresentation.CreateControlVolume(
             target, size ?? (Vector3.one * 0.4f)).gameObject.AddComponent<InteractTrigger>();
-        InteractTriggerSetup.ConfigureCommonTrigger(trigger);
+        InteractTriggerSetup.ConfigureCommonTrigger(trigger, false, 0f);
         InteractPrompt.Set(trigger, verb);
         trigger.disabledHoverTip = "[ Control locked ]";
         return trigger;
@@ -906,7 +907,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
         trigger.gameObject.tag = "InteractTrigger";
         var component = trigger.GetComponent<InteractTrigger>()
                         ?? trigger.gameObject.AddComponent<InteractTrigger>();
-        InteractTriggerSetup.ConfigureCommonTrigger(component);
+        InteractTriggerSetup.ConfigureCommonTrigger(component, false, 0f);
         component.isLadder = true;
         // Player ladders start disabled and are enabled per frame only for the ladder the access
         // plan chose, on the ground.
@@ -920,7 +921,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
         component.ladderHorizontalPosition = horizontal;
         BlacksiteDiagnostics.Log(
             "ShipAccess",
-            $"ladder {BlacksiteLandingGearPolicy.Ladders[index].Id} bound for players"
+            $"ladder {BlacksiteLandingGearPolicy.Ladders[index].Name} bound for players"
             + $": bottom={bottom.localPosition}, top={top.localPosition}.");
     }
 
@@ -1021,7 +1022,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
         _began = Time.time;
         // Starts the timer for the first extraction step log.
         _extractionStepAt = Time.time;
-        _phase.Value = (byte)BlacksiteShipPhase.Arriving;
+        _phase.Value = (byte)BlacksiteShipPhase.Inbound;
         _doorOpen.Value = false;
         _thrust.Value = 1f;
         FlyCorridorServer(0f);
@@ -1174,7 +1175,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
 
         // Arrival and return share this path. Touchdown waits both for the flight to finish and
         // for the deck navmesh bake.
-        if (Phase is BlacksiteShipPhase.Arriving or BlacksiteShipPhase.Returning)
+        if (Phase is BlacksiteShipPhase.Inbound or BlacksiteShipPhase.Returning)
         {
             float progress = Mathf.Clamp01((Time.time - _began) / _duration);
             using (var scope = new MoonContractTimingScope("Blacksite.Ship.Corridor"))
@@ -2166,7 +2167,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
         // later phase change into Landed, and never in hover.
         if (!_audioInitialized || _audiblePhase != Phase)
         {
-            var clip = Phase == BlacksiteShipPhase.Arriving
+            var clip = Phase == BlacksiteShipPhase.Inbound
                 ? _arriveClip
                 : Phase == BlacksiteShipPhase.Departing
                     ? _departClip
@@ -2940,7 +2941,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
         trigger.gameObject.tag = "InteractTrigger";
         trigger.gameObject.AddComponent<BoxCollider>().isTrigger = true;
         _rappelTrigger = trigger.gameObject.AddComponent<InteractTrigger>();
-        InteractTriggerSetup.ConfigureCommonTrigger(_rappelTrigger);
+        InteractTriggerSetup.ConfigureCommonTrigger(_rappelTrigger, false, 0f);
         _rappelTrigger.isLadder = true;
         InteractPrompt.Set(_rappelTrigger, "Climb cable");
         _rappelTrigger.disabledHoverTip = "[ Cable in use ]";
@@ -3627,7 +3628,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
 
         // Any active body writer means another system is moving the body, so it is treated as in
         // transit rather than stranded.
-        if (navigator.BodyWriter != BlacksiteBodyWriter.None)
+        if (navigator.BodyWriter != BlacksiteBodyWriter.Agent)
         {
             return BlacksiteBoardingFact.Crossing;
         }
@@ -3747,9 +3748,9 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
             // Requested every tick so the lane stays held by the hooked object for the whole trip.
             Ladder.Request(hooked, Time.time);
             var position = HookTripPosition(CargoNow, out bool arrived);
-            var networkObject = BlacksiteObjectiveManifestController
+            var hookedObject = BlacksiteObjectiveManifestController
                 .Resolve(hooked);
-            var cart = networkObject?.GetComponent<PayloadCartController>();
+            var cart = hookedObject?.GetComponent<PayloadCartController>();
             if (cart != null)
             {
                 // The cart stays in its original rotation for the first climb metres, then turns

@@ -111,7 +111,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 return false;
             }
 
-            var stance = BlacksiteTraveller.Soldier();
+            var stance = BlacksiteTraveller.Soldier(true);
             if (!BlacksiteReachability.Walk(stance, deckEnd, drop).Reachable)
             {
                 reason = "deck lip does not link to the drop landing";

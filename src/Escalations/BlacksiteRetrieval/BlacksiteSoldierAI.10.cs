@@ -9,9 +9,7 @@ using HarmonyLib;
 using Unity.Netcode;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts.Whistleblower;
-using TelviVia.Enemies._Shared;
 using TelviVia.Escalations._Shared;
-using TelviVia.Extraction;
 using UnityEngine;
 using UnityEngine.AI;
 #nullable disable
@@ -779,7 +777,7 @@ private void DisableImportedSceneComponents()
             return Navigator.SetDestinationThrottled(
                 destination,
                 validatePath,
-                order: issuer);
+                issuer: issuer);
         }
 
         internal void IssueRawAgentDestination(Vector3 resolved)
@@ -819,7 +817,7 @@ private void DisableImportedSceneComponents()
             _nextRoleCueTime = Time.time + UnityEngine.Random.Range(
                 28f, 45f);
             // Only the point man calls out tactical actions.
-            if (_tacticalRole == BlacksiteSoldierTacticalRole.Vanguard)
+            if (_tacticalRole == BlacksiteSoldierTacticalRole.Pointman)
                 RequestSquadVoice(
                     BlacksiteVoiceEvent.TacticalAction,
                     false, false, 0, 0.58f, true, false);
@@ -831,7 +829,7 @@ private void DisableImportedSceneComponents()
             // director lookup never retries the cue.
             if (_deployCuePlayed) return;
             _deployCuePlayed = true;
-            if (_tacticalRole == BlacksiteSoldierTacticalRole.Vanguard &&
+            if (_tacticalRole == BlacksiteSoldierTacticalRole.Pointman &&
                 TryGetSquadDirector(out var director))
                 director!.ReportInitialEntry(this);
         }

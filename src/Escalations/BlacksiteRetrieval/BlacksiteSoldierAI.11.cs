@@ -37,7 +37,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         {
             // When the order produced a new motion verdict that is either empty or an arrival, the idle action
             // belonging to the previous order is released.
-            BlacksiteMotionOwner motionOwner = Navigator.Motion;
+            BlacksiteNavigator.BlacksiteMotionOwner motionOwner = Navigator.Motion;
             // The verdict sequence is captured before the order runs, so only a verdict issued by
             // this order can release the previous idle action. A throttled call that issues no new
             // verdict leaves the idle action in place.
@@ -45,7 +45,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             bool moving = ExecuteSquadOrderCore(director, memberOrder);
             // Any other new outcome keeps the idle action, as does no new verdict at all.
             if (motionOwner.VerdictSeq != verdictAtEntry
-                && (motionOwner.LastOutcome == BlacksiteMotionOutcome.None
+                && (motionOwner.LastOutcome == BlacksiteMotionOutcome.Moving
                     || motionOwner.LastOutcome == BlacksiteMotionOutcome.Arrived))
             {
                 ClearIdleAction();
@@ -122,7 +122,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 bool preserveSquadMove = memberOrder.TargetOutside != isOutside;
                 BlacksiteMotionVerdict responseVerdict = isOutside && preserveSquadMove
                     ? Navigator.SetCrossingDestination(memberOrder.Destination, memberOrder.IssuerTag)
-                    : SetDestinationThrottled(memberOrder.Destination, true, issuerTag: memberOrder.IssuerTag);
+                    : SetDestinationThrottled(memberOrder.Destination, true, issuer: memberOrder.IssuerTag);
                 // Response facing is applied only when the target lies on the member's own side.
                 if (!preserveSquadMove)
                 {
@@ -168,7 +168,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 BlacksiteMotionVerdict routeVerdict = goalResolved && goalOutside != isOutside
                     ? Navigator.SetCrossingDestination(memberOrder.Destination, memberOrder.IssuerTag)
                     : Navigator.SetDestinationThrottled(
-                        memberOrder.Destination, true, pinToSourceWorld: true, issuerTag: memberOrder.IssuerTag);
+                        memberOrder.Destination, true, issuer: memberOrder.IssuerTag);
                 return routeVerdict.MotionUnderway();
             }
 
@@ -184,11 +184,11 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     && _interactionCoordinator != null
                     && _interactionCoordinator.TryGetMissionObjectiveDestination(approachMission, out Vector3 approachDestination))
                 {
-                    return SetDestinationThrottled(approachDestination, true, issuerTag: memberOrder.IssuerTag).MotionUnderway();
+                    return SetDestinationThrottled(approachDestination, true, issuer: memberOrder.IssuerTag).MotionUnderway();
                 }
             }
 
-            BlacksiteMotionVerdict destinationVerdict = SetDestinationThrottled(memberOrder.Destination, true, issuerTag: memberOrder.IssuerTag);
+            BlacksiteMotionVerdict destinationVerdict = SetDestinationThrottled(memberOrder.Destination, true, issuer: memberOrder.IssuerTag);
             // Arrival facing is set after the destination, and takes effect only once the member
             // is within the arrival tolerance.
             SetOrderFacing(OrderFacing.Arrival, memberOrder);
@@ -294,7 +294,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             Vector3 target = memberOrder.Destination;
             // Extraction routes are never pinned to the source world, so the navigator may cross
             // to reach the ship.
-            BlacksiteMotionVerdict verdict = Navigator.SetDestinationThrottled(target, true, pinToSourceWorld: false, issuerTag: memberOrder.IssuerTag);
+            BlacksiteMotionVerdict verdict = Navigator.SetDestinationThrottled(target, true, issuer: memberOrder.IssuerTag);
             BlacksiteSquadOrder order = memberOrder.SquadOrder;
             // Boarding is attempted only on a Board order, after arrival, and within 1.96 m
             // vertically. For example, a target at y 10 with the member at y 12 (2 m apart) keeps
@@ -473,7 +473,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         {
             // The destination is dropped even when the world did not change, because it was chosen
             // from the old position.
-            Navigator.InvalidateDestination(invalidateEcho: true);
+            Navigator.InvalidateDestination(clearPosition: true);
             if (worldChanged)
             {
                 Navigator.NoteWorldChanged();
@@ -853,7 +853,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
                     BlacksitePerceptionDiagnostics.NoteSighting(
                         MemberIndex, NetworkObjectId, diagnosisTarget, visible, distance, dot,
-                        "visual", visionPurpose, heldByGrace: graceHeld);
+                        "visual", visionPurpose, grace: graceHeld);
                 }
 
                 if (visible)
@@ -866,7 +866,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     if (diagnosisTarget != null)
                     {
                         BlacksitePerceptionDiagnostics.NoteContact(
-                            MemberIndex, NetworkObjectId, diagnosisTarget, "visual", distance, squadIncident: true);
+                            MemberIndex, NetworkObjectId, diagnosisTarget, "visual", distance, exact: true);
                     }
 
                     continue;
@@ -877,7 +877,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 {
                     float lastReactionTime = _lastStimulusTime;
                     ReactToStimulusServer(BlacksiteSoldierReactionKind.Noise, player.transform.position,
-                        stimulusOwnerId: ulong.MaxValue, allowSquadShare: true);
+                        attackerClientId: ulong.MaxValue, broadcastToSquad: true);
                     // A reaction that was not taken records nothing.
                     if (_lastStimulusTime != lastReactionTime)
                     {
@@ -944,7 +944,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 if (diagnosisTarget != null)
                 {
                     BlacksitePerceptionDiagnostics.NoteSighting(
-                        MemberIndex, NetworkObjectId, diagnosisTarget, visible, distance, dot);
+                        MemberIndex, NetworkObjectId, diagnosisTarget, visible, distance, dot, "visual");
                 }
 
                 if (!visible)
@@ -968,7 +968,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 else if (knownClass == BlacksiteWorldClass.Monster && diagnosisTarget != null)
                 {
                     BlacksitePerceptionDiagnostics.NoteContact(
-                        MemberIndex, NetworkObjectId, diagnosisTarget, "visual", distance, squadIncident: true);
+                        MemberIndex, NetworkObjectId, diagnosisTarget, "visual", distance, exact: true);
                 }
             }
         }
@@ -1001,7 +1001,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (BlacksiteDiagnostics.Enabled)
             {
                 BlacksitePerceptionDiagnostics.NoteSighting(
-                    MemberIndex, NetworkObjectId, "drone", visible, distance, dot);
+                    MemberIndex, NetworkObjectId, "drone", visible, distance, dot, "visual");
             }
 
             if (!visible)

@@ -76,7 +76,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             // Only contacts this soldier sensed itself are announced to the squad. Rows learned
             // from squadmates are not, so a shared contact is never re-broadcast back to the
             // squad.
-            if (threat && row.Source == BlacksiteWorldSource.OwnSense &&
+            if (threat && row.Source == BlacksiteWorldSource.Saw &&
                 TryGetSquadDirector(out BlacksiteSquadDirector director))
             {
                 director.AnnounceContactServer(this, row);

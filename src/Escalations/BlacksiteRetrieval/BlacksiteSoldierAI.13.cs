@@ -290,7 +290,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
         if (!burst && ContractAssetLoader.BlacksiteGunshotSingleClips.Length > 0)
             clip = UnityEngine.Random.Range(0, ContractAssetLoader.BlacksiteGunshotSingleClips.Length);
         if (!burst || firstInBurst)
-            PlayAudioCueNetworked(burst ? BlacksiteAudioCue.GunshotBurst : BlacksiteAudioCue.GunshotSingle, clip,
+            PlayAudioCueNetworked(burst ? BlacksiteAudioCue.BurstShot : BlacksiteAudioCue.SingleShot, clip,
                 burst ? 0.95f : 0.9f, UnityEngine.Random.Range(0.96f, 1.04f));
         PlayMuzzleFlashLocal(burst);
         if (NetworkObject != null && NetworkObject.IsSpawned && IsServerAuthority())

@@ -65,7 +65,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         private float[] _facingSweepClear = Array.Empty<float>();
         private readonly float[] _roomSideClear = new float[3];
         private float _lastDamageTakenAt = float.NegativeInfinity;
-        private readonly Queue<(float time, float distance)> _movementSamples =
+        private readonly Queue<(float Time, float Metres)> _movementSamples =
             new Queue<(float, float)>();
         private readonly Queue<(float time, float distance)> _motionSamples1s =
             new Queue<(float, float)>();
@@ -134,7 +134,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             }
             // Re-attachment needs a live, non-terminal mission with a grounded ship and a squad
             // director; any missing piece leaves the member stranded and retried on a later tick.
-            if (!TryGetMission(out var mission, flareFallback: true) || mission.IsTerminal
+            if (!TryGetMission(out var mission, ignoreTransportLoss: true) || mission.IsTerminal
                 || mission.Objectives.Ship == null || !mission.Objectives.Ship.IsGrounded
                 || mission.SquadDirector == null)
             {
@@ -387,7 +387,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (world == null
                 || _interactionCoordinator?.TraversalForbidsStop == true
                 || _agent == null || !_agent.enabled || !_agent.isOnNavMesh
-                || Navigator.BodyWriter != BlacksiteNavigator.Writer.None)
+                || Navigator.BodyWriter != BlacksiteBodyWriter.Agent)
             {
                 return;
             }

@@ -485,7 +485,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 string issuer)
             {
                 var result = verdict.Result;
-                if (result == BlacksiteMotionResult.Accepted || !BlacksiteDiagnostics.Enabled)
+                if (result == BlacksiteMotionResult.Issued || !BlacksiteDiagnostics.Enabled)
                 {
                     return verdict;
                 }

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using TelviVia.Bootstrap;
 using TelviVia.Escalations._Shared;
-using TelviVia.Escalations.RaidBase;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
@@ -217,7 +216,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 // writer refuses the move.
                 internal bool WarpResetAndMove(Vector3 target)
                 {
-                    if (_nav.BodyWriter != BlacksiteBodyWriter.Quiet)
+                    if (_nav.BodyWriter != BlacksiteBodyWriter.Agent)
                     {
                         return false;
                     }
@@ -359,12 +358,12 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     }
                     // INV-1 — an owned body refuses the issue unless the payload is coupled
                     // (states-transitions-table T1).
-                    if (_nav.BodyWriter != BlacksiteBodyWriter.Quiet && !_nav.IsPayloadCoupled)
+                    if (_nav.BodyWriter != BlacksiteBodyWriter.Agent && !_nav.IsPayloadCoupled)
                     {
                         return false;
                     }
                     // A dwell hands the body back: this territory is the world-path driver's.
-                    if (_nav.BodyWriter == BlacksiteBodyWriter.Quiet)
+                    if (_nav.BodyWriter == BlacksiteBodyWriter.Agent)
                     {
                         _nav.EndDwell();
                     }
@@ -603,7 +602,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     }
                     try
                     {
-                        if (!_nav.InDwell && _nav.BodyWriter == BlacksiteBodyWriter.Quiet)
+                        if (!_nav.InDwell && _nav.BodyWriter == BlacksiteBodyWriter.Agent)
                         {
                             ResumeAgent();
                         }
@@ -652,7 +651,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     if (!_hasHeld || _heldSeq != _verdictSeq
                         || !SameRequest(in request)
                         || agent == null || !agent.enabled || !agent.isOnNavMesh
-                        || _nav.BodyWriter != BlacksiteBodyWriter.Quiet
+                        || _nav.BodyWriter != BlacksiteBodyWriter.Agent
                         || _nav._worldLadder != null
                         || (!_hazardBlock.HasValue && (_nav._roomAdvancePending || _nav.WaypointLegReached
                             || GroundRouteAdvanceDue || GroundRouteJoinDue || RouteEndReaskDue())))

@@ -4,9 +4,6 @@ using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using TelviVia.Blood;
-using TelviVia.Perception;
-using TelviVia.World;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {

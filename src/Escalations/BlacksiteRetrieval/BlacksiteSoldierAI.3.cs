@@ -7,10 +7,8 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using TelviVia.Contracts._Shared;
-using TelviVia.Escalations.BlacksiteRetrieval.Extraction;
 using TelviVia.Escalations._Shared;
 using TelviVia.Core.Compat;
-using TelviVia.Shipments._Shared;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {
@@ -516,7 +514,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 (_interactionCoordinator != null && _interactionCoordinator.IsCommittedTraversal) ||
                 _spawnState.Value.IsStunned ||
                 stunNormalizedTimer > 0f ||
-                owner != BlacksiteHandOwner.AssaultRifle;
+                owner != BlacksiteHandOwner.Weapon;
         }
 
         private void EngagePlayerTarget(GameNetcodeStuff.PlayerControllerB target)
@@ -637,7 +635,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             {
                 BlacksiteWorldRow row = rows[i];
                 // Only adapter-sourced rows are considered; other row sources are skipped.
-                if (row.Source != BlacksiteWorldSource.Adapter)
+                if (row.Source != BlacksiteWorldSource.Live)
                 {
                     continue;
                 }
@@ -725,7 +723,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 !TryGetWorld(out BlacksiteWorldModel world) ||
                 !world.TryGet(ulong.MaxValue - 1, out BlacksiteWorldRow drone) ||
                 drone.Class != BlacksiteWorldClass.Drone ||
-                drone.Source != BlacksiteWorldSource.Adapter)
+                drone.Source != BlacksiteWorldSource.Live)
             {
                 return false;
             }

@@ -291,7 +291,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         /// </summary>
         internal bool IsSuppressionFireRole =>
             _tacticalRole == BlacksiteSoldierTacticalRole.Support
-            || (_tacticalRole == BlacksiteSoldierTacticalRole.Follower
+            || (_tacticalRole == BlacksiteSoldierTacticalRole.Rifleman
                 && TryGetSquadDirector(out BlacksiteSquadDirector director)
                 && !director.HasLivingMemberWithRole(
                     BlacksiteSoldierTacticalRole.Support));

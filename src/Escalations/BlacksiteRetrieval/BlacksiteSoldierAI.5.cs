@@ -14,8 +14,6 @@ using UnityEngine.Events;
 using TelviVia.Bootstrap;
 using TelviVia.Escalations._Shared;
 using TelviVia.Contracts._Shared;
-using TelviVia.Systems.Audio;
-using TelviVia.Systems.BloodFX;
 using ZENRIRIXCore.Audio;
 using ZENRIRIXCore.Diagnostics;
 using ZENRIRIXCore.Netcode;
@@ -686,7 +684,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, TelviV
             TryGetMission(out var deathMission))
             deathMission.Objectives.RequestGuardBackup(
                 this,
-                ambush: true);
+                casualty: true);
         _interactionCoordinator?.Interrupt("soldier died");
         if (IsServerAuthority())
         {
@@ -750,7 +748,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, TelviV
             TryGetMission(out var conversionMission))
             conversionMission.Objectives.RequestGuardBackup(
                 this,
-                ambush: true);
+                casualty: true);
         _interactionCoordinator?.Interrupt("soldier converted");
         EnsureCombatController();
         _combatController.TickServer(true);

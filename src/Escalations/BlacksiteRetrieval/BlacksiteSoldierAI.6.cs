@@ -13,11 +13,9 @@ using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
-using ZENRIRIX.BloodFX;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
 using TelviVia.Escalations._Shared;
-using TelviVia.Shared;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {
@@ -848,7 +846,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
             // The handover window starts on every call, even when the baton is already holstered.
             _cargoHandoverUntil = Time.time + CargoHandoverSeconds;
-            if (_baton.Value.Phase == BlacksiteBatonPhase.Holstered)
+            if (_baton.Value.Phase == BlacksiteBatonPhase.Stowed)
             {
                 return true;
             }
@@ -858,7 +856,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (_baton.Value.Phase == BlacksiteBatonPhase.Ready ||
                 _baton.Value.Phase == BlacksiteBatonPhase.Drawing)
             {
-                SetBatonPhase(BlacksiteBatonPhase.Holstering);
+                SetBatonPhase(BlacksiteBatonPhase.Stowing);
             }
 
             return false;

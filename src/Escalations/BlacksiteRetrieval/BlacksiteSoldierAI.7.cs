@@ -177,7 +177,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 // Losing the hands cancels any cargo handover wait, and the baton is put away at
                 // once without the stow animation.
                 _cargoHandoverUntil = 0f;
-                SetBatonPhase(BlacksiteBatonPhase.Retired);
+                SetBatonPhase(BlacksiteBatonPhase.Stowed);
                 return;
             }
 
@@ -198,7 +198,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             else if (snapshot.Phase == BlacksiteBatonPhase.Stowing
                      && elapsed >= 1.7f)
             {
-                SetBatonPhase(BlacksiteBatonPhase.Retired);
+                SetBatonPhase(BlacksiteBatonPhase.Stowed);
             }
             else if (snapshot.Phase == BlacksiteBatonPhase.Ready && !BatonAlertIsLive
                      && Time.time - _batonLastContactAt > 4f)
@@ -237,7 +237,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 {
                     var row = rows[i];
                     if (row.Class == BlacksiteWorldClass.Monster
-                        && row.Source == BlacksiteWorldSource.Native
+                        && row.Source == BlacksiteWorldSource.Saw
                         && row.Subject is EnemyAI enemy && enemy != null
                         && Vector3.Distance(transform.position, row.Position) <= 12f
                         && Vector3.Distance(transform.position, enemy.transform.position) <= 12f
@@ -253,7 +253,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             // Every call refreshes the contact time that delays the automatic stow.
             _batonLastContactAt = Time.time;
             var snapshot = _baton.Value;
-            if (snapshot.Phase == BlacksiteBatonPhase.Retired)
+            if (snapshot.Phase == BlacksiteBatonPhase.Stowed)
             {
                 SetBatonPhase(BlacksiteBatonPhase.Drawing);
             }
@@ -306,8 +306,8 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             // Withdraw. This depends on the declared order of the outcome enum.
             if ((outcome == BlacksiteEngagementOutcome.NoLine
                  && readiness == BlacksiteFireReadiness.LostSight)
-                || (outcome >= BlacksiteEngagementOutcome.AcquireSight
-                    && outcome <= BlacksiteEngagementOutcome.Withdraw))
+                || (outcome >= BlacksiteEngagementOutcome.OutOfBand
+                    && outcome <= BlacksiteEngagementOutcome.NoContact))
                 ReleaseBatonApproach();
             LastBatonReadiness = readiness;
             return readiness;

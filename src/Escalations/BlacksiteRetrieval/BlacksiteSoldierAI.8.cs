@@ -7,7 +7,6 @@ using UnityEngine.AI;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
 using TelviVia.Escalations._Shared;
-using TelviVia.FX._Shared;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval;
 
@@ -103,8 +102,8 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
                 0.15f,
                 BlacksiteEngagementGeometry.MaxReach(_batonContactProfile),
                 target,
-                preciseDestination: true,
-                stopNavigation: false));
+                requiresFacing: true,
+                operatorLane: false));
             Navigator.SetMeleeApproachDestination(navigationHit.position);
             return BlacksiteFireReadiness.Repositioning;
         }
@@ -188,8 +187,8 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
             0.15f,
             2.04f,
             contact,
-            preciseDestination: true,
-            stopNavigation: false));
+            requiresFacing: true,
+            operatorLane: false));
         Navigator.SetMeleeApproachDestination(navigationHit.position);
         return true;
     }
@@ -414,7 +413,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
         }
         if (IsServerAuthority() && HandsUnavailable)
         {
-            SetBatonPhase(BlacksiteBatonPhase.Holstered);
+            SetBatonPhase(BlacksiteBatonPhase.Stowed);
         }
         var state = _baton.Value;
         // Elapsed time is measured on the server clock from when the phase started, so all peers

@@ -2,13 +2,11 @@ using System;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
 using TelviVia.Escalations._Shared;
-using TelviVia.Escalations._Shared.EnemyAI;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using LethalLib.Modules;
 using UnityEngine;
 using UnityEngine.Rendering.HighDefinition;
-using TelviVia.Enemies;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval {
     public sealed partial class BlacksiteSoldierAI : EnemyAI,
@@ -24,7 +22,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval {
             // Every side is re-measured on each call into the shared buffer, so the buffer length
             // sets how many sides are tried.
             for (int side = 0; side < _roomSideClear.Length; side++) _roomSideClear[side] = LookClearance(RoomSide(flat, side));
-            int chosen = BlacksiteIdlePolicy.FirstClearLook(_roomSideClear, _roomSideClear.Length);
+            int chosen = BlacksiteIdlePolicy.FirstClearLook(_roomSideClear, _roomSideClear.Length, 0, 1);
             look = chosen >= 0 ? transform.position + RoomSide(flat, chosen) : point;
             return chosen >= 0;
         }

@@ -4,7 +4,6 @@ using GameNetcodeStuff;
 using UnityEngine;
 using Unity.Netcode;
 using Unity.Collections;
-using TelviVia.Escalations.BlacksiteRetrieval.Combat;
 using TelviVia.Escalations._Shared;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval;
@@ -493,7 +492,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, TelviV
         bool notStationary = _stationarySince < 0f;
         float heldFor = notStationary ? 0f : Time.time - _stationarySince;
         bool restStance = !UsesBaton && _restStanceAuthored
-            && _hasStance && _stance.Reason == BlacksiteRestStanceReason.None
+            && _hasStance && _stance.Reason == BlacksiteStanceReason.Rest
             && (_poseFlags.Value & 2) == 0;
         BlacksiteIdleFacingMode mode = BlacksiteStancePolicy.IdleFacingMode(
             notStationary, heldFor, restStance, out float rate);

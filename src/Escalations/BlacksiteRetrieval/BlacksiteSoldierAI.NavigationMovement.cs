@@ -213,7 +213,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
                 // The agent is never warped while something else writes the body or a committed
                 // traversal is under way. Recovery would fight that motion.
-                if (_bodyWriter != BlacksiteBodyWriter.None
+                if (_bodyWriter != BlacksiteBodyWriter.Agent
                     || (_interactionCoordinator?.IsCommittedTraversal ?? false))
                     return false;
                 float radius = _agent.radius;
@@ -277,7 +277,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     return;
                 // A position is only trusted as good when the agent itself is driving the body on
                 // the mesh.
-                if (_bodyWriter == BlacksiteBodyWriter.None && _agent != null && _agent.enabled
+                if (_bodyWriter == BlacksiteBodyWriter.Agent && _agent != null && _agent.enabled
                     && _agent.updatePosition && _agent.isOnNavMesh
                     && !(_interactionCoordinator?.IsCommittedTraversal ?? false))
                 {
@@ -420,7 +420,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
             internal bool TryBoardShip(BlacksiteShipController ship)
             {
-                if (ship == null || _bodyWriter != BlacksiteBodyWriter.None
+                if (ship == null || _bodyWriter != BlacksiteBodyWriter.Agent
                     || _jump != null || !AgentBound
                     || _agent.isOnOffMeshLink)
                     return false;

@@ -40,7 +40,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
                 _worldLadderCanRetreat);
             FaceCombatPoint(_soldier.transform.position + _worldClimb.Facing, FacingTurnDegreesPerSecond);
             _soldier.SyncPositionToClients();
-            if (result == BlacksitePassageResult.Active) return true;
+            if (result == BlacksitePassageResult.Moving) return true;
 
             var ended = result == BlacksitePassageResult.Complete;
             var returned = _worldClimb.Returning;
@@ -233,7 +233,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
         }
 
         /// <summary>Set the pose from the capture plan's latest sample: rotation exact, head on the spot.</summary>
-        internal void PoseMonsterCapture(Vector3 position, Quaternion rotation, bool alignHead)
+        internal void PoseMonsterCapture(Vector3 position, Quaternion rotation, bool alignHead = false)
         {
             _soldier.transform.rotation = rotation;
             // With alignHead the body is shifted by the head's offset from the root, so the head,
@@ -405,7 +405,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
             {
                 // A position is restored only while the motion owner writes the body, no committed
                 // motion is running and the payload is uncoupled.
-                if (!_nav.PayloadPositionOwed || _nav.BodyWriter != BlacksiteBodyWriter.MotionOwner
+                if (!_nav.PayloadPositionOwed || _nav.BodyWriter != BlacksiteBodyWriter.Agent
                     || _nav.HasCommittedMotion || _nav.IsPayloadCoupled)
                     return;
                 var agent = Agent;
@@ -685,7 +685,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
                 _followDerivedAnchorAt = anchorAt;
                 // The derive point is recorded even when the leg is not issued, so a body owned by
                 // something else is not re-asked every sample.
-                if (_nav.BodyWriter != BlacksiteBodyWriter.MotionOwner) return;
+                if (_nav.BodyWriter != BlacksiteBodyWriter.Agent) return;
                 Hold(in _followRequest, Ladder(in _followRequest));
             }
 

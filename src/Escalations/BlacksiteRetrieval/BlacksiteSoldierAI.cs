@@ -432,12 +432,12 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
 
     internal void AnnounceSearch(bool reacquired)
     {
-        RequestSquadVoice(reacquired ? BlacksiteVoiceEvent.NewContact : BlacksiteVoiceEvent.Searching, false, false, 0, SupportBurstFireChance);
+        RequestSquadVoice(reacquired ? BlacksiteVoiceEvent.Reacquired : BlacksiteVoiceEvent.Searching, false, false, 0, SupportBurstFireChance);
     }
 
     internal void AnnounceBackup(bool acknowledgement)
     {
-        RequestSquadVoice(acknowledgement ? BlacksiteVoiceEvent.BackupConfirmed : BlacksiteVoiceEvent.BackupRequested, false, false, 0, EntrancePostTeleportSettleSeconds);
+        RequestSquadVoice(acknowledgement ? BlacksiteVoiceEvent.BackupAcknowledged : BlacksiteVoiceEvent.BackupRequested, false, false, 0, EntrancePostTeleportSettleSeconds);
     }
 
     private void UpdateAnimation()
@@ -688,7 +688,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
             _idleVariantStillSince = -1f;
             return;
         }
-        bool defaultStance = stance.Reason == BlacksiteStanceReason.Default && !crouched && !isEnemyDead && !ReplicatedDead && !ReplicatedStunned;
+        bool defaultStance = stance.Reason == BlacksiteStanceReason.Rest && !crouched && !isEnemyDead && !ReplicatedDead && !ReplicatedStunned;
         int stateHash = _animator.GetCurrentAnimatorStateInfo(0).shortNameHash;
         float moveSpeed = HasParameter(SpeedHash, AnimatorControllerParameterType.Float) ? _animator.GetFloat(SpeedHash) : 0f;
         // While already in the idle variant, only leaving it matters; the timer is cleared so a
@@ -696,11 +696,11 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
         if (stateHash == RestIdleVariantStateHash)
         {
             if (BlacksiteStancePolicy.IdleVariantCancel(
-                isVariantState: true,
-                locomotionActive: moveSpeed >= AimPointSyncDistance,
-                bodyTurning: _turnAngle.Value != 0f,
-                defaultStance: defaultStance,
-                combatHandsBusy: stance.Aiming || stance.HandsUnavailable))
+                inVariantState: true,
+                moving: moveSpeed >= AimPointSyncDistance,
+                turning: _turnAngle.Value != 0f,
+                rest: defaultStance && !(stance.Aiming || stance.HandsUnavailable),
+                authoredExit: false))
             {
                 _animator.CrossFadeInFixedTime(StandingPatrolStateHash, 0.2f, 0);
             }

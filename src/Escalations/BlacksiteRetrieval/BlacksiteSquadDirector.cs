@@ -345,7 +345,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             PruneMembers();
             // Once the squad has deployed, is entirely dead and the mission has an outcome, the
             // server stops updating rather than inventing orders.
-            if (_deploymentObserved && LivingMemberCount() == 0 && _mission.Outcome != BlacksiteRetrievalOutcome.None)
+            if (_deploymentObserved && LivingMemberCount() == 0 && _mission.Outcome != BlacksiteRetrievalOutcome.Pending)
             {
                 return;
             }
@@ -370,7 +370,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         : new BlacksiteSquadOrder(
                             0,
                             BlacksiteSquadOrderKind.Recover,
-                            BlacksiteFormationKind.Column,
+                            BlacksiteFormationKind.StaggeredColumn,
                             Vector3.zero,
                             Vector3.forward,
                             0f,
@@ -397,7 +397,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             _nextPerceptionAt = now + 0.1f;
             CollectLivingMembers(_monitorMembers);
             if (_deploymentObserved && _monitorMembers.Count == 0 &&
-                (_missionReleased || _mission.Outcome != BlacksiteRetrievalOutcome.None))
+                (_missionReleased || _mission.Outcome != BlacksiteRetrievalOutcome.Pending))
             {
                 return;
             }

@@ -993,7 +993,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             }
 
             InteriorAnchorService.RecordNavMeshPathCalculation();
-            BlacksiteTraveller traveller = BlacksiteTraveller.Soldier();
+            BlacksiteTraveller traveller = BlacksiteTraveller.Soldier(false);
             Vector3 from = _representative[a];
             Vector3 to = _representative[b];
 

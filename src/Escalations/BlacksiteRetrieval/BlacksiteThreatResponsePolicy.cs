@@ -122,7 +122,7 @@ internal static class BlacksiteThreatResponsePolicy
     // retirement or flight.
     internal static bool WeaponStops(in BlacksiteThreatClass threatClass, BlacksiteEngagementRole role)
         => threatClass.Attackable
-           && (role != BlacksiteEngagementRole.Baton || threatClass.Stunnable);
+           && (role != BlacksiteEngagementRole.Melee || threatClass.Stunnable);
 
     // The squad-scoped directive (fake kiwi, program block 3.8 wards; fake
     // jester about-face; fake baboon repulsion): stops only the member that
@@ -143,10 +143,10 @@ internal static class BlacksiteThreatResponsePolicy
 
         // Withdrawal overrides only in the Engage band; farther bands still go through the normal
         // rules.
-        if (squadContext.Withdrawing && proximityBand == BlacksiteThreatProximity.Engage)
+        if (squadContext.Withdrawing && proximityBand == BlacksiteThreatProximity.MeleeReach)
             return Withdrawing();
 
-        if (role == BlacksiteEngagementRole.Baton
+        if (role == BlacksiteEngagementRole.Melee
             && squadContext.AllyCaptured
             && squadContext.ContactIsCaptor)
         {

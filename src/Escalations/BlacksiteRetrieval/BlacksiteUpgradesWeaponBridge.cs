@@ -28,14 +28,14 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         private const int MaximumResolveAttempts = 15;
         private static readonly BlacksiteSoftBridgeResolver Resolver =
             new BlacksiteSoftBridgeResolver(ApiTypeFullName,
-                CandidateAssemblyNames, useCandidates: true,
-                markerState: "loaded", protocolVersion: SupportedProtocolVersion,
-                retryIntervalSeconds: ResolveRetryIntervalSeconds,
-                maximumResolveAttempts: MaximumResolveAttempts, label: "Weapon hosting",
-                missingReason: "neither BetterArmory nor ZENRIRIXUpgrades is loaded",
-                hostNeutralMessage: "neither BetterArmory nor ZENRIRIXUpgrades loaded; soldiers keep their built-in weapon presentation",
-                log: message => Log?.LogInfo(message), logWarning: message => Log?.LogWarning(message),
-                clearBindings: ClearBindings);
+                CandidateAssemblyNames, nameEveryMatch: true,
+                loadedVerb: "loaded", protocol: SupportedProtocolVersion,
+                retrySeconds: ResolveRetryIntervalSeconds,
+                maximumAttempts: MaximumResolveAttempts, feature: "Weapon hosting",
+                absent: "neither BetterArmory nor ZENRIRIXUpgrades is loaded",
+                budgetSpent: "neither BetterArmory nor ZENRIRIXUpgrades loaded; soldiers keep their built-in weapon presentation",
+                info: message => Log?.LogInfo(message), warning: message => Log?.LogWarning(message),
+                onInert: ClearBindings);
 
         private static Type _apiType;
         private static MethodInfo _isWeaponAvailable;

@@ -342,7 +342,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         {
             return enemy != null && ContactRowFor(enemy) == null &&
                    BlacksiteMonsterCapabilities.MotorFor(enemy).AttackWindow ==
-                       ActionWindowSource.None &&
+                       BlacksiteAttackWindow.Contact &&
                    !OwnsEnemyCollision(enemy.GetType());
         }
 
@@ -823,7 +823,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         giant.holdPlayerPoint.rotation);
                 else if (enemy is MouthDogAI dog && dog.mouthGrip != null)
                     soldier.Navigator.PoseMonsterCapture(
-                        dog.mouthGrip.position, dog.mouthGrip.rotation, mouth: true);
+                        dog.mouthGrip.position, dog.mouthGrip.rotation, alignHead: true);
                 else if (enemy is FlowermanAI)
                     soldier.Navigator.PoseMonsterCapture(
                         enemy.transform.position + enemy.transform.forward * 0.65f,

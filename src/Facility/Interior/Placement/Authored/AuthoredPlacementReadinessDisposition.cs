@@ -4,12 +4,7 @@ using DunGen.Graph;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.SceneManagement;
-using TelviVia.Blacksite.Scene.Assets;
-using TelviVia.Experience.Messaging;
 using TelviVia.Facility.Interior;
-using TelviVia.Facility.Interior.CatalogGates;
-using TelviVia.Observability;
-using TelviVia.Stranger.Server;
 using Object = UnityEngine.Object;
 namespace TelviVia.Facility.Interior.Placement.Authored;
 /// <summary>

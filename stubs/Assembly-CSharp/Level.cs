@@ -1,0 +1,145 @@
+// Stands in for the host game (Assembly-CSharp): moons and their spawn tables (SelectableLevel, ...), the day clock (TimeOfDay) and the session manager (GameNetworkManager).
+using System.Collections.Generic;
+using GameNetcodeStuff;
+using Unity.Netcode;
+using UnityEngine;
+
+public class SelectableLevel : ScriptableObject
+{
+    public string PlanetName;
+    public string sceneName;
+    public int levelID;
+    public string riskLevel;
+    public bool planetHasTime = true;
+    public bool spawnEnemiesAndScrap = true;
+    public float factorySizeMultiplier = 1f;
+    public int maxEnemyPowerCount = 4;
+    public LevelWeatherType currentWeather = LevelWeatherType.None;
+    public IntWithRarity[] dungeonFlowTypes = new IntWithRarity[0];
+    public SpawnableMapObject[] spawnableMapObjects = new SpawnableMapObject[0];
+    public IndoorMapHazard[] indoorMapHazards = new IndoorMapHazard[0];
+    public List<SpawnableEnemyWithRarity> Enemies = new List<SpawnableEnemyWithRarity>();
+}
+
+public enum LevelWeatherType
+{
+    None = -1,
+    DustClouds,
+    Rainy,
+    Stormy,
+    Foggy,
+    Flooded,
+    Eclipsed,
+}
+
+public class IntWithRarity
+{
+    public IntWithRarity(int id, int rarity, LevelAmbienceLibrary overrideLevelAmbience = null)
+    {
+        this.id = id;
+        this.rarity = rarity;
+        this.overrideLevelAmbience = overrideLevelAmbience;
+    }
+
+    public int id;
+    public int rarity;
+    public LevelAmbienceLibrary overrideLevelAmbience;
+}
+
+public class LevelAmbienceLibrary : ScriptableObject
+{
+}
+
+public class SpawnableEnemyWithRarity
+{
+    public EnemyType enemyType;
+    public int rarity;
+}
+
+public class SpawnableMapObject
+{
+    public GameObject prefabToSpawn;
+    public bool spawnFacingAwayFromWall;
+    public bool spawnFacingWall;
+    public bool spawnWithBackToWall;
+    public bool spawnWithBackFlushAgainstWall;
+    public bool requireDistanceBetweenSpawns;
+    public bool disallowSpawningNearEntrances;
+}
+
+public class IndoorMapHazard
+{
+    public IndoorMapHazardType hazardType;
+    public AnimationCurve numberToSpawn;
+}
+
+public class IndoorMapHazardType : ScriptableObject
+{
+    public GameObject prefabToSpawn;
+    public bool spawnFacingAwayFromWall;
+    public bool spawnFacingWall;
+    public bool spawnWithBackToWall;
+    public bool spawnWithBackFlushAgainstWall;
+    public bool requireDistanceBetweenSpawns;
+    public bool disallowSpawningNearEntrances;
+    public bool allowInMineshaft;
+}
+
+public class TimeOfDay : NetworkBehaviour
+{
+    public static TimeOfDay Instance { get; private set; }
+
+    public SelectableLevel currentLevel;
+    public LevelWeatherType currentLevelWeather = LevelWeatherType.None;
+    public float currentWeatherVariable;
+    public float currentWeatherVariable2;
+    public float globalTime;
+    public float globalTimeSpeedMultiplier = 1f;
+    public float totalTime;
+    public float currentDayTime;
+    public int profitQuota = 130;
+    public int quotaFulfilled;
+    public int timesFulfilledQuota;
+    public int daysUntilDeadline = 3;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    public void UpdateProfitQuotaCurrentTime() { }
+
+    public void SetNewProfitQuota()
+    {
+        timesFulfilledQuota++;
+        quotaFulfilled = 0;
+        SyncNewProfitQuotaClientRpc(profitQuota, 0, timesFulfilledQuota);
+    }
+
+    [ClientRpc]
+    public void SyncNewProfitQuotaClientRpc(int newProfitQuota, int overtimeBonus, int fulfilledQuota)
+    {
+        profitQuota = newProfitQuota;
+        timesFulfilledQuota = fulfilledQuota;
+    }
+}
+
+public class GameNetworkManager : MonoBehaviour
+{
+    public static GameNetworkManager Instance { get; private set; }
+
+    public PlayerControllerB localPlayerController;
+    public string currentSaveFileName = "LCSaveFile1";
+    public int gameVersionNum;
+    public bool isHostingGame;
+    public int connectedPlayers;
+
+    private void Awake()
+    {
+        Instance = this;
+    }
+
+    public void Disconnect() { }
+
+    public void SaveGameValues() { }
+}

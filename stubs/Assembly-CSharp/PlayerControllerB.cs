@@ -1,0 +1,245 @@
+// Stands in for the host game (Assembly-CSharp): the player controller (GameNetcodeStuff.PlayerControllerB) and its input actions.
+using Unity.Netcode;
+using UnityEngine;
+using UnityEngine.InputSystem;
+
+namespace GameNetcodeStuff
+{
+    public class PlayerControllerB : NetworkBehaviour
+    {
+        public ulong playerClientId;
+        public ulong actualClientId;
+        public string playerUsername = "Player";
+        public bool isPlayerDead;
+        public bool isPlayerControlled;
+        public bool isHostPlayerObject;
+        public bool isTestingPlayer;
+        public bool disconnectedMidGame;
+        public int health = 100;
+        public bool criticallyInjured;
+        public bool bleedingHeavily;
+
+        public StartOfRound playersManager;
+        public QuickMenuManager quickMenuManager;
+        public PlayerActions playerActions;
+
+        public Camera gameplayCamera;
+        public Transform cameraContainerTransform;
+        public Transform thisPlayerBody;
+        public SkinnedMeshRenderer thisPlayerModel;
+        public SkinnedMeshRenderer thisPlayerModelLOD1;
+        public SkinnedMeshRenderer thisPlayerModelLOD2;
+        public SkinnedMeshRenderer thisPlayerModelArms;
+        public Transform playerModelArmsMetarig;
+        public Transform localArmsRotationTarget;
+        public Transform localArmsTransform;
+        public bool localArmsMatchCamera;
+        public Animator playerBodyAnimator;
+        public CharacterController thisController;
+        public Transform meshContainer;
+        public Transform localVisor;
+        public Transform localVisorTargetPoint;
+        public Transform lowerSpine;
+        public Transform upperSpine;
+        public Transform playerEye;
+        public Transform playerGlobalHead;
+        public Transform localItemHolder;
+        public Transform serverItemHolder;
+        public Transform[] bodyParts;
+        public ParticleSystem bloodParticle;
+        public AudioSource movementAudio;
+        public Light nightVision;
+        public Light helmetLight;
+        public Light[] allHelmetLights;
+        public DeadBodyInfo deadBody;
+        public Sprite grabItemIcon;
+
+        public bool isInsideFactory;
+        public bool isInHangarShipRoom;
+        public bool isInElevator;
+        public bool isClimbingLadder;
+        public bool isCrouching;
+        public bool isSprinting;
+        public bool isJumping;
+        public bool isTypingChat;
+        public bool isFreeCamera;
+        public bool isGrabbingObjectAnimation;
+        public bool activatingItem;
+        public bool throwingObject;
+        public bool twoHanded;
+        public bool inTerminalMenu;
+        public bool inSpecialMenu;
+        public bool inSpecialInteractAnimation;
+        public bool enteringSpecialAnimation;
+        public bool inShockingMinigame;
+        public bool inVehicleAnimation;
+        public bool jetpackControls;
+        public bool disablingJetpackControls;
+        public bool disableLookInput;
+        public bool disableMoveInput;
+        public bool disableInteract;
+        public bool disableSyncInAnimation;
+        public bool snapToServerPosition;
+        public bool freeRotationInInteractAnimation;
+        public bool clampLooking;
+        public EnemyAI inAnimationWithEnemy;
+        public InteractTrigger hoveringOverTrigger;
+        public InteractTrigger currentTriggerInAnimationWith;
+        public PlayerControllerB spectatedPlayerScript;
+
+        public GrabbableObject[] ItemSlots = new GrabbableObject[4];
+        public GrabbableObject ItemOnlySlot;
+        public GrabbableObject currentlyHeldObjectServer;
+        public int currentItemSlot;
+        public float timeSinceSwitchingSlots;
+        public float grabDistance = 3f;
+
+        public Vector3 serverPlayerPosition;
+        public Vector3 externalForceAutoFade;
+        public Vector2 moveInputVector;
+        public float movementSpeed = 4.6f;
+        public float sinkingValue;
+        public float cameraUp;
+        public float oldCameraUp;
+        public float previousYRot;
+        public float minVerticalClamp = -85f;
+        public float maxVerticalClamp = 85f;
+        public float updatePlayerLookInterval;
+
+        public bool IsInspectingItem { get; set; }
+
+        private void Awake() { }
+        private void Start() { }
+        private void Update() { }
+        private void LateUpdate() { }
+
+        private void PlayerLookInput() { }
+
+        public void DamagePlayer(int damageNumber, bool hasDamageSFX = true, bool callRPC = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, bool fallDamage = false, Vector3 force = default(Vector3))
+        {
+            if (isPlayerDead || !isPlayerControlled) return;
+            health = Mathf.Clamp(health - damageNumber, 0, 100);
+            if (health <= 0) KillPlayer(force, true, causeOfDeath, deathAnimation);
+        }
+
+        public void KillPlayer(Vector3 bodyVelocity, bool spawnBody = true, CauseOfDeath causeOfDeath = CauseOfDeath.Unknown, int deathAnimation = 0, Vector3 positionOffset = default(Vector3), bool setOverrideDropItems = false)
+        {
+            if (isPlayerDead) return;
+            isPlayerDead = true;
+            isPlayerControlled = false;
+            health = 0;
+            if (spawnBody) SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation, null, positionOffset);
+        }
+
+        private void SpawnDeadBody(int playerId, Vector3 bodyVelocity, int causeOfDeath, PlayerControllerB deadPlayerController, int deathAnimation = 0, Transform overridePosition = null, Vector3 positionOffset = default(Vector3)) { }
+
+        public void MakeCriticallyInjured(bool enable)
+        {
+            criticallyInjured = enable;
+            bleedingHeavily = enable;
+        }
+
+        public void AddBloodToBody() { }
+        public void DropBlood(Vector3 direction = default(Vector3), bool leaveBlood = true, bool leaveFootprint = false) { }
+        public void ResetFallGravity() { }
+        public void Crouch(bool crouch) { isCrouching = crouch; }
+        public void ChangeAudioListenerToObject(GameObject addToObject) { }
+
+        public void UpdateSpecialAnimationValue(bool specialAnimation, short yVal = 0, float timed = 0f, bool climbingLadder = false)
+        {
+            inSpecialInteractAnimation = specialAnimation;
+            isClimbingLadder = climbingLadder;
+        }
+
+        [ClientRpc]
+        private void IsInSpecialAnimationClientRpc(bool specialAnimation, float timed = 0f, bool climbingLadder = false)
+        {
+            inSpecialInteractAnimation = specialAnimation;
+            isClimbingLadder = climbingLadder;
+        }
+
+        private void SpawnPlayerAnimation()
+        {
+            inSpecialInteractAnimation = false;
+        }
+
+        public bool HasLineOfSightToPosition(Vector3 pos, float width = 45f, int range = 60, float proximityAwareness = -1f, int layerMask = -1)
+        {
+            if (gameplayCamera == null) return false;
+            Vector3 eye = gameplayCamera.transform.position;
+            if (Vector3.Distance(eye, pos) >= range) return false;
+            return Vector3.Angle(gameplayCamera.transform.forward, pos - eye) <= width;
+        }
+
+        public int FirstEmptyItemSlot(GrabbableObject itemToPlace = null)
+        {
+            for (int i = 0; i < ItemSlots.Length; i++)
+            {
+                if (ItemSlots[i] == null) return i;
+            }
+            return -1;
+        }
+
+        public void SwitchToItemSlot(int slot, GrabbableObject fillSlotWithItem = null)
+        {
+            currentItemSlot = slot;
+            if (fillSlotWithItem != null) ItemSlots[slot] = fillSlotWithItem;
+            currentlyHeldObjectServer = slot >= 0 && slot < ItemSlots.Length ? ItemSlots[slot] : null;
+        }
+
+        [ServerRpc]
+        public void SwitchToSlotServerRpc(int slot) { SwitchToItemSlot(slot); }
+
+        [ServerRpc]
+        public void UpdatePlayerRotationServerRpc(short newRot, short newYRot) { }
+
+        public void DestroyItemInSlotAndSync(int itemSlot)
+        {
+            if (itemSlot < 0 || itemSlot >= ItemSlots.Length) return;
+            if (ItemSlots[itemSlot] == currentlyHeldObjectServer) currentlyHeldObjectServer = null;
+            ItemSlots[itemSlot] = null;
+        }
+
+        public void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition, GrabbableObject dropObject, int floorYRot = -1) { }
+
+        public void PlaceGrabbableObject(Transform parentObject, Vector3 positionOffset, bool matchRotationOfParent, GrabbableObject placeObject) { }
+
+        private void DropHeldItem(GrabbableObject dropItem, bool itemIsInElevator, bool itemIsInShipRoom, Vector3 targetFloorPosition, Vector3 targetPosition, Vector3 localPositionOffset, Vector3 localRotationOffset, Vector3 localPositionOffsetWithRot, bool dropOnCollider, bool dropOnPlayer) { }
+
+        private void BeginGrabObject() { }
+
+        [ServerRpc]
+        private void GrabObjectServerRpc(NetworkObjectReference grabbedObject) { }
+
+        [ClientRpc]
+        private void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject) { }
+
+        private void ActivateItem_performed(InputAction.CallbackContext context) { }
+        private void ItemSecondaryUse_performed(InputAction.CallbackContext context) { }
+        private void ItemTertiaryUse_performed(InputAction.CallbackContext context) { }
+        private void InspectItem_performed(InputAction.CallbackContext context) { }
+        private void QEItemInteract_performed(InputAction.CallbackContext context) { }
+        private void ScrollMouse_performed(InputAction.CallbackContext context) { }
+        private void UseUtilitySlot_performed(InputAction.CallbackContext context) { }
+    }
+}
+
+public class PlayerActions
+{
+    public MovementActions Movement { get; } = new MovementActions();
+
+    public class MovementActions
+    {
+        public InputAction Look { get; } = new InputAction("Look");
+    }
+}
+
+public enum CauseOfDeath
+{
+    Unknown = 0,
+    Bludgeoning = 1,
+    Blast = 3,
+    Mauling = 6,
+    Gunshots = 7,
+    Stabbing = 14,
+}

@@ -1,0 +1,69 @@
+// Stands in for the LethalLib content-registration mod (LethalLib): registries of the network prefabs and enemies handed to it.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+namespace LethalLib.Modules
+{
+    public static class NetworkPrefabs
+    {
+        private static readonly List<GameObject> Prefabs = new List<GameObject>();
+
+        /// <summary>The prefabs registered so far, in registration order, each once.</summary>
+        public static IReadOnlyList<GameObject> RegisteredPrefabs => Prefabs;
+
+        public static void RegisterNetworkPrefab(GameObject prefab)
+        {
+            if (prefab == null) throw new ArgumentNullException(nameof(prefab));
+            if (!Prefabs.Contains(prefab)) Prefabs.Add(prefab);
+        }
+    }
+
+    public static class Levels
+    {
+        [Flags]
+        public enum LevelTypes
+        {
+            None = 0,
+            All = ~0
+        }
+    }
+
+    public static class Enemies
+    {
+        public enum SpawnType
+        {
+            Default,
+            Daytime,
+            Outside
+        }
+
+        public class SpawnableEnemy
+        {
+            public EnemyType enemy;
+            public int rarity;
+            public Levels.LevelTypes spawnLevels;
+            public SpawnType spawnType;
+            public TerminalNode terminalNode;
+            public TerminalKeyword infoKeyword;
+        }
+
+        /// <summary>The enemies registered so far, with their rarity, levels, spawn type and bestiary entry.</summary>
+        public static readonly List<SpawnableEnemy> spawnableEnemies = new List<SpawnableEnemy>();
+
+        public static void RegisterEnemy(EnemyType enemy, int rarity, Levels.LevelTypes levelFlags, SpawnType spawnType,
+            TerminalNode infoNode = null, TerminalKeyword infoKeyword = null)
+        {
+            if (enemy == null) throw new ArgumentNullException(nameof(enemy));
+            spawnableEnemies.Add(new SpawnableEnemy
+            {
+                enemy = enemy,
+                rarity = rarity,
+                spawnLevels = levelFlags,
+                spawnType = spawnType,
+                terminalNode = infoNode,
+                infoKeyword = infoKeyword
+            });
+        }
+    }
+}
