@@ -458,6 +458,7 @@ internal static class ContractsBootstrap
         _harmony.PatchAll(typeof(SurveyBeaconPlaceGrabbableObjectPatch));
         _harmony.PatchAll(typeof(SurveyBeaconDropHeldItemPatch));
         _harmony.PatchAll(typeof(SurveyBeaconGrabObjectClientRpcPatch));
+        _harmony.PatchAll(typeof(BreachDrillCarryPatch));
         // The lockdown gates take their assets from the containment director before the director
         // instance is ensured further down.
         LockdownGates.UseAssets(ContainmentBreachDirector.CreateGateAssets());

@@ -179,9 +179,8 @@ namespace DunGen.Graph
                         foreach (TileSet set in archetype.BranchStartTileSets) if (set != null) used.Add(set);
                         foreach (TileSet set in archetype.BranchCapTileSets) if (set != null) used.Add(set);
                     }
-            HashSet<TileSet> result = used;
-            TileSet[] array = new TileSet[result.Count];
-            result.CopyTo(array);
+            TileSet[] array = new TileSet[used.Count];
+            used.CopyTo(array);
             return array;
         }
     }

@@ -457,6 +457,9 @@ public class Turret : NetworkBehaviour
 
 public class Landmine : NetworkBehaviour
 {
+    public ParticleSystem explosionParticle;
+
+    public static void SpawnExplosion(Vector3 explosionPosition, bool spawnExplosionEffect = false, float killRange = 1f, float damageRange = 1f) { }
 }
 
 public class SpikeRoofTrap : NetworkBehaviour

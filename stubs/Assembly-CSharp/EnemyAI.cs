@@ -37,6 +37,14 @@ public class EnemyAI : NetworkBehaviour
     public float updatePositionThreshold = 1f;
     public float stunNormalizedTimer;
     public float postStunInvincibilityTimer;
+    public int stunnedIndefinitely;
+    public AudioClip dieSFX;
+    public bool isInsidePlayerShip;
+    public bool swimming;
+    public float enemySwimTimer;
+    public float previousYRotation;
+    public float targetYRotation;
+    public int agentMask = -1;
     public float syncMovementSpeed = 0.22f;
     public Vector3 destination;
     public Vector3 serverPosition;
@@ -200,6 +208,12 @@ public class EnemyAI : NetworkBehaviour
         if (clear) search.unsearchedNodes.Clear();
     }
 
+    [ClientRpc]
+    public void UpdateEnemyPositionRpc(Vector3 newPos)
+    {
+        serverPosition = newPos;
+    }
+
     public void SyncPositionToClients()
     {
         serverPosition = transform.position;
@@ -215,11 +229,7 @@ public class EnemyAI : NetworkBehaviour
         isClientCalculatingAI = enable;
     }
 
-    public void ChangeOwnershipOfEnemy(ulong newOwnerClientId)
-    {
-        NetworkObject netObject = NetworkObject;
-        if (netObject != null) netObject.ChangeOwnership(newOwnerClientId);
-    }
+    public void ChangeOwnershipOfEnemy(ulong newOwnerClientId) { }
 
     public void MoveWithMineshaftElevator() { }
 
@@ -249,6 +259,8 @@ public class AISearchRoutine
     public float searchWidth = 200f;
     public float searchPrecision = 5f;
     public bool randomized;
+    public bool onlySearchNodesInLOS;
+    public bool startedSearchAtSelf;
 }
 
 public class EnemyType : ScriptableObject

@@ -142,4 +142,6 @@ public class GameNetworkManager : MonoBehaviour
     public void Disconnect() { }
 
     public void SaveGameValues() { }
+
+    public void ResetSavedGameValues() { }
 }

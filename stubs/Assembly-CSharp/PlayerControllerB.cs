@@ -45,6 +45,8 @@ namespace GameNetcodeStuff
         public Transform playerGlobalHead;
         public Transform localItemHolder;
         public Transform serverItemHolder;
+        public Transform leftHandItemTarget;
+        public Transform rightHandItemTarget;
         public Transform[] bodyParts;
         public ParticleSystem bloodParticle;
         public AudioSource movementAudio;
@@ -66,6 +68,7 @@ namespace GameNetcodeStuff
         public bool isGrabbingObjectAnimation;
         public bool activatingItem;
         public bool throwingObject;
+        public bool isHoldingObject;
         public bool twoHanded;
         public bool inTerminalMenu;
         public bool inSpecialMenu;

@@ -31,6 +31,7 @@ public class RoundManager : NetworkBehaviour
     public int increasedMapHazardSpawnRateIndex = -1;
 
     public float totalScrapValueInLevel;
+    public float scrapValueMultiplier = 1f;
     public int scrapCollectedInLevel;
 
     public List<Light> allPoweredLights = new List<Light>();

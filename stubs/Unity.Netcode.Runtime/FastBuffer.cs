@@ -5,10 +5,7 @@ using UnityEngine;
 
 namespace Unity.Netcode
 {
-    /// Marker for structs that may be written by copying their bytes.
-    public interface INetworkSerializeByMemcpy { }
-
-    /// Shared storage behind a writer: copies of the struct see the same bytes and position.
+    /// Shared storage behind a writer or reader: copies of the struct see the same bytes and position.
     internal sealed class BufferStore
     {
         internal byte[] Bytes;
@@ -21,7 +18,6 @@ namespace Unity.Netcode
     {
         public struct ForPrimitives { }
         public struct ForEnums { }
-        public struct ForStructs { }
         public struct ForNetworkSerializable { }
 
         private BufferStore _store;
@@ -35,60 +31,27 @@ namespace Unity.Netcode
             };
         }
 
-        public bool IsInitialized => _store != null;
-        public int Position => _store.Position;
-        public int Length => Math.Max(_store.Length, _store.Position);
-        public int Capacity => _store.Bytes.Length;
-        public int MaxCapacity => _store.MaxCapacity;
+        public int Length => _store.Position;
 
-        public void Dispose()
-        {
-            if (_store != null) _store.Bytes = Array.Empty<byte>();
-            _store = null;
-        }
+        public void Dispose() => _store = null;
 
-        public void Seek(int where)
+        internal byte[] ToArray()
         {
-            where = Math.Min(Math.Max(where, 0), Capacity);
-            _store.Length = Length;
-            _store.Position = where;
-        }
-
-        public void Truncate(int where = -1)
-        {
-            if (where < 0) where = Position;
-            if (where < _store.Position) _store.Position = where;
-            if (where < _store.Length) _store.Length = where;
-        }
-
-        public byte[] ToArray()
-        {
-            var copy = new byte[Length];
+            var copy = new byte[_store.Position];
             Buffer.BlockCopy(_store.Bytes, 0, copy, 0, copy.Length);
             return copy;
         }
 
-        public bool TryBeginWrite(int bytes)
-        {
-            if (_store.Position + bytes <= Capacity) return true;
-            if (_store.Position + bytes > _store.MaxCapacity) return false;
-            Grow(_store.Position + bytes);
-            return true;
-        }
-
-        private void Grow(int needed)
-        {
-            int size = Math.Max(needed, Math.Min(_store.MaxCapacity, Math.Max(Capacity * 2, 16)));
-            var bytes = new byte[size];
-            Buffer.BlockCopy(_store.Bytes, 0, bytes, 0, _store.Bytes.Length);
-            _store.Bytes = bytes;
-        }
-
+        /// Makes room for the bytes, growing up to the writer's maximum size; past it the write overflows.
         private void Reserve(int bytes)
         {
             if (_store == null) throw new InvalidOperationException("The writer is not initialized.");
-            if (!TryBeginWrite(bytes))
-                throw new OverflowException("Writing past the end of the buffer");
+            int needed = _store.Position + bytes;
+            if (needed <= _store.Bytes.Length) return;
+            if (needed > _store.MaxCapacity) throw new OverflowException("Writing past the end of the buffer");
+            var grown = new byte[Math.Max(needed, Math.Min(_store.MaxCapacity, _store.Bytes.Length * 2))];
+            Buffer.BlockCopy(_store.Bytes, 0, grown, 0, _store.Position);
+            _store.Bytes = grown;
         }
 
         internal unsafe void WriteUnmanaged<T>(in T value) where T : unmanaged
@@ -100,21 +63,18 @@ namespace Unity.Netcode
             _store.Position += size;
         }
 
-        internal void WriteRaw(byte[] value, int size, int offset)
+        public static int GetWriteSize(string s, bool oneByteChars = false)
+            => sizeof(int) + s.Length * (oneByteChars ? sizeof(byte) : sizeof(char));
+
+        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)
         {
+            if (size < 0) size = value.Length - offset;
             Reserve(size);
             Buffer.BlockCopy(value, offset, _store.Bytes, _store.Position, size);
             _store.Position += size;
         }
 
-        public static int GetWriteSize(string s, bool oneByteChars = false)
-            => sizeof(int) + s.Length * (oneByteChars ? sizeof(byte) : sizeof(char));
-
-        public void WriteByteSafe(byte value) => WriteUnmanaged(value);
-
-        public void WriteBytesSafe(byte[] value, int size = -1, int offset = 0)
-            => WriteRaw(value, size < 0 ? value.Length - offset : size, offset);
-
+        /// A string goes as its length (4 bytes), then one byte per char with oneByteChars, else two.
         public void WriteValueSafe(string s, bool oneByteChars = false)
         {
             Reserve(GetWriteSize(s, oneByteChars));
@@ -133,49 +93,27 @@ namespace Unity.Netcode
         public void WriteValueSafe<T>(in T value, ForEnums unused = default) where T : unmanaged, Enum
             => WriteUnmanaged(value);
 
-        public void WriteValueSafe<T>(in T value, ForStructs unused = default) where T : unmanaged, INetworkSerializeByMemcpy
-            => WriteUnmanaged(value);
-
         public void WriteValueSafe<T>(in T value, ForNetworkSerializable unused = default) where T : INetworkSerializable
         {
             T copy = value;
             copy.NetworkSerialize(new BufferSerializer<BufferSerializerWriter>(new BufferSerializerWriter(this)));
         }
 
-        public void WriteValueSafe<T>(T[] value, ForPrimitives unused = default)
-            where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
-        {
-            WriteUnmanaged(value.Length);
-            for (int i = 0; i < value.Length; i++) WriteUnmanaged(value[i]);
-        }
-
-        public void WriteValueSafe(in Vector2 value) => WriteUnmanaged(value);
         public void WriteValueSafe(in Vector3 value) => WriteUnmanaged(value);
-        public void WriteValueSafe(in Vector4 value) => WriteUnmanaged(value);
         public void WriteValueSafe(in Quaternion value) => WriteUnmanaged(value);
-        public void WriteValueSafe(in Color value) => WriteUnmanaged(value);
-
-        public void WriteValue<T>(in T value, ForPrimitives unused = default)
-            where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
-            => WriteUnmanaged(value);
     }
 
     public struct FastBufferReader : IDisposable
     {
         private BufferStore _store;
 
-        public FastBufferReader(FastBufferWriter writer, Allocator allocator, int length = -1, int offset = 0)
-            : this(writer.ToArray(), allocator, length, offset) { }
-
-        public FastBufferReader(byte[] buffer, Allocator allocator, int length = -1, int offset = 0)
+        /// A reader over a copy of the bytes written so far.
+        public FastBufferReader(FastBufferWriter writer, Allocator allocator)
         {
-            if (length < 0) length = buffer.Length - offset;
-            var bytes = new byte[length];
-            Buffer.BlockCopy(buffer, offset, bytes, 0, length);
-            _store = new BufferStore { Bytes = bytes, Length = length, MaxCapacity = length };
+            byte[] bytes = writer.ToArray();
+            _store = new BufferStore { Bytes = bytes, Length = bytes.Length, MaxCapacity = bytes.Length };
         }
 
-        public bool IsInitialized => _store != null;
         public int Position => _store.Position;
         public int Length => _store.Length;
 
@@ -201,7 +139,6 @@ namespace Unity.Netcode
         }
 
         public void ReadByte(out byte value) => ReadUnmanaged(out value);
-        public void ReadByteSafe(out byte value) => ReadUnmanaged(out value);
 
         public void ReadBytesSafe(ref byte[] value, int size, int offset = 0)
         {
@@ -218,8 +155,15 @@ namespace Unity.Netcode
             var chars = new char[length];
             for (int i = 0; i < chars.Length; i++)
             {
-                if (oneByteChars) { ReadUnmanaged(out byte b); chars[i] = (char)b; }
-                else ReadUnmanaged(out chars[i]);
+                if (oneByteChars)
+                {
+                    ReadUnmanaged(out byte b);
+                    chars[i] = (char)b;
+                }
+                else
+                {
+                    ReadUnmanaged(out chars[i]);
+                }
             }
             s = new string(chars);
         }
@@ -231,29 +175,14 @@ namespace Unity.Netcode
         public void ReadValueSafe<T>(out T value, FastBufferWriter.ForEnums unused = default) where T : unmanaged, Enum
             => ReadUnmanaged(out value);
 
-        public void ReadValueSafe<T>(out T value, FastBufferWriter.ForStructs unused = default) where T : unmanaged, INetworkSerializeByMemcpy
-            => ReadUnmanaged(out value);
-
         public void ReadValueSafe<T>(out T value, FastBufferWriter.ForNetworkSerializable unused = default) where T : INetworkSerializable, new()
         {
             value = new T();
             value.NetworkSerialize(new BufferSerializer<BufferSerializerReader>(new BufferSerializerReader(this)));
         }
 
-        public void ReadValueSafe<T>(out T[] value, FastBufferWriter.ForPrimitives unused = default)
-            where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
-        {
-            ReadUnmanaged(out int length);
-            if (length < 0) throw new OverflowException("Negative array length");
-            value = new T[length];
-            for (int i = 0; i < length; i++) ReadUnmanaged(out value[i]);
-        }
-
-        public void ReadValueSafe(out Vector2 value) => ReadUnmanaged(out value);
         public void ReadValueSafe(out Vector3 value) => ReadUnmanaged(out value);
-        public void ReadValueSafe(out Vector4 value) => ReadUnmanaged(out value);
         public void ReadValueSafe(out Quaternion value) => ReadUnmanaged(out value);
-        public void ReadValueSafe(out Color value) => ReadUnmanaged(out value);
 
         public void ReadValue<T>(out T value, FastBufferWriter.ForPrimitives unused = default)
             where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>

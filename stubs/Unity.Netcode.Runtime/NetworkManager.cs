@@ -8,24 +8,18 @@ namespace Unity.Netcode
     public class NetworkClient
     {
         public ulong ClientId;
-        public NetworkObject PlayerObject;
     }
 
     public struct NetworkTime
     {
         private readonly double _time;
-        private readonly uint _tickRate;
 
-        public NetworkTime(uint tickRate, double timeSec)
+        public NetworkTime(double timeSec)
         {
-            _tickRate = tickRate;
             _time = timeSec;
         }
 
         public double Time => _time;
-        public float TimeAsFloat => (float)_time;
-        public int Tick => (int)(_time * _tickRate);
-        public uint TickRate => _tickRate;
     }
 
     public class NetworkSpawnManager
@@ -62,7 +56,7 @@ namespace Unity.Netcode
             CustomMessagingManager = new CustomMessagingManager(this);
         }
 
-        protected virtual void Awake()
+        private void Awake()
         {
             if (s_Singleton == null) s_Singleton = this;
         }
@@ -71,7 +65,7 @@ namespace Unity.Netcode
         public bool IsHost => IsListening;
         public bool IsClient => IsListening;
         public bool IsConnectedClient => IsListening;
-        public bool IsListening { get; private set; } = true;
+        public bool IsListening => true;
         public bool ShutdownInProgress => false;
         public ulong LocalClientId => ServerClientId;
 
@@ -80,8 +74,7 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> ConnectedClientsIds => _connectedClientsIds;
         public IReadOnlyDictionary<ulong, NetworkClient> ConnectedClients => _connectedClients;
 
-        public NetworkTime ServerTime => new NetworkTime(30, Time.time);
-        public NetworkTime LocalTime => ServerTime;
+        public NetworkTime ServerTime => new NetworkTime(Time.time);
 
         public event Action<ulong> OnClientConnectedCallback;
         public event Action<ulong> OnClientDisconnectCallback;

@@ -9,10 +9,11 @@ namespace Unity.Netcode
         public uint GlobalObjectIdHash;
         public bool DontDestroyWithOwner;
         public bool SynchronizeTransform = true;
+        public bool SceneMigrationSynchronization = true;
 
         public bool IsSpawned { get; private set; }
         public ulong NetworkObjectId { get; private set; }
-        public ulong OwnerClientId { get; private set; } = NetworkManager.ServerClientId;
+        public ulong OwnerClientId => NetworkManager.ServerClientId;
         public bool IsOwner => OwnerClientId == NetworkManager.Singleton.LocalClientId;
         public NetworkManager NetworkManager => NetworkManager.Singleton;
 
@@ -46,12 +47,6 @@ namespace Unity.Netcode
             foreach (NetworkBehaviour behaviour in Behaviours()) behaviour.OnNetworkSpawn();
         }
 
-        public void SpawnWithOwnership(ulong clientId, bool destroyWithScene = false)
-        {
-            OwnerClientId = clientId;
-            Spawn(destroyWithScene);
-        }
-
         public void Despawn(bool destroy = true)
         {
             if (!IsSpawned) return;
@@ -61,22 +56,10 @@ namespace Unity.Netcode
             if (destroy) Destroy(gameObject);
         }
 
-        public void ChangeOwnership(ulong newOwnerClientId) => OwnerClientId = newOwnerClientId;
-
-        public void RemoveOwnership() => OwnerClientId = NetworkManager.ServerClientId;
-
         public bool TrySetParent(Transform parent, bool worldPositionStays = true)
         {
             transform.SetParent(parent, worldPositionStays);
             return true;
         }
-
-        public bool TrySetParent(GameObject parent, bool worldPositionStays = true)
-            => TrySetParent(parent != null ? parent.transform : null, worldPositionStays);
-
-        public bool TrySetParent(NetworkObject parent, bool worldPositionStays = true)
-            => TrySetParent(parent != null ? parent.transform : null, worldPositionStays);
-
-        public bool TryRemoveParent(bool worldPositionStays = true) => TrySetParent((Transform)null, worldPositionStays);
     }
 }

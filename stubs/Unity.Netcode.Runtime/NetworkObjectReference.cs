@@ -1,6 +1,5 @@
 // Stands in for Unity Netcode for GameObjects (Unity.Netcode): NetworkObjectReference, an id that finds its spawned object again.
 using System;
-using UnityEngine;
 
 namespace Unity.Netcode
 {
@@ -8,11 +7,7 @@ namespace Unity.Netcode
     {
         private ulong _networkObjectId;
 
-        public ulong NetworkObjectId
-        {
-            get => _networkObjectId;
-            internal set => _networkObjectId = value;
-        }
+        public ulong NetworkObjectId => _networkObjectId;
 
         public NetworkObjectReference(NetworkObject networkObject)
         {
@@ -21,20 +16,12 @@ namespace Unity.Netcode
             _networkObjectId = networkObject.NetworkObjectId;
         }
 
-        public NetworkObjectReference(GameObject gameObject)
-            : this(gameObject != null ? gameObject.GetComponent<NetworkObject>() : throw new ArgumentNullException(nameof(gameObject))) { }
-
+        /// Finds the spawned object with this id; false when none is spawned under it.
         public bool TryGet(out NetworkObject networkObject, NetworkManager networkManager = null)
         {
-            networkObject = Resolve(this, networkManager);
-            return networkObject != null;
-        }
-
-        private static NetworkObject Resolve(NetworkObjectReference reference, NetworkManager networkManager = null)
-        {
             networkManager = networkManager != null ? networkManager : NetworkManager.Singleton;
-            networkManager.SpawnManager.SpawnedObjects.TryGetValue(reference._networkObjectId, out NetworkObject networkObject);
-            return networkObject;
+            networkManager.SpawnManager.SpawnedObjects.TryGetValue(_networkObjectId, out networkObject);
+            return networkObject != null;
         }
 
         public void NetworkSerialize<T>(BufferSerializer<T> serializer) where T : IReaderWriter
@@ -44,9 +31,6 @@ namespace Unity.Netcode
         public override bool Equals(object obj) => obj is NetworkObjectReference other && Equals(other);
         public override int GetHashCode() => _networkObjectId.GetHashCode();
 
-        public static implicit operator NetworkObject(NetworkObjectReference networkObjectRef) => Resolve(networkObjectRef);
         public static implicit operator NetworkObjectReference(NetworkObject networkObject) => new NetworkObjectReference(networkObject);
-        public static implicit operator GameObject(NetworkObjectReference networkObjectRef) => Resolve(networkObjectRef)?.gameObject;
-        public static implicit operator NetworkObjectReference(GameObject gameObject) => new NetworkObjectReference(gameObject);
     }
 }

@@ -11,21 +11,13 @@ namespace Unity.Netcode
     }
 
     [AttributeUsage(AttributeTargets.Method)]
-    public abstract class RpcAttribute : Attribute
-    {
-        public RpcDelivery Delivery = RpcDelivery.Reliable;
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public class ServerRpcAttribute : RpcAttribute
+    public class ServerRpcAttribute : Attribute
     {
         public bool RequireOwnership = true;
     }
 
     [AttributeUsage(AttributeTargets.Method)]
-    public class ClientRpcAttribute : RpcAttribute { }
-
-    public struct ServerRpcSendParams { }
+    public class ClientRpcAttribute : Attribute { }
 
     public struct ServerRpcReceiveParams
     {
@@ -34,7 +26,6 @@ namespace Unity.Netcode
 
     public struct ServerRpcParams
     {
-        public ServerRpcSendParams Send;
         public ServerRpcReceiveParams Receive;
     }
 
@@ -43,17 +34,14 @@ namespace Unity.Netcode
         public IReadOnlyList<ulong> TargetClientIds;
     }
 
-    public struct ClientRpcReceiveParams { }
-
     public struct ClientRpcParams
     {
         public ClientRpcSendParams Send;
-        public ClientRpcReceiveParams Receive;
     }
 
+    /// The params an RPC handler receives.
     public struct __RpcParams
     {
         public ServerRpcParams Server;
-        public ClientRpcParams Client;
     }
 }

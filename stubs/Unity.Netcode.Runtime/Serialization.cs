@@ -7,7 +7,6 @@ namespace Unity.Netcode
     public interface IReaderWriter
     {
         bool IsReader { get; }
-        bool IsWriter { get; }
         FastBufferReader GetFastBufferReader();
         FastBufferWriter GetFastBufferWriter();
     }
@@ -22,7 +21,6 @@ namespace Unity.Netcode
         private FastBufferReader _reader;
         public BufferSerializerReader(FastBufferReader reader) { _reader = reader; }
         public bool IsReader => true;
-        public bool IsWriter => false;
         public FastBufferReader GetFastBufferReader() => _reader;
         public FastBufferWriter GetFastBufferWriter() => throw new InvalidOperationException("Cannot retrieve a FastBufferWriter from a serializer where IsWriter = false");
     }
@@ -32,7 +30,6 @@ namespace Unity.Netcode
         private FastBufferWriter _writer;
         public BufferSerializerWriter(FastBufferWriter writer) { _writer = writer; }
         public bool IsReader => false;
-        public bool IsWriter => true;
         public FastBufferReader GetFastBufferReader() => throw new InvalidOperationException("Cannot retrieve a FastBufferReader from a serializer where IsReader = false");
         public FastBufferWriter GetFastBufferWriter() => _writer;
     }
@@ -44,34 +41,15 @@ namespace Unity.Netcode
         public BufferSerializer(TReaderWriter implementation) { _implementation = implementation; }
 
         public bool IsReader => _implementation.IsReader;
-        public bool IsWriter => _implementation.IsWriter;
-        public FastBufferReader GetFastBufferReader() => _implementation.GetFastBufferReader();
-        public FastBufferWriter GetFastBufferWriter() => _implementation.GetFastBufferWriter();
-
-        public void SerializeValue(ref string s, bool oneByteChars = false)
-        {
-            if (IsReader) GetFastBufferReader().ReadValueSafe(out s, oneByteChars);
-            else GetFastBufferWriter().WriteValueSafe(s, oneByteChars);
-        }
+        private FastBufferReader GetFastBufferReader() => _implementation.GetFastBufferReader();
+        private FastBufferWriter GetFastBufferWriter() => _implementation.GetFastBufferWriter();
 
         public void SerializeValue<T>(ref T value, FastBufferWriter.ForPrimitives unused = default)
             where T : unmanaged, IComparable, IConvertible, IComparable<T>, IEquatable<T>
-        {
-            if (IsReader) GetFastBufferReader().ReadUnmanaged(out value);
-            else GetFastBufferWriter().WriteUnmanaged(in value);
-        }
+            => SerializeUnmanaged(ref value);
 
         public void SerializeValue<T>(ref T value, FastBufferWriter.ForEnums unused = default) where T : unmanaged, Enum
-        {
-            if (IsReader) GetFastBufferReader().ReadUnmanaged(out value);
-            else GetFastBufferWriter().WriteUnmanaged(in value);
-        }
-
-        public void SerializeValue<T>(ref T value, FastBufferWriter.ForStructs unused = default) where T : unmanaged, INetworkSerializeByMemcpy
-        {
-            if (IsReader) GetFastBufferReader().ReadUnmanaged(out value);
-            else GetFastBufferWriter().WriteUnmanaged(in value);
-        }
+            => SerializeUnmanaged(ref value);
 
         public void SerializeValue<T>(ref T value, FastBufferWriter.ForNetworkSerializable unused = default) where T : INetworkSerializable, new()
         {
@@ -79,11 +57,8 @@ namespace Unity.Netcode
             value.NetworkSerialize(this);
         }
 
-        public void SerializeValue(ref Vector2 value) => SerializeUnmanaged(ref value);
         public void SerializeValue(ref Vector3 value) => SerializeUnmanaged(ref value);
-        public void SerializeValue(ref Vector4 value) => SerializeUnmanaged(ref value);
         public void SerializeValue(ref Quaternion value) => SerializeUnmanaged(ref value);
-        public void SerializeValue(ref Color value) => SerializeUnmanaged(ref value);
 
         private void SerializeUnmanaged<T>(ref T value) where T : unmanaged
         {

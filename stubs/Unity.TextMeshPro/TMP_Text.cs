@@ -1,4 +1,5 @@
 // Stands in for the engine's text package (TMPro): TMP_Text and its components keeping the state set on them, with text info filled from the text.
+using System;
 using UnityEngine;
 using UnityEngine.UI;
 
@@ -23,10 +24,13 @@ namespace TMPro
         [SerializeField] protected float m_fontSizeMax = 72f;
         [SerializeField] protected float m_lineSpacing;
         [SerializeField] protected float m_characterSpacing;
+        [SerializeField] protected float m_paragraphSpacing;
 
         private TMP_TextInfo m_textInfo;
 
         public bool havePropertiesChanged;
+
+        public event Action<TMP_TextInfo> OnPreRenderText = delegate { };
 
         public virtual string text
         {
@@ -139,11 +143,7 @@ namespace TMPro
         public Material fontSharedMaterial
         {
             get => m_sharedMaterial;
-            set
-            {
-                m_sharedMaterial = value;
-                SetMaterialDirty();
-            }
+            set => m_sharedMaterial = value;
         }
 
         public bool enableAutoSizing
@@ -188,6 +188,19 @@ namespace TMPro
             }
         }
 
+        public float paragraphSpacing
+        {
+            get => m_paragraphSpacing;
+            set
+            {
+                m_paragraphSpacing = value;
+                havePropertiesChanged = true;
+            }
+        }
+
+        public void SetCharArray(char[] sourceText, int start, int length)
+            => text = new string(sourceText, start, length);
+
         public TMP_TextInfo textInfo
         {
             get
@@ -200,8 +213,9 @@ namespace TMPro
         /// Rebuilds the text info from the current text: one entry per shown character, vertices left at zero.
         public void ForceMeshUpdate(bool ignoreActiveState = false, bool forceTextReparsing = false)
         {
-            m_textInfo = TMP_TextInfo.Parse(this, m_text, m_isRichText, color);
+            m_textInfo = TMP_TextInfo.Parse(m_text, m_isRichText, color);
             havePropertiesChanged = false;
+            OnPreRenderText(m_textInfo);
         }
 
         public void UpdateVertexData(TMP_VertexDataUpdateFlags flags) { }
@@ -214,7 +228,7 @@ namespace TMPro
         /// wrap at the given width when word wrapping is on, and each line is the font size plus line spacing high.
         public Vector2 GetPreferredValues(string text, float width, float height)
         {
-            TMP_TextInfo parsed = TMP_TextInfo.Parse(this, text ?? string.Empty, m_isRichText, color);
+            TMP_TextInfo parsed = TMP_TextInfo.Parse(text ?? string.Empty, m_isRichText, color);
             float advance = m_fontSize * 0.5f + m_characterSpacing * 0.01f * m_fontSize;
             float lineHeight = m_fontSize * (1f + m_lineSpacing * 0.01f);
             float room = width - m_margin.x - m_margin.z;

@@ -13,7 +13,6 @@ namespace TMPro
     public struct TMP_CharacterInfo
     {
         public char character;
-        public int index;
         public bool isVisible;
         public int materialReferenceIndex;
         public int vertexIndex;
@@ -34,13 +33,12 @@ namespace TMPro
 
     public class TMP_TextInfo
     {
-        public TMP_Text textComponent;
         public int characterCount;
         public TMP_CharacterInfo[] characterInfo = new TMP_CharacterInfo[8];
         public TMP_MeshInfo[] meshInfo = new TMP_MeshInfo[1];
 
         /// One character entry per shown character (rich-text tags are not shown), four vertices each in mesh 0.
-        internal static TMP_TextInfo Parse(TMP_Text owner, string text, bool richText, Color32 color)
+        internal static TMP_TextInfo Parse(string text, bool richText, Color32 color)
         {
             var shown = new List<int>();
             for (int i = 0; i < text.Length; i++)
@@ -57,7 +55,7 @@ namespace TMPro
                 shown.Add(i);
             }
 
-            var info = new TMP_TextInfo { textComponent = owner, characterCount = shown.Count };
+            var info = new TMP_TextInfo { characterCount = shown.Count };
             info.characterInfo = new TMP_CharacterInfo[Mathf.Max(8, shown.Count)];
             var mesh = new TMP_MeshInfo { vertices = new Vector3[shown.Count * 4], colors32 = new Color32[shown.Count * 4] };
             for (int n = 0; n < shown.Count; n++)
@@ -67,7 +65,6 @@ namespace TMPro
                 info.characterInfo[n] = new TMP_CharacterInfo
                 {
                     character = c,
-                    index = shown[n],
                     isVisible = !char.IsWhiteSpace(c),
                     vertexIndex = n * 4,
                     color = color,

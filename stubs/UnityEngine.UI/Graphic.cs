@@ -1,4 +1,4 @@
-// Stands in for the engine's UI package (UnityEngine.UI): Graphic, MaskableGraphic, Image, RawImage and Text keeping the state set on them.
+// Stands in for the engine's UI package (UnityEngine.UI): Graphic, MaskableGraphic, Image and RawImage keeping the state set on them.
 using UnityEngine.EventSystems;
 
 namespace UnityEngine.UI
@@ -7,7 +7,7 @@ namespace UnityEngine.UI
     {
         [SerializeField] private Color m_Color = Color.white;
         [SerializeField] private bool m_RaycastTarget = true;
-        [SerializeField] protected Material m_Material;
+        [SerializeField] private Material m_Material;
 
         public virtual Color color
         {
@@ -20,7 +20,7 @@ namespace UnityEngine.UI
             }
         }
 
-        public virtual bool raycastTarget
+        public bool raycastTarget
         {
             get => m_RaycastTarget;
             set => m_RaycastTarget = value;
@@ -29,44 +29,27 @@ namespace UnityEngine.UI
         public virtual Material material
         {
             get => m_Material;
-            set
-            {
-                if (m_Material == value) return;
-                m_Material = value;
-                SetMaterialDirty();
-            }
+            set => m_Material = value;
         }
 
         public virtual Texture mainTexture => null;
 
-        public RectTransform rectTransform => GetComponent<RectTransform>() ?? gameObject.AddComponent<RectTransform>();
+        public Canvas canvas => GetComponentInParent<Canvas>();
 
-        public virtual void SetAllDirty()
-        {
-            SetVerticesDirty();
-            SetMaterialDirty();
-        }
+        /// A UI graphic lives on a RectTransform; the first read puts one in place of a plain Transform.
+        public RectTransform rectTransform => transform as RectTransform ?? gameObject.AddComponent<RectTransform>();
 
+        /// Marks the mesh for a rebuild; the stand-in draws nothing, so nothing is rebuilt.
         public virtual void SetVerticesDirty() { }
-        public virtual void SetMaterialDirty() { }
 
-        /// Fills the mesh for this graphic; the stand-in keeps whatever a subclass adds.
+        /// Fills the mesh for this graphic from its subclass.
         protected virtual void OnPopulateMesh(VertexHelper vh)
         {
             vh.Clear();
         }
     }
 
-    public abstract class MaskableGraphic : Graphic
-    {
-        [SerializeField] private bool m_Maskable = true;
-
-        public bool maskable
-        {
-            get => m_Maskable;
-            set => m_Maskable = value;
-        }
-    }
+    public abstract class MaskableGraphic : Graphic { }
 
     public class Image : MaskableGraphic
     {
@@ -78,20 +61,9 @@ namespace UnityEngine.UI
             Filled,
         }
 
-        public enum FillMethod
-        {
-            Horizontal,
-            Vertical,
-            Radial90,
-            Radial180,
-            Radial360,
-        }
-
         [SerializeField] private Sprite m_Sprite;
         [SerializeField] private Type m_Type = Type.Simple;
         [SerializeField] private bool m_PreserveAspect;
-        [SerializeField] private FillMethod m_FillMethod = FillMethod.Radial360;
-        [SerializeField] private float m_FillAmount = 1f;
         [SerializeField] private bool m_FillCenter = true;
         [SerializeField] private float m_PixelsPerUnitMultiplier = 1f;
 
@@ -102,7 +74,7 @@ namespace UnityEngine.UI
             {
                 if (m_Sprite == value) return;
                 m_Sprite = value;
-                SetAllDirty();
+                SetVerticesDirty();
             }
         }
 
@@ -122,12 +94,6 @@ namespace UnityEngine.UI
             set => m_PreserveAspect = value;
         }
 
-        public FillMethod fillMethod
-        {
-            get => m_FillMethod;
-            set => m_FillMethod = value;
-        }
-
         public bool fillCenter
         {
             get => m_FillCenter;
@@ -144,13 +110,19 @@ namespace UnityEngine.UI
             set => m_PixelsPerUnitMultiplier = Mathf.Max(0.01f, value);
         }
 
-        public override Texture mainTexture => m_Sprite != null ? m_Sprite.texture : null;
-
-        public float fillAmount
+        /// The sprite's pixels per unit over the canvas's reference pixels per unit (100 each when absent).
+        public float pixelsPerUnit
         {
-            get => m_FillAmount;
-            set => m_FillAmount = Mathf.Clamp01(value);
+            get
+            {
+                float spritePixelsPerUnit = m_Sprite != null ? m_Sprite.pixelsPerUnit : 100f;
+                Canvas owner = canvas;
+                float referencePixelsPerUnit = owner != null ? owner.referencePixelsPerUnit : 100f;
+                return spritePixelsPerUnit / referencePixelsPerUnit;
+            }
         }
+
+        public override Texture mainTexture => m_Sprite != null ? m_Sprite.texture : null;
     }
 
     public class RawImage : MaskableGraphic
@@ -158,7 +130,11 @@ namespace UnityEngine.UI
         [SerializeField] private Texture m_Texture;
         [SerializeField] private Rect m_UVRect = new Rect(0f, 0f, 1f, 1f);
 
-        public override Texture mainTexture => m_Texture;
+        public Texture texture
+        {
+            get => m_Texture;
+            set => m_Texture = value;
+        }
 
         public Rect uvRect
         {
@@ -170,15 +146,6 @@ namespace UnityEngine.UI
             }
         }
 
-        public Texture texture
-        {
-            get => m_Texture;
-            set
-            {
-                if (m_Texture == value) return;
-                m_Texture = value;
-                SetMaterialDirty();
-            }
-        }
+        public override Texture mainTexture => m_Texture;
     }
 }

@@ -25,6 +25,13 @@ namespace UnityEngine.AI
         public Vector3[] corners { get; private set; } = new Vector3[0];
         public NavMeshPathStatus status { get; private set; } = NavMeshPathStatus.PathInvalid;
 
+        public int GetCornersNonAlloc(Vector3[] results)
+        {
+            int n = Math.Min(results.Length, corners.Length);
+            Array.Copy(corners, results, n);
+            return n;
+        }
+
         public void ClearCorners()
         {
             corners = new Vector3[0];
@@ -60,7 +67,6 @@ namespace UnityEngine.AI
             agentTypeID = 0,
             agentRadius = 0.5f,
             agentHeight = 2f,
-            agentSlope = 45f,
             agentClimb = 0.75f,
         };
 
@@ -109,19 +115,8 @@ namespace UnityEngine.AI
         public int agentTypeID { get; set; }
         public float agentRadius { get; set; }
         public float agentHeight { get; set; }
-        public float agentSlope { get; set; }
         public float agentClimb { get; set; }
         public bool buildHeightMesh { get; set; }
-    }
-
-    public enum NavMeshBuildSourceShape
-    {
-        Mesh = 0,
-        Terrain = 1,
-        Box = 2,
-        Sphere = 3,
-        Capsule = 4,
-        ModifierBox = 5,
     }
 
     public enum NavMeshCollectGeometry
@@ -132,18 +127,12 @@ namespace UnityEngine.AI
 
     public struct NavMeshBuildSource
     {
-        public Matrix4x4 transform { get; set; }
-        public Vector3 size { get; set; }
-        public NavMeshBuildSourceShape shape { get; set; }
         public int area { get; set; }
-        public Object sourceObject { get; set; }
         public Component component { get; set; }
     }
 
     public struct NavMeshBuildMarkup
     {
-        public bool overrideArea { get; set; }
-        public int area { get; set; }
         public bool ignoreFromBuild { get; set; }
         public Transform root { get; set; }
     }
@@ -155,7 +144,6 @@ namespace UnityEngine.AI
 
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
-        public Bounds sourceBounds { get; internal set; }
     }
 
     // Adding data to the stand-in's nav mesh registers it; queries still find nothing.
@@ -185,21 +173,14 @@ namespace UnityEngine.AI
         public void Remove() => NavMesh.s_handles.Remove(m_Handle);
     }
 
-    public enum OffMeshLinkType
-    {
-        LinkTypeManual = 0,
-        LinkTypeDropDown = 1,
-        LinkTypeJumpAcross = 2,
-    }
-
     public struct OffMeshLinkData
     {
         public bool valid { get; internal set; }
         public bool activated { get; internal set; }
-        public OffMeshLinkType linkType { get; internal set; }
         public Vector3 startPos { get; internal set; }
         public Vector3 endPos { get; internal set; }
         public Object owner { get; internal set; }
+        public OffMeshLink offMeshLink { get; internal set; }
     }
 
     public static class NavMeshBuilder
@@ -210,13 +191,10 @@ namespace UnityEngine.AI
         }
 
         public static NavMeshData BuildNavMeshData(NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds, Vector3 position, Quaternion rotation)
-            => new NavMeshData(buildSettings.agentTypeID) { position = position, rotation = rotation, sourceBounds = localBounds };
+            => new NavMeshData(buildSettings.agentTypeID) { position = position, rotation = rotation };
 
         public static AsyncOperation UpdateNavMeshDataAsync(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds)
-        {
-            data.sourceBounds = localBounds;
-            return new AsyncOperation();
-        }
+            => new AsyncOperation();
 
         public static void Cancel(NavMeshData data) { }
     }
@@ -248,6 +226,11 @@ namespace UnityEngine.AI
         }
 
         public bool SetPath(NavMeshPath path) => false;
+        public void CompleteOffMeshLink() { }
+        public int avoidancePriority { get; set; } = 50;
+        public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
+        public Object navMeshOwner => null;
+        public Vector3 pathEndPosition => transform.position;
 
         public float speed { get; set; } = 3.5f;
         public float acceleration { get; set; } = 8f;
@@ -287,10 +270,36 @@ namespace UnityEngine.AI
         }
     }
 
+    public enum NavMeshObstacleShape
+    {
+        Capsule = 0,
+        Box = 1,
+    }
+
+    public enum ObstacleAvoidanceType
+    {
+        NoObstacleAvoidance = 0,
+        LowQualityObstacleAvoidance = 1,
+        MedQualityObstacleAvoidance = 2,
+        GoodQualityObstacleAvoidance = 3,
+        HighQualityObstacleAvoidance = 4,
+    }
+
+    public sealed class OffMeshLink : Behaviour
+    {
+        public Transform startTransform { get; set; }
+        public Transform endTransform { get; set; }
+        public int area { get; set; }
+    }
+
     public sealed class NavMeshObstacle : Behaviour
     {
+        public NavMeshObstacleShape shape { get; set; } = NavMeshObstacleShape.Box;
         public bool carving { get; set; }
+        public bool carveOnlyStationary { get; set; } = true;
         public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
+        public float radius { get; set; } = 0.5f;
+        public float height { get; set; } = 1f;
     }
 }

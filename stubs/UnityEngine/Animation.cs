@@ -6,19 +6,120 @@ namespace UnityEngine
 {
     public class RuntimeAnimatorController : Object
     {
+        public AnimationClip[] animationClips { get; set; } = new AnimationClip[0];
+    }
+
+    public sealed class AnimationEvent
+    {
+        public string functionName { get; set; } = "";
+        public float time { get; set; }
     }
 
     public class AnimationClip : Object
     {
+        private AnimationEvent[] m_events = new AnimationEvent[0];
+
         public float length { get; set; }
+        public bool legacy { get; set; }
+        public bool humanMotion { get; set; }
+        public bool isHumanMotion => humanMotion;
+        public WrapMode wrapMode { get; set; }
+        public bool isLooping => wrapMode == WrapMode.Loop;
+
+        public AnimationEvent[] events
+        {
+            get => (AnimationEvent[])m_events.Clone();
+            set => m_events = (AnimationEvent[])(value ?? new AnimationEvent[0]).Clone();
+        }
+
+        public void AddEvent(AnimationEvent evt)
+        {
+            var list = new List<AnimationEvent>(m_events) { evt };
+            list.Sort((a, b) => a.time.CompareTo(b.time));
+            m_events = list.ToArray();
+        }
+    }
+
+    public sealed class AnimatorControllerParameter
+    {
+        public string name { get; set; } = "";
+        public int nameHash => Animator.StringToHash(name);
+        public AnimatorControllerParameterType type { get; set; }
+        public int defaultInt { get; set; }
     }
 
     public sealed class Animator : Behaviour
     {
         private readonly Dictionary<int, object> m_params = new Dictionary<int, object>();
 
+        private readonly Dictionary<int, float> m_layerWeights = new Dictionary<int, float>();
+        private readonly Dictionary<int, AnimatorStateInfo> m_states = new Dictionary<int, AnimatorStateInfo>();
+        private AnimatorControllerParameter[] m_parameters = new AnimatorControllerParameter[0];
+
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
         public float speed { get; set; } = 1f;
+        public Avatar avatar { get; set; }
+        public bool applyRootMotion { get; set; }
+        public AnimatorCullingMode cullingMode { get; set; }
+        public AnimatorUpdateMode updateMode { get; set; }
+        public bool isHuman => avatar != null && avatar.isHuman;
+        public bool isInitialized => runtimeAnimatorController != null && isActiveAndEnabled;
+
+        // The controller's layers and parameters are not read by the stand-in, so it has none.
+        public int layerCount => 0;
+        public int parameterCount => m_parameters.Length;
+        public AnimatorControllerParameter[] parameters => (AnimatorControllerParameter[])m_parameters.Clone();
+        public AnimatorControllerParameter GetParameter(int index) => m_parameters[index];
+        public int GetLayerIndex(string layerName) => -1;
+        public string GetLayerName(int layerIndex) => "";
+        public bool HasState(int layerIndex, int stateID) => false;
+        public bool IsInTransition(int layerIndex) => false;
+
+        public float GetLayerWeight(int layerIndex) => m_layerWeights.TryGetValue(layerIndex, out float w) ? w : layerIndex == 0 ? 1f : 0f;
+        public void SetLayerWeight(int layerIndex, float weight) => m_layerWeights[layerIndex] = weight;
+
+        // Without an avatar no bone is mapped.
+        public Transform GetBoneTransform(HumanBodyBones humanBoneId) => null;
+
+        public AnimatorStateInfo GetCurrentAnimatorStateInfo(int layerIndex) => m_states.TryGetValue(layerIndex, out AnimatorStateInfo s) ? s : default;
+        public AnimatorStateInfo GetNextAnimatorStateInfo(int layerIndex) => default;
+        public AnimatorClipInfo[] GetCurrentAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
+        public void GetCurrentAnimatorClipInfo(int layerIndex, List<AnimatorClipInfo> clips) => clips.Clear();
+        public AnimatorClipInfo[] GetNextAnimatorClipInfo(int layerIndex) => new AnimatorClipInfo[0];
+
+        public void Play(string stateName, int layer = -1, float normalizedTime = float.NegativeInfinity) => Play(StringToHash(stateName), layer, normalizedTime);
+
+        public void Play(int stateNameHash, int layer = -1, float normalizedTime = float.NegativeInfinity)
+        {
+            float t = float.IsNegativeInfinity(normalizedTime) ? 0f : normalizedTime;
+            m_states[Math.Max(0, layer)] = new AnimatorStateInfo { m_Name = stateNameHash, m_NormalizedTime = t, m_Speed = 1f };
+        }
+
+        public void CrossFade(int stateHashName, float normalizedTransitionDuration, int layer = -1, float normalizedTimeOffset = float.NegativeInfinity)
+            => Play(stateHashName, layer, normalizedTimeOffset);
+
+        public void CrossFadeInFixedTime(string stateName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
+            => Play(StringToHash(stateName), layer, 0f);
+
+        public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
+            => Play(stateHashName, layer, 0f);
+
+        public void Rebind()
+        {
+            m_states.Clear();
+            m_layerWeights.Clear();
+        }
+
+        public void Update(float deltaTime) { }
+
+        public void SetLookAtPosition(Vector3 lookAtPosition) { }
+        public void SetLookAtWeight(float weight, float bodyWeight = 0f, float headWeight = 1f, float eyesWeight = 0f, float clampWeight = 0.5f) { }
+
+        public void SetFloat(int id, float value, float dampTime, float deltaTime)
+        {
+            float current = GetFloat(id);
+            m_params[id] = dampTime <= 0f ? value : current + (value - current) * Mathf.Clamp01(deltaTime / dampTime);
+        }
 
         public static int StringToHash(string name)
         {
@@ -112,8 +213,13 @@ namespace UnityEngine
         public bool IsName(string name) => Animator.StringToHash(name) == m_Name;
         public int shortNameHash => m_Name;
         public int fullPathHash => m_Name;
+        internal float m_Speed;
+        internal bool m_Loop;
+
         public float normalizedTime => m_NormalizedTime;
         public float length => m_Length;
+        public float speed => m_Speed;
+        public bool loop => m_Loop;
     }
 
     public struct AnimatorClipInfo

@@ -13,6 +13,12 @@ namespace UnityEngine
         public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
     }
 
+    public static class Resources
+    {
+        // Live objects of the type, inactive and hidden ones included.
+        public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
+    }
+
     public sealed class AssetBundle : Object
     {
         private static readonly List<AssetBundle> s_loaded = new List<AssetBundle>();
@@ -34,6 +40,7 @@ namespace UnityEngine
         public static IEnumerable<AssetBundle> GetAllLoadedAssetBundles() => s_loaded.ToArray();
 
         public T LoadAsset<T>(string name) where T : Object => null;
+        public T[] LoadAllAssets<T>() where T : Object => new T[0];
         public string[] GetAllAssetNames() => new string[0];
 
         public void Unload(bool unloadAllLoadedObjects)

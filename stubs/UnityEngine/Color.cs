@@ -18,12 +18,9 @@ namespace UnityEngine
         public static Color black => new Color(0f, 0f, 0f, 1f);
         public static Color red => new Color(1f, 0f, 0f, 1f);
         public static Color green => new Color(0f, 1f, 0f, 1f);
-        public static Color blue => new Color(0f, 0f, 1f, 1f);
         public static Color yellow => new Color(1f, 0.921568632f, 0.0156862754f, 1f);
         public static Color cyan => new Color(0f, 1f, 1f, 1f);
         public static Color magenta => new Color(1f, 0f, 1f, 1f);
-        public static Color gray => new Color(0.5f, 0.5f, 0.5f, 1f);
-        public static Color grey => gray;
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
         public float this[int index]
@@ -32,45 +29,10 @@ namespace UnityEngine
             set { switch (index) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException(); } }
         }
 
-        public float grayscale => 0.299f * r + 0.587f * g + 0.114f * b;
-        public float maxColorComponent => Math.Max(Math.Max(r, g), b);
 
         public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color a, Color b, float t) =>
             new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
-
-        public static Color HSVToRGB(float H, float S, float V)
-        {
-            if (S == 0f) return new Color(V, V, V, 1f);
-            float h = Mathf.Repeat(H, 1f) * 6f;
-            int sector = (int)Math.Floor(h);
-            float f = h - sector;
-            float p = V * (1f - S), q = V * (1f - S * f), t = V * (1f - S * (1f - f));
-            switch (sector)
-            {
-                case 0: return new Color(V, t, p, 1f);
-                case 1: return new Color(q, V, p, 1f);
-                case 2: return new Color(p, V, t, 1f);
-                case 3: return new Color(p, q, V, 1f);
-                case 4: return new Color(t, p, V, 1f);
-                default: return new Color(V, p, q, 1f);
-            }
-        }
-
-        public static void RGBToHSV(Color rgbColor, out float H, out float S, out float V)
-        {
-            float max = rgbColor.maxColorComponent;
-            float min = Math.Min(Math.Min(rgbColor.r, rgbColor.g), rgbColor.b);
-            float delta = max - min;
-            V = max;
-            S = max > 0f ? delta / max : 0f;
-            if (delta <= 0f) { H = 0f; return; }
-            float h;
-            if (max == rgbColor.r) h = (rgbColor.g - rgbColor.b) / delta;
-            else if (max == rgbColor.g) h = 2f + (rgbColor.b - rgbColor.r) / delta;
-            else h = 4f + (rgbColor.r - rgbColor.g) / delta;
-            H = Mathf.Repeat(h / 6f, 1f);
-        }
 
         public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
         public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
@@ -130,35 +92,15 @@ namespace UnityEngine
         public GradientAlphaKey(float alpha, float time) { this.alpha = alpha; this.time = time; }
     }
 
-    public enum GradientMode
-    {
-        Blend = 0,
-        Fixed = 1,
-    }
-
     public class Gradient
     {
         private GradientColorKey[] m_colorKeys = { new GradientColorKey(Color.white, 0f), new GradientColorKey(Color.white, 1f) };
         private GradientAlphaKey[] m_alphaKeys = { new GradientAlphaKey(1f, 0f), new GradientAlphaKey(1f, 1f) };
 
-        public GradientMode mode { get; set; }
-
-        public GradientColorKey[] colorKeys
-        {
-            get => (GradientColorKey[])m_colorKeys.Clone();
-            set => m_colorKeys = Sorted(value, k => k.time);
-        }
-
-        public GradientAlphaKey[] alphaKeys
-        {
-            get => (GradientAlphaKey[])m_alphaKeys.Clone();
-            set => m_alphaKeys = Sorted(value, k => k.time);
-        }
-
         public void SetKeys(GradientColorKey[] colorKeys, GradientAlphaKey[] alphaKeys)
         {
-            this.colorKeys = colorKeys;
-            this.alphaKeys = alphaKeys;
+            m_colorKeys = Sorted(colorKeys, k => k.time);
+            m_alphaKeys = Sorted(alphaKeys, k => k.time);
         }
 
         public Color Evaluate(float time)
@@ -175,14 +117,13 @@ namespace UnityEngine
             return copy;
         }
 
-        private Color EvalKeys<T>(T[] keys, float t, Func<T, float> time, Func<T, Color> value, Color fallback)
+        private static Color EvalKeys<T>(T[] keys, float t, Func<T, float> time, Func<T, Color> value, Color fallback)
         {
             if (keys.Length == 0) return fallback;
             if (t <= time(keys[0])) return value(keys[0]);
             for (int i = 1; i < keys.Length; i++)
             {
                 if (t > time(keys[i])) continue;
-                if (mode == GradientMode.Fixed) return value(keys[i]);
                 float span = time(keys[i]) - time(keys[i - 1]);
                 float f = span > 0f ? (t - time(keys[i - 1])) / span : 1f;
                 return Color.LerpUnclamped(value(keys[i - 1]), value(keys[i]), f);
@@ -243,18 +184,6 @@ namespace UnityEngine
 
         public int length => m_keys.Count;
         public Keyframe this[int index] => m_keys[index];
-        public WrapMode preWrapMode { get; set; }
-        public WrapMode postWrapMode { get; set; }
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-
-        public int AddKey(Keyframe key)
-        {
-            if (m_keys.Exists(k => k.time == key.time)) return -1;
-            m_keys.Add(key);
-            m_keys.Sort((a, b) => a.time.CompareTo(b.time));
-            return m_keys.IndexOf(key);
-        }
 
         // Hermite interpolation between keys, with each key's tangents, clamped outside the first and last key.
         public float Evaluate(float time)

@@ -13,11 +13,9 @@ namespace UnityEngine
         public static float time => (float)s_time;
         public static double timeAsDouble => s_time;
         public static float unscaledTime => (float)s_unscaledTime;
-        public static double unscaledTimeAsDouble => s_unscaledTime;
         public static float deltaTime { get; internal set; } = 0.02f;
         public static float unscaledDeltaTime { get; internal set; } = 0.02f;
         public static float fixedDeltaTime { get; set; } = 0.02f;
-        public static float fixedTime => (float)s_time;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
         public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
@@ -35,46 +33,25 @@ namespace UnityEngine
         }
     }
 
-    public enum LogType
-    {
-        Error = 0,
-        Assert = 1,
-        Warning = 2,
-        Log = 3,
-        Exception = 4,
-    }
-
     public static class Debug
     {
-        public static bool isDebugBuild => false;
+        public static void Log(object message) => Write(null, message);
+        public static void Log(object message, Object context) => Write(null, message);
+        public static void LogWarning(object message) => Write("Warning", message);
+        public static void LogWarning(object message, Object context) => Write("Warning", message);
+        public static void LogError(object message) => Write("Error", message);
+        public static void LogError(object message, Object context) => Write("Error", message);
+        public static void LogException(Exception exception) => Write("Exception", exception);
 
-        public static void Log(object message) => Write(LogType.Log, message);
-        public static void Log(object message, Object context) => Write(LogType.Log, message);
-        public static void LogFormat(string format, params object[] args) => Write(LogType.Log, string.Format(format, args));
-        public static void LogWarning(object message) => Write(LogType.Warning, message);
-        public static void LogWarning(object message, Object context) => Write(LogType.Warning, message);
-        public static void LogWarningFormat(string format, params object[] args) => Write(LogType.Warning, string.Format(format, args));
-        public static void LogError(object message) => Write(LogType.Error, message);
-        public static void LogError(object message, Object context) => Write(LogType.Error, message);
-        public static void LogErrorFormat(string format, params object[] args) => Write(LogType.Error, string.Format(format, args));
-        public static void LogException(Exception exception) => Write(LogType.Exception, exception);
-        public static void LogException(Exception exception, Object context) => Write(LogType.Exception, exception);
-
-        public static void DrawLine(Vector3 start, Vector3 end) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color) { }
-        public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration) { }
+        // Nothing is drawn by the stand-in.
         public static void DrawLine(Vector3 start, Vector3 end, Color color, float duration, bool depthTest) { }
-        public static void DrawRay(Vector3 start, Vector3 dir) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color) { }
-        public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration) { }
         public static void DrawRay(Vector3 start, Vector3 dir, Color color, float duration, bool depthTest) { }
 
-        private static void Write(LogType type, object message)
+        private static void Write(string level, object message)
         {
             string text = message?.ToString() ?? "Null";
-            if (type == LogType.Log) Console.WriteLine(text);
-            else Console.Error.WriteLine("[" + type + "] " + text);
-            Application.RaiseLog(text, message is Exception e ? e.StackTrace ?? "" : "", type);
+            if (level == null) Console.WriteLine(text);
+            else Console.Error.WriteLine("[" + level + "] " + text);
         }
     }
 
@@ -127,40 +104,11 @@ namespace UnityEngine
             }
         }
 
-        public static Quaternion rotation => Quaternion.Normalize(new Quaternion(Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f), Range(-1f, 1f)));
-    }
-
-    public enum RuntimePlatform
-    {
-        WindowsPlayer = 2,
-        LinuxPlayer = 13,
     }
 
     public static class Application
     {
-        public delegate void LogCallback(string condition, string stackTrace, LogType type);
-
-        public static event LogCallback logMessageReceived;
-
-        internal static void RaiseLog(string condition, string stackTrace, LogType type) => logMessageReceived?.Invoke(condition, stackTrace, type);
-
         public static bool isPlaying => true;
-        public static bool isEditor => false;
-        public static bool isBatchMode => true;
-        public static string version => "1.0";
-        public static string unityVersion => "2022.3.9f1";
-        public static string productName => "";
-        public static string companyName => "";
-        public static RuntimePlatform platform => Environment.OSVersion.Platform == PlatformID.Win32NT ? RuntimePlatform.WindowsPlayer : RuntimePlatform.LinuxPlayer;
-        public static string dataPath => AppDomain.CurrentDomain.BaseDirectory;
-        public static string persistentDataPath => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "UnityStandIn");
-        public static string streamingAssetsPath => System.IO.Path.Combine(dataPath, "StreamingAssets");
-        public static int targetFrameRate { get; set; } = -1;
-        public static bool runInBackground { get; set; } = true;
-
-        public static event Action quitting;
-
-        public static void Quit() => quitting?.Invoke();
     }
 
     public struct LayerMask
@@ -195,16 +143,6 @@ namespace UnityEngine
     {
     }
 
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class SerializeReference : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public sealed class HideInInspector : Attribute
-    {
-    }
-
     public abstract class PropertyAttribute : Attribute
     {
     }
@@ -212,54 +150,31 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public class HeaderAttribute : PropertyAttribute
     {
-        public readonly string header;
-        public HeaderAttribute(string header) { this.header = header; }
+        public HeaderAttribute(string header) { }
     }
 
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public class TooltipAttribute : PropertyAttribute
     {
-        public readonly string tooltip;
-        public TooltipAttribute(string tooltip) { this.tooltip = tooltip; }
+        public TooltipAttribute(string tooltip) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class RangeAttribute : PropertyAttribute
     {
-        public readonly float min;
-        public readonly float max;
-        public RangeAttribute(float min, float max) { this.min = min; this.max = max; }
+        public RangeAttribute(float min, float max) { }
     }
 
     [AttributeUsage(AttributeTargets.Field)]
     public sealed class MinAttribute : PropertyAttribute
     {
-        public readonly float min;
-        public MinAttribute(float min) { this.min = min; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
-    public class SpaceAttribute : PropertyAttribute
-    {
-        public readonly float height;
-        public SpaceAttribute() { height = 8f; }
-        public SpaceAttribute(float height) { this.height = height; }
-    }
-
-    [AttributeUsage(AttributeTargets.Field)]
-    public class TextAreaAttribute : PropertyAttribute
-    {
-        public readonly int minLines;
-        public readonly int maxLines;
-        public TextAreaAttribute() { minLines = 3; maxLines = 3; }
-        public TextAreaAttribute(int minLines, int maxLines) { this.minLines = minLines; this.maxLines = maxLines; }
+        public MinAttribute(float min) { }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public sealed class RequireComponent : Attribute
     {
-        public Type m_Type0;
-        public RequireComponent(Type requiredComponent) { m_Type0 = requiredComponent; }
+        public RequireComponent(Type requiredComponent) { }
     }
 
     [AttributeUsage(AttributeTargets.Class)]
@@ -270,57 +185,7 @@ namespace UnityEngine
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class DefaultExecutionOrder : Attribute
     {
-        public DefaultExecutionOrder(int order) { this.order = order; }
-        public int order { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class CreateAssetMenuAttribute : Attribute
-    {
-        public string menuName { get; set; }
-        public string fileName { get; set; }
-        public int order { get; set; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class AddComponentMenu : Attribute
-    {
-        public AddComponentMenu(string menuName) { componentMenu = menuName; }
-        public string componentMenu { get; }
-    }
-
-    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
-    public sealed class ContextMenu : Attribute
-    {
-        public readonly string menuItem;
-        public ContextMenu(string itemName) { menuItem = itemName; }
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ExecuteAlways : Attribute
-    {
-    }
-
-    [AttributeUsage(AttributeTargets.Class)]
-    public sealed class ExecuteInEditMode : Attribute
-    {
-    }
-
-    public enum RuntimeInitializeLoadType
-    {
-        AfterSceneLoad = 0,
-        BeforeSceneLoad = 1,
-        AfterAssembliesLoaded = 2,
-        BeforeSplashScreen = 3,
-        SubsystemRegistration = 4,
-    }
-
-    [AttributeUsage(AttributeTargets.Method)]
-    public sealed class RuntimeInitializeOnLoadMethodAttribute : Attribute
-    {
-        public RuntimeInitializeOnLoadMethodAttribute() { loadType = RuntimeInitializeLoadType.AfterSceneLoad; }
-        public RuntimeInitializeOnLoadMethodAttribute(RuntimeInitializeLoadType loadType) { this.loadType = loadType; }
-        public RuntimeInitializeLoadType loadType { get; }
+        public DefaultExecutionOrder(int order) { }
     }
 }
 
@@ -329,7 +194,6 @@ namespace UnityEngine.Serialization
     [AttributeUsage(AttributeTargets.Field, AllowMultiple = true)]
     public class FormerlySerializedAsAttribute : Attribute
     {
-        public FormerlySerializedAsAttribute(string oldName) { this.oldName = oldName; }
-        public string oldName { get; }
+        public FormerlySerializedAsAttribute(string oldName) { }
     }
 }

@@ -4,23 +4,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine.Events
 {
-    public delegate void UnityAction();
     public delegate void UnityAction<T0>(T0 arg0);
-
-    [Serializable]
-    public class UnityEvent
-    {
-        private readonly List<UnityAction> m_listeners = new List<UnityAction>();
-
-        public void AddListener(UnityAction call) => m_listeners.Add(call);
-        public void RemoveListener(UnityAction call) => m_listeners.Remove(call);
-        public void RemoveAllListeners() => m_listeners.Clear();
-
-        public void Invoke()
-        {
-            foreach (UnityAction l in m_listeners.ToArray()) l();
-        }
-    }
 
     [Serializable]
     public class UnityEvent<T0>
@@ -29,7 +13,11 @@ namespace UnityEngine.Events
 
         public void AddListener(UnityAction<T0> call) => m_listeners.Add(call);
         public void RemoveListener(UnityAction<T0> call) => m_listeners.Remove(call);
-        public void RemoveAllListeners() => m_listeners.Clear();
+
+        // Calls set in the editor are not part of the stand-in's scenes, so there are none.
+        public int GetPersistentEventCount() => 0;
+        public Object GetPersistentTarget(int index) => null;
+        public string GetPersistentMethodName(int index) => "";
 
         public void Invoke(T0 arg0)
         {

@@ -189,6 +189,12 @@ namespace UnityEngine
             foreach (Component c in m_components) if (c is T t) results.Add(t);
         }
 
+        public void GetComponents(Type type, List<Component> results)
+        {
+            results.Clear();
+            foreach (Component c in m_components) if (type.IsInstanceOfType(c)) results.Add(c);
+        }
+
         public Component[] GetComponents(Type type)
         {
             var list = new List<Component>();
@@ -295,24 +301,13 @@ namespace UnityEngine
             return list.ToArray();
         }
 
-        public void SendMessage(string methodName) => SendMessage(methodName, null, SendMessageOptions.RequireReceiver, false);
-        public void SendMessage(string methodName, object value) => SendMessage(methodName, value, SendMessageOptions.RequireReceiver, true);
-        public void SendMessage(string methodName, object value, SendMessageOptions options) => SendMessage(methodName, value, options, true);
-        public void SendMessage(string methodName, SendMessageOptions options) => SendMessage(methodName, null, options, false);
-
-        private void SendMessage(string methodName, object value, SendMessageOptions options, bool passValue)
+        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver)
         {
             bool received = false;
             foreach (Component c in m_components.ToArray())
-                if (c is MonoBehaviour && !c.m_destroyed) received |= c.InvokeMessage(methodName, value, passValue);
+                if (c is MonoBehaviour && !c.m_destroyed) received |= c.InvokeMessage(methodName, value, true);
             if (!received && options == SendMessageOptions.RequireReceiver)
                 Debug.LogError("SendMessage " + methodName + " has no receiver!");
-        }
-
-        public void BroadcastMessage(string methodName, SendMessageOptions options)
-        {
-            SendMessage(methodName, null, SendMessageOptions.DontRequireReceiver, false);
-            foreach (Transform child in m_transform.m_children.ToArray()) child.m_gameObject.BroadcastMessage(methodName, options);
         }
 
         public static GameObject Find(string name)
@@ -335,8 +330,6 @@ namespace UnityEngine
                 if (go.activeInHierarchy && go.name == name) return go;
             return null;
         }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
 
         public static GameObject FindGameObjectWithTag(string tag)
         {

@@ -5,15 +5,6 @@ using UnityEngine.InputSystem.Controls;
 
 namespace UnityEngine.InputSystem
 {
-    public enum InputActionPhase
-    {
-        Disabled = 0,
-        Waiting = 1,
-        Started = 2,
-        Performed = 3,
-        Canceled = 4,
-    }
-
     public sealed class InputAction
     {
         private object m_value;
@@ -22,41 +13,15 @@ namespace UnityEngine.InputSystem
 
         public string name { get; }
         public bool enabled { get; private set; }
-        public InputActionPhase phase { get; private set; } = InputActionPhase.Disabled;
 
-        public event Action<CallbackContext> started;
-        public event Action<CallbackContext> performed;
-        public event Action<CallbackContext> canceled;
-
-        public void Enable()
-        {
-            enabled = true;
-            if (phase == InputActionPhase.Disabled) phase = InputActionPhase.Waiting;
-        }
-
-        public void Disable()
-        {
-            enabled = false;
-            phase = InputActionPhase.Disabled;
-        }
-
+        // No device drives the stand-in's actions, so they read their resting value.
         public TValue ReadValue<TValue>() where TValue : struct => m_value is TValue v ? v : default;
-        public bool IsPressed() => enabled && phase == InputActionPhase.Performed;
         public bool WasPressedThisFrame() => false;
-        public bool WasReleasedThisFrame() => false;
-        public bool triggered => false;
 
         public struct CallbackContext
         {
-            internal InputAction m_action;
-
-            public InputAction action => m_action;
-            public InputActionPhase phase => m_action?.phase ?? InputActionPhase.Disabled;
-            public bool started => phase == InputActionPhase.Started;
-            public bool performed => phase == InputActionPhase.Performed;
-            public bool canceled => phase == InputActionPhase.Canceled;
-            public TValue ReadValue<TValue>() where TValue : struct => m_action != null ? m_action.ReadValue<TValue>() : default;
-            public bool ReadValueAsButton() => performed;
+            // No device performs an action in the stand-in.
+            public bool performed => false;
         }
     }
 
@@ -83,12 +48,8 @@ namespace UnityEngine.InputSystem
         public InputActionAsset actions { get; set; }
     }
 
-    public abstract class InputDevice
-    {
-    }
-
     // No keyboard is attached to the stand-in, so current is null.
-    public class Keyboard : InputDevice
+    public class Keyboard
     {
         public static Keyboard current { get; private set; }
 
@@ -101,7 +62,7 @@ namespace UnityEngine.InputSystem
     }
 
     // No mouse is attached to the stand-in, so current is null.
-    public class Mouse : InputDevice
+    public class Mouse
     {
         public static Mouse current { get; private set; }
 
@@ -121,7 +82,6 @@ namespace UnityEngine.InputSystem.Controls
     {
         public bool isPressed => m_value >= 0.5f;
         public bool wasPressedThisFrame => false;
-        public bool wasReleasedThisFrame => false;
     }
 
     public class KeyControl : ButtonControl

@@ -9,8 +9,6 @@ namespace UnityEngine
     {
         private List<Coroutine> m_routines = new List<Coroutine>();
 
-        public bool useGUILayout { get; set; } = true;
-
         public Coroutine StartCoroutine(IEnumerator routine)
         {
             if (routine == null) throw new NullReferenceException("routine is null");
@@ -18,16 +16,6 @@ namespace UnityEngine
             m_routines.Add(co);
             co.Step();
             return co;
-        }
-
-        public Coroutine StartCoroutine(string methodName) => StartCoroutine(methodName, null);
-
-        public Coroutine StartCoroutine(string methodName, object value)
-        {
-            var m = FindMessage(GetType(), methodName);
-            if (m == null) return null;
-            object[] args = m.GetParameters().Length == 1 ? new[] { value } : Array.Empty<object>();
-            return m.Invoke(this, args) is IEnumerator e ? StartCoroutine(e) : null;
         }
 
         public void StopCoroutine(Coroutine routine)
@@ -52,29 +40,6 @@ namespace UnityEngine
         internal void ResetRoutines() => m_routines = new List<Coroutine>();
         internal void Forget(Coroutine co) => m_routines.Remove(co);
 
-        public void Invoke(string methodName, float time)
-        {
-            Scheduler.After(time, () => { if (this) InvokeMessage(methodName, null, false); }, this, methodName);
-        }
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate)
-        {
-            void Run()
-            {
-                if (!this) return;
-                InvokeMessage(methodName, null, false);
-                Scheduler.After(repeatRate, Run, this, methodName);
-            }
-            Scheduler.After(time, Run, this, methodName);
-        }
-
-        public void CancelInvoke() => Scheduler.Cancel(this, null);
-        public void CancelInvoke(string methodName) => Scheduler.Cancel(this, methodName);
-        public bool IsInvoking(string methodName) => Scheduler.IsPending(this, methodName);
-        public bool IsInvoking() => Scheduler.IsPending(this, null);
-
-        public static void print(object message) => Debug.Log(message);
-
         // The frame loop of the stand-in: the host (or a test) advances time, and coroutines and timed calls move on.
         internal static class Scheduler
         {
@@ -82,23 +47,12 @@ namespace UnityEngine
             {
                 public float due;
                 public Action action;
-                public Object owner;
-                public string name;
             }
 
             private static readonly List<Pending> s_pending = new List<Pending>();
             internal static readonly List<Coroutine> s_running = new List<Coroutine>();
 
-            internal static void After(float delay, Action action, Object owner = null, string name = null)
-            {
-                s_pending.Add(new Pending { due = Time.time + delay, action = action, owner = owner, name = name });
-            }
-
-            internal static void Cancel(Object owner, string name) =>
-                s_pending.RemoveAll(p => ReferenceEquals(p.owner, owner) && (name == null || p.name == name));
-
-            internal static bool IsPending(Object owner, string name) =>
-                s_pending.Exists(p => ReferenceEquals(p.owner, owner) && (name == null || p.name == name));
+            internal static void After(float delay, Action action) => s_pending.Add(new Pending { due = Time.time + delay, action = action });
 
             internal static void Tick()
             {
@@ -247,15 +201,6 @@ namespace UnityEngine
     public class AsyncOperation : YieldInstruction
     {
         public bool isDone { get; internal set; } = true;
-        public float progress => isDone ? 1f : 0f;
-        public bool allowSceneActivation { get; set; } = true;
-        public int priority { get; set; }
-        public event Action<AsyncOperation> completed
-        {
-            add { if (isDone) value?.Invoke(this); else m_completed += value; }
-            remove { m_completed -= value; }
-        }
-        private Action<AsyncOperation> m_completed;
     }
 
     // The stand-in instantiates at once, so the operation is finished when it is handed out.
@@ -264,5 +209,7 @@ namespace UnityEngine
         internal AsyncInstantiateOperation(T[] result) { Result = result; }
 
         public T[] Result { get; }
+
+        public void Cancel() { }
     }
 }

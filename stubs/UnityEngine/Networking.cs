@@ -35,7 +35,6 @@ namespace UnityEngine.Networking
 
     public sealed class UnityWebRequestAsyncOperation : AsyncOperation
     {
-        public UnityWebRequest webRequest { get; internal set; }
     }
 
     public class UnityWebRequest : IDisposable
@@ -70,7 +69,7 @@ namespace UnityEngine.Networking
                 result = Result.ConnectionError;
                 error = e is FileNotFoundException || e is DirectoryNotFoundException ? "Cannot connect to destination host" : e.Message;
             }
-            return new UnityWebRequestAsyncOperation { webRequest = this };
+            return new UnityWebRequestAsyncOperation();
         }
 
         public void Dispose() => downloadHandler?.Dispose();

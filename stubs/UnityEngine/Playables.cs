@@ -103,11 +103,9 @@ namespace UnityEngine.Animations
 
         public PlayableHandle GetHandle() => m_Handle;
         public bool IsValid() => m_Handle.IsValid();
-        public AnimationClip GetAnimationClip() => m_Handle.m_Node?.clip;
         public void SetApplyFootIK(bool value) => m_Handle.m_Node.footIK = value;
         public void SetApplyPlayableIK(bool value) => m_Handle.m_Node.playableIK = value;
         public void SetTime(double value) => m_Handle.m_Node.time = value;
-        public double GetTime() => m_Handle.m_Node.time;
         public void SetDuration(double value) => m_Handle.m_Node.duration = value;
     }
 
@@ -121,7 +119,6 @@ namespace UnityEngine.Animations
         public PlayableHandle GetHandle() => m_Handle;
         public bool IsValid() => m_Handle.IsValid();
         public void SetInputWeight(int inputIndex, float weight) => m_Handle.m_Node.weights[inputIndex] = weight;
-        public float GetInputWeight(int inputIndex) => m_Handle.m_Node.weights[inputIndex];
     }
 
     public struct AnimationPlayableOutput

@@ -1,6 +1,5 @@
 // Stands in for the Unity engine (UnityEngine.SceneManagement): one loaded scene holding the in-memory objects.
 using System;
-using System.Collections.Generic;
 
 namespace UnityEngine.SceneManagement
 {
@@ -17,17 +16,7 @@ namespace UnityEngine.SceneManagement
 
         public int handle => m_Handle;
         public string name => m_Name;
-        public int buildIndex => 0;
-        public bool isLoaded => m_Handle != 0;
         public bool IsValid() => m_Handle != 0;
-
-        public GameObject[] GetRootGameObjects()
-        {
-            var list = new List<GameObject>();
-            foreach (GameObject go in GameObject.AllGameObjects())
-                if ((object)go.transform.parent == null) list.Add(go);
-            return list.ToArray();
-        }
 
         public static bool operator ==(Scene a, Scene b) => a.m_Handle == b.m_Handle;
         public static bool operator !=(Scene a, Scene b) => a.m_Handle != b.m_Handle;
@@ -40,11 +29,7 @@ namespace UnityEngine.SceneManagement
         private static Scene s_active = new Scene { m_Handle = 1, m_Name = "SampleScene" };
 
         public static event Action<Scene, LoadSceneMode> sceneLoaded;
-        public static event Action<Scene> sceneUnloaded;
-        public static event Action<Scene, Scene> activeSceneChanged;
 
-        public static int sceneCount => 1;
         public static Scene GetActiveScene() => s_active;
-        public static Scene GetSceneAt(int index) => s_active;
     }
 }

@@ -21,11 +21,9 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public bool hasChanged { get; set; }
-
-        public Vector3 localPosition { get => m_localPosition; set { m_localPosition = value; hasChanged = true; } }
-        public Quaternion localRotation { get => m_localRotation; set { m_localRotation = Quaternion.Normalize(value); hasChanged = true; } }
-        public Vector3 localScale { get => m_localScale; set { m_localScale = value; hasChanged = true; } }
+        public Vector3 localPosition { get => m_localPosition; set => m_localPosition = value; }
+        public Quaternion localRotation { get => m_localRotation; set => m_localRotation = Quaternion.Normalize(value); }
+        public Vector3 localScale { get => m_localScale; set => m_localScale = value; }
 
         public Vector3 position
         {
@@ -77,6 +75,17 @@ namespace UnityEngine
 
         public int childCount => m_children.Count;
 
+        // This transform and every transform below it.
+        public int hierarchyCount
+        {
+            get
+            {
+                int n = 1;
+                foreach (Transform child in m_children) n += child.hierarchyCount;
+                return n;
+            }
+        }
+
         public Transform GetChild(int index) => m_children[index];
 
         public void SetParent(Transform p) => SetParent(p, true);
@@ -100,7 +109,6 @@ namespace UnityEngine
                 }
                 else localScale = scale;
             }
-            hasChanged = true;
         }
 
         internal void AttachTo(Transform parent)
@@ -142,18 +150,6 @@ namespace UnityEngine
         {
             this.position = position;
             this.rotation = rotation;
-        }
-
-        public void SetLocalPositionAndRotation(Vector3 localPosition, Quaternion localRotation)
-        {
-            this.localPosition = localPosition;
-            this.localRotation = localRotation;
-        }
-
-        public void GetPositionAndRotation(out Vector3 position, out Quaternion rotation)
-        {
-            position = this.position;
-            rotation = this.rotation;
         }
 
         public Vector3 TransformPoint(Vector3 position)
@@ -269,11 +265,6 @@ namespace UnityEngine
             return false;
         }
 
-        public void DetachChildren()
-        {
-            foreach (Transform child in m_children.ToArray()) child.SetParent(null, true);
-        }
-
         public int GetSiblingIndex() => (object)m_parent == null ? 0 : m_parent.m_children.IndexOf(this);
 
         public void SetSiblingIndex(int index)
@@ -284,7 +275,6 @@ namespace UnityEngine
             list.Insert(Mathf.Clamp(index, 0, list.Count), this);
         }
 
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
 
         public IEnumerator GetEnumerator() => m_children.ToArray().GetEnumerator();
@@ -303,12 +293,6 @@ namespace UnityEngine
         {
             get => new Vector2(localPosition.x, localPosition.y);
             set => localPosition = new Vector3(value.x, value.y, localPosition.z);
-        }
-
-        public Vector3 anchoredPosition3D
-        {
-            get => localPosition;
-            set => localPosition = value;
         }
 
         public Vector2 offsetMin
@@ -335,19 +319,6 @@ namespace UnityEngine
 
         // Without a layout pass the rect is the size set on the transform, placed by its pivot.
         public Rect rect => new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y);
-
-        public enum Axis
-        {
-            Horizontal = 0,
-            Vertical = 1,
-        }
-
-        public void SetSizeWithCurrentAnchors(Axis axis, float size)
-        {
-            Vector2 s = sizeDelta;
-            s[(int)axis] = size;
-            sizeDelta = s;
-        }
 
         public void GetWorldCorners(Vector3[] fourCornersArray)
         {

@@ -206,7 +206,7 @@ internal static class DefuseElevatedBombPlacer
                     _activeBuild = TileClearanceGrid.Build(
                         _scanCandidates[_nextCandidateIndex].Tile,
                         settings,
-                        isCandidate: true,
+                        strictCeilingContact: true,
                         _scanFrame,
                         _activeGrid);
                 }

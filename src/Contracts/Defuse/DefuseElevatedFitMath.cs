@@ -1,11 +1,7 @@
 using System.Collections.Generic;
 using System;
 using UnityEngine;
-using TelviVia.Contracts.Core;
 using TelviVia.Facility.Interior.Placement;
-using TelviVia.Facility.Interior.Tables;
-using TelviVia.Facility.Interior.Volumes;
-using TelviVia.Core.MapIntegration;
 
 namespace TelviVia.Contracts.Defuse
 {

@@ -4,7 +4,6 @@ using System.Collections;
 using System.Collections.Generic;
 using UnityEngine;
 using TelviVia.Bootstrap;
-using TelviVia.Contracts.Core;
 using TelviVia.Facility.Interior.Placement;
 
 namespace TelviVia.Contracts.Defuse

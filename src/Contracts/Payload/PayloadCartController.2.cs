@@ -6,7 +6,6 @@ using Unity.Netcode;
 using TelviVia.Bootstrap;
 using TelviVia.Escalations.BlacksiteRetrieval;
 using TelviVia.Contracts._Shared;
-using TelviVia.Contracts.ReclaimConflict;
 using ZENRIRIXCore.Players;
 
 namespace TelviVia.Contracts.Payload;

@@ -4,6 +4,7 @@ using BepInEx.Logging;
 using GameNetcodeStuff;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
+using TelviVia.Contracts.ContractList;
 using TelviVia.Escalations.BlacksiteRetrieval;
 using UnityEngine;
 using ZENRIRIXCore.Bindings;
@@ -205,7 +206,7 @@ namespace TelviVia.Contracts.Payload
             }
 
             // Limping means still moving toward the dock, so the attach stays pending.
-            if (step == MagnetDockStep.Limping)
+            if (step == MagnetDockStep.Moving)
             {
                 return;
             }

@@ -4,9 +4,6 @@ using UnityEngine;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
 using TelviVia.Escalations.BlacksiteRetrieval;
-using TelviVia.Contracts.FX;
-using TelviVia.Contracts.Targeting;
-using TelviVia.Contracts.UI.HUD;
 
 namespace TelviVia.Contracts.Payload;
 

@@ -250,7 +250,7 @@ namespace TelviVia.Contracts.Payload
             if (grounded && (IsAttached || IsNpcAttached || magnetPulling) &&
                 Vector3.ProjectOnPlane(_motionVelocity, Vector3.up).sqrMagnitude > 0f &&
                 PayloadCartMotionMath.IsLedgeAhead(
-                    in ground.Wheels, stepHasGround, in stepGround.Wheels,
+                    ground.Wheels, stepHasGround, stepGround.Wheels,
                     Vector3.ProjectOnPlane(stepRoot - preRoot, Vector3.up).magnitude))
             {
                 // Captured before the re-sample below overwrites stepGround, so the log shows the
@@ -750,7 +750,7 @@ namespace TelviVia.Contracts.Payload
             return PayloadCartGroundSampler.TrySampleCartGround(transform, position, rotation, _groundSampleState, out PayloadCartGroundSampler.GroundSample at)
                 && PayloadCartMotionMath.CanGround(at.FreshMask, position.y, at.SupportY + 0.1f, true)
                 && !PayloadCartMotionMath.IsLedgeAhead(
-                    in here.Wheels, true, in at.Wheels,
+                    here.Wheels, true, at.Wheels,
                     Vector3.ProjectOnPlane(position - transform.position, Vector3.up).magnitude);
         }
 

@@ -4,9 +4,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using TelviVia.Assets.Runtime.Owned;
-using TelviVia.Contracts.Registry;
-using TelviVia.Contracts.Runtime;
 using ZENRIRIXCore;
 using ZENRIRIXCore.Players;
 

@@ -3,13 +3,8 @@ using System.Collections.Concurrent;
 using BepInEx.Bootstrap;
 using Unity.Netcode;
 using UnityEngine;
-using TelviVia.Contracts.Host;
-using TelviVia.Contracts.Registry;
-using TelviVia.Contracts.Runtime;
 using TelviVia.Facility.Interior;
 using TelviVia.Facility.Interior.Placement;
-using TelviVia.Registry.Paths;
-using ZENRIRIXCore.Environment;
 
 namespace TelviVia.Contracts.Payload
 {

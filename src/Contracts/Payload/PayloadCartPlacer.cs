@@ -879,7 +879,7 @@ namespace TelviVia.Contracts.Payload
             float nearestClaimMeters = FixtureReservationRegistry.GetNearestReservationCenterDistance(origin);
             FixtureReservationGroup reservationGroup = default;
             FixtureReservationConflict conflict = default;
-            bool isReserved = FixtureReservationRegistry.TryReserveGroup(reservations, ref reservationGroup, ref conflict);
+            bool isReserved = FixtureReservationRegistry.TryReserveGroup(reservations, out reservationGroup, out conflict);
             // A last-resort claim keeps its placement with IsReserved false. ReleaseReservation
             // then does nothing for it.
             if (!isReserved && !lastResort)

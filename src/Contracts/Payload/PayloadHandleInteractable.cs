@@ -1,6 +1,7 @@
 using GameNetcodeStuff;
 using UnityEngine;
 using TelviVia.Contracts._Shared;
+using TelviVia.Contracts.ContractList;
 
 namespace TelviVia.Contracts.Payload;
 

@@ -368,7 +368,7 @@ internal sealed class PayloadThirdPersonView
         // renderer path below is skipped entirely.
         if (_modelReplacement.Active)
         {
-            if (IsGameplayCamera(camera) && _modelReplacement.BeginCullOverride(drawReplacement: !_bodyHiddenForCloseCamera))
+            if (IsGameplayCamera(camera) && _modelReplacement.BeginCullOverride(showBody: !_bodyHiddenForCloseCamera))
             {
                 state.Replacement = _modelReplacement;
                 s_live = state;

@@ -18,11 +18,11 @@ internal static class PestControlObjectiveLines
         return new List<MoonContractObjective>
         {
             new MoonContractObjective("Locate the containment cage", located ? 1 : 0, 1,
-                kind: MoonContractObjectiveKind.Action, objectiveKey: LocateKey),
+                kind: MoonContractObjectiveKind.Action, key: LocateKey),
             new MoonContractObjective("Lure a monster onto the platform and drop the cage",
                 PestControlCaptureProgress.ObjectiveComplete(capturedHighWater, required),
                 normalizedRequired,
-                kind: MoonContractObjectiveKind.Action, objectiveKey: TrapKey),
+                kind: MoonContractObjectiveKind.Action, key: TrapKey),
         };
     }
 }

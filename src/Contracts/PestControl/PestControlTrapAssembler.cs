@@ -5,6 +5,7 @@ using System.Diagnostics;
 using ZENRIRIXCore.Diagnostics;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
+using TelviVia.Contracts.ContractList;
 using TelviVia.Experience.Scan;
 using TelviVia.Facility.Interior;
 using UnityEngine;
@@ -1097,10 +1098,10 @@ namespace TelviVia.Contracts.PestControl
 
             ScanNodeProperties properties = scan.AddComponent<ScanNodeProperties>();
             ScanNodePolicy.Apply(
-                properties, ScanNodeRole.VisibleProp, valueDollars: 0,
-                nodeHeadline: "TRAP RELEASE",
-                nodeSubtext: "pest control corral",
-                minRangeOverride: -1);
+                properties, ScanNodeRole.VisibleProp, minRange: 0,
+                headerText: "TRAP RELEASE",
+                subText: "pest control corral",
+                nodeType: -1);
         }
 
         /// <summary>

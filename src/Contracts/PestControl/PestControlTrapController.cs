@@ -392,8 +392,8 @@ internal sealed class PestControlTrapController : NetworkBehaviour
             pushingDown,
             elapsed,
             echoesLocalPush
-                ? PestControlTrapPreview.LeverThrowOrigin.EchoingLocalPrediction
-                : PestControlTrapPreview.LeverThrowOrigin.ServerEvent);
+                ? PestControlTrapPreview.LeverThrowOrigin.LocalEcho
+                : PestControlTrapPreview.LeverThrowOrigin.Remote);
         PestControlLeverPlayerAnimation.Play(playerClientId, pushingDown, elapsed, _preview);
     }
 
@@ -919,7 +919,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
 
                     break;
                 case PestControlZapAction.Despawn:
-                    if (step.Removal == PestControlZapRemoval.Normal)
+                    if (step.Removal == PestControlZapRemoval.Kill)
                     {
                         enemy.NetworkObject.Despawn();
                     }

@@ -1417,7 +1417,7 @@ namespace TelviVia.Contracts.PestControl
                 placement.Center,
                 placement.Yaw,
                 CageSideMeters(placement),
-                root: null,
+                ignoreRoot: null,
                 out placement.LeverPosition,
                 out placement.LeverRotation,
                 out _,

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using GameNetcodeStuff;
 using UnityEngine;
 using TelviVia.Contracts._Shared;
+using TelviVia.Contracts.ContractList;
 
 namespace TelviVia.Contracts.PestControl;
 
@@ -293,17 +294,17 @@ internal sealed class PestControlTrapPreview : MonoBehaviour
     }
 
     /// <summary>Records the requested hover line and applies it unless assembly is pending.</summary>
-    internal void SetLeverHoverTip(string tip, bool interactable)
+    internal void SetLeverHoverTip(string tip, bool available = true)
     {
         _requestedTip = tip;
-        _requestedInteractable = interactable;
+        _requestedInteractable = available;
         // The request is still stored so that completing assembly restores the newest line, not
         // the one from before assembly.
         if (_assemblyPending)
         {
             return;
         }
-        ApplyLeverTrigger(tip, interactable);
+        ApplyLeverTrigger(tip, available);
     }
 
     private void ApplyLeverTrigger(string tip, bool interactable)
@@ -318,7 +319,7 @@ internal sealed class PestControlTrapPreview : MonoBehaviour
         {
             // Interactable prompts go through InteractPrompt without resetting hover time;
             // disabled ones set both tips so the same text shows either way.
-            InteractPrompt.Set(_trigger, tip, resetHoverTime: false);
+            InteractPrompt.Set(_trigger, tip);
         }
         else
         {

@@ -114,7 +114,7 @@ namespace TelviVia.Contracts.ShadowRaid
                 {
                     if (!PlacementGridMath.TryQuadrantRect(
                             quadrant, widthCells, lengthAlongAxis, cellsX, cellsZ,
-                            ref rectW, ref rectH))
+                            out rectW, out rectH))
                     {
                         continue;
                     }

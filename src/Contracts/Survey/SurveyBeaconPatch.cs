@@ -4,8 +4,6 @@ using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
-using ZENRIRIXBloodFX;
-using ZENRIRIXCore.Items.Drones;
 
 namespace TelviVia.Contracts.Survey
 {

@@ -1,10 +1,7 @@
 using System;
 using System.Runtime.CompilerServices;
-using ZENRIRIXCore.Api;
-using ZENRIRIXCore.Patches;
 using GameNetcodeStuff;
 using Unity.Netcode;
-using ZENRIRIXCore.Util;
 using DunGen;
 using UnityEngine;
 using Random = UnityEngine.Random;

@@ -310,14 +310,14 @@ namespace TelviVia.Contracts.WasteDisposal
             return new List<MoonContractObjective>
             {
                 new MoonContractObjective("Locate the waste incinerator", _located ? 1 : 0, 1,
-                    tracking: MoonContractObjectiveKind.Action, trackingToken: LocateKey),
+                    kind: MoonContractObjectiveKind.Action, key: LocateKey),
                 new MoonContractObjective("Load scrap into the chamber", withStand ? requiredValue : stagedValue, requiredValue,
-                    tracking: MoonContractObjectiveKind.Action, trackingToken: "waste.load"),
+                    kind: MoonContractObjectiveKind.Action, key: "waste.load"),
                 new MoonContractObjective(malfunctioned
                         ? "Repair the incinerator and restart the burn"
                         : "Start the burn cycle",
                     burnConfirmed ? 1 : 0, 1,
-                    tracking: MoonContractObjectiveKind.Action, trackingToken: "waste.burn"),
+                    kind: MoonContractObjectiveKind.Action, key: "waste.burn"),
             };
         }
 

@@ -2,6 +2,7 @@ using System;
 using GameNetcodeStuff;
 using UnityEngine;
 using TelviVia.Contracts._Shared;
+using TelviVia.Contracts.ContractList;
 
 namespace TelviVia.Contracts.WasteDisposal;
 

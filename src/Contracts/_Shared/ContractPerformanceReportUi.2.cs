@@ -10,7 +10,6 @@ using UnityEngine.UI;
 using TelviVia.Contracts;
 using TelviVia.Experience.UITheme;
 using TelviVia.Bootstrap;
-using ZENRIRIXCore.Modules.Experience.Audio;
 using ZENRIRIXCore.Modules.Hud;
 using TMPro;
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using TelviVia.Experience;
+using UITheme = TelviVia.Experience.UITheme;
 using TelviVia.Bootstrap;
 using GameNetcodeStuff;
 using DunGen;

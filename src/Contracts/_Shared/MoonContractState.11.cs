@@ -9,10 +9,8 @@ using TelviVia.Contracts.Survey;
 using TelviVia.Contracts.Whistleblower;
 using TelviVia.Bootstrap;
 using HarmonyLib;
-using ZENRIRIXCore.Day;
 using ZENRIRIXCore.Diagnostics;
 using ZENRIRIXCore.Moons;
-using ZENRIRIXCore.Survivor;
 using TelviVia.Escalations.BlacksiteRetrieval;
 using UnityEngine;
 

@@ -21,7 +21,6 @@ using UnityEngine;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine.AI;
-using ZENRIRIXBloodFX;
 
 namespace TelviVia.Contracts._Shared
 {

@@ -14,7 +14,6 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.UI;
 using TelviVia.Bootstrap;
-using ZENRIRIXCore.ModAssets;
 
 namespace TelviVia.Contracts._Shared;
 

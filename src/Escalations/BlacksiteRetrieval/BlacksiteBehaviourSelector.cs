@@ -5,12 +5,8 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
-using ZENRIRIXBloodFX;
 using TelviVia.Contracts._Shared;
 using ZENRIRIXCore;
-using ZENRIRIXCore.Entrances;
-using ZENRIRIXCore.Traversal;
-using ZENRIRIXCore.Services;
 using Object = UnityEngine.Object;
 namespace TelviVia.Escalations.BlacksiteRetrieval;
 /// <summary>

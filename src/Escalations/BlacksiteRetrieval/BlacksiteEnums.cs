@@ -216,8 +216,7 @@ internal enum BlacksiteDecisionCause : byte
     Phase,
     Stimulus,
     Transfer,
-    Exclusive,
-    Heartbeat
+    Exclusive
 }
 
 internal enum BlacksiteDeckBake : byte
@@ -410,8 +409,7 @@ internal enum BlacksiteHolderRelease
 internal enum BlacksiteIdleFacingMode
 {
     Settle,
-    TurnNow,
-    None
+    TurnNow
 }
 
 internal enum BlacksiteIdleGoal : byte
@@ -706,9 +704,17 @@ internal enum BlacksiteReleaseCause : byte
     Delivered,
     HolderLost,
     ApproachRefused,
-    Unreachable,
     MissionEnded,
-    ResponsibilityChange
+    ResponsibilityChange,
+    Incapacitated,
+    IncapacitatedAwayFromThrust,
+    CargoThreat,
+    LostHandle,
+    Cleanup,
+    Defeated,
+    TeleporterCommitted,
+    PortalCommitFailed,
+    PayloadRecovered
 }
 
 internal enum BlacksiteRepositionReason
@@ -836,9 +842,7 @@ internal enum BlacksiteShipCrossingKind : byte
     RopeDescend,
     RopeAscend,
     LipDrop,
-    LadderUp,
-    Hover,
-    RingStep
+    LadderUp
 }
 
 internal enum BlacksiteShipMaterialStage
@@ -883,7 +887,6 @@ internal enum BlacksiteSoldierReactionKind : byte
     Stun,
     EnemyCollision,
     BoardingFlinch,
-    DamageDirection,
     ShoutWhileInjured,
     CarcassDisturbed
 }
@@ -944,7 +947,6 @@ internal enum BlacksiteSquadOrderKind : byte
     Board,
     Hold,
     Support,
-    Idle,
     Route,
     SupportRendezvous,
     Recover
@@ -1048,11 +1050,7 @@ internal enum BlacksiteTraversalKind : byte
     LadderUp,
     LadderDown,
     Jump = 6,
-    JumpRunning,
-    RopeLadder,
-    HoverLadder,
-    LargeLeapLeft,
-    LargeLeapRight
+    JumpRunning
 }
 
 internal enum BlacksiteUnreachableRetarget : byte

@@ -66,7 +66,7 @@ internal sealed class BlacksiteLinkCrossing(
 
         if (access.Hover && climbs)
         {
-            Kind = BlacksiteShipCrossingKind.Hover;
+            Kind = BlacksiteShipCrossingKind.RopeAscend;
             _points = new Vector3[lead + 4];
             _points[lead + 1] = cableTop;
             _points[lead + 2] = lip;
@@ -95,7 +95,7 @@ internal sealed class BlacksiteLinkCrossing(
         }
         else
         {
-            Kind = BlacksiteShipCrossingKind.RingStep;
+            Kind = BlacksiteShipCrossingKind.LipDrop;
             _points = new Vector3[lead + 3];
             _points[lead + 1] = lip;
         }

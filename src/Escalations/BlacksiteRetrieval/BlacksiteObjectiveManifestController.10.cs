@@ -377,7 +377,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     _manifest.NoteSquadFocus(soldier, new BlacksiteSquadFocus(BlacksiteSquadFocusKind.None,
                         "no member remains to anchor on"), focusId);
                     var boardingAim = _manifest.BoardingApproach();
-                    return MakeOrder(BlacksiteSquadOrderKind.Idle, boardingAim, boardingAim);
+                    return MakeOrder(BlacksiteSquadOrderKind.Hold, boardingAim, boardingAim);
                 }
                 _manifest.NoteSquadFocus(soldier, focus, focusId);
 

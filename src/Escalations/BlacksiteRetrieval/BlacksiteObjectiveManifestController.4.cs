@@ -376,7 +376,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
                     out var failures) && failures >= 3)
             {
                 Records[index] = record;
-                Release(index, BlacksiteReleaseCause.Unreachable,
+                Release(index, BlacksiteReleaseCause.ApproachRefused,
                     "no reachable standing point after three bounded probes",
                     null, true);
                 return;

@@ -14,7 +14,6 @@ using UnityEngine.Rendering.HighDefinition;
 using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
-using ZENRIRIXBloodFX;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {

@@ -139,13 +139,14 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 bool goalRevised = duty.GoalRow != ulong.MaxValue
                     && TryGetGoalRow(duty.GoalRow, out BlacksiteWorldRow row) && row.Revision != duty.GoalRowRevision;
                 bool roomAdvance = duty.RoomAdvance.HasValue;
+                bool retry = duty.Retry;
 
                 if (due && (newDuty || BlacksiteSquadPlannerRules.ShouldReplan(changed, roomAdvance, travelling,
-                        now >= duty.NextPlan || now >= duty.ReviseAt, interrupted, arrivalRose, goalRevised, duty.Retry)))
+                        now >= duty.NextPlan || now >= duty.ReviseAt, interrupted, arrivalRose, goalRevised, retry)))
                 {
                     string cause = newDuty ? "new" : changed ? "intent"
                         : roomAdvance ? BlacksiteSquadPlannerRules.RoomAdvanceCause(arrivalRose, duty.RoomAdvance.Value)
-                        : arrivalRose ? "arrival" : goalRevised ? "goalRow" : duty.Retry ? "retry" : "beat";
+                        : arrivalRose ? "arrival" : goalRevised ? "goalRow" : retry ? "retry" : "beat";
                     if (changed || newDuty) BeginDutyAttempt(soldier, duty, now, intent.Kind);
                     duty.Intent = intent;
                     duty.RoomAdvance = null;
@@ -153,7 +154,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     duty.Arrived = false;
                     var order = PlanDutyOrder(soldier, out var follow);
                     if (!newDuty && !changed && BlacksiteSquadPlannerRules.RefreshesFollowInPlace(
-                            FollowHeld(duty), follow.SameAs(in duty.Follow), changed, newDuty, duty.Retry))
+                            FollowHeld(duty), follow.SameAs(in duty.Follow), changed, newDuty, retry))
                     {
                         RefreshInPlace(soldier, duty, now, cause);
                     }

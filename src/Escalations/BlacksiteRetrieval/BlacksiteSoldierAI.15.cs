@@ -5,7 +5,6 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Audio;
-using ZENRIRIXBloodFX;
 using TelviVia.Escalations._Shared;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval;

@@ -6,7 +6,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
-using ZENRIRIXBloodFX;
 using TelviVia.Bootstrap;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval

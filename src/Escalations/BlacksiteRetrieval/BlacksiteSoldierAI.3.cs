@@ -896,7 +896,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             {
                 // These causes never dirty the planner. An order cause also skips it, because
                 // orders come from the planner.
-                case BlacksiteDecisionCause.Heartbeat:
+                case BlacksiteDecisionCause.None:
                 case BlacksiteDecisionCause.Wake:
                 case BlacksiteDecisionCause.Exclusive:
                     return;

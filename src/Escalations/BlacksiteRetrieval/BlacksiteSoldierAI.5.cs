@@ -14,9 +14,7 @@ using UnityEngine.Events;
 using TelviVia.Bootstrap;
 using TelviVia.Escalations._Shared;
 using TelviVia.Contracts._Shared;
-using ZENRIRIXCore.Audio;
 using ZENRIRIXCore.Diagnostics;
-using ZENRIRIXCore.Netcode;
 
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {

@@ -560,11 +560,11 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
     private string ResolveBatonTraversalState()
     {
         var state = TraversalKind;
-        if (state is BlacksiteTraversalKind.RopeLadder or BlacksiteTraversalKind.HoverLadder)
+        if (state is BlacksiteTraversalKind.RopeDescend or BlacksiteTraversalKind.RopeAscend)
         {
             return "BatonRope";
         }
-        if (state is BlacksiteTraversalKind.LargeLeapLeft or BlacksiteTraversalKind.LargeLeapRight)
+        if (state is BlacksiteTraversalKind.Jump or BlacksiteTraversalKind.JumpRunning)
         {
             return BlacksiteTraversalPresentation.ShowsJumpClip(_crossingPlaybackSpeed.Value)
                 ? ResolveJumpState("BatonJump", "BatonJumpRunning")
@@ -643,7 +643,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
         // There is one bit per traversal kind. Rope and hover ladders share one clip, so they set
         // and test both bits together.
         var bit = climbing
-            ? (1 << (byte)BlacksiteTraversalKind.RopeLadder) | (1 << (byte)BlacksiteTraversalKind.HoverLadder)
+            ? (1 << (byte)BlacksiteTraversalKind.RopeDescend) | (1 << (byte)BlacksiteTraversalKind.RopeAscend)
             : 1 << (byte)TraversalKind;
         // Kinds whose state was found missing are never retried, which avoids repeated swaps and
         // warnings.
@@ -706,7 +706,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
 
     private bool RopeStateMissing =>
         (_guardTraversalMissingKinds
-            & ((1 << (byte)BlacksiteTraversalKind.RopeLadder) | (1 << (byte)BlacksiteTraversalKind.HoverLadder))) != 0;
+            & ((1 << (byte)BlacksiteTraversalKind.RopeDescend) | (1 << (byte)BlacksiteTraversalKind.RopeAscend))) != 0;
 
     private bool GuardTraversalActiveUnswapped =>
         _guardTraversalActive && _animator != null && _animator.runtimeAnimatorController == _guardOriginalController;

@@ -499,7 +499,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, TelviV
         // Once per facing target, when the stance cannot turn at full rate, the expiry is pushed
         // out so the slower turn has time to finish before the target lapses.
         if (!_facingHoldExtended
-            && (mode == BlacksiteIdleFacingMode.None || rate < FacingTurnDegreesPerSecond))
+            && (mode == BlacksiteIdleFacingMode.Settle || rate < FacingTurnDegreesPerSecond))
         {
             _facingHoldExtended = true;
             Vector3 bearing = _facingTarget - transform.position;
@@ -511,7 +511,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, TelviV
                 _facingTargetExpiry,
                 Time.time + BlacksiteStancePolicy.FacingHoldFor(0.24f - heldFor, angle, rate));
         }
-        if (mode == BlacksiteIdleFacingMode.None) return;
+        if (mode == BlacksiteIdleFacingMode.Settle) return;
         FaceCombatPoint(_facingTarget, rate);
     }
 

@@ -8,7 +8,6 @@ using UnityEngine.AI;
 using UnityEngine.Rendering;
 using GameNetcodeStuff;
 using Unity.Netcode;
-using ZENRIRIXBloodFX;
 using TelviVia.Contracts._Shared;
 using TelviVia.Contracts.Whistleblower;
 using TelviVia.Escalations._Shared;

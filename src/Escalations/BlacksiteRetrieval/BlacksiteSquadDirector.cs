@@ -953,7 +953,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     kind = "Explosion";
                     uncertainty = 2.5f;
                     break;
-                case BlacksiteSoldierReactionKind.DamageDirection:
+                case BlacksiteSoldierReactionKind.DirectDamage:
                 case BlacksiteSoldierReactionKind.ShoutWhileInjured:
                 case BlacksiteSoldierReactionKind.CarcassDisturbed:
                     kind = "DamageDirection";

@@ -688,7 +688,7 @@ internal sealed class BundyAttackerPlayableController : MonoBehaviour
         return Mathf.Clamp(elapsed - clipStart, 0f, Mathf.Max(0.01f, _clips[clipIndex].length));
     }
 
-    private static bool SyncDebugEnabled => BundyLogGate.Allows(BundyLogCategory.Anim, LogLevels.Debug);
+    private static bool SyncDebugEnabled => BundyLogGate.Allows(BundyLogCategory.Anim, 2);
 
     /// <summary>
     /// Logs when the strongest clip changes, and otherwise at most every 0.25s of game time.

@@ -203,6 +203,22 @@ namespace TelviVia.Escalations.Bundy
         public FixedSetting<bool>  BundyVoiceDistanceReverb;
         public FixedSetting<bool>  BundyVoiceDistanceSpread;
 
+        // --- Feet, finisher presentation, diagnostics ---
+        public FixedSetting<bool>  ChainsawFootGroundingEnabled;
+        public FixedSetting<bool>  ChainsawFootIKEnabled;
+        public FixedSetting<float> ChainsawFootIKMaxLift;
+        public FixedSetting<bool>  ChainsawFootIKSlopeAlign;
+        public FixedSetting<int>   ChainsawFinisherPresentationMode;
+        public FixedSetting<float> ChainsawFinisherVictimProxyScale;
+        public FixedSetting<bool>  ExperimentalChainsawRealPlayerFinishers;
+        public FixedSetting<bool>  ExperimentalChainsawIdentityOverlays;
+        public FixedSetting<float> PressUpThrowCarryAnchorOffsetX;
+        public FixedSetting<float> PressUpThrowCarryAnchorOffsetY;
+        public FixedSetting<float> PressUpThrowCarryAnchorOffsetZ;
+        public FixedSetting<bool>  RuntimePerformanceTiming;
+        public FixedSetting<float> RuntimePerformanceReportSeconds;
+        public FixedSetting<float> RuntimePerformanceSlowCallMilliseconds;
+
         /// <summary>
         /// Counts change events since construction. It has no link to any version of the settings
         /// file.
@@ -538,6 +554,22 @@ namespace TelviVia.Escalations.Bundy
             BundyVoiceOutdoorVolumeScale = FixedSetting.Of(1.3f);
             BundyVoiceDistanceReverb = FixedSetting.Of(true);
             BundyVoiceDistanceSpread = FixedSetting.Of(true);
+
+            ChainsawFootGroundingEnabled = FixedSetting.Of(true);
+            ChainsawFootIKEnabled = FixedSetting.Of(true);
+            ChainsawFootIKMaxLift = FixedSetting.Of(0.45f);
+            ChainsawFootIKSlopeAlign = FixedSetting.Of(true);
+            // 0 is the cloned-player presentation; the victim proxy keeps its authored 1.75 scale.
+            ChainsawFinisherPresentationMode = FixedSetting.Of(0);
+            ChainsawFinisherVictimProxyScale = FixedSetting.Of(1.75f);
+            ExperimentalChainsawRealPlayerFinishers = FixedSetting.Of(true);
+            ExperimentalChainsawIdentityOverlays = FixedSetting.Of(true);
+            PressUpThrowCarryAnchorOffsetX = FixedSetting.Of(0f);
+            PressUpThrowCarryAnchorOffsetY = FixedSetting.Of(0.32f);
+            PressUpThrowCarryAnchorOffsetZ = FixedSetting.Of(0.38f);
+            RuntimePerformanceTiming = FixedSetting.Of(false);
+            RuntimePerformanceReportSeconds = FixedSetting.Of(10f);
+            RuntimePerformanceSlowCallMilliseconds = FixedSetting.Of(2f);
 
             // Every SettingChanged event on the shared ConfigFile bumps the counter, including
             // changes to entries that belong to other sections or other classes, so consumers see

@@ -13,7 +13,7 @@ namespace TelviVia.Escalations.Bundy
         /// <summary>Master valve; false (or unbound config) means total silence.</summary>
         internal static bool MasterEnabled => BundyPlugin.ModConfig?.DebugLogs?.Value ?? false;
 
-        internal static bool Allows(BundyLogCategory category, int verbosity)
+        internal static bool Allows(BundyLogCategory category, int verbosity = DefaultVerbosity)
         {
             BundyConfig c = BundyPlugin.ModConfig;
             if (c == null)

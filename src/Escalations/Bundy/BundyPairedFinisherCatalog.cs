@@ -160,6 +160,7 @@ namespace TelviVia.Escalations.Bundy
     {
         public string id;
         public float duration;
+        public string[] attackerSequence;
         public string[] warnings;
     }
 }

@@ -1736,7 +1736,7 @@ internal static class CongregationEscalationState
         // with the breakdown.
         long summonStart = Stopwatch.GetTimestamp();
         SpawnSeraphimSpectacle(out SeraphimSummonTiming summonTiming);
-        MoonEscalationState.RecordRuntimeStep("Congregation.SeraphimSummon", summonStart, confirmed: true);
+        MoonEscalationState.RecordRuntimeStep("Congregation.SeraphimSummon", summonStart, subStep: true);
         double summonMilliseconds = (Stopwatch.GetTimestamp() - summonStart) * 1000d / Stopwatch.Frequency;
         if (summonMilliseconds >= 10d)
         {
@@ -1921,7 +1921,7 @@ internal static class CongregationEscalationState
             ContractsBootstrap.Log?.LogWarning($"[MoonContracts.Cult] Seraphim prewarm stage {stage} failed; the summon instantiates instead: {ex}");
         }
 
-        MoonEscalationState.RecordRuntimeStep("Congregation.SeraphimPrewarm", stepStart, confirmed: true);
+        MoonEscalationState.RecordRuntimeStep("Congregation.SeraphimPrewarm", stepStart, subStep: true);
         double stageMilliseconds = TakeSummonStepMilliseconds(ref stepStart);
         if (stageMilliseconds >= 10d)
         {
@@ -2184,7 +2184,7 @@ internal static class CongregationEscalationState
 
         if (started > 0)
         {
-            MoonEscalationState.RecordRuntimeStep("Congregation.CultistFleeRelease", stepStart, confirmed: true);
+            MoonEscalationState.RecordRuntimeStep("Congregation.CultistFleeRelease", stepStart, subStep: true);
         }
 
         if (_fleeReleaseCursor >= PendingFleeReleases.Count)
@@ -3436,7 +3436,7 @@ internal static class CongregationEscalationState
         {
             long stepStart = MoonEscalationState.RuntimeStepTimestamp();
             CreateLocalFire(_ritualPoint);
-            MoonEscalationState.RecordRuntimeStep("Congregation.CreateLocalFire", stepStart, confirmed: true);
+            MoonEscalationState.RecordRuntimeStep("Congregation.CreateLocalFire", stepStart, subStep: true);
         }
 
         if (!ceremonyPresent || !_ceremonyStarted || _ceremonyStartServerTime < 0d || _localDrumObject == null)

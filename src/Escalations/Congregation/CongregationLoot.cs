@@ -8,7 +8,6 @@ using TelviVia.Contracts;
 using TelviVia.Contracts._Shared;
 using TelviVia.Core.Compat;
 using TelviVia.Experience.Scan;
-using TelviVia.Experience.Monitor;
 using TelviVia.Escalations.Congregation;
 using TelviVia.Escalations.BlacksiteRetrieval;
 

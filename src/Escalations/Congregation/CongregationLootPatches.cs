@@ -7,7 +7,6 @@ using TelviVia.Contracts;
 using TelviVia.Contracts._Shared;
 using TelviVia.Core.Compat;
 using TelviVia.Experience.Scan;
-using TelviVia.Experience.Monitor;
 using TelviVia.Escalations.BlacksiteRetrieval;
 
 namespace TelviVia.Escalations.Congregation

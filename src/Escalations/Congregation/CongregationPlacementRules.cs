@@ -3,7 +3,6 @@ using HarmonyLib;
 using Unity.Netcode;
 using UnityEngine;
 using TelviVia.Bootstrap;
-using TelviVia.Escalations.Sol01;
 
 namespace TelviVia.Escalations.Congregation
 {

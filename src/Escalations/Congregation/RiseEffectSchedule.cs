@@ -1,13 +1,5 @@
 namespace TelviVia.Escalations.Congregation;
 
-internal enum SeraphimRiseEffectStage
-{
-    None = 0,
-    TeleportVfx = 1,
-    WarpNeedle = 2,
-    SpaceVfxFlare = 3,
-}
-
 /// <summary>One frame may emit at most one stage.</summary>
 internal sealed class RiseEffectSchedule
 {

@@ -2,13 +2,8 @@ using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
 using TelviVia.Bootstrap;
-using TelviVia.Contracts.Dungeons;
-using TelviVia.Escalations.Blacksite.ProceduralModel;
-using TelviVia.Escalations.Blacksite.ProceduralModel.Prefabs;
 using TelviVia.Contracts._Shared;
-using TelviVia.Escalations.Blacksite;
 using TelviVia.Escalations.Congregation;
-using TelviVia.Escalations.Stranger;
 using ZENRIRIXCore.Diagnostics;
 using ZENRIRIXCore.Interop;
 

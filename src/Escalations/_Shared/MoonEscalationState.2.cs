@@ -8,7 +8,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using DunGen;
 using TelviVia.Bootstrap;
-using TelviVia.Common;
 using TelviVia.Contracts._Shared;
 using TelviVia.Escalations.BlacksiteRetrieval;
 using TelviVia.Escalations.Congregation;
@@ -349,7 +348,7 @@ namespace TelviVia.Escalations._Shared
             // Departure is confirmed only while the outcome is still InProgress, so an outcome
             // that has already been resolved is not overwritten.
             if (_blacksiteMission != null
-                && _blacksiteMission.Outcome == BlacksiteRetrievalOutcome.InProgress)
+                && _blacksiteMission.Outcome == BlacksiteRetrievalOutcome.Pending)
             {
                 using (new MoonContractTimingScope("Blacksite.Ship.Departure.ConfirmDeparture"))
                     _blacksiteMission.Objectives.ConfirmDepartureServer();
@@ -397,7 +396,7 @@ namespace TelviVia.Escalations._Shared
             using (new MoonContractTimingScope("Blacksite.Extraction.SeatBoarded"))
                 SeatBoardedSoldiers();
             BlacksiteDepartureVerdict verdict = _blacksiteShip.DepartureVerdict;
-            if (verdict == BlacksiteDepartureVerdict.Waiting)
+            if (verdict == BlacksiteDepartureVerdict.Hold)
                 return;
             using (new MoonContractTimingScope("Blacksite.Extraction.BeginDeparture"))
             {
@@ -540,7 +539,7 @@ namespace TelviVia.Escalations._Shared
             {
                 deployment.DormantSoldier = SeraphimEnemyAI.InstantiateInactive(
                     soldierType.enemyPrefab,
-                    ship.transform.TransformPoint(DeckSlotLocal(member)),
+                    ship.transform.TransformPoint(DeckSlotLocal(member, ship.IsHovering)),
                     Quaternion.Euler(0f, ship.transform.eulerAngles.y, 0f));
                 deployment.DormantMember = member;
                 BlacksiteSoldierAI soldier =
@@ -649,7 +648,7 @@ namespace TelviVia.Escalations._Shared
             // cleanup after a failed spawn removes only soldiers created by this stow.
             deployment.KnownSoldierIds ??= CaptureBlacksiteSoldierInstanceIds();
             HashSet<int> knownIds = deployment.KnownSoldierIds;
-            Vector3 stowPosition = ship.transform.TransformPoint(DeckSlotLocal(i));
+            Vector3 stowPosition = ship.transform.TransformPoint(DeckSlotLocal(i, ship.IsHovering));
             long spawnStartedTicks = Stopwatch.GetTimestamp();
             GameObject dormantSoldier = TakeDormantSoldier(deployment, i);
             NetworkObjectReference soldierObject;
@@ -680,7 +679,7 @@ namespace TelviVia.Escalations._Shared
                     $"[MoonContracts.Blacksite] RoundManager soldier spawn {i} failed: {exception.Message}");
                 return false;
             }
-            RecordRuntimeStep("StowSoldier.Spawn", spawnStartedTicks, saturating: true);
+            RecordRuntimeStep("StowSoldier.Spawn", spawnStartedTicks, subStep: true);
 
             using MoonContractTimingScope stowScope = new MoonContractTimingScope("StowSoldier.Stow");
             if (!soldierObject.TryGet(out NetworkObject networkObject)

@@ -337,7 +337,7 @@ namespace TelviVia.Escalations._Shared
         /// </summary>
         private static System.Collections.IEnumerator StrangerEscalationSpawnCoroutine()
         {
-            System.Collections.IEnumerator routine = RunStrangerEscalationSpawnRoutine();
+            System.Collections.IEnumerator routine = TrySpawnStrangerBundyAsync();
             while (true)
             {
                 bool moveNext;

@@ -447,7 +447,7 @@ namespace TelviVia.Escalations._Shared
                 out RuntimeEscalationKind forcedKind, out string forcedReason);
             // The debug force already set the state and synced it, so nothing more is applied
             // here.
-            if (forceStep == RuntimeEscalationDrawStep.DebugCommitted)
+            if (forceStep == RuntimeEscalationDrawStep.ArmedForce)
                 return;
             if (forceStep == RuntimeEscalationDrawStep.MoonGate)
             {
@@ -611,7 +611,7 @@ namespace TelviVia.Escalations._Shared
                         drained = DrainSoldierDeployment();
                     // Deployment time goes into the timing window as a separate frame, so soldier
                     // slices are not averaged into the idle steps.
-                    RecordRuntimeStep(BlacksiteHitchLedger.Name(scope), drainStarted, separateFrame: true);
+                    RecordRuntimeStep(BlacksiteHitchLedger.Name(scope), drainStarted, subStep: true);
                     // A failed slice aborts the whole landing rather than leaving a partial squad.
                     if (!drained)
                     {

@@ -4,6 +4,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 using TelviVia.Contracts._Shared;
+using ZENRIRIXCore.Modules.Hud;
 
 namespace TelviVia.Experience.UITheme
 {

@@ -1,4 +1,4 @@
-// Stands in for Unity Netcode for GameObjects (Unity.Netcode.Components): NetworkAnimator keeping its Animator and passing triggers to it.
+// Stands in for Unity Netcode for GameObjects (Unity.Netcode.Components): NetworkAnimator keeping its Animator.
 using UnityEngine;
 
 namespace Unity.Netcode.Components
@@ -8,15 +8,12 @@ namespace Unity.Netcode.Components
         [SerializeField]
         private Animator m_Animator;
 
+        private int[] m_TransitionHash = new int[1];
+
         public Animator Animator
         {
             get => m_Animator;
             set => m_Animator = value;
         }
-
-        public void SetTrigger(string triggerName) => m_Animator?.SetTrigger(triggerName);
-        public void SetTrigger(int hash) => m_Animator?.SetTrigger(hash);
-        public void ResetTrigger(string triggerName) => m_Animator?.ResetTrigger(triggerName);
-        public void ResetTrigger(int hash) => m_Animator?.ResetTrigger(hash);
     }
 }

@@ -15,7 +15,6 @@ namespace ZENRIRIXCore.Lifecycle
         {
             internal string OwnerId;
             internal int Order;
-            internal long Sequence;
             internal string Label;
             internal Action Action;
             internal bool Faulted;
@@ -24,8 +23,6 @@ namespace ZENRIRIXCore.Lifecycle
         private static readonly List<Entry> Ticks = new List<Entry>();
         private static readonly List<Entry> Teardowns = new List<Entry>();
         private static readonly ManualLogSource Log = Logger.CreateLogSource("ZENRIRIXCore.Ticks");
-        private static long _sequence;
-        private static int _lastFrame = -1;
 
         public static void RegisterTick(string ownerId, int order, string label, Action tick)
         {
@@ -37,11 +34,12 @@ namespace ZENRIRIXCore.Lifecycle
             Insert(Teardowns, ownerId, order, label, teardown);
         }
 
-        /// <summary>Runs every registered tick once per frame; a second call in the same frame does nothing.</summary>
+        /// <summary>
+        /// Runs every registered tick once, in order; the host calls it once per frame with the
+        /// frame number, which names the frame in the log when a tick throws.
+        /// </summary>
         public static void Tick(int frame)
         {
-            if (frame == _lastFrame) return;
-            _lastFrame = frame;
             Entry[] snapshot = Ticks.ToArray();
             foreach (Entry entry in snapshot)
             {
@@ -55,7 +53,7 @@ namespace ZENRIRIXCore.Lifecycle
                     if (!entry.Faulted)
                     {
                         entry.Faulted = true;
-                        Log.LogError("Tick '" + entry.Label + "' of " + entry.OwnerId + " threw: " + ex);
+                        Log.LogError("Tick '" + entry.Label + "' of " + entry.OwnerId + " threw at frame " + frame + ": " + ex);
                     }
                 }
             }
@@ -91,10 +89,10 @@ namespace ZENRIRIXCore.Lifecycle
             {
                 OwnerId = ownerId ?? string.Empty,
                 Order = order,
-                Sequence = _sequence++,
                 Label = label ?? string.Empty,
                 Action = action,
             };
+            // After every entry of the same or a lower order, so equal orders keep registration order.
             int index = list.Count;
             while (index > 0 && list[index - 1].Order > order) index--;
             list.Insert(index, entry);

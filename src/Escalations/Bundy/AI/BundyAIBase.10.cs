@@ -7,7 +7,6 @@ using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
 using ZENRIRIXCore;
-using ZENRIRIXBloodFX;
 using Random = UnityEngine.Random;
 
 namespace TelviVia.Escalations.Bundy.AI

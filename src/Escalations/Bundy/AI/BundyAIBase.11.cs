@@ -5,11 +5,6 @@ using TelviVia.Facility.Elevators;
 using UnityEngine;
 using UnityEngine.AI;
 using TelviVia.Core;
-using TelviVia.Escalations.Bundy.Audio;
-using TelviVia.Escalations.Bundy.Elevator;
-using TelviVia.Escalations.Bundy.Networking;
-using TelviVia.Escalations.Bundy.Visuals;
-using TelviVia.Transitions;
 using Random = UnityEngine.Random;
 
 namespace TelviVia.Escalations.Bundy.AI

@@ -6,14 +6,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
 using TelviVia;
-using TelviVia.Escalations.Bundy.Audio;
-using TelviVia.Escalations.Bundy.Components;
-using TelviVia.Escalations.Bundy.Config;
-using TelviVia.Escalations.Bundy.Data;
-using TelviVia.Escalations.Bundy.Logging;
-using TelviVia.Escalations.Bundy.State;
-using TelviVia.Escalations.Bundy.Visuals;
-using TelviVia.Props.ItemSelector.Runtime;
 using Random = UnityEngine.Random;
 
 namespace TelviVia.Escalations.Bundy.AI
@@ -115,7 +107,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 case PursuitResolutionKind.HoldThreshold:
                     HoldAgentWithoutReset();
-                    SetMotionStateIfChanged(MotionState.Idle);
+                    SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                     return;
                 case PursuitResolutionKind.HoldSmartPending:
                     HoldAssignedStrangerSmartPathPending(target);
@@ -200,7 +192,7 @@ namespace TelviVia.Escalations.Bundy.AI
                         movingTowardsTargetPlayer = false;
                         moveTowardsDestination = true;
                         SetDestinationToPosition(destination, checkForPath: false);
-                        SetLocalBehaviourState(BehaviourMove);
+                        SetLocalBehaviourState(1);
                     }
 
                     HoldLocomotionIntent(CombatManeuverArrivalHoldSeconds);
@@ -208,7 +200,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 else
                 {
                     StopMovement();
-                    SetMotionStateIfChanged(MotionState.Idle);
+                    SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 }
                 return;
             }
@@ -231,8 +223,8 @@ namespace TelviVia.Escalations.Bundy.AI
             moveTowardsDestination = true;
             SetDestinationToPosition(destination, checkForPath: false);
             HoldLocomotionIntent(0.4f);
-            SetLocalBehaviourState(BehaviourMove);
-            SetMotionStateIfChanged(shouldRun ? MotionState.Running : MotionState.Walking);
+            SetLocalBehaviourState(1);
+            SetMotionStateIfChanged(shouldRun ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
             if (usingMeasuredLiveTarget)
             {
                 TryPlayPursuitTurnClip(target, playerPathDistance, !UsesManualTargetFacing);
@@ -244,7 +236,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 Debug.DrawLine(transform.position + Vector3.up * 0.15f, destination + Vector3.up * 0.15f, Color.cyan, 0.3f, false);
                 LogDiagnostic(
                     BundyLogCategory.Movement,
-                    BundyLogLevel.Debug,
+                    2,
                     $"BundyCombatDest behavior={_currentCombatBehavior}, prev={_lastCombatBehavior}, " +
                     $"atkCd={Mathf.Max(0f, _nextAttackAllowedAt - Time.time):F2}s, " +
                     $"mvrWin={Mathf.Max(0f, _nextCombatBehaviorChangeAt - Time.time):F2}s, target={PlayerLabel(target)}, " +
@@ -281,8 +273,8 @@ namespace TelviVia.Escalations.Bundy.AI
                 movingTowardsTargetPlayer = false;
                 moveTowardsDestination = true;
                 HoldLocomotionIntent(0.25f);
-                SetLocalBehaviourState(BehaviourMove);
-                SetMotionStateIfChanged(shouldRun ? MotionState.Running : MotionState.Walking);
+                SetLocalBehaviourState(1);
+                SetMotionStateIfChanged(shouldRun ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
                 return;
             }
 
@@ -291,7 +283,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 FaceActionPoint(target.transform.position);
             }
-            SetMotionStateIfChanged(MotionState.Idle);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
         }
 
         private void LogStrangerBoundaryRoute(PlayerControllerB target, string mode, Vector3 destination)

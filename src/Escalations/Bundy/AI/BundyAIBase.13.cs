@@ -1,8 +1,6 @@
 using System;
 using UnityEngine;
 using UnityEngine.AI;
-using TelviVia.Utils;
-using TelviVia.Escalations.Bundy.Animation;
 using GameNetcodeStuff;
 
 namespace TelviVia.Escalations.Bundy.AI;
@@ -41,8 +39,8 @@ public abstract partial class BundyAIBase : EnemyAI
         SetMovingTowardsTargetPlayer(target);
         NavigateTowardsTargetPlayer();
         HoldLocomotionIntent(0.4f);
-        SetLocalBehaviourState(LocalState.Stalk);
-        SetMotionStateIfChanged(run ? MotionState.Run : MotionState.Walk);
+        SetLocalBehaviourState(1);
+        SetMotionStateIfChanged(run ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
         TryPlayPursuitTurnClip(target, pathDistance, !UsesManualTargetFacing);
 
         if (DebugLogs && Time.time >= _nextCombatDebugAt)
@@ -50,7 +48,7 @@ public abstract partial class BundyAIBase : EnemyAI
             _nextCombatDebugAt = Time.time + 1f;
             LogDiagnostic(
                 BundyLogCategory.Movement,
-                BundyLogVerbosity.Verbose,
+                2,
                 $"BundyCombatDest behavior={_currentCombatBehavior}, prev={_lastCombatBehavior}, " +
                 $"atkCd={Mathf.Max(0f, _nextAttackAllowedAt - Time.time):F2}s, " +
                 $"mvrWin={Mathf.Max(0f, _nextCombatBehaviorChangeAt - Time.time):F2}s, target={PlayerLabel(target)}, " +
@@ -134,8 +132,8 @@ public abstract partial class BundyAIBase : EnemyAI
         movingTowardsTargetPlayer = false;
         moveTowardsDestination = true;
         HoldLocomotionIntent(0.4f);
-        SetLocalBehaviourState(LocalState.Stalk);
-        SetMotionStateIfChanged(run ? MotionState.Run : MotionState.Walk);
+        SetLocalBehaviourState(1);
+        SetMotionStateIfChanged(run ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
         return true;
     }
 
@@ -167,7 +165,7 @@ public abstract partial class BundyAIBase : EnemyAI
             FaceActionPoint(pursuitDestination);
         }
 
-        SetMotionStateIfChanged(MotionState.Idle);
+        SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
         // A blocked Track on the assigned stranger target restarts the pings,
         // gated by its own re-ping cooldown rather than the log cooldown.
         bool restartedPings = false;
@@ -694,7 +692,7 @@ public abstract partial class BundyAIBase : EnemyAI
             MaybeLogBlockedEntranceFallbackProgress(target, entrance, entranceDistance, "retry-hold");
             HoldAgentWithoutReset();
             FaceActionPoint(entrancePoint);
-            SetMotionStateIfChanged(MotionState.Idle);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
             return true;
         }
 
@@ -724,7 +722,7 @@ public abstract partial class BundyAIBase : EnemyAI
         MaybeLogBlockedEntranceFallbackProgress(target, entrance, entranceDistance, "crossing-declined");
         HoldAgentWithoutReset();
         FaceActionPoint(entrancePoint);
-        SetMotionStateIfChanged(MotionState.Idle);
+        SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
         return true;
     }
 
@@ -791,8 +789,8 @@ public abstract partial class BundyAIBase : EnemyAI
         movingTowardsTargetPlayer = false;
         moveTowardsDestination = true;
         HoldLocomotionIntent(0.4f);
-        SetLocalBehaviourState(LocalState.Stalk);
-        SetMotionStateIfChanged(run ? MotionState.Run : MotionState.Walk);
+        SetLocalBehaviourState(1);
+        SetMotionStateIfChanged(run ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
     }
 
     /// <summary>

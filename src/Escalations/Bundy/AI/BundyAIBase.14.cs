@@ -534,7 +534,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 // When the agent is found parked shortly after an action exit, the action-exit
                 // backstop failed to release it; log which case this was.
                 float sinceActionExit = Time.time - _lastActionExitAt;
-                bool postActionExit = _lastActionExitKind != BundyActionExitKind.None &&
+                bool postActionExit = _lastActionExitKind != ActionKind.None &&
                                       sinceActionExit <= PostActionSeamWindowSeconds;
                 string detail = $"isStopped={agent.isStopped}, updatePosition={agent.updatePosition}, " +
                                 $"updateRotation={agent.updateRotation}, desynced={nextPositionDiverged}, " +

@@ -5,7 +5,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using TelviVia.Bootstrap;
 using TelviVia.Core;
-using TelviVia.Escalations.Bundy.AI.States;
 using GameNetcodeStuff;
 
 namespace TelviVia.Escalations.Bundy.AI;
@@ -34,7 +33,7 @@ public abstract partial class BundyAIBase : EnemyAI
             Vector3.up * 0.9f;
         // Both the world line and the navmesh line must be clear; NavMesh.Raycast returns true
         // when it hits an edge.
-        if (!HasClearWorldLine(origin, end) ||
+        if (!HasClearWorldLine(origin, end, null) ||
             NavMesh.Raycast(transform.position, retreatDestination, out _,
                 NavMesh.AllAreas))
             return false;
@@ -65,7 +64,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // While stranger targeting is pursuing with a perception state set, only the far-sprint
         // rule decides running; the post-attack walk and the distance checks below do not apply.
         if (_strangerTargetingActive &&
-            _pursuitMode != PursuitMode.Idle &&
+            _pursuitMode != PursuitMode.None &&
             _strangerPerceptionState != StrangerPerceptionState.None)
             return CanFarSprintUnobserved();
         // During the calm window after an attack the Stranger walks, whatever the distance.

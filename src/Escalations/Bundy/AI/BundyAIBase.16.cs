@@ -11,8 +11,6 @@ using UnityEngine.Serialization;
 using UnityEngine.AI;
 using GameNetcodeStuff;
 using HarmonyLib;
-using TelviVia.Common.Detection;
-using TelviVia.Common.Presentation;
 using TelviVia.Bootstrap;
 
 namespace TelviVia.Escalations.Bundy.AI
@@ -286,7 +284,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // The Throw phase always skips the blood, but still consumes the claim and the played
             // flag below.
-            var onset = _finisherLocalSnapshot.Phase == BundyFinisherPhase.Throw
+            var onset = _finisherLocalSnapshot.Phase == BundyFinisherSnapshot.PhaseReleased
                 ? BundyFinisherBloodOnset.Skip
                 : BundyFinisherClock.BloodOnset(
                     now,
@@ -295,7 +293,7 @@ namespace TelviVia.Escalations.Bundy.AI
                     0.35);
             // Deferred returns before any flag is set, so the next timeline tick re-evaluates the
             // onset.
-            if (onset == BundyFinisherBloodOnset.Deferred)
+            if (onset == BundyFinisherBloodOnset.NotYet)
             {
                 return;
             }
@@ -381,7 +379,7 @@ namespace TelviVia.Escalations.Bundy.AI
             bool started = BundyBloodFXBridge.BeginFinisherGore(
                 GetInstanceID(),
                 victim.transform,
-                new BundyWoundPose(0),
+                (out Vector3 origin, out Vector3 direction) => ResolveFinisherWoundPose(victim, clampedBodyIndex, out origin, out direction),
                 victim,
                 ResolveFinisherBodyAnchor(victim, clampedBodyIndex),
                 clampedBodyIndex,
@@ -459,7 +457,7 @@ namespace TelviVia.Escalations.Bundy.AI
             EndFinisherGoreBloodFX(reason);
 
             // Saw spinning must never survive a teardown.
-            EndSawCuttingLocal(reason, stopBurst: true);
+            EndSawCuttingLocal(reason, interrupted: true);
 
             if (stopAudioImmediately)
             {

@@ -8,11 +8,6 @@ using HarmonyLib;
 using LethalLib.Modules;
 using UnityEngine;
 using UnityEngine.AI;
-using TelviVia.Escalations.Bundy.AssetLoaders;
-using TelviVia.Escalations.Bundy.Patches;
-using TelviVia.Escalations.Bundy.Scrap;
-using ZENRIRIXCore.Effects.Blood;
-using ZENRIRIXCore.PlayerState;
 
 namespace TelviVia.Escalations.Bundy.AI
 {

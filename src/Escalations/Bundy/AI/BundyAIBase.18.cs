@@ -3,7 +3,6 @@ using System.Diagnostics;
 using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.AI;
-using TelviVia.Support.Utilities;
 using Debug = UnityEngine.Debug;
 using Object = UnityEngine.Object;
 using Random = UnityEngine.Random;
@@ -684,7 +683,7 @@ public abstract partial class BundyAIBase
         _smartInteractionHoldUntil = 0f;
         _movementSidestepHoldUntil = 0f;
         this.ClearPendingSmartEntranceThreshold();
-        LogInfo("Stranger target assigned; routing starts immediately without pull-start action lock: target=" + this.PlayerLabel(target) + ".");
+        LogInfo("Stranger target assigned; routing starts immediately without pull-start action lock: target=" + PlayerLabel(target) + ".");
         ResolveRuntimeReferences();
         // Routing only starts immediately when the round is ready, the target alive, the agent on
         // the navmesh and no action lock is held; otherwise the regular update picks it up later.
@@ -712,8 +711,8 @@ public abstract partial class BundyAIBase
                     BundyDummyVictims.IsLivingHostDummy(this._strangerTarget),
                     BundyDummyVictims.IsLivingHostDummy(target)))
             {
-                this.LogInfo("Ignored Stranger retarget from living primary=" + this.PlayerLabel(this._strangerTarget) +
-                    " to candidate=" + this.PlayerLabel(target) + ".");
+                this.LogInfo("Ignored Stranger retarget from living primary=" + PlayerLabel(this._strangerTarget) +
+                    " to candidate=" + PlayerLabel(target) + ".");
                 return;
             }
 
@@ -722,8 +721,8 @@ public abstract partial class BundyAIBase
             this._hasStrangerLastKnownPosition = false;
             this.ClearStrangerDestinationOverride();
             ResetStrangerExitLurk();
-            this.LogInfo("Stranger retarget from living primary=" + this.PlayerLabel(this._strangerTarget) +
-                " to DebugTools dummy=" + this.PlayerLabel(target) + ".");
+            this.LogInfo("Stranger retarget from living primary=" + PlayerLabel(this._strangerTarget) +
+                " to DebugTools dummy=" + PlayerLabel(target) + ".");
         }
 
         bool targetChanged = target != this._strangerTarget;
@@ -750,9 +749,9 @@ public abstract partial class BundyAIBase
         }
         // The supplied snapshot position is logged only; the search centre comes from the
         // monster's own position.
-        this.LogInfo("Stranger primary target assigned: target=" + this.PlayerLabel(target) +
-            ", searchCenter=" + this.FormatVector(this._strangerSearchCenter) +
-            ", suppliedSnapshotIgnored=" + this.FormatVector(snapshotPosition) +
+        this.LogInfo("Stranger primary target assigned: target=" + PlayerLabel(target) +
+            ", searchCenter=" + FormatVector(this._strangerSearchCenter) +
+            ", suppliedSnapshotIgnored=" + FormatVector(snapshotPosition) +
             ", " + string.Format("snapshotAge={0:F1}s.", Mathf.Max(0f, Time.time - snapshotTime)));
     }
 
@@ -796,7 +795,7 @@ public abstract partial class BundyAIBase
 
         // During the ZeroStepInterrupt mode the perception states are frozen and only the ping
         // scheduler keeps running.
-        if (this._pursuitMode == PursuitMode.ZeroStepInterrupt)
+        if (this._pursuitMode == PursuitMode.NonTargetInterrupt)
         {
             UpdateStrangerPingSchedulerDuringInterrupt();
             return;

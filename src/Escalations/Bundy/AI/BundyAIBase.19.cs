@@ -364,10 +364,10 @@ namespace TelviVia.Escalations.Bundy.AI
             }
 
             return _currentCombatBehavior is
-                CombatBehavior.Approach or
-                CombatBehavior.Circle or
-                CombatBehavior.Dash or
-                CombatBehavior.Reposition;
+                CombatBehavior.DirectChase or
+                CombatBehavior.CircleLeft or CombatBehavior.CircleRight or
+                CombatBehavior.Intercept or
+                CombatBehavior.Backstep;
         }
 
         /// <summary>
@@ -638,7 +638,7 @@ namespace TelviVia.Escalations.Bundy.AI
             Vector3 outward = point - fallback;
 
             SetSawContactServer(
-                SawContactSource.Kill,
+                SawContactSource.Flesh,
                 BundySawContactMaterial.Flesh,
                 point,
                 outward.sqrMagnitude > 0.0001f ? outward.normalized : -transform.forward,
@@ -947,7 +947,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 return;
             }
 
-            StartLoopLayer(source, cut, forceRestart: true, preserveVolume: true);
+            StartLoopLayer(source, cut, loopSource: true, restart: true);
             // A random start sample keeps repeated cuts from sounding identical.
             source.timeSamples = Random.Range(0, cut.samples);
         }

@@ -406,7 +406,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // targeting is active.
             if (changedTarget && _strangerTargetingActive && IsServer && _movementLoopAudioRequested)
             {
-                SetMovementLoopAudioRequested(true, startIfNeeded: true);
+                SetMovementLoopAudioRequested(true, forceUpdate: true);
             }
         }
 

@@ -314,23 +314,23 @@ public abstract partial class BundyAIBase : EnemyAI
 
         _resolvedAudioMixerGroup = group;
         var routed = 0;
-        if (ApplyMixerRoutingToSource(creatureVoice, BundyAudioProfile.Voice, applyVanillaTraits: true))
+        if (ApplyMixerRoutingToSource(creatureVoice, BundyAudioProfile.Voice, addOcclude: true))
         {
             routed++;
         }
-        if (ApplyMixerRoutingToSource(creatureSFX, BundyAudioProfile.Saw, applyVanillaTraits: true))
+        if (ApplyMixerRoutingToSource(creatureSFX, BundyAudioProfile.Saw, addOcclude: true))
         {
             routed++;
         }
-        if (ApplyMixerRoutingToSource(_movementLoopAudioSource, BundyAudioProfile.Saw, applyVanillaTraits: true))
+        if (ApplyMixerRoutingToSource(_movementLoopAudioSource, BundyAudioProfile.Saw, addOcclude: true))
         {
             routed++;
         }
-        if (ApplyMixerRoutingToSource(_movementLoopNearAudioSource, BundyAudioProfile.SawNear, applyVanillaTraits: true))
+        if (ApplyMixerRoutingToSource(_movementLoopNearAudioSource, BundyAudioProfile.SawNear, addOcclude: true))
         {
             routed++;
         }
-        if (ApplyMixerRoutingToSource(_chainsawContactAudioSource, BundyAudioProfile.SawContact, applyVanillaTraits: true))
+        if (ApplyMixerRoutingToSource(_chainsawContactAudioSource, BundyAudioProfile.SawContact, addOcclude: true))
         {
             routed++;
         }

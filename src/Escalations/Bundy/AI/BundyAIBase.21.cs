@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
-using ZENRIRIXCore.AI;
 using BepInEx.Bootstrap;
 using DunGen;
 using GameNetcodeStuff;
@@ -10,10 +9,7 @@ using UnityEngine;
 using UnityEngine.UI;
 using TelviVia.Core;
 using TelviVia.Bootstrap;
-using TelviVia.Common.Bundy;
 using TelviVia.Escalations.Bundy;
-using TelviVia.Escalations.Bundy.Diagnostics;
-using TelviVia.Escalations.Bundy.Mindgames;
 
 namespace TelviVia.Escalations.Bundy.AI
 {
@@ -82,7 +78,7 @@ namespace TelviVia.Escalations.Bundy.AI
         }
 
 
-        private void ApplyAirAbsorption(OccludeAudio occlude, float distance, float baseCutoff, float halvingMeters, float minCutoff, float occludedHalfMaxDistance, float occludedCutoffCeiling = 4000f, float muffle01 = 0f)
+        private void ApplyAirAbsorption(OccludeAudio occlude, float distance, float staticCeiling, float restHeadroomKhzPerMeter, float maxRelaxationHz, float inverseDistanceMax, float occludedStaticCeiling = 4000f, float engineMuffle01 = 0f)
         {
             if (occlude == null)
             {
@@ -92,25 +88,24 @@ namespace TelviVia.Escalations.Bundy.AI
             if (_audioPathOccluded)
             {
                 // Occluded path ignores the normal halving: cutoff is 2500 Hz scaled by
-                // occludedHalfMaxDistance / distance, held between 900 Hz and the ceiling. With a
+                // inverseDistanceMax / distance, held between 900 Hz and the ceiling. With a
                 // half-max distance of 10 m, at 5 m this gives 5000 clamped to 4000, and at 25 m
                 // it gives 1000. The 0.1 floor on the ratio keeps a zero distance from dividing by
                 // zero.
-                t = Mathf.Clamp(2500f / Mathf.Max(0.1f, distance / occludedHalfMaxDistance), 900f, Mathf.Max(900f, occludedCutoffCeiling));
+                t = Mathf.Clamp(2500f / Mathf.Max(0.1f, distance / inverseDistanceMax), 900f, Mathf.Max(900f, occludedStaticCeiling));
             }
             else
             {
-                // Open path halves the cutoff every halvingMeters beyond the first 2 m. With base
-                // 22000, halving 10 m and distance 22 m, the cutoff is 22000 * 0.25 = 5500 Hz,
-                // never below minCutoff and never above baseCutoff.
-                t = Mathf.Clamp(baseCutoff * Mathf.Pow(0.5f, Mathf.Max(0f, distance - 2f) / halvingMeters), minCutoff, baseCutoff);
+                // Open path lowers the cutoff from the static ceiling by restHeadroomKhzPerMeter for
+                // every metre beyond the first 2 m, by at most maxRelaxationHz.
+                t = staticCeiling - Mathf.Min(Mathf.Max(0f, maxRelaxationHz), restHeadroomKhzPerMeter * 1000f * Mathf.Max(0f, distance - 2f));
             }
-            if (muffle01 > 0.001f)
+            if (engineMuffle01 > 0.001f)
             {
                 // Muffling can only lower the cutoff. Min keeps a gore cutoff higher than the
-                // current value from brightening the sound, and muffle01 is clamped so values
+                // current value from brightening the sound, and engineMuffle01 is clamped so values
                 // above 1 do not overshoot.
-                t = Mathf.Min(t, Mathf.Lerp(t, FinisherGoreMuffleCutoffHz, Mathf.Clamp01(muffle01)));
+                t = Mathf.Min(t, Mathf.Lerp(t, FinisherGoreMuffleCutoffHz, Mathf.Clamp01(engineMuffle01)));
             }
             // The override flag must be set so OccludeAudio uses this cutoff instead of its own
             // value.

@@ -7,11 +7,7 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using ZENRIRIXBloodFX.Common;
-using TelviVia.Escalations.Bundy.Integration;
 using TelviVia.Bootstrap;
-using TelviVia.Fear;
-using TelviVia.Spawning;
 
 namespace TelviVia.Escalations.Bundy.AI
 {
@@ -119,7 +115,8 @@ namespace TelviVia.Escalations.Bundy.AI
         private enum PursuitMode
         {
             NonTargetInterrupt,
-            PrimaryStalk
+            PrimaryStalk,
+            None
         }
 
         private enum PursuitReachabilityStatus
@@ -198,6 +195,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
         private enum StrangerPerceptionState
         {
+            None,
             Hunt,
             Track,
             Search,

@@ -5,10 +5,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using Unity.Netcode;
 using TelviVia.Bootstrap;
-using TelviVia.Common;
-using TelviVia.Common.TargetScan;
-using TelviVia.Escalations.Bundy.Net;
-using TelviVia.Escalations.Bundy.World;
 
 namespace TelviVia.Escalations.Bundy.AI;
 

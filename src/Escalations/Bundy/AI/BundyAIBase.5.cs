@@ -8,12 +8,6 @@ using DunGen;
 using GameNetcodeStuff;
 using Unity.Netcode;
 using UnityEngine;
-using ZENRIRIXBloodFX;
-using TelviVia.Common.Core.Network;
-using TelviVia.Common.GameplayObjects;
-using TelviVia.Escalations.Bundy.AI.Attacks;
-using TelviVia.Escalations.Bundy.Core;
-using TelviVia.Escalations.Bundy.RoundState;
 
 namespace TelviVia.Escalations.Bundy.AI;
 
@@ -105,7 +99,8 @@ public abstract partial class BundyAIBase : EnemyAI
         PlayBundyAudio(
             BundyAudioCue.KnockdownScream,
             audioIndex,
-            VoiceAudioVolume * UnityEngine.Random.Range(PunchAudioVolume, 1.05f));
+            VoiceAudioVolume * UnityEngine.Random.Range(PunchAudioVolume, 1.05f),
+            1f);
     }
 
     private void BeginKnockdownGetUpPhase()
@@ -123,7 +118,8 @@ public abstract partial class BundyAIBase : EnemyAI
                 PlayBundyAudio(
                     BundyAudioCue.KnockdownRecover,
                     recoverIndex,
-                    VoiceAudioVolume * UnityEngine.Random.Range(PunchAudioVolume, 1.05f));
+                    VoiceAudioVolume * UnityEngine.Random.Range(PunchAudioVolume, 1.05f),
+                    1f);
             }
         }
         LogInfo(BundyLogCategory.Combat, 1, $"[BundyKnockdown] getup-begin heldFor={heldSeconds:F2}s " +
@@ -529,13 +525,13 @@ public abstract partial class BundyAIBase : EnemyAI
             impactPosition,
             directionToVictim,
             0.7f,
-            triggerForce: 0));
+            wallImpactDamage: 0));
         if (killingBlow)
             StartCoroutine(ConfirmBasicAttackKill(victim));
 
         ApplyBasicAttackBlood(victim);
         if (KeepMovementLoopAudioUntilBasicAttackImpact && !UsesFiniteMovementLoopAudioWindow)
-            SetMovementLoopAudioRequested(requested: false);
+            SetMovementLoopAudioRequested(shouldPlay: false);
 
         int impactAudioIndex = PlayRandomBundyAudio(
             BasicAttackDamageAudioCue,
@@ -695,7 +691,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // detected there.
         bool canceledChainsawFinisher = base.IsServer &&
             IsChainsawFinisherActionId(_activePairedActionId) &&
-            _finisherSnapshot.Value.Phase == FinisherSnapshotPhase.Canceled;
+            _finisherSnapshot.Value.Phase == BundyFinisherSnapshot.PhaseReleased;
 
         bool pairedVictimPresentationActive = victim != null &&
             _activeFinisherVictimPaired &&

@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using Unity.Netcode;
 using UnityEngine;
 using TelviVia.Bootstrap;
-using TelviVia.Core.Diagnostics;
 
 namespace TelviVia.Escalations.Bundy.AI
 {

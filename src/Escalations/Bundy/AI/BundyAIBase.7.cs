@@ -9,12 +9,8 @@ using LethalLib.Modules;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using ZENRIRIXBloodFX;
 using ZENRIRIXCore;
-using ZENRIRIXCore.StalkingV2;
 using TelviVia.Bootstrap;
-using TelviVia.Content.Entities.Bundy.Effects.Vfx;
-using TelviVia.Content.Entities.Bundy.Effects.Sequences;
 using Random = System.Random;
 
 namespace TelviVia.Escalations.Bundy.AI
@@ -465,8 +461,8 @@ namespace TelviVia.Escalations.Bundy.AI
         /// </summary>
         protected bool ShouldUseIdleChainsawLoop =>
             _strangerTargetingActive &&
-            _pursuitMode != BundyPursuitMode.None &&
-            _strangerPerceptionState != BundyStrangerPerceptionState.Acquired;
+            _pursuitMode != PursuitMode.None &&
+            _strangerPerceptionState != StrangerPerceptionState.Hunt;
         #endregion
 
         #region Subclass hooks

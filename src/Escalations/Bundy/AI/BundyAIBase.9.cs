@@ -8,11 +8,9 @@ using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.LowLevel;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts.Payload;
 using TelviVia.Core;
-using TelviVia.Cores;
 
 namespace TelviVia.Escalations.Bundy.AI;
 
@@ -498,7 +496,7 @@ public abstract partial class BundyAIBase : EnemyAI
                 out var impactOffset);
             // Any verdict other than Drop marks the beat as consumed, even when nothing plays, so
             // it never fires twice.
-            if (impact != BundyFinisherCue.Drop)
+            if (impact != BundyFinisherCue.NotYet)
             {
                 _finisherGoreImpactFired = true;
                 AudioClip clip = null;
@@ -532,7 +530,7 @@ public abstract partial class BundyAIBase : EnemyAI
                 _finisherGoreSchedule.BedStart,
                 _finisherGoreSchedule.CutEnd,
                 out var bedOffset);
-            if (bed != BundyFinisherCue.Drop)
+            if (bed != BundyFinisherCue.NotYet)
             {
                 _finisherGoreBedStarted = true;
                 if (bed == BundyFinisherCue.Play)
@@ -551,7 +549,7 @@ public abstract partial class BundyAIBase : EnemyAI
                 _finisherGoreSchedule.RemoveAt,
                 beatTolerance,
                 out var removeOffset);
-            if (remove != BundyFinisherCue.Drop)
+            if (remove != BundyFinisherCue.NotYet)
             {
                 _finisherGoreRemoveFired = true;
                 var played = false;
@@ -930,7 +928,7 @@ public abstract partial class BundyAIBase : EnemyAI
     private void PresentFinisherKillCueLocal(
         BundyFinisherCue cue, double offset, double now, double killAt)
     {
-        if (cue == BundyFinisherCue.Drop)
+        if (cue == BundyFinisherCue.NotYet)
         {
             return;
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Text;
 using UnityEngine;
-using ZENRIRIXCore.AI.Shared;
 using TelviVia.Bootstrap;
 
 namespace TelviVia.Escalations.Bundy.AI
@@ -526,7 +525,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // The contact value is 0 when the saw stalled and 0.45 otherwise. NoMark is set when
             // no exact surface point was found.
             SetSawContactServer(
-                SawContactSource.ChainsawWallImpact,
+                SawContactSource.WallImpact,
                 material,
                 hitPoint,
                 hitNormal,
@@ -901,7 +900,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // a time and never plays. Queued vocals above still play.
             if (_strangerTargetingActive
                 && _pursuitMode != PursuitMode.None
-                && _strangerPerceptionState == StrangerPerceptionState.Idle)
+                && _strangerPerceptionState == StrangerPerceptionState.None)
             {
                 _nextDialogueAt = Mathf.Max(_nextDialogueAt, now + 5f);
                 return;

@@ -363,7 +363,7 @@ public abstract partial class BundyAIBase
         // caller decides reachability.
         SetDestinationToPosition(resolved, checkForPath: false);
         HoldLocomotionIntent(0.35f);
-        SetLocalBehaviourState((int)BundyState.Roaming);
+        SetLocalBehaviourState(1);
     }
 
     internal void PauseForSmartInteraction(float seconds)

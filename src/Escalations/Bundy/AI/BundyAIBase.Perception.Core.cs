@@ -3,9 +3,6 @@ using GameNetcodeStuff;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
-using TelviVia.Escalations.Bundy.Config;
-using TelviVia.Escalations.Bundy.Netcode;
-using TelviVia.Escalations.Bundy.World;
 namespace TelviVia.Escalations.Bundy.AI;
 public abstract partial class BundyAIBase
 {
@@ -18,7 +15,7 @@ public abstract partial class BundyAIBase
         // A visible target counts as not sheltered, so sight of the player always ends the
         // fallback and returns to pursuit.
         if (!IsStrangerTargetShelteredInClosedShip()
-            || _strangerPerceptionState == StrangerPerceptionState.Visible)
+            || _strangerPerceptionState == StrangerPerceptionState.Hunt)
         {
             ExitStrangerShipSiegeFallback("target no longer sheltered");
             return false;
@@ -48,7 +45,7 @@ public abstract partial class BundyAIBase
                 _nextStrangerShipSiegeLogAt = Time.time + 5f;
                 LogInfo(
                     BundyLogCategory.Siege,
-                    BundyLogLevel.Concise,
+                    1,
                     "[BundySiege] fallback declined state="
                     + _strangerPerceptionState.ToString().ToUpperInvariant()
                     + ", reason=no reachable anchor near the sheltered target; handing back to normal pursuit");
@@ -61,14 +58,14 @@ public abstract partial class BundyAIBase
         // pursuit does not take over while the target stays sheltered.
         ExitStrangerShipSiegeFallback("fallback disabled");
         StopMovement();
-        SetMotionStateIfChanged(BundyBehaviourState.Idle);
+        SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
 
         if (Time.time >= _nextStrangerShipSiegeLogAt)
         {
             _nextStrangerShipSiegeLogAt = Time.time + 5f;
             LogInfo(
                 BundyLogCategory.Siege,
-                BundyLogLevel.Concise,
+                1,
                 "[BundySiege] state="
                 + _strangerPerceptionState.ToString().ToUpperInvariant()
                 + " reason=target sheltered in closed ship; ShipSiegeFallbackEnabled=false, holding for TODO #127");
@@ -116,7 +113,7 @@ public abstract partial class BundyAIBase
             _nextShipSiegeOrbitFlipAt = Time.time + 4.5f;
             LogInfo(
                 BundyLogCategory.Siege,
-                BundyLogLevel.Concise,
+                1,
                 "[BundySiege] fallback engaged state="
                 + _strangerPerceptionState.ToString().ToUpperInvariant()
                 + ", target=" + PlayerLabel(target)
@@ -133,7 +130,7 @@ public abstract partial class BundyAIBase
         {
             StopMovement();
             FaceActionPoint(anchor);
-            SetMotionStateIfChanged(BundyBehaviourState.Idle);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
             return true;
         }
 
@@ -240,7 +237,7 @@ public abstract partial class BundyAIBase
             return false;
         }
 
-        if (status == ReachableNavPointSearchStatus.Found)
+        if (status == ReachableNavPointSearchStatus.Resolved)
         {
             _shipSiegeAnchor = targetAnchor;
             _shipSiegeAnchorMode = "near-target:" + targetAnchorMode;
@@ -264,7 +261,7 @@ public abstract partial class BundyAIBase
                 return false;
             }
 
-            if (shipStatus == ReachableNavPointSearchStatus.Found)
+            if (shipStatus == ReachableNavPointSearchStatus.Resolved)
             {
                 _shipSiegeAnchor = shipAnchor;
                 _shipSiegeAnchorMode = "near-ship:" + shipAnchorMode;
@@ -310,7 +307,7 @@ public abstract partial class BundyAIBase
 
         LogInfo(
             BundyLogCategory.Siege,
-            BundyLogLevel.Concise,
+            1,
             $"[BundySiege] fallback pound n={_shipSiegePoundCount}, attackIndex={_lastBatterySiegeSwingAttackIndex}, "
             + $"anchor={FormatVector(anchor)}, impactDelay={impactDelay:F2}s");
         return true;
@@ -391,15 +388,15 @@ public abstract partial class BundyAIBase
         moveTowardsDestination = true;
         SetDestinationToPosition(destination, false);
 
-        SetLocalBehaviourState(BundyBehaviourState.Stalk);
-        SetMotionStateIfChanged(runThisPass ? BundyBehaviourState.Run : BundyBehaviourState.Stalk);
+        SetLocalBehaviourState(1);
+        SetMotionStateIfChanged(runThisPass ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
 
         if (Time.time >= _nextShipSiegeProwlLogAt)
         {
             _nextShipSiegeProwlLogAt = Time.time + 3f;
             LogDiagnostic(
                 BundyLogCategory.Siege,
-                BundyDiagnosticLevel.Detail,
+                2,
                 $"[BundySiege] fallback {moveMode} distance={distance:F2}m, radius={prowlRadius:F2}m, "
                 + $"destination={FormatVector(destination)}, nextPoundIn={Mathf.Max(0f, _nextShipSiegePoundAt - Time.time):F2}s");
         }
@@ -454,7 +451,7 @@ public abstract partial class BundyAIBase
 
         LogInfo(
             BundyLogCategory.Siege,
-            BundyLogLevel.Concise,
+            1,
             $"[BundySiege] fallback exited reason={reason}, pounds={_shipSiegePoundCount}");
     }
 }

@@ -5,9 +5,6 @@ using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Rendering;
 using TelviVia.Contracts.Payload;
-using TelviVia.Escalations.Bundy.Config;
-using TelviVia.Escalations.Bundy.Netcode;
-using TelviVia.Escalations.Bundy.World;
 
 namespace TelviVia.Escalations.Bundy.AI;
 
@@ -75,7 +72,7 @@ public abstract partial class BundyAIBase
 
         // While the pursuit mode is Zero, the memory is refreshed quietly without promoting the
         // hunt, and false is returned regardless of sight.
-        if (_pursuitMode == BundyPursuitMode.Zero)
+        if (_pursuitMode == PursuitMode.NonTargetInterrupt)
         {
             RefreshStrangerKnowledgeDuringInterrupt(target);
             return false;
@@ -87,7 +84,7 @@ public abstract partial class BundyAIBase
                 target.transform.position,
                 "direct LOS",
                 StrangerContactQuality.Live,
-                promoteHunt: true);
+                routineSightRefresh: true);
         }
 
         return CanUseLiveHuntTarget(target);
@@ -136,7 +133,7 @@ public abstract partial class BundyAIBase
         }
 
         // Outside stranger targeting, and in pursuit mode Zero, any living player counts as live.
-        if (!_strangerTargetingActive || _pursuitMode == BundyPursuitMode.Zero)
+        if (!_strangerTargetingActive || _pursuitMode == PursuitMode.NonTargetInterrupt)
         {
             return true;
         }
@@ -153,7 +150,7 @@ public abstract partial class BundyAIBase
             return true;
         }
 
-        return _strangerPerceptionState == StrangerPerceptionState.Visible
+        return _strangerPerceptionState == StrangerPerceptionState.Hunt
             && Time.time <= _strangerLiveTargetUntil;
     }
 
@@ -166,7 +163,7 @@ public abstract partial class BundyAIBase
 
     private bool IsAssignedStrangerPursuitTarget(PlayerControllerB target)
     {
-        return IsAssignedStrangerTarget(target) && _pursuitMode != BundyPursuitMode.Zero;
+        return IsAssignedStrangerTarget(target) && _pursuitMode != PursuitMode.NonTargetInterrupt;
     }
 
     private bool HasStrangerSnapshotDestination(PlayerControllerB target)
@@ -422,7 +419,7 @@ public abstract partial class BundyAIBase
 
     private PlayerControllerB GetCurrentHuntTarget()
     {
-        return _pursuitMode == BundyPursuitMode.Zero
+        return _pursuitMode == PursuitMode.NonTargetInterrupt
             ? _pursuitZeroTarget
             : _primaryTarget;
     }
@@ -461,12 +458,12 @@ public abstract partial class BundyAIBase
     {
         if (!IsLivingPlayer(target))
         {
-            SetMotionStateIfChanged(BundyBehaviourState.Idle);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
             return;
         }
 
         bool running = ShouldRun(target);
-        SetMotionStateIfChanged(running ? BundyBehaviourState.Run : BundyBehaviourState.Stalk);
+        SetMotionStateIfChanged(running ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
     }
 
     private void PrepareActionMovement(PlayerControllerB target)

@@ -23,7 +23,7 @@ namespace TelviVia.Escalations.Bundy.AI
             if (!IsOwner || !WorldNoiseBusEnabled) return;
             // A stagger, a ZeroNpc pursuit or a hunted player who is not alive drops the noise
             // before any attribution work is done.
-            if (!_strangerTargetingActive || _pursuitMode == PursuitMode.ZeroNpc ||
+            if (!_strangerTargetingActive || _pursuitMode == PursuitMode.NonTargetInterrupt ||
                 _actionKind == ActionKind.Stagger || !IsLivingPlayer(_strangerTarget))
                 return;
 
@@ -836,7 +836,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // A knockdown also ends any ZeroNpc diversion and returns targeting to the primary
             // target.
-            if (_pursuitMode == PursuitMode.ZeroNpc)
+            if (_pursuitMode == PursuitMode.NonTargetInterrupt)
             {
                 _pursuitZeroTarget = null;
                 _pursuitZeroAttackAttentionUntil = float.NegativeInfinity;

@@ -282,7 +282,7 @@ public abstract partial class BundyAIBase
         slot.playOnAwake = false;
         slot.loop = true;
         slot.dopplerLevel = 0f;
-        ApplyMixerRoutingToSource(slot, profile, restartClip: false);
+        ApplyMixerRoutingToSource(slot, profile, addOcclude: false);
     }
 
     private static void StartLoopLayer(
@@ -729,7 +729,7 @@ public abstract partial class BundyAIBase
         if (!(leftPlant || rightPlant)) return;
 
         _tauntLoopStompBlipAt = Time.time;
-        PlayVanillaFootstepLocal(forceTauntStomp: true);
+        PlayVanillaFootstepLocal(tauntStomp: true);
     }
 
     private bool DetectFootPlant(Transform foot, float height, float dt, ref float lastHeight, ref bool descending)
@@ -830,7 +830,7 @@ public abstract partial class BundyAIBase
     {
         if (_lipsyncForVocals == null)
         {
-            _lipsyncForVocals = GetComponentInChildren<Bundy.Visuals.BundyLipsync>(true);
+            _lipsyncForVocals = GetComponentInChildren<BundyLipsync>(true);
         }
         if (_lipsyncForVocals != null)
         {

@@ -1,9 +1,6 @@
 using GameNetcodeStuff;
 using UnityEngine;
-using TelviVia.Escalations.Bundy.Integration;
 using TelviVia.Bootstrap;
-using TelviVia.Fear;
-using TelviVia.Spawning;
 
 namespace TelviVia.Escalations.Bundy.AI
 {
@@ -93,7 +90,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
         protected override bool UsesForcedCriticalFinisherGate => true;
 
-        protected override BundyAudioCue? BasicAttackDamageAudioCue => BundyAudioCue.PlayerHit;
+        protected override BundyAudioCue BasicAttackDamageAudioCue => BundyAudioCue.PlayerHit;
 
         protected override float BasicAttackDamageAudioVolume => 1f;
 
@@ -105,15 +102,15 @@ namespace TelviVia.Escalations.Bundy.AI
         /// </summary>
         protected override BundyAudioCue? PullStartAudioCue => BundyAudioCatalog.HasAny(BundyAudioCue.ChainsawPullStart)
             ? BundyAudioCue.ChainsawPullStart
-            : BundyAudioCue.PullStart;
+            : BundyAudioCue.ChainsawRev;
 
         /// <summary>
         /// A stalled saw, or one that should idle, plays the idle loop in place of the running
         /// loop.
         /// </summary>
         protected override BundyAudioCue? MovementLoopAudioCue => IsSawStalled || ShouldUseIdleChainsawLoop
-            ? BundyAudioCue.ChainsawIdleLoop
-            : BundyAudioCue.ChainsawLoop;
+            ? BundyAudioCue.ChainsawIdle
+            : BundyAudioCue.ChainsawRunningLoop;
 
         protected override bool UsesPerceptionAcquireRev => true;
 

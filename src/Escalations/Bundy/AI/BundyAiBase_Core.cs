@@ -838,7 +838,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
 
             UpdateLocomotionSpeedMultiplier(false, false);
-            SetMotionStateIfChanged(MotionState.Idle);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
             SetFallingAnimatorFlag(true);
 
             LogInfo(BundyLogCategory.Movement, 0,
@@ -928,7 +928,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
 
             UpdateLocomotionSpeedMultiplier(false, false);
-            SetMotionStateIfChanged(MotionState.Idle);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
             UpdateDirectionalLocomotionFromWorldVelocity(
                 Vector3.zero,
                 false);

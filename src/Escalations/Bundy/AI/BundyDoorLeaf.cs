@@ -120,7 +120,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // Only a Standard leaf goes on. Every early return leaves the plan at its default
             // value.
-            if (survey.Leaf != BundyDoorSawLeaf.Standard)
+            if (survey.Leaf != BundyDoorLeafVerdict.Hinged)
             {
                 return survey;
             }

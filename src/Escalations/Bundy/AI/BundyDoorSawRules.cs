@@ -126,15 +126,15 @@ namespace TelviVia.Escalations.Bundy.AI
         /// </summary>
         internal static BundyDoorSawChoice Choose(BundyDoorSawSurvey survey)
         {
-            BundyDoorSawReason reason = survey.Leaf != BundyDoorLeafVerdict.Hinged ? BundyDoorSawReason.DoorNotRecognised
+            BundyDoorSawReason reason = survey.Leaf != BundyDoorLeafVerdict.Hinged ? BundyDoorSawReason.LeafNotHinged
                 : !survey.PartsFound ? BundyDoorSawReason.PartsMissing
-                : !survey.StandOnNavMesh ? BundyDoorSawReason.StandNotOnNavMesh
-                : !survey.BodyRoom ? BundyDoorSawReason.BodyDoesNotFit
-                : !survey.FlightRoom ? BundyDoorSawReason.FlightNotClear
-                : BundyDoorSawReason.None;
+                : !survey.StandOnNavMesh ? BundyDoorSawReason.StandOffNavMesh
+                : !survey.BodyRoom ? BundyDoorSawReason.NoBodyRoom
+                : !survey.FlightRoom ? BundyDoorSawReason.NoFlightRoom
+                : BundyDoorSawReason.Hinged;
             return new BundyDoorSawChoice
             {
-                Kind = reason == BundyDoorSawReason.None ? BundyDoorSawKind.HingeSaw : BundyDoorSawKind.None,
+                Kind = reason == BundyDoorSawReason.Hinged ? BundyDoorSawKind.Hinge : BundyDoorSawKind.Swing,
                 Reason = reason,
                 Leaf = survey.Leaf,
             };

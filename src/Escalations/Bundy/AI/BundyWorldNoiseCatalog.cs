@@ -1,6 +1,5 @@
 using TelviVia.Bootstrap;
 using TelviVia.Core;
-using TelviVia.Core.Networking;
 using UnityEngine;
 
 namespace TelviVia.Escalations.Bundy.AI

@@ -52,7 +52,7 @@ namespace TelviVia.Escalations.Bundy.HitReactions
                     continue;
                 }
 
-                reactor.React(hitDirection, hitPoint);
+                reactor.React();
                 return;
             }
         }
