@@ -126,7 +126,6 @@ public class PhysicsProp : GrabbableObject
 public class Battery
 {
     public bool empty;
-    public float charge = 1f;
 }
 
 public class FlashlightItem : GrabbableObject
@@ -197,5 +196,5 @@ public class DeadBodyInfo : MonoBehaviour
 {
     public int playerObjectId;
     public Rigidbody[] bodyParts;
-    public Transform overrideSpawnPosition;
+    public bool overrideSpawnPosition;
 }

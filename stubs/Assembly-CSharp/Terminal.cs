@@ -92,10 +92,6 @@ public class BuyableVehicle
 public class TerminalAccessibleObject : NetworkBehaviour
 {
     public bool isBigDoor;
-    public bool isDoorOpen;
 
-    public void SetDoorOpen(bool open)
-    {
-        isDoorOpen = open;
-    }
+    public void SetDoorOpen(bool open) { }
 }

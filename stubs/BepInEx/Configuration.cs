@@ -17,11 +17,7 @@ namespace BepInEx.Configuration
         private readonly BepInPlugin _ownerMetadata;
         private bool _reloading;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null)
-        {
-        }
-
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
         {
             if (configPath == null) throw new ArgumentNullException(nameof(configPath));
             ConfigFilePath = Path.GetFullPath(configPath);

@@ -1,7 +1,8 @@
-// Stands in for the LethalLib content-registration mod (LethalLib): registries of the network prefabs and enemies handed to it.
+// Stands in for the LethalLib content-registration mod (LethalLib): registries of the network prefabs, items and enemies handed to it, and the mixer fix-up.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using UnityEngine.Audio;
 
 namespace LethalLib.Modules
 {
@@ -16,6 +17,45 @@ namespace LethalLib.Modules
         {
             if (prefab == null) throw new ArgumentNullException(nameof(prefab));
             if (!Prefabs.Contains(prefab)) Prefabs.Add(prefab);
+        }
+    }
+
+    public static class Items
+    {
+        /// <summary>The plain (neither scrap nor shop) items registered so far, each once.</summary>
+        public static readonly List<Item> plainItems = new List<Item>();
+
+        public static void RegisterItem(Item plainItem)
+        {
+            if (plainItem == null) throw new ArgumentNullException(nameof(plainItem));
+            if (!plainItems.Contains(plainItem)) plainItems.Add(plainItem);
+        }
+    }
+
+    public static class Utilities
+    {
+        /// <summary>
+        /// Points every audio source under the prefab (inactive ones too) at the game's own mixer group of the same
+        /// name, where the game's mixer has one; a source whose group the game lacks keeps its group.
+        /// </summary>
+        public static void FixMixerGroups(GameObject prefab)
+        {
+            if (prefab == null) throw new ArgumentNullException(nameof(prefab));
+            AudioMixer gameMixer = SoundManager.Instance != null ? SoundManager.Instance.diageticMixer : null;
+            if (gameMixer == null) return;
+            foreach (AudioSource source in prefab.GetComponentsInChildren<AudioSource>(true))
+            {
+                AudioMixerGroup group = source.outputAudioMixerGroup;
+                if (group == null) continue;
+                foreach (AudioMixerGroup gameGroup in gameMixer.FindMatchingGroups(group.name))
+                {
+                    if (gameGroup.name == group.name)
+                    {
+                        source.outputAudioMixerGroup = gameGroup;
+                        break;
+                    }
+                }
+            }
         }
     }
 

@@ -7,24 +7,24 @@ namespace TMPro
 {
     public abstract class TMP_Text : MaskableGraphic
     {
-        [SerializeField] protected string m_text = string.Empty;
-        [SerializeField] protected TMP_FontAsset m_fontAsset;
-        [SerializeField] protected float m_fontSize = 36f;
-        [SerializeField] protected FontStyles m_fontStyle = FontStyles.Normal;
-        [SerializeField] protected TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
-        [SerializeField] protected TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
-        [SerializeField] protected bool m_enableWordWrapping = true;
-        [SerializeField] protected bool m_isRichText = true;
-        [SerializeField] protected int m_maxVisibleCharacters = 99999;
+        [SerializeField] private string m_text = string.Empty;
+        [SerializeField] private TMP_FontAsset m_fontAsset;
+        [SerializeField] private float m_fontSize = 36f;
+        [SerializeField] private FontStyles m_fontStyle = FontStyles.Normal;
+        [SerializeField] private TextAlignmentOptions m_textAlignment = TextAlignmentOptions.TopLeft;
+        [SerializeField] private TextOverflowModes m_overflowMode = TextOverflowModes.Overflow;
+        [SerializeField] private bool m_enableWordWrapping = true;
+        [SerializeField] private bool m_isRichText = true;
+        [SerializeField] private int m_maxVisibleCharacters = 99999;
 
-        [SerializeField] protected Vector4 m_margin;
-        [SerializeField] protected Material m_sharedMaterial;
-        [SerializeField] protected bool m_enableAutoSizing;
-        [SerializeField] protected float m_fontSizeMin;
-        [SerializeField] protected float m_fontSizeMax = 72f;
-        [SerializeField] protected float m_lineSpacing;
-        [SerializeField] protected float m_characterSpacing;
-        [SerializeField] protected float m_paragraphSpacing;
+        [SerializeField] private Vector4 m_margin;
+        [SerializeField] private Material m_sharedMaterial;
+        [SerializeField] private bool m_enableAutoSizing;
+        [SerializeField] private float m_fontSizeMin;
+        [SerializeField] private float m_fontSizeMax = 72f;
+        [SerializeField] private float m_lineSpacing;
+        [SerializeField] private float m_characterSpacing;
+        [SerializeField] private float m_paragraphSpacing;
 
         private TMP_TextInfo m_textInfo;
 

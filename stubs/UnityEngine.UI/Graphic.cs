@@ -26,9 +26,14 @@ namespace UnityEngine.UI
             set => m_RaycastTarget = value;
         }
 
+        private static Material s_DefaultUI;
+
+        /// The shared material a graphic draws with when none is set on it.
+        public virtual Material defaultMaterial => s_DefaultUI ?? (s_DefaultUI = new Material((Shader)null) { name = "Default UI Material" });
+
         public virtual Material material
         {
-            get => m_Material;
+            get => m_Material != null ? m_Material : defaultMaterial;
             set => m_Material = value;
         }
 

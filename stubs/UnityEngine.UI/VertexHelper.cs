@@ -50,12 +50,12 @@ namespace UnityEngine.UI
             }
         }
 
-        protected override void OnEnable()
+        public override void OnEnable()
         {
             if (graphic != null) graphic.SetVerticesDirty();
         }
 
-        protected override void OnDisable()
+        public override void OnDisable()
         {
             if (graphic != null) graphic.SetVerticesDirty();
         }

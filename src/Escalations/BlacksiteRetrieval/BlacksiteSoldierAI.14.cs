@@ -8,7 +8,6 @@ using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
-using UnityEngine.Pool;
 using TelviVia.Contracts.ShadowRaid;
 using TelviVia.Escalations._Shared;
 

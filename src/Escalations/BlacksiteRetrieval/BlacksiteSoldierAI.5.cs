@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BepInEx.Bootstrap;
 using DunGen;
 using GameNetcodeStuff;
-using LethalLib.Extras;
 using LethalLib.Modules;
 using TMPro;
 using Unity.Netcode;

@@ -1,7 +1,6 @@
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using HarmonyLib;
-using LethalLib.Extras;
 using System;
 using System.Collections.Generic;
 using System.Linq;
