@@ -65,7 +65,7 @@ namespace TelviVia.Core
         /// The entry a uniform value in [0, 1) lands on, each entry taking a share of the range in
         /// proportion to its weight. Returns 0 when no entry has weight.
         /// </summary>
-        internal static int PickIndex(IReadOnlyList<WeightedLootEntry> entries, float unit)
+        internal static int PickIndex(IReadOnlyList<WeightedLootEntry> entries, double unit)
         {
             long total = 0;
             for (int i = 0; i < entries.Count; i++)

@@ -10,10 +10,8 @@ namespace DunGen
     {
         NotStarted,
         PreProcessing,
-        TileInjection,
         MainPath,
         Branching,
-        BranchPruning,
         InstantiatingTiles,
         PostProcessing,
         Complete,
@@ -151,7 +149,6 @@ namespace DunGen.Graph
 {
     public class GraphNode
     {
-        public List<TileSet> TileSets = new List<TileSet>();
     }
 
     public class GraphLine
@@ -170,7 +167,6 @@ namespace DunGen.Graph
         public TileSet[] GetUsedTileSets()
         {
             HashSet<TileSet> used = new HashSet<TileSet>();
-            foreach (GraphNode node in Nodes) foreach (TileSet set in node.TileSets) if (set != null) used.Add(set);
             foreach (GraphLine line in Lines)
                 foreach (DungeonArchetype archetype in line.DungeonArchetypes)
                     if (archetype != null)

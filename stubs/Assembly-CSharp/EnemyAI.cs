@@ -44,7 +44,6 @@ public class EnemyAI : NetworkBehaviour
     public float enemySwimTimer;
     public float previousYRotation;
     public float targetYRotation;
-    public int agentMask = -1;
     public float syncMovementSpeed = 0.22f;
     public Vector3 destination;
     public Vector3 serverPosition;
@@ -232,8 +231,6 @@ public class EnemyAI : NetworkBehaviour
     public void ChangeOwnershipOfEnemy(ulong newOwnerClientId) { }
 
     public void MoveWithMineshaftElevator() { }
-
-    public virtual Transform GetThreatLookTransform() => eye != null ? eye : transform;
 }
 
 public class EnemyBehaviourState
@@ -294,12 +291,6 @@ public class EnemyType : ScriptableObject
 
 public enum ThreatType
 {
-    Player,
-    RadMech,
-    EyelessDog,
-    ForestGiant,
-    Item,
-    BaboonHawk,
     Enemy,
 }
 

@@ -93,7 +93,6 @@ public enum ScreenShakeType
     Small,
     Big,
     Long,
-    VeryStrong,
 }
 
 public class HUDElement

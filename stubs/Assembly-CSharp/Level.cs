@@ -24,12 +24,7 @@ public class SelectableLevel : ScriptableObject
 public enum LevelWeatherType
 {
     None = -1,
-    DustClouds,
-    Rainy,
-    Stormy,
-    Foggy,
-    Flooded,
-    Eclipsed,
+    Flooded = 4,
 }
 
 public class IntWithRarity
@@ -89,7 +84,6 @@ public class TimeOfDay : NetworkBehaviour
 {
     public static TimeOfDay Instance { get; private set; }
 
-    public SelectableLevel currentLevel;
     public LevelWeatherType currentLevelWeather = LevelWeatherType.None;
     public float currentWeatherVariable;
     public float currentWeatherVariable2;

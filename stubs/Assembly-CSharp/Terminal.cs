@@ -9,6 +9,7 @@ public class Terminal : NetworkBehaviour
 {
     public TerminalNodesList terminalNodes;
     public TerminalNode currentNode;
+    public TMP_InputField screenText;
     public int textAdded;
     public bool terminalInUse;
     public RawImage terminalImage;
@@ -86,7 +87,6 @@ public class CompatibleNoun
 public class BuyableVehicle
 {
     public GameObject vehiclePrefab;
-    public int creditsWorth;
 }
 
 public class TerminalAccessibleObject : NetworkBehaviour

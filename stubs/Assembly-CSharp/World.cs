@@ -34,7 +34,6 @@ public class InteractTrigger : NetworkBehaviour
     public bool triggerOnce;
     public bool disableTriggerMesh = true;
     public bool specialCharacterAnimation;
-    public string animationString;
     public bool RandomChanceTrigger;
     public Transform playerPositionNode;
     public bool isLadder;

@@ -7,9 +7,7 @@ namespace UnityEngine.AI
     public struct NavMeshHit
     {
         public Vector3 position { get; set; }
-        public Vector3 normal { get; set; }
         public float distance { get; set; }
-        public int mask { get; set; }
         public bool hit { get; set; }
     }
 
@@ -82,9 +80,6 @@ namespace UnityEngine.AI
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, NavMeshQueryFilter filter, NavMeshPath path)
             => CalculatePath(sourcePosition, targetPosition, filter.areaMask, path);
 
-        public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, NavMeshQueryFilter filter)
-            => Raycast(sourcePosition, targetPosition, out hit, filter.areaMask);
-
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
             hit = new NavMeshHit { position = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity), distance = float.PositiveInfinity };
@@ -139,7 +134,6 @@ namespace UnityEngine.AI
 
     public sealed class NavMeshData : Object
     {
-        public NavMeshData() { }
         public NavMeshData(int agentTypeID) { }
 
         public Vector3 position { get; set; }
@@ -161,7 +155,6 @@ namespace UnityEngine.AI
         public float costModifier { get; set; }
         public bool bidirectional { get; set; }
         public float width { get; set; }
-        public int area { get; set; }
         public int agentTypeID { get; set; }
     }
 
@@ -169,7 +162,6 @@ namespace UnityEngine.AI
     {
         internal int m_Handle;
         public bool valid => m_Handle != 0 && NavMesh.s_handles.Contains(m_Handle);
-        public Object owner { get; set; }
         public void Remove() => NavMesh.s_handles.Remove(m_Handle);
     }
 

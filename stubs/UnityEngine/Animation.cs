@@ -137,7 +137,6 @@ namespace UnityEngine
         public bool GetBool(int id) => m_params.TryGetValue(id, out object v) && v is bool b && b;
         public void SetFloat(string name, float value) => m_params[StringToHash(name)] = value;
         public void SetFloat(int id, float value) => m_params[id] = value;
-        public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => m_params.TryGetValue(id, out object v) && v is float f ? f : 0f;
         public void SetInteger(string name, int value) => m_params[StringToHash(name)] = value;
         public void SetInteger(int id, int value) => m_params[id] = value;

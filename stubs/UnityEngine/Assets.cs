@@ -10,7 +10,6 @@ namespace UnityEngine
         public TextAsset(string text) { this.text = text; }
 
         public string text { get; }
-        public byte[] bytes => System.Text.Encoding.UTF8.GetBytes(text);
     }
 
     public static class Resources

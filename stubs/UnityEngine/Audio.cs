@@ -159,7 +159,6 @@ namespace UnityEngine
 
         public void Play() { time = 0f; isPlaying = true; }
         public void Stop() { isPlaying = false; }
-        public void Pause() { isPlaying = false; }
         public void PlayOneShot(AudioClip clip) { }
         public void PlayOneShot(AudioClip clip, float volumeScale) { }
         public static void PlayClipAtPoint(AudioClip clip, Vector3 position) { }
@@ -171,14 +170,9 @@ namespace UnityEngine.Audio
 {
     public class AudioMixer : Object
     {
-        private readonly System.Collections.Generic.Dictionary<string, float> m_params = new System.Collections.Generic.Dictionary<string, float>();
-
         private readonly System.Collections.Generic.List<AudioMixerGroup> m_groups = new System.Collections.Generic.List<AudioMixerGroup>();
 
-        public bool SetFloat(string name, float value) { m_params[name] = value; return true; }
-
         public AudioMixerGroup[] FindMatchingGroups(string subPath) => m_groups.FindAll(g => g.name.StartsWith(subPath, System.StringComparison.Ordinal)).ToArray();
-        public bool GetFloat(string name, out float value) => m_params.TryGetValue(name, out value);
     }
 
     public class AudioMixerGroup : Object

@@ -18,7 +18,6 @@ namespace Unity.Collections
     {
         private T[] m_Buffer;
 
-        public NativeArray(int length, Allocator allocator) { m_Buffer = new T[length]; }
         public NativeArray(T[] array, Allocator allocator) { m_Buffer = (T[])array.Clone(); }
 
         public int Length => m_Buffer?.Length ?? 0;
@@ -30,7 +29,6 @@ namespace Unity.Collections
             set => m_Buffer[index] = value;
         }
 
-        public T[] ToArray() => (T[])m_Buffer.Clone();
         public void Dispose() { m_Buffer = null; }
 
         public IEnumerator<T> GetEnumerator() => ((IEnumerable<T>)(m_Buffer ?? new T[0])).GetEnumerator();

@@ -23,27 +23,15 @@ namespace UnityEngine
         public static Color magenta => new Color(1f, 0f, 1f, 1f);
         public static Color clear => new Color(0f, 0f, 0f, 0f);
 
-        public float this[int index]
-        {
-            get { switch (index) { case 0: return r; case 1: return g; case 2: return b; case 3: return a; default: throw new IndexOutOfRangeException(); } }
-            set { switch (index) { case 0: r = value; break; case 1: g = value; break; case 2: b = value; break; case 3: a = value; break; default: throw new IndexOutOfRangeException(); } }
-        }
-
-
         public static Color Lerp(Color a, Color b, float t) => LerpUnclamped(a, b, Mathf.Clamp01(t));
         public static Color LerpUnclamped(Color a, Color b, float t) =>
             new Color(a.r + (b.r - a.r) * t, a.g + (b.g - a.g) * t, a.b + (b.b - a.b) * t, a.a + (b.a - a.a) * t);
 
         public static Color operator +(Color a, Color b) => new Color(a.r + b.r, a.g + b.g, a.b + b.b, a.a + b.a);
-        public static Color operator -(Color a, Color b) => new Color(a.r - b.r, a.g - b.g, a.b - b.b, a.a - b.a);
-        public static Color operator *(Color a, Color b) => new Color(a.r * b.r, a.g * b.g, a.b * b.b, a.a * b.a);
         public static Color operator *(Color a, float b) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-        public static Color operator *(float b, Color a) => new Color(a.r * b, a.g * b, a.b * b, a.a * b);
-        public static Color operator /(Color a, float b) => new Color(a.r / b, a.g / b, a.b / b, a.a / b);
         public static bool operator ==(Color lhs, Color rhs) => (Vector4)lhs == (Vector4)rhs;
         public static bool operator !=(Color lhs, Color rhs) => !(lhs == rhs);
         public static implicit operator Vector4(Color c) => new Vector4(c.r, c.g, c.b, c.a);
-        public static implicit operator Color(Vector4 v) => new Color(v.x, v.y, v.z, v.w);
 
         public bool Equals(Color other) => r == other.r && g == other.g && b == other.b && a == other.a;
         public override bool Equals(object other) => other is Color c && Equals(c);
@@ -103,32 +91,11 @@ namespace UnityEngine
             m_alphaKeys = Sorted(alphaKeys, k => k.time);
         }
 
-        public Color Evaluate(float time)
-        {
-            Color c = EvalKeys(m_colorKeys, time, k => k.time, k => k.color, Color.white);
-            Color a = EvalKeys(m_alphaKeys, time, k => k.time, k => new Color(0f, 0f, 0f, k.alpha), Color.white);
-            return new Color(c.r, c.g, c.b, a.a);
-        }
-
         private static T[] Sorted<T>(T[] keys, Func<T, float> time)
         {
             var copy = (T[])(keys ?? new T[0]).Clone();
             Array.Sort(copy, (x, y) => time(x).CompareTo(time(y)));
             return copy;
-        }
-
-        private static Color EvalKeys<T>(T[] keys, float t, Func<T, float> time, Func<T, Color> value, Color fallback)
-        {
-            if (keys.Length == 0) return fallback;
-            if (t <= time(keys[0])) return value(keys[0]);
-            for (int i = 1; i < keys.Length; i++)
-            {
-                if (t > time(keys[i])) continue;
-                float span = time(keys[i]) - time(keys[i - 1]);
-                float f = span > 0f ? (t - time(keys[i - 1])) / span : 1f;
-                return Color.LerpUnclamped(value(keys[i - 1]), value(keys[i]), f);
-            }
-            return value(keys[keys.Length - 1]);
         }
     }
 
@@ -168,22 +135,9 @@ namespace UnityEngine
 
         public AnimationCurve(params Keyframe[] keys)
         {
-            this.keys = keys;
+            m_keys.AddRange(keys);
+            m_keys.Sort((a, b) => a.time.CompareTo(b.time));
         }
-
-        public Keyframe[] keys
-        {
-            get => m_keys.ToArray();
-            set
-            {
-                m_keys.Clear();
-                if (value != null) m_keys.AddRange(value);
-                m_keys.Sort((a, b) => a.time.CompareTo(b.time));
-            }
-        }
-
-        public int length => m_keys.Count;
-        public Keyframe this[int index] => m_keys[index];
 
         // Hermite interpolation between keys, with each key's tangents, clamped outside the first and last key.
         public float Evaluate(float time)

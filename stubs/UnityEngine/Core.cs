@@ -39,7 +39,6 @@ namespace UnityEngine
         public static void Log(object message, Object context) => Write(null, message);
         public static void LogWarning(object message) => Write("Warning", message);
         public static void LogWarning(object message, Object context) => Write("Warning", message);
-        public static void LogError(object message) => Write("Error", message);
         public static void LogError(object message, Object context) => Write("Error", message);
         public static void LogException(Exception exception) => Write("Exception", exception);
 
@@ -103,7 +102,6 @@ namespace UnityEngine
                 return v;
             }
         }
-
     }
 
     public static class Application
@@ -117,9 +115,6 @@ namespace UnityEngine
 
         private int m_Mask;
 
-        public int value { get => m_Mask; set => m_Mask = value; }
-
-        public static implicit operator int(LayerMask mask) => mask.m_Mask;
         public static implicit operator LayerMask(int intVal) => new LayerMask { m_Mask = intVal };
 
         public static int NameToLayer(string layerName) => Array.IndexOf(s_names, layerName);

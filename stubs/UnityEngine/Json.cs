@@ -31,8 +31,6 @@ namespace UnityEngine
             return target;
         }
 
-        public static string ToJson(object obj) => ToJson(obj, false);
-
         public static string ToJson(object obj, bool prettyPrint)
         {
             if (obj == null) return "";

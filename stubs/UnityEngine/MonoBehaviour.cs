@@ -25,12 +25,6 @@ namespace UnityEngine
             m_routines.Remove(routine);
         }
 
-        public void StopCoroutine(IEnumerator routine)
-        {
-            foreach (Coroutine co in m_routines.ToArray())
-                if (co.Root == routine) StopCoroutine(co);
-        }
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine co in m_routines.ToArray()) co.Stop();
@@ -78,12 +72,10 @@ namespace UnityEngine
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
             m_owner = owner;
-            Root = routine;
             m_stack.Push(routine);
             MonoBehaviour.Scheduler.s_running.Add(this);
         }
 
-        internal IEnumerator Root { get; }
         internal bool Done { get; private set; }
 
         internal void Stop()

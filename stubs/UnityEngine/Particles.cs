@@ -98,19 +98,6 @@ namespace UnityEngine
             public float constant { get => constantMax; set => constantMax = value; }
             public float curveMultiplier { get; set; }
             public AnimationCurve curveMax { get; set; }
-            public AnimationCurve curve { get => curveMax; set => curveMax = value; }
-
-            public float Evaluate(float time) => Evaluate(time, 1f);
-
-            public float Evaluate(float time, float lerpFactor)
-            {
-                switch (mode)
-                {
-                    case ParticleSystemCurveMode.Constant: return constantMax;
-                    case ParticleSystemCurveMode.TwoConstants: return Mathf.Lerp(constantMin, constantMax, lerpFactor);
-                    default: return curveMax != null ? curveMax.Evaluate(time) * curveMultiplier : curveMultiplier;
-                }
-            }
 
             public static implicit operator MinMaxCurve(float constant) => new MinMaxCurve(constant);
         }
@@ -124,9 +111,7 @@ namespace UnityEngine
             public ParticleSystemGradientMode mode { get; set; }
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
-            public Color color { get => colorMax; set => colorMax = value; }
             public Gradient gradientMax { get; set; }
-            public Gradient gradient { get => gradientMax; set => gradientMax = value; }
 
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
             public static implicit operator MinMaxGradient(Gradient gradient) => new MinMaxGradient(gradient);
@@ -141,32 +126,16 @@ namespace UnityEngine
                 this.time = time;
                 this.minCount = minCount;
                 this.maxCount = maxCount;
-                cycleCount = 1;
-                repeatInterval = 0.01f;
-                probability = 1f;
-            }
-
-            public Burst(float time, short minCount, short maxCount, int cycleCount, float repeatInterval) : this(time, minCount, maxCount)
-            {
-                this.cycleCount = cycleCount;
-                this.repeatInterval = repeatInterval;
             }
 
             public float time { get; set; }
             public short minCount { get; set; }
             public short maxCount { get; set; }
-            public int cycleCount { get; set; }
-            public float repeatInterval { get; set; }
-            public float probability { get; set; }
         }
 
         public struct EmitParams
         {
             public Vector3 position { get; set; }
-            public Vector3 velocity { get; set; }
-            public float startSize { get; set; }
-            public float startLifetime { get; set; }
-            public Color32 startColor { get; set; }
             public bool applyShapeToPosition { get; set; }
         }
 
@@ -216,7 +185,6 @@ namespace UnityEngine
             }
 
             public void SetBursts(Burst[] bursts) => m_ps.m_bursts = (Burst[])bursts.Clone();
-            public void SetBursts(Burst[] bursts, int size) { m_ps.m_bursts = new Burst[size]; Array.Copy(bursts, m_ps.m_bursts, size); }
         }
 
         public struct ShapeModule
@@ -232,7 +200,6 @@ namespace UnityEngine
             public float length { get => m_ps.Get("shape.length", 5f); set => m_ps.Set("shape.length", value); }
             public Vector3 rotation { get => m_ps.Get("shape.rotation", Vector3.zero); set => m_ps.Set("shape.rotation", value); }
             public Vector3 scale { get => m_ps.Get("shape.scale", Vector3.one); set => m_ps.Set("shape.scale", value); }
-            public Vector3 position { get => m_ps.Get("shape.position", Vector3.zero); set => m_ps.Set("shape.position", value); }
         }
 
         public struct ColorOverLifetimeModule
@@ -281,7 +248,6 @@ namespace UnityEngine
         }
 
         public bool isPlaying { get; private set; }
-        public bool isStopped => !isPlaying;
         public int particleCount { get; private set; }
 
         public void Play() => Play(true);
@@ -292,7 +258,6 @@ namespace UnityEngine
         }
 
         public void Stop() => Stop(true, ParticleSystemStopBehavior.StopEmitting);
-        public void Stop(bool withChildren) => Stop(withChildren, ParticleSystemStopBehavior.StopEmitting);
 
         public void Stop(bool withChildren, ParticleSystemStopBehavior stopBehavior)
         {

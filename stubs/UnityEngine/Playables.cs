@@ -54,7 +54,6 @@ namespace UnityEngine.Playables
         public bool IsValid() => m_Data != null && !m_Data.destroyed;
         public bool IsPlaying() => IsValid() && m_Data.playing;
         public void Play() => m_Data.playing = true;
-        public void Stop() => m_Data.playing = false;
         public void SetTimeUpdateMode(DirectorUpdateMode value) => m_Data.mode = value;
 
         public void Evaluate(float deltaTime = 0f)
@@ -128,5 +127,19 @@ namespace UnityEngine.Animations
         public static AnimationPlayableOutput Create(PlayableGraph graph, string name, Animator target) => new AnimationPlayableOutput();
 
         public void SetSourcePlayable<U>(U value) where U : struct, IPlayable => m_Source = value.GetHandle().m_Node;
+    }
+
+    public static class AnimationPlayableUtilities
+    {
+        // A graph of one clip playing into the animator's output.
+        public static AnimationClipPlayable PlayClip(Animator animator, AnimationClip clip, out PlayableGraph graph)
+        {
+            graph = PlayableGraph.Create(clip != null ? clip.name : "");
+            AnimationClipPlayable playable = AnimationClipPlayable.Create(graph, clip);
+            AnimationPlayableOutput output = AnimationPlayableOutput.Create(graph, "AnimationClip", animator);
+            output.SetSourcePlayable(playable);
+            graph.Play();
+            return playable;
+        }
     }
 }

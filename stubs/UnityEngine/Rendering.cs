@@ -87,22 +87,16 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => m_props.ContainsKey(Shader.PropertyToID(name));
         public bool HasProperty(int nameID) => m_props.ContainsKey(nameID);
-        public bool HasColor(string name) => m_props.TryGetValue(Shader.PropertyToID(name), out object v) && v is Color;
 
         public void SetFloat(string name, float value) => m_props[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => m_props[nameID] = value;
         public float GetFloat(string name) => GetFloat(Shader.PropertyToID(name));
         public float GetFloat(int nameID) => m_props.TryGetValue(nameID, out object v) && v is float f ? f : 0f;
-        public void SetInt(string name, int value) => SetFloat(name, value);
-        public void SetInt(int nameID, int value) => SetFloat(nameID, value);
         public void SetColor(string name, Color value) => m_props[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => m_props[nameID] = value;
         public Color GetColor(string name) => GetColor(Shader.PropertyToID(name));
         public Color GetColor(int nameID) => m_props.TryGetValue(nameID, out object v) && v is Color c ? c : Color.white;
-        public void SetVector(string name, Vector4 value) => m_props[Shader.PropertyToID(name)] = value;
-        public void SetVector(int nameID, Vector4 value) => m_props[nameID] = value;
         public void SetTexture(string name, Texture value) => m_props[Shader.PropertyToID(name)] = value;
-        public void SetTexture(int nameID, Texture value) => m_props[nameID] = value;
         public Texture GetTexture(string name) => GetTexture(Shader.PropertyToID(name));
         public Texture GetTexture(int nameID) => m_props.TryGetValue(nameID, out object v) ? v as Texture : null;
 
@@ -300,8 +294,6 @@ namespace UnityEngine
             m_submeshes[submesh] = triangles.ToArray();
             if (calculateBounds) RecalculateBounds();
         }
-
-        public void SetTriangles(int[] triangles, int submesh, bool calculateBounds) => SetTriangles(new List<int>(triangles), submesh, calculateBounds);
 
         public void RecalculateBounds()
         {
@@ -515,16 +507,6 @@ namespace UnityEngine
 
         public void Render() { }
 
-        public static Camera main
-        {
-            get
-            {
-                foreach (Camera c in FindObjectsOfType<Camera>())
-                    if (c.CompareTag("MainCamera")) return c;
-                return null;
-            }
-        }
-
         public Vector3 WorldToViewportPoint(Vector3 position)
         {
             Vector3 local = transform.InverseTransformPoint(position);
@@ -577,7 +559,6 @@ namespace UnityEngine
         public LightShadows shadows { get; set; }
         public LightRenderMode renderMode { get; set; }
     }
-
 }
 
 namespace UnityEngine
@@ -702,8 +683,6 @@ namespace UnityEngine
 
     public sealed class SpriteRenderer : Renderer
     {
-        public Sprite sprite { get; set; }
-        public Color color { get; set; } = Color.white;
     }
 
     public sealed class MaterialPropertyBlock
@@ -711,7 +690,6 @@ namespace UnityEngine
         private readonly Dictionary<int, object> m_props = new Dictionary<int, object>();
 
         public void Clear() => m_props.Clear();
-        public void SetFloat(string name, float value) => m_props[Shader.PropertyToID(name)] = value;
         public void SetFloat(int nameID, float value) => m_props[nameID] = value;
         public void SetColor(string name, Color value) => m_props[Shader.PropertyToID(name)] = value;
         public void SetColor(int nameID, Color value) => m_props[nameID] = value;
@@ -752,8 +730,6 @@ namespace UnityEngine
     public class RenderTexture : Texture
     {
         private bool m_created;
-
-        public RenderTexture(int width, int height, int depth) : this(width, height, depth, RenderTextureFormat.Default) { }
 
         public RenderTexture(int width, int height, int depth, RenderTextureFormat format)
         {

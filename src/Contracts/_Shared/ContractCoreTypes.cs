@@ -117,7 +117,9 @@ namespace TelviVia.Contracts._Shared
         SideObjectiveCompleted,
         SideObjectiveRewardClaimed,
         ContractRewardXp,
-        SurveyBeaconsInShip
+        SurveyBeaconsInShip,
+        DefuseCorrectWire,
+        DefuseCorrectCode
     }
 
     internal enum MoonContractObjectiveKind { Action, Status }

@@ -46,6 +46,43 @@ public static class ContractProgressionEvents
         });
     }
 
+    /// <summary>
+    /// Like the payload pilot time, these come from a client RPC and go to Publish directly on each
+    /// machine. There is one id per round, bomb and wire slot, so a repeated delivery is dropped.
+    /// </summary>
+    internal static void PublishDefuseCorrectWire(ulong playerClientId, ulong bombNetworkId, int wireSlot)
+    {
+        Publish(new ContractProgressionEvent
+        {
+            SchemaVersion = CurrentSchemaVersion,
+            EventId = $"defuse.wire.{GetRoundId()}.{bombNetworkId}.{Mathf.Max(0, wireSlot)}.{playerClientId}",
+            Kind = ContractProgressionEventKind.DefuseCorrectWire,
+            PlayerClientId = playerClientId,
+            ContractId = "Defuse",
+            ContractType = "Defuse",
+            // Slots are zero-based; the label shows them one-based.
+            SourceLabel = $"wire {Mathf.Max(0, wireSlot) + 1}",
+            RiskLevel = GetRiskLevel(),
+            Count = 1,
+        });
+    }
+
+    internal static void PublishDefuseCorrectCode(ulong playerClientId, ulong bombNetworkId)
+    {
+        Publish(new ContractProgressionEvent
+        {
+            SchemaVersion = CurrentSchemaVersion,
+            EventId = $"defuse.code.{GetRoundId()}.{bombNetworkId}.{playerClientId}",
+            Kind = ContractProgressionEventKind.DefuseCorrectCode,
+            PlayerClientId = playerClientId,
+            ContractId = "Defuse",
+            ContractType = "Defuse",
+            RiskLevel = GetRiskLevel(),
+            Count = 1,
+            ContractSucceeded = true,
+        });
+    }
+
     internal static void PublishWhistleblowerSighted(ulong playerClientId, ulong enemyNetworkId, int sightingIndex)
     {
         string roundId = GetRoundId();

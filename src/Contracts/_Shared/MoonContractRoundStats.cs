@@ -497,6 +497,18 @@ namespace TelviVia.Contracts._Shared
             // Intentionally empty; kept for existing callers.
         }
 
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        internal static void RecordDefuseCodeSubmitted(PlayerControllerB player, bool correct)
+        {
+            // Intentionally empty; kept for existing callers.
+        }
+
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        internal static void RecordDefuseWireCut(PlayerControllerB player, bool accepted, int wireSlot)
+        {
+            // Intentionally empty; kept for existing callers.
+        }
+
         internal static void RecordPayloadPilotSeconds(PlayerControllerB player, float seconds)
         {
             PlayerRoundStats stats = GetOrCreatePlayerStats(player);

@@ -1,0 +1,41 @@
+using System;
+using System.IO;
+using System.Reflection;
+using BepInEx.Bootstrap;
+using Xunit;
+
+namespace TelviVia.Tests
+{
+  /// <summary>
+  /// Starts the plug-in once, the way the loader does: its dependencies' plug-ins and TelviVia's own go to
+  /// Chainloader.Start, which adds each to the manager object so that Plugin.Awake runs. Config files go to a
+  /// fresh folder.
+  /// </summary>
+  public sealed class HostFixture
+  {
+    public HostFixture()
+    {
+      var root = Path.Combine(Path.GetTempPath(), "telvivia-tests-" + Guid.NewGuid().ToString("N"));
+      Environment.SetEnvironmentVariable("BEPINEX_ROOT_PATH", root);
+      if (!Chainloader.PluginInfos.ContainsKey(Plugin.Guid))
+      {
+        Chainloader.Start(
+          typeof(ZENRIRIXCore.ZENRIRIXCorePlugin).Assembly,
+          typeof(LethalLib.Plugin).Assembly,
+          typeof(Dawn.DawnPlugin).Assembly,
+          typeof(Plugin).Assembly);
+      }
+    }
+
+    /// <summary>One frame of the host: Unity calls LateUpdate on the live host by name.</summary>
+    internal static void LateUpdate(TelviViaHost host)
+    {
+      typeof(TelviViaHost).GetMethod("LateUpdate", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(host, null);
+    }
+  }
+
+  [CollectionDefinition("Host")]
+  public sealed class HostCollection : ICollectionFixture<HostFixture>
+  {
+  }
+}
