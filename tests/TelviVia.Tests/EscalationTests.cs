@@ -1,0 +1,318 @@
+using System;
+using System.Collections.Generic;
+using System.Reflection;
+using TelviVia.Bootstrap;
+using TelviVia.Escalations._Shared;
+using Unity.Collections;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+using Object = UnityEngine.Object;
+
+namespace TelviVia.Tests
+{
+  /// <summary>
+  /// The round's escalation: the roll the host makes on the first landed server frame
+  /// (RoundManager.Update, patched), the forces that override it, and the state message clients apply.
+  /// </summary>
+  [Collection("Host")]
+  public sealed class EscalationTests : IDisposable
+  {
+    private const string StateMessage = "lgu.contracts.escalation.blacksite.state";
+
+    private readonly GameObject _round;
+    private readonly StartOfRound _start;
+    private readonly RoundManager _manager;
+    private readonly SelectableLevel _level;
+    private readonly float[] _savedWeights;
+    private readonly string _savedBannedWeathers;
+    private readonly BepInEx.Configuration.ConfigEntry<bool> _congregationEnabled;
+    private readonly bool _savedCongregationEnabled;
+
+    public EscalationTests(HostFixture fixture)
+    {
+      _savedWeights = new[]
+      {
+        ContractsBootstrap.EscalationNoneChance.Value,
+        ContractsBootstrap.StrangerEscalationChance.Value,
+        ContractsBootstrap.CultEscalationChance.Value,
+        ContractsBootstrap.BlacksiteRetrievalChance.Value,
+      };
+      _savedBannedWeathers = ContractsBootstrap.CultEscalationBannedWeathers.Value;
+      _congregationEnabled = Plugin.Instance.Config.Bind("Escalations", "Congregation Enabled", false);
+      _savedCongregationEnabled = _congregationEnabled.Value;
+
+      _round = new GameObject("escalation-test-round");
+      _start = _round.AddComponent<StartOfRound>();
+      _manager = _round.AddComponent<RoundManager>();
+      _level = ScriptableObject.CreateInstance<SelectableLevel>();
+      _level.PlanetName = "41 Experimentation";
+      _level.levelID = 0;
+      _start.levels = new[] { _level };
+      _start.currentLevel = _level;
+    }
+
+    public void Dispose()
+    {
+      Weights(_savedWeights[0], _savedWeights[1], _savedWeights[2], _savedWeights[3]);
+      ContractsBootstrap.CultEscalationBannedWeathers.Value = _savedBannedWeathers;
+      _congregationEnabled.Value = _savedCongregationEnabled;
+      MoonEscalationState.ArmedDebugForce.Clear();
+      MoonEscalationState.ResetRunState();
+      BundyPlugin.ChainsawEnemyType = null;
+      Object.Destroy(_round);
+      Object.Destroy(_level);
+    }
+
+    [Fact]
+    public void LandingRollsOneEscalationThatHoldsForTheRound()
+    {
+      Weights(none: 0f, stranger: 1f, congregation: 0f, blacksite: 0f);
+      Orbit();
+      Tick();
+      Assert.Equal(RuntimeEscalationKind.Unrolled, Staged()); // no roll while the ship is in orbit
+
+      Land();
+      Assert.Equal(RuntimeEscalationKind.Stranger, Staged());
+
+      // One roll per landing: later frames keep the staged escalation whatever the weights say.
+      Weights(none: 1f, stranger: 0f, congregation: 0f, blacksite: 0f);
+      Tick();
+      Assert.Equal(RuntimeEscalationKind.Stranger, Staged());
+
+      // The next landing rolls afresh.
+      Orbit();
+      Land();
+      Assert.Equal(RuntimeEscalationKind.None, Staged());
+    }
+
+    [Theory]
+    [InlineData(LevelWeatherType.None, "Congregation")]
+    [InlineData(LevelWeatherType.Flooded, "None")]
+    public void CongregationIsNotRolledInABannedWeather(LevelWeatherType weather, string expected)
+    {
+      Weights(none: 0f, stranger: 0f, congregation: 1f, blacksite: 0f);
+      _congregationEnabled.Value = true; // off by default
+      ContractsBootstrap.CultEscalationBannedWeathers.Value = "Flooded";
+      _level.currentWeather = weather;
+
+      Orbit();
+      Land();
+
+      Assert.Equal(expected, Staged().ToString());
+    }
+
+    [Fact]
+    public void ArmedForceOverridesTheRollOfTheNextLandingOnly()
+    {
+      Weights(none: 1f, stranger: 0f, congregation: 0f, blacksite: 0f);
+      var chainsaw = ScriptableObject.CreateInstance<EnemyType>();
+      chainsaw.enemyPrefab = new GameObject("chainsaw-bundy");
+      BundyPlugin.ChainsawEnemyType = chainsaw;
+      try
+      {
+        Orbit();
+        string reply = RoundSetupEscalationDebugApi.Arm(" stranger ", -1f, false);
+        Assert.StartsWith("ok: The Stranger is armed for the next landing", reply);
+
+        Land();
+        Assert.Equal(RuntimeEscalationKind.Stranger, Staged());
+        Assert.Equal(RuntimeEscalationKind.Stranger, MoonEscalationState.DebugForcedKind);
+        Assert.False(MoonEscalationState.ArmedDebugForce.IsSet); // a non-sticky arm is used up
+
+        Orbit();
+        Land();
+        Assert.Equal(RuntimeEscalationKind.None, Staged());
+      }
+      finally
+      {
+        Object.Destroy(chainsaw.enemyPrefab);
+        Object.Destroy(chainsaw);
+      }
+    }
+
+    [Fact]
+    public void InvalidForcesAreRefusedAndTheRollStillDecides()
+    {
+      Weights(none: 1f, stranger: 0f, congregation: 0f, blacksite: 0f);
+      Orbit();
+
+      Assert.StartsWith("refused: No escalation kind is named 'Strange'", RoundSetupEscalationDebugApi.Arm("Strange", -1f, false));
+      Assert.StartsWith("refused: No escalation kind is named 'None'", RoundSetupEscalationDebugApi.Arm("None", -1f, false));
+      Assert.False(MoonEscalationState.ArmedDebugForce.IsSet);
+      Assert.Equal(
+        "refused: The ship is in orbit; use Arm to force an escalation for the next landing.",
+        RoundSetupEscalationDebugApi.FireNow("Stranger"));
+
+      // Armed in orbit, but the Stranger's enemy type is not registered: refused at the landing.
+      Assert.StartsWith("ok: ", RoundSetupEscalationDebugApi.Arm("Stranger", -1f, false));
+      Land();
+
+      Assert.Equal(
+        "The Stranger cannot run: the chainsaw Bundy enemy type is not registered.",
+        MoonEscalationState.DebugForceLastRefusal);
+      Assert.Null(MoonEscalationState.DebugForcedKind);
+      Assert.Equal(RuntimeEscalationKind.None, Staged());
+    }
+
+    [Theory]
+    [InlineData(true, true, "S", true, false, "ArmedForce", "Unrolled")]
+    [InlineData(false, false, "S", true, false, "MoonGate", "None")]
+    [InlineData(false, true, "SCB", true, true, "Forced", "Stranger")]
+    [InlineData(false, true, "SC", false, false, "Forced", "Congregation")]
+    [InlineData(false, true, "B", true, false, "Roll", "Unrolled")]
+    [InlineData(false, true, "B", true, true, "Forced", "BlacksiteRetrieval")]
+    [InlineData(false, true, "", true, true, "Roll", "Unrolled")]
+    public void ForcesDecideBeforeTheRollInPriorityOrder(
+      bool armed, bool moonEligible, string forced, bool strangerEnabled, bool contractEligible,
+      string expectedStep, string expectedKind)
+    {
+      var switches = new RuntimeEscalationSwitches
+      {
+        StrangerEnabled = strangerEnabled,
+        StrangerForce = forced.Contains('S'),
+        CongregationEnabled = true,
+        CongregationForce = forced.Contains('C'),
+        BlacksiteEnabled = true,
+        BlacksiteForce = forced.Contains('B'),
+        BlacksiteContractEligible = contractEligible,
+      };
+
+      var step = RuntimeEscalationDraw.Forces(armed, moonEligible, in switches, out RuntimeEscalationKind kind, out _);
+
+      Assert.Equal(expectedStep, step.ToString());
+      Assert.Equal(expectedKind, kind.ToString());
+    }
+
+    [Theory]
+    // None 2, Stranger 1, Congregation 1, Blacksite 1 (0 without an eligible contract), laid end to end.
+    [InlineData(true, false, 0.25f, "None")]
+    [InlineData(true, false, 0.6f, "Stranger")]
+    [InlineData(true, false, 0.8f, "Congregation")]
+    [InlineData(true, false, 1f, "None")]
+    [InlineData(true, true, 0.9f, "BlacksiteRetrieval")]
+    [InlineData(true, true, 1f, "BlacksiteRetrieval")]
+    [InlineData(false, false, 0.7f, "Congregation")]
+    public void RollDrawsByWeightWithDisabledKindsAtZero(
+      bool strangerEnabled, bool contractEligible, float random01, string expected)
+    {
+      var switches = new RuntimeEscalationSwitches
+      {
+        StrangerEnabled = strangerEnabled,
+        CongregationEnabled = true,
+        BlacksiteEnabled = true,
+        BlacksiteContractEligible = contractEligible,
+      };
+      var weights = new RuntimeEscalationWeights { None = 2f, Stranger = 1f, Congregation = 1f, Blacksite = 1f };
+      int draws = 0;
+
+      var kind = RuntimeEscalationDraw.Roll(in switches, in weights, () => { draws++; return random01; }, out _);
+
+      Assert.Equal(expected, kind.ToString());
+      Assert.Equal(1, draws);
+    }
+
+    [Theory]
+    [InlineData("Stranger", "nolevel", "There is no current moon.")]
+    [InlineData("Stranger", "noenemies", "The current moon spawns no enemies or scrap.")]
+    [InlineData("Congregation", "assets", "The Congregation cannot run: no cultists are configured.")]
+    [InlineData("BlacksiteRetrieval", "contract", "Blacksite Retrieval cannot run on a Payload round.")]
+    [InlineData("Stranger", "contract", null)]
+    [InlineData("Stranger", "finished,congregationRunning", "The Stranger already finished this round.")]
+    [InlineData("Stranger", "congregationRunning", "The Congregation is already running this round.")]
+    public void ForceIsRefusedByTheFirstFailingCheck(string kind, string failing, string expected)
+    {
+      var facts = new EscalationForceFacts
+      {
+        HasLevel = !failing.Contains("nolevel"),
+        LevelSpawnsEnemies = !failing.Contains("noenemies"),
+        MissingAssets = failing.Contains("assets") ? "no cultists are configured" : null,
+        ContractExcluded = failing.Contains("contract"),
+        ContractName = "Payload",
+        Stranger = new EscalationKindStatus { Finished = failing.Contains("finished") },
+        Congregation = new EscalationKindStatus { Running = failing.Contains("congregationRunning") },
+      };
+
+      Assert.Equal(expected, EscalationForceRule.ApplyRefusal(Enum.Parse<RuntimeEscalationKind>(kind), in facts));
+    }
+
+    [Fact]
+    public void ClientAppliesTheStagedEscalationOnlyFromTheHost()
+    {
+      Weights(none: 0f, stranger: 1f, congregation: 0f, blacksite: 0f);
+      Orbit();
+      Tick(); // registers the escalation's message handlers
+
+      CustomMessagingManager messaging = NetworkManager.Singleton.CustomMessagingManager;
+      var handlers = (Dictionary<string, CustomMessagingManager.HandleNamedMessageDelegate>)typeof(CustomMessagingManager)
+        .GetField("_handlers", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(messaging)!;
+      CustomMessagingManager.HandleNamedMessageDelegate received = handlers[StateMessage];
+
+      // What the host sends to every client when it stages the round's escalation.
+      byte[] sent = null;
+      messaging.RegisterNamedMessageHandler(StateMessage, (_, reader) =>
+      {
+        sent = new byte[reader.Length];
+        reader.ReadBytesSafe(ref sent, reader.Length);
+      });
+      try
+      {
+        Land();
+      }
+      finally
+      {
+        messaging.RegisterNamedMessageHandler(StateMessage, received);
+      }
+      Assert.NotNull(sent);
+
+      // A peer that has not rolled: state from another client is dropped, the host's is applied.
+      Orbit();
+      Deliver(received, 5UL, sent);
+      Assert.Equal(RuntimeEscalationKind.Unrolled, Staged());
+      Deliver(received, NetworkManager.ServerClientId, sent);
+      Assert.Equal(RuntimeEscalationKind.Stranger, Staged());
+    }
+
+    private static void Deliver(CustomMessagingManager.HandleNamedMessageDelegate handler, ulong sender, byte[] payload)
+    {
+      using var writer = new FastBufferWriter(payload.Length, Allocator.Temp);
+      writer.WriteBytesSafe(payload);
+      using var reader = new FastBufferReader(writer, Allocator.Temp);
+      handler(sender, reader);
+    }
+
+    private static void Weights(float none, float stranger, float congregation, float blacksite)
+    {
+      ContractsBootstrap.EscalationNoneChance.Value = none;
+      ContractsBootstrap.StrangerEscalationChance.Value = stranger;
+      ContractsBootstrap.CultEscalationChance.Value = congregation;
+      ContractsBootstrap.BlacksiteRetrievalChance.Value = blacksite;
+    }
+
+    /// <summary>The ship comes back to orbit, ready to land: the game resets the round's state here.</summary>
+    private void Orbit()
+    {
+      _start.shipIsLeaving = false;
+      _start.SetShipReadyToLand();
+    }
+
+    /// <summary>The crew pulls the lever, the ship lands and the host runs its first round frame.</summary>
+    private void Land()
+    {
+      _start.StartGame();
+      _start.shipHasLanded = true;
+      Tick();
+    }
+
+    private void Tick()
+    {
+      typeof(RoundManager).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_manager, null);
+    }
+
+    private static RuntimeEscalationKind Staged()
+    {
+      MoonEscalationState.DescribeDebugStage(true, out RuntimeEscalationKind kind, out _);
+      return kind;
+    }
+  }
+}

@@ -1,0 +1,232 @@
+using System;
+using System.Reflection;
+using TelviVia.Bootstrap;
+using TelviVia.Contracts._Shared;
+using Unity.Netcode;
+using UnityEngine;
+using Xunit;
+using ZENRIRIXCore.Modules.Quota;
+using Object = UnityEngine.Object;
+
+namespace TelviVia.Tests
+{
+  /// <summary>
+  /// Contract rewards and penalties settled when the round ends (StartOfRound.EndOfGameClientRpc, patched), and
+  /// the quota rules: first-quota player scaling, the rollover on TimeOfDay.SetNewProfitQuota (patched) and the
+  /// crew-loss penalty.
+  /// </summary>
+  [Collection("Host")]
+  public class RewardsPenaltiesQuotaTests
+  {
+    public RewardsPenaltiesQuotaTests(HostFixture fixture) { }
+
+    /// <summary>The game objects one round reads: the round, the day clock and a spawned terminal.</summary>
+    private sealed class Round : IDisposable
+    {
+      internal readonly StartOfRound Start;
+      internal readonly TimeOfDay Time;
+      internal readonly Terminal Terminal;
+      internal readonly SelectableLevel Level;
+      private readonly GameObject _roundObject;
+      private readonly GameObject _terminalObject;
+
+      internal Round(bool companyMoon = false)
+      {
+        _roundObject = new GameObject("Round");
+        Start = _roundObject.AddComponent<StartOfRound>();
+        Time = _roundObject.AddComponent<TimeOfDay>();
+        Level = ScriptableObject.CreateInstance<SelectableLevel>();
+        Level.PlanetName = companyMoon ? "71 Gordion" : "41 Experimentation";
+        Level.levelID = 0;
+        Level.riskLevel = "D";
+        Level.spawnEnemiesAndScrap = !companyMoon;
+        Start.levels = new[] { Level };
+        Start.currentLevel = Level;
+        _terminalObject = new GameObject("Terminal");
+        _terminalObject.AddComponent<NetworkObject>();
+        Terminal = _terminalObject.AddComponent<Terminal>();
+        _terminalObject.GetComponent<NetworkObject>().Spawn();
+        MoonContractState.ResetLobbyState();
+      }
+
+      public void Dispose()
+      {
+        MoonContractState.ClearForcedContracts(-1, true);
+        MoonContractState.ResetLobbyState();
+        MoonContractRoundEndState.ClearRoundStartContractSnapshot("test teardown");
+        Object.Destroy(_terminalObject);
+        Object.Destroy(_roundObject);
+        Object.Destroy(Level);
+      }
+    }
+
+    private static readonly FieldInfo ContainmentCompleted =
+      typeof(MoonContractState).GetField("_containmentCompleted", BindingFlags.NonPublic | BindingFlags.Static);
+
+    // Job: the round ends (the game's EndOfGameClientRpc) with a contract on the moon; a completed contract pays
+    // its reward list (here 15% off the quota), a failed one its penalty list (+$50 quota, $100 taken).
+    [Theory]
+    [InlineData(true, 300 - 45, 500)]
+    [InlineData(false, 300 + 50, 400)]
+    public void RoundEndSettlesTheContractsRewardOrPenalty(bool completed, int expectedQuota, int expectedCredits)
+    {
+      string penalties = ContractsBootstrap.ContractPenaltyEffectsByTier.Value;
+      string rewards = ContractsBootstrap.ContractRewardEffectsByTier.Value;
+      ContractsBootstrap.ContractPenaltyEffectsByTier.Value = "quota_flat:50,credits:100";
+      ContractsBootstrap.ContractRewardEffectsByTier.Value = "quota_percent:15";
+      using var round = new Round();
+      try
+      {
+        MoonContractState.SetForcedContract(0, MoonContractType.ContainmentBreach, false);
+        round.Start.StartGame();
+        Assert.Equal(MoonContractType.ContainmentBreach, MoonContractState.GetCurrentContract());
+        round.Time.profitQuota = 300;
+        round.Terminal.groupCredits = 500;
+        round.Start.livingPlayers = 1;
+        if (completed)
+        {
+          ContainmentCompleted.SetValue(null, true);
+          round.Start.shipIsLeaving = true;
+        }
+
+        round.Start.EndOfGameClientRpc(0, 1, 0, 0);
+
+        Assert.Equal(expectedQuota, round.Time.profitQuota);
+        Assert.Equal(expectedCredits, round.Terminal.groupCredits);
+
+        // A repeated round-end call reads the settlement already made: nothing moves twice.
+        round.Start.EndOfGameClientRpc(0, 1, 0, 0);
+        Assert.Equal(expectedQuota, round.Time.profitQuota);
+        Assert.Equal(expectedCredits, round.Terminal.groupCredits);
+      }
+      finally
+      {
+        ContainmentCompleted.SetValue(null, false);
+        ContractsBootstrap.ContractPenaltyEffectsByTier.Value = penalties;
+        ContractsBootstrap.ContractRewardEffectsByTier.Value = rewards;
+      }
+    }
+
+    // Job: a round with no contract (the Company moon) pays no reward or penalty; only the crew-loss rule moves the
+    // quota: 3 clients + host, 2 alive, Dynamic cap 0.5 -> 2 x 0.125 = 0.25 of $300 = $75.
+    [Fact]
+    public void RoundEndWithoutContractAppliesOnlyTheCrewLossPenalty()
+    {
+      using var round = new Round(companyMoon: true);
+      round.Start.StartGame();
+      Assert.Equal(MoonContractType.None, MoonContractState.GetCurrentContract());
+      round.Time.profitQuota = 300;
+      round.Terminal.groupCredits = 500;
+      round.Start.livingPlayers = 2;
+
+      round.Start.EndOfGameClientRpc(0, 1, 3, 0);
+
+      Assert.Equal(375, round.Time.profitQuota);
+      Assert.Equal(500, round.Terminal.groupCredits);
+    }
+
+    // Rule: the settlement clamps. A reward larger than the quota floors it at $1 (a $0 quota reads as fulfilled),
+    // a credit penalty takes no more than the crew holds, a penalty never pays xp, and with quota rules off the
+    // quota effects are suppressed while credits still apply.
+    [Theory]
+    [InlineData(true, 1, 299, ContractEffectStatus.Applied)]
+    [InlineData(false, 300, 0, ContractEffectStatus.Suppressed)]
+    public void SettlementClampsSuppressesAndRejects(bool quotaEnabled, int expectedQuota, int expectedReduced,
+      ContractEffectStatus quotaStatus)
+    {
+      using var round = new Round();
+      round.Time.profitQuota = 300;
+      round.Terminal.groupCredits = 120;
+      var host = ContractEffectRuntime.Host(true);
+      var settlement = new ContractEffectSettlement();
+
+      var reward = settlement.Settle(
+        new ContractEffectPlan(ContractEffectDirection.Reward, new[] { new ContractEffect(ContractEffectKind.QuotaFlat, 1000) }),
+        quotaEnabled, "ce:test:r", host);
+      settlement.Reset();
+      var penalty = settlement.Settle(
+        new ContractEffectPlan(ContractEffectDirection.Penalty, new[]
+        {
+          new ContractEffect(ContractEffectKind.Credits, 300),
+          new ContractEffect(ContractEffectKind.Xp, 50),
+        }),
+        quotaEnabled, "ce:test:p", host);
+
+      Assert.Equal(expectedQuota, round.Time.profitQuota);
+      Assert.Equal(quotaStatus, reward.Receipts[0].Status);
+      Assert.Equal(expectedReduced, reward.QuotaReduced);
+      Assert.Equal(0, round.Terminal.groupCredits);
+      Assert.Equal(ContractEffectStatus.Applied, penalty.Receipts[0].Status);
+      Assert.Equal(120, penalty.Receipts[0].AppliedAmount);
+      Assert.Equal(ContractEffectStatus.Rejected, penalty.Receipts[1].Status);
+      Assert.Empty(penalty.Owed);
+    }
+
+    // Job: the game sets a new profit quota after a met deadline (TimeOfDay.SetNewProfitQuota, patched). The run was
+    // reset with the host alone (base $200), a client joins making 4 with the one connecting (first quota
+    // 200 x 1.75 = $350), then the rollover raises the stored base by 25%: ceil(437.5) = $438, synced to clients.
+    [Fact]
+    public void NewProfitQuotaRollsTheScaledBaseByTheIncreasePercent()
+    {
+      using var round = new Round();
+      round.Start.connectedPlayersAmount = 0;
+      round.Start.ResetShip();
+      Assert.Equal(200, round.Time.profitQuota);
+
+      round.Start.connectedPlayersAmount = 2;
+      round.Start.OnClientConnect(3);
+      Assert.Equal(350, round.Time.profitQuota);
+
+      round.Time.profitQuota = 1234; // the game's own formula would write another number
+      round.Time.SetNewProfitQuota();
+
+      Assert.Equal(1, round.Time.timesFulfilledQuota);
+      Assert.Equal(438, round.Time.profitQuota);
+    }
+
+    // Rule: the first quota scales with the crew: 0.25 per player above the threshold (1), counting at most the
+    // cap (8) players, never when the scaling is off.
+    [Theory]
+    [InlineData(true, 1, 200)]
+    [InlineData(true, 4, 350)]
+    [InlineData(true, 12, 550)]
+    [InlineData(false, 4, 200)]
+    public void FirstQuotaScalesWithPlayerCountUpToTheCap(bool scaling, int players, int expected)
+    {
+      bool saved = ContractsBootstrap.QuotaPlayerMultiplierEnabled.Value;
+      ContractsBootstrap.QuotaPlayerMultiplierEnabled.Value = scaling;
+      try
+      {
+        Assert.Equal(expected, QuotaOverhaulRules.CalculateFirstQuotaPlayerScaledBase(players));
+      }
+      finally
+      {
+        ContractsBootstrap.QuotaPlayerMultiplierEnabled.Value = saved;
+      }
+    }
+
+    // Rule: the crew-loss fraction by Death Penalty Mode: Off never charges; Static charges 0.12 per death;
+    // Dynamic spreads the 0.5 cap over the crew; an insured body gives back half a death (insured never exceeds
+    // dead); a fraction under the fixed 0.25 threshold charges nothing.
+    [Theory]
+    [InlineData(QuotaDeathPenaltyMode.Off, 4, 0, 4, 0f)]
+    [InlineData(QuotaDeathPenaltyMode.Static, 3, 0, 4, 0.36f)]
+    [InlineData(QuotaDeathPenaltyMode.Dynamic, 2, 0, 4, 0.25f)]
+    [InlineData(QuotaDeathPenaltyMode.Dynamic, 4, 0, 4, 0.5f)]
+    [InlineData(QuotaDeathPenaltyMode.Dynamic, 1, 0, 4, 0f)]
+    [InlineData(QuotaDeathPenaltyMode.Dynamic, 2, 5, 2, 0.25f)]
+    public void DeathPenaltyFractionFollowsTheMode(QuotaDeathPenaltyMode mode, int dead, int insured, int players, float expected)
+    {
+      QuotaDeathPenaltyMode saved = ContractsBootstrap.QuotaDeathPenaltyModeEntry.Value;
+      ContractsBootstrap.QuotaDeathPenaltyModeEntry.Value = mode;
+      try
+      {
+        Assert.Equal(expected, QuotaOverhaulRules.CalculateDeathPenaltyFraction(dead, insured, players), 4);
+      }
+      finally
+      {
+        ContractsBootstrap.QuotaDeathPenaltyModeEntry.Value = saved;
+      }
+    }
+  }
+}
