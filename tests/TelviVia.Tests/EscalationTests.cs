@@ -71,8 +71,12 @@ namespace TelviVia.Tests
       Orbit();
       Tick();
       Assert.Equal(RuntimeEscalationKind.Unrolled, Staged()); // no roll while the ship is in orbit
+      _start.StartGame();
+      Tick();
+      Assert.Equal(RuntimeEscalationKind.Unrolled, Staged()); // nor while it is still descending
 
-      Land();
+      _start.shipHasLanded = true;
+      Tick();
       Assert.Equal(RuntimeEscalationKind.Stranger, Staged());
 
       // One roll per landing: later frames keep the staged escalation whatever the weights say.
