@@ -82,6 +82,12 @@ public class RoundManager : NetworkBehaviour
         return default(NetworkObjectReference);
     }
 
+    // The three-argument overload that WhistleblowerEnemyIndexSpawnGuardPatch looks up by its parameter types.
+    public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyIndex)
+    {
+        return SpawnEnemyGameObject(spawnPosition, yRot, enemyIndex, null);
+    }
+
     public void DespawnEnemyOnServer(NetworkObject enemyNetworkObject)
     {
         if (enemyNetworkObject == null) return;
