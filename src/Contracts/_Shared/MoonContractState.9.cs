@@ -362,19 +362,21 @@ namespace TelviVia.Contracts._Shared
                 return;
             }
 
-            // RefreshLightsList repopulates both lists from the loaded interior.
+            // RefreshLightsList repopulates both lists from the loaded interior. The flag is set
+            // first, so the re-entrant call from its postfix (the blackout force) returns early.
+            _poweredLightAnimatorsAbsentThisRound = true;
             round.RefreshLightsList();
 
             bool animatorsStillMissing = round.allPoweredLightsAnimators == null || round.allPoweredLightsAnimators.Count == 0;
             int lightsCount = round.allPoweredLights != null ? round.allPoweredLights.Count : 0;
             // Stop if animators now exist, or if there are no lights at all; only lights without
-            // animators sets the suppress flag.
+            // animators keeps the suppress flag.
             if (!animatorsStillMissing || lightsCount == 0)
             {
+                _poweredLightAnimatorsAbsentThisRound = false;
                 return;
             }
 
-            _poweredLightAnimatorsAbsentThisRound = true;
             ContractsBootstrap.Log?.LogInfo(string.Format(
                 "[MoonContracts] Interior exposes {0} powered light(s) with no powered-light animators; suppressing further RefreshLightsList calls for this round.",
                 lightsCount));
