@@ -420,6 +420,9 @@ internal static class ContractsBootstrap
         _harmony.PatchAll(typeof(BlackoutBreakerSpawnMapObjectPatch));
         _harmony.PatchAll(typeof(BlackoutRefreshLightsPatch));
         _harmony.PatchAll(typeof(BlackoutBreakerSwitchPatch));
+        _harmony.PatchAll(typeof(BlackoutBreakerLocalTriggerPatch));
+        _harmony.PatchAll(typeof(BlackoutBreakerReplicatedTriggerPatch));
+        _harmony.PatchAll(typeof(VanillaDarkStartDiagnosticPatch));
         _harmony.PatchAll(typeof(CongregationLootPatches));
         _harmony.PatchAll(typeof(SeraphimAgentEnablePatch));
         _harmony.PatchAll(typeof(MoonContractTerminalTextPatch));
@@ -462,8 +465,11 @@ internal static class ContractsBootstrap
         // The lockdown gates take their assets from the containment director before the director
         // instance is ensured further down.
         LockdownGates.UseAssets(ContainmentBreachDirector.CreateGateAssets());
+        _harmony.PatchAll(typeof(ContainmentEntranceOpenBlockPatch));
+        _harmony.PatchAll(typeof(ContainmentExitBlockPatch));
         _harmony.PatchAll(typeof(PayloadCartEntranceTeleportPatch));
         _harmony.PatchAll(typeof(WhistleblowerEnemySpawnGuardPatch));
+        _harmony.PatchAll(typeof(WhistleblowerEnemyIndexSpawnGuardPatch));
         _harmony.PatchAll(typeof(MoonContractRuntimePatch));
         _harmony.PatchAll(typeof(BlacksiteRadMechAttackEventPatches));
         _harmony.PatchAll(typeof(BlacksiteNativeShotgunPatch)); _harmony.PatchAll(typeof(BlacksiteSlimeRayPatch));
@@ -480,6 +486,8 @@ internal static class ContractsBootstrap
         _harmony.PatchAll(typeof(BlacksiteSpiderWebPatch));
         _harmony.PatchAll(typeof(BlacksiteVanillaHitClockPatches));
         _harmony.PatchAll(typeof(MaskedVsSoldiersPatches));
+        _harmony.PatchAll(typeof(BlacksiteBatonStun));
+        _harmony.PatchAll(typeof(BlacksiteSoldierHeldDriveGrabGuardPatch));
         BlacksiteKiwiThreatPatches.Apply(_harmony);
         _harmony.PatchAll(typeof(MoonContractScrapGrabStatsPatch));
         _harmony.PatchAll(typeof(MoonContractEnemyHitStatsPatch));
