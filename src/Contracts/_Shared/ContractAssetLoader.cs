@@ -277,6 +277,11 @@ namespace TelviVia.Contracts._Shared
             }
 
             BlacksiteShipPrefab = bundle.LoadAsset<GameObject>("BlacksiteShip");
+            // The landing checks measure the ship by this prefab's feet, ladders and hull samples.
+            if (!BlacksiteLandingGeometry.ConfigureShip(BlacksiteShipPrefab != null ? BlacksiteShipPrefab.transform : null, out string shipGeometryRefusal))
+            {
+                ContractsBootstrap.Log?.LogWarning($"[MoonContracts] {BlacksiteShipBundleFileName} ship geometry refused: {shipGeometryRefusal}; the Blacksite ship cannot take a ground landing.");
+            }
             BlacksiteCratePrefab = bundle.LoadAsset<GameObject>(ContractsBootstrap.ShadowRaidRewardPrefabName.Value);
             BlacksiteSoldierPrefab = bundle.LoadAsset<GameObject>("BlacksiteSoldier");
             BlacksiteSoldierEnemyType = bundle.LoadAsset<EnemyType>("BlacksiteSoldierEnemyType");

@@ -81,6 +81,10 @@ internal static partial class MoonEscalationState
 
     private static IEnumerator BuildStrangerSpawnPlacementCacheCoroutine()
     {
+        // StartCoroutine runs a routine up to its first yield before it returns the handle; the
+        // build waits one frame first, so that a build ending within one slice clears the stored
+        // handle instead of ending before it is stored.
+        yield return null;
         Stopwatch total = Stopwatch.StartNew();
         Stopwatch frame = Stopwatch.StartNew();
         int frames = 1;
