@@ -1,12 +1,10 @@
 // Stands in for the Unity engine (UnityEngine): Time, Debug, Random, Application, LayerMask and the inspector attributes.
 using System;
-using System.Diagnostics;
 
 namespace UnityEngine
 {
     public static class Time
     {
-        private static readonly Stopwatch s_clock = Stopwatch.StartNew();
         private static double s_time;
         private static double s_unscaledTime;
 
@@ -18,18 +16,24 @@ namespace UnityEngine
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float timeScale { get; set; } = 1f;
         public static int frameCount { get; internal set; }
-        public static float realtimeSinceStartup => (float)s_clock.Elapsed.TotalSeconds;
-        public static double realtimeSinceStartupAsDouble => s_clock.Elapsed.TotalSeconds;
+        // Real time is the stand-in's frame clock too, so that real-time waits move with the frames the host runs.
+        public static float realtimeSinceStartup => (float)s_unscaledTime;
+        public static double realtimeSinceStartupAsDouble => s_unscaledTime;
 
         // Moves the stand-in's clock one frame on, then lets coroutines and timed calls run.
         internal static void Advance(float unscaledDelta)
+        {
+            MoveClock(unscaledDelta);
+            MonoBehaviour.Scheduler.Tick();
+        }
+
+        internal static void MoveClock(float unscaledDelta)
         {
             unscaledDeltaTime = unscaledDelta;
             deltaTime = unscaledDelta * timeScale;
             s_unscaledTime += unscaledDelta;
             s_time += deltaTime;
             frameCount++;
-            MonoBehaviour.Scheduler.Tick();
         }
     }
 

@@ -1,4 +1,4 @@
-// Stands in for the Unity engine (UnityEngine): MonoBehaviour with coroutines and Invoke, and the yield instructions, stepped in memory.
+// Stands in for the Unity engine (UnityEngine): MonoBehaviour with coroutines and timed calls, and the yield instructions, stepped by the frame loop.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -8,6 +8,7 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         private List<Coroutine> m_routines = new List<Coroutine>();
+        internal bool m_started;
 
         public Coroutine StartCoroutine(IEnumerator routine)
         {
@@ -31,10 +32,14 @@ namespace UnityEngine
             m_routines.Clear();
         }
 
-        internal void ResetRoutines() => m_routines = new List<Coroutine>();
+        internal void ResetRoutines()
+        {
+            m_routines = new List<Coroutine>();
+            m_started = false;
+        }
         internal void Forget(Coroutine co) => m_routines.Remove(co);
 
-        // The frame loop of the stand-in: the host (or a test) advances time, and coroutines and timed calls move on.
+        // Coroutines and timed calls, moved on once a frame by the frame loop (EngineLoop) after Update.
         internal static class Scheduler
         {
             private struct Pending
@@ -68,6 +73,7 @@ namespace UnityEngine
         private readonly Stack<IEnumerator> m_stack = new Stack<IEnumerator>();
         private object m_waitingOn;
         private float m_resumeAt;
+        private int m_waitFrame = -1;
 
         internal Coroutine(MonoBehaviour owner, IEnumerator routine)
         {
@@ -90,7 +96,7 @@ namespace UnityEngine
         {
             if (Done) return;
             if (!m_owner) { Stop(); return; }
-            if (!Ready()) return;
+            if (m_waitFrame == Time.frameCount || !Ready()) return;
             m_waitingOn = null;
             while (m_stack.Count > 0)
             {
@@ -117,6 +123,7 @@ namespace UnityEngine
         private void Wait(object current)
         {
             m_waitingOn = current;
+            m_waitFrame = Time.frameCount;
             if (current is WaitForSeconds wfs) m_resumeAt = Time.time + wfs.m_Seconds;
         }
 
