@@ -56,7 +56,15 @@ namespace UnityEngine
         public int samples { get; private set; }
         public int channels { get; private set; } = 1;
         public int frequency { get; private set; } = 44100;
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
+        public float length
+        {
+            get => frequency > 0 ? (float)samples / frequency : 0f;
+            internal set
+            {
+                samples = (int)Math.Round(value * frequency);
+                m_data = new float[samples * channels];
+            }
+        }
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream)
         {

@@ -135,6 +135,8 @@ namespace UnityEngine
             }
             var c = (Component)Activator.CreateInstance(componentType, true);
             Attach(c);
+            // A particle system comes with the renderer that draws it, as in the engine.
+            if (c is ParticleSystem && GetComponent<ParticleSystemRenderer>() == null) Attach(new ParticleSystemRenderer());
             if (c is Behaviour b && activeInHierarchy)
             {
                 b.m_awoken = true;
