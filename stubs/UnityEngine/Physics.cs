@@ -1,4 +1,4 @@
-// Stands in for the Unity engine (UnityEngine): physics components that keep their state, and physics queries that find nothing.
+// Stands in for the Unity engine (UnityEngine): physics components that keep their state, and ray, shape and overlap queries against the scene's colliders by their world bounds (no simulation).
 using System;
 using System.Collections.Generic;
 
@@ -29,34 +29,163 @@ namespace UnityEngine
 
         public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
-        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Nearest(Cast(origin, Vector3.zero, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
 
-        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
+        public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
-        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
-        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
-        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Cast(origin, Vector3.zero, direction, maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
+        public static int RaycastNonAlloc(Ray ray, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => RaycastNonAlloc(ray.origin, ray.direction, results, maxDistance, layerMask, queryTriggerInteraction);
+        public static int RaycastNonAlloc(Vector3 origin, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(Cast(origin, Vector3.zero, direction, maxDistance, layerMask, queryTriggerInteraction, false), results);
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
-        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new RaycastHit[0];
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Nearest(Cast(origin, Vector3.one * radius, direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+        public static bool SphereCast(Ray ray, float radius, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Cast(origin, Vector3.one * radius, direction, maxDistance, layerMask, queryTriggerInteraction, true).ToArray();
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(Cast(origin, Vector3.one * radius, direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
 
-        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) { hitInfo = default; return false; }
-        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static bool CapsuleCast(Vector3 point1, Vector3 point2, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Nearest(Cast((point1 + point2) * 0.5f, CapsuleExtents(point1, point2, radius), direction, maxDistance, layerMask, queryTriggerInteraction, false), out hitInfo);
+        public static int CapsuleCastNonAlloc(Vector3 point1, Vector3 point2, float radius, Vector3 direction, RaycastHit[] results, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(Cast((point1 + point2) * 0.5f, CapsuleExtents(point1, point2, radius), direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
 
-        public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static int BoxCastNonAlloc(Vector3 center, Vector3 halfExtents, Vector3 direction, RaycastHit[] results, Quaternion orientation, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(Cast(center, BoxExtents(halfExtents, orientation), direction, maxDistance, layerMask, queryTriggerInteraction, true), results);
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => new Collider[0];
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
-        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
-        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => 0;
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(c => c.bounds.SqrDistance(position) <= radius * radius, layerMask, queryTriggerInteraction).ToArray();
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(Overlap(c => c.bounds.SqrDistance(position) <= radius * radius, layerMask, queryTriggerInteraction), results);
+        public static int OverlapBoxNonAlloc(Vector3 center, Vector3 halfExtents, Collider[] results, Quaternion orientation = default, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(Overlap(Touches(center, BoxExtents(halfExtents, orientation)), layerMask, queryTriggerInteraction), results);
+        public static int OverlapCapsuleNonAlloc(Vector3 point0, Vector3 point1, float radius, Collider[] results, int layerMask = AllLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Fill(Overlap(Touches((point0 + point1) * 0.5f, CapsuleExtents(point0, point1, radius)), layerMask, queryTriggerInteraction), results);
 
-        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
-        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) => false;
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(Touches(center, BoxExtents(halfExtents, orientation)), layerMask, queryTriggerInteraction).Count > 0;
+        public static bool CheckCapsule(Vector3 start, Vector3 end, float radius, int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+            => Overlap(Touches((start + end) * 0.5f, CapsuleExtents(start, end, radius)), layerMask, queryTriggerInteraction).Count > 0;
+
+        // The colliders a query sees: enabled, with a shape, on an active object in the mask; triggers unless the query
+        // ignores them (the engine's global setting, queriesHitTriggers, is true by default).
+        internal static List<Collider> Colliders(int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            var list = new List<Collider>();
+            foreach (Object o in Object.s_live)
+            {
+                if (!(o is Collider c) || !c.enabled || c.m_gameObject == null || !c.m_gameObject.activeInHierarchy) continue;
+                if ((layerMask & (1 << c.m_gameObject.layer)) == 0 || (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)) continue;
+                if (c.LocalBounds().extents != Vector3.zero) list.Add(c);
+            }
+            return list;
+        }
+
+        private static List<Collider> Overlap(Predicate<Collider> touches, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+            => Colliders(layerMask, queryTriggerInteraction).FindAll(touches);
+
+        private static Predicate<Collider> Touches(Vector3 center, Vector3 extents)
+        {
+            var shape = new Bounds(center, extents * 2f);
+            return c => c.bounds.Intersects(shape);
+        }
+
+        // A shape is swept as the box around it: a ray against each collider's bounds grown by the box, nearest first.
+        // With startOverlaps, colliders that the shape already touches where it starts are hits at distance 0.
+        private static List<RaycastHit> Cast(Vector3 origin, Vector3 extents, Vector3 direction, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction, bool startOverlaps)
+        {
+            var hits = new List<RaycastHit>();
+            if (direction.sqrMagnitude < 1e-12f) return hits;
+            Vector3 dir = direction.normalized;
+            foreach (Collider c in Colliders(layerMask, queryTriggerInteraction))
+            {
+                Bounds b = c.bounds;
+                if (!Enter(b, origin, dir, extents, maxDistance, out float distance, out Vector3 normal)) continue;
+                if (distance < 0f)
+                {
+                    if (startOverlaps) hits.Add(new RaycastHit { point = Vector3.zero, normal = -dir, distance = 0f, collider = c });
+                    continue;
+                }
+                Vector3 at = origin + dir * distance;
+                hits.Add(new RaycastHit { point = extents == Vector3.zero ? at : b.ClosestPoint(at), normal = normal, distance = distance, collider = c });
+            }
+            hits.Sort((x, y) => x.distance.CompareTo(y.distance));
+            return hits;
+        }
+
+        // Where a ray from origin along the unit direction enters the bounds grown by extents, within maxDistance; a
+        // negative distance when the origin is already inside.
+        internal static bool Enter(Bounds b, Vector3 origin, Vector3 dir, Vector3 extents, float maxDistance, out float distance, out Vector3 normal)
+        {
+            b.extents += extents;
+            Vector3 lo = b.min, hi = b.max;
+            float near = float.NegativeInfinity, far = float.PositiveInfinity;
+            int axis = -1;
+            normal = Vector3.zero;
+            distance = 0f;
+            for (int i = 0; i < 3; i++)
+            {
+                if (Math.Abs(dir[i]) < 1e-9f)
+                {
+                    if (origin[i] < lo[i] || origin[i] > hi[i]) return false;
+                    continue;
+                }
+                float t1 = (lo[i] - origin[i]) / dir[i], t2 = (hi[i] - origin[i]) / dir[i];
+                if (t1 > t2) { float swap = t1; t1 = t2; t2 = swap; }
+                if (t1 > near) { near = t1; axis = i; }
+                if (t2 < far) far = t2;
+            }
+            if (axis < 0 || near > far || far < 0f || near > maxDistance) return false;
+            distance = near;
+            normal[axis] = dir[axis] > 0f ? -1f : 1f;
+            return true;
+        }
+
+        private static Vector3 CapsuleExtents(Vector3 point1, Vector3 point2, float radius)
+        {
+            Vector3 half = point2 - point1;
+            return new Vector3(Math.Abs(half.x), Math.Abs(half.y), Math.Abs(half.z)) * 0.5f + Vector3.one * radius;
+        }
+
+        // The half size of the box around a turned box; the default (all zero) orientation is no turn.
+        private static Vector3 BoxExtents(Vector3 halfExtents, Quaternion orientation)
+        {
+            if (orientation.x == 0f && orientation.y == 0f && orientation.z == 0f && orientation.w == 0f) return halfExtents;
+            Vector3 extents = Vector3.zero;
+            for (int i = 0; i < 3; i++)
+            {
+                Vector3 axis = Vector3.zero;
+                axis[i] = halfExtents[i];
+                axis = orientation * axis;
+                extents += new Vector3(Math.Abs(axis.x), Math.Abs(axis.y), Math.Abs(axis.z));
+            }
+            return extents;
+        }
+
+        private static bool Nearest(List<RaycastHit> hits, out RaycastHit hitInfo)
+        {
+            hitInfo = hits.Count > 0 ? hits[0] : default;
+            return hits.Count > 0;
+        }
+
+        private static int Fill<T>(List<T> found, T[] results)
+        {
+            int n = Math.Min(found.Count, results.Length);
+            found.CopyTo(0, results, 0, n);
+            return n;
+        }
 
         public static bool ComputePenetration(Collider colliderA, Vector3 positionA, Quaternion rotationA, Collider colliderB, Vector3 positionB, Quaternion rotationB, out Vector3 direction, out float distance)
         {
@@ -112,7 +241,10 @@ namespace UnityEngine
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
         {
             hitInfo = default;
-            return false;
+            if (!enabled || m_gameObject == null || !m_gameObject.activeInHierarchy) return false;
+            if (!Physics.Enter(bounds, ray.origin, ray.direction, Vector3.zero, maxDistance, out float distance, out Vector3 normal) || distance < 0f) return false;
+            hitInfo = new RaycastHit { point = ray.GetPoint(distance), normal = normal, distance = distance, collider = this };
+            return true;
         }
     }
 
@@ -167,6 +299,8 @@ namespace UnityEngine
         public Vector3 center { get; set; }
         public float radius { get; set; } = 0.5f;
         public float height { get; set; } = 2f;
+
+        internal override Bounds LocalBounds() => new Bounds(center, new Vector3(radius * 2f, Math.Max(height, radius * 2f), radius * 2f));
 
         public bool isGrounded { get; private set; }
         public Vector3 velocity { get; private set; }
