@@ -1,4 +1,4 @@
-// Stands in for the Unity engine (UnityEngine.AI): nav-mesh agents that keep their state, and nav-mesh queries that find nothing.
+// Stands in for the Unity engine (UnityEngine.AI): a nav mesh on the tops of the scene's solid colliders, straight-line paths over it, and agents that walk them each frame.
 using System;
 using System.Collections.Generic;
 
@@ -20,8 +20,8 @@ namespace UnityEngine.AI
 
     public sealed class NavMeshPath
     {
-        public Vector3[] corners { get; private set; } = new Vector3[0];
-        public NavMeshPathStatus status { get; private set; } = NavMeshPathStatus.PathInvalid;
+        public Vector3[] corners { get; internal set; } = new Vector3[0];
+        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
 
         public int GetCornersNonAlloc(Vector3[] results)
         {
@@ -68,10 +68,30 @@ namespace UnityEngine.AI
             agentClimb = 0.75f,
         };
 
+        // How far a path's ends, and an agent, may stand from the surface and still be on it (about an agent's height).
+        internal const float Reach = 2f;
+        private const float Climb = 0.75f;
+        private const float WalkStep = 0.25f;
+
         public static bool FindClosestEdge(Vector3 sourcePosition, out NavMeshHit hit, int areaMask)
         {
             hit = new NavMeshHit { position = sourcePosition, distance = float.PositiveInfinity };
-            return false;
+            List<Bounds> tops = Surface(areaMask);
+            if (!Sample(tops, sourcePosition, float.PositiveInfinity, out Vector3 on, out _, out Bounds face)) return false;
+            // The nearest side of the face that does not carry on onto another face at the same height.
+            Vector3 lo = face.min, hi = face.max;
+            var sides = new[]
+            {
+                (new Vector3(lo.x, on.y, on.z), Vector3.left), (new Vector3(hi.x, on.y, on.z), Vector3.right),
+                (new Vector3(on.x, on.y, lo.z), Vector3.back), (new Vector3(on.x, on.y, hi.z), Vector3.forward),
+            };
+            foreach ((Vector3 edge, Vector3 outward) in sides)
+            {
+                float distance = Vector3.Distance(on, edge);
+                if (distance >= hit.distance || Below(tops, edge + outward * 0.05f, on.y).HasValue) continue;
+                hit = new NavMeshHit { position = edge, distance = distance, hit = true };
+            }
+            return hit.hit;
         }
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, NavMeshQueryFilter filter)
@@ -82,20 +102,93 @@ namespace UnityEngine.AI
 
         public static bool SamplePosition(Vector3 sourcePosition, out NavMeshHit hit, float maxDistance, int areaMask)
         {
+            if (Sample(Surface(areaMask), sourcePosition, maxDistance, out Vector3 on, out float distance, out _))
+            {
+                hit = new NavMeshHit { position = on, distance = distance, hit = true };
+                return true;
+            }
             hit = new NavMeshHit { position = new Vector3(float.PositiveInfinity, float.PositiveInfinity, float.PositiveInfinity), distance = float.PositiveInfinity };
             return false;
         }
 
+        // A straight path: complete when the line between the two ends stays on the surface, else partial up to where it leaves it.
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.ClearCorners();
-            return false;
+            List<Bounds> tops = Surface(areaMask);
+            if (!Sample(tops, sourcePosition, Reach, out Vector3 start, out _, out _) || !Sample(tops, targetPosition, Reach, out Vector3 end, out _, out _)) return false;
+            bool complete = Walk(tops, start, end, out Vector3 reached);
+            path.corners = new[] { start, complete ? end : reached };
+            path.status = complete ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathPartial;
+            return true;
         }
 
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
         {
-            hit = new NavMeshHit { position = sourcePosition };
-            return false;
+            List<Bounds> tops = Surface(areaMask);
+            if (!Sample(tops, sourcePosition, Reach, out Vector3 start, out _, out _))
+            {
+                hit = new NavMeshHit { position = sourcePosition, hit = true };
+                return true;
+            }
+            bool clear = Walk(tops, start, targetPosition, out Vector3 reached);
+            hit = new NavMeshHit { position = reached, distance = Vector3.Distance(start, reached), hit = !clear };
+            return !clear;
+        }
+
+        // The walkable surface: the top face of every solid collider on an active object; all of it is the one
+        // walkable area (area 0).
+        private static List<Bounds> Surface(int areaMask)
+        {
+            var tops = new List<Bounds>();
+            if ((areaMask & 1) == 0) return tops;
+            foreach (Collider c in Physics.Colliders(Physics.AllLayers, QueryTriggerInteraction.Ignore)) tops.Add(c.bounds);
+            return tops;
+        }
+
+        private static bool Sample(List<Bounds> tops, Vector3 source, float maxDistance, out Vector3 on, out float distance, out Bounds face)
+        {
+            on = source;
+            face = default;
+            distance = float.PositiveInfinity;
+            foreach (Bounds b in tops)
+            {
+                Vector3 lo = b.min, hi = b.max;
+                var point = new Vector3(Mathf.Clamp(source.x, lo.x, hi.x), hi.y, Mathf.Clamp(source.z, lo.z, hi.z));
+                float d = Vector3.Distance(source, point);
+                if (d < distance) { distance = d; on = point; face = b; }
+            }
+            return distance <= maxDistance;
+        }
+
+        // The height of the face under the point nearest to the given height, within a climb of it.
+        private static float? Below(List<Bounds> tops, Vector3 point, float height)
+        {
+            float? best = null;
+            foreach (Bounds b in tops)
+            {
+                Vector3 lo = b.min, hi = b.max;
+                if (point.x < lo.x || point.x > hi.x || point.z < lo.z || point.z > hi.z || Math.Abs(hi.y - height) > Climb) continue;
+                if (best == null || Math.Abs(hi.y - height) < Math.Abs(best.Value - height)) best = hi.y;
+            }
+            return best;
+        }
+
+        // Walks the straight line from a point on the surface toward the target's x and z, face to face (each within a
+        // climb of the last); reached is the last point on the surface.
+        private static bool Walk(List<Bounds> tops, Vector3 start, Vector3 target, out Vector3 reached)
+        {
+            reached = start;
+            var flat = new Vector3(target.x - start.x, 0f, target.z - start.z);
+            int steps = Mathf.CeilToInt(flat.magnitude / WalkStep);
+            for (int i = 1; i <= steps; i++)
+            {
+                Vector3 point = start + flat * ((float)i / steps);
+                float? height = Below(tops, point, reached.y);
+                if (height == null) return false;
+                reached = new Vector3(point.x, height.Value, point.z);
+            }
+            return true;
         }
     }
 
@@ -140,7 +233,7 @@ namespace UnityEngine.AI
         public Quaternion rotation { get; set; } = Quaternion.identity;
     }
 
-    // Adding data to the stand-in's nav mesh registers it; queries still find nothing.
+    // Adding data to the stand-in's nav mesh registers it; its queries read the colliders' tops whatever data is added.
     public struct NavMeshDataInstance
     {
         internal int m_Handle;
@@ -191,9 +284,16 @@ namespace UnityEngine.AI
         public static void Cancel(NavMeshData data) { }
     }
 
+    // An agent stands on the stand-in's nav mesh and walks its path's corners in straight lines at its speed, once a
+    // frame (EngineLoop), with no avoidance.
     public sealed class NavMeshAgent : Behaviour
     {
         private Vector3 m_destination;
+        private Vector3 m_position;
+        private bool m_onNavMesh;
+        private Vector3[] m_corners;
+        private int m_corner;
+        private NavMeshPathStatus m_status = NavMeshPathStatus.PathComplete;
 
         public int agentTypeID { get; set; }
         public int areaMask { get; set; } = -1;
@@ -204,25 +304,43 @@ namespace UnityEngine.AI
         public bool updateRotation { get; set; } = true;
         public bool autoBraking { get; set; } = true;
         public bool autoTraverseOffMeshLink { get; set; } = true;
-        public Vector3 desiredVelocity => Vector3.zero;
-        public Vector3 steeringTarget => transform.position;
         public bool isOnOffMeshLink => false;
         public OffMeshLinkData currentOffMeshLinkData => default;
-        public NavMeshPathStatus pathStatus => NavMeshPathStatus.PathInvalid;
-        public NavMeshPath path { get; set; } = new NavMeshPath();
+        public NavMeshPathStatus pathStatus => m_status;
+
+        public Vector3 desiredVelocity
+            => hasPath && !isStopped && remainingDistance > stoppingDistance ? (steeringTarget - m_position).normalized * speed : Vector3.zero;
+
+        public Vector3 steeringTarget => hasPath ? m_corners[Math.Min(m_corner, m_corners.Length - 1)] : transform.position;
+
+        public NavMeshPath path
+        {
+            get => new NavMeshPath { corners = hasPath ? (Vector3[])m_corners.Clone() : new Vector3[0], status = m_status };
+            set => SetPath(value);
+        }
 
         public Vector3 nextPosition
         {
-            get => transform.position;
-            set { if (updatePosition) transform.position = value; }
+            get => m_onNavMesh && !updatePosition ? m_position + Vector3.up * baseOffset : transform.position;
+            set
+            {
+                m_position = value - Vector3.up * baseOffset;
+                if (updatePosition) transform.position = value;
+            }
         }
 
-        public bool SetPath(NavMeshPath path) => false;
+        public bool SetPath(NavMeshPath path)
+        {
+            if (path == null || path.status == NavMeshPathStatus.PathInvalid || path.corners.Length == 0) return false;
+            Follow(path);
+            return true;
+        }
+
         public void CompleteOffMeshLink() { }
         public int avoidancePriority { get; set; } = 50;
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public Object navMeshOwner => null;
-        public Vector3 pathEndPosition => transform.position;
+        public Vector3 pathEndPosition => hasPath ? m_corners[m_corners.Length - 1] : transform.position;
 
         public float speed { get; set; } = 3.5f;
         public float acceleration { get; set; } = 8f;
@@ -230,10 +348,25 @@ namespace UnityEngine.AI
         public float stoppingDistance { get; set; }
         public bool isStopped { get; set; }
         public Vector3 velocity { get; set; }
-        public bool isOnNavMesh => false;
-        public bool hasPath => false;
+        public bool isOnNavMesh => m_onNavMesh && isActiveAndEnabled;
+        public bool hasPath => m_corners != null;
         public bool pathPending => false;
-        public float remainingDistance => 0f;
+
+        public float remainingDistance
+        {
+            get
+            {
+                if (!hasPath) return 0f;
+                float distance = 0f;
+                Vector3 from = m_position;
+                for (int i = m_corner; i < m_corners.Length; i++)
+                {
+                    distance += Vector3.Distance(from, m_corners[i]);
+                    from = m_corners[i];
+                }
+                return distance;
+            }
+        }
 
         public Vector3 destination
         {
@@ -244,21 +377,80 @@ namespace UnityEngine.AI
         public bool SetDestination(Vector3 target)
         {
             m_destination = target;
-            return isOnNavMesh;
+            var found = new NavMeshPath();
+            if (!isOnNavMesh || !NavMesh.CalculatePath(m_position, target, areaMask, found))
+            {
+                m_status = NavMeshPathStatus.PathInvalid;
+                return false;
+            }
+            Follow(found);
+            return true;
         }
 
         public bool Warp(Vector3 newPosition)
         {
             transform.position = newPosition;
-            return isOnNavMesh;
+            ResetPath();
+            return Place(newPosition);
         }
 
-        public void ResetPath() { }
+        public void ResetPath()
+        {
+            m_corners = null;
+            velocity = Vector3.zero;
+        }
 
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
+            => isOnNavMesh ? NavMesh.CalculatePath(m_position, targetPosition, areaMask, path) : false;
+
+        private void Follow(NavMeshPath found)
         {
-            path.ClearCorners();
-            return false;
+            m_corners = (Vector3[])found.corners.Clone();
+            m_corner = 0;
+            m_status = found.status;
+        }
+
+        // The agent stands on the surface when enabled or warped there, as the engine places it.
+        private void OnEnable() => Place(transform.position - Vector3.up * baseOffset);
+
+        private void OnDisable()
+        {
+            m_onNavMesh = false;
+            ResetPath();
+        }
+
+        private bool Place(Vector3 position)
+        {
+            m_onNavMesh = NavMesh.SamplePosition(position, out NavMeshHit hit, NavMesh.Reach, areaMask);
+            if (!m_onNavMesh) return false;
+            m_position = hit.position;
+            if (updatePosition) transform.position = m_position + Vector3.up * baseOffset;
+            return true;
+        }
+
+        // One frame: the agent follows its transform (when it drives it) onto the surface, then moves along the path
+        // toward the next corner, stopping at stoppingDistance from the end and letting the path go on arrival.
+        internal void Step(float deltaTime)
+        {
+            if (!Place(updatePosition ? transform.position - Vector3.up * baseOffset : m_position) || !hasPath)
+            {
+                velocity = Vector3.zero;
+                return;
+            }
+            Vector3 from = m_position;
+            float travel = isStopped ? 0f : Math.Min(speed * deltaTime, Math.Max(0f, remainingDistance - stoppingDistance));
+            while (travel > 1e-6f && m_corner < m_corners.Length)
+            {
+                Vector3 to = m_corners[m_corner] - m_position;
+                float d = to.magnitude;
+                if (d <= travel) { m_position = m_corners[m_corner++]; travel -= d; }
+                else { m_position += to * (travel / d); travel = 0f; }
+            }
+            velocity = deltaTime > 0f ? (m_position - from) / deltaTime : Vector3.zero;
+            if (updatePosition) transform.position = m_position + Vector3.up * baseOffset;
+            var heading = new Vector3(velocity.x, 0f, velocity.z);
+            if (updateRotation && heading.sqrMagnitude > 1e-6f) transform.rotation = Quaternion.LookRotation(heading);
+            if (m_corner >= m_corners.Length) m_corners = null;
         }
     }
 

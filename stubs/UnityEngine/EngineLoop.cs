@@ -12,7 +12,7 @@ namespace UnityEngine
         private static float s_fixedDebt;
 
         // One frame, in the engine's order: the clock, Start for behaviours not yet started, the fixed steps that the
-        // time owes, Update, coroutines and timed calls, LateUpdate. Only behaviours that exist when the frame begins
+        // time owes, Update, coroutines and timed calls, the nav-mesh agents' moves, LateUpdate. Only behaviours that exist when the frame begins
         // take part, so one added during the frame starts on the next.
         public static void RunFrame(float deltaTime)
         {
@@ -38,6 +38,8 @@ namespace UnityEngine
 
             SendToStarted(frame, "Update");
             MonoBehaviour.Scheduler.Tick();
+            foreach (Object o in Object.s_live.ToArray())
+                if (o is AI.NavMeshAgent agent && agent.isActiveAndEnabled) agent.Step(Time.deltaTime);
             SendToStarted(frame, "LateUpdate");
         }
 
