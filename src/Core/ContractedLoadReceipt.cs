@@ -30,7 +30,7 @@ namespace TelviVia.Core
             "zenririx-pestlever.animationbundle";
 
         private const string BundyVictimAnimationBundle =
-            "zenririx-bundy-victim-finishers.animationbundle";
+            "zenririx-bundyvictim.animationbundle";
 
         private const string LguContractsBundle = "lgucontracts.bundle";
         private const string BlacksiteShipBundle = "blacksite-ship.bundle";

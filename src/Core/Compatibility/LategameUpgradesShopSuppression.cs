@@ -8,17 +8,21 @@ namespace TelviVia.Core.Compatibility
     /// <summary>
     /// Keeps Lategame Upgrades' own contract shop from selling contracts, since this plug-in runs
     /// the moon contracts: both purchase entry points of its contract application are refused.
-    /// Suppressing is true only once both are patched.
+    /// Suppressing is true once both are patched, while the host's setting asks for it (clients are
+    /// always refused).
     /// </summary>
     internal static class LategameUpgradesShopSuppression
     {
         private const string LogPrefix = "[MoonContracts.LGU]";
 
-        internal static bool Suppressing { get; private set; }
+        private static bool _patched;
+
+        internal static bool Suppressing => _patched
+            && (!LategameUpgradesCompat.IsServerPeer || ContractsBootstrap.SuppressLguContractShop?.Value != false);
 
         internal static void Apply(Harmony harmony)
         {
-            if (Suppressing || harmony == null || !LategameUpgradesCompat.IsLoaded)
+            if (_patched || harmony == null || !LategameUpgradesCompat.IsLoaded)
             {
                 return;
             }
@@ -36,7 +40,7 @@ namespace TelviVia.Core.Compatibility
                 var refuse = new HarmonyMethod(typeof(LategameUpgradesShopSuppression).GetMethod(nameof(RefusePurchase), BindingFlags.NonPublic | BindingFlags.Static));
                 harmony.Patch(random, prefix: refuse);
                 harmony.Patch(specified, prefix: refuse);
-                Suppressing = true;
+                _patched = true;
             }
             catch (Exception ex)
             {
@@ -46,7 +50,7 @@ namespace TelviVia.Core.Compatibility
 
         private static bool RefusePurchase()
         {
-            return false;
+            return !Suppressing;
         }
     }
 }
