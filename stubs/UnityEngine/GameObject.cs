@@ -21,6 +21,8 @@ namespace UnityEngine
         private Transform m_transform;
         private bool m_activeSelf = true;
         private string m_tag = "Untagged";
+        // A prefab loaded from a bundle: in no scene, so never active in the hierarchy; its clones are.
+        internal bool m_asset;
 
         public GameObject(string name)
         {
@@ -55,7 +57,7 @@ namespace UnityEngine
         {
             get
             {
-                if (!m_activeSelf || m_destroyed) return false;
+                if (!m_activeSelf || m_destroyed || m_asset) return false;
                 Transform p = m_transform?.m_parent;
                 return (object)p == null || p.m_gameObject.activeInHierarchy;
             }

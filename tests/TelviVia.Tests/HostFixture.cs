@@ -13,12 +13,18 @@ namespace TelviVia.Tests
   /// </summary>
   public sealed class HostFixture
   {
+    private const string PlacementsFile = "com.zenririx.company.authored-placements.json";
+
     public HostFixture()
     {
       var root = Path.Combine(Path.GetTempPath(), "telvivia-tests-" + Guid.NewGuid().ToString("N"));
       Environment.SetEnvironmentVariable("BEPINEX_ROOT_PATH", root);
       if (!Chainloader.PluginInfos.ContainsKey(Plugin.Guid))
       {
+        // As an install does: the authored placements shipped beside the plug-in go into the config folder.
+        Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
+        File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), PlacementsFile),
+          Path.Combine(BepInEx.Paths.ConfigPath, PlacementsFile), true);
         Chainloader.Start(
           typeof(ZENRIRIXCore.ZENRIRIXCorePlugin).Assembly,
           typeof(LethalLib.Plugin).Assembly,
