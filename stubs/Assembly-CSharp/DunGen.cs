@@ -1,6 +1,7 @@
 // Stands in for the host game (Assembly-CSharp): the game's dungeon generator (DunGen, DunGen.Graph): generator, dungeon, tiles, doorways, flows and tile sets.
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Diagnostics;
 using DunGen.Graph;
 using UnityEngine;
 
@@ -28,7 +29,7 @@ namespace DunGen
         public int PrunedBranchTileCount { get; set; }
         public int TotalRetries { get; set; }
 
-        private readonly Dictionary<GenerationStatus, float> stepTimes = new Dictionary<GenerationStatus, float>();
+        internal readonly Dictionary<GenerationStatus, float> stepTimes = new Dictionary<GenerationStatus, float>();
 
         public float GetGenerationStepTime(GenerationStatus step)
         {
@@ -43,6 +44,7 @@ namespace DunGen
         public float LengthMultiplier = 1f;
         public DungeonFlow DungeonFlow;
         public DungeonProxy proxyDungeon;
+        public GameObject Root;
 
         public Dungeon CurrentDungeon { get; private set; }
         public GenerationStatus Status { get; private set; }
@@ -51,13 +53,111 @@ namespace DunGen
 
         public event GenerationStatusDelegate OnGenerationStatusChanged;
 
+        /// <summary>
+        /// Builds the flow's main path under Root in one go: one tile from each tile set of the flow's lines (and of
+        /// each required injection rule not on it yet), picked by weight from the seed, each joined to the one before
+        /// by a doorway. Status changes are raised step by step as the generator moves on.
+        /// </summary>
         public bool Generate()
         {
             IsGenerating = true;
+            GenerationStats = new GenerationStats();
+            var clock = Stopwatch.StartNew();
             ChangeStatus(GenerationStatus.NotStarted);
+            if (CurrentDungeon != null) Object.Destroy(CurrentDungeon.gameObject);
+            CurrentDungeon = null;
+
+            ChangeStatus(GenerationStatus.PreProcessing);
+            var random = new System.Random(Seed);
+            var path = new List<GameObject>();
+            var used = new HashSet<TileSet>();
+            if (DungeonFlow != null)
+            {
+                foreach (GraphLine line in DungeonFlow.Lines)
+                    foreach (DungeonArchetype archetype in line.DungeonArchetypes)
+                        foreach (TileSet set in archetype.TileSets)
+                            if (used.Add(set)) path.Add(Pick(set, random));
+                foreach (TileInjectionRule rule in DungeonFlow.TileInjectionRules)
+                    if (rule != null && rule.IsRequired && rule.TileSet != null && used.Add(rule.TileSet)) path.Add(Pick(rule.TileSet, random));
+            }
+            path.RemoveAll(prefab => prefab == null);
+            Step(clock, GenerationStatus.PreProcessing);
+            if (path.Count == 0)
+            {
+                IsGenerating = false;
+                ChangeStatus(GenerationStatus.Failed);
+                return false;
+            }
+
+            ChangeStatus(GenerationStatus.MainPath);
+            proxyDungeon = new DungeonProxy();
+            foreach (GameObject prefab in path) proxyDungeon.AllTiles.Add(new TileProxy());
+            Step(clock, GenerationStatus.MainPath);
+            ChangeStatus(GenerationStatus.Branching);
+            Step(clock, GenerationStatus.Branching);
+
+            ChangeStatus(GenerationStatus.InstantiatingTiles);
+            var root = new GameObject("Dungeon");
+            if (Root != null) root.transform.SetParent(Root.transform, false);
+            Dungeon dungeon = root.AddComponent<Dungeon>();
+            Tile previous = null;
+            foreach (GameObject prefab in path)
+            {
+                GameObject instance = Object.Instantiate(prefab, root.transform);
+                instance.SetActive(true);
+                Tile tile = instance.GetComponent<Tile>();
+                Doorway[] doorways = instance.GetComponentsInChildren<Doorway>(true);
+                foreach (Doorway doorway in doorways) doorway.Tile = tile;
+                if (previous != null && doorways.Length > 0)
+                {
+                    Doorway exit = FreeDoorway(previous);
+                    Doorway entrance = doorways[0];
+                    if (exit != null)
+                    {
+                        instance.transform.position += exit.transform.position - entrance.transform.position;
+                        exit.ConnectedDoorway = entrance;
+                        entrance.ConnectedDoorway = exit;
+                        previous.UsedDoorways.Add(exit);
+                        tile.UsedDoorways.Add(entrance);
+                    }
+                }
+                Bounds local = tile.TileBoundsOverride;
+                tile.Placement.Bounds = new Bounds(instance.transform.TransformPoint(local.center), local.size);
+                dungeon.allTiles.Add(tile);
+                dungeon.mainPathTiles.Add(tile);
+                previous = tile;
+            }
+            CurrentDungeon = dungeon;
+            Step(clock, GenerationStatus.InstantiatingTiles);
+
+            ChangeStatus(GenerationStatus.PostProcessing);
+            GenerationStats.MainPathRoomCount = path.Count;
+            GenerationStats.TotalRoomCount = path.Count;
+            Step(clock, GenerationStatus.PostProcessing);
             IsGenerating = false;
             ChangeStatus(GenerationStatus.Complete);
             return true;
+        }
+
+        private static GameObject Pick(TileSet set, System.Random random)
+        {
+            List<GameObjectChance> weights = set?.TileWeights?.Weights;
+            if (weights == null || weights.Count == 0) return null;
+            return weights[random.Next(weights.Count)].Value;
+        }
+
+        // The first doorway of the tile that leads nowhere yet and is not the one it was entered by.
+        private static Doorway FreeDoorway(Tile tile)
+        {
+            foreach (Doorway doorway in tile.GetComponentsInChildren<Doorway>(true))
+                if (doorway.ConnectedDoorway == null) return doorway;
+            return null;
+        }
+
+        private void Step(Stopwatch clock, GenerationStatus step)
+        {
+            GenerationStats.stepTimes[step] = (float)clock.Elapsed.TotalMilliseconds;
+            clock.Restart();
         }
 
         private void ChangeStatus(GenerationStatus status)
@@ -75,8 +175,8 @@ namespace DunGen
 
     public class Dungeon : MonoBehaviour
     {
-        private readonly List<Tile> allTiles = new List<Tile>();
-        private readonly List<Tile> mainPathTiles = new List<Tile>();
+        internal readonly List<Tile> allTiles = new List<Tile>();
+        internal readonly List<Tile> mainPathTiles = new List<Tile>();
 
         public ReadOnlyCollection<Tile> AllTiles => allTiles.AsReadOnly();
         public ReadOnlyCollection<Tile> MainPathTiles => mainPathTiles.AsReadOnly();
@@ -100,6 +200,7 @@ namespace DunGen
     {
         public List<Doorway> UsedDoorways = new List<Doorway>();
         public TilePlacementData Placement = new TilePlacementData();
+        public Bounds TileBoundsOverride;
 
         public Bounds Bounds => Placement.Bounds;
     }

@@ -223,9 +223,11 @@ public class EnemyAI : NetworkBehaviour
         isOutside = outside;
     }
 
+    // Only the client that runs the enemy's AI moves its agent.
     public void SetClientCalculatingAI(bool enable)
     {
         isClientCalculatingAI = enable;
+        if (agent != null) agent.enabled = enable;
     }
 
     public void ChangeOwnershipOfEnemy(ulong newOwnerClientId) { }

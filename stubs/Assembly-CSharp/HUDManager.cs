@@ -56,15 +56,60 @@ public class HUDManager : NetworkBehaviour
     public AudioClip levelDecreaseSFX;
 
     public bool hudHidden;
+    public TextMeshProUGUI profitQuotaDaysLeftText;
+
+    private readonly Dictionary<RectTransform, ScanNodeProperties> scanNodes = new Dictionary<RectTransform, ScanNodeProperties>();
+    private float playerPingingScan = -1f;
 
     private void Awake()
     {
         Instance = this;
     }
 
-    private void UpdateScanNodes(PlayerControllerB playerScript) { }
+    private void Update()
+    {
+        PlayerControllerB player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (player != null) UpdateScanNodes(player);
+    }
 
-    private void AssignNodeToUIElement(ScanNodeProperties node) { }
+    /// <summary>
+    /// The scan display: while a scan lasts, the scan nodes in range of the player fill the free scan elements;
+    /// elements whose node is gone or out of the scan are cleared.
+    /// </summary>
+    private void UpdateScanNodes(PlayerControllerB playerScript)
+    {
+        bool scanning = playerPingingScan >= 0f;
+        if (scanning) playerPingingScan -= Time.deltaTime;
+        foreach (RectTransform element in scanElements)
+        {
+            if (element == null) continue;
+            if (scanning && scanNodes.TryGetValue(element, out ScanNodeProperties shown) && shown != null) continue;
+            scanNodes.Remove(element);
+            element.gameObject.SetActive(false);
+        }
+        if (!scanning) return;
+        foreach (ScanNodeProperties node in Object.FindObjectsOfType<ScanNodeProperties>())
+            if (Vector3.Distance(node.transform.position, playerScript.transform.position) <= node.maxRange) AssignNodeToUIElement(node);
+    }
+
+    /// <summary>Shows the node on the first free scan element: its header and its sub text.</summary>
+    private void AssignNodeToUIElement(ScanNodeProperties node)
+    {
+        if (node == null || scanNodes.ContainsValue(node)) return;
+        foreach (RectTransform element in scanElements)
+        {
+            if (element == null || scanNodes.ContainsKey(element)) continue;
+            scanNodes[element] = node;
+            element.gameObject.SetActive(true);
+            TextMeshProUGUI[] texts = element.GetComponentsInChildren<TextMeshProUGUI>(true);
+            if (texts.Length > 1)
+            {
+                texts[0].text = node.headerText;
+                texts[1].text = node.subText;
+            }
+            return;
+        }
+    }
 
     public void HideHUD(bool hide)
     {
@@ -77,15 +122,38 @@ public class HUDManager : NetworkBehaviour
 
     public void UpdateHealthUI(int health, bool hurtPlayer = true) { }
 
-    public void DisplayDaysLeft(int daysLeft) { }
+    public void DisplayDaysLeft(int daysLeft)
+    {
+        if (daysLeft < 0 || profitQuotaDaysLeftText == null) return;
+        profitQuotaDaysLeftText.text = daysLeft == 1 ? daysLeft + " Day Left" : daysLeft + " Days Left";
+    }
 
-    public void FillEndGameStats(EndOfGameStats stats, int scrapCollected = 0) { }
+    /// <summary>The stats screen: each crew member's name and state, and the scrap collected out of the level's total.</summary>
+    public void FillEndGameStats(EndOfGameStats stats, int scrapCollected = 0)
+    {
+        if (statsUIElements == null) return;
+        PlayerControllerB[] players = StartOfRound.Instance != null ? StartOfRound.Instance.allPlayerScripts : new PlayerControllerB[0];
+        for (int i = 0; i < statsUIElements.playerNamesText.Length; i++)
+        {
+            PlayerControllerB player = i < players.Length ? players[i] : null;
+            bool present = player != null && (player.isPlayerControlled || player.isPlayerDead);
+            if (statsUIElements.playerNamesText[i] != null) statsUIElements.playerNamesText[i].text = present ? player.playerUsername : "";
+            if (i < statsUIElements.playerStates.Length && statsUIElements.playerStates[i] != null)
+                statsUIElements.playerStates[i].sprite = !present ? null : player.isPlayerDead ? statsUIElements.deceasedIcon : statsUIElements.aliveIcon;
+        }
+        if (statsUIElements.quotaNumerator != null) statsUIElements.quotaNumerator.text = scrapCollected.ToString();
+        if (statsUIElements.quotaDenominator != null && RoundManager.Instance != null)
+            statsUIElements.quotaDenominator.text = ((int)RoundManager.Instance.totalScrapValueInLevel).ToString();
+    }
 
     public void SetPlayerLevel(bool isDead, bool mostProfitable, bool allPlayersDead) { }
 
     private void ApplyPenalty(int playersDead, int bodiesInsured) { }
 
-    public void PingScan_performed(InputAction.CallbackContext context) { }
+    public void PingScan_performed(InputAction.CallbackContext context)
+    {
+        if (playerPingingScan < 0f) playerPingingScan = 0.3f;
+    }
 }
 
 public enum ScreenShakeType

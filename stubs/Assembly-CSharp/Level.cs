@@ -7,6 +7,7 @@ using UnityEngine;
 public class SelectableLevel : ScriptableObject
 {
     public string PlanetName;
+    public string LevelDescription = "";
     public string sceneName;
     public int levelID;
     public string riskLevel;
@@ -24,7 +25,12 @@ public class SelectableLevel : ScriptableObject
 public enum LevelWeatherType
 {
     None = -1,
+    DustClouds = 0,
+    Rainy = 1,
+    Stormy = 2,
+    Foggy = 3,
     Flooded = 4,
+    Eclipsed = 5,
 }
 
 public class IntWithRarity
@@ -131,6 +137,28 @@ public class GameNetworkManager : MonoBehaviour
     private void Awake()
     {
         Instance = this;
+    }
+
+    // The host counts its players as they connect and leave, and seats them in the round.
+    private void Start()
+    {
+        NetworkManager manager = NetworkManager.Singleton;
+        isHostingGame = manager.IsServer;
+        connectedPlayers = manager.ConnectedClientsIds.Count;
+        manager.OnClientConnectedCallback += Singleton_OnClientConnectedCallback;
+        manager.OnClientDisconnectCallback += Singleton_OnClientDisconnectCallback;
+    }
+
+    private void Singleton_OnClientConnectedCallback(ulong clientId)
+    {
+        connectedPlayers = NetworkManager.Singleton.ConnectedClientsIds.Count;
+        if (StartOfRound.Instance != null) StartOfRound.Instance.OnClientConnect(clientId);
+    }
+
+    private void Singleton_OnClientDisconnectCallback(ulong clientId)
+    {
+        connectedPlayers = NetworkManager.Singleton.ConnectedClientsIds.Count;
+        if (StartOfRound.Instance != null) StartOfRound.Instance.OnClientDisconnect(clientId);
     }
 
     public void Disconnect() { }

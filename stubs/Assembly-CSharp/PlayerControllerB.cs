@@ -131,6 +131,11 @@ namespace GameNetcodeStuff
             isPlayerDead = true;
             isPlayerControlled = false;
             health = 0;
+            if (StartOfRound.Instance != null)
+            {
+                StartOfRound.Instance.livingPlayers = Mathf.Max(0, StartOfRound.Instance.livingPlayers - 1);
+                StartOfRound.Instance.allPlayersDead = StartOfRound.Instance.livingPlayers == 0;
+            }
             if (spawnBody) SpawnDeadBody((int)playerClientId, bodyVelocity, (int)causeOfDeath, this, deathAnimation, null, positionOffset);
         }
 

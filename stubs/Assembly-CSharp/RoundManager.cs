@@ -1,4 +1,5 @@
 // Stands in for the host game (Assembly-CSharp): the level generator and spawner (RoundManager) and its map/enemy records.
+using System.Collections;
 using System.Collections.Generic;
 using DunGen;
 using DunGen.Graph;
@@ -50,21 +51,202 @@ public class RoundManager : NetworkBehaviour
 
     private void Update() { }
 
-    public void GenerateNewFloor() { }
+    /// <summary>The server starts the level of the moon the ship lands on.</summary>
+    public void LoadNewLevel(int randomSeed, SelectableLevel newLevel)
+    {
+        if (!IsServer) return;
+        currentLevel = newLevel;
+        dungeonCompletedGenerating = false;
+        dungeonFinishedGeneratingForAllPlayers = false;
+        scrapCollectedInLevel = 0;
+        totalScrapValueInLevel = 0f;
+        if (loadingLevel != null) StopCoroutine(loadingLevel);
+        loadingLevel = StartCoroutine(LoadNewLevelWait(randomSeed));
+    }
+
+    private Coroutine loadingLevel;
+
+    /// <summary>
+    /// The level's sequence: the floor generated (each player acknowledges it), then the scrap and map objects,
+    /// the lights, and the ship's doors once it is down.
+    /// </summary>
+    private IEnumerator LoadNewLevelWait(int randomSeed)
+    {
+        yield return null;
+        yield return null;
+        playersFinishedGeneratingFloor.Clear();
+        if (StartOfRound.Instance != null) StartOfRound.Instance.randomMapSeed = randomSeed;
+        if (currentLevel.spawnEnemiesAndScrap)
+        {
+            dungeonIsGenerating = true;
+            GenerateNewFloor();
+            yield return new WaitUntil(() => dungeonCompletedGenerating);
+            yield return new WaitUntil(() => playersFinishedGeneratingFloor.Count >= (GameNetworkManager.Instance != null ? GameNetworkManager.Instance.connectedPlayers : 1));
+        }
+        else
+        {
+            FinishGeneratingLevel();
+        }
+        dungeonFinishedGeneratingForAllPlayers = true;
+        if (currentLevel.spawnEnemiesAndScrap)
+        {
+            SpawnScrapInLevel();
+            SpawnMapObjects();
+        }
+        // The ship is still coming down while the level is built.
+        yield return new WaitForSeconds(5f);
+        FinishGeneratingNewLevelClientRpc();
+    }
+
+    /// <summary>
+    /// Generates the facility: the flow picked by rarity from the level's list (the seed decides), sized by the
+    /// level and the map, with the dungeon generator of the moon's scene.
+    /// </summary>
+    public void GenerateNewFloor()
+    {
+        RuntimeDungeon sceneGenerator = Object.FindObjectOfType<RuntimeDungeon>();
+        if (sceneGenerator != null) dungeonGenerator = sceneGenerator;
+        int seed = StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0;
+        int flow = PickFlow(new System.Random(seed));
+        if (dungeonGenerator == null || flow < 0 || flow >= dungeonFlowTypes.Length || dungeonFlowTypes[flow].dungeonFlow == null)
+        {
+            Debug.LogError("RoundManager: the moon has no facility to generate.", this);
+            FinishGeneratingLevel();
+            return;
+        }
+        currentDungeonType = flow;
+        DungeonGenerator generator = dungeonGenerator.Generator;
+        generator.DungeonFlow = dungeonFlowTypes[flow].dungeonFlow;
+        generator.Seed = seed;
+        generator.LengthMultiplier = currentLevel.factorySizeMultiplier * mapSizeMultiplier;
+        generator.OnGenerationStatusChanged -= Generator_OnGenerationStatusChanged;
+        generator.OnGenerationStatusChanged += Generator_OnGenerationStatusChanged;
+        generator.Generate();
+    }
+
+    private int PickFlow(System.Random random)
+    {
+        IntWithRarity[] flows = currentLevel.dungeonFlowTypes;
+        if (flows == null || flows.Length == 0) return dungeonFlowTypes.Length > 0 ? 0 : -1;
+        int total = 0;
+        foreach (IntWithRarity entry in flows) total += Mathf.Max(0, entry.rarity);
+        int roll = random.Next(Mathf.Max(1, total));
+        foreach (IntWithRarity entry in flows)
+        {
+            roll -= Mathf.Max(0, entry.rarity);
+            if (roll < 0) return entry.id;
+        }
+        return flows[0].id;
+    }
+
+    private void Generator_OnGenerationStatusChanged(DungeonGenerator generator, GenerationStatus status)
+    {
+        if (status == GenerationStatus.Complete && !dungeonCompletedGenerating)
+        {
+            generator.OnGenerationStatusChanged -= Generator_OnGenerationStatusChanged;
+            FinishGeneratingLevel();
+        }
+        else if (status == GenerationStatus.Failed)
+        {
+            generator.OnGenerationStatusChanged -= Generator_OnGenerationStatusChanged;
+            Debug.LogError("RoundManager: the facility failed to generate.", this);
+        }
+    }
 
     public void FinishGeneratingLevel()
     {
+        insideAINodes = GameObject.FindGameObjectsWithTag("AINode");
+        outsideAINodes = GameObject.FindGameObjectsWithTag("OutsideAINode");
         dungeonCompletedGenerating = true;
         dungeonIsGenerating = false;
+        FinishedGeneratingLevelServerRpc(NetworkManager.Singleton.LocalClientId);
     }
 
-    public void SpawnMapObjects() { }
+    /// <summary>A player reports its floor generated.</summary>
+    [ServerRpc(RequireOwnership = false)]
+    public void FinishedGeneratingLevelServerRpc(ulong playerId)
+    {
+        if (!playersFinishedGeneratingFloor.Contains(playerId)) playersFinishedGeneratingFloor.Add(playerId);
+    }
 
-    public void RefreshLightsList() { }
+    /// <summary>Scrap from the game's item list (its scrap items, picked by the seed) at the facility's AI nodes.</summary>
+    public void SpawnScrapInLevel()
+    {
+        AllItemsList items = StartOfRound.Instance != null ? StartOfRound.Instance.allItemsList : null;
+        if (items == null || insideAINodes.Length == 0) return;
+        List<Item> scrap = items.itemsList.FindAll(item => item != null && item.isScrap && item.spawnPrefab != null);
+        if (scrap.Count == 0) return;
+        var random = new System.Random(StartOfRound.Instance.randomMapSeed + 2);
+        foreach (GameObject node in insideAINodes)
+        {
+            Item item = scrap[random.Next(scrap.Count)];
+            GameObject spawned = Object.Instantiate(item.spawnPrefab, node.transform.position, Quaternion.identity, mapPropsContainer != null ? mapPropsContainer.transform : null);
+            GrabbableObject grabbable = spawned.GetComponent<GrabbableObject>();
+            if (grabbable == null) continue;
+            grabbable.SetScrapValue((int)(random.Next(item.minValue, Mathf.Max(item.minValue, item.maxValue) + 1) * scrapValueMultiplier));
+            totalScrapValueInLevel += grabbable.scrapValue;
+            NetworkObject networkObject = spawned.GetComponent<NetworkObject>();
+            if (networkObject != null) networkObject.Spawn();
+        }
+    }
 
-    public void UnloadSceneObjectsEarly() { }
+    /// <summary>The level's map objects (turrets, mines, ...) at the facility's spawn points that take them.</summary>
+    public void SpawnMapObjects()
+    {
+        if (currentLevel == null || currentLevel.spawnableMapObjects.Length == 0) return;
+        var random = new System.Random(StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed + 587 : 587);
+        foreach (RandomMapObject point in Object.FindObjectsOfType<RandomMapObject>())
+        {
+            List<SpawnableMapObject> fits = new List<SpawnableMapObject>();
+            foreach (SpawnableMapObject mapObject in currentLevel.spawnableMapObjects)
+                if (mapObject.prefabToSpawn != null && point.spawnablePrefabs.Contains(mapObject.prefabToSpawn)) fits.Add(mapObject);
+            if (fits.Count == 0) continue;
+            GameObject spawned = Object.Instantiate(fits[random.Next(fits.Count)].prefabToSpawn, point.transform.position, point.transform.rotation, mapPropsContainer != null ? mapPropsContainer.transform : null);
+            NetworkObject networkObject = spawned.GetComponentInChildren<NetworkObject>();
+            if (networkObject != null) networkObject.Spawn(true);
+        }
+    }
 
-    private void SetPowerOffAtStart() { }
+    /// <summary>Every client: the lights of the new floor, the power roll, and the ship's doors open.</summary>
+    [ClientRpc]
+    public void FinishGeneratingNewLevelClientRpc()
+    {
+        RefreshLightsList();
+        if (IsServer) SetPowerOffAtStart();
+        if (StartOfRound.Instance != null) StartOfRound.Instance.StartCoroutine(StartOfRound.Instance.openingDoorsSequence());
+    }
+
+    /// <summary>The facility's powered lights: each PoweredLight-tagged fixture with its animator and its light.</summary>
+    public void RefreshLightsList()
+    {
+        allPoweredLights.Clear();
+        allPoweredLightsAnimators.Clear();
+        foreach (GameObject fixture in GameObject.FindGameObjectsWithTag("PoweredLight"))
+        {
+            Animator animator = fixture.GetComponentInChildren<Animator>();
+            if (animator == null) continue;
+            allPoweredLightsAnimators.Add(animator);
+            allPoweredLights.Add(fixture.GetComponentInChildren<Light>(true));
+        }
+    }
+
+    /// <summary>The ship has left: the round's enemies go before the scene does.</summary>
+    public void UnloadSceneObjectsEarly()
+    {
+        foreach (EnemyAI enemy in SpawnedEnemies.ToArray())
+            if (enemy != null) Object.Destroy(enemy.gameObject);
+        SpawnedEnemies.Clear();
+    }
+
+    /// <summary>Now and then (the seed decides) the facility starts with its power off.</summary>
+    private void SetPowerOffAtStart()
+    {
+        int seed = StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0;
+        if (new System.Random(seed + 3).NextDouble() >= 0.08) return;
+        BreakerBox breaker = Object.FindObjectOfType<BreakerBox>();
+        if (breaker != null) breaker.SetSwitchesOff();
+        TurnOnAllLights(false);
+    }
 
     public void SwitchPower(bool on) { }
 
@@ -77,9 +259,23 @@ public class RoundManager : NetworkBehaviour
 
     public void PlayAudibleNoise(Vector3 noisePosition, float noiseRange = 10f, float noiseLoudness = 0.5f, int timesPlayedInSameSpot = 0, bool noiseIsInsideClosedShip = false, int noiseID = 0) { }
 
+    /// <summary>
+    /// Spawns an enemy on the server: the given type, or the level's enemy at enemyNumber. Its network object is
+    /// spawned and the enemy joins SpawnedEnemies.
+    /// </summary>
     public NetworkObjectReference SpawnEnemyGameObject(Vector3 spawnPosition, float yRot, int enemyNumber, EnemyType enemyType = null)
     {
-        return default(NetworkObjectReference);
+        if (!IsServer) return default(NetworkObjectReference);
+        if (enemyType == null && currentLevel != null && enemyNumber >= 0 && enemyNumber < currentLevel.Enemies.Count)
+            enemyType = currentLevel.Enemies[enemyNumber].enemyType;
+        if (enemyType == null || enemyType.enemyPrefab == null) return default(NetworkObjectReference);
+        GameObject enemy = Object.Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
+        NetworkObject networkObject = enemy.GetComponentInChildren<NetworkObject>();
+        if (networkObject == null) networkObject = enemy.AddComponent<NetworkObject>();
+        networkObject.Spawn(true);
+        EnemyAI ai = enemy.GetComponent<EnemyAI>();
+        if (ai != null) SpawnedEnemies.Add(ai);
+        return networkObject;
     }
 
     // The three-argument overload that WhistleblowerEnemyIndexSpawnGuardPatch looks up by its parameter types.

@@ -81,9 +81,20 @@ public class StartOfRound : NetworkBehaviour
         activeCamera = newCamera;
     }
 
+    /// <summary>
+    /// The lever is pulled: the ship leaves orbit for the routed moon, whose scene loads, and the round manager
+    /// builds the level (the facility, its scrap and map objects) while the ship comes down.
+    /// </summary>
     public void StartGame()
     {
+        if (!IsServer) return;
         inShipPhase = false;
+        allPlayersDead = false;
+        livingPlayers = connectedPlayersAmount + 1;
+        RoundManager round = RoundManager.Instance;
+        if (round == null || currentLevel == null) return;
+        if (!string.IsNullOrEmpty(currentLevel.sceneName)) MoonScene.Load(currentLevel);
+        round.LoadNewLevel(randomMapSeed, currentLevel);
     }
 
     public void ChangeLevel(int levelID)
@@ -92,9 +103,25 @@ public class StartOfRound : NetworkBehaviour
         if (levelID >= 0 && levelID < levels.Length) currentLevel = levels[levelID];
     }
 
+    /// <summary>The terminal's route: the ship travels to the moon and the crew pays for it.</summary>
+    [ServerRpc(RequireOwnership = false)]
+    public void ChangeLevelServerRpc(int levelID, int newGroupCreditsAmount)
+    {
+        Terminal terminal = Object.FindObjectOfType<Terminal>();
+        if (terminal != null) terminal.groupCredits = newGroupCreditsAmount;
+        ChangeLevel(levelID);
+        SetMapScreenInfoToCurrentLevel();
+    }
+
     public void SetPlanetsWeather(int connectedPlayersOnServer = 0) { }
 
-    public void SetMapScreenInfoToCurrentLevel() { }
+    /// <summary>The ship monitor's orbit page: the moon, its description and its weather.</summary>
+    public void SetMapScreenInfoToCurrentLevel()
+    {
+        if (screenLevelDescription == null || currentLevel == null) return;
+        string weather = currentLevel.currentWeather != LevelWeatherType.None ? "Weather: " + currentLevel.currentWeather : "";
+        screenLevelDescription.text = "Orbiting: " + currentLevel.PlanetName + "\n" + currentLevel.LevelDescription + "\n" + weather;
+    }
 
     public void SetShipReadyToLand()
     {
@@ -103,9 +130,34 @@ public class StartOfRound : NetworkBehaviour
         shipIsLeaving = false;
     }
 
+    /// <summary>The ship takes off; once it has left the moon the scene is unloaded and the round ends.</summary>
     public void ShipLeave()
     {
+        shipHasLanded = false;
         shipIsLeaving = true;
+        hangarDoorsClosed = true;
+        StartCoroutine(ShipTakeOff());
+    }
+
+    private IEnumerator ShipTakeOff()
+    {
+        yield return new WaitForSeconds(6f);
+        ShipHasLeft();
+    }
+
+    public void ShipHasLeft()
+    {
+        if (RoundManager.Instance != null) RoundManager.Instance.UnloadSceneObjectsEarly();
+        StartCoroutine(unloadSceneForAllPlayers());
+    }
+
+    private IEnumerator unloadSceneForAllPlayers()
+    {
+        yield return new WaitForSeconds(2f);
+        MoonScene.Unload();
+        gameStats.daysSpent++;
+        int scrap = RoundManager.Instance != null ? RoundManager.Instance.scrapCollectedInLevel : 0;
+        EndOfGameClientRpc(0, gameStats.daysSpent, connectedPlayersAmount, scrap);
     }
 
     private void ShipLeaveAutomatically(bool leavingOnMidnight = false)
@@ -113,7 +165,7 @@ public class StartOfRound : NetworkBehaviour
         ShipLeave();
     }
 
-    private IEnumerator openingDoorsSequence()
+    internal IEnumerator openingDoorsSequence()
     {
         shipHasLanded = true;
         hangarDoorsClosed = false;
@@ -121,23 +173,116 @@ public class StartOfRound : NetworkBehaviour
     }
 
     [ClientRpc]
-    public void EndOfGameClientRpc(int bodiesInsured, int daysPlayersSurvived, int connectedPlayersOnServer, int scrapCollectedOnServer) { }
+    public void EndOfGameClientRpc(int bodiesInsured, int daysPlayersSurvived, int connectedPlayersOnServer, int scrapCollectedOnServer)
+    {
+        StartCoroutine(EndOfGame(bodiesInsured, connectedPlayersOnServer, scrapCollectedOnServer));
+    }
+
+    /// <summary>
+    /// Back in orbit: the stats screen, the penalty and the crew's levels, the dead revived, a day passed
+    /// against the deadline (the quota met or the crew fired on its last day), then the ship is ready to land again.
+    /// </summary>
+    private IEnumerator EndOfGame(int bodiesInsured, int connectedPlayersOnServer, int scrapCollected)
+    {
+        yield return new WaitForSeconds(1f);
+        HUDManager hud = HUDManager.Instance;
+        int playersDead = 0;
+        foreach (PlayerControllerB player in allPlayerScripts)
+            if (player != null && player.isPlayerDead) playersDead++;
+        if (hud != null)
+        {
+            hud.FillEndGameStats(gameStats, scrapCollected);
+            if (hud.endgameStatsAnimator != null) hud.endgameStatsAnimator.SetTrigger("displayStats");
+        }
+        yield return new WaitForSeconds(10f);
+        if (hud != null)
+        {
+            if (playersDead > 0 && hud.endgameStatsAnimator != null) hud.endgameStatsAnimator.SetTrigger("displayPenalty");
+            PlayerControllerB local = localPlayerController;
+            hud.SetPlayerLevel(local != null && local.isPlayerDead, false, allPlayersDead);
+        }
+        yield return new WaitForSeconds(5f);
+        ReviveDeadPlayers();
+        AllPlayersHaveRevivedClientRpc();
+        TimeOfDay time = TimeOfDay.Instance;
+        if (time != null)
+        {
+            time.daysUntilDeadline = Mathf.Max(0, time.daysUntilDeadline - 1);
+            if (time.daysUntilDeadline > 0)
+            {
+                if (hud != null) hud.DisplayDaysLeft(time.daysUntilDeadline);
+            }
+            else if (time.quotaFulfilled >= time.profitQuota)
+            {
+                time.SetNewProfitQuota();
+            }
+            else
+            {
+                FirePlayersAfterDeadlineClientRpc(new int[4]);
+            }
+        }
+        SetMapScreenInfoToCurrentLevel();
+        SetShipReadyToLand();
+    }
 
     [ClientRpc]
-    public void FirePlayersAfterDeadlineClientRpc(int[] endGameStats, bool abridgedVersion = false) { }
+    public void FirePlayersAfterDeadlineClientRpc(int[] endGameStats, bool abridgedVersion = false)
+    {
+        ResetShip();
+    }
 
     [ClientRpc]
     public void AllPlayersHaveRevivedClientRpc() { }
 
-    public void ReviveDeadPlayers() { }
+    public void ReviveDeadPlayers()
+    {
+        allPlayersDead = false;
+        foreach (PlayerControllerB player in allPlayerScripts)
+        {
+            if (player == null || !player.isPlayerDead) continue;
+            player.isPlayerDead = false;
+            player.isPlayerControlled = true;
+            player.health = 100;
+        }
+        livingPlayers = connectedPlayersAmount + 1;
+    }
 
     public void ResetShip() { }
 
-    public void OnClientConnect(ulong clientId) { }
+    /// <summary>A client joined: it takes the first free player slot.</summary>
+    public void OnClientConnect(ulong clientId)
+    {
+        if (!IsServer || ClientPlayerList.ContainsKey(clientId)) return;
+        for (int slot = 1; slot < allPlayerScripts.Length; slot++)
+        {
+            PlayerControllerB player = allPlayerScripts[slot];
+            if (player == null || player.isPlayerControlled || ClientPlayerList.ContainsValue(slot)) continue;
+            ClientPlayerList[clientId] = slot;
+            player.actualClientId = clientId;
+            player.playerClientId = (ulong)slot;
+            player.isPlayerControlled = true;
+            connectedPlayersAmount++;
+            livingPlayers++;
+            return;
+        }
+    }
 
-    public void OnClientDisconnect(ulong clientId) { }
+    public void OnClientDisconnect(ulong clientId)
+    {
+        if (!IsServer || !ClientPlayerList.TryGetValue(clientId, out int slot)) return;
+        ClientPlayerList.Remove(clientId);
+        connectedPlayersAmount = Mathf.Max(0, connectedPlayersAmount - 1);
+        OnPlayerDC(slot, clientId);
+    }
 
-    public void OnPlayerDC(int playerObjectNumber, ulong clientId) { }
+    public void OnPlayerDC(int playerObjectNumber, ulong clientId)
+    {
+        PlayerControllerB player = playerObjectNumber < allPlayerScripts.Length ? allPlayerScripts[playerObjectNumber] : null;
+        if (player == null) return;
+        if (!player.isPlayerDead) livingPlayers = Mathf.Max(0, livingPlayers - 1);
+        player.isPlayerControlled = false;
+        player.disconnectedMidGame = true;
+    }
 }
 
 public class EndOfGameStats

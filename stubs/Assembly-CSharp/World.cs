@@ -118,7 +118,20 @@ public class EntranceTeleport : NetworkBehaviour
         return false;
     }
 
-    public void TeleportPlayer() { }
+    // The other half of the pair may load later (the facility is generated after the moon), so it is looked for until found.
+    private void Update()
+    {
+        if (exitScript == null) FindExitPoint();
+    }
+
+    /// <summary>The local player goes through: to the other half's entrance point, inside or out.</summary>
+    public void TeleportPlayer()
+    {
+        PlayerControllerB player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (player == null || (exitScript == null && !FindExitPoint()) || exitScript.entrancePoint == null) return;
+        player.transform.position = exitScript.entrancePoint.position;
+        player.isInsideFactory = isEntranceToBuilding;
+    }
 
     [ClientRpc]
     public void TeleportPlayerClientRpc(int playerObj) { }
@@ -185,24 +198,86 @@ public class ItemDropship : NetworkBehaviour
     public bool shipDoorsOpened;
     public float shipTimer;
     public bool deliveringVehicle;
+    public bool playersFirstOrder = true;
     public Transform[] itemSpawnPositions = new Transform[0];
     private List<int> itemsToDeliver = new List<int>();
+    private Terminal terminalScript;
+    private StartOfRound playersManager;
 
-    public void Update() { }
+    private void Start()
+    {
+        terminalScript = Object.FindObjectOfType<Terminal>();
+        playersManager = Object.FindObjectOfType<StartOfRound>();
+    }
+
+    /// <summary>
+    /// On the server: an order waits out the delivery delay while the ship is landed (the crew's first order comes
+    /// sooner), then the drop ship lands; once down it leaves again after thirty seconds.
+    /// </summary>
+    public void Update()
+    {
+        if (!IsServer || terminalScript == null || playersManager == null) return;
+        if (!deliveringOrder)
+        {
+            if (terminalScript.orderedItemsFromTerminal.Count == 0 && terminalScript.orderedVehicleFromTerminal == -1) return;
+            if (playersManager.shipHasLanded) shipTimer += Time.deltaTime;
+            if (playersFirstOrder)
+            {
+                playersFirstOrder = false;
+                shipTimer = 20f;
+            }
+            if (shipTimer > 40f) LandShipOnServer();
+        }
+        else if (shipLanded)
+        {
+            shipTimer += Time.deltaTime;
+            if (shipTimer > 30f) ShipLeave();
+        }
+    }
 
     private void LandShipOnServer()
     {
+        shipTimer = 0f;
+        itemsToDeliver.Clear();
+        itemsToDeliver.AddRange(terminalScript.orderedItemsFromTerminal);
+        terminalScript.orderedItemsFromTerminal.Clear();
+        playersFirstOrder = false;
+        deliveringOrder = true;
         shipLanded = true;
+        shipDoorsOpened = false;
     }
 
+    /// <summary>The doors open and the ordered items come out at the spawn positions.</summary>
     public void OpenShipDoorsOnServer()
     {
+        if (!shipLanded || shipDoorsOpened) return;
+        int position = 0;
+        foreach (int index in itemsToDeliver)
+        {
+            Item item = index >= 0 && index < terminalScript.buyableItemsList.Length ? terminalScript.buyableItemsList[index] : null;
+            if (item == null || item.spawnPrefab == null || itemSpawnPositions.Length == 0) continue;
+            Transform spawn = itemSpawnPositions[position++ % itemSpawnPositions.Length];
+            GameObject delivered = Object.Instantiate(item.spawnPrefab, spawn.position, Quaternion.identity, playersManager.propsContainer);
+            GrabbableObject grabbable = delivered.GetComponent<GrabbableObject>();
+            if (grabbable != null) grabbable.fallTime = 0f;
+            NetworkObject networkObject = delivered.GetComponent<NetworkObject>();
+            if (networkObject != null) networkObject.Spawn();
+        }
+        itemsToDeliver.Clear();
         shipDoorsOpened = true;
     }
 
     public void TryOpeningShip()
     {
-        OpenShipDoorsOnServer();
+        if (!shipDoorsOpened) OpenShipDoorsOnServer();
+    }
+
+    public void ShipLeave()
+    {
+        shipDoorsOpened = false;
+        shipLanded = false;
+        deliveringOrder = false;
+        shipTimer = 0f;
     }
 }
 

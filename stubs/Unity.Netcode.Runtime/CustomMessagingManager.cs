@@ -1,4 +1,4 @@
-// Stands in for Unity Netcode for GameObjects (Unity.Netcode): CustomMessagingManager, named messages delivered to the handlers registered on this machine.
+// Stands in for Unity Netcode for GameObjects (Unity.Netcode): CustomMessagingManager, named messages delivered to the handlers registered on the receiving manager.
 using System;
 using System.Collections.Generic;
 using Unity.Collections;
@@ -38,8 +38,9 @@ namespace Unity.Netcode
 
         public void SendNamedMessage(string messageName, ulong clientId, FastBufferWriter messageStream, NetworkDelivery networkDelivery = NetworkDelivery.ReliableSequenced)
         {
-            // Only this machine is connected: a message for it reaches its own handlers, others go nowhere.
-            if (clientId != _manager.LocalClientId || !_handlers.TryGetValue(messageName, out HandleNamedMessageDelegate handler)) return;
+            // The message reaches the handlers registered on the manager of that client, if it is connected.
+            NetworkManager target = _manager.Peer(clientId);
+            if (target == null || !target.CustomMessagingManager._handlers.TryGetValue(messageName, out HandleNamedMessageDelegate handler)) return;
             using (var reader = new FastBufferReader(messageStream, Allocator.Temp))
                 handler(_manager.LocalClientId, reader);
         }
