@@ -116,7 +116,15 @@ public class HUDManager : NetworkBehaviour
         hudHidden = hide;
     }
 
-    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1") { }
+    public TextMeshProUGUI tipsPanelHeader;
+    public TextMeshProUGUI tipsPanelBody;
+
+    /// <summary>The tip panel shows a header and a body (saved tips are not tracked here).</summary>
+    public void DisplayTip(string headerText, string bodyText, bool isWarning = false, bool useSave = false, string prefsKey = "LC_Tip1")
+    {
+        if (tipsPanelHeader != null) tipsPanelHeader.text = headerText;
+        if (tipsPanelBody != null) tipsPanelBody.text = bodyText;
+    }
 
     public void ShakeCamera(ScreenShakeType shakeType) { }
 

@@ -245,14 +245,19 @@ public class RoundManager : NetworkBehaviour
         if (new System.Random(seed + 3).NextDouble() >= 0.08) return;
         BreakerBox breaker = Object.FindObjectOfType<BreakerBox>();
         if (breaker != null) breaker.SetSwitchesOff();
-        TurnOnAllLights(false);
+        SwitchPower(false);
     }
 
-    public void SwitchPower(bool on) { }
+    /// <summary>The facility's power (the breaker box): its lights go on or off with it.</summary>
+    public void SwitchPower(bool on)
+    {
+        TurnOnAllLights(on);
+    }
 
     public void TurnOnAllLights(bool on)
     {
         foreach (Light light in allPoweredLights) if (light != null) light.enabled = on;
+        foreach (Animator animator in allPoweredLightsAnimators) if (animator != null) animator.SetBool("on", on);
     }
 
     public void FlickerLights(bool flickerFlashlights = false, bool disableFlashlights = false) { }

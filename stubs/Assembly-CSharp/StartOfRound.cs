@@ -193,6 +193,7 @@ public class StartOfRound : NetworkBehaviour
         {
             hud.FillEndGameStats(gameStats, scrapCollected);
             if (hud.endgameStatsAnimator != null) hud.endgameStatsAnimator.SetTrigger("displayStats");
+            ShowStats(hud, true);
         }
         yield return new WaitForSeconds(10f);
         if (hud != null)
@@ -202,6 +203,7 @@ public class StartOfRound : NetworkBehaviour
             hud.SetPlayerLevel(local != null && local.isPlayerDead, false, allPlayersDead);
         }
         yield return new WaitForSeconds(5f);
+        if (hud != null) ShowStats(hud, false);
         ReviveDeadPlayers();
         AllPlayersHaveRevivedClientRpc();
         TimeOfDay time = TimeOfDay.Instance;
@@ -223,6 +225,13 @@ public class StartOfRound : NetworkBehaviour
         }
         SetMapScreenInfoToCurrentLevel();
         SetShipReadyToLand();
+    }
+
+    // The stats animation fades the screen in and out again; without its clips, the panel's canvas group is set.
+    private static void ShowStats(HUDManager hud, bool shown)
+    {
+        CanvasGroup group = hud.endgameStatsAnimator != null ? hud.endgameStatsAnimator.GetComponent<CanvasGroup>() : null;
+        if (group != null) group.alpha = shown ? 1f : 0f;
     }
 
     [ClientRpc]
