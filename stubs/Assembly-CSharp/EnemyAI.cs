@@ -55,6 +55,10 @@ public class EnemyAI : NetworkBehaviour
         if (agent == null) agent = GetComponentInChildren<NavMeshAgent>();
         if (enemyBehaviourStates != null && enemyBehaviourStates.Length > 0) currentBehaviourState = enemyBehaviourStates[0];
         serverPosition = transform.position;
+        if (RoundManager.Instance != null) allAINodes = isOutside ? RoundManager.Instance.outsideAINodes : RoundManager.Instance.insideAINodes;
+        // Only the owner runs the enemy's AI.
+        if (IsOwner) SyncPositionToClients();
+        else SetClientCalculatingAI(false);
     }
 
     public virtual void Update()
@@ -230,7 +234,11 @@ public class EnemyAI : NetworkBehaviour
         if (agent != null) agent.enabled = enable;
     }
 
-    public void ChangeOwnershipOfEnemy(ulong newOwnerClientId) { }
+    // The one host owns every network object, so only whether this machine is the new owner decides who runs the AI.
+    public void ChangeOwnershipOfEnemy(ulong newOwnerClientId)
+    {
+        SetClientCalculatingAI(newOwnerClientId == NetworkManager.LocalClientId);
+    }
 
     public void MoveWithMineshaftElevator() { }
 }
