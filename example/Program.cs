@@ -20,7 +20,7 @@ namespace TelviVia.Example
 
     public static int Main(string[] args)
     {
-      string moon = args.Length > 0 ? args[0] : "Experimentation";
+      string moon = args.Length > 0 ? args[0] : "Assurance";
       float seconds = args.Length > 1 ? float.Parse(args[1], CultureInfo.InvariantCulture) : 60f;
 
       string plugin = Install();

@@ -18,6 +18,7 @@ public static class MoonScene
         var root = new GameObject(level.sceneName);
         Current = root;
         var ground = Child(root, "Ground", Vector3.zero).AddComponent<BoxCollider>();
+        ground.gameObject.layer = 8;
         ground.center = new Vector3(0f, -0.5f, 0f);
         ground.size = new Vector3(400f, 1f, 400f);
         var generator = Child(root, "DungeonGenerator", Vector3.zero).AddComponent<RuntimeDungeon>();
@@ -72,7 +73,7 @@ public static class MoonScene
 
 /// <summary>
 /// The facility's assets: the flow Level1Flow whose one line runs through the tile sets of five rooms, each room a
-/// 20 x 6 x 20 tile standing on its floor collider, joined to the next along +X by a doorway. StartRoom holds the main
+/// 20 x 6 x 20 tile between its floor and ceiling colliders, joined to the next along +X by a doorway. StartRoom holds the main
 /// entrance's inside door, ServerRoom the fire exit's; StartRoom, StorageRoom and ServerRoom have a powered light.
 /// </summary>
 public static class FacilityAssets
@@ -108,8 +109,13 @@ public static class FacilityAssets
         room.SetActive(false);
         room.AddComponent<Tile>().TileBoundsOverride = new Bounds(new Vector3(0f, 3f, 0f), new Vector3(20f, 6f, 20f));
         var floor = MoonScene.Child(room, "Floor", Vector3.zero).AddComponent<BoxCollider>();
+        floor.gameObject.layer = 8;
         floor.center = new Vector3(0f, -0.5f, 0f);
         floor.size = new Vector3(20f, 1f, 20f);
+        var ceiling = MoonScene.Child(room, "Ceiling", Vector3.zero).AddComponent<BoxCollider>();
+        ceiling.gameObject.layer = 8;
+        ceiling.center = new Vector3(0f, 6.5f, 0f);
+        ceiling.size = new Vector3(20f, 1f, 20f);
         if (!first) MoonScene.Child(room, "DoorwayWest", new Vector3(-10f, 0f, 0f)).AddComponent<Doorway>();
         if (!last) MoonScene.Child(room, "DoorwayEast", new Vector3(10f, 0f, 0f)).AddComponent<Doorway>();
         MoonScene.Child(room, "AINode", new Vector3(-5f, 0f, 5f)).tag = "AINode";

@@ -57,9 +57,10 @@ public class StartOfRound : NetworkBehaviour
     public AudioSource startGameWhir;
     public AudioClip[] shutDoorMetal;
 
-    public int collidersAndRoomMask;
-    public int collidersAndRoomMaskAndDefault;
-    public int walkableSurfacesMask;
+    // The game's layers: Default 0, Room 8 (the facility and the moon's ground), Colliders 11.
+    public int collidersAndRoomMask = (1 << 8) | (1 << 11);
+    public int collidersAndRoomMaskAndDefault = 1 | (1 << 8) | (1 << 11);
+    public int walkableSurfacesMask = 1 | (1 << 8) | (1 << 11);
     public FootstepSurface[] footstepSurfaces = new FootstepSurface[0];
     public bool gotCurrentTerrainAlphamaps;
     public float[,,] currentTerrainAlphaMaps;
