@@ -128,6 +128,10 @@ namespace TelviVia.Example
       level.sceneName = index == 0 ? "CompanyBuilding" : "Level" + index + planetName.Split(' ').Last();
       level.LevelDescription = index == 0 ? "The Company's building." : "A moon with an abandoned facility.";
       level.dungeonFlowTypes = index == 0 ? new IntWithRarity[0] : new[] { new IntWithRarity(0, 300) };
+      var breaker = ScriptableObject.CreateInstance<IndoorMapHazardType>();
+      breaker.prefabToSpawn = FacilityAssets.BreakerBox;
+      breaker.spawnFacingAwayFromWall = true;
+      level.indoorMapHazards = index == 0 ? new IndoorMapHazard[0] : new[] { new IndoorMapHazard { hazardType = breaker, numberToSpawn = AnimationCurve.Constant(0f, 1f, 1f) } };
       return level;
     }
 

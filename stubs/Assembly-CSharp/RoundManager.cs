@@ -181,6 +181,7 @@ public class RoundManager : NetworkBehaviour
         {
             Item item = scrap[random.Next(scrap.Count)];
             GameObject spawned = Object.Instantiate(item.spawnPrefab, node.transform.position, Quaternion.identity, mapPropsContainer != null ? mapPropsContainer.transform : null);
+            spawned.SetActive(true);
             GrabbableObject grabbable = spawned.GetComponent<GrabbableObject>();
             if (grabbable == null) continue;
             grabbable.SetScrapValue((int)(random.Next(item.minValue, Mathf.Max(item.minValue, item.maxValue) + 1) * scrapValueMultiplier));
@@ -190,20 +191,31 @@ public class RoundManager : NetworkBehaviour
         }
     }
 
-    /// <summary>The level's map objects (turrets, mines, ...) at the facility's spawn points that take them.</summary>
+    /// <summary>
+    /// The level's indoor hazards (breaker box, turrets, mines, ...): each as many times as its curve gives for a
+    /// roll of the seed, at free spots of the facility that take its prefab.
+    /// </summary>
     public void SpawnMapObjects()
     {
-        if (currentLevel == null || currentLevel.spawnableMapObjects.Length == 0) return;
+        if (currentLevel == null || currentLevel.indoorMapHazards == null) return;
         var random = new System.Random(StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed + 587 : 587);
-        foreach (RandomMapObject point in Object.FindObjectsOfType<RandomMapObject>())
+        var spots = new List<RandomMapObject>(Object.FindObjectsOfType<RandomMapObject>());
+        foreach (IndoorMapHazard hazard in currentLevel.indoorMapHazards)
         {
-            List<SpawnableMapObject> fits = new List<SpawnableMapObject>();
-            foreach (SpawnableMapObject mapObject in currentLevel.spawnableMapObjects)
-                if (mapObject.prefabToSpawn != null && point.spawnablePrefabs.Contains(mapObject.prefabToSpawn)) fits.Add(mapObject);
-            if (fits.Count == 0) continue;
-            GameObject spawned = Object.Instantiate(fits[random.Next(fits.Count)].prefabToSpawn, point.transform.position, point.transform.rotation, mapPropsContainer != null ? mapPropsContainer.transform : null);
-            NetworkObject networkObject = spawned.GetComponentInChildren<NetworkObject>();
-            if (networkObject != null) networkObject.Spawn(true);
+            GameObject prefab = hazard?.hazardType?.prefabToSpawn;
+            if (prefab == null || hazard.numberToSpawn == null) continue;
+            int count = (int)hazard.numberToSpawn.Evaluate((float)random.NextDouble());
+            for (int i = 0; i < count; i++)
+            {
+                List<RandomMapObject> fits = spots.FindAll(spot => spot.spawnablePrefabs.Contains(prefab));
+                if (fits.Count == 0) break;
+                RandomMapObject spot = fits[random.Next(fits.Count)];
+                spots.Remove(spot);
+                GameObject spawned = Object.Instantiate(prefab, spot.transform.position, spot.transform.rotation, mapPropsContainer != null ? mapPropsContainer.transform : null);
+                spawned.SetActive(true);
+                NetworkObject networkObject = spawned.GetComponentInChildren<NetworkObject>();
+                if (networkObject != null) networkObject.Spawn(true);
+            }
         }
     }
 

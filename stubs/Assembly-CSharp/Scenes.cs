@@ -73,12 +73,40 @@ public static class MoonScene
 
 /// <summary>
 /// The facility's assets: the flow Level1Flow whose one line runs through the tile sets of five rooms, each room a
-/// 20 x 6 x 20 tile between its floor and ceiling colliders, joined to the next along +X by a doorway. StartRoom holds the main
-/// entrance's inside door, ServerRoom the fire exit's; StartRoom, StorageRoom and ServerRoom have a powered light.
+/// 20 x 6 x 20 tile walled in between its floor and ceiling colliders, joined to the next along +X by a doorway. StartRoom holds the main
+/// entrance's inside door, ServerRoom the fire exit's; StartRoom, StorageRoom and ServerRoom have a powered light;
+/// Hallway and BoilerRoom each have a spot for the breaker box.
 /// </summary>
 public static class FacilityAssets
 {
     public static readonly string[] Level1Tiles = { "StartRoom", "Hallway", "StorageRoom", "BoilerRoom", "ServerRoom" };
+
+    private static GameObject s_breakerBox;
+
+    /// <summary>The breaker box: five levers, each a trigger whose animator's bool is its lever's state (up is on).</summary>
+    public static GameObject BreakerBox
+    {
+        get
+        {
+            if (s_breakerBox != null) return s_breakerBox;
+            s_breakerBox = new GameObject("BreakerBox");
+            s_breakerBox.SetActive(false);
+            s_breakerBox.AddComponent<Unity.Netcode.NetworkObject>();
+            var box = s_breakerBox.AddComponent<BreakerBox>();
+            box.breakerSwitches = new Animator[5];
+            for (int i = 0; i < 5; i++)
+            {
+                GameObject lever = MoonScene.Child(s_breakerBox, "BreakerSwitch" + (i + 1), new Vector3(-0.4f + 0.2f * i, 1.2f, 0.1f));
+                box.breakerSwitches[i] = lever.AddComponent<Animator>();
+                var trigger = lever.AddComponent<AnimatedObjectTrigger>();
+                trigger.triggerAnimator = box.breakerSwitches[i];
+                trigger.animationString = "turnedLeft";
+                trigger.boolValue = true;
+                lever.AddComponent<InteractTrigger>().hoverTip = "Switch breaker";
+            }
+            return s_breakerBox;
+        }
+    }
 
     public static DungeonFlow Level1Flow()
     {
@@ -103,6 +131,14 @@ public static class FacilityAssets
         return flow;
     }
 
+    private static void Wall(GameObject room, Vector3 center, Vector3 size)
+    {
+        var wall = MoonScene.Child(room, "Wall", Vector3.zero).AddComponent<BoxCollider>();
+        wall.gameObject.layer = 8;
+        wall.center = center;
+        wall.size = size;
+    }
+
     private static GameObject Room(string name, bool first, bool last)
     {
         var room = new GameObject(name);
@@ -116,6 +152,21 @@ public static class FacilityAssets
         ceiling.gameObject.layer = 8;
         ceiling.center = new Vector3(0f, 6.5f, 0f);
         ceiling.size = new Vector3(20f, 1f, 20f);
+        Wall(room, new Vector3(0f, 3f, 10.25f), new Vector3(20f, 6f, 0.5f));
+        Wall(room, new Vector3(0f, 3f, -10.25f), new Vector3(20f, 6f, 0.5f));
+        foreach (float side in new[] { -1f, 1f })
+        {
+            // A side with a doorway leaves a 4 m gap in the middle of its wall.
+            if (side < 0f ? first : last) Wall(room, new Vector3(side * 10.25f, 3f, 0f), new Vector3(0.5f, 6f, 20f));
+            else foreach (float half in new[] { -1f, 1f }) Wall(room, new Vector3(side * 10.25f, 3f, half * 6f), new Vector3(0.5f, 6f, 8f));
+        }
+        if (name == "Hallway" || name == "BoilerRoom")
+        {
+            // A breaker box's spot, on the north wall facing into the room.
+            GameObject spot = MoonScene.Child(room, "BreakerSpot", new Vector3(0f, 0f, 9.8f));
+            spot.transform.rotation = Quaternion.Euler(0f, 180f, 0f);
+            spot.AddComponent<RandomMapObject>().spawnablePrefabs.Add(BreakerBox);
+        }
         if (!first) MoonScene.Child(room, "DoorwayWest", new Vector3(-10f, 0f, 0f)).AddComponent<Doorway>();
         if (!last) MoonScene.Child(room, "DoorwayEast", new Vector3(10f, 0f, 0f)).AddComponent<Doorway>();
         MoonScene.Child(room, "AINode", new Vector3(-5f, 0f, 5f)).tag = "AINode";

@@ -15,6 +15,10 @@ public class InteractEventFloat : UnityEvent<float>
 {
 }
 
+public class BooleanEvent : UnityEvent<bool>
+{
+}
+
 public class InteractTrigger : NetworkBehaviour
 {
     public string hoverTip = "Interact";
@@ -78,17 +82,20 @@ public class AnimatedObjectTrigger : NetworkBehaviour
     public AudioSource thisAudioSource;
     public AudioClip[] boolFalseAudios;
     public AudioClip[] boolTrueAudios;
+    public BooleanEvent onTriggerBool = new BooleanEvent();
 
     public void TriggerAnimation(PlayerControllerB playerWhoTriggered)
     {
         boolValue = !boolValue;
         if (triggerAnimator != null && isBool) triggerAnimator.SetBool(animationString, boolValue);
+        if (isBool) onTriggerBool.Invoke(boolValue);
     }
 
     public void TriggerAnimationNonPlayer(bool playSecondaryAudios = false, bool overrideBool = false, bool setBoolFalse = false)
     {
         boolValue = overrideBool ? !setBoolFalse && !boolValue : !boolValue;
         if (triggerAnimator != null && isBool) triggerAnimator.SetBool(animationString, boolValue);
+        if (isBool) onTriggerBool.Invoke(boolValue);
     }
 
     [ClientRpc]
@@ -181,13 +188,47 @@ public class BreakerBox : NetworkBehaviour
     public AudioClip switchPowerSFX;
     public RoundManager roundManager;
 
-    public void SetSwitchesOff() { }
+    // Each switch's trigger reports its lever to the box (the prefab's wiring, made when the box starts).
+    private void Start()
+    {
+        if (roundManager == null) roundManager = RoundManager.Instance;
+        foreach (Animator breakerSwitch in breakerSwitches)
+        {
+            AnimatedObjectTrigger trigger = breakerSwitch != null ? breakerSwitch.GetComponent<AnimatedObjectTrigger>() : null;
+            if (trigger != null) trigger.onTriggerBool.AddListener(SwitchBreaker);
+        }
+    }
 
+    /// <summary>Every lever down: the power is off until they are all back up.</summary>
+    public void SetSwitchesOff()
+    {
+        foreach (Animator breakerSwitch in breakerSwitches)
+        {
+            if (breakerSwitch == null) continue;
+            AnimatedObjectTrigger trigger = breakerSwitch.GetComponent<AnimatedObjectTrigger>();
+            if (trigger != null) trigger.boolValue = false;
+            breakerSwitch.SetBool(trigger != null ? trigger.animationString : "turnedLeft", false);
+        }
+        leversSwitchedOff = breakerSwitches.Length;
+        isPowerOn = false;
+    }
+
+    /// <summary>A lever moved: the facility's power follows whether any lever is still down.</summary>
     public void SwitchBreaker(bool on)
     {
         leversSwitchedOff += on ? -1 : 1;
         if (leversSwitchedOff < 0) leversSwitchedOff = 0;
-        isPowerOn = leversSwitchedOff <= 0;
+        if (!IsServer) return;
+        if (leversSwitchedOff <= 0 && !isPowerOn)
+        {
+            isPowerOn = true;
+            if (roundManager != null) roundManager.SwitchPower(true);
+        }
+        else if (leversSwitchedOff > 0 && isPowerOn)
+        {
+            isPowerOn = false;
+            if (roundManager != null) roundManager.SwitchPower(false);
+        }
     }
 }
 
