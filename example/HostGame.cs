@@ -138,7 +138,7 @@ namespace TelviVia.Example
     private static AllItemsList Items()
     {
       var list = ScriptableObject.CreateInstance<AllItemsList>();
-      foreach (var (name, min, max) in new[] { ("Scrap crate", 20, 60), ("Copper coil", 30, 80) })
+      foreach (var (name, min, max) in new[] { ("Gold bar", 102, 210), ("Large axle", 36, 90) })
       {
         var item = ScriptableObject.CreateInstance<Item>();
         item.name = item.itemName = name;
