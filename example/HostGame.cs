@@ -28,7 +28,7 @@ namespace TelviVia.Example
 
     public HostGame(params string[] moons)
     {
-      new GameObject("NetworkManager").AddComponent<NetworkManager>();
+      if (UnityEngine.Object.FindObjectOfType<NetworkManager>() == null) new GameObject("NetworkManager").AddComponent<NetworkManager>();
       var session = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
       Hud = BuildHud();
       Time = new GameObject("TimeOfDay").AddComponent<TimeOfDay>();

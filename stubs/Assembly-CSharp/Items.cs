@@ -115,7 +115,9 @@ public class GrabbableObject : NetworkBehaviour
     {
         scrapValue = setValueTo;
         ScanNodeProperties node = GetComponentInChildren<ScanNodeProperties>();
-        if (node != null) node.scrapValue = setValueTo;
+        if (node == null) return;
+        node.scrapValue = setValueTo;
+        node.subText = "Value: $" + setValueTo;
     }
 }
 
