@@ -15,6 +15,10 @@ public class InteractEventFloat : UnityEvent<float>
 {
 }
 
+public class BooleanEvent : UnityEvent<bool>
+{
+}
+
 public class InteractTrigger : NetworkBehaviour
 {
     public string hoverTip = "Interact";
@@ -78,17 +82,20 @@ public class AnimatedObjectTrigger : NetworkBehaviour
     public AudioSource thisAudioSource;
     public AudioClip[] boolFalseAudios;
     public AudioClip[] boolTrueAudios;
+    public BooleanEvent onTriggerBool = new BooleanEvent();
 
     public void TriggerAnimation(PlayerControllerB playerWhoTriggered)
     {
         boolValue = !boolValue;
         if (triggerAnimator != null && isBool) triggerAnimator.SetBool(animationString, boolValue);
+        if (isBool) onTriggerBool.Invoke(boolValue);
     }
 
     public void TriggerAnimationNonPlayer(bool playSecondaryAudios = false, bool overrideBool = false, bool setBoolFalse = false)
     {
         boolValue = overrideBool ? !setBoolFalse && !boolValue : !boolValue;
         if (triggerAnimator != null && isBool) triggerAnimator.SetBool(animationString, boolValue);
+        if (isBool) onTriggerBool.Invoke(boolValue);
     }
 
     [ClientRpc]
@@ -118,7 +125,20 @@ public class EntranceTeleport : NetworkBehaviour
         return false;
     }
 
-    public void TeleportPlayer() { }
+    // The other half of the pair may load later (the facility is generated after the moon), so it is looked for until found.
+    private void Update()
+    {
+        if (exitScript == null) FindExitPoint();
+    }
+
+    /// <summary>The local player goes through: to the other half's entrance point, inside or out.</summary>
+    public void TeleportPlayer()
+    {
+        PlayerControllerB player = GameNetworkManager.Instance != null ? GameNetworkManager.Instance.localPlayerController : null;
+        if (player == null || (exitScript == null && !FindExitPoint()) || exitScript.entrancePoint == null) return;
+        player.transform.position = exitScript.entrancePoint.position;
+        player.isInsideFactory = isEntranceToBuilding;
+    }
 
     [ClientRpc]
     public void TeleportPlayerClientRpc(int playerObj) { }
@@ -168,13 +188,47 @@ public class BreakerBox : NetworkBehaviour
     public AudioClip switchPowerSFX;
     public RoundManager roundManager;
 
-    public void SetSwitchesOff() { }
+    // Each switch's trigger reports its lever to the box (the prefab's wiring, made when the box starts).
+    private void Start()
+    {
+        if (roundManager == null) roundManager = RoundManager.Instance;
+        foreach (Animator breakerSwitch in breakerSwitches)
+        {
+            AnimatedObjectTrigger trigger = breakerSwitch != null ? breakerSwitch.GetComponent<AnimatedObjectTrigger>() : null;
+            if (trigger != null) trigger.onTriggerBool.AddListener(SwitchBreaker);
+        }
+    }
 
+    /// <summary>Every lever down: the power is off until they are all back up.</summary>
+    public void SetSwitchesOff()
+    {
+        foreach (Animator breakerSwitch in breakerSwitches)
+        {
+            if (breakerSwitch == null) continue;
+            AnimatedObjectTrigger trigger = breakerSwitch.GetComponent<AnimatedObjectTrigger>();
+            if (trigger != null) trigger.boolValue = false;
+            breakerSwitch.SetBool(trigger != null ? trigger.animationString : "turnedLeft", false);
+        }
+        leversSwitchedOff = breakerSwitches.Length;
+        isPowerOn = false;
+    }
+
+    /// <summary>A lever moved: the facility's power follows whether any lever is still down.</summary>
     public void SwitchBreaker(bool on)
     {
         leversSwitchedOff += on ? -1 : 1;
         if (leversSwitchedOff < 0) leversSwitchedOff = 0;
-        isPowerOn = leversSwitchedOff <= 0;
+        if (!IsServer) return;
+        if (leversSwitchedOff <= 0 && !isPowerOn)
+        {
+            isPowerOn = true;
+            if (roundManager != null) roundManager.SwitchPower(true);
+        }
+        else if (leversSwitchedOff > 0 && isPowerOn)
+        {
+            isPowerOn = false;
+            if (roundManager != null) roundManager.SwitchPower(false);
+        }
     }
 }
 
@@ -185,24 +239,86 @@ public class ItemDropship : NetworkBehaviour
     public bool shipDoorsOpened;
     public float shipTimer;
     public bool deliveringVehicle;
+    public bool playersFirstOrder = true;
     public Transform[] itemSpawnPositions = new Transform[0];
     private List<int> itemsToDeliver = new List<int>();
+    private Terminal terminalScript;
+    private StartOfRound playersManager;
 
-    public void Update() { }
+    private void Start()
+    {
+        terminalScript = Object.FindObjectOfType<Terminal>();
+        playersManager = Object.FindObjectOfType<StartOfRound>();
+    }
+
+    /// <summary>
+    /// On the server: an order waits out the delivery delay while the ship is landed (the crew's first order comes
+    /// sooner), then the drop ship lands; once down it leaves again after thirty seconds.
+    /// </summary>
+    public void Update()
+    {
+        if (!IsServer || terminalScript == null || playersManager == null) return;
+        if (!deliveringOrder)
+        {
+            if (terminalScript.orderedItemsFromTerminal.Count == 0 && terminalScript.orderedVehicleFromTerminal == -1) return;
+            if (playersManager.shipHasLanded) shipTimer += Time.deltaTime;
+            if (playersFirstOrder)
+            {
+                playersFirstOrder = false;
+                shipTimer = 20f;
+            }
+            if (shipTimer > 40f) LandShipOnServer();
+        }
+        else if (shipLanded)
+        {
+            shipTimer += Time.deltaTime;
+            if (shipTimer > 30f) ShipLeave();
+        }
+    }
 
     private void LandShipOnServer()
     {
+        shipTimer = 0f;
+        itemsToDeliver.Clear();
+        itemsToDeliver.AddRange(terminalScript.orderedItemsFromTerminal);
+        terminalScript.orderedItemsFromTerminal.Clear();
+        playersFirstOrder = false;
+        deliveringOrder = true;
         shipLanded = true;
+        shipDoorsOpened = false;
     }
 
+    /// <summary>The doors open and the ordered items come out at the spawn positions.</summary>
     public void OpenShipDoorsOnServer()
     {
+        if (!shipLanded || shipDoorsOpened) return;
+        int position = 0;
+        foreach (int index in itemsToDeliver)
+        {
+            Item item = index >= 0 && index < terminalScript.buyableItemsList.Length ? terminalScript.buyableItemsList[index] : null;
+            if (item == null || item.spawnPrefab == null || itemSpawnPositions.Length == 0) continue;
+            Transform spawn = itemSpawnPositions[position++ % itemSpawnPositions.Length];
+            GameObject delivered = Object.Instantiate(item.spawnPrefab, spawn.position, Quaternion.identity, playersManager.propsContainer);
+            GrabbableObject grabbable = delivered.GetComponent<GrabbableObject>();
+            if (grabbable != null) grabbable.fallTime = 0f;
+            NetworkObject networkObject = delivered.GetComponent<NetworkObject>();
+            if (networkObject != null) networkObject.Spawn();
+        }
+        itemsToDeliver.Clear();
         shipDoorsOpened = true;
     }
 
     public void TryOpeningShip()
     {
-        OpenShipDoorsOnServer();
+        if (!shipDoorsOpened) OpenShipDoorsOnServer();
+    }
+
+    public void ShipLeave()
+    {
+        shipDoorsOpened = false;
+        shipLanded = false;
+        deliveringOrder = false;
+        shipTimer = 0f;
     }
 }
 
