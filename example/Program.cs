@@ -9,8 +9,8 @@ using BepInEx.Bootstrap;
 namespace TelviVia.Example
 {
   /// <summary>
-  /// The host's part, and no more: installs the plug-in into a fresh loader folder, starts the loader with it and its
-  /// hard dependencies, builds the game and plays one day through the game's own calls, printing the terminal page
+  /// The host's part, and no more: installs the plug-in into a fresh loader folder, starts the loader with it, its
+  /// hard dependencies and the optional plug-ins' replacements, builds the game and plays one day through the game's own calls, printing the terminal page
   /// and, at each moment of the day, the text on the screen.
   /// Usage: dotnet run --project example -- [moon] [seconds]
   /// </summary>
@@ -28,6 +28,11 @@ namespace TelviVia.Example
         typeof(ZENRIRIXCore.ZENRIRIXCorePlugin).Assembly,
         typeof(LethalLib.Plugin).Assembly,
         typeof(Dawn.DawnPlugin).Assembly,
+        typeof(InteractiveTerminalAPI.Plugin).Assembly,
+        typeof(MoreShipUpgrades.Plugin).Assembly,
+        typeof(WesleysInteriorTools.WesleysInteriorToolsPlugin).Assembly,
+        typeof(ZENRIRIXUpgrades.ZENRIRIXUpgradesPlugin).Assembly,
+        typeof(ZENRIRIXInteractions.ZENRIRIXInteractionsPlugin).Assembly,
         Assembly.LoadFrom(plugin));
 
       var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance", "56 Vow");

@@ -18,7 +18,7 @@ namespace TelviVia.Tests
   [Collection("Host")]
   public class ContractRollAndTerminalTests
   {
-    private const string AllOff = "None=0,Whistleblower=0,BlackoutAudit=0,ShadowRaid=0,ContainmentBreach=0,Survey=0,Payload=0,PestControl=0,WasteDisposal=0";
+    private const string AllOff = "None=0,Whistleblower=0,BlackoutAudit=0,ShadowRaid=0,ContainmentBreach=0,Survey=0,Payload=0,PestControl=0,WasteDisposal=0,LguDataRetrieval=0,LguExtermination=0,LguExtraction=0,LguExorcism=0,LguDefusal=0";
 
     public ContractRollAndTerminalTests(HostFixture fixture) { }
 

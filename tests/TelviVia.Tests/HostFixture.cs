@@ -7,7 +7,8 @@ using Xunit;
 namespace TelviVia.Tests
 {
   /// <summary>
-  /// Starts the plug-in once, the way the loader does: its dependencies' plug-ins and TelviVia's own go to
+  /// Starts the plug-in once, the way the loader does: its dependencies' plug-ins, the optional plug-ins whose
+  /// replacements stand in stubs/, and TelviVia's own go to
   /// Chainloader.Start, which adds each to the manager object so that Plugin.Awake runs. Config files go to a
   /// fresh folder.
   /// </summary>
@@ -29,6 +30,11 @@ namespace TelviVia.Tests
           typeof(ZENRIRIXCore.ZENRIRIXCorePlugin).Assembly,
           typeof(LethalLib.Plugin).Assembly,
           typeof(Dawn.DawnPlugin).Assembly,
+          typeof(InteractiveTerminalAPI.Plugin).Assembly,
+          typeof(MoreShipUpgrades.Plugin).Assembly,
+          typeof(WesleysInteriorTools.WesleysInteriorToolsPlugin).Assembly,
+          typeof(ZENRIRIXUpgrades.ZENRIRIXUpgradesPlugin).Assembly,
+          typeof(ZENRIRIXInteractions.ZENRIRIXInteractionsPlugin).Assembly,
           typeof(Plugin).Assembly);
       }
     }
