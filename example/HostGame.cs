@@ -15,7 +15,7 @@ namespace TelviVia.Example
   /// terminal with its keywords (moons, route, confirm), the HUD (stats screen, scan elements, tips) and four player
   /// slots, the host's own in the first. Frames run through the engine's frame loop.
   /// </summary>
-  public sealed class HostGame
+  public sealed class HostGame : IDisposable
   {
     public const float FrameSeconds = 0.05f;
 
@@ -26,8 +26,11 @@ namespace TelviVia.Example
     public readonly HUDManager Hud;
     public readonly PlayerControllerB[] Players;
 
+    private readonly HashSet<GameObject> _before;
+
     public HostGame(params string[] moons)
     {
+      _before = new HashSet<GameObject>(RootObjects());
       if (UnityEngine.Object.FindObjectOfType<NetworkManager>() == null) new GameObject("NetworkManager").AddComponent<NetworkManager>();
       var session = new GameObject("GameNetworkManager").AddComponent<GameNetworkManager>();
       Hud = BuildHud();
@@ -60,6 +63,16 @@ namespace TelviVia.Example
       foreach (var networkObject in UnityEngine.Object.FindObjectsOfType<NetworkObject>()) networkObject.Spawn();
       Frames(1);
     }
+
+    /// <summary>Takes the game down again: every root object that came after it was built is destroyed.</summary>
+    public void Dispose()
+    {
+      foreach (GameObject root in RootObjects())
+        if (!_before.Contains(root)) UnityEngine.Object.Destroy(root);
+    }
+
+    private static IEnumerable<GameObject> RootObjects() => UnityEngine.Object.FindObjectsOfType<Transform>(true)
+      .Where(t => t.parent == null).Select(t => t.gameObject).ToList();
 
     /// <summary>Runs the engine for the given seconds of game time.</summary>
     public void Run(float seconds)

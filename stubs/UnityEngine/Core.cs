@@ -115,7 +115,12 @@ namespace UnityEngine
 
     public struct LayerMask
     {
-        private static readonly string[] s_names = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI" };
+        // The engine's built-in layers and the host game's project layers that callers name.
+        private static readonly string[] s_names =
+        {
+            "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", "Props", null, "Room", "InteractableObject",
+            null, "Colliders", null, null, "MapRadar", null, null, null, null, "Enemies"
+        };
 
         private int m_Mask;
 
