@@ -12,9 +12,26 @@ namespace UnityEngine
         private static float s_fixedDebt;
 
         // One frame, in the engine's order: the clock, Start for behaviours not yet started, the fixed steps that the
-        // time owes, Update, coroutines and timed calls, the nav-mesh agents' moves, LateUpdate. Only behaviours that exist when the frame begins
-        // take part, so one added during the frame starts on the next.
+        // time owes, Update, coroutines and timed calls, the nav-mesh agents' moves, LateUpdate, then what was destroyed during the frame.
+        // Only behaviours that exist when the frame begins take part, so one added during the frame starts on the next.
         public static void RunFrame(float deltaTime)
+        {
+            InFrame = true;
+            try
+            {
+                RunFrameSteps(deltaTime);
+            }
+            finally
+            {
+                InFrame = false;
+                Object.DestroyFrameEnd();
+            }
+        }
+
+        /// <summary>True while a frame runs (Destroy then waits for the frame's end).</summary>
+        internal static bool InFrame { get; private set; }
+
+        private static void RunFrameSteps(float deltaTime)
         {
             Time.MoveClock(deltaTime);
             var frame = new List<MonoBehaviour>();

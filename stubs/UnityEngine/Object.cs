@@ -77,11 +77,30 @@ namespace UnityEngine
         public static bool operator !=(Object x, Object y) => !(x == y);
         public static implicit operator bool(Object exists) => !IsNull(exists);
 
-        public static void Destroy(Object obj) => DestroyImmediate(obj);
+        internal static readonly List<Object> s_destroyAtFrameEnd = new List<Object>();
+
+        // As in the engine, the object goes at the end of the frame in which Destroy is called (it answers as live
+        // until then); called between frames (the host's part), it goes at once.
+        public static void Destroy(Object obj)
+        {
+            if (!EngineLoop.InFrame) DestroyImmediate(obj);
+            else if (!IsNull(obj) && !s_destroyAtFrameEnd.Contains(obj)) s_destroyAtFrameEnd.Add(obj);
+        }
+
         public static void Destroy(Object obj, float t)
         {
-            if (t <= 0f) { DestroyImmediate(obj); return; }
-            MonoBehaviour.Scheduler.After(t, () => DestroyImmediate(obj));
+            if (t <= 0f) { Destroy(obj); return; }
+            MonoBehaviour.Scheduler.After(t, () => Destroy(obj));
+        }
+
+        internal static void DestroyFrameEnd()
+        {
+            while (s_destroyAtFrameEnd.Count > 0)
+            {
+                Object[] due = s_destroyAtFrameEnd.ToArray();
+                s_destroyAtFrameEnd.Clear();
+                foreach (Object obj in due) DestroyImmediate(obj);
+            }
         }
 
         public static void DestroyImmediate(Object obj) => DestroyImmediate(obj, false);
