@@ -334,8 +334,7 @@ namespace UnityEngine
                 }
                 else
                 {
-                    copy = (Component)c.ShallowCopy();
-                    copy.Register(c.m_name);
+                    copy = CloneComponent(c);
                     if (copy is Behaviour b) b.m_awoken = false;
                     if (copy is MonoBehaviour mb) mb.ResetRoutines();
                 }
@@ -351,6 +350,45 @@ namespace UnityEngine
             if ((object)source.m_transform.m_parent == null || !map.ContainsKey(source.m_transform.m_parent))
                 foreach (Object copy in map.Values) RemapReferences(copy, map);
             return clone;
+        }
+
+        // The engine copies a script's serialised state only: its public and [SerializeField] fields that are neither
+        // readonly nor [NonSerialized], arrays and lists as new ones, and no event's runtime listeners. Every other field
+        // keeps what the new instance's initialisers give it, so each copy has its own NetworkVariable, list or cache.
+        // The engine's own components are copied whole.
+        private static Component CloneComponent(Component source)
+        {
+            Type type = source.GetType();
+            if (type.Assembly == typeof(GameObject).Assembly)
+            {
+                var whole = (Component)source.ShallowCopy();
+                whole.Register(source.m_name);
+                return whole;
+            }
+            var copy = (Component)Activator.CreateInstance(type, true);
+            copy.m_name = source.m_name;
+            for (Type t = type; t != typeof(Object); t = t.BaseType)
+            {
+                bool engine = t.Assembly == typeof(GameObject).Assembly;
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    object value = f.GetValue(source);
+                    if (engine) f.SetValue(copy, value);
+                    else if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true))
+                        && !IsEvent(value))
+                        f.SetValue(copy, value is Array array ? array.Clone()
+                            : value != null && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>) ? Activator.CreateInstance(value.GetType(), value)
+                            : value);
+                }
+            }
+            return copy;
+        }
+
+        private static bool IsEvent(object value)
+        {
+            for (Type t = value?.GetType(); t != null; t = t.BaseType)
+                if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Events.UnityEvent<>)) return true;
+            return false;
         }
 
         // References inside the copied hierarchy point at the copies, as in the engine.
