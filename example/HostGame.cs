@@ -151,6 +151,10 @@ namespace TelviVia.Example
     private static AllItemsList Items()
     {
       var list = ScriptableObject.CreateInstance<AllItemsList>();
+      // The game's item prefabs are assets in no scene: here they wait, active, under an inactive holder, so that
+      // their copies come out active as the game's do.
+      var prefabs = new GameObject("ItemPrefabs");
+      prefabs.SetActive(false);
       foreach (var (name, min, max) in new[] { ("Gold bar", 102, 210), ("Large axle", 36, 90) })
       {
         var item = ScriptableObject.CreateInstance<Item>();
@@ -158,10 +162,12 @@ namespace TelviVia.Example
         item.isScrap = true;
         item.minValue = min;
         item.maxValue = max;
-        var prefab = new GameObject(name);
-        prefab.SetActive(false);
+        var prefab = new GameObject(name) { tag = "PhysicsProp", layer = LayerMask.NameToLayer("Props") };
+        prefab.transform.SetParent(prefabs.transform, false);
         prefab.AddComponent<NetworkObject>();
-        prefab.AddComponent<PhysicsProp>().itemProperties = item;
+        var prop = prefab.AddComponent<PhysicsProp>();
+        prop.itemProperties = item;
+        prop.propColliders = new Collider[] { prefab.AddComponent<BoxCollider>() };
         var scan = new GameObject("ScanNode");
         scan.transform.SetParent(prefab.transform, false);
         var node = scan.AddComponent<ScanNodeProperties>();
