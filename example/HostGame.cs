@@ -224,6 +224,9 @@ namespace TelviVia.Example
       var eye = Child(body, "PlayerEye", new Vector3(0f, 1.6f, 0f));
       player.playerEye = eye.transform;
       player.gameplayCamera = eye.AddComponent<Camera>();
+      // Held items ride in front of the camera (this player's view) and in the body's hand (the others' view).
+      player.localItemHolder = Child(eye, "LocalItemHolder", new Vector3(0.3f, -0.3f, 0.5f)).transform;
+      player.serverItemHolder = Child(body, "ServerItemHolder", new Vector3(0.3f, 1f, 0.4f)).transform;
       player.thisController = body.AddComponent<CharacterController>();
       return player;
     }

@@ -208,19 +208,117 @@ namespace GameNetcodeStuff
             ItemSlots[itemSlot] = null;
         }
 
-        public void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition, GrabbableObject dropObject, int floorYRot = -1) { }
+        /// <summary>
+        /// The player lets go of the held item: it comes to rest at once on the floor below it (no fall), in the ship
+        /// when the player stands in the ship.
+        /// </summary>
+        public void DiscardHeldObject(bool placeObject = false, NetworkObject parentObjectTo = null, Vector3 placePosition = default(Vector3), bool matchRotationOfParent = true)
+        {
+            GrabbableObject item = currentlyHeldObjectServer;
+            if (item == null) return;
+            if (placeObject && parentObjectTo != null)
+            {
+                PlaceGrabbableObject(parentObjectTo.transform, placePosition, matchRotationOfParent, item);
+                return;
+            }
+            bool inShip = playersManager != null && playersManager.shipBounds != null && playersManager.shipBounds.bounds.Contains(transform.position);
+            bool inShipRoom = playersManager != null && playersManager.shipInnerRoomBounds != null && playersManager.shipInnerRoomBounds.bounds.Contains(transform.position);
+            Vector3 floor = item.transform.position;
+            if (Physics.Raycast(floor + Vector3.up * 0.15f, Vector3.down, out RaycastHit hit, 80f, playersManager != null ? playersManager.collidersAndRoomMaskAndDefault : ~0, QueryTriggerInteraction.Ignore))
+                floor = hit.point + Vector3.up * (0.04f + (item.itemProperties != null ? item.itemProperties.verticalOffset : 0f));
+            Transform parent = inShip && playersManager != null ? playersManager.elevatorTransform : playersManager != null ? playersManager.propsContainer : null;
+            SetObjectAsNoLongerHeld(inShip, inShipRoom, parent != null ? parent.InverseTransformPoint(floor) : floor, item);
+        }
 
-        public void PlaceGrabbableObject(Transform parentObject, Vector3 positionOffset, bool matchRotationOfParent, GrabbableObject placeObject) { }
+        public void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition, GrabbableObject dropObject, int floorYRot = -1)
+        {
+            Transform parent = playersManager == null ? null : droppedInElevator ? playersManager.elevatorTransform : playersManager.propsContainer;
+            dropObject.parentObject = null;
+            dropObject.transform.SetParent(parent, true);
+            dropObject.transform.localPosition = targetFloorPosition;
+            dropObject.startFallingPosition = dropObject.targetFloorPosition = targetFloorPosition;
+            dropObject.fallTime = 1f;
+            dropObject.reachedFloorTarget = true;
+            dropObject.hasHitGround = true;
+            dropObject.EnablePhysics(true);
+            dropObject.isHeld = false;
+            dropObject.isPocketed = false;
+            dropObject.heldByPlayerOnServer = false;
+            dropObject.playerHeldBy = null;
+            dropObject.isInElevator = droppedInElevator;
+            dropObject.isInShipRoom = droppedInShipRoom;
+            dropObject.isInFactory = isInsideFactory;
+            LetGo(dropObject);
+        }
+
+        /// <summary>The held item goes onto the given object (a shelf, a counter) at the offset.</summary>
+        public void PlaceGrabbableObject(Transform parentObject, Vector3 positionOffset, bool matchRotationOfParent, GrabbableObject placeObject)
+        {
+            placeObject.parentObject = null;
+            placeObject.transform.SetParent(parentObject, true);
+            placeObject.transform.localPosition = positionOffset;
+            if (matchRotationOfParent) placeObject.transform.localRotation = Quaternion.identity;
+            placeObject.startFallingPosition = placeObject.targetFloorPosition = positionOffset;
+            placeObject.fallTime = 1f;
+            placeObject.reachedFloorTarget = true;
+            placeObject.hasHitGround = true;
+            placeObject.EnablePhysics(true);
+            placeObject.isHeld = false;
+            placeObject.isPocketed = false;
+            placeObject.heldByPlayerOnServer = false;
+            placeObject.playerHeldBy = null;
+            LetGo(placeObject);
+        }
+
+        private void LetGo(GrabbableObject item)
+        {
+            for (int i = 0; i < ItemSlots.Length; i++) if (ItemSlots[i] == item) ItemSlots[i] = null;
+            if (currentlyHeldObjectServer == item) currentlyHeldObjectServer = null;
+            isHoldingObject = false;
+            twoHanded = false;
+        }
 
         private void DropHeldItem(GrabbableObject dropItem, bool itemIsInElevator, bool itemIsInShipRoom, Vector3 targetFloorPosition, Vector3 targetPosition, Vector3 localPositionOffset, Vector3 localRotationOffset, Vector3 localPositionOffsetWithRot, bool dropOnCollider, bool dropOnPlayer) { }
 
-        private void BeginGrabObject() { }
+        /// <summary>The interact key: takes the item that the camera looks at within reach, into a free slot.</summary>
+        private void BeginGrabObject()
+        {
+            if (gameplayCamera == null || isGrabbingObjectAnimation || inSpecialInteractAnimation || twoHanded || FirstEmptyItemSlot() == -1) return;
+            Transform eye = gameplayCamera.transform;
+            if (!Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, grabDistance, LayerMask.GetMask("Props", "InteractableObject"), QueryTriggerInteraction.Collide)) return;
+            GrabbableObject item = hit.collider.GetComponentInParent<GrabbableObject>();
+            if (item == null || !item.grabbable || item.isHeld || item.isHeldByEnemy || item.NetworkObject == null || !item.NetworkObject.IsSpawned) return;
+            GrabObjectServerRpc(item.NetworkObject);
+        }
 
         [ServerRpc]
-        private void GrabObjectServerRpc(NetworkObjectReference grabbedObject) { }
+        private void GrabObjectServerRpc(NetworkObjectReference grabbedObject)
+        {
+            GrabbableObject item = grabbedObject.TryGet(out NetworkObject networkObject) ? networkObject.GetComponentInChildren<GrabbableObject>() : null;
+            bool valid = item != null && item.grabbable && !item.heldByPlayerOnServer;
+            if (valid) item.heldByPlayerOnServer = true;
+            GrabObjectClientRpc(valid, grabbedObject);
+        }
 
+        /// <summary>The grab as every peer sees it: the item goes into the player's hand and slot.</summary>
         [ClientRpc]
-        private void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject) { }
+        private void GrabObjectClientRpc(bool grabValidated, NetworkObjectReference grabbedObject)
+        {
+            if (!grabValidated || !grabbedObject.TryGet(out NetworkObject networkObject)) return;
+            GrabbableObject item = networkObject.GetComponentInChildren<GrabbableObject>();
+            int slot = FirstEmptyItemSlot();
+            if (item == null || slot == -1) return;
+            SwitchToItemSlot(slot, item);
+            isHoldingObject = true;
+            twoHanded = item.itemProperties != null && item.itemProperties.twoHanded;
+            item.parentObject = IsOwner ? localItemHolder : serverItemHolder;
+            item.playerHeldBy = this;
+            item.isHeld = true;
+            item.hasBeenHeld = true;
+            item.isPocketed = false;
+            item.EnablePhysics(false);
+            item.GrabItem();
+        }
 
         private void ActivateItem_performed(InputAction.CallbackContext context) { }
         private void ItemSecondaryUse_performed(InputAction.CallbackContext context) { }
