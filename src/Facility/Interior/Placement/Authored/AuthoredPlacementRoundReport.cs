@@ -20,10 +20,14 @@ namespace TelviVia.Facility.Interior.Placement.Authored
             get
             {
                 RoundManager round = RoundManager.Instance;
+                bool generated = round != null && round.dungeonCompletedGenerating;
                 return new HostFacilityPlacementReadiness(
-                    round != null && round.dungeonCompletedGenerating,
+                    generated,
                     round != null && round.dungeonFinishedGeneratingForAllPlayers,
-                    TelviVia.Facility.Interior.InteriorAnchorService.AreEntranceAnchorsValidated);
+                    // The entrance anchors are looked up (and checked on the navmesh) once the floor
+                    // exists; no placer asks for them before it waits on this.
+                    generated && TelviVia.Facility.Interior.InteriorAnchorService.GetInteriorEntrancePositions().Count > 0
+                        && TelviVia.Facility.Interior.InteriorAnchorService.AreEntranceAnchorsValidated);
             }
         }
 
