@@ -293,10 +293,10 @@ namespace TelviVia.Contracts.WasteDisposal
             // (the controller's Despawn destroys it), so live state covers Complete and
             // Malfunctioned; the snapshot keeps a solved contract solved.
             var burnConfirmed = (spawned && incinerator.IsComplete) || _successfulBurnValueSnapshot > 0;
-            // A recovered burn cycle really is done; the live state splits Malfunctioned
-            // (a collapse and recovery happened) from Complete so the readout can say
-            // which story the crew lived through this round.
-            var withStand = burnConfirmed || (spawned && incinerator.State != WasteDisposalIncineratorController.IncineratorState.Empty);
+            // Once the burn has started the load is full; while loading it shows what is staged.
+            // The live state splits Malfunctioned (a collapse and recovery happened) from Complete
+            // so the readout can say which story the crew lived through this round.
+            var withStand = burnConfirmed || (spawned && incinerator.State > WasteDisposalIncineratorController.IncineratorState.Loading);
             var malfunctioned = spawned && incinerator.State == WasteDisposalIncineratorController.IncineratorState.Malfunctioned;
             // A confirmed burn shows the load as full, even once the live controller is gone.
             if (burnConfirmed)
