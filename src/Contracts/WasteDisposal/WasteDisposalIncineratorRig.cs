@@ -429,7 +429,9 @@ internal sealed class WasteDisposalIncineratorRig
 
     private void TickFeedDoor()
     {
-        if (!_feedDoorInitialized || FeedDoor == null)
+        // The plain chamber has no door to swing, but its door still takes its travel time, so
+        // placing and starting open up as they do on the model.
+        if (!_feedDoorInitialized)
         {
             return;
         }
