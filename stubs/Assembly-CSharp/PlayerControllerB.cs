@@ -201,11 +201,21 @@ namespace GameNetcodeStuff
         [ServerRpc]
         public void UpdatePlayerRotationServerRpc(short newRot, short newYRot) { }
 
+        /// <summary>The item in the slot is gone: out of the player's hands and despawned.</summary>
         public void DestroyItemInSlotAndSync(int itemSlot)
         {
             if (itemSlot < 0 || itemSlot >= ItemSlots.Length) return;
-            if (ItemSlots[itemSlot] == currentlyHeldObjectServer) currentlyHeldObjectServer = null;
+            GrabbableObject item = ItemSlots[itemSlot];
+            if (item == currentlyHeldObjectServer)
+            {
+                currentlyHeldObjectServer = null;
+                isHoldingObject = false;
+                twoHanded = false;
+            }
             ItemSlots[itemSlot] = null;
+            if (item == null) return;
+            if (item.NetworkObject != null && item.NetworkObject.IsSpawned) item.NetworkObject.Despawn(true);
+            else Object.Destroy(item.gameObject);
         }
 
         /// <summary>
