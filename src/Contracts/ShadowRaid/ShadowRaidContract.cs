@@ -2256,6 +2256,11 @@ internal static class ShadowRaidContract
         if (manager?.SpawnManager == null || !manager.SpawnManager.SpawnedObjects.TryGetValue(networkId, out var drive))
             return;
         TrackSpawnedObject(drive, ShadowRaidObjectKind.Drive);
+        // The drive is the raid's objective whether or not a Blacksite mission later binds it, so
+        // finding it reports to this contract.
+        var objective = drive.GetComponent<BreachHardDriveItem>();
+        if (objective != null)
+            objective.ConfigureObjectiveServer(MoonContractType.ShadowRaid, 0UL);
     }
 
     private static List<Facility.Interior.Placement.Authored.AuthoredInteriorPlacementPose> SelectAuthoredContainerPoses(
