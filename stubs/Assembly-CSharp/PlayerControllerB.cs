@@ -295,7 +295,7 @@ namespace GameNetcodeStuff
         {
             if (gameplayCamera == null || isGrabbingObjectAnimation || inSpecialInteractAnimation || twoHanded || FirstEmptyItemSlot() == -1) return;
             Transform eye = gameplayCamera.transform;
-            if (!Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, grabDistance, LayerMask.GetMask("Props", "InteractableObject"), QueryTriggerInteraction.Collide)) return;
+            if (!Physics.Raycast(eye.position, eye.forward, out RaycastHit hit, grabDistance, LayerMask.GetMask("Props"), QueryTriggerInteraction.Collide)) return;
             GrabbableObject item = hit.collider.GetComponentInParent<GrabbableObject>();
             if (item == null || !item.grabbable || item.isHeld || item.isHeldByEnemy || item.NetworkObject == null || !item.NetworkObject.IsSpawned) return;
             GrabObjectServerRpc(item.NetworkObject);
