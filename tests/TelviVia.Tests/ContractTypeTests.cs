@@ -42,15 +42,8 @@ namespace TelviVia.Tests
 
         for (int site = 0; site < sites; site++)
         {
-          GrabbableObject beacon = Beacons().First(b => !b.isHeld && b.transform.position.y > -100f);
-          round.Grab(beacon);
-          Assert.Same(beacon, round.Player.currentlyHeldObjectServer);
-          round.EnterFacility();
           MoonContractState.TryGetSurveyTarget(site, out Vector3 target, out _, out _, out _, out _);
-          round.WalkTo(new Vector3(target.x, -200f, target.z));
-          round.Player.DiscardHeldObject();
-          game.Run(1f);
-          round.LeaveFacility();
+          PlantAt(round, new Vector3(target.x, -200f, target.z), inside: true);
         }
 
         Assert.True(game.RunUntil(() => round.Objectives().All(o => o.IsComplete || o.Key == MoonContractObjective.ReturnObjectiveKey), 5f));
@@ -59,55 +52,146 @@ namespace TelviVia.Tests
       }
     }
 
+    /// <summary>A beacon counts only where it rests on an open site: not in a room without one, not outside, not twice on one site.</summary>
+    [Theory]
+    [InlineData("in the entrance room, away from every site")]
+    [InlineData("outside on the moon")]
+    [InlineData("on a site that already has its beacon")]
+    public void SurveyBeaconCountsOnlyAtAnOpenSite(string where)
+    {
+      using (var round = new Round("Survey"))
+      {
+        var game = round.Game;
+        Assert.True(game.RunUntil(() => Beacons().Count() >= 2 && MoonContractState.SurveyTargetsReady, 60f));
+        MoonContractState.TryGetSurveyTarget(0, out Vector3 site, out _, out _, out _, out _);
+        int expected = 0;
+        if (where == "on a site that already has its beacon")
+        {
+          PlantAt(round, new Vector3(site.x, -200f, site.z), inside: true);
+          expected = 1;
+        }
+        Assert.Equal(expected, round.Objective("survey.plant").Complete);
+
+        Vector3 spot = where == "outside on the moon" ? new Vector3(0f, 0f, 40f)
+          : where == "in the entrance room, away from every site" ? new Vector3(-4f, -200f, 4f)
+          : new Vector3(site.x + 1f, -200f, site.z + 1f);
+        GrabbableObject beacon = PlantAt(round, spot, inside: where != "outside on the moon");
+        Assert.Equal(expected, round.Objective("survey.plant").Complete);
+        Assert.False(round.Objective("survey.plant").IsComplete);
+        Assert.False(beacon.isHeld);
+      }
+    }
+
+    /// <summary>A beacon from the drop ship, carried to the spot (through the main entrance when inside) and let go.</summary>
+    private static GrabbableObject PlantAt(Round round, Vector3 spot, bool inside)
+    {
+      GrabbableObject beacon = Beacons().First(b => !b.isHeld && b.transform.position.y > -100f && Vector3.Distance(b.transform.position, spot) > 3f);
+      round.Grab(beacon);
+      Assert.Same(beacon, round.Player.currentlyHeldObjectServer);
+      if (inside) round.EnterFacility();
+      round.WalkTo(spot);
+      round.Player.DiscardHeldObject();
+      round.Game.Run(1f);
+      if (inside) round.LeaveFacility();
+      return beacon;
+    }
+
     [Fact]
     public void WasteDisposalScrapLoadedThroughTheDoorAndBurnedCompletesTheContract()
     {
-      float rate = ContractsBootstrap.WasteDisposalBalance.BurnSecondsPerScrapValue.Value;
-      ContractsBootstrap.WasteDisposalBalance.BurnSecondsPerScrapValue.Value = 0.02f;
-      try
+      using (Setting("Waste Disposal", "Burn Seconds Per Scrap Value", 0.02f))
+      using (var round = new Round("WasteDisposal"))
       {
-        using (var round = new Round("WasteDisposal"))
+        var game = round.Game;
+        var incinerator = new Incinerator(round);
+        Assert.False(round.Objective("waste.load").IsComplete);
+        incinerator.Approach();
+        Assert.True(round.Objective(WasteDisposalContract.LocateKey).IsComplete);
+
+        // Scrap from the facility floor, one piece at a time, until the chamber holds the value on its screen.
+        incinerator.Use("DoorTrigger");
+        while (incinerator.Controller.StagedValue < incinerator.Controller.RequiredValue)
         {
-          var game = round.Game;
-          Assert.True(game.RunUntil(() => WasteDisposalContract.ActiveIncinerator != null, 10f));
-          WasteDisposalIncineratorController incinerator = WasteDisposalContract.ActiveIncinerator;
-          Assert.False(round.Objective("waste.load").IsComplete);
-
-          round.EnterFacility();
-          round.WalkTo(incinerator.transform.position + incinerator.transform.forward * 2f);
-          Assert.True(round.Objective(WasteDisposalContract.LocateKey).IsComplete);
-          Trigger(incinerator, "DoorTrigger").Interact(round.Player.transform);
-          game.Run(1f);
-
-          // Scrap from the facility floor, one piece at a time, until the chamber holds the value on its screen.
-          while (incinerator.StagedValue < incinerator.RequiredValue)
-          {
-            GrabbableObject scrap = Object.FindObjectsOfType<GrabbableObject>()
-              .Where(item => WasteDisposalIncineratorController.IsEligibleHeldScrap(item) && !item.isHeld && item.transform.position.y < -150f)
-              .OrderByDescending(item => item.scrapValue).First();
-            round.Grab(scrap);
-            Assert.Same(scrap, round.Player.currentlyHeldObjectServer);
-            round.WalkTo(incinerator.transform.position + incinerator.transform.forward * 1.5f);
-            Trigger(incinerator, "PlaceTrigger").Interact(round.Player.transform);
-            game.Frames(2);
-            Assert.True(scrap == null);
-          }
-          Assert.True(round.Objective("waste.load").IsComplete);
-          Assert.False(round.Objective("waste.burn").IsComplete);
-
-          Trigger(incinerator, "DoorTrigger").Interact(round.Player.transform);
-          game.Run(1f);
-          Trigger(incinerator, "StartTrigger").Interact(round.Player.transform);
-          Assert.Equal(WasteDisposalIncineratorController.IncineratorState.Burning, incinerator.State);
-          Assert.True(game.RunUntil(() => incinerator.IsComplete, 30f));
-          Assert.True(round.Objective("waste.burn").IsComplete);
-          Assert.True(game.RunUntil(() => round.CardRows().Any(row => row.Contains("[ ]") && row.Contains("Return to orbit")), 5f));
-          round.LeaveAndExpectSuccess("WASTE DISPOSAL");
+          GrabbableObject scrap = incinerator.Feed(highest: true);
+          Assert.True(scrap == null);
         }
+        Assert.True(round.Objective("waste.load").IsComplete);
+        Assert.False(round.Objective("waste.burn").IsComplete);
+
+        incinerator.Use("DoorTrigger");
+        incinerator.Use("StartTrigger");
+        Assert.Equal(WasteDisposalIncineratorController.IncineratorState.Burning, incinerator.Controller.State);
+        Assert.True(game.RunUntil(() => incinerator.Controller.IsComplete, 30f));
+        Assert.True(round.Objective("waste.burn").IsComplete);
+        Assert.True(game.RunUntil(() => round.CardRows().Any(row => row.Contains("[ ]") && row.Contains("Return to orbit")), 5f));
+        round.LeaveAndExpectSuccess("WASTE DISPOSAL");
       }
-      finally
+    }
+
+    /// <summary>The incinerator takes scrap only through its open door and burns only a full load behind a shut one.</summary>
+    [Theory]
+    [InlineData("scrap offered with the door shut")]
+    [InlineData("start with the door open")]
+    [InlineData("start short of the value")]
+    public void WasteDisposalRefusesScrapAndStartsOutOfTurn(string attempt)
+    {
+      using (var round = new Round("WasteDisposal"))
       {
-        ContractsBootstrap.WasteDisposalBalance.BurnSecondsPerScrapValue.Value = rate;
+        var incinerator = new Incinerator(round);
+        var controller = incinerator.Controller;
+        incinerator.Approach();
+        switch (attempt)
+        {
+          case "scrap offered with the door shut":
+            GrabbableObject scrap = incinerator.Feed(highest: true);
+            Assert.Equal(0, controller.StagedValue);
+            Assert.Same(scrap, round.Player.currentlyHeldObjectServer);
+            break;
+          case "start with the door open":
+            incinerator.Use("DoorTrigger");
+            while (controller.StagedValue < controller.RequiredValue) incinerator.Feed(highest: true);
+            incinerator.Use("StartTrigger");
+            break;
+          case "start short of the value":
+            incinerator.Use("DoorTrigger");
+            incinerator.Feed(highest: false);
+            Assert.InRange(controller.StagedValue, 1, controller.RequiredValue - 1);
+            incinerator.Use("DoorTrigger");
+            incinerator.Use("StartTrigger");
+            break;
+        }
+        Assert.Equal(WasteDisposalIncineratorController.IncineratorState.Loading, controller.State);
+        if (attempt != "start with the door open") Assert.False(round.Objective("waste.load").IsComplete);
+        Assert.False(round.Objective("waste.burn").IsComplete);
+      }
+    }
+
+    [Fact]
+    public void WasteDisposalMalfunctionHaltsTheBurnUntilAPlayerRepairsIt()
+    {
+      using (Setting("Waste Disposal", "Burn Seconds Per Scrap Value", 0.05f))
+      using (Setting("Waste Disposal", "Malfunction Interval Min Seconds", 5f))
+      using (Setting("Waste Disposal", "Malfunction Interval Max Seconds", 5f))
+      using (var round = new Round("WasteDisposal"))
+      {
+        var game = round.Game;
+        var incinerator = new Incinerator(round);
+        var controller = incinerator.Controller;
+        incinerator.Approach();
+        incinerator.Use("DoorTrigger");
+        while (controller.StagedValue < controller.RequiredValue) incinerator.Feed(highest: true);
+        incinerator.Use("DoorTrigger");
+        incinerator.Use("StartTrigger");
+
+        Assert.True(game.RunUntil(() => controller.State == WasteDisposalIncineratorController.IncineratorState.Malfunctioned, 6f));
+        Assert.Equal("Repair the incinerator and restart the burn", round.Objective("waste.burn").Text);
+        game.Run(5f);
+        Assert.Equal(WasteDisposalIncineratorController.IncineratorState.Malfunctioned, controller.State);
+
+        incinerator.Use("RepairTrigger");
+        Assert.Equal(WasteDisposalIncineratorController.IncineratorState.Burning, controller.State);
+        Assert.True(game.RunUntil(() => controller.IsComplete, 10f));
+        Assert.True(round.Objective("waste.burn").IsComplete);
       }
     }
 
@@ -210,6 +294,49 @@ namespace TelviVia.Tests
       }
     }
 
+    /// <summary>A drop counts only live monsters inside the platform's volume.</summary>
+    [Theory]
+    [InlineData("no monster about")]
+    [InlineData("a monster beside the platform")]
+    [InlineData("a dead monster on the platform")]
+    public void PestControlDropCountsOnlyALiveMonsterOnThePlatform(string scene)
+    {
+      using (var round = new Round("PestControl"))
+      {
+        var game = round.Game;
+        Assert.True(game.RunUntil(() => PestControlTrapController.Instance != null
+          && PestControlTrapController.Instance.State == PestControlTrapController.TrapState.Armed, 10f));
+        PestControlTrapController trap = PestControlTrapController.Instance;
+        InteractTrigger lever = Trigger(trap.Preview, "InteractionTrigger");
+        round.EnterFacility();
+        round.WalkTo(lever.transform.position + Flat(lever.transform.position - trap.transform.position) * 0.8f);
+        EnemyType bug = Monster();
+        try
+        {
+          if (scene != "no monster about")
+          {
+            Assert.True(((NetworkObjectReference)game.Round.SpawnEnemyGameObject(game.Round.insideAINodes[0].transform.position, 0f, -1, bug)).TryGet(out NetworkObject monster));
+            game.Frames(2);
+            monster.transform.position = trap.transform.position + (scene == "a monster beside the platform" ? trap.transform.right * 3f : Vector3.zero);
+            if (scene == "a dead monster on the platform") monster.GetComponent<EnemyAI>().KillEnemyOnOwnerClient();
+            game.Run(1f);
+          }
+          Assert.False(trap.SpecimenLured);
+
+          lever.Interact(round.Player.transform);
+          Assert.True(game.RunUntil(() => trap.State == PestControlTrapController.TrapState.Dropped, 15f));
+          game.Run(3f);
+          Assert.Equal(0, trap.CapturedTotal);
+          Assert.Equal(0, round.Objective(PestControlObjectiveLines.TrapKey).Complete);
+        }
+        finally
+        {
+          Object.Destroy(bug.enemyPrefab.transform.parent.gameObject);
+          Object.Destroy(bug);
+        }
+      }
+    }
+
     /// <summary>A monster the game can spawn: its type and prefab, as the game's content holds them.</summary>
     private static EnemyType Monster()
     {
@@ -225,13 +352,39 @@ namespace TelviVia.Tests
       return type;
     }
 
+    /// <summary>The drill takes hold only when let go by a closed container's lock; dropped a few steps off, it lies there.</summary>
+    [Fact]
+    public void ShadowRaidDrillDroppedAwayFromTheLockDoesNotTakeHold()
+    {
+      using (var round = new Round("ShadowRaid"))
+      {
+        var game = round.Game;
+        Assert.True(game.RunUntil(() => BreachDrillItem.FindActive() != null, 60f));
+        BreachDrillItem drill = BreachDrillItem.FindActive();
+        Assert.True(game.RunUntil(() => drill.GetComponent<GrabbableObject>().grabbable, 5f));
+        round.Grab(drill.GetComponent<GrabbableObject>());
+        BreachContainerController container = Object.FindObjectsOfType<BreachContainerController>().First();
+        Transform lockAnchor = container.LockAnchor;
+        round.EnterFacility();
+        round.WalkTo(new Vector3(lockAnchor.position.x, container.transform.position.y, lockAnchor.position.z) + Flat(lockAnchor.forward) * 3.5f);
+        round.LookAt(lockAnchor.position);
+        round.Player.DiscardHeldObject();
+        game.Run(1f);
+
+        Assert.False(drill.Attached);
+        Assert.False(round.Objective("shadow.drill.mount").IsComplete);
+        Assert.True(drill.GetComponent<GrabbableObject>().grabbable);
+        Assert.False(container.IsOpen);
+      }
+    }
+
     private static Vector3 Flat(Vector3 direction) => Vector3.ProjectOnPlane(direction, Vector3.up).normalized;
 
     /// <summary>Sets one of the plug-in's config values for a test; disposing puts the old value back.</summary>
-    private static IDisposable Setting(string section, string key, string value)
+    private static IDisposable Setting<T>(string section, string key, T value)
     {
-      Assert.True(Chainloader.PluginInfos[Plugin.Guid].Instance.Config.TryGetEntry(section, key, out BepInEx.Configuration.ConfigEntry<string> entry));
-      string old = entry.Value;
+      Assert.True(Chainloader.PluginInfos[Plugin.Guid].Instance.Config.TryGetEntry(section, key, out BepInEx.Configuration.ConfigEntry<T> entry));
+      T old = entry.Value;
       entry.Value = value;
       return new Restore(() => entry.Value = old);
     }
@@ -248,6 +401,46 @@ namespace TelviVia.Tests
 
     private static IEnumerable<GrabbableObject> Beacons() => Object.FindObjectsOfType<SurveyDroneItem>()
       .Select(b => b.GetComponent<GrabbableObject>()).Where(b => b != null && b.IsSpawned);
+
+    /// <summary>The round's incinerator and the crew's hands on it.</summary>
+    private sealed class Incinerator
+    {
+      private readonly Round _round;
+      internal readonly WasteDisposalIncineratorController Controller;
+
+      internal Incinerator(Round round)
+      {
+        _round = round;
+        Assert.True(round.Game.RunUntil(() => WasteDisposalContract.ActiveIncinerator != null, 10f));
+        Controller = WasteDisposalContract.ActiveIncinerator;
+      }
+
+      /// <summary>Into the facility and up to the chamber's front.</summary>
+      internal void Approach()
+      {
+        _round.EnterFacility();
+        _round.WalkTo(Controller.transform.position + Controller.transform.forward * 1.5f);
+      }
+
+      internal void Use(string control)
+      {
+        Trigger(Controller, control).Interact(_round.Player.transform);
+        _round.Game.Run(1f);
+      }
+
+      /// <summary>A piece of scrap from the facility floor (the dearest or the cheapest), carried to the chamber and placed.</summary>
+      internal GrabbableObject Feed(bool highest)
+      {
+        var loose = Object.FindObjectsOfType<GrabbableObject>()
+          .Where(item => WasteDisposalIncineratorController.IsEligibleHeldScrap(item) && !item.isHeld && item.transform.position.y < -150f);
+        GrabbableObject scrap = (highest ? loose.OrderByDescending(item => item.scrapValue) : loose.OrderBy(item => item.scrapValue)).First();
+        _round.Grab(scrap);
+        Assert.Same(scrap, _round.Player.currentlyHeldObjectServer);
+        Approach();
+        Use("PlaceTrigger");
+        return scrap;
+      }
+    }
 
     /// <summary>A day on Assurance with the contract forced there: routed through the terminal and landed.</summary>
     private sealed class Round : IDisposable
