@@ -1,4 +1,4 @@
-// Stands in for the Unity engine's input package (UnityEngine.InputSystem): actions that keep their state, and no devices attached.
+// Stands in for the Unity engine's input package (UnityEngine.InputSystem): actions that read the controls they are bound to, and the devices the host adds.
 using System;
 using System.Collections.Generic;
 using UnityEngine.InputSystem.Controls;
@@ -7,15 +7,20 @@ namespace UnityEngine.InputSystem
 {
     public sealed class InputAction
     {
-        private object m_value;
+        internal readonly List<string> m_bindings = new List<string>();
 
         public InputAction(string name = null) { this.name = name; }
 
         public string name { get; }
         public bool enabled { get; private set; }
 
-        // No device drives the stand-in's actions, so they read their resting value.
-        public TValue ReadValue<TValue>() where TValue : struct => m_value is TValue v ? v : default;
+        // The value of the first bound control of that type on an attached device; the resting value without one.
+        public TValue ReadValue<TValue>() where TValue : struct
+        {
+            foreach (string path in m_bindings)
+                if (InputSystem.FindControl(path) is InputControl<TValue> control) return control.ReadValue();
+            return default;
+        }
         public bool WasPressedThisFrame() => false;
 
         public struct CallbackContext
@@ -27,7 +32,7 @@ namespace UnityEngine.InputSystem
 
     public class InputActionAsset : ScriptableObject
     {
-        private readonly List<InputAction> m_actions = new List<InputAction>();
+        internal readonly List<InputAction> m_actions = new List<InputAction>();
 
         public InputAction FindAction(string actionNameOrId, bool throwIfNotFound = false)
         {
@@ -38,9 +43,80 @@ namespace UnityEngine.InputSystem
         }
     }
 
+    public sealed class InputActionMap
+    {
+        internal InputActionAsset m_asset;
+
+        public string name { get; internal set; }
+    }
+
+    public enum InputActionType
+    {
+        Value = 0,
+        Button = 1,
+        PassThrough = 2,
+    }
+
+    public static class InputActionSetupExtensions
+    {
+        public static InputActionMap AddActionMap(this InputActionAsset asset, string name) => new InputActionMap { name = name, m_asset = asset };
+
+        public static InputAction AddAction(this InputActionMap map, string name, InputActionType type = InputActionType.Value, string binding = null)
+        {
+            var action = new InputAction(name);
+            if (binding != null) action.m_bindings.Add(binding);
+            map.m_asset.m_actions.Add(action);
+            return action;
+        }
+    }
+
     public static class InputSystem
     {
+        private static readonly List<InputDevice> s_devices = new List<InputDevice>();
+
         public static InputActionAsset actions { get; set; }
+
+        public static TDevice AddDevice<TDevice>() where TDevice : InputDevice, new()
+        {
+            var device = new TDevice();
+            s_devices.Add(device);
+            device.MakeCurrent();
+            return device;
+        }
+
+        public static void RemoveDevice(InputDevice device)
+        {
+            s_devices.Remove(device);
+            device.OnRemoved();
+        }
+
+        // A path "<Layout>/control": the control of that name on an attached device of that layout.
+        public static object FindControl(string path)
+        {
+            int slash = path.IndexOf('/');
+            if (!path.StartsWith("<") || slash < 0) return null;
+            string layout = path.Substring(1, path.IndexOf('>') - 1), control = path.Substring(slash + 1);
+            foreach (InputDevice device in s_devices)
+                if (device.GetType().Name == layout)
+                    return device.GetType().GetProperty(control, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.IgnoreCase)?.GetValue(device);
+            return null;
+        }
+    }
+
+    public abstract class InputDevice
+    {
+        public virtual void MakeCurrent() { }
+        internal virtual void OnRemoved() { }
+    }
+
+    public class Gamepad : InputDevice
+    {
+        public static Gamepad current { get; private set; }
+
+        public Vector2Control leftStick { get; } = new Vector2Control();
+
+        public override void MakeCurrent() => current = this;
+        internal override void OnRemoved() { if (current == this) current = null; }
     }
 
     public class PlayerInput : MonoBehaviour
@@ -67,6 +143,15 @@ namespace UnityEngine.InputSystem
         public static Mouse current { get; private set; }
 
         public Vector2Control delta { get; } = new Vector2Control();
+    }
+}
+
+namespace UnityEngine.InputSystem.LowLevel
+{
+    public static class InputState
+    {
+        // The device reports a new state for the control.
+        public static void Change<TState>(Controls.InputControl<TState> control, TState state) where TState : struct => control.m_value = state;
     }
 }
 
