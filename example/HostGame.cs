@@ -5,6 +5,7 @@ using GameNetcodeStuff;
 using TMPro;
 using Unity.Netcode;
 using UnityEngine;
+using UnityEngine.InputSystem;
 using UnityEngine.UI;
 
 namespace TelviVia.Example
@@ -50,6 +51,13 @@ namespace TelviVia.Example
       Start.currentLevel = Start.levels[0];
       Start.allItemsList = Items();
       BuildShip();
+
+      // The player's input settings: the movement action, read from a gamepad's left stick when one is attached.
+      var input = ScriptableObject.CreateInstance<InputActionAsset>();
+      input.AddActionMap("Movement").AddAction("Move", binding: "<Gamepad>/leftStick");
+      var settings = new GameObject("IngamePlayerSettings");
+      settings.AddComponent<PlayerInput>().actions = input;
+      settings.AddComponent<IngamePlayerSettings>().playerInput = settings.GetComponent<PlayerInput>();
 
       Players = Enumerable.Range(0, 4).Select(Player).ToArray();
       Start.allPlayerScripts = Players;
@@ -197,7 +205,8 @@ namespace TelviVia.Example
       Start.notSpawnedPosition = new GameObject("NotSpawnedPosition").transform;
       Start.notSpawnedPosition.position = new Vector3(0f, -500f, 0f);
       Start.playerSpawnPositions = Enumerable.Range(0, 4).Select(i => Child(ship, "PlayerSpawn" + i, new Vector3(i - 1.5f, 0f, 0f)).transform).ToArray();
-      Start.magnetPoint = Child(ship, "MagnetPoint", new Vector3(0f, 0f, -6f)).transform;
+      // The magnet on the hull's outer side at a cart's plate height, its field reaching away from the ship (toward the facility).
+      Start.magnetPoint = Child(ship, "MagnetPoint", new Vector3(4f, 0.8f, 5f)).transform;
       var monitor = Ui<TextMeshProUGUI>("ScreenLevelDescription", Child(ship, "ShipMonitor", new Vector3(0f, 2f, -3f)).AddComponent<Canvas>().transform, new Vector2(400f, 200f), Vector2.zero);
       Start.screenLevelDescription = monitor;
       Start.mapScreen = Child(ship, "MapScreen", new Vector3(1f, 2f, -3f)).AddComponent<ManualCameraRenderer>();
