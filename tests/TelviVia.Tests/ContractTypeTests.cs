@@ -7,12 +7,15 @@ using GameNetcodeStuff;
 using Unity.Netcode;
 using TelviVia.Contracts._Shared;
 using TelviVia.Bootstrap;
+using TelviVia.Contracts.Payload;
 using TelviVia.Contracts.PestControl;
 using TelviVia.Contracts.ShadowRaid;
 using TelviVia.Contracts.Survey;
 using TelviVia.Contracts.WasteDisposal;
 using TelviVia.Example;
 using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.InputSystem.LowLevel;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -50,6 +53,71 @@ namespace TelviVia.Tests
         Assert.True(game.RunUntil(() => round.CardRows().Any(row => row.Contains("[ ]") && row.Contains("Return to orbit")), 5f));
         round.LeaveAndExpectSuccess("SURVEY");
       }
+    }
+
+    [Fact]
+    public void PayloadCartPushedOutOfTheFacilityAndIntoTheShipMagnetCompletesTheContract()
+    {
+      var gamepad = InputSystem.AddDevice<Gamepad>();
+      try
+      {
+        using (var round = new Round("Payload"))
+        {
+          var game = round.Game;
+          // The cart is placed once the plug-in's budgeted scan of the facility is done.
+          Assert.True(game.RunUntil(() => PayloadContract.ActiveCart != null, 150f));
+          PayloadCartController cart = PayloadContract.ActiveCart;
+          InteractTrigger handle = cart.GetComponentsInChildren<InteractTrigger>(true).Single();
+          Assert.False(round.Objective(PayloadContract.LocateKey).IsComplete);
+
+          round.EnterFacility();
+          round.WalkTo(handle.transform.position + Vector3.down);
+          handle.Interact(round.Player.transform);
+          game.Frames(2);
+          Assert.True(cart.IsAttachedToLocalPlayer);
+          Assert.True(round.Objective(PayloadContract.LocateKey).IsComplete);
+
+          // Pushed to the main entrance and through it; outside, on to the ship's magnet.
+          EntranceTeleport inside = Entrance(false);
+          Push(game, gamepad, cart, inside.transform.position, () => Vector3.Distance(round.Player.transform.position, inside.transform.position) < 2.5f);
+          inside.TeleportPlayer();
+          game.Frames(2);
+          Assert.True(cart.IsOutside);
+          Assert.True(round.Objective("payload.move").IsComplete);
+          Transform magnet = game.Start.magnetPoint;
+          Vector3 field = magnet.position + magnet.forward * 3f;
+          Push(game, gamepad, cart, field, () => Vector3.ProjectOnPlane(cart.transform.position - field, Vector3.up).magnitude < 1.5f);
+
+          // Let go by the ship with the magnet off, the cart stays where it is; the magnet lever on, it is pulled in.
+          handle.Interact(round.Player.transform);
+          game.Run(3f);
+          Assert.False(cart.IsAttached);
+          Assert.False(round.Objective("payload.secure").IsComplete);
+          game.Start.magnetOn = true;
+          Assert.True(game.RunUntil(() => cart.IsDelivered, 20f));
+          Assert.True(round.Objective("payload.secure").IsComplete);
+          Assert.True(game.RunUntil(() => round.CardRows().Any(row => row.Contains("[ ]") && row.Contains("Return to orbit")), 5f));
+          round.LeaveAndExpectSuccess("PAYLOAD HAUL");
+        }
+      }
+      finally
+      {
+        InputSystem.RemoveDevice(gamepad);
+      }
+    }
+
+    /// <summary>The pusher holds the stick forward, steering the cart's heading toward the target, until done.</summary>
+    private static void Push(HostGame game, Gamepad gamepad, PayloadCartController cart, Vector3 target, Func<bool> done)
+    {
+      for (float waited = 0f; !done(); waited += HostGame.FrameSeconds)
+      {
+        Assert.True(waited < 60f && cart.IsAttached);
+        Vector3 heading = -Flat(cart.transform.forward);
+        float turn = Vector3.SignedAngle(heading, Vector3.ProjectOnPlane(target - cart.transform.position, Vector3.up), Vector3.up);
+        InputState.Change(gamepad.leftStick, new Vector2(Mathf.Clamp(turn / 30f, -1f, 1f), 1f));
+        game.Frames(1);
+      }
+      InputState.Change(gamepad.leftStick, Vector2.zero);
     }
 
     /// <summary>A beacon counts only where it rests on an open site: not in a room without one, not outside, not twice on one site.</summary>
@@ -402,6 +470,10 @@ namespace TelviVia.Tests
     private static IEnumerable<GrabbableObject> Beacons() => Object.FindObjectsOfType<SurveyDroneItem>()
       .Select(b => b.GetComponent<GrabbableObject>()).Where(b => b != null && b.IsSpawned);
 
+    /// <summary>The main entrance: its outside half (into the building) or its inside half.</summary>
+    private static EntranceTeleport Entrance(bool outside) => Object.FindObjectsOfType<EntranceTeleport>()
+      .First(e => e.entranceId == 0 && e.isEntranceToBuilding == outside);
+
     /// <summary>The round's incinerator and the crew's hands on it.</summary>
     private sealed class Incinerator
     {
@@ -492,10 +564,10 @@ namespace TelviVia.Tests
 
       internal void EnterFacility() => Entrance(true).TeleportPlayer();
 
+
       internal void LeaveFacility() => Entrance(false).TeleportPlayer();
 
-      private static EntranceTeleport Entrance(bool outside) => Object.FindObjectsOfType<EntranceTeleport>()
-        .First(e => e.entranceId == 0 && e.isEntranceToBuilding == outside);
+
 
       /// <summary>Ship leave; the end-of-round report names the contract as successful.</summary>
       internal void LeaveAndExpectSuccess(string title)
