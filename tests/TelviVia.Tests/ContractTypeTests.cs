@@ -24,13 +24,15 @@ namespace TelviVia.Tests
   /// <summary>
   /// Each contract type's objective played to its end in a round: the contract forced on the routed moon, the
   /// landing through the game, the crew doing what a player does through the game's own calls (grab, carry, drop,
-  /// interact, hit, walk), until the card says the objectives are done; the ship leaves and the report shows the
-  /// success.
+  /// interact, push with the stick, walk), until the card shows only the return to orbit; the ship leaves and the
+  /// report shows the success. Then the rules these rest on: what counts, and what is refused out of turn.
   /// </summary>
   [Collection("Host")]
   public class ContractTypeTests
   {
     public ContractTypeTests(HostFixture fixture) { }
+
+    // ---- Survey -----------------------------------------------------------------------------------------------
 
     [Fact]
     public void SurveyBeaconsCarriedFromTheDropShipAndDroppedAtTheirSitesCompleteTheContract()
@@ -54,6 +56,52 @@ namespace TelviVia.Tests
         round.LeaveAndExpectSuccess("SURVEY");
       }
     }
+
+    /// <summary>A beacon counts only where it rests on an open site: not in a room without one, not outside, not twice on one site.</summary>
+    [Theory]
+    [InlineData("in the entrance room, away from every site")]
+    [InlineData("outside on the moon")]
+    [InlineData("on a site that already has its beacon")]
+    public void SurveyBeaconCountsOnlyAtAnOpenSite(string where)
+    {
+      using (var round = new Round("Survey"))
+      {
+        var game = round.Game;
+        Assert.True(game.RunUntil(() => Beacons().Count() >= 2 && MoonContractState.SurveyTargetsReady, 60f));
+        MoonContractState.TryGetSurveyTarget(0, out Vector3 site, out _, out _, out _, out _);
+        int expected = 0;
+        if (where == "on a site that already has its beacon")
+        {
+          PlantAt(round, new Vector3(site.x, -200f, site.z), inside: true);
+          expected = 1;
+        }
+        Assert.Equal(expected, round.Objective("survey.plant").Complete);
+
+        Vector3 spot = where == "outside on the moon" ? new Vector3(0f, 0f, 40f)
+          : where == "in the entrance room, away from every site" ? new Vector3(-4f, -200f, 4f)
+          : new Vector3(site.x + 1f, -200f, site.z + 1f);
+        GrabbableObject beacon = PlantAt(round, spot, inside: where != "outside on the moon");
+        Assert.Equal(expected, round.Objective("survey.plant").Complete);
+        Assert.False(round.Objective("survey.plant").IsComplete);
+        Assert.False(beacon.isHeld);
+      }
+    }
+
+    /// <summary>A beacon from the drop ship, carried to the spot (through the main entrance when inside) and let go.</summary>
+    private static GrabbableObject PlantAt(Round round, Vector3 spot, bool inside)
+    {
+      GrabbableObject beacon = Beacons().First(b => !b.isHeld && b.transform.position.y > -100f && Vector3.Distance(b.transform.position, spot) > 3f);
+      round.Grab(beacon);
+      Assert.Same(beacon, round.Player.currentlyHeldObjectServer);
+      if (inside) round.EnterFacility();
+      round.WalkTo(spot);
+      round.Player.DiscardHeldObject();
+      round.Game.Run(1f);
+      if (inside) round.LeaveFacility();
+      return beacon;
+    }
+
+    // ---- Payload ----------------------------------------------------------------------------------------------
 
     [Fact]
     public void PayloadCartPushedOutOfTheFacilityAndIntoTheShipMagnetCompletesTheContract()
@@ -120,49 +168,7 @@ namespace TelviVia.Tests
       InputState.Change(gamepad.leftStick, Vector2.zero);
     }
 
-    /// <summary>A beacon counts only where it rests on an open site: not in a room without one, not outside, not twice on one site.</summary>
-    [Theory]
-    [InlineData("in the entrance room, away from every site")]
-    [InlineData("outside on the moon")]
-    [InlineData("on a site that already has its beacon")]
-    public void SurveyBeaconCountsOnlyAtAnOpenSite(string where)
-    {
-      using (var round = new Round("Survey"))
-      {
-        var game = round.Game;
-        Assert.True(game.RunUntil(() => Beacons().Count() >= 2 && MoonContractState.SurveyTargetsReady, 60f));
-        MoonContractState.TryGetSurveyTarget(0, out Vector3 site, out _, out _, out _, out _);
-        int expected = 0;
-        if (where == "on a site that already has its beacon")
-        {
-          PlantAt(round, new Vector3(site.x, -200f, site.z), inside: true);
-          expected = 1;
-        }
-        Assert.Equal(expected, round.Objective("survey.plant").Complete);
-
-        Vector3 spot = where == "outside on the moon" ? new Vector3(0f, 0f, 40f)
-          : where == "in the entrance room, away from every site" ? new Vector3(-4f, -200f, 4f)
-          : new Vector3(site.x + 1f, -200f, site.z + 1f);
-        GrabbableObject beacon = PlantAt(round, spot, inside: where != "outside on the moon");
-        Assert.Equal(expected, round.Objective("survey.plant").Complete);
-        Assert.False(round.Objective("survey.plant").IsComplete);
-        Assert.False(beacon.isHeld);
-      }
-    }
-
-    /// <summary>A beacon from the drop ship, carried to the spot (through the main entrance when inside) and let go.</summary>
-    private static GrabbableObject PlantAt(Round round, Vector3 spot, bool inside)
-    {
-      GrabbableObject beacon = Beacons().First(b => !b.isHeld && b.transform.position.y > -100f && Vector3.Distance(b.transform.position, spot) > 3f);
-      round.Grab(beacon);
-      Assert.Same(beacon, round.Player.currentlyHeldObjectServer);
-      if (inside) round.EnterFacility();
-      round.WalkTo(spot);
-      round.Player.DiscardHeldObject();
-      round.Game.Run(1f);
-      if (inside) round.LeaveFacility();
-      return beacon;
-    }
+    // ---- Waste Disposal -------------------------------------------------------------------------------------
 
     [Fact]
     public void WasteDisposalScrapLoadedThroughTheDoorAndBurnedCompletesTheContract()
@@ -263,6 +269,8 @@ namespace TelviVia.Tests
       }
     }
 
+    // ---- Shadow Raid ----------------------------------------------------------------------------------------
+
     [Fact]
     public void ShadowRaidDrillDroppedAtTheLockOpensTheContainerAndTheDriveInItsCrateCompletesTheContract()
     {
@@ -310,116 +318,6 @@ namespace TelviVia.Tests
       }
     }
 
-    [Fact]
-    public void PestControlMonstersLuredOntoThePlatformAndCagedWithTheLeverCompleteTheContract()
-    {
-      using (var round = new Round("PestControl"))
-      {
-        var game = round.Game;
-        Assert.True(game.RunUntil(() => PestControlTrapController.Instance != null
-          && PestControlTrapController.Instance.State == PestControlTrapController.TrapState.Armed, 10f));
-        PestControlTrapController trap = PestControlTrapController.Instance;
-        int required = trap.CapturesRequired;
-        Assert.True(required >= 1);
-        Assert.False(round.Objective(PestControlObjectiveLines.LocateKey).IsComplete);
-
-        round.EnterFacility();
-        InteractTrigger lever = Trigger(trap.Preview, "InteractionTrigger");
-        round.WalkTo(lever.transform.position + Flat(lever.transform.position - trap.transform.position) * 0.8f);
-        Assert.True(round.Objective(PestControlObjectiveLines.LocateKey).IsComplete);
-
-        EnemyType bug = Monster();
-        try
-        {
-          for (int capture = 1; capture <= required; capture++)
-          {
-            // A monster follows the crew onto the platform.
-            GameObject node = game.Round.insideAINodes[0];
-            Assert.True(((NetworkObjectReference)game.Round.SpawnEnemyGameObject(node.transform.position, 0f, -1, bug)).TryGet(out NetworkObject monster));
-            game.Frames(2);
-            monster.transform.position = trap.transform.position;
-            Assert.True(game.RunUntil(() => trap.SpecimenLured, 1f));
-
-            lever.Interact(round.Player.transform);
-            Assert.True(game.RunUntil(() => trap.CapturedTotal == capture, 15f));
-            if (capture == required) break;
-
-            // The cage goes up again and the winch re-arms for the next one.
-            lever.Interact(round.Player.transform);
-            Assert.True(game.RunUntil(() => trap.State == PestControlTrapController.TrapState.Armed, 30f));
-            Assert.False(round.Objective(PestControlObjectiveLines.TrapKey).IsComplete);
-          }
-          Assert.True(round.Objective(PestControlObjectiveLines.TrapKey).IsComplete);
-          round.LeaveFacility();
-          Assert.True(game.RunUntil(() => round.CardRows().Any(row => row.Contains("[ ]") && row.Contains("Return to orbit")), 5f));
-          round.LeaveAndExpectSuccess("PEST CONTROL");
-        }
-        finally
-        {
-          Object.Destroy(bug.enemyPrefab.transform.parent.gameObject);
-          Object.Destroy(bug);
-        }
-      }
-    }
-
-    /// <summary>A drop counts only live monsters inside the platform's volume.</summary>
-    [Theory]
-    [InlineData("no monster about")]
-    [InlineData("a monster beside the platform")]
-    [InlineData("a dead monster on the platform")]
-    public void PestControlDropCountsOnlyALiveMonsterOnThePlatform(string scene)
-    {
-      using (var round = new Round("PestControl"))
-      {
-        var game = round.Game;
-        Assert.True(game.RunUntil(() => PestControlTrapController.Instance != null
-          && PestControlTrapController.Instance.State == PestControlTrapController.TrapState.Armed, 10f));
-        PestControlTrapController trap = PestControlTrapController.Instance;
-        InteractTrigger lever = Trigger(trap.Preview, "InteractionTrigger");
-        round.EnterFacility();
-        round.WalkTo(lever.transform.position + Flat(lever.transform.position - trap.transform.position) * 0.8f);
-        EnemyType bug = Monster();
-        try
-        {
-          if (scene != "no monster about")
-          {
-            Assert.True(((NetworkObjectReference)game.Round.SpawnEnemyGameObject(game.Round.insideAINodes[0].transform.position, 0f, -1, bug)).TryGet(out NetworkObject monster));
-            game.Frames(2);
-            monster.transform.position = trap.transform.position + (scene == "a monster beside the platform" ? trap.transform.right * 3f : Vector3.zero);
-            if (scene == "a dead monster on the platform") monster.GetComponent<EnemyAI>().KillEnemyOnOwnerClient();
-            game.Run(1f);
-          }
-          Assert.False(trap.SpecimenLured);
-
-          lever.Interact(round.Player.transform);
-          Assert.True(game.RunUntil(() => trap.State == PestControlTrapController.TrapState.Dropped, 15f));
-          game.Run(3f);
-          Assert.Equal(0, trap.CapturedTotal);
-          Assert.Equal(0, round.Objective(PestControlObjectiveLines.TrapKey).Complete);
-        }
-        finally
-        {
-          Object.Destroy(bug.enemyPrefab.transform.parent.gameObject);
-          Object.Destroy(bug);
-        }
-      }
-    }
-
-    /// <summary>A monster the game can spawn: its type and prefab, as the game's content holds them.</summary>
-    private static EnemyType Monster()
-    {
-      var prefabs = new GameObject("EnemyPrefabs");
-      prefabs.SetActive(false);
-      var prefab = new GameObject("HoarderBug");
-      prefab.transform.SetParent(prefabs.transform, false);
-      prefab.AddComponent<NetworkObject>();
-      var type = ScriptableObject.CreateInstance<EnemyType>();
-      type.name = type.enemyName = "Hoarding bug";
-      type.enemyPrefab = prefab;
-      prefab.AddComponent<HoarderBugAI>().enemyType = type;
-      return type;
-    }
-
     /// <summary>The drill takes hold only when let go by a closed container's lock; dropped a few steps off, it lies there.</summary>
     [Fact]
     public void ShadowRaidDrillDroppedAwayFromTheLockDoesNotTakeHold()
@@ -445,6 +343,122 @@ namespace TelviVia.Tests
         Assert.False(container.IsOpen);
       }
     }
+
+    // ---- Pest Control ---------------------------------------------------------------------------------------
+
+    [Fact]
+    public void PestControlMonstersLuredOntoThePlatformAndCagedWithTheLeverCompleteTheContract()
+    {
+      using (var round = new Round("PestControl"))
+      {
+        var game = round.Game;
+        Assert.True(game.RunUntil(() => PestControlTrapController.Instance != null
+          && PestControlTrapController.Instance.State == PestControlTrapController.TrapState.Armed, 10f));
+        PestControlTrapController trap = PestControlTrapController.Instance;
+        int required = trap.CapturesRequired;
+        Assert.True(required >= 1);
+        Assert.False(round.Objective(PestControlObjectiveLines.LocateKey).IsComplete);
+
+        round.EnterFacility();
+        InteractTrigger lever = Trigger(trap.Preview, "InteractionTrigger");
+        round.WalkTo(lever.transform.position + Flat(lever.transform.position - trap.transform.position) * 0.8f);
+        Assert.True(round.Objective(PestControlObjectiveLines.LocateKey).IsComplete);
+
+        using (var bugs = new Monsters())
+        {
+          for (int capture = 1; capture <= required; capture++)
+          {
+            // A monster follows the crew onto the platform.
+            bugs.Spawn(game).transform.position = trap.transform.position;
+            Assert.True(game.RunUntil(() => trap.SpecimenLured, 1f));
+
+            lever.Interact(round.Player.transform);
+            Assert.True(game.RunUntil(() => trap.CapturedTotal == capture, 15f));
+            if (capture == required) break;
+
+            // The cage goes up again and the winch re-arms for the next one.
+            lever.Interact(round.Player.transform);
+            Assert.True(game.RunUntil(() => trap.State == PestControlTrapController.TrapState.Armed, 30f));
+            Assert.False(round.Objective(PestControlObjectiveLines.TrapKey).IsComplete);
+          }
+          Assert.True(round.Objective(PestControlObjectiveLines.TrapKey).IsComplete);
+          round.LeaveFacility();
+          Assert.True(game.RunUntil(() => round.CardRows().Any(row => row.Contains("[ ]") && row.Contains("Return to orbit")), 5f));
+          round.LeaveAndExpectSuccess("PEST CONTROL");
+        }
+      }
+    }
+
+    /// <summary>A drop counts only live monsters inside the platform's volume.</summary>
+    [Theory]
+    [InlineData("no monster about")]
+    [InlineData("a monster beside the platform")]
+    [InlineData("a dead monster on the platform")]
+    public void PestControlDropCountsOnlyALiveMonsterOnThePlatform(string scene)
+    {
+      using (var round = new Round("PestControl"))
+      {
+        var game = round.Game;
+        Assert.True(game.RunUntil(() => PestControlTrapController.Instance != null
+          && PestControlTrapController.Instance.State == PestControlTrapController.TrapState.Armed, 10f));
+        PestControlTrapController trap = PestControlTrapController.Instance;
+        InteractTrigger lever = Trigger(trap.Preview, "InteractionTrigger");
+        round.EnterFacility();
+        round.WalkTo(lever.transform.position + Flat(lever.transform.position - trap.transform.position) * 0.8f);
+        using (var bugs = new Monsters())
+        {
+          if (scene != "no monster about")
+          {
+            EnemyAI monster = bugs.Spawn(game);
+            monster.transform.position = trap.transform.position + (scene == "a monster beside the platform" ? trap.transform.right * 3f : Vector3.zero);
+            if (scene == "a dead monster on the platform") monster.KillEnemyOnOwnerClient();
+            game.Run(1f);
+          }
+          Assert.False(trap.SpecimenLured);
+
+          lever.Interact(round.Player.transform);
+          Assert.True(game.RunUntil(() => trap.State == PestControlTrapController.TrapState.Dropped, 15f));
+          game.Run(3f);
+          Assert.Equal(0, trap.CapturedTotal);
+          Assert.Equal(0, round.Objective(PestControlObjectiveLines.TrapKey).Complete);
+        }
+      }
+    }
+
+    /// <summary>A monster kind the game can spawn (its type and prefab, as the game's content holds them), gone again on dispose.</summary>
+    private sealed class Monsters : IDisposable
+    {
+      private readonly GameObject _prefabs = new GameObject("EnemyPrefabs");
+      private readonly EnemyType _type = ScriptableObject.CreateInstance<EnemyType>();
+
+      internal Monsters()
+      {
+        _prefabs.SetActive(false);
+        var prefab = new GameObject("HoarderBug");
+        prefab.transform.SetParent(_prefabs.transform, false);
+        prefab.AddComponent<NetworkObject>();
+        _type.name = _type.enemyName = "Hoarding bug";
+        _type.enemyPrefab = prefab;
+        prefab.AddComponent<HoarderBugAI>().enemyType = _type;
+      }
+
+      /// <summary>One spawned by the game in the facility.</summary>
+      internal EnemyAI Spawn(HostGame game)
+      {
+        NetworkObjectReference spawned = game.Round.SpawnEnemyGameObject(game.Round.insideAINodes[0].transform.position, 0f, -1, _type);
+        Assert.True(spawned.TryGet(out NetworkObject monster));
+        game.Frames(2);
+        return monster.GetComponent<EnemyAI>();
+      }
+
+      public void Dispose()
+      {
+        Object.Destroy(_prefabs);
+        Object.Destroy(_type);
+      }
+    }
+
+    // ---- The round and the crew's hands ------------------------------------------------------------------
 
     private static Vector3 Flat(Vector3 direction) => Vector3.ProjectOnPlane(direction, Vector3.up).normalized;
 
@@ -564,10 +578,7 @@ namespace TelviVia.Tests
 
       internal void EnterFacility() => Entrance(true).TeleportPlayer();
 
-
       internal void LeaveFacility() => Entrance(false).TeleportPlayer();
-
-
 
       /// <summary>Ship leave; the end-of-round report names the contract as successful.</summary>
       internal void LeaveAndExpectSuccess(string title)
