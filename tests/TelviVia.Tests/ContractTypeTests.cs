@@ -54,6 +54,8 @@ namespace TelviVia.Tests
         Assert.True(game.RunUntil(() => round.Objectives().All(o => o.IsComplete || o.Key == MoonContractObjective.ReturnObjectiveKey), 5f));
         Assert.True(game.RunUntil(() => round.CardRows().Any(row => row.Contains("[ ]") && row.Contains("Return to orbit")), 5f));
         round.LeaveAndExpectSuccess("SURVEY");
+        // The planted beacons do not outlive the round.
+        Assert.Empty(Beacons());
       }
     }
 
@@ -286,7 +288,8 @@ namespace TelviVia.Tests
         Assert.Same(drill, round.Player.currentlyHeldObjectServer);
         Assert.True(round.Objective("shadow.drill.collect").IsComplete);
 
-        // The container with the hard drive in its crate.
+        // Every container's crate holds its item; one of them the hard drive.
+        Assert.All(Object.FindObjectsOfType<BreachContainerController>(), c => Assert.NotEqual(0UL, c.EmbeddedCache.ContainedItemNetworkId));
         BreachContainerController container = Object.FindObjectsOfType<BreachContainerController>()
           .Single(c => c.TryGetEmbeddedHardDriveTarget(out _, out BreachHardDriveItem d) && d != null);
         container.TryGetEmbeddedHardDriveTarget(out ShadowRaidCargoCrate crate, out BreachHardDriveItem drive);
