@@ -237,6 +237,7 @@ namespace TelviVia.Example
       player.localItemHolder = Child(eye, "LocalItemHolder", new Vector3(0.3f, -0.3f, 0.5f)).transform;
       player.serverItemHolder = Child(body, "ServerItemHolder", new Vector3(0.3f, 1f, 0.4f)).transform;
       player.thisController = body.AddComponent<CharacterController>();
+      player.playerBodyAnimator = Child(body, "ScavengerModel", Vector3.zero).AddComponent<Animator>();
       return player;
     }
 
