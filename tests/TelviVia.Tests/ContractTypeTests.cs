@@ -375,8 +375,12 @@ namespace TelviVia.Tests
             bugs.Spawn(game).transform.position = trap.transform.position;
             Assert.True(game.RunUntil(() => trap.SpecimenLured, 1f));
 
+            // The pull holds the player in the lever throw for a moment.
             lever.Interact(round.Player.transform);
+            game.Frames(1);
+            Assert.True(round.Player.inSpecialInteractAnimation);
             Assert.True(game.RunUntil(() => trap.CapturedTotal == capture, 15f));
+            Assert.False(round.Player.inSpecialInteractAnimation);
             if (capture == required) break;
 
             // The cage goes up again and the winch re-arms for the next one.
