@@ -64,6 +64,7 @@ public class EnemyAI : NetworkBehaviour
     public virtual void Update()
     {
         if (stunNormalizedTimer > 0f) stunNormalizedTimer -= Time.deltaTime;
+        else if (postStunInvincibilityTimer >= 0f) postStunInvincibilityTimer -= Time.deltaTime * 5f;
     }
 
     public virtual void DoAIInterval()

@@ -1,4 +1,4 @@
-// Stands in for the Unity engine (UnityEngine.AI): a nav mesh on the tops of the scene's solid colliders, straight-line paths over it, and agents that walk them each frame.
+// Stands in for the Unity engine (UnityEngine.AI): a nav mesh on the tops of the scene's solid colliders and of the nav data built at run time, by area, straight-line paths over it, and agents that walk them each frame.
 using System;
 using System.Collections.Generic;
 
@@ -42,12 +42,14 @@ namespace UnityEngine.AI
         public const int AllAreas = -1;
 
         internal static readonly HashSet<int> s_handles = new HashSet<int>();
+        internal static readonly Dictionary<int, NavMeshData> s_data = new Dictionary<int, NavMeshData>();
         private static int s_nextHandle = 1;
 
         public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData)
         {
             int h = s_nextHandle++;
             s_handles.Add(h);
+            s_data[h] = navMeshData;
             return new NavMeshDataInstance { m_Handle = h };
         }
 
@@ -136,13 +138,24 @@ namespace UnityEngine.AI
             return !clear;
         }
 
-        // The walkable surface: the top face of every solid collider on an active object; all of it is the one
-        // walkable area (area 0).
+        // The walkable surface in the mask's areas: the faces baked into the added nav data, each in its source's area,
+        // and the top face of every other solid collider on an active object, in the scene's area 0.
         private static List<Bounds> Surface(int areaMask)
         {
             var tops = new List<Bounds>();
+            var baked = new HashSet<Collider>();
+            foreach (NavMeshData data in s_data.Values)
+            {
+                if (data == null) continue;
+                foreach ((Collider source, Bounds top, int area) in data.m_faces)
+                {
+                    baked.Add(source);
+                    if ((areaMask & (1 << area)) != 0) tops.Add(top);
+                }
+            }
             if ((areaMask & 1) == 0) return tops;
-            foreach (Collider c in Physics.Colliders(Physics.AllLayers, QueryTriggerInteraction.Ignore)) tops.Add(c.bounds);
+            foreach (Collider c in Physics.Colliders(Physics.AllLayers, QueryTriggerInteraction.Ignore))
+                if (!baked.Contains(c)) tops.Add(c.bounds);
             return tops;
         }
 
@@ -231,14 +244,28 @@ namespace UnityEngine.AI
 
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
+
+        // What the last build baked: the top face of each source collider, where it stood, with the source's area.
+        internal readonly List<(Collider Source, Bounds Top, int Area)> m_faces = new List<(Collider, Bounds, int)>();
+
+        internal void Bake(List<NavMeshBuildSource> sources)
+        {
+            m_faces.Clear();
+            foreach (NavMeshBuildSource source in sources)
+                if (source.component is Collider c && c.bounds.extents != Vector3.zero) m_faces.Add((c, c.bounds, source.area));
+        }
     }
 
-    // Adding data to the stand-in's nav mesh registers it; its queries read the colliders' tops whatever data is added.
+    // Adding data to the stand-in's nav mesh puts its baked faces on the surface until the instance is removed.
     public struct NavMeshDataInstance
     {
         internal int m_Handle;
         public bool valid => m_Handle != 0 && NavMesh.s_handles.Contains(m_Handle);
-        public void Remove() => NavMesh.s_handles.Remove(m_Handle);
+        public void Remove()
+        {
+            NavMesh.s_handles.Remove(m_Handle);
+            NavMesh.s_data.Remove(m_Handle);
+        }
     }
 
     public struct NavMeshLinkData
@@ -270,16 +297,32 @@ namespace UnityEngine.AI
 
     public static class NavMeshBuilder
     {
+        // The colliders under the root on active objects in the included layers, each a source in the default area,
+        // except those under a markup root that is ignored from the build.
         public static void CollectSources(Transform root, int includedLayerMask, NavMeshCollectGeometry geometry, int defaultArea, List<NavMeshBuildMarkup> markups, List<NavMeshBuildSource> results)
         {
             results.Clear();
+            foreach (Collider c in root.GetComponentsInChildren<Collider>())
+            {
+                if ((includedLayerMask & (1 << c.gameObject.layer)) == 0) continue;
+                if (markups.Exists(m => m.ignoreFromBuild && m.root != null && (c.transform == m.root || c.transform.IsChildOf(m.root)))) continue;
+                results.Add(new NavMeshBuildSource { area = defaultArea, component = c });
+            }
         }
 
         public static NavMeshData BuildNavMeshData(NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds, Vector3 position, Quaternion rotation)
-            => new NavMeshData(buildSettings.agentTypeID) { position = position, rotation = rotation };
+        {
+            var data = new NavMeshData(buildSettings.agentTypeID) { position = position, rotation = rotation };
+            data.Bake(sources);
+            return data;
+        }
 
+        // The stand-in bakes at once, so the operation is finished when it is handed out.
         public static AsyncOperation UpdateNavMeshDataAsync(NavMeshData data, NavMeshBuildSettings buildSettings, List<NavMeshBuildSource> sources, Bounds localBounds)
-            => new AsyncOperation();
+        {
+            data.Bake(sources);
+            return new AsyncOperation();
+        }
 
         public static void Cancel(NavMeshData data) { }
     }
