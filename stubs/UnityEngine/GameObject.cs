@@ -336,6 +336,7 @@ namespace UnityEngine
                 {
                     copy = (Component)c.ShallowCopy();
                     copy.Register(c.m_name);
+                    if (copy is MonoBehaviour) ScriptFields(copy);
                     if (copy is Behaviour b) b.m_awoken = false;
                     if (copy is MonoBehaviour mb) mb.ResetRoutines();
                 }
@@ -351,6 +352,37 @@ namespace UnityEngine
             if ((object)source.m_transform.m_parent == null || !map.ContainsKey(source.m_transform.m_parent))
                 foreach (Object copy in map.Values) RemapReferences(copy, map);
             return clone;
+        }
+
+        // A script's copy holds what the engine's serializer carries over: its public and [SerializeField] fields that
+        // are neither readonly nor [NonSerialized], lists and arrays as copies of their own; its other fields start as a
+        // new instance of the script sets them, so that no two copies share their state (the engine's and netcode's
+        // own components are copied whole).
+        private static void ScriptFields(Component copy)
+        {
+            Object fresh;
+            try { fresh = (Object)Activator.CreateInstance(copy.GetType(), true); }
+            catch (Exception) { return; }
+            fresh.MarkDestroyed();
+            for (Type t = copy.GetType(); t != null && t.Assembly != typeof(MonoBehaviour).Assembly && !(t.Namespace ?? "").StartsWith("Unity.Netcode"); t = t.BaseType)
+            {
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    bool serialized = !f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && Serializable(f.FieldType);
+                    object value = f.GetValue(serialized ? copy : fresh);
+                    if (serialized && value is Array array) value = array.Clone();
+                    else if (serialized && value is System.Collections.IList list && f.FieldType.IsGenericType) value = Activator.CreateInstance(f.FieldType, list);
+                    f.SetValue(copy, value);
+                }
+            }
+        }
+
+        private static bool Serializable(Type type)
+        {
+            if (type.IsArray) return type.GetArrayRank() == 1 && Serializable(type.GetElementType());
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(type.GetGenericArguments()[0]);
+            return type.IsValueType || type == typeof(string) || typeof(Object).IsAssignableFrom(type)
+                || (type.IsSerializable && !type.IsInterface && !type.IsAbstract && !type.IsGenericType && !typeof(Delegate).IsAssignableFrom(type));
         }
 
         // References inside the copied hierarchy point at the copies, as in the engine.
