@@ -1,4 +1,4 @@
-// Stands in for the Unity engine (UnityEngine.AI): a nav mesh on the tops of the scene's solid colliders and of the nav data built at run time, by area, straight-line paths over it, and agents that walk them each frame.
+// Stands in for the Unity engine (UnityEngine.AI): a nav mesh on the tops of the scene's solid colliders and of the nav data built at run time, by area, straight-line paths over it and its links, and agents that walk them each frame.
 using System;
 using System.Collections.Generic;
 
@@ -23,6 +23,9 @@ namespace UnityEngine.AI
         public Vector3[] corners { get; internal set; } = new Vector3[0];
         public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
 
+        // The corners where an off-mesh link starts (the next corner is where it ends).
+        internal List<int> links = new List<int>();
+
         public int GetCornersNonAlloc(Vector3[] results)
         {
             int n = Math.Min(results.Length, corners.Length);
@@ -33,6 +36,7 @@ namespace UnityEngine.AI
         public void ClearCorners()
         {
             corners = new Vector3[0];
+            links = new List<int>();
             status = NavMeshPathStatus.PathInvalid;
         }
     }
@@ -43,6 +47,7 @@ namespace UnityEngine.AI
 
         internal static readonly HashSet<int> s_handles = new HashSet<int>();
         internal static readonly Dictionary<int, NavMeshData> s_data = new Dictionary<int, NavMeshData>();
+        internal static readonly Dictionary<int, NavMeshLinkData> s_links = new Dictionary<int, NavMeshLinkData>();
         private static int s_nextHandle = 1;
 
         public static NavMeshDataInstance AddNavMeshData(NavMeshData navMeshData)
@@ -57,6 +62,7 @@ namespace UnityEngine.AI
         {
             int h = s_nextHandle++;
             s_handles.Add(h);
+            s_links[h] = link;
             return new NavMeshLinkInstance { m_Handle = h };
         }
 
@@ -113,16 +119,47 @@ namespace UnityEngine.AI
             return false;
         }
 
-        // A straight path: complete when the line between the two ends stays on the surface, else partial up to where it leaves it.
+        // A straight path: complete when the line between the two ends stays on the surface up to the end's face; else
+        // the shortest way over one link (walk to its start, cross it, walk on from its end); else partial up to where
+        // the line leaves the surface.
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.ClearCorners();
             List<Bounds> tops = Surface(areaMask);
             if (!Sample(tops, sourcePosition, Reach, out Vector3 start, out _, out _) || !Sample(tops, targetPosition, Reach, out Vector3 end, out _, out _)) return false;
-            bool complete = Walk(tops, start, end, out Vector3 reached);
+            bool complete = Reaches(tops, start, end, out Vector3 reached);
             path.corners = new[] { start, complete ? end : reached };
+            if (!complete && OverLink(tops, start, end, out Vector3[] corners))
+            {
+                path.corners = corners;
+                path.links.Add(1);
+                complete = true;
+            }
             path.status = complete ? NavMeshPathStatus.PathComplete : NavMeshPathStatus.PathPartial;
             return true;
+        }
+
+        private static bool Reaches(List<Bounds> tops, Vector3 start, Vector3 end, out Vector3 reached)
+            => Walk(tops, start, end, out reached) && Math.Abs(reached.y - end.y) <= Climb;
+
+        private static bool OverLink(List<Bounds> tops, Vector3 start, Vector3 end, out Vector3[] corners)
+        {
+            corners = null;
+            float best = float.PositiveInfinity;
+            foreach (NavMeshLinkData link in s_links.Values)
+            {
+                for (int way = 0; way < (link.bidirectional ? 2 : 1); way++)
+                {
+                    Vector3 from = way == 0 ? link.startPosition : link.endPosition, to = way == 0 ? link.endPosition : link.startPosition;
+                    if (!Sample(tops, from, Reach, out from, out _, out _) || !Sample(tops, to, Reach, out to, out _, out _)) continue;
+                    if (!Reaches(tops, start, from, out _) || !Reaches(tops, to, end, out _)) continue;
+                    float length = Vector3.Distance(start, from) + Vector3.Distance(from, to) + Vector3.Distance(to, end);
+                    if (length >= best) continue;
+                    best = length;
+                    corners = new[] { start, from, to, end };
+                }
+            }
+            return corners != null;
         }
 
         public static bool Raycast(Vector3 sourcePosition, Vector3 targetPosition, out NavMeshHit hit, int areaMask)
@@ -139,7 +176,8 @@ namespace UnityEngine.AI
         }
 
         // The walkable surface in the mask's areas: the faces baked into the added nav data, each in its source's area,
-        // and the top face of every other solid collider on an active object, in the scene's area 0.
+        // and the top face of every other solid collider on an active object of the scene, in its area 0 (what the
+        // network spawns at run time, enemies, items, props, is not part of the scene's baked surface).
         private static List<Bounds> Surface(int areaMask)
         {
             var tops = new List<Bounds>();
@@ -155,8 +193,16 @@ namespace UnityEngine.AI
             }
             if ((areaMask & 1) == 0) return tops;
             foreach (Collider c in Physics.Colliders(Physics.AllLayers, QueryTriggerInteraction.Ignore))
-                if (!baked.Contains(c)) tops.Add(c.bounds);
+                if (!baked.Contains(c) && !Spawned(c)) tops.Add(c.bounds);
             return tops;
+        }
+
+        private static bool Spawned(Collider c)
+        {
+            for (Transform t = c.transform; t != null; t = t.parent)
+                foreach (Component k in t.gameObject.m_components)
+                    if (k.GetType().FullName == "Unity.Netcode.NetworkObject") return true;
+            return false;
         }
 
         private static bool Sample(List<Bounds> tops, Vector3 source, float maxDistance, out Vector3 on, out float distance, out Bounds face)
@@ -282,7 +328,11 @@ namespace UnityEngine.AI
     {
         internal int m_Handle;
         public bool valid => m_Handle != 0 && NavMesh.s_handles.Contains(m_Handle);
-        public void Remove() => NavMesh.s_handles.Remove(m_Handle);
+        public void Remove()
+        {
+            NavMesh.s_handles.Remove(m_Handle);
+            NavMesh.s_links.Remove(m_Handle);
+        }
     }
 
     public struct OffMeshLinkData
@@ -328,15 +378,19 @@ namespace UnityEngine.AI
     }
 
     // An agent stands on the stand-in's nav mesh and walks its path's corners in straight lines at its speed, once a
-    // frame (EngineLoop), with no avoidance.
+    // frame (EngineLoop), with no avoidance. At a link's start it stays on the link until the link is completed: at
+    // once when it traverses links itself, else by CompleteOffMeshLink.
     public sealed class NavMeshAgent : Behaviour
     {
         private Vector3 m_destination;
         private Vector3 m_position;
         private bool m_onNavMesh;
         private Vector3[] m_corners;
+        private List<int> m_links = new List<int>();
         private int m_corner;
         private NavMeshPathStatus m_status = NavMeshPathStatus.PathComplete;
+        private bool m_onLink;
+        private Vector3 m_linkStart, m_linkEnd;
 
         public int agentTypeID { get; set; }
         public int areaMask { get; set; } = -1;
@@ -347,8 +401,10 @@ namespace UnityEngine.AI
         public bool updateRotation { get; set; } = true;
         public bool autoBraking { get; set; } = true;
         public bool autoTraverseOffMeshLink { get; set; } = true;
-        public bool isOnOffMeshLink => false;
-        public OffMeshLinkData currentOffMeshLinkData => default;
+        public bool isOnOffMeshLink => m_onLink && isOnNavMesh;
+        public OffMeshLinkData currentOffMeshLinkData => m_onLink
+            ? new OffMeshLinkData { valid = true, activated = true, startPos = m_linkStart, endPos = m_linkEnd }
+            : default;
         public NavMeshPathStatus pathStatus => m_status;
 
         public Vector3 desiredVelocity
@@ -358,7 +414,7 @@ namespace UnityEngine.AI
 
         public NavMeshPath path
         {
-            get => new NavMeshPath { corners = hasPath ? (Vector3[])m_corners.Clone() : new Vector3[0], status = m_status };
+            get => new NavMeshPath { corners = hasPath ? (Vector3[])m_corners.Clone() : new Vector3[0], links = new List<int>(m_links), status = m_status };
             set => SetPath(value);
         }
 
@@ -379,7 +435,14 @@ namespace UnityEngine.AI
             return true;
         }
 
-        public void CompleteOffMeshLink() { }
+        public void CompleteOffMeshLink()
+        {
+            if (!m_onLink) return;
+            m_onLink = false;
+            m_position = m_linkEnd;
+            if (updatePosition) transform.position = m_position + Vector3.up * baseOffset;
+            if (hasPath && m_corner >= m_corners.Length) m_corners = null;
+        }
         public int avoidancePriority { get; set; } = 50;
         public ObstacleAvoidanceType obstacleAvoidanceType { get; set; } = ObstacleAvoidanceType.HighQualityObstacleAvoidance;
         public Object navMeshOwner => null;
@@ -421,7 +484,7 @@ namespace UnityEngine.AI
         {
             m_destination = target;
             var found = new NavMeshPath();
-            if (!isOnNavMesh || !NavMesh.CalculatePath(m_position, target, areaMask, found))
+            if (!isOnNavMesh || !NavMesh.CalculatePath(From, target, areaMask, found))
             {
                 m_status = NavMeshPathStatus.PathInvalid;
                 return false;
@@ -432,6 +495,7 @@ namespace UnityEngine.AI
 
         public bool Warp(Vector3 newPosition)
         {
+            m_onLink = false;
             transform.position = newPosition;
             ResetPath();
             return Place(newPosition);
@@ -439,16 +503,21 @@ namespace UnityEngine.AI
 
         public void ResetPath()
         {
+            m_onLink = false;
             m_corners = null;
             velocity = Vector3.zero;
         }
 
         public bool CalculatePath(Vector3 targetPosition, NavMeshPath path)
-            => isOnNavMesh ? NavMesh.CalculatePath(m_position, targetPosition, areaMask, path) : false;
+            => isOnNavMesh ? NavMesh.CalculatePath(From, targetPosition, areaMask, path) : false;
+
+        // Where a new path starts: on a link, its end.
+        private Vector3 From => m_onLink ? m_linkEnd : m_position;
 
         private void Follow(NavMeshPath found)
         {
             m_corners = (Vector3[])found.corners.Clone();
+            m_links = new List<int>(found.links);
             m_corner = 0;
             m_status = found.status;
         }
@@ -475,6 +544,12 @@ namespace UnityEngine.AI
         // toward the next corner, stopping at stoppingDistance from the end and letting the path go on arrival.
         internal void Step(float deltaTime)
         {
+            if (m_onLink && autoTraverseOffMeshLink) CompleteOffMeshLink();
+            if (m_onLink)
+            {
+                velocity = Vector3.zero;
+                return;
+            }
             if (!Place(updatePosition ? transform.position - Vector3.up * baseOffset : m_position) || !hasPath)
             {
                 velocity = Vector3.zero;
@@ -486,14 +561,20 @@ namespace UnityEngine.AI
             {
                 Vector3 to = m_corners[m_corner] - m_position;
                 float d = to.magnitude;
-                if (d <= travel) { m_position = m_corners[m_corner++]; travel -= d; }
-                else { m_position += to * (travel / d); travel = 0f; }
+                if (d > travel) { m_position += to * (travel / d); travel = 0f; continue; }
+                m_position = m_corners[m_corner++];
+                travel -= d;
+                if (!m_links.Contains(m_corner - 1) || m_corner >= m_corners.Length) continue;
+                m_onLink = true;
+                m_linkStart = m_position;
+                m_linkEnd = m_corners[m_corner++];
+                break;
             }
             velocity = deltaTime > 0f ? (m_position - from) / deltaTime : Vector3.zero;
             if (updatePosition) transform.position = m_position + Vector3.up * baseOffset;
             var heading = new Vector3(velocity.x, 0f, velocity.z);
             if (updateRotation && heading.sqrMagnitude > 1e-6f) transform.rotation = Quaternion.LookRotation(heading);
-            if (m_corner >= m_corners.Length) m_corners = null;
+            if (m_corner >= m_corners.Length && !m_onLink) m_corners = null;
         }
     }
 

@@ -145,6 +145,7 @@ namespace UnityEngine
             m_destroyed = false;
             m_name = newName;
             s_live.Add(this);
+            if (this is Collider c) Collider.s_all.Add(c);
         }
 
         internal Object ShallowCopy() => (Object)MemberwiseClone();

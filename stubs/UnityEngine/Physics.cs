@@ -84,9 +84,10 @@ namespace UnityEngine
         internal static List<Collider> Colliders(int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
             var list = new List<Collider>();
-            foreach (Object o in Object.s_live)
+            Collider.s_all.RemoveAll(c => c.m_destroyed);
+            foreach (Collider c in Collider.s_all)
             {
-                if (!(o is Collider c) || !c.enabled || c.m_gameObject == null || !c.m_gameObject.activeInHierarchy) continue;
+                if (!c.enabled || c.m_gameObject == null || !c.m_gameObject.activeInHierarchy) continue;
                 if ((layerMask & (1 << c.m_gameObject.layer)) == 0 || (c.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore)) continue;
                 if (c.LocalBounds().extents != Vector3.zero) list.Add(c);
             }
@@ -211,6 +212,11 @@ namespace UnityEngine
 
     public class Collider : Component
     {
+        // Every collider made (and copied), in the order they were made: what physics queries look through.
+        internal static readonly List<Collider> s_all = new List<Collider>();
+
+        public Collider() => s_all.Add(this);
+
         public bool enabled { get; set; } = true;
         public PhysicMaterial sharedMaterial { get; set; }
         public LayerMask includeLayers { get; set; }
