@@ -207,7 +207,7 @@ namespace TelviVia.Contracts.ShadowRaid
         }
 
         /// <summary>
-        /// Opens the crate only when the live server mission targets exactly this crate.
+        /// Opens the crate only when the live server mission targets exactly this crate as its cache.
         /// </summary>
         internal bool TryOpenFromBlacksiteOverrideServer(BlacksiteRetrievalMissionController mission)
         {
@@ -217,7 +217,7 @@ namespace TelviVia.Contracts.ShadowRaid
                 || !mission.IsServer
                 || mission.IsTerminal
                 || NetworkId == 0UL
-                || mission.ExpectedTargetNetworkId != NetworkId)
+                || mission.SecondaryTargetNetworkId != NetworkId)
             {
                 return false;
             }

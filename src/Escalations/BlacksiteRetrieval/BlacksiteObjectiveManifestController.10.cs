@@ -284,6 +284,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                                 barrierPos, true,
                                 Vector3.Distance(soldier.transform.position, barrierPos)
                                     <= 6f);
+                            kind = BlacksiteSquadOrderKind.OverrideObjective;
                         }
                         else if (shared.Kind == BlacksiteObjectiveKind.Witness && soldier.isOutside == objectiveOutside)
                         {
