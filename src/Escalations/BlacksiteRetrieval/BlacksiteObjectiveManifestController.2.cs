@@ -59,6 +59,11 @@ internal sealed partial class BlacksiteObjectiveManifestController
 		// A cart's record keeps the cart's own position as its stored position, while the drop
 		// point is used for the release itself.
 		ReleaseCarriedRecord(index, carrier, point, (cart != null) ? cart.transform.position : point, containerCargo, true, retainedCargoDelivery ? "loaded into the retained container aboard" : (containerCargo ? "loaded into retrieval container" : "staged at guarded rendezvous"), retainedCargoDelivery ? ", into the retained container aboard the transport." : ".");
+		// An item loaded into the container rides in its slot wherever the container goes.
+		if (containerCargo && prop != null)
+		{
+			prop.parentObject = transform;
+		}
 		// Once the cargo is down, the carrier stops its extraction run so it can be given new
 		// orders.
 		carrier.CancelExtractionToRecoverDrive();

@@ -97,6 +97,10 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             bool attemptOpen = _jobs.TryGetValue(objectId, out BlacksiteRaidJob job) && job.AttemptOpen;
             int generation = job != null ? job.Generation : 0;
             Vector3 at = point ?? (networkObject != null ? networkObject.transform.position : record.Position);
+            // A prop let go from a soldier's hands glides from his hold point to where it is put down.
+            if (record.Phase == BlacksiteObjectivePhase.Carried && networkObject != null
+                && networkObject.GetComponent<GrabbableObject>() is GrabbableObject released)
+                BlacksiteCarryPresentation.BeginRelease(released, at);
             bool shipCanLift = ShipCanLift(cart, out bool cartOutside);
             BlacksiteObjectiveAttempts history = Attempts(objectId);
 
@@ -227,11 +231,16 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             for (int i = 0; i < records.Count; i++)
             {
                 var record = records[i];
+                // A prop in a soldier's hands is posed on the carrier's hold point, frame by frame.
+                BlacksiteSoldierAI holder = record.Phase == BlacksiteObjectivePhase.Carried ? Soldier(record.CarrierId) : null;
+                GrabbableObject held = holder != null ? Resolve(record.ObjectId)?.GetComponent<GrabbableObject>() : null;
+                if (held != null) BlacksiteCarryPresentation.Bind(held, holder.ItemCarryHolder);
                 if (_applied.TryGetValue(record.ObjectId, out var applied) && applied == record.Phase) continue;
                 NetworkObject networkObject = Resolve(record.ObjectId);
                 GrabbableObject prop = networkObject != null ? networkObject.GetComponent<GrabbableObject>() : null;
                 if (networkObject == null) continue;
                 _applied[record.ObjectId] = record.Phase;
+                if (prop != null) prop.isHeldByEnemy = record.Phase == BlacksiteObjectivePhase.Carried;
                 bool hidden = record.Phase is BlacksiteObjectivePhase.Carried or BlacksiteObjectivePhase.Loaded
                     or BlacksiteObjectivePhase.Extracted;
                 if (prop == null || prop.radarIcon == null) continue;
