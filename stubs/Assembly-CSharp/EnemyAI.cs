@@ -61,9 +61,17 @@ public class EnemyAI : NetworkBehaviour
         else SetClientCalculatingAI(false);
     }
 
+    private float updateDestinationInterval;
+
     public virtual void Update()
     {
         if (stunNormalizedTimer > 0f) stunNormalizedTimer -= Time.deltaTime;
+        // The owner runs the AI every AIIntervalTime.
+        if (!IsOwner || isEnemyDead) return;
+        updateDestinationInterval -= Time.deltaTime;
+        if (updateDestinationInterval > 0f) return;
+        updateDestinationInterval = AIIntervalTime;
+        DoAIInterval();
     }
 
     public virtual void DoAIInterval()

@@ -41,7 +41,8 @@ public class RoundManager : NetworkBehaviour
 
     public NavMeshHit navHit;
     public bool GotNavMeshPositionResult;
-    public Vector3[] storedPathCorners = new Vector3[0];
+    // A buffer that path queries fill with their corners.
+    public Vector3[] storedPathCorners = new Vector3[50];
     public Collider[] tempColliderResults = new Collider[20];
 
     private void Awake()
