@@ -208,6 +208,8 @@ namespace TelviVia.Example
     private PlayerControllerB Player(int slot)
     {
       var body = new GameObject(slot == 0 ? "Player" : "Player (" + slot + ")");
+      body.layer = 3; // the game's Player layer
+      body.tag = "Player";
       body.AddComponent<NetworkObject>();
       body.transform.position = Start.playerSpawnPositions[slot].position;
       var player = body.AddComponent<PlayerControllerB>();
