@@ -42,13 +42,15 @@ namespace TelviVia.Example
       Round.dungeonFlowTypes = new[] { new IndoorMapType { dungeonFlow = FacilityAssets.Level1Flow() } };
       Round.mapPropsContainer = new GameObject("MapPropsContainer") { tag = "MapPropsContainer" };
 
+      // The game's items are loaded before the round controller wakes.
+      AllItemsList items = Items();
       var start = new GameObject("StartOfRound");
       start.AddComponent<NetworkObject>();
       Start = start.AddComponent<StartOfRound>();
       Start.randomMapSeed = 4242;
       Start.levels = moons.Select(Moon).ToArray();
       Start.currentLevel = Start.levels[0];
-      Start.allItemsList = Items();
+      Start.allItemsList = items;
       BuildShip();
 
       Players = Enumerable.Range(0, 4).Select(Player).ToArray();
@@ -171,7 +173,25 @@ namespace TelviVia.Example
         item.spawnPrefab = prefab;
         list.itemsList.Add(item);
       }
+      list.itemsList.Add(Knife());
       return list;
+    }
+
+    // The kitchen knife: the game's "Knife" item, a scrap weapon (KnifeItem).
+    private static Item Knife()
+    {
+      var item = ScriptableObject.CreateInstance<Item>();
+      item.name = "Knife";
+      item.itemName = "Kitchen knife";
+      item.isScrap = true;
+      item.minValue = 30;
+      item.maxValue = 60;
+      var prefab = new GameObject("KnifeItem");
+      prefab.SetActive(false);
+      prefab.AddComponent<NetworkObject>();
+      prefab.AddComponent<KnifeItem>().itemProperties = item;
+      item.spawnPrefab = prefab;
+      return item;
     }
 
     // The ship: its floor, its rooms' bounds, the props container and the crew's spawn points.
