@@ -1,13 +1,14 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Reflection;
 using TelviVia.Bootstrap;
 using TelviVia.Escalations._Shared;
+using TelviVia.Example;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
-using Object = UnityEngine.Object;
 
 namespace TelviVia.Tests
 {
@@ -20,14 +21,12 @@ namespace TelviVia.Tests
   {
     private const string StateMessage = "lgu.contracts.escalation.blacksite.state";
 
-    private readonly GameObject _round;
-    private readonly StartOfRound _start;
-    private readonly RoundManager _manager;
-    private readonly SelectableLevel _level;
     private readonly float[] _savedWeights;
     private readonly string _savedBannedWeathers;
     private readonly BepInEx.Configuration.ConfigEntry<bool> _congregationEnabled;
     private readonly bool _savedCongregationEnabled;
+    private readonly EnemyType _registeredChainsaw;
+    private HostGame _game;
 
     public EscalationTests(HostFixture fixture)
     {
@@ -41,15 +40,7 @@ namespace TelviVia.Tests
       _savedBannedWeathers = ContractsBootstrap.CultEscalationBannedWeathers.Value;
       _congregationEnabled = Plugin.Instance.Config.Bind("Escalations", "Congregation Enabled", false);
       _savedCongregationEnabled = _congregationEnabled.Value;
-
-      _round = new GameObject("escalation-test-round");
-      _start = _round.AddComponent<StartOfRound>();
-      _manager = _round.AddComponent<RoundManager>();
-      _level = ScriptableObject.CreateInstance<SelectableLevel>();
-      _level.PlanetName = "41 Experimentation";
-      _level.levelID = 0;
-      _start.levels = new[] { _level };
-      _start.currentLevel = _level;
+      _registeredChainsaw = BundyPlugin.ChainsawEnemyType;
     }
 
     public void Dispose()
@@ -57,36 +48,35 @@ namespace TelviVia.Tests
       Weights(_savedWeights[0], _savedWeights[1], _savedWeights[2], _savedWeights[3]);
       ContractsBootstrap.CultEscalationBannedWeathers.Value = _savedBannedWeathers;
       _congregationEnabled.Value = _savedCongregationEnabled;
-      MoonEscalationState.ArmedDebugForce.Clear();
-      MoonEscalationState.ResetRunState();
-      BundyPlugin.ChainsawEnemyType = null;
-      Object.Destroy(_round);
-      Object.Destroy(_level);
+      BundyPlugin.ChainsawEnemyType = _registeredChainsaw;
+      Played.End(_game);
     }
 
     [Fact]
     public void LandingRollsOneEscalationThatHoldsForTheRound()
     {
       Weights(none: 0f, stranger: 1f, congregation: 0f, blacksite: 0f);
-      Orbit();
-      Tick();
+      _game = Played.Routed("assurance");
+      _game.Run(1f);
       Assert.Equal(RuntimeEscalationKind.Unrolled, Staged()); // no roll while the ship is in orbit
-      _start.StartGame();
-      Tick();
+      _game.Start.StartGame();
+      _game.Frames(1);
+      Assert.False(_game.Start.shipHasLanded);
       Assert.Equal(RuntimeEscalationKind.Unrolled, Staged()); // nor while it is still descending
 
-      _start.shipHasLanded = true;
-      Tick();
+      Assert.True(_game.RunUntil(() => _game.Start.shipHasLanded, 60f));
+      _game.Frames(1);
       Assert.Equal(RuntimeEscalationKind.Stranger, Staged());
 
       // One roll per landing: later frames keep the staged escalation whatever the weights say.
       Weights(none: 1f, stranger: 0f, congregation: 0f, blacksite: 0f);
-      Tick();
+      _game.Run(1f);
       Assert.Equal(RuntimeEscalationKind.Stranger, Staged());
 
       // The next landing rolls afresh.
-      Orbit();
-      Land();
+      Played.BackToOrbit(_game);
+      Assert.Equal(RuntimeEscalationKind.Unrolled, Staged());
+      Played.Land(_game);
       Assert.Equal(RuntimeEscalationKind.None, Staged());
     }
 
@@ -98,10 +88,10 @@ namespace TelviVia.Tests
       Weights(none: 0f, stranger: 0f, congregation: 1f, blacksite: 0f);
       _congregationEnabled.Value = true; // off by default
       ContractsBootstrap.CultEscalationBannedWeathers.Value = "Flooded";
-      _level.currentWeather = weather;
+      _game = Played.Routed("assurance");
+      _game.Start.currentLevel.currentWeather = weather;
 
-      Orbit();
-      Land();
+      Played.Land(_game);
 
       Assert.Equal(expected, Staged().ToString());
     }
@@ -110,36 +100,25 @@ namespace TelviVia.Tests
     public void ArmedForceOverridesTheRollOfTheNextLandingOnly()
     {
       Weights(none: 1f, stranger: 0f, congregation: 0f, blacksite: 0f);
-      var chainsaw = ScriptableObject.CreateInstance<EnemyType>();
-      chainsaw.enemyPrefab = new GameObject("chainsaw-bundy");
-      BundyPlugin.ChainsawEnemyType = chainsaw;
-      try
-      {
-        Orbit();
-        string reply = RoundSetupEscalationDebugApi.Arm(" stranger ", -1f, false);
-        Assert.StartsWith("ok: The Stranger is armed for the next landing", reply);
+      _game = Played.Routed("assurance");
+      string reply = RoundSetupEscalationDebugApi.Arm(" stranger ", -1f, false);
+      Assert.StartsWith("ok: The Stranger is armed for the next landing", reply);
 
-        Land();
-        Assert.Equal(RuntimeEscalationKind.Stranger, Staged());
-        Assert.Equal(RuntimeEscalationKind.Stranger, MoonEscalationState.DebugForcedKind);
-        Assert.False(MoonEscalationState.ArmedDebugForce.IsSet); // a non-sticky arm is used up
+      Played.Land(_game);
+      Assert.Equal(RuntimeEscalationKind.Stranger, Staged());
+      Assert.Equal(RuntimeEscalationKind.Stranger, MoonEscalationState.DebugForcedKind);
+      Assert.False(MoonEscalationState.ArmedDebugForce.IsSet); // a non-sticky arm is used up
 
-        Orbit();
-        Land();
-        Assert.Equal(RuntimeEscalationKind.None, Staged());
-      }
-      finally
-      {
-        Object.Destroy(chainsaw.enemyPrefab);
-        Object.Destroy(chainsaw);
-      }
+      Played.BackToOrbit(_game);
+      Played.Land(_game);
+      Assert.Equal(RuntimeEscalationKind.None, Staged());
     }
 
     [Fact]
     public void InvalidForcesAreRefusedAndTheRollStillDecides()
     {
       Weights(none: 1f, stranger: 0f, congregation: 0f, blacksite: 0f);
-      Orbit();
+      _game = Played.Routed("assurance");
 
       Assert.StartsWith("refused: No escalation kind is named 'Strange'", RoundSetupEscalationDebugApi.Arm("Strange", -1f, false));
       Assert.StartsWith("refused: No escalation kind is named 'None'", RoundSetupEscalationDebugApi.Arm("None", -1f, false));
@@ -150,7 +129,8 @@ namespace TelviVia.Tests
 
       // Armed in orbit, but the Stranger's enemy type is not registered: refused at the landing.
       Assert.StartsWith("ok: ", RoundSetupEscalationDebugApi.Arm("Stranger", -1f, false));
-      Land();
+      BundyPlugin.ChainsawEnemyType = null;
+      Played.Land(_game);
 
       Assert.Equal(
         "The Stranger cannot run: the chainsaw Bundy enemy type is not registered.",
@@ -244,8 +224,7 @@ namespace TelviVia.Tests
     public void ClientAppliesTheStagedEscalationOnlyFromTheHost()
     {
       Weights(none: 0f, stranger: 1f, congregation: 0f, blacksite: 0f);
-      Orbit();
-      Tick(); // registers the escalation's message handlers
+      _game = Played.Routed("assurance"); // its frames register the escalation's message handlers
 
       CustomMessagingManager messaging = NetworkManager.Singleton.CustomMessagingManager;
       var handlers = (Dictionary<string, CustomMessagingManager.HandleNamedMessageDelegate>)typeof(CustomMessagingManager)
@@ -261,7 +240,7 @@ namespace TelviVia.Tests
       });
       try
       {
-        Land();
+        Played.Land(_game);
       }
       finally
       {
@@ -270,7 +249,7 @@ namespace TelviVia.Tests
       Assert.NotNull(sent);
 
       // A peer that has not rolled: state from another client is dropped, the host's is applied.
-      Orbit();
+      Played.BackToOrbit(_game);
       Deliver(received, 5UL, sent);
       Assert.Equal(RuntimeEscalationKind.Unrolled, Staged());
       Deliver(received, NetworkManager.ServerClientId, sent);
@@ -293,30 +272,50 @@ namespace TelviVia.Tests
       ContractsBootstrap.BlacksiteRetrievalChance.Value = blacksite;
     }
 
-    /// <summary>The ship comes back to orbit, ready to land: the game resets the round's state here.</summary>
-    private void Orbit()
-    {
-      _start.shipIsLeaving = false;
-      _start.SetShipReadyToLand();
-    }
-
-    /// <summary>The crew pulls the lever, the ship lands and the host runs its first round frame.</summary>
-    private void Land()
-    {
-      _start.StartGame();
-      _start.shipHasLanded = true;
-      Tick();
-    }
-
-    private void Tick()
-    {
-      typeof(RoundManager).GetMethod("Update", BindingFlags.Instance | BindingFlags.NonPublic)!.Invoke(_manager, null);
-    }
-
     private static RuntimeEscalationKind Staged()
     {
       MoonEscalationState.DescribeDebugStage(true, out RuntimeEscalationKind kind, out _);
       return kind;
+    }
+  }
+
+  /// <summary>A played day for the escalations' tests: the game built, routed, landed and left as the crew does it.</summary>
+  internal static class Played
+  {
+    /// <summary>The game built and the ship routed to the moon through the terminal.</summary>
+    internal static HostGame Routed(string moon)
+    {
+      var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance");
+      game.Type("route " + moon);
+      game.Type("confirm");
+      return game;
+    }
+
+    /// <summary>The lever is pulled; the ship lands and the first landed frame runs.</summary>
+    internal static void Land(HostGame game)
+    {
+      game.Start.StartGame();
+      Assert.True(game.RunUntil(() => game.Start.shipHasLanded, 60f));
+      game.Frames(1);
+    }
+
+    /// <summary>The ship leaves and the round ends until it is ready to land again.</summary>
+    internal static void BackToOrbit(HostGame game)
+    {
+      game.Start.ShipLeave();
+      Assert.True(game.RunUntil(() => game.Start.inShipPhase && !game.Start.shipIsLeaving, 60f));
+      game.Frames(1);
+    }
+
+    /// <summary>Whether a text on the screen contains the words.</summary>
+    internal static bool OnScreen(string words) => HostGame.ScreenTexts().Any(t => t.Text.Contains(words));
+
+    /// <summary>The game is taken down and the escalations' round state is left as a fresh start has it.</summary>
+    internal static void End(HostGame game)
+    {
+      game?.Dispose();
+      MoonEscalationState.ArmedDebugForce.Clear();
+      MoonEscalationState.ResetRunState();
     }
   }
 }
