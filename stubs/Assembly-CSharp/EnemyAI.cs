@@ -65,13 +65,13 @@ public class EnemyAI : NetworkBehaviour
 
     public virtual void Update()
     {
-        if (stunNormalizedTimer > 0f) stunNormalizedTimer -= Time.deltaTime;
         // The owner runs the AI every AIIntervalTime.
-        if (!IsOwner || isEnemyDead) return;
-        updateDestinationInterval -= Time.deltaTime;
-        if (updateDestinationInterval > 0f) return;
-        updateDestinationInterval = AIIntervalTime;
-        DoAIInterval();
+        if (IsOwner && !isEnemyDead && (updateDestinationInterval -= Time.deltaTime) <= 0f)
+        {
+            updateDestinationInterval = AIIntervalTime;
+            DoAIInterval();
+        }
+        if (stunNormalizedTimer > 0f) stunNormalizedTimer -= Time.deltaTime;
     }
 
     public virtual void DoAIInterval()
