@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text;
 using TelviVia.Bootstrap;
+using TelviVia.Contracts._Shared;
 using TelviVia.Example;
 using Unity.Netcode;
 using Xunit;
@@ -89,47 +90,56 @@ namespace TelviVia.Tests
       }
     }
 
-    // Routes to the moon through the terminal and pulls the lever; returns once the host's floor has generated.
+    // Routes to the moon through the terminal (a day without a contract) and pulls the lever; returns once the
+    // host's floor has generated.
     private static void GenerateFloor(HostGame game)
     {
-      game.Type("route assurance");
-      game.Type("confirm");
-      game.Start.StartGame();
-      Assert.True(game.RunUntil(() => game.Round.dungeonCompletedGenerating, 10f));
-    }
-  }
-
-  /// <summary>What the loader's log sources print while it is open (they write to the console), still printed as before.</summary>
-  internal sealed class LogCapture : TextWriter
-  {
-    private readonly TextWriter _console = Console.Out;
-    private readonly StringBuilder _text = new StringBuilder();
-
-    public LogCapture()
-    {
-      Console.SetOut(this);
+      try
+      {
+        Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Assurance", "None", false));
+        game.Type("route assurance");
+        game.Type("confirm");
+        game.Start.StartGame();
+        Assert.True(game.RunUntil(() => game.Round.dungeonCompletedGenerating, 10f));
+      }
+      finally
+      {
+        RoundSetupContractDebugApi.ClearForcedContract("all");
+      }
     }
 
-    public string Text => _text.ToString();
-
-    public override Encoding Encoding => _console.Encoding;
-
-    public override void Write(char value)
+    /// <summary>What the loader's log sources print while it is open (they write to the console), still printed as before.</summary>
+    private sealed class LogCapture : TextWriter
     {
-      _text.Append(value);
-      _console.Write(value);
-    }
+      private readonly TextWriter _console = Console.Out;
+      private readonly StringBuilder _text = new StringBuilder();
 
-    public override void Write(string value)
-    {
-      _text.Append(value);
-      _console.Write(value);
-    }
+      public LogCapture()
+      {
+        Console.SetOut(this);
+      }
 
-    protected override void Dispose(bool disposing)
-    {
-      Console.SetOut(_console);
-      base.Dispose(disposing);
+      public string Text => _text.ToString();
+
+      public override Encoding Encoding => _console.Encoding;
+
+      public override void Write(char value)
+      {
+        _text.Append(value);
+        _console.Write(value);
+      }
+
+      public override void Write(string value)
+      {
+        _text.Append(value);
+        _console.Write(value);
+      }
+
+      protected override void Dispose(bool disposing)
+      {
+        Console.SetOut(_console);
+        base.Dispose(disposing);
+      }
     }
   }
 }
