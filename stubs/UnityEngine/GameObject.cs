@@ -335,6 +335,7 @@ namespace UnityEngine
                 else
                 {
                     copy = (Component)c.ShallowCopy();
+                    ResetUnserializedFields(copy);
                     copy.Register(c.m_name);
                     if (copy is Behaviour b) b.m_awoken = false;
                     if (copy is MonoBehaviour mb) mb.ResetRoutines();
@@ -351,6 +352,20 @@ namespace UnityEngine
             if ((object)source.m_transform.m_parent == null || !map.ContainsKey(source.m_transform.m_parent))
                 foreach (Object copy in map.Values) RemapReferences(copy, map);
             return clone;
+        }
+
+        // A script's fields the engine does not serialize (neither public nor [SerializeField], readonly or
+        // [NonSerialized]) are not copied: the copy holds what a new instance of the script starts with.
+        private static void ResetUnserializedFields(Component copy)
+        {
+            Assembly engine = typeof(GameObject).Assembly;
+            if (copy.GetType().Assembly == engine) return;
+            var fresh = (Object)Activator.CreateInstance(copy.GetType(), true);
+            fresh.MarkDestroyed();
+            for (Type t = copy.GetType(); t != null && t.Assembly != engine; t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false)))
+                        f.SetValue(copy, f.GetValue(fresh));
         }
 
         // References inside the copied hierarchy point at the copies, as in the engine.
