@@ -222,7 +222,7 @@ namespace TelviVia.Example
       return player;
     }
 
-    // The ship's terminal: its screen, and the keywords the game ships with for these moons (moons, route, confirm, deny).
+    // The ship's terminal: its screen, and the keywords the game ships with for these moons (help, moons, route, confirm, deny).
     private Terminal BuildTerminal()
     {
       var go = new GameObject("Terminal");
@@ -256,6 +256,7 @@ namespace TelviVia.Example
         return keyword;
       }
       var catalogue = string.Join("\n", Start.levels.Select(level => "* " + level.PlanetName.Split(' ').Last()));
+      Keyword("help", false, Node("HelpCommands", ">MOONS\nTo see the list of moons the autopilot can route to.\n\n"));
       Keyword("moons", false, Node("MoonsCatalogue", "Welcome to the exomoons catalogue.\n\n" + catalogue + "\n\n"));
       var confirm = Keyword("confirm", false);
       var deny = Keyword("deny", false);
