@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using BepInEx.Configuration;
-using Dawn;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
+using TelviVia.Example;
 using UnityEngine;
 using Xunit;
 
@@ -13,7 +13,8 @@ namespace TelviVia.Tests
 {
   /// <summary>
   /// The per-moon contract roll as the game drives it (route, round start, ship ready) and the
-  /// contract terminal pages (the contractlist command and the moon info line).
+  /// contract terminal pages typed through the terminal's parser (contractlist, help, the moon info
+  /// line and the moons catalogue).
   /// </summary>
   [Collection("Host")]
   public class ContractRollAndTerminalTests
@@ -22,22 +23,24 @@ namespace TelviVia.Tests
 
     public ContractRollAndTerminalTests(HostFixture fixture) { }
 
+    // Job: routing at the terminal rolls the moon its contract and locks it; the landed round starts with its objectives.
     [Fact]
     public void RoutingToAMoonRollsItAContractWithObjectivesThatTheRoundStartsWith()
     {
-      using var game = new Game("71 Gordion", "41 Experimentation", "220 Assurance", "56 Vow");
-      var experimentation = game.Levels[1];
+      using var round = new CoreRound("71 Gordion", "41 Experimentation", "220 Assurance", "56 Vow");
+      var experimentation = round.Game.Start.levels[1];
       // No Contract Weight 0: the routed moon must draw a real directive from the roll.
-      game.Set(ContractsBootstrap.ContractSelection.Get(MoonContractType.None).Weight, 0);
+      round.Set(ContractsBootstrap.ContractSelection.Get(MoonContractType.None).Weight, 0);
 
-      game.Start.ChangeLevel(1);
+      round.Game.Type("route experimentation");
+      round.Game.Type("confirm");
 
       var contract = MoonContractState.GetCurrentContract();
       Assert.NotEqual(MoonContractType.None, contract);
       Assert.True(MoonContractState.IsContractLocked(experimentation));
       Assert.Equal(MoonContractCatalog.Get(contract).DisplayName, MoonContractState.GetDisplayNameForLevel(experimentation));
 
-      game.Start.StartGame();
+      round.Land("experimentation");
 
       Assert.Equal(contract, MoonContractState.GetCurrentContract());
       var objectives = MoonContractState.GetCurrentObjectives();
@@ -114,22 +117,21 @@ namespace TelviVia.Tests
       Assert.Equal(MoonContractType.Payload, MoonContractState.GetContractForLevel(experimentation));
     }
 
+    // Job: contractlist typed at the terminal lists each moon the terminal routes to with its contract; the company
+    // moon and a moon the terminal does not offer stay off the list.
     [Fact]
     public void TypingContractlistOnTheTerminalShowsEachVisibleMoonsContract()
     {
-      using var game = new Game("71 Gordion", "41 Experimentation", "220 Assurance", "56 Vow");
-      game.Set(ContractsBootstrap.ContractMoonWeights,
+      using var round = new CoreRound("71 Gordion", "41 Experimentation", "220 Assurance", "56 Vow");
+      round.Set(ContractsBootstrap.ContractMoonWeights,
         "41 Experimentation:" + AllOff.Replace("Survey=0", "Survey=5") + ";220 Assurance:" + AllOff.Replace("Payload=0", "Payload=5"));
-      game.ListInDawn(game.Levels[0], true);
-      game.ListInDawn(game.Levels[1], true);
-      game.ListInDawn(game.Levels[2], true);
-      game.ListInDawn(game.Levels[3], false);
-      game.Start.ChangeLevel(1);
-      var terminal = game.NewTerminal();
+      Withdraw(round.Game, "vow");
+      round.Game.Type("route experimentation");
+      round.Game.Type("confirm");
 
-      var text = game.Type(terminal, "contractlist");
+      var text = round.Game.Type("contractlist");
 
-      Assert.StartsWith("\nCONTRACTS\n\n", text);
+      Assert.StartsWith("\n\n\n\nCONTRACTS\n\n", text);
       Assert.Contains("Contract: Survey — Experimentation", text);
       Assert.Contains("Contract: Payload Haul — Assurance", text);
       Assert.DoesNotContain("Gordion", text);
@@ -139,70 +141,111 @@ namespace TelviVia.Tests
     [Fact]
     public void TheContractListSaysSoWhenNoVisibleMoonHasAContract()
     {
-      using var game = new Game("71 Gordion", "56 Vow");
-      game.ListInDawn(game.Levels[0], true);
-      game.ListInDawn(game.Levels[1], false);
-      var terminal = game.NewTerminal();
+      using var round = new CoreRound("71 Gordion", "56 Vow");
+      Withdraw(round.Game, "vow");
 
-      var text = game.Type(terminal, "contractlist");
+      var text = round.Game.Type("contractlist");
 
-      Assert.Equal("\nCONTRACTS\n\nNo moon contracts are listed right now.\n\n", text);
+      Assert.Equal("\n\n\n\nCONTRACTS\n\nNo moon contracts are listed right now.\n\n", text);
     }
 
+    // Job: the help page gains one row for the contract list, under the word the Interactive Terminal API's
+    // contracts page takes over (its replacement is loaded).
+    [Fact]
+    public void TheHelpPageGainsTheContractListRow()
+    {
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+
+      var text = round.Game.Type("help");
+
+      Assert.Equal("\n\n\n>MOONS\nTo see the list of moons the autopilot can route to.\n\n"
+        + "\n>CONTRACTS\nFull contract assignments for available moons.\n", text);
+    }
+
+    // Rule: a terminal that starts again (a save load) with the keywords the shared list kept holds one contractlist
+    // keyword; when another owner holds the word, the word leads to its page.
     [Theory]
     [InlineData(false, 1)]
     [InlineData(true, 0)]
     public void TerminalStartKeepsOneContractlistKeywordAndYieldsTheWordToAnotherOwner(bool foreignOwner, int owned)
     {
-      using var game = new Game("71 Gordion", "41 Experimentation");
-      var keywords = new List<TerminalKeyword>();
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+      var terminal = round.Game.Terminal;
+      var keywords = terminal.terminalNodes.allKeywords.ToList();
       TerminalNode foreignPage = null;
       if (foreignOwner)
       {
+        keywords.RemoveAll(k => k.name == MoonContractsTerminalCommand.KeywordName);
         foreignPage = ScriptableObject.CreateInstance<TerminalNode>();
-        keywords.Add(Keyword("OtherModContracts", "ContractList", foreignPage));
+        foreignPage.displayText = "OTHER MOD CONTRACTS\n\n";
+        foreignPage.clearPreviousText = true;
+        keywords.Insert(0, Keyword("OtherModContracts", "ContractList", foreignPage));
       }
-      // Left over from an earlier Start: both carry this mod's keyword name.
+      // Left over from the earlier Start: one more carrying this mod's keyword name.
       keywords.Add(Keyword(MoonContractsTerminalCommand.KeywordName, "old", null));
-      keywords.Add(Keyword(MoonContractsTerminalCommand.KeywordName, "old", null));
-      var terminal = game.NewTerminal(keywords.ToArray());
-      game.StartTerminal(terminal);
+      terminal.terminalNodes.allKeywords = keywords.ToArray();
+      typeof(Terminal).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(terminal, null);
 
       var all = terminal.terminalNodes.allKeywords;
       Assert.Equal(owned, all.Count(k => k.name == MoonContractsTerminalCommand.KeywordName));
       var word = all.Where(k => string.Equals(k.word, "contractlist", StringComparison.OrdinalIgnoreCase)).ToArray();
       Assert.Single(word);
+      var text = round.Game.Type("contractlist");
       if (foreignOwner)
       {
         Assert.Same(foreignPage, word[0].specialKeywordResult);
+        Assert.Equal("\n\n\nOTHER MOD CONTRACTS\n\n", text);
       }
       else
       {
         Assert.True(MoonContractsTerminalCommand.TryGetPage(terminal, out var page));
         Assert.Same(page, word[0].specialKeywordResult);
+        Assert.StartsWith("\n\n\n\nCONTRACTS\n\n", text);
       }
     }
 
+    // Job: a moon's route page gains one contract line naming the moon's contract.
     [Theory]
-    [InlineData(1, "Survey")]
-    [InlineData(0, "-")]
-    [InlineData(99, "Salvage")]
-    public void AMoonInfoPageGainsOneContractLine(int planetInfo, string display)
+    [InlineData("Experimentation", "Survey")]
+    [InlineData("Gordion", "-")]
+    [InlineData("Assurance", "Salvage")]
+    public void AMoonInfoPageGainsOneContractLine(string moon, string display)
     {
-      using var game = new Game("71 Gordion", "41 Experimentation");
-      game.Set(ContractsBootstrap.ContractMoonWeights, "41 Experimentation:" + AllOff.Replace("Survey=0", "Survey=5"));
-      var terminal = game.NewTerminal();
-      game.StartTerminal(terminal);
-      var node = game.Track(ScriptableObject.CreateInstance<TerminalNode>());
-      node.displayPlanetInfo = planetInfo;
+      using var round = new CoreRound("71 Gordion", "41 Experimentation", "220 Assurance");
+      round.Set(ContractsBootstrap.ContractMoonWeights,
+        "41 Experimentation:" + AllOff.Replace("Survey=0", "Survey=5") + ";220 Assurance:" + AllOff);
 
-      var once = terminal.TextPostProcess("PLANET INFO\n", node);
-      var twice = terminal.TextPostProcess(once, node);
+      var once = round.Game.Type("route " + moon.ToLowerInvariant());
+      var twice = round.Game.Terminal.TextPostProcess(once, round.Game.Terminal.currentNode);
 
-      Assert.Equal("PLANET INFO\n\nCONTRACT: " + MoonContractCatalogueFormatter.FormatContractTag(display) + "\n", once);
+      Assert.Equal("\n\n\nThe cost to route to " + moon + " is 0.\n\nPlease CONFIRM or DENY.\n\n"
+        + "\nCONTRACT: " + MoonContractCatalogueFormatter.FormatContractTag(display) + "\n", once);
       Assert.Equal(once, twice);
-      node.displayPlanetInfo = -1;
-      Assert.Equal("PLAIN\n", terminal.TextPostProcess("PLAIN\n", node));
+      Assert.Equal("\n\n\nYou have cancelled the order.\n\n", round.Game.Type("deny"));
+    }
+
+    // Job: the moons catalogue shows each moon's contract label on its line.
+    [Fact]
+    public void TheMoonsCatalogueLabelsEachMoonWithItsContract()
+    {
+      using var round = new CoreRound("71 Gordion", "41 Experimentation", "220 Assurance");
+      round.Set(ContractsBootstrap.ContractMoonWeights,
+        "41 Experimentation:" + AllOff.Replace("Survey=0", "Survey=5") + ";220 Assurance:" + AllOff.Replace("Payload=0", "Payload=5"));
+
+      var lines = round.Game.Type("moons").Split('\n');
+
+      string Line(string moon) => Assert.Single(lines, l => l.StartsWith("* " + moon + " "));
+      Assert.EndsWith(MoonContractCatalogueFormatter.FormatContractTag("-"), Line("Gordion"));
+      Assert.EndsWith(MoonContractCatalogueFormatter.FormatContractTag("Survey"), Line("Experimentation"));
+      Assert.EndsWith(MoonContractCatalogueFormatter.FormatContractTag(MoonContractState.GetShortNameForLevel(round.Game.Start.levels[2])), Line("Assurance"));
+      Assert.Contains("Welcome to the exomoons catalogue.", lines);
+    }
+
+    // The terminal no longer offers the route to this moon (its noun leaves the route verb).
+    private static void Withdraw(HostGame game, string moon)
+    {
+      var route = game.Terminal.terminalNodes.allKeywords.Single(k => k.word == "route");
+      route.compatibleNouns = route.compatibleNouns.Where(n => n.noun.word != moon).ToArray();
     }
 
     private static List<MoonContractType[]> Roll(Game game, int[] seeds, SelectableLevel[] moons)
@@ -227,14 +270,13 @@ namespace TelviVia.Tests
     }
 
     /// <summary>
-    /// The game state a test sets up (the round controller with its moons, terminals, DawnLib
-    /// listings, changed settings); disposing puts everything back.
+    /// The game state a roll rule test sets up (the round controller with its moons, changed
+    /// settings); disposing puts everything back.
     /// </summary>
     private sealed class Game : IDisposable
     {
       private readonly List<UnityEngine.Object> _objects = new List<UnityEngine.Object>();
       private readonly List<Action> _undo = new List<Action>();
-      private readonly List<SelectableLevel> _dawn = new List<SelectableLevel>();
 
       public Game(params string[] planetNames)
       {
@@ -273,64 +315,13 @@ namespace TelviVia.Tests
         entry.Value = value;
       }
 
-      public void ListInDawn(SelectableLevel level, bool purchasable)
-      {
-        var route = Track(ScriptableObject.CreateInstance<TerminalNode>());
-        DawnMoonRegistry.Register(new DawnMoonInfo(level, route, new DawnPurchaseInfo(new Predicate(purchasable))));
-        _dawn.Add(level);
-      }
-
-      public Terminal NewTerminal(params TerminalKeyword[] keywords)
-      {
-        var terminal = Track(new GameObject("Terminal")).AddComponent<Terminal>();
-        terminal.terminalNodes = Track(ScriptableObject.CreateInstance<TerminalNodesList>());
-        terminal.terminalNodes.allKeywords = keywords;
-        foreach (var keyword in keywords) Track(keyword);
-        return terminal;
-      }
-
-      /// <summary>Unity calls Start by name once the terminal is live.</summary>
-      public void StartTerminal(Terminal terminal)
-      {
-        typeof(Terminal).GetMethod("Start", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(terminal, null);
-      }
-
-      /// <summary>
-      /// Starts the terminal, then does what the game does for a typed word: finds its keyword,
-      /// loads the node it leads to and post-processes the node's text for the screen.
-      /// </summary>
-      public string Type(Terminal terminal, string word)
-      {
-        StartTerminal(terminal);
-        var keyword = terminal.terminalNodes.allKeywords.Single(k => string.Equals(k.word, word, StringComparison.OrdinalIgnoreCase));
-        terminal.LoadNewNode(keyword.specialKeywordResult);
-        return terminal.TextPostProcess(terminal.currentNode.displayText, terminal.currentNode);
-      }
-
       public void Dispose()
       {
         for (var i = _undo.Count - 1; i >= 0; i--) _undo[i]();
-        var registry = (Dictionary<SelectableLevel, DawnMoonInfo>)typeof(DawnMoonRegistry)
-          .GetField("Moons", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-        foreach (var level in _dawn) registry.Remove(level);
         foreach (var obj in _objects) UnityEngine.Object.DestroyImmediate(obj);
         typeof(StartOfRound).GetProperty(nameof(StartOfRound.Instance)).GetSetMethod(true).Invoke(null, new object[] { null });
         MoonContractState.ResetLobbyState();
       }
-    }
-
-    private sealed class Predicate : ITerminalPurchasePredicate
-    {
-      private readonly bool _purchasable;
-
-      public Predicate(bool purchasable) { _purchasable = purchasable; }
-
-      public TerminalPurchaseResult CanPurchase() =>
-        _purchasable ? new TerminalPurchaseResult.SuccessPurchaseResult() : new Refused();
-    }
-
-    private sealed class Refused : TerminalPurchaseResult
-    {
     }
   }
 }

@@ -1,7 +1,8 @@
 using System;
-using System.Reflection;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
+using TelviVia.Contracts.Whistleblower;
+using TelviVia.Example;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -12,8 +13,8 @@ namespace TelviVia.Tests
 {
   /// <summary>
   /// Contract rewards and penalties settled when the round ends (StartOfRound.EndOfGameClientRpc, patched), and
-  /// the quota rules: first-quota player scaling, the rollover on TimeOfDay.SetNewProfitQuota (patched) and the
-  /// crew-loss penalty.
+  /// the quota rules: hazard pay, first-quota player scaling, the rollover on TimeOfDay.SetNewProfitQuota (patched)
+  /// and the crew-loss penalty.
   /// </summary>
   [Collection("Host")]
   public class RewardsPenaltiesQuotaTests
@@ -60,51 +61,91 @@ namespace TelviVia.Tests
       }
     }
 
-    private static readonly FieldInfo ContainmentCompleted =
-      typeof(MoonContractState).GetField("_containmentCompleted", BindingFlags.NonPublic | BindingFlags.Static);
-
-    // Job: the round ends (the game's EndOfGameClientRpc) with a contract on the moon; a completed contract pays
-    // its reward list (here 15% off the quota), a failed one its penalty list (+$50 quota, $100 taken).
+    // Job: a played round's end settles its contract: the ship leaves and the round ends. A completed contract (its
+    // witness killed by a player's blow) pays its reward list (here 15% off the quota), a failed one its penalty list
+    // (+$50 quota, $100 taken); the report shows the outcome and the new quota.
     [Theory]
-    [InlineData(true, 300 - 45, 500)]
-    [InlineData(false, 300 + 50, 400)]
-    public void RoundEndSettlesTheContractsRewardOrPenalty(bool completed, int expectedQuota, int expectedCredits)
+    [InlineData(true, 300 - 45, 500, "SUCCESSFUL")]
+    [InlineData(false, 300 + 50, 400, "FAILURE")]
+    public void RoundEndSettlesTheContractsRewardOrPenalty(bool completed, int expectedQuota, int expectedCredits, string outcome)
     {
-      string penalties = ContractsBootstrap.ContractPenaltyEffectsByTier.Value;
-      string rewards = ContractsBootstrap.ContractRewardEffectsByTier.Value;
-      ContractsBootstrap.ContractPenaltyEffectsByTier.Value = "quota_flat:50,credits:100";
-      ContractsBootstrap.ContractRewardEffectsByTier.Value = "quota_percent:15";
-      using var round = new Round();
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+      round.Set(ContractsBootstrap.ContractPenaltyEffectsByTier, "quota_flat:50,credits:100");
+      round.Set(ContractsBootstrap.ContractRewardEffectsByTier, "quota_percent:15");
+      HostGame game = round.Game;
+      Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Experimentation", "Whistleblower", false));
+      game.Time.profitQuota = 300;
+      game.Terminal.groupCredits = 500;
+      round.Land("experimentation");
+      if (completed) KillTheWitness(game);
+
+      game.Start.ShipLeave();
+      Assert.True(game.RunUntil(() => game.Time.profitQuota != 300, 30f));
+
+      Assert.Equal(expectedQuota, game.Time.profitQuota);
+      Assert.Equal(expectedCredits, game.Terminal.groupCredits);
+      // A repeated round-end call reads the settlement already made: nothing moves twice.
+      game.Start.EndOfGameClientRpc(0, 1, 0, 0);
+      Assert.Equal(expectedQuota, game.Time.profitQuota);
+      Assert.Equal(expectedCredits, game.Terminal.groupCredits);
+      Assert.True(game.RunUntil(() => CoreRound.Screen().Contains("\nQUOTA\n" + expectedQuota + "\n"), 10f));
+      Assert.Contains("WHISTLEBLOWER · " + outcome, CoreRound.Screen());
+    }
+
+    // Job: hazard pay. A contract completed on a moon whose weather is listed in Hazard Pay Percent By Weather
+    // (Eclipse=10 by default) takes that percent more off the quota after the reward: $300 - 15% = $255, - 10% = $229.
+    [Fact]
+    public void AContractCompletedUnderAnEclipseEarnsHazardPay()
+    {
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+      round.Set(ContractsBootstrap.ContractRewardEffectsByTier, "quota_percent:15");
+      HostGame game = round.Game;
+      game.Start.levels[1].currentWeather = LevelWeatherType.Eclipsed;
+      Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Experimentation", "Whistleblower", false));
+      game.Time.profitQuota = 300;
+      round.Land("experimentation");
+      KillTheWitness(game);
+
+      round.Leave();
+
+      Assert.Equal(229, game.Time.profitQuota);
+      Assert.True(game.RunUntil(() => CoreRound.Screen().Contains("\nQUOTA\n229\n"), 10f));
+    }
+
+    // Rule: the hazard percent is the first entry naming the weather with a whole number, clamped to 0..100; an entry
+    // of 0 or less pays nothing, and clear weather never pays.
+    [Theory]
+    [InlineData("Eclipse=10", LevelWeatherType.Eclipsed, 10)]
+    [InlineData("Eclipse=10", LevelWeatherType.Stormy, 0)]
+    [InlineData("Stormy=much; Stormy=5", LevelWeatherType.Stormy, 5)]
+    [InlineData("Flooded=150", LevelWeatherType.Flooded, 100)]
+    [InlineData("Eclipse=0,Eclipse=10", LevelWeatherType.Eclipsed, 0)]
+    [InlineData("None=10", LevelWeatherType.None, 0)]
+    public void HazardPayPercentFollowsTheWeatherList(string list, LevelWeatherType weather, int expected)
+    {
+      string saved = ContractsBootstrap.QuotaHazardPayPercentByWeather.Value;
+      ContractsBootstrap.QuotaHazardPayPercentByWeather.Value = list;
+      var level = ScriptableObject.CreateInstance<SelectableLevel>();
+      level.currentWeather = weather;
       try
       {
-        MoonContractState.SetForcedContract(0, MoonContractType.ContainmentBreach, false);
-        round.Start.StartGame();
-        Assert.Equal(MoonContractType.ContainmentBreach, MoonContractState.GetCurrentContract());
-        round.Time.profitQuota = 300;
-        round.Terminal.groupCredits = 500;
-        round.Start.livingPlayers = 1;
-        if (completed)
-        {
-          ContainmentCompleted.SetValue(null, true);
-          round.Start.shipIsLeaving = true;
-        }
-
-        round.Start.EndOfGameClientRpc(0, 1, 0, 0);
-
-        Assert.Equal(expectedQuota, round.Time.profitQuota);
-        Assert.Equal(expectedCredits, round.Terminal.groupCredits);
-
-        // A repeated round-end call reads the settlement already made: nothing moves twice.
-        round.Start.EndOfGameClientRpc(0, 1, 0, 0);
-        Assert.Equal(expectedQuota, round.Time.profitQuota);
-        Assert.Equal(expectedCredits, round.Terminal.groupCredits);
+        Assert.Equal(expected > 0, QuotaOverhaulRules.TryGetHazardPayPercent(level, out int percent, out string _));
+        Assert.Equal(expected, percent);
       }
       finally
       {
-        ContainmentCompleted.SetValue(null, false);
-        ContractsBootstrap.ContractPenaltyEffectsByTier.Value = penalties;
-        ContractsBootstrap.ContractRewardEffectsByTier.Value = rewards;
+        ContractsBootstrap.QuotaHazardPayPercentByWeather.Value = saved;
+        Object.Destroy(level);
       }
+    }
+
+    // A player's blow that takes the witness's last hit points, once it has spawned in the facility.
+    private static void KillTheWitness(HostGame game)
+    {
+      WhistleblowerEnemyAI witness = null;
+      Assert.True(game.RunUntil(() => (witness = Object.FindObjectOfType<WhistleblowerEnemyAI>()) != null, 20f));
+      witness.HitEnemy(witness.enemyHP, game.Players[0], true, 1);
+      Assert.True(witness.isEnemyDead);
     }
 
     // Job: a round with no contract (the Company moon) pays no reward or penalty; only the crew-loss rule moves the
