@@ -142,11 +142,21 @@ public class GameNetworkManager : MonoBehaviour
     // The host counts its players as they connect and leave, and seats them in the round.
     private void Start()
     {
-        NetworkManager manager = NetworkManager.Singleton;
+        NetworkManager manager = _manager = NetworkManager.Singleton;
         isHostingGame = manager.IsServer;
         connectedPlayers = manager.ConnectedClientsIds.Count;
         manager.OnClientConnectedCallback += Singleton_OnClientConnectedCallback;
         manager.OnClientDisconnectCallback += Singleton_OnClientDisconnectCallback;
+    }
+
+    private NetworkManager _manager;
+
+    // Taken down with its scene, it stops listening to the network manager, which may outlive it.
+    private void OnDestroy()
+    {
+        if (_manager is null) return;
+        _manager.OnClientConnectedCallback -= Singleton_OnClientConnectedCallback;
+        _manager.OnClientDisconnectCallback -= Singleton_OnClientDisconnectCallback;
     }
 
     private void Singleton_OnClientConnectedCallback(ulong clientId)
