@@ -4,6 +4,7 @@ using System.Linq;
 using BepInEx.Configuration;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
+using TelviVia.Contracts.Whistleblower;
 using TelviVia.Escalations._Shared;
 using TelviVia.Example;
 using Xunit;
@@ -37,6 +38,13 @@ namespace TelviVia.Tests
       entry.Value = value;
     }
 
+    /// <summary>On the host's game, another plug-in forces the contract on the moon's next landing.</summary>
+    public void Force(string moon, string contract)
+    {
+      Assert.NotNull(Game);
+      Assert.StartsWith("ok: ", RoundSetupContractDebugApi.ForceContract(moon, contract, false));
+    }
+
     /// <summary>Routes the autopilot to the moon at the terminal, pulls the lever and lands.</summary>
     public void Land(string moon)
     {
@@ -45,6 +53,15 @@ namespace TelviVia.Tests
       Game.Start.StartGame();
       Assert.True(Game.RunUntil(() => Game.Start.shipHasLanded, 60f));
       Game.Run(1f);
+    }
+
+    /// <summary>A player's blow takes the last hit points of the Whistleblower's witness once it has spawned.</summary>
+    public void KillTheWitness()
+    {
+      WhistleblowerEnemyAI witness = null;
+      Assert.True(Game.RunUntil(() => (witness = UnityEngine.Object.FindObjectOfType<WhistleblowerEnemyAI>()) != null, 20f));
+      witness.HitEnemy(witness.enemyHP, Game.Players[0], true, 1);
+      Assert.True(witness.isEnemyDead);
     }
 
     /// <summary>The ship takes off; returns once the round's performance report stands on the screen.</summary>

@@ -1,7 +1,6 @@
 using System;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
-using TelviVia.Contracts.Whistleblower;
 using TelviVia.Example;
 using Unity.Netcode;
 using UnityEngine;
@@ -21,7 +20,7 @@ namespace TelviVia.Tests
   {
     public RewardsPenaltiesQuotaTests(HostFixture fixture) { }
 
-    /// <summary>The game objects one round reads: the round, the day clock and a spawned terminal.</summary>
+    /// <summary>The game objects a settlement reads: the round, the day clock and a spawned terminal.</summary>
     private sealed class Round : IDisposable
     {
       internal readonly StartOfRound Start;
@@ -31,16 +30,15 @@ namespace TelviVia.Tests
       private readonly GameObject _roundObject;
       private readonly GameObject _terminalObject;
 
-      internal Round(bool companyMoon = false)
+      internal Round()
       {
         _roundObject = new GameObject("Round");
         Start = _roundObject.AddComponent<StartOfRound>();
         Time = _roundObject.AddComponent<TimeOfDay>();
         Level = ScriptableObject.CreateInstance<SelectableLevel>();
-        Level.PlanetName = companyMoon ? "71 Gordion" : "41 Experimentation";
+        Level.PlanetName = "41 Experimentation";
         Level.levelID = 0;
         Level.riskLevel = "D";
-        Level.spawnEnemiesAndScrap = !companyMoon;
         Start.levels = new[] { Level };
         Start.currentLevel = Level;
         _terminalObject = new GameObject("Terminal");
@@ -73,11 +71,11 @@ namespace TelviVia.Tests
       round.Set(ContractsBootstrap.ContractPenaltyEffectsByTier, "quota_flat:50,credits:100");
       round.Set(ContractsBootstrap.ContractRewardEffectsByTier, "quota_percent:15");
       HostGame game = round.Game;
-      Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Experimentation", "Whistleblower", false));
+      round.Force("Experimentation", "Whistleblower");
       game.Time.profitQuota = 300;
       game.Terminal.groupCredits = 500;
       round.Land("experimentation");
-      if (completed) KillTheWitness(game);
+      if (completed) round.KillTheWitness();
 
       game.Start.ShipLeave();
       Assert.True(game.RunUntil(() => game.Time.profitQuota != 300, 30f));
@@ -101,10 +99,10 @@ namespace TelviVia.Tests
       round.Set(ContractsBootstrap.ContractRewardEffectsByTier, "quota_percent:15");
       HostGame game = round.Game;
       game.Start.levels[1].currentWeather = LevelWeatherType.Eclipsed;
-      Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Experimentation", "Whistleblower", false));
+      round.Force("Experimentation", "Whistleblower");
       game.Time.profitQuota = 300;
       round.Land("experimentation");
-      KillTheWitness(game);
+      round.KillTheWitness();
 
       round.Leave();
 
@@ -139,31 +137,33 @@ namespace TelviVia.Tests
       }
     }
 
-    // A player's blow that takes the witness's last hit points, once it has spawned in the facility.
-    private static void KillTheWitness(HostGame game)
-    {
-      WhistleblowerEnemyAI witness = null;
-      Assert.True(game.RunUntil(() => (witness = Object.FindObjectOfType<WhistleblowerEnemyAI>()) != null, 20f));
-      witness.HitEnemy(witness.enemyHP, game.Players[0], true, 1);
-      Assert.True(witness.isEnemyDead);
-    }
-
     // Job: a round with no contract (the Company moon) pays no reward or penalty; only the crew-loss rule moves the
-    // quota: 3 clients + host, 2 alive, Dynamic cap 0.5 -> 2 x 0.125 = 0.25 of $300 = $75.
+    // quota: 3 clients joined the host, 2 of the 4 die, Dynamic cap 0.5 -> 2 x 0.125 = 0.25 of $300 = $75.
     [Fact]
     public void RoundEndWithoutContractAppliesOnlyTheCrewLossPenalty()
     {
-      using var round = new Round(companyMoon: true);
-      round.Start.StartGame();
-      Assert.Equal(MoonContractType.None, MoonContractState.GetCurrentContract());
-      round.Time.profitQuota = 300;
-      round.Terminal.groupCredits = 500;
-      round.Start.livingPlayers = 2;
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+      HostGame game = round.Game;
+      var clients = new[] { NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient() };
+      try
+      {
+        round.Land("gordion");
+        Assert.Equal(MoonContractType.None, MoonContractState.GetCurrentContract());
+        game.Time.profitQuota = 300;
+        game.Terminal.groupCredits = 500;
+        game.Players[1].KillPlayer(Vector3.zero);
+        game.Players[2].KillPlayer(Vector3.zero);
 
-      round.Start.EndOfGameClientRpc(0, 1, 3, 0);
+        game.Start.ShipLeave();
 
-      Assert.Equal(375, round.Time.profitQuota);
-      Assert.Equal(500, round.Terminal.groupCredits);
+        Assert.True(game.RunUntil(() => game.Time.profitQuota != 300, 30f));
+        Assert.Equal(375, game.Time.profitQuota);
+        Assert.Equal(500, game.Terminal.groupCredits);
+      }
+      finally
+      {
+        foreach (NetworkManager client in clients) NetworkManager.Singleton.DisconnectClient(client.LocalClientId);
+      }
     }
 
     // Rule: the settlement clamps. A reward larger than the quota floors it at $1 (a $0 quota reads as fulfilled),
@@ -203,26 +203,35 @@ namespace TelviVia.Tests
       Assert.Empty(penalty.Owed);
     }
 
-    // Job: the game sets a new profit quota after a met deadline (TimeOfDay.SetNewProfitQuota, patched). The run was
-    // reset with the host alone (base $200), a client joins making 4 with the one connecting (first quota
-    // 200 x 1.75 = $350), then the rollover raises the stored base by 25%: ceil(437.5) = $438, synced to clients.
+    // Job: the game sets a new profit quota once the deadline passes with the quota met (TimeOfDay.SetNewProfitQuota,
+    // patched). A new run with the host alone (base $200); three players join, making 4 (first quota 200 x 1.75 =
+    // $350); the crew has sold enough and plays its last day: the rollover raises the stored base by 25%:
+    // ceil(437.5) = $438.
     [Fact]
     public void NewProfitQuotaRollsTheScaledBaseByTheIncreasePercent()
     {
-      using var round = new Round();
-      round.Start.connectedPlayersAmount = 0;
-      round.Start.ResetShip();
-      Assert.Equal(200, round.Time.profitQuota);
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+      HostGame game = round.Game;
+      game.Start.ResetShip();
+      Assert.Equal(200, game.Time.profitQuota);
+      var clients = new[] { NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient() };
+      try
+      {
+        Assert.Equal(350, game.Time.profitQuota);
+        game.Time.daysUntilDeadline = 1;
+        game.Time.quotaFulfilled = 350;
+        round.Land("gordion");
 
-      round.Start.connectedPlayersAmount = 2;
-      round.Start.OnClientConnect(3);
-      Assert.Equal(350, round.Time.profitQuota);
+        game.Start.ShipLeave();
 
-      round.Time.profitQuota = 1234; // the game's own formula would write another number
-      round.Time.SetNewProfitQuota();
-
-      Assert.Equal(1, round.Time.timesFulfilledQuota);
-      Assert.Equal(438, round.Time.profitQuota);
+        Assert.True(game.RunUntil(() => game.Time.timesFulfilledQuota == 1, 40f));
+        Assert.Equal(438, game.Time.profitQuota);
+      }
+      finally
+      {
+        foreach (NetworkManager client in clients) NetworkManager.Singleton.DisconnectClient(client.LocalClientId);
+        game.Start.ResetShip();
+      }
     }
 
     // Rule: the first quota scales with the crew: 0.25 per player above the threshold (1), counting at most the
