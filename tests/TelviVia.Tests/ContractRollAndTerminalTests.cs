@@ -138,6 +138,7 @@ namespace TelviVia.Tests
       Assert.DoesNotContain("Vow", text);
     }
 
+    // Rule: with no listed moon holding a contract, the page says so.
     [Fact]
     public void TheContractListSaysSoWhenNoVisibleMoonHasAContract()
     {
@@ -237,7 +238,7 @@ namespace TelviVia.Tests
       string Line(string moon) => Assert.Single(lines, l => l.StartsWith("* " + moon + " "));
       Assert.EndsWith(MoonContractCatalogueFormatter.FormatContractTag("-"), Line("Gordion"));
       Assert.EndsWith(MoonContractCatalogueFormatter.FormatContractTag("Survey"), Line("Experimentation"));
-      Assert.EndsWith(MoonContractCatalogueFormatter.FormatContractTag(MoonContractState.GetShortNameForLevel(round.Game.Start.levels[2])), Line("Assurance"));
+      Assert.EndsWith(MoonContractCatalogueFormatter.FormatContractTag("Payload"), Line("Assurance")); // Payload Haul's short label
       Assert.Contains("Welcome to the exomoons catalogue.", lines);
     }
 
