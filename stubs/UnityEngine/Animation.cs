@@ -50,10 +50,10 @@ namespace UnityEngine
 
     public sealed class Animator : Behaviour
     {
-        private readonly Dictionary<int, object> m_params = new Dictionary<int, object>();
+        private Dictionary<int, object> m_params = new Dictionary<int, object>();
 
-        private readonly Dictionary<int, float> m_layerWeights = new Dictionary<int, float>();
-        private readonly Dictionary<int, AnimatorStateInfo> m_states = new Dictionary<int, AnimatorStateInfo>();
+        private Dictionary<int, float> m_layerWeights = new Dictionary<int, float>();
+        private Dictionary<int, AnimatorStateInfo> m_states = new Dictionary<int, AnimatorStateInfo>();
         private AnimatorControllerParameter[] m_parameters = new AnimatorControllerParameter[0];
 
         public RuntimeAnimatorController runtimeAnimatorController { get; set; }
@@ -103,6 +103,14 @@ namespace UnityEngine
 
         public void CrossFadeInFixedTime(int stateHashName, float fixedTransitionDuration, int layer = -1, float fixedTimeOffset = 0f, float normalizedTransitionTime = 0f)
             => Play(stateHashName, layer, 0f);
+
+        // A copy made by Instantiate starts from the controller's defaults, with parameters of its own.
+        internal void ResetParameters()
+        {
+            m_params = new Dictionary<int, object>();
+            m_layerWeights = new Dictionary<int, float>();
+            m_states = new Dictionary<int, AnimatorStateInfo>();
+        }
 
         public void Rebind()
         {

@@ -6,8 +6,13 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction<T0>(T0 arg0);
 
+    // An event whose listeners were added at run time (Instantiate gives a copy none of them).
+    internal interface IRuntimeListeners
+    {
+    }
+
     [Serializable]
-    public class UnityEvent<T0>
+    public class UnityEvent<T0> : IRuntimeListeners
     {
         private readonly List<UnityAction<T0>> m_listeners = new List<UnityAction<T0>>();
 

@@ -338,6 +338,7 @@ namespace UnityEngine
                     copy.Register(c.m_name);
                     if (copy is Behaviour b) b.m_awoken = false;
                     if (copy is MonoBehaviour mb) mb.ResetRoutines();
+                    if (copy is Animator animator) animator.ResetParameters();
                 }
                 copy.m_gameObject = clone;
                 clone.m_components.Add(copy);
@@ -364,6 +365,8 @@ namespace UnityEngine
                     if (f.IsInitOnly) continue;
                     object value = f.GetValue(copy);
                     if (value is Object o && map.TryGetValue(o, out Object mapped)) f.SetValue(copy, mapped);
+                    // Listeners added at run time are not copied: the copy's events start with none of them.
+                    else if (value is Events.IRuntimeListeners) f.SetValue(copy, Activator.CreateInstance(value.GetType()));
                     else if (value is Object[] arr && arr.Length > 0)
                     {
                         var newArr = (Object[])arr.Clone();
