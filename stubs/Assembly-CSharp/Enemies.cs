@@ -423,6 +423,14 @@ public class RedLocustBees : EnemyAI
 
 public class HoarderBugAI : EnemyAI
 {
+    // Each blow takes its force off the bug's hit points; at none left it dies.
+    public override void HitEnemy(int force = 1, PlayerControllerB playerWhoHit = null, bool playHitSFX = false, int hitID = -1)
+    {
+        base.HitEnemy(force, playerWhoHit, playHitSFX, hitID);
+        if (isEnemyDead) return;
+        enemyHP -= force;
+        if (enemyHP <= 0 && IsOwner) KillEnemyOnOwnerClient();
+    }
 }
 
 public class BaboonBirdAI : EnemyAI

@@ -208,7 +208,25 @@ namespace GameNetcodeStuff
             ItemSlots[itemSlot] = null;
         }
 
-        public void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition, GrabbableObject dropObject, int floorYRot = -1) { }
+        /// <summary>
+        /// The drop: the item leaves the player's hands and comes to rest at the floor position it falls to,
+        /// noting whether it lies in the ship (its elevator, its room).
+        /// </summary>
+        public void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition, GrabbableObject dropObject, int floorYRot = -1)
+        {
+            if (dropObject == null) return;
+            for (int i = 0; i < ItemSlots.Length; i++) if (ItemSlots[i] == dropObject) ItemSlots[i] = null;
+            if (currentlyHeldObjectServer == dropObject) currentlyHeldObjectServer = null;
+            isHoldingObject = currentlyHeldObjectServer != null;
+            dropObject.isHeld = false;
+            dropObject.heldByPlayerOnServer = false;
+            dropObject.playerHeldBy = null;
+            dropObject.parentObject = null;
+            dropObject.targetFloorPosition = targetFloorPosition;
+            dropObject.transform.position = targetFloorPosition;
+            dropObject.isInElevator = droppedInElevator;
+            dropObject.isInShipRoom = droppedInShipRoom;
+        }
 
         public void PlaceGrabbableObject(Transform parentObject, Vector3 positionOffset, bool matchRotationOfParent, GrabbableObject placeObject) { }
 

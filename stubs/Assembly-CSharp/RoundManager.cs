@@ -157,6 +157,7 @@ public class RoundManager : NetworkBehaviour
     {
         insideAINodes = GameObject.FindGameObjectsWithTag("AINode");
         outsideAINodes = GameObject.FindGameObjectsWithTag("OutsideAINode");
+        allEnemyVents = Object.FindObjectsOfType<EnemyVent>();
         dungeonCompletedGenerating = true;
         dungeonIsGenerating = false;
         FinishedGeneratingLevelServerRpc(NetworkManager.Singleton.LocalClientId);
@@ -287,6 +288,7 @@ public class RoundManager : NetworkBehaviour
             enemyType = currentLevel.Enemies[enemyNumber].enemyType;
         if (enemyType == null || enemyType.enemyPrefab == null) return default(NetworkObjectReference);
         GameObject enemy = Object.Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
+        enemy.SetActive(true);
         NetworkObject networkObject = enemy.GetComponentInChildren<NetworkObject>();
         if (networkObject == null) networkObject = enemy.AddComponent<NetworkObject>();
         networkObject.Spawn(true);

@@ -75,7 +75,7 @@ public static class MoonScene
 /// The facility's assets: the flow Level1Flow whose one line runs through the tile sets of five rooms, each room a
 /// 20 x 6 x 20 tile walled in between its floor and ceiling colliders, joined to the next along +X by a doorway. StartRoom holds the main
 /// entrance's inside door, ServerRoom the fire exit's; StartRoom, StorageRoom and ServerRoom have a powered light;
-/// Hallway and BoilerRoom each have a spot for the breaker box.
+/// Hallway and BoilerRoom each have a spot for the breaker box; every room past StartRoom has an enemy vent.
 /// </summary>
 public static class FacilityAssets
 {
@@ -169,6 +169,12 @@ public static class FacilityAssets
         }
         if (!first) MoonScene.Child(room, "DoorwayWest", new Vector3(-10f, 0f, 0f)).AddComponent<Doorway>();
         if (!last) MoonScene.Child(room, "DoorwayEast", new Vector3(10f, 0f, 0f)).AddComponent<Doorway>();
+        if (!first)
+        {
+            // An enemy vent in the room's corner; enemies that come through it stand on its floor node.
+            var vent = MoonScene.Child(room, "EnemyVent", new Vector3(8f, 0f, -8f)).AddComponent<EnemyVent>();
+            vent.floorNode = MoonScene.Child(vent.gameObject, "FloorNode", new Vector3(-1f, 0f, 1f)).transform;
+        }
         MoonScene.Child(room, "AINode", new Vector3(-5f, 0f, 5f)).tag = "AINode";
         MoonScene.Child(room, "AINode", new Vector3(5f, 0f, -5f)).tag = "AINode";
         if (name != "Hallway" && name != "BoilerRoom")
