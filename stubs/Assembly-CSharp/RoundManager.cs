@@ -251,11 +251,15 @@ public class RoundManager : NetworkBehaviour
         SpawnedEnemies.Clear();
     }
 
-    /// <summary>Now and then (the seed decides) the facility starts with its power off.</summary>
+    /// <summary>Now and then (the seed decides) the facility starts with its power off; otherwise its lights come on.</summary>
     private void SetPowerOffAtStart()
     {
         int seed = StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0;
-        if (new System.Random(seed + 3).NextDouble() >= 0.08) return;
+        if (new System.Random(seed + 3).NextDouble() >= 0.08)
+        {
+            TurnOnAllLights(true);
+            return;
+        }
         BreakerBox breaker = Object.FindObjectOfType<BreakerBox>();
         if (breaker != null) breaker.SetSwitchesOff();
         SwitchPower(false);
