@@ -29,24 +29,21 @@ namespace TelviVia.Tests
     [Fact]
     public void KillingTheWitnessCompletesTheWhistleblowerObjectiveAndTheReturnWaitsForTheShipToLeave()
     {
-      StartOfRound start = NewRound("Alpha", "Beta");
-      Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Alpha", "Whistleblower", false));
+      using var round = new ContractRound("Whistleblower");
       Assert.Equal(MoonContractType.Whistleblower, MoonContractState.GetCurrentContract());
-      start.inShipPhase = false;
-      start.shipHasLanded = true;
 
-      var witness = Track(new GameObject("witness"));
-      witness.AddComponent<NetworkObject>();
-      var ai = witness.AddComponent<WhistleblowerEnemyAI>();
-      var player = Track(new GameObject("player")).AddComponent<PlayerControllerB>();
-
+      // The plug-in spawned the witness in the facility as the round began.
+      WhistleblowerEnemyAI ai = Assert.Single(round.Game.Round.SpawnedEnemies.OfType<WhistleblowerEnemyAI>());
+      Assert.True(ai.transform.position.y < -150f);
       List<MoonContractObjective> before = MoonContractState.GetCurrentObjectives();
       Assert.Equal(new[] { WhistleblowerObjectiveLines.LocateKey, MoonContractObjective.ReturnObjectiveKey },
         before.Select(o => o.Key));
       Assert.All(before, o => Assert.False(o.IsComplete));
 
-      // A player's blow that takes its last hit points kills it; the kill reports to the contract.
-      ai.HitEnemy(ai.enemyHP, player, false, 1);
+      // A player finds it; a blow that takes its last hit points kills it, and the kill reports to the contract.
+      round.EnterFacility();
+      round.WalkTo(ai.transform.position + new Vector3(1.5f, 0f, 0f));
+      ai.HitEnemyOnLocalClient(ai.enemyHP, Vector3.forward, round.Player, false, 1);
       Assert.True(ai.isEnemyDead);
 
       List<MoonContractObjective> landed = MoonContractState.GetCurrentObjectives();
@@ -55,8 +52,8 @@ namespace TelviVia.Tests
       Assert.True(neutralize.IsComplete);
       Assert.False(landed.Single(o => o.Key == MoonContractObjective.ReturnObjectiveKey).IsComplete);
 
-      start.shipIsLeaving = true;
-      Assert.All(MoonContractState.GetCurrentObjectives(), o => Assert.True(o.IsComplete));
+      // The ship leaving completes the return: the round ends with the contract fulfilled.
+      Assert.Equal("WHISTLEBLOWER · SUCCESSFUL", round.LeaveAndReadReport());
     }
 
     [Fact]
@@ -194,7 +191,7 @@ namespace TelviVia.Tests
     /// While alive, the local netcode peer answers as a connected client rather than the host, so
     /// the plug-in's client-side handlers apply what the host sent.
     /// </summary>
-    private sealed class ClientRole : IDisposable
+    internal sealed class ClientRole : IDisposable
     {
       private readonly Harmony _harmony = new Harmony("telvivia.tests.contract-objective.client-role");
 
