@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using GameNetcodeStuff;
 using HarmonyLib;
 using TelviVia.Contracts._Shared;
 using TelviVia.Contracts.Whistleblower;
@@ -54,6 +53,28 @@ namespace TelviVia.Tests
 
       // The ship leaving completes the return: the round ends with the contract fulfilled.
       Assert.Equal("WHISTLEBLOWER · SUCCESSFUL", round.LeaveAndReadReport());
+    }
+
+    /// <summary>
+    /// The witness belongs to its contract: on a round under another contract a spawn of it, by its type or by its
+    /// place in the moon's enemy list, is refused and it leaves the moon's spawn list.
+    /// </summary>
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void TheWitnessIsRefusedOnARoundUnderAnotherContract(bool byLevelIndex)
+    {
+      using var round = new ContractRound("LguDataRetrieval");
+      SelectableLevel level = round.Game.Start.currentLevel;
+      EnemyType witness = WhistleblowerEnemyRegistry.EnemyType;
+      level.Enemies.Add(new SpawnableEnemyWithRarity { enemyType = witness, rarity = 100 });
+      Vector3 spot = round.Game.Round.insideAINodes[0].transform.position;
+
+      if (byLevelIndex) round.Game.Round.SpawnEnemyGameObject(spot, 0f, level.Enemies.Count - 1);
+      else round.Game.Round.SpawnEnemyGameObject(spot, 0f, -1, witness);
+
+      Assert.Empty(UnityEngine.Object.FindObjectsOfType<WhistleblowerEnemyAI>());
+      Assert.DoesNotContain(level.Enemies, e => e.enemyType == witness);
     }
 
     [Fact]

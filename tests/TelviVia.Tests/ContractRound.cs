@@ -53,8 +53,6 @@ namespace TelviVia.Tests
 
     public PlayerControllerB Player => Game.Players[0];
 
-    public SelectableLevel Level => Game.Start.levels[2];
-
     /// <summary>The player goes through the main entrance into the facility.</summary>
     public void EnterFacility()
     {
@@ -74,8 +72,6 @@ namespace TelviVia.Tests
     }
 
     public static List<MoonContractObjective> Objectives() => MoonContractState.GetCurrentObjectives();
-
-    public static bool Complete(string key) => Objectives().Single(o => o.Key == key).IsComplete;
 
     /// <summary>The contract card's objective rows on the HUD, without their markup.</summary>
     public static List<string> CardRows() => HostGame.ScreenTexts()
