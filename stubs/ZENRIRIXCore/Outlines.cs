@@ -1,5 +1,6 @@
 // Stands in for the ZENRIRIXCore shared library: the outline halo host that draws outlines on a camera's targets.
 using System.Collections.Generic;
+using System.IO;
 using UnityEngine;
 
 namespace TelviVia.ShipSystems.Rendering.Outlines
@@ -58,14 +59,21 @@ namespace TelviVia.ShipSystems.Rendering.Outlines
         }
     }
 
-    /// <summary>The outline shaders, which come from the library's asset bundle.</summary>
+    /// <summary>The outline shaders, which come from the library's asset bundle beside its assembly (read once).</summary>
     public static class OutlineRuntimeAssets
     {
-        public static Shader HaloShader;
+        private const string BundleFile = "zenririx-outlinehalo.bundle";
+        private static Shader[] _shaders;
 
         public static bool HasShaders()
         {
-            return HaloShader != null;
+            if (_shaders == null)
+            {
+                string path = Path.Combine(Path.GetDirectoryName(typeof(OutlineRuntimeAssets).Assembly.Location) ?? string.Empty, BundleFile);
+                AssetBundle bundle = AssetBundle.LoadFromFile(path);
+                _shaders = bundle != null ? bundle.LoadAllAssets<Shader>() : new Shader[0];
+            }
+            return _shaders.Length > 0;
         }
     }
 }
