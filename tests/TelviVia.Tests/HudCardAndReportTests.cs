@@ -1,21 +1,19 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
-using HarmonyLib;
 using TMPro;
 using TelviVia.Contracts._Shared;
+using TelviVia.Example;
 using UnityEngine;
 using Xunit;
 using ZENRIRIXCore.Modules.Hud;
-using Object = UnityEngine.Object;
 
 namespace TelviVia.Tests
 {
   /// <summary>
-  /// The contract card the plug-in shows once the ship has landed, and the performance report it writes into
-  /// the game's end-of-round screen.
+  /// The contract card the plug-in shows once the ship has landed, with its alert belt, and the performance report
+  /// it writes into the game's end-of-round screen, through played rounds.
   /// </summary>
   [Collection("Host")]
   public class HudCardAndReportTests
@@ -25,56 +23,54 @@ namespace TelviVia.Tests
     // ---- HUD card -----------------------------------------------------------------------------------------
 
     [Fact]
-    public void DoorsOpeningOnAContractMoonShowsTheCardWithTitleAndCurrentObjective()
+    public void LandingShowsTheCardAWeatherChangeRunsOnItsAlertBeltAndLeavingHidesIt()
     {
-      using (var world = new World(MoonContractType.Survey))
+      using (var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance"))
+      using (HudRound.Land(game, "experimentation", MoonContractType.Survey))
       {
-        world.OpenDoors();
-
-        var canvas = GameObject.Find("LGUContractHUD_Canvas");
+        Assert.True(game.RunUntil(() => HudRound.Shows("Collect the survey drones from the drop ship"), 20f));
+        var canvas = GameObject.Find("ZENRIRIX_ContractHud");
         Assert.NotNull(canvas);
         Assert.Equal("SURVEY", Text(canvas, "TitleText").text);
         Assert.Equal(1f, Shell(canvas).alpha);
-
         // The card's rows come from the contract's objectives: the first open step, not yet done.
         var card = CardSource().Current;
         Assert.Equal("Collect the survey drones from the drop ship", Assert.Single(card.Objectives).Text);
         Assert.Equal(HudCheckState.Pending, card.Objectives[0].State);
         Assert.Equal("contract-survey", card.IconName);
-      }
-    }
 
-    [Theory]
-    [InlineData(true, false)]  // still in orbit
-    [InlineData(false, true)]  // the ship took off again before the card was due
-    public void NoCardWhileTheShipIsNotLandedOnTheMoon(bool inShipPhase, bool shipIsLeaving)
-    {
-      using (var world = new World(MoonContractType.Survey))
-      {
-        world.Round.inShipPhase = inShipPhase;
-        world.Round.shipIsLeaving = shipIsLeaving;
-        world.OpenDoors();
+        // The weather turns mid-round: the belt under the card runs the alert for its hold, then retires it.
+        game.Run(3f);
+        Assert.False(HudRound.Shows("WEATHER CHANGED"));
+        game.Time.currentLevelWeather = LevelWeatherType.Rainy;
+        Assert.True(game.RunUntil(() => HudRound.Shows("WEATHER CHANGED · RAINY"), 1f));
+        Assert.Contains("WEATHER CHANGED · RAINY", CardSource().Current.BeltText);
+        Assert.False(game.RunUntil(() => !HudRound.Shows("WEATHER CHANGED"), 5f));
+        Assert.True(game.RunUntil(() => !HudRound.Shows("WEATHER CHANGED"), 2f));
+        Assert.Null(CardSource().Current.BeltText);
 
-        Assert.True(ContractHUDManager.Instance == null || string.IsNullOrEmpty(CardSource().Current.Title));
+        game.Start.ShipLeave();
+        game.Run(2f);
+        card = CardSource().Current;
+        Assert.Null(card.Title);
+        Assert.Empty(card.Objectives);
+        Assert.Equal(0f, Shell(canvas).alpha);
+        HudRound.EndRound(game);
       }
     }
 
     [Fact]
-    public void ShipLeavingHidesTheCard()
+    public void NoCardWhenTheShipTakesOffAgainBeforeTheCardIsDue()
     {
-      using (var world = new World(MoonContractType.Survey))
+      using (var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance"))
+      using (HudRound.Land(game, "experimentation", MoonContractType.Survey))
       {
-        world.OpenDoors();
-        Assert.Equal("SURVEY", CardSource().Current.Title);
+        game.Start.ShipLeave();
+        game.Run(3f);
 
-        world.Round.ShipLeave();
-        RunFrames(40);
-
-        var card = CardSource().Current;
-        Assert.Null(card.Title);
-        Assert.Empty(card.Objectives);
-        var canvas = GameObject.Find("LGUContractHUD_Canvas");
-        Assert.Equal(0f, Shell(canvas).alpha);
+        Assert.True(ContractHUDManager.Instance == null || string.IsNullOrEmpty(CardSource().Current.Title));
+        Assert.False(HudRound.Shows("SURVEY"));
+        HudRound.EndRound(game);
       }
     }
 
@@ -119,193 +115,137 @@ namespace TelviVia.Tests
       Assert.Equal((0, 0), (step.MarksDone, step.MarksTotal));
     }
 
+    // An escalation's line on the belt: its title, a failed mark, and a counter only on a multi-step action.
+    [Theory]
+    [InlineData("THE STRANGER", "bundy.hunt", "Survive the hunt", 0, 1, false, false, "THE STRANGER · Survive the hunt")]
+    [InlineData("THE STRANGER", "bundy.hunt", "Survive the hunt", 0, 1, true, false, "THE STRANGER · FAILED · Survive the hunt")]
+    [InlineData("CONGREGATION", "cult.fires", "Douse the fires", 2, 5, false, false, "CONGREGATION · Douse the fires 2/5")]
+    [InlineData("CONGREGATION", "cult.fires", "Ceremony · 01:30", 2, 5, false, true, "CONGREGATION · Ceremony · 01:30")]
+    [InlineData("CONGREGATION", "cult.broadcast.1", "They are singing", 0, 1, false, false, "They are singing")]
+    [InlineData("BLACKSITE RETRIEVAL", "blacksite.inbound", "Ship on approach", 0, 1, false, false, "BLACKSITE SHIP INBOUND")]
+    [InlineData("BLACKSITE RETRIEVAL", "blacksite.drive", "Recover the drive", 0, 1, false, false, "BLACKSITE · Recover the drive")]
+    public void BeltLineCarriesTitleFailureAndActionCounter(
+      string title, string key, string text, int complete, int total, bool failed, bool status, string expected)
+    {
+      var line = new System.Text.StringBuilder();
+      var objective = new MoonContractObjective(text, complete, total, failed,
+        status ? MoonContractObjectiveKind.Status : MoonContractObjectiveKind.Action, key);
+
+      ContractHudAlertText.Append(line, title, in objective);
+
+      Assert.Equal(expected, line.ToString());
+    }
+
     // ---- Round-end performance report --------------------------------------------------------------------
 
     [Fact]
-    public void EndOfRoundStatsShowTheContractResultAndTheRevisedQuota()
+    public void LeavingTheMoonShowsTheReportWithTheContractResultAndTheRevisedQuota()
     {
-      using (var world = new World(MoonContractType.Survey))
+      using (var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance"))
+      using (HudRound.Land(game, "experimentation", MoonContractType.Survey))
       {
-        world.Time.profitQuota = 300;
-        var screen = world.BuildEndOfRoundScreen();
-        screen.Numerator.text = "120";
-        screen.Denominator.text = "300";
-
-        world.Hud.FillEndGameStats(new EndOfGameStats(), 120);
-        RunFrames(10);
+        game.Time.profitQuota = 300;
+        game.Run(3f);
+        game.Start.ShipLeave();
 
         // No objective was done, so the contract failed and its penalty raised the quota by 20 %.
-        Assert.Equal(360, world.Time.profitQuota);
-        Assert.Equal("SURVEY · FAILURE", screen.Title.text);
-        var cells = screen.Cells();
+        Assert.True(game.RunUntil(() => HudRound.Cells().GetValueOrDefault("GRADE", "") != "" && HudRound.Cells()["QUOTA"] == "360", 30f));
+        game.Run(1f); // the grade letter rolls before it settles
+        Assert.Equal(360, game.Time.profitQuota);
+        Assert.True(HudRound.Shows("SURVEY · FAILURE"));
+        var cells = HudRound.Cells();
         Assert.Equal("FAILURE", cells["CONTRACT"]);
         Assert.Equal("0", cells["DEATHS"]);
-        var report = ContractPerformanceReportUi.PublishedReportOn(world.Hud);
+        Assert.Equal("D", cells["GRADE"]);
+        var report = ContractPerformanceReportUi.PublishedReportOn(game.Hud);
         Assert.NotNull(report);
         Assert.Equal((300, 360), (report.RevisedQuota.StartAmount, report.RevisedQuota.Amount));
+        // Nothing was brought back to the ship: none of the level's scrap was collected.
         var scrap = ContractPerformanceReportUi.RoundEndTheme.PublishedBoxes.Single(b => b.Heading == "SCRAP");
-        Assert.Equal((120, "300"), (scrap.Amount, scrap.SecondaryValue));
-        Assert.Contains("QUOTA +20%", screen.Footer.text);
+        Assert.Equal((0, ((int)game.Round.totalScrapValueInLevel).ToString()), (scrap.Amount, scrap.SecondaryValue));
+        Assert.True(HudRound.Shows("QUOTA +20%"));
         // The stock bottom row gives way to the report's row.
-        Assert.False(screen.Numerator.gameObject.activeSelf);
+        Assert.False(game.Hud.statsUIElements.quotaNumerator.gameObject.activeSelf);
+        HudRound.EndRound(game);
       }
     }
 
     [Theory]
-    [InlineData(true, true)]    // an ordinary moon without a contract: the salvage report
-    [InlineData(false, false)]  // a moon that never takes contracts: the stock screen stays
-    public void WithoutAContractTheReportShowsOnlyForSalvageMoons(bool ordinaryMoon, bool reportShown)
+    [InlineData("experimentation", true)]  // an ordinary moon without a contract: the salvage report
+    [InlineData("gordion", false)]         // a moon that never takes contracts: the stock screen stays
+    public void WithoutAContractTheReportShowsOnlyForSalvageMoons(string moon, bool reportShown)
     {
-      using (var world = new World(MoonContractType.None, ordinaryMoon))
+      using (var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance"))
+      using (HudRound.Land(game, moon, MoonContractType.None))
       {
-        var screen = world.BuildEndOfRoundScreen();
+        game.Run(3f);
+        game.Start.ShipLeave();
+        Assert.True(game.RunUntil(() => game.Hud.statsUIElements.quotaDenominator.text.Length > 0, 30f));
 
-        world.Hud.FillEndGameStats(new EndOfGameStats(), 0);
-        RunFrames(10);
-
-        Assert.Equal("PERFORMANCE REPORT", screen.Title.text);
-        Assert.Equal(reportShown, ContractPerformanceReportUi.PublishedReportOn(world.Hud) != null);
-        Assert.Equal(reportShown ? "NONE" : null, screen.Cells().GetValueOrDefault("CONTRACT"));
-        Assert.Equal(!reportShown, screen.Numerator.gameObject.activeSelf);
+        // The report's cells come in one after another; the stock screen has none.
+        Assert.Equal(reportShown, game.RunUntil(() => HudRound.Cells().ContainsKey("CONTRACT"), 8f));
+        Assert.True(HudRound.Shows("PERFORMANCE REPORT"));
+        Assert.Equal(reportShown, ContractPerformanceReportUi.PublishedReportOn(game.Hud) != null);
+        Assert.Equal(reportShown ? "NONE" : null, HudRound.Cells().GetValueOrDefault("CONTRACT"));
+        Assert.Equal(!reportShown, game.Hud.statsUIElements.quotaNumerator.gameObject.activeSelf);
+        HudRound.EndRound(game);
       }
     }
 
     // ---- helpers ------------------------------------------------------------------------------------------
 
-    private static readonly MethodInfo AdvanceFrame =
-      typeof(Time).GetMethod("Advance", BindingFlags.Static | BindingFlags.NonPublic);
-
     private static readonly FieldInfo CardSourceField =
       typeof(ContractHUDManager).GetField("_cardSource", BindingFlags.Instance | BindingFlags.NonPublic);
-
-    /// <summary>Frames of the host: the clock moves on and coroutines step, as in the game loop.</summary>
-    private static void RunFrames(int frames)
-    {
-      for (int i = 0; i < frames; i++) AdvanceFrame.Invoke(null, new object[] { 0.05f });
-    }
 
     private static ContractHudCardSource CardSource() =>
       (ContractHudCardSource)CardSourceField.GetValue(ContractHUDManager.Instance);
 
     private static CanvasGroup Shell(GameObject canvas) =>
-      canvas.GetComponentsInChildren<CanvasGroup>(true).Single(g => g.name == "ZENRIRIX_ContractHud");
+      canvas.GetComponent<CanvasGroup>();
 
     private static TMP_Text Text(GameObject root, string name) =>
       root.GetComponentsInChildren<TMP_Text>(true).Single(t => t.name == name);
+  }
 
-    private sealed class EndOfRoundScreen
+  /// <summary>A played round for the HUD tests: the contract forced onto the routed moon, landed through the game's calls.</summary>
+  internal sealed class HudRound : IDisposable
+  {
+    private HudRound() { }
+
+    /// <summary>Routes to the moon at the terminal with the contract forced onto it and lands; disposing drops the force.</summary>
+    public static HudRound Land(HostGame game, string moon, MoonContractType contract)
     {
-      public GameObject Root;
-      public TextMeshProUGUI Title, Numerator, Denominator;
-
-      public TMP_Text Footer => Root.GetComponentsInChildren<TMP_Text>(true).Single(t => t.name == "LGU_QuotaReportFooter");
-
-      // Heading → value of each report cell (a cell holds a "Heading" and a "Primary" text).
-      public Dictionary<string, string> Cells()
-      {
-        var cells = new Dictionary<string, string>();
-        foreach (var heading in Root.GetComponentsInChildren<TMP_Text>(true).Where(t => t.name == "Heading"))
-        {
-          var primary = heading.transform.parent.GetComponentsInChildren<TMP_Text>(true).Single(t => t.name == "Primary");
-          cells[heading.text] = primary.text;
-        }
-        return cells;
-      }
+      MoonContractState.SetForcedContract(game.MoonIndex(moon), contract, true);
+      game.Type("route " + moon);
+      game.Type("confirm");
+      game.Start.StartGame();
+      Assert.True(game.RunUntil(() => game.Start.shipHasLanded, 60f));
+      return new HudRound();
     }
 
-    /// <summary>
-    /// The game state the card and the report read: a landed round on one moon with the given contract
-    /// forced onto it, the HUD and the quota clock. Disposing tears all of it down again.
-    /// </summary>
-    private sealed class World : IDisposable
+    public void Dispose() => MoonContractState.ClearForcedContracts(-1, true);
+
+    /// <summary>Plays the round out after the ship has left: the stats screen, then back in orbit.</summary>
+    public static void EndRound(HostGame game)
     {
-      private readonly List<Object> _objects = new List<Object>();
-      public readonly StartOfRound Round;
-      public readonly HUDManager Hud;
-      public readonly TimeOfDay Time;
+      if (!game.Start.shipIsLeaving) game.Start.ShipLeave();
+      Assert.True(game.RunUntil(() => game.Start.inShipPhase, 60f));
+    }
 
-      public World(MoonContractType contract, bool ordinaryMoon = true)
-      {
-        Time = Add(new GameObject("TimeOfDay")).AddComponent<TimeOfDay>();
-        Hud = Add(new GameObject("HUDManager")).AddComponent<HUDManager>();
-        Round = Add(new GameObject("StartOfRound")).AddComponent<StartOfRound>();
-        var level = ScriptableObject.CreateInstance<SelectableLevel>();
-        level.PlanetName = "41 Experimentation";
-        level.riskLevel = "B";
-        level.spawnEnemiesAndScrap = ordinaryMoon;
-        _objects.Add(level);
-        Round.levels = new[] { level };
-        Round.currentLevel = level;
-        MoonContractState.SetForcedContract(0, contract, true);
-        // The game's round start: the plug-in notes the round's contract and drops any earlier round's leftovers.
-        Round.StartGame();
-        Round.shipHasLanded = true;
-      }
+    /// <summary>Whether any text that stands on the screen (the terminal aside) holds the fragment.</summary>
+    public static bool Shows(string fragment) => HostGame.ScreenTexts()
+      .Any(t => t.Canvas != "TerminalCanvas" && t.Text.Contains(fragment));
 
-      private GameObject Add(GameObject go)
+    /// <summary>Heading → value of each cell the end-of-round report shows (a cell holds a "Heading" and a "Primary" text).</summary>
+    public static Dictionary<string, string> Cells()
+    {
+      var cells = new Dictionary<string, string>();
+      foreach (var heading in UnityEngine.Object.FindObjectsOfType<TMP_Text>().Where(t => t.name == "Heading"))
       {
-        _objects.Add(go);
-        return go;
+        var primary = heading.transform.parent.GetComponentsInChildren<TMP_Text>(true).FirstOrDefault(t => t.name == "Primary");
+        if (primary != null) cells[heading.text] = primary.text;
       }
-
-      /// <summary>The game's landing sequence, then the frames until the card has arrived.</summary>
-      public void OpenDoors()
-      {
-        var sequence = (IEnumerator)AccessTools.Method(typeof(StartOfRound), "openingDoorsSequence").Invoke(Round, null);
-        Round.StartCoroutine(sequence);
-        RunFrames(40);
-      }
-
-      /// <summary>The stock stats panel: a header, the collected and grade boxes under a canvas.</summary>
-      public EndOfRoundScreen BuildEndOfRoundScreen()
-      {
-        var canvas = Add(new GameObject("Systems", typeof(RectTransform)));
-        ((RectTransform)canvas.transform).sizeDelta = new Vector2(1920, 1080);
-        canvas.AddComponent<Canvas>();
-        var stats = Ui<Animator>("EndgameStats", canvas.transform, new Vector2(1000, 700), Vector2.zero);
-        var collected = Ui<RectTransform>("Collected", stats.transform, new Vector2(300, 60), new Vector2(-200, -250));
-        var grade = Ui<RectTransform>("Grade", stats.transform, new Vector2(200, 60), new Vector2(250, -250));
-        var screen = new EndOfRoundScreen
-        {
-          Root = canvas,
-          Title = Ui<TextMeshProUGUI>("Header", stats.transform, new Vector2(600, 40), new Vector2(0, 300)),
-          Numerator = Ui<TextMeshProUGUI>("Numerator", collected, new Vector2(100, 40), Vector2.zero),
-          Denominator = Ui<TextMeshProUGUI>("Denominator", collected, new Vector2(100, 40), new Vector2(100, 0)),
-        };
-        screen.Title.text = "PERFORMANCE REPORT";
-        Hud.endgameStatsAnimator = stats;
-        Hud.statsUIElements = new EndOfGameStatUIElements
-        {
-          quotaNumerator = screen.Numerator,
-          quotaDenominator = screen.Denominator,
-          gradeLetter = Ui<TextMeshProUGUI>("GradeLetter", grade, new Vector2(60, 40), Vector2.zero),
-        };
-        return screen;
-      }
-
-      private static T Ui<T>(string name, Transform parent, Vector2 size, Vector2 position) where T : Component
-      {
-        var go = new GameObject(name, typeof(RectTransform));
-        go.transform.SetParent(parent, false);
-        var rect = (RectTransform)go.transform;
-        rect.sizeDelta = size;
-        rect.anchoredPosition = position;
-        return typeof(T) == typeof(RectTransform) ? (T)(Component)rect : go.AddComponent<T>();
-      }
-
-      public void Dispose()
-      {
-        MoonContractRoundEndState.AbandonPerformanceReport("test teardown", true, false);
-        MoonContractDelayedPopupLifecycle.CancelAll("test teardown");
-        ContractPerformanceReportUi.Restore(Hud);
-        ContractPerformanceReportUi.ForceRestoreRoundEndHudSuppression("test teardown");
-        MoonContractState.ClearForcedContracts(-1, true);
-        // What a new round does with a previous round's outcome that was never reported (ship left, no stats).
-        MoonContractRoundEndState.CaptureRoundStartContractSnapshot("test teardown");
-        MoonContractRoundEndState.ClearRoundStartContractSnapshot("test teardown");
-        if (ContractHUDManager.Instance != null) Object.Destroy(ContractHUDManager.Instance.gameObject);
-        for (int i = _objects.Count - 1; i >= 0; i--) Object.Destroy(_objects[i]);
-      }
+      return cells;
     }
   }
 }
