@@ -143,6 +143,7 @@ namespace WesleysInteriorTools.Features
             if (items.Count == 0 || RewardSpawnTransform == null) return;
             Item reward = items[UnityEngine.Random.Range(0, items.Count)];
             GameObject spawned = Instantiate(reward.spawnPrefab, RewardSpawnTransform.position, RewardSpawnTransform.rotation, RewardSpawnTransform);
+            spawned.SetActive(true);
             GrabbableObject grabbable = spawned.GetComponent<GrabbableObject>();
             if (grabbable != null)
             {
