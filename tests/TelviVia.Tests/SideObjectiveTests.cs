@@ -35,6 +35,10 @@ namespace TelviVia.Tests
         interior.LookAtValves(player);
         Assert.True(game.RunUntil(() => HudRound.Shows("Complete the objective 0/2"), 2f));
         Assert.True(HudRound.Shows("OPTIONAL"));
+        // The first sight draws a halo around the valve seen, on this player's screen only, for about two seconds.
+        var halo = player.gameplayCamera.GetComponentInChildren<TelviVia.ShipSystems.Rendering.Outlines.OutlineEffect>();
+        Assert.Contains(interior.Valves[0].GetComponentInParent<MeshRenderer>(), halo.Targets.Keys);
+        Assert.True(game.RunUntil(() => halo == null, 3f));
 
         interior.Turn(player, 0);
         Assert.True(game.RunUntil(() => HudRound.Shows("Complete the objective 1/2"), 3f));
