@@ -158,6 +158,7 @@ public class RoundManager : NetworkBehaviour
     {
         insideAINodes = GameObject.FindGameObjectsWithTag("AINode");
         outsideAINodes = GameObject.FindGameObjectsWithTag("OutsideAINode");
+        allEnemyVents = Object.FindObjectsOfType<EnemyVent>();
         dungeonCompletedGenerating = true;
         dungeonIsGenerating = false;
         FinishedGeneratingLevelServerRpc(NetworkManager.Singleton.LocalClientId);
@@ -251,11 +252,15 @@ public class RoundManager : NetworkBehaviour
         SpawnedEnemies.Clear();
     }
 
-    /// <summary>Now and then (the seed decides) the facility starts with its power off.</summary>
+    /// <summary>Now and then (the seed decides) the facility starts with its power off; otherwise its lights come on.</summary>
     private void SetPowerOffAtStart()
     {
         int seed = StartOfRound.Instance != null ? StartOfRound.Instance.randomMapSeed : 0;
-        if (new System.Random(seed + 3).NextDouble() >= 0.08) return;
+        if (new System.Random(seed + 3).NextDouble() >= 0.08)
+        {
+            TurnOnAllLights(true);
+            return;
+        }
         BreakerBox breaker = Object.FindObjectOfType<BreakerBox>();
         if (breaker != null) breaker.SetSwitchesOff();
         SwitchPower(false);
@@ -288,6 +293,7 @@ public class RoundManager : NetworkBehaviour
             enemyType = currentLevel.Enemies[enemyNumber].enemyType;
         if (enemyType == null || enemyType.enemyPrefab == null) return default(NetworkObjectReference);
         GameObject enemy = Object.Instantiate(enemyType.enemyPrefab, spawnPosition, Quaternion.Euler(0f, yRot, 0f));
+        enemy.SetActive(true);
         NetworkObject networkObject = enemy.GetComponentInChildren<NetworkObject>();
         if (networkObject == null) networkObject = enemy.AddComponent<NetworkObject>();
         networkObject.Spawn(true);

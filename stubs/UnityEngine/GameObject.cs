@@ -335,9 +335,11 @@ namespace UnityEngine
                 else
                 {
                     copy = (Component)c.ShallowCopy();
+                    ResetUnserializedFields(copy);
                     copy.Register(c.m_name);
                     if (copy is Behaviour b) b.m_awoken = false;
                     if (copy is MonoBehaviour mb) mb.ResetRoutines();
+                    if (copy is Animator animator) animator.ResetParameters();
                 }
                 copy.m_gameObject = clone;
                 clone.m_components.Add(copy);
@@ -353,6 +355,20 @@ namespace UnityEngine
             return clone;
         }
 
+        // A script's fields the engine does not serialize (neither public nor [SerializeField], readonly or
+        // [NonSerialized]) are not copied: the copy holds what a new instance of the script starts with.
+        private static void ResetUnserializedFields(Component copy)
+        {
+            Assembly engine = typeof(GameObject).Assembly;
+            if (copy.GetType().Assembly == engine) return;
+            var fresh = (Object)Activator.CreateInstance(copy.GetType(), true);
+            fresh.MarkDestroyed();
+            for (Type t = copy.GetType(); t != null && t.Assembly != engine; t = t.BaseType)
+                foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                    if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false)))
+                        f.SetValue(copy, f.GetValue(fresh));
+        }
+
         // References inside the copied hierarchy point at the copies, as in the engine.
         private static void RemapReferences(Object copy, Dictionary<Object, Object> map)
         {
@@ -364,6 +380,8 @@ namespace UnityEngine
                     if (f.IsInitOnly) continue;
                     object value = f.GetValue(copy);
                     if (value is Object o && map.TryGetValue(o, out Object mapped)) f.SetValue(copy, mapped);
+                    // Listeners added at run time are not copied: the copy's events start with none of them.
+                    else if (value is Events.IRuntimeListeners) f.SetValue(copy, Activator.CreateInstance(value.GetType()));
                     else if (value is Object[] arr && arr.Length > 0)
                     {
                         var newArr = (Object[])arr.Clone();

@@ -1,7 +1,7 @@
 using System;
-using System.Reflection;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
+using TelviVia.Example;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
@@ -12,15 +12,15 @@ namespace TelviVia.Tests
 {
   /// <summary>
   /// Contract rewards and penalties settled when the round ends (StartOfRound.EndOfGameClientRpc, patched), and
-  /// the quota rules: first-quota player scaling, the rollover on TimeOfDay.SetNewProfitQuota (patched) and the
-  /// crew-loss penalty.
+  /// the quota rules: hazard pay, first-quota player scaling, the rollover on TimeOfDay.SetNewProfitQuota (patched)
+  /// and the crew-loss penalty.
   /// </summary>
   [Collection("Host")]
   public class RewardsPenaltiesQuotaTests
   {
     public RewardsPenaltiesQuotaTests(HostFixture fixture) { }
 
-    /// <summary>The game objects one round reads: the round, the day clock and a spawned terminal.</summary>
+    /// <summary>The game objects a settlement reads: the round, the day clock and a spawned terminal.</summary>
     private sealed class Round : IDisposable
     {
       internal readonly StartOfRound Start;
@@ -30,16 +30,15 @@ namespace TelviVia.Tests
       private readonly GameObject _roundObject;
       private readonly GameObject _terminalObject;
 
-      internal Round(bool companyMoon = false)
+      internal Round()
       {
         _roundObject = new GameObject("Round");
         Start = _roundObject.AddComponent<StartOfRound>();
         Time = _roundObject.AddComponent<TimeOfDay>();
         Level = ScriptableObject.CreateInstance<SelectableLevel>();
-        Level.PlanetName = companyMoon ? "71 Gordion" : "41 Experimentation";
+        Level.PlanetName = "41 Experimentation";
         Level.levelID = 0;
         Level.riskLevel = "D";
-        Level.spawnEnemiesAndScrap = !companyMoon;
         Start.levels = new[] { Level };
         Start.currentLevel = Level;
         _terminalObject = new GameObject("Terminal");
@@ -60,69 +59,111 @@ namespace TelviVia.Tests
       }
     }
 
-    private static readonly FieldInfo ContainmentCompleted =
-      typeof(MoonContractState).GetField("_containmentCompleted", BindingFlags.NonPublic | BindingFlags.Static);
-
-    // Job: the round ends (the game's EndOfGameClientRpc) with a contract on the moon; a completed contract pays
-    // its reward list (here 15% off the quota), a failed one its penalty list (+$50 quota, $100 taken).
+    // Job: a played round's end settles its contract: the ship leaves and the round ends. A completed contract (its
+    // witness killed by a player's blow) pays its reward list (here 15% off the quota), a failed one its penalty list
+    // (+$50 quota, $100 taken); the report shows the outcome and the new quota.
     [Theory]
-    [InlineData(true, 300 - 45, 500)]
-    [InlineData(false, 300 + 50, 400)]
-    public void RoundEndSettlesTheContractsRewardOrPenalty(bool completed, int expectedQuota, int expectedCredits)
+    [InlineData(true, 300 - 45, 500, "SUCCESSFUL")]
+    [InlineData(false, 300 + 50, 400, "FAILURE")]
+    public void RoundEndSettlesTheContractsRewardOrPenalty(bool completed, int expectedQuota, int expectedCredits, string outcome)
     {
-      string penalties = ContractsBootstrap.ContractPenaltyEffectsByTier.Value;
-      string rewards = ContractsBootstrap.ContractRewardEffectsByTier.Value;
-      ContractsBootstrap.ContractPenaltyEffectsByTier.Value = "quota_flat:50,credits:100";
-      ContractsBootstrap.ContractRewardEffectsByTier.Value = "quota_percent:15";
-      using var round = new Round();
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+      round.Set(ContractsBootstrap.ContractPenaltyEffectsByTier, "quota_flat:50,credits:100");
+      round.Set(ContractsBootstrap.ContractRewardEffectsByTier, "quota_percent:15");
+      HostGame game = round.Game;
+      round.Force("Experimentation", "Whistleblower");
+      game.Time.profitQuota = 300;
+      game.Terminal.groupCredits = 500;
+      round.Land("experimentation");
+      if (completed) round.KillTheWitness();
+
+      game.Start.ShipLeave();
+      Assert.True(game.RunUntil(() => game.Time.profitQuota != 300, 30f));
+
+      Assert.Equal(expectedQuota, game.Time.profitQuota);
+      Assert.Equal(expectedCredits, game.Terminal.groupCredits);
+      // A repeated round-end call reads the settlement already made: nothing moves twice.
+      game.Start.EndOfGameClientRpc(0, 1, 0, 0);
+      Assert.Equal(expectedQuota, game.Time.profitQuota);
+      Assert.Equal(expectedCredits, game.Terminal.groupCredits);
+      Assert.True(game.RunUntil(() => CoreRound.Screen().Contains("\nQUOTA\n" + expectedQuota + "\n"), 10f));
+      Assert.Contains("WHISTLEBLOWER · " + outcome, CoreRound.Screen());
+    }
+
+    // Job: hazard pay. A contract completed on a moon whose weather is listed in Hazard Pay Percent By Weather
+    // (Eclipse=10 by default) takes that percent more off the quota after the reward: $300 - 15% = $255, - 10% = $229.
+    [Fact]
+    public void AContractCompletedUnderAnEclipseEarnsHazardPay()
+    {
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+      round.Set(ContractsBootstrap.ContractRewardEffectsByTier, "quota_percent:15");
+      HostGame game = round.Game;
+      game.Start.levels[1].currentWeather = LevelWeatherType.Eclipsed;
+      round.Force("Experimentation", "Whistleblower");
+      game.Time.profitQuota = 300;
+      round.Land("experimentation");
+      round.KillTheWitness();
+
+      round.Leave();
+
+      Assert.Equal(229, game.Time.profitQuota);
+      Assert.True(game.RunUntil(() => CoreRound.Screen().Contains("\nQUOTA\n229\n"), 10f));
+    }
+
+    // Rule: the hazard percent is the first entry naming the weather with a whole number, clamped to 0..100; an entry
+    // of 0 or less pays nothing, and clear weather never pays.
+    [Theory]
+    [InlineData("Eclipse=10", LevelWeatherType.Eclipsed, 10)]
+    [InlineData("Eclipse=10", LevelWeatherType.Stormy, 0)]
+    [InlineData("Stormy=much; Stormy=5", LevelWeatherType.Stormy, 5)]
+    [InlineData("Flooded=150", LevelWeatherType.Flooded, 100)]
+    [InlineData("Eclipse=0,Eclipse=10", LevelWeatherType.Eclipsed, 0)]
+    [InlineData("None=10", LevelWeatherType.None, 0)]
+    public void HazardPayPercentFollowsTheWeatherList(string list, LevelWeatherType weather, int expected)
+    {
+      string saved = ContractsBootstrap.QuotaHazardPayPercentByWeather.Value;
+      ContractsBootstrap.QuotaHazardPayPercentByWeather.Value = list;
+      var level = ScriptableObject.CreateInstance<SelectableLevel>();
+      level.currentWeather = weather;
       try
       {
-        MoonContractState.SetForcedContract(0, MoonContractType.ContainmentBreach, false);
-        round.Start.StartGame();
-        Assert.Equal(MoonContractType.ContainmentBreach, MoonContractState.GetCurrentContract());
-        round.Time.profitQuota = 300;
-        round.Terminal.groupCredits = 500;
-        round.Start.livingPlayers = 1;
-        if (completed)
-        {
-          ContainmentCompleted.SetValue(null, true);
-          round.Start.shipIsLeaving = true;
-        }
-
-        round.Start.EndOfGameClientRpc(0, 1, 0, 0);
-
-        Assert.Equal(expectedQuota, round.Time.profitQuota);
-        Assert.Equal(expectedCredits, round.Terminal.groupCredits);
-
-        // A repeated round-end call reads the settlement already made: nothing moves twice.
-        round.Start.EndOfGameClientRpc(0, 1, 0, 0);
-        Assert.Equal(expectedQuota, round.Time.profitQuota);
-        Assert.Equal(expectedCredits, round.Terminal.groupCredits);
+        Assert.Equal(expected > 0, QuotaOverhaulRules.TryGetHazardPayPercent(level, out int percent, out string _));
+        Assert.Equal(expected, percent);
       }
       finally
       {
-        ContainmentCompleted.SetValue(null, false);
-        ContractsBootstrap.ContractPenaltyEffectsByTier.Value = penalties;
-        ContractsBootstrap.ContractRewardEffectsByTier.Value = rewards;
+        ContractsBootstrap.QuotaHazardPayPercentByWeather.Value = saved;
+        Object.Destroy(level);
       }
     }
 
     // Job: a round with no contract (the Company moon) pays no reward or penalty; only the crew-loss rule moves the
-    // quota: 3 clients + host, 2 alive, Dynamic cap 0.5 -> 2 x 0.125 = 0.25 of $300 = $75.
+    // quota: 3 clients joined the host, 2 of the 4 die, Dynamic cap 0.5 -> 2 x 0.125 = 0.25 of $300 = $75.
     [Fact]
     public void RoundEndWithoutContractAppliesOnlyTheCrewLossPenalty()
     {
-      using var round = new Round(companyMoon: true);
-      round.Start.StartGame();
-      Assert.Equal(MoonContractType.None, MoonContractState.GetCurrentContract());
-      round.Time.profitQuota = 300;
-      round.Terminal.groupCredits = 500;
-      round.Start.livingPlayers = 2;
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+      HostGame game = round.Game;
+      var clients = new[] { NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient() };
+      try
+      {
+        round.Land("gordion");
+        Assert.Equal(MoonContractType.None, MoonContractState.GetCurrentContract());
+        game.Time.profitQuota = 300;
+        game.Terminal.groupCredits = 500;
+        game.Players[1].KillPlayer(Vector3.zero);
+        game.Players[2].KillPlayer(Vector3.zero);
 
-      round.Start.EndOfGameClientRpc(0, 1, 3, 0);
+        game.Start.ShipLeave();
 
-      Assert.Equal(375, round.Time.profitQuota);
-      Assert.Equal(500, round.Terminal.groupCredits);
+        Assert.True(game.RunUntil(() => game.Time.profitQuota != 300, 30f));
+        Assert.Equal(375, game.Time.profitQuota);
+        Assert.Equal(500, game.Terminal.groupCredits);
+      }
+      finally
+      {
+        foreach (NetworkManager client in clients) NetworkManager.Singleton.DisconnectClient(client.LocalClientId);
+      }
     }
 
     // Rule: the settlement clamps. A reward larger than the quota floors it at $1 (a $0 quota reads as fulfilled),
@@ -162,26 +203,35 @@ namespace TelviVia.Tests
       Assert.Empty(penalty.Owed);
     }
 
-    // Job: the game sets a new profit quota after a met deadline (TimeOfDay.SetNewProfitQuota, patched). The run was
-    // reset with the host alone (base $200), a client joins making 4 with the one connecting (first quota
-    // 200 x 1.75 = $350), then the rollover raises the stored base by 25%: ceil(437.5) = $438, synced to clients.
+    // Job: the game sets a new profit quota once the deadline passes with the quota met (TimeOfDay.SetNewProfitQuota,
+    // patched). A new run with the host alone (base $200); three players join, making 4 (first quota 200 x 1.75 =
+    // $350); the crew has sold enough and plays its last day: the rollover raises the stored base by 25%:
+    // ceil(437.5) = $438.
     [Fact]
     public void NewProfitQuotaRollsTheScaledBaseByTheIncreasePercent()
     {
-      using var round = new Round();
-      round.Start.connectedPlayersAmount = 0;
-      round.Start.ResetShip();
-      Assert.Equal(200, round.Time.profitQuota);
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+      HostGame game = round.Game;
+      game.Start.ResetShip();
+      Assert.Equal(200, game.Time.profitQuota);
+      var clients = new[] { NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient() };
+      try
+      {
+        Assert.Equal(350, game.Time.profitQuota);
+        game.Time.daysUntilDeadline = 1;
+        game.Time.quotaFulfilled = 350;
+        round.Land("gordion");
 
-      round.Start.connectedPlayersAmount = 2;
-      round.Start.OnClientConnect(3);
-      Assert.Equal(350, round.Time.profitQuota);
+        game.Start.ShipLeave();
 
-      round.Time.profitQuota = 1234; // the game's own formula would write another number
-      round.Time.SetNewProfitQuota();
-
-      Assert.Equal(1, round.Time.timesFulfilledQuota);
-      Assert.Equal(438, round.Time.profitQuota);
+        Assert.True(game.RunUntil(() => game.Time.timesFulfilledQuota == 1, 40f));
+        Assert.Equal(438, game.Time.profitQuota);
+      }
+      finally
+      {
+        foreach (NetworkManager client in clients) NetworkManager.Singleton.DisconnectClient(client.LocalClientId);
+        game.Start.ResetShip();
+      }
     }
 
     // Rule: the first quota scales with the crew: 0.25 per player above the threshold (1), counting at most the
