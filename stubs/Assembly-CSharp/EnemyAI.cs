@@ -61,8 +61,16 @@ public class EnemyAI : NetworkBehaviour
         else SetClientCalculatingAI(false);
     }
 
+    private float updateDestinationInterval;
+
     public virtual void Update()
     {
+        // The owner runs the AI every AIIntervalTime.
+        if (IsOwner && !isEnemyDead && (updateDestinationInterval -= Time.deltaTime) <= 0f)
+        {
+            updateDestinationInterval = AIIntervalTime;
+            DoAIInterval();
+        }
         if (stunNormalizedTimer > 0f) stunNormalizedTimer -= Time.deltaTime;
         else if (postStunInvincibilityTimer >= 0f) postStunInvincibilityTimer -= Time.deltaTime * 5f;
     }

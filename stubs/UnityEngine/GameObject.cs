@@ -335,10 +335,11 @@ namespace UnityEngine
                 else
                 {
                     copy = (Component)c.ShallowCopy();
+                    ResetUnserializedFields(copy);
                     copy.Register(c.m_name);
-                    if (copy is MonoBehaviour) ScriptFields(copy);
                     if (copy is Behaviour b) b.m_awoken = false;
                     if (copy is MonoBehaviour mb) mb.ResetRoutines();
+                    if (copy is Animator animator) animator.ResetParameters();
                 }
                 copy.m_gameObject = clone;
                 clone.m_components.Add(copy);
@@ -354,35 +355,18 @@ namespace UnityEngine
             return clone;
         }
 
-        // A script's copy holds what the engine's serializer carries over: its public and [SerializeField] fields that
-        // are neither readonly nor [NonSerialized], lists and arrays as copies of their own; its other fields start as a
-        // new instance of the script sets them, so that no two copies share their state (the engine's and netcode's
-        // own components are copied whole).
-        private static void ScriptFields(Component copy)
+        // A script's fields the engine does not serialize (neither public nor [SerializeField], readonly or
+        // [NonSerialized]) are not copied: the copy holds what a new instance of the script starts with.
+        private static void ResetUnserializedFields(Component copy)
         {
-            Object fresh;
-            try { fresh = (Object)Activator.CreateInstance(copy.GetType(), true); }
-            catch (Exception) { return; }
+            Assembly engine = typeof(GameObject).Assembly;
+            if (copy.GetType().Assembly == engine) return;
+            var fresh = (Object)Activator.CreateInstance(copy.GetType(), true);
             fresh.MarkDestroyed();
-            for (Type t = copy.GetType(); t != null && t.Assembly != typeof(MonoBehaviour).Assembly && !(t.Namespace ?? "").StartsWith("Unity.Netcode"); t = t.BaseType)
-            {
+            for (Type t = copy.GetType(); t != null && t.Assembly != engine; t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    bool serialized = !f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true)) && Serializable(f.FieldType);
-                    object value = f.GetValue(serialized ? copy : fresh);
-                    if (serialized && value is Array array) value = array.Clone();
-                    else if (serialized && value is System.Collections.IList list && f.FieldType.IsGenericType) value = Activator.CreateInstance(f.FieldType, list);
-                    f.SetValue(copy, value);
-                }
-            }
-        }
-
-        private static bool Serializable(Type type)
-        {
-            if (type.IsArray) return type.GetArrayRank() == 1 && Serializable(type.GetElementType());
-            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>)) return Serializable(type.GetGenericArguments()[0]);
-            return type.IsValueType || type == typeof(string) || typeof(Object).IsAssignableFrom(type)
-                || (type.IsSerializable && !type.IsInterface && !type.IsAbstract && !type.IsGenericType && !typeof(Delegate).IsAssignableFrom(type));
+                    if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false)))
+                        f.SetValue(copy, f.GetValue(fresh));
         }
 
         // References inside the copied hierarchy point at the copies, as in the engine.
@@ -396,6 +380,8 @@ namespace UnityEngine
                     if (f.IsInitOnly) continue;
                     object value = f.GetValue(copy);
                     if (value is Object o && map.TryGetValue(o, out Object mapped)) f.SetValue(copy, mapped);
+                    // Listeners added at run time are not copied: the copy's events start with none of them.
+                    else if (value is Events.IRuntimeListeners) f.SetValue(copy, Activator.CreateInstance(value.GetType()));
                     else if (value is Object[] arr && arr.Length > 0)
                     {
                         var newArr = (Object[])arr.Clone();
