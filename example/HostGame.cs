@@ -43,13 +43,15 @@ namespace TelviVia.Example
       Round.dungeonFlowTypes = new[] { new IndoorMapType { dungeonFlow = FacilityAssets.Level1Flow() } };
       Round.mapPropsContainer = new GameObject("MapPropsContainer") { tag = "MapPropsContainer" };
 
+      // The game's items are loaded before the round controller wakes.
+      AllItemsList items = Items();
       var start = new GameObject("StartOfRound");
       start.AddComponent<NetworkObject>();
       Start = start.AddComponent<StartOfRound>();
       Start.randomMapSeed = 4242;
       Start.levels = moons.Select(Moon).ToArray();
       Start.currentLevel = Start.levels[0];
-      Start.allItemsList = Items();
+      Start.allItemsList = items;
       BuildShip();
 
       // The player's input settings: the movement action, read from a gamepad's left stick when one is attached.
@@ -185,7 +187,25 @@ namespace TelviVia.Example
         item.spawnPrefab = prefab;
         list.itemsList.Add(item);
       }
+      list.itemsList.Add(Knife());
       return list;
+    }
+
+    // The kitchen knife: the game's "Knife" item, a scrap weapon (KnifeItem).
+    private static Item Knife()
+    {
+      var item = ScriptableObject.CreateInstance<Item>();
+      item.name = "Knife";
+      item.itemName = "Kitchen knife";
+      item.isScrap = true;
+      item.minValue = 30;
+      item.maxValue = 60;
+      var prefab = new GameObject("KnifeItem");
+      prefab.SetActive(false);
+      prefab.AddComponent<NetworkObject>();
+      prefab.AddComponent<KnifeItem>().itemProperties = item;
+      item.spawnPrefab = prefab;
+      return item;
     }
 
     // The ship: its floor, its rooms' bounds, the props container and the crew's spawn points.
@@ -223,6 +243,8 @@ namespace TelviVia.Example
     private PlayerControllerB Player(int slot)
     {
       var body = new GameObject(slot == 0 ? "Player" : "Player (" + slot + ")");
+      body.layer = 3; // the game's Player layer
+      body.tag = "Player";
       body.AddComponent<NetworkObject>();
       body.transform.position = Start.playerSpawnPositions[slot].position;
       var player = body.AddComponent<PlayerControllerB>();
@@ -241,7 +263,7 @@ namespace TelviVia.Example
       return player;
     }
 
-    // The ship's terminal: its screen, and the keywords the game ships with for these moons (moons, route, confirm, deny).
+    // The ship's terminal: its screen, and the keywords the game ships with for these moons (help, moons, route, confirm, deny).
     private Terminal BuildTerminal()
     {
       var go = new GameObject("Terminal");
@@ -275,6 +297,7 @@ namespace TelviVia.Example
         return keyword;
       }
       var catalogue = string.Join("\n", Start.levels.Select(level => "* " + level.PlanetName.Split(' ').Last()));
+      Keyword("help", false, Node("HelpCommands", ">MOONS\nTo see the list of moons the autopilot can route to.\n\n"));
       Keyword("moons", false, Node("MoonsCatalogue", "Welcome to the exomoons catalogue.\n\n" + catalogue + "\n\n"));
       var confirm = Keyword("confirm", false);
       var deny = Keyword("deny", false);

@@ -240,8 +240,13 @@ namespace GameNetcodeStuff
             SetObjectAsNoLongerHeld(inShip, inShipRoom, parent != null ? parent.InverseTransformPoint(floor) : floor, item);
         }
 
+        /// <summary>
+        /// The drop: the item leaves the player's hands and rests at the floor position (in the elevator's or the
+        /// props container's space), noting whether it lies in the ship (its elevator, its room).
+        /// </summary>
         public void SetObjectAsNoLongerHeld(bool droppedInElevator, bool droppedInShipRoom, Vector3 targetFloorPosition, GrabbableObject dropObject, int floorYRot = -1)
         {
+            if (dropObject == null) return;
             Transform parent = playersManager == null ? null : droppedInElevator ? playersManager.elevatorTransform : playersManager.propsContainer;
             dropObject.parentObject = null;
             dropObject.transform.SetParent(parent, true);

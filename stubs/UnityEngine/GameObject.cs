@@ -334,9 +334,12 @@ namespace UnityEngine
                 }
                 else
                 {
-                    copy = CloneComponent(c);
+                    copy = (Component)c.ShallowCopy();
+                    ResetUnserializedFields(copy);
+                    copy.Register(c.m_name);
                     if (copy is Behaviour b) b.m_awoken = false;
                     if (copy is MonoBehaviour mb) mb.ResetRoutines();
+                    if (copy is Animator animator) animator.ResetParameters();
                 }
                 copy.m_gameObject = clone;
                 clone.m_components.Add(copy);
@@ -352,43 +355,18 @@ namespace UnityEngine
             return clone;
         }
 
-        // The engine copies a script's serialised state only: its public and [SerializeField] fields that are neither
-        // readonly nor [NonSerialized], arrays and lists as new ones, and no event's runtime listeners. Every other field
-        // keeps what the new instance's initialisers give it, so each copy has its own NetworkVariable, list or cache.
-        // The engine's own components are copied whole.
-        private static Component CloneComponent(Component source)
+        // A script's fields the engine does not serialize (neither public nor [SerializeField], readonly or
+        // [NonSerialized]) are not copied: the copy holds what a new instance of the script starts with.
+        private static void ResetUnserializedFields(Component copy)
         {
-            Type type = source.GetType();
-            if (type.Assembly == typeof(GameObject).Assembly)
-            {
-                var whole = (Component)source.ShallowCopy();
-                whole.Register(source.m_name);
-                return whole;
-            }
-            var copy = (Component)Activator.CreateInstance(type, true);
-            copy.m_name = source.m_name;
-            for (Type t = type; t != typeof(Object); t = t.BaseType)
-            {
-                bool engine = t.Assembly == typeof(GameObject).Assembly;
+            Assembly engine = typeof(GameObject).Assembly;
+            if (copy.GetType().Assembly == engine) return;
+            var fresh = (Object)Activator.CreateInstance(copy.GetType(), true);
+            fresh.MarkDestroyed();
+            for (Type t = copy.GetType(); t != null && t.Assembly != engine; t = t.BaseType)
                 foreach (FieldInfo f in t.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
-                {
-                    object value = f.GetValue(source);
-                    if (engine) f.SetValue(copy, value);
-                    else if (!f.IsInitOnly && !f.IsNotSerialized && (f.IsPublic || f.IsDefined(typeof(SerializeField), true))
-                        && !IsEvent(value))
-                        f.SetValue(copy, value is Array array ? array.Clone()
-                            : value != null && value.GetType().IsGenericType && value.GetType().GetGenericTypeDefinition() == typeof(List<>) ? Activator.CreateInstance(value.GetType(), value)
-                            : value);
-                }
-            }
-            return copy;
-        }
-
-        private static bool IsEvent(object value)
-        {
-            for (Type t = value?.GetType(); t != null; t = t.BaseType)
-                if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(Events.UnityEvent<>)) return true;
-            return false;
+                    if (f.IsInitOnly || f.IsNotSerialized || !(f.IsPublic || f.IsDefined(typeof(SerializeField), false)))
+                        f.SetValue(copy, f.GetValue(fresh));
         }
 
         // References inside the copied hierarchy point at the copies, as in the engine.
@@ -402,6 +380,8 @@ namespace UnityEngine
                     if (f.IsInitOnly) continue;
                     object value = f.GetValue(copy);
                     if (value is Object o && map.TryGetValue(o, out Object mapped)) f.SetValue(copy, mapped);
+                    // Listeners added at run time are not copied: the copy's events start with none of them.
+                    else if (value is Events.IRuntimeListeners) f.SetValue(copy, Activator.CreateInstance(value.GetType()));
                     else if (value is Object[] arr && arr.Length > 0)
                     {
                         var newArr = (Object[])arr.Clone();
