@@ -200,10 +200,12 @@ namespace TelviVia.Example
       item.isScrap = true;
       item.minValue = 30;
       item.maxValue = 60;
-      var prefab = new GameObject("KnifeItem");
+      var prefab = new GameObject("KnifeItem") { tag = "PhysicsProp", layer = LayerMask.NameToLayer("Props") };
       prefab.SetActive(false);
       prefab.AddComponent<NetworkObject>();
-      prefab.AddComponent<KnifeItem>().itemProperties = item;
+      var knife = prefab.AddComponent<KnifeItem>();
+      knife.itemProperties = item;
+      knife.propColliders = new Collider[] { prefab.AddComponent<BoxCollider>() };
       item.spawnPrefab = prefab;
       return item;
     }
