@@ -18,22 +18,26 @@ namespace TelviVia.Example
   {
     private const string DataFile = "com.zenririx.company.authored-placements.json";
 
+    /// <summary>The plug-ins the loader starts beside TelviVia: its hard dependencies and the optional plug-ins' replacements.</summary>
+    public static Assembly[] Dependencies => new[]
+    {
+      typeof(ZENRIRIXCore.ZENRIRIXCorePlugin).Assembly,
+      typeof(LethalLib.Plugin).Assembly,
+      typeof(Dawn.DawnPlugin).Assembly,
+      typeof(InteractiveTerminalAPI.Plugin).Assembly,
+      typeof(MoreShipUpgrades.Plugin).Assembly,
+      typeof(WesleysInteriorTools.WesleysInteriorToolsPlugin).Assembly,
+      typeof(ZENRIRIXUpgrades.ZENRIRIXUpgradesPlugin).Assembly,
+      typeof(ZENRIRIXInteractions.ZENRIRIXInteractionsPlugin).Assembly,
+    };
+
     public static int Main(string[] args)
     {
       string moon = args.Length > 0 ? args[0] : "Assurance";
       float seconds = args.Length > 1 ? float.Parse(args[1], CultureInfo.InvariantCulture) : 60f;
 
       string plugin = Install();
-      Chainloader.Start(
-        typeof(ZENRIRIXCore.ZENRIRIXCorePlugin).Assembly,
-        typeof(LethalLib.Plugin).Assembly,
-        typeof(Dawn.DawnPlugin).Assembly,
-        typeof(InteractiveTerminalAPI.Plugin).Assembly,
-        typeof(MoreShipUpgrades.Plugin).Assembly,
-        typeof(WesleysInteriorTools.WesleysInteriorToolsPlugin).Assembly,
-        typeof(ZENRIRIXUpgrades.ZENRIRIXUpgradesPlugin).Assembly,
-        typeof(ZENRIRIXInteractions.ZENRIRIXInteractionsPlugin).Assembly,
-        Assembly.LoadFrom(plugin));
+      Chainloader.Start(Dependencies.Append(Assembly.LoadFrom(plugin)).ToArray());
 
       var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance", "56 Vow");
       int level = game.MoonIndex(moon);

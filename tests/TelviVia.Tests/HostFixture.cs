@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using BepInEx.Bootstrap;
 using Xunit;
@@ -26,16 +27,7 @@ namespace TelviVia.Tests
         Directory.CreateDirectory(BepInEx.Paths.ConfigPath);
         File.Copy(Path.Combine(Path.GetDirectoryName(typeof(Plugin).Assembly.Location), PlacementsFile),
           Path.Combine(BepInEx.Paths.ConfigPath, PlacementsFile), true);
-        Chainloader.Start(
-          typeof(ZENRIRIXCore.ZENRIRIXCorePlugin).Assembly,
-          typeof(LethalLib.Plugin).Assembly,
-          typeof(Dawn.DawnPlugin).Assembly,
-          typeof(InteractiveTerminalAPI.Plugin).Assembly,
-          typeof(MoreShipUpgrades.Plugin).Assembly,
-          typeof(WesleysInteriorTools.WesleysInteriorToolsPlugin).Assembly,
-          typeof(ZENRIRIXUpgrades.ZENRIRIXUpgradesPlugin).Assembly,
-          typeof(ZENRIRIXInteractions.ZENRIRIXInteractionsPlugin).Assembly,
-          typeof(Plugin).Assembly);
+        Chainloader.Start(TelviVia.Example.Program.Dependencies.Append(typeof(Plugin).Assembly).ToArray());
       }
     }
 
