@@ -72,6 +72,7 @@ namespace TelviVia.Tests
       Assert.True(game.RunUntil(() => Object.FindObjectOfType<BlacksiteShipController>() == null && BlacksiteLine() == null, 120f));
       Assert.Empty(Soldiers());
       Assert.True(drive.transform.position.y > 20f);
+      Assert.True(game.RunUntil(() => HostGame.ScreenTexts().Any(t => t.Text.Contains("DRIVE LOST")), 5f));
 
       game.Start.ShipLeave();
       Assert.True(game.RunUntil(() => game.Start.inShipPhase, 60f));

@@ -1,4 +1,5 @@
 using System.Linq;
+using TelviVia.Contracts._Shared;
 using TelviVia.Contracts.Payload;
 using Unity.Netcode;
 using UnityEngine;
@@ -208,6 +209,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 record.CarrierId = NoCarrier;
                 Records[i] = record;
                 BlacksiteDiagnostics.Log("Extraction", $"event=extracted, object={record.ObjectId}, kind={record.Kind}.");
+                MoonContractState.NotifyBlacksiteObjectiveDepartedServer(record.Kind);
             }
         }
 
