@@ -187,12 +187,12 @@ namespace TelviVia.Example
         item.spawnPrefab = prefab;
         list.itemsList.Add(item);
       }
-      list.itemsList.Add(Knife());
+      list.itemsList.Add(Knife(prefabs.transform));
       return list;
     }
 
     // The kitchen knife: the game's "Knife" item, a scrap weapon (KnifeItem).
-    private static Item Knife()
+    private static Item Knife(Transform prefabs)
     {
       var item = ScriptableObject.CreateInstance<Item>();
       item.name = "Knife";
@@ -201,7 +201,7 @@ namespace TelviVia.Example
       item.minValue = 30;
       item.maxValue = 60;
       var prefab = new GameObject("KnifeItem") { tag = "PhysicsProp", layer = LayerMask.NameToLayer("Props") };
-      prefab.SetActive(false);
+      prefab.transform.SetParent(prefabs, false);
       prefab.AddComponent<NetworkObject>();
       var knife = prefab.AddComponent<KnifeItem>();
       knife.itemProperties = item;
