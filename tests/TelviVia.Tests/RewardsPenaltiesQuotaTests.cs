@@ -90,6 +90,23 @@ namespace TelviVia.Tests
       Assert.Contains("WHISTLEBLOWER · " + outcome, CoreRound.Screen());
     }
 
+    // Job: the round's XP hand-off. A completed contract's xp: reward is paid through the Upgrades plug-in's
+    // ProgressionApi; its round XP bar is held while the performance report stands and shows the round's XP when the report hands over.
+    [Fact]
+    public void AContractsXpRewardReachesTheUpgradesBarOnceTheReportHasEnded()
+    {
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+      round.Set(ContractsBootstrap.ContractRewardEffectsByTier, "xp:150");
+      HostGame game = round.Game;
+      round.Force("Experimentation", "Whistleblower");
+      round.Land("experimentation");
+      round.KillTheWitness();
+
+      round.Leave();
+      Assert.DoesNotContain("ROUND XP", CoreRound.Screen());
+      Assert.True(game.RunUntil(() => CoreRound.Screen().Contains("ROUND XP +150"), 40f));
+    }
+
     // Job: hazard pay. A contract completed on a moon whose weather is listed in Hazard Pay Percent By Weather
     // (Eclipse=10 by default) takes that percent more off the quota after the reward: $300 - 15% = $255, - 10% = $229.
     [Fact]
