@@ -20,13 +20,7 @@ namespace UnityEngine
         public static float realtimeSinceStartup => (float)s_unscaledTime;
         public static double realtimeSinceStartupAsDouble => s_unscaledTime;
 
-        // Moves the stand-in's clock one frame on, then lets coroutines and timed calls run.
-        internal static void Advance(float unscaledDelta)
-        {
-            MoveClock(unscaledDelta);
-            MonoBehaviour.Scheduler.Tick();
-        }
-
+        // Moves the stand-in's clock one frame on (the frame loop, EngineLoop.RunFrame, calls it).
         internal static void MoveClock(float unscaledDelta)
         {
             unscaledDeltaTime = unscaledDelta;
