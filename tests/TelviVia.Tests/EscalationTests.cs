@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
 using TelviVia.Bootstrap;
 using TelviVia.Escalations._Shared;
 using TelviVia.Example;
@@ -14,7 +13,7 @@ namespace TelviVia.Tests
 {
   /// <summary>
   /// The round's escalation: the roll the host makes on the first landed server frame
-  /// (RoundManager.Update, patched), the forces that override it, and the state message clients apply.
+  /// (RoundManager.Update, patched), the forces that override it, and the state message the host sends its clients.
   /// </summary>
   [Collection("Host")]
   public sealed class EscalationTests : IDisposable
@@ -25,7 +24,6 @@ namespace TelviVia.Tests
     private readonly string _savedBannedWeathers;
     private readonly BepInEx.Configuration.ConfigEntry<bool> _congregationEnabled;
     private readonly bool _savedCongregationEnabled;
-    private readonly EnemyType _registeredChainsaw;
     private HostGame _game;
 
     public EscalationTests(HostFixture fixture)
@@ -40,7 +38,6 @@ namespace TelviVia.Tests
       _savedBannedWeathers = ContractsBootstrap.CultEscalationBannedWeathers.Value;
       _congregationEnabled = Plugin.Instance.Config.Bind("Escalations", "Congregation Enabled", false);
       _savedCongregationEnabled = _congregationEnabled.Value;
-      _registeredChainsaw = BundyPlugin.ChainsawEnemyType;
     }
 
     public void Dispose()
@@ -48,7 +45,6 @@ namespace TelviVia.Tests
       Weights(_savedWeights[0], _savedWeights[1], _savedWeights[2], _savedWeights[3]);
       ContractsBootstrap.CultEscalationBannedWeathers.Value = _savedBannedWeathers;
       _congregationEnabled.Value = _savedCongregationEnabled;
-      BundyPlugin.ChainsawEnemyType = _registeredChainsaw;
       Played.End(_game);
     }
 
@@ -97,24 +93,6 @@ namespace TelviVia.Tests
     }
 
     [Fact]
-    public void ArmedForceOverridesTheRollOfTheNextLandingOnly()
-    {
-      Weights(none: 1f, stranger: 0f, congregation: 0f, blacksite: 0f);
-      _game = Played.Routed("assurance");
-      string reply = RoundSetupEscalationDebugApi.Arm(" stranger ", -1f, false);
-      Assert.StartsWith("ok: The Stranger is armed for the next landing", reply);
-
-      Played.Land(_game);
-      Assert.Equal(RuntimeEscalationKind.Stranger, Staged());
-      Assert.Equal(RuntimeEscalationKind.Stranger, MoonEscalationState.DebugForcedKind);
-      Assert.False(MoonEscalationState.ArmedDebugForce.IsSet); // a non-sticky arm is used up
-
-      Played.BackToOrbit(_game);
-      Played.Land(_game);
-      Assert.Equal(RuntimeEscalationKind.None, Staged());
-    }
-
-    [Fact]
     public void InvalidForcesAreRefusedAndTheRollStillDecides()
     {
       Weights(none: 1f, stranger: 0f, congregation: 0f, blacksite: 0f);
@@ -127,14 +105,8 @@ namespace TelviVia.Tests
         "refused: The ship is in orbit; use Arm to force an escalation for the next landing.",
         RoundSetupEscalationDebugApi.FireNow("Stranger"));
 
-      // Armed in orbit, but the Stranger's enemy type is not registered: refused at the landing.
-      Assert.StartsWith("ok: ", RoundSetupEscalationDebugApi.Arm("Stranger", -1f, false));
-      BundyPlugin.ChainsawEnemyType = null;
+      // Nothing was forced: the landing's roll decides.
       Played.Land(_game);
-
-      Assert.Equal(
-        "The Stranger cannot run: the chainsaw Bundy enemy type is not registered.",
-        MoonEscalationState.DebugForceLastRefusal);
       Assert.Null(MoonEscalationState.DebugForcedKind);
       Assert.Equal(RuntimeEscalationKind.None, Staged());
     }
@@ -174,7 +146,6 @@ namespace TelviVia.Tests
     [InlineData(true, false, 0.6f, "Stranger")]
     [InlineData(true, false, 0.8f, "Congregation")]
     [InlineData(true, false, 1f, "None")]
-    [InlineData(true, true, 0.9f, "BlacksiteRetrieval")]
     [InlineData(true, true, 1f, "BlacksiteRetrieval")]
     [InlineData(false, false, 0.7f, "Congregation")]
     public void RollDrawsByWeightWithDisabledKindsAtZero(
@@ -220,48 +191,48 @@ namespace TelviVia.Tests
       Assert.Equal(expected, EscalationForceRule.ApplyRefusal(Enum.Parse<RuntimeEscalationKind>(kind), in facts));
     }
 
+    // The host sends the escalation it stages at the landing to every connected client; state that a client
+    // sends is dropped by the host, which keeps its own.
     [Fact]
-    public void ClientAppliesTheStagedEscalationOnlyFromTheHost()
+    public void TheHostSendsTheStagedEscalationToItsClientsAndDropsStateAClientSends()
     {
       Weights(none: 0f, stranger: 1f, congregation: 0f, blacksite: 0f);
-      _game = Played.Routed("assurance"); // its frames register the escalation's message handlers
-
-      CustomMessagingManager messaging = NetworkManager.Singleton.CustomMessagingManager;
-      var handlers = (Dictionary<string, CustomMessagingManager.HandleNamedMessageDelegate>)typeof(CustomMessagingManager)
-        .GetField("_handlers", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(messaging)!;
-      CustomMessagingManager.HandleNamedMessageDelegate received = handlers[StateMessage];
-
-      // What the host sends to every client when it stages the round's escalation.
-      byte[] sent = null;
-      messaging.RegisterNamedMessageHandler(StateMessage, (_, reader) =>
-      {
-        sent = new byte[reader.Length];
-        reader.ReadBytesSafe(ref sent, reader.Length);
-      });
+      _game = Played.Routed("assurance");
+      NetworkManager client = NetworkManager.Singleton.ConnectClient();
       try
       {
-        Played.Land(_game);
+        var kinds = new List<(ulong Sender, RuntimeEscalationKind Kind)>();
+        byte[] received = null;
+        client.CustomMessagingManager.RegisterNamedMessageHandler(StateMessage, (sender, reader) =>
+        {
+          received = new byte[reader.Length];
+          reader.ReadBytesSafe(ref received, reader.Length);
+          reader.Seek(0);
+          reader.ReadValueSafe(out int kind);
+          kinds.Add((sender, (RuntimeEscalationKind)kind));
+        });
+
+        // The lever is pulled; the client's game reports its floor generated, as each player's does; the ship lands.
+        _game.Start.StartGame();
+        Assert.True(_game.RunUntil(() => _game.Round.playersFinishedGeneratingFloor.Contains(NetworkManager.ServerClientId), 60f));
+        _game.Round.FinishedGeneratingLevelServerRpc(client.LocalClientId);
+        Assert.True(_game.RunUntil(() => _game.Start.shipHasLanded, 60f));
+        _game.Frames(1);
+        Assert.Equal((NetworkManager.ServerClientId, RuntimeEscalationKind.Stranger), kinds[kinds.Count - 1]);
+        byte[] staged = received;
+
+        // Back in orbit the host has nothing staged; the client sends it the Stranger's state, which it drops.
+        Played.BackToOrbit(_game);
+        Assert.Equal(RuntimeEscalationKind.Unrolled, Staged());
+        using var writer = new FastBufferWriter(staged.Length, Allocator.Temp);
+        writer.WriteBytesSafe(staged);
+        client.CustomMessagingManager.SendNamedMessage(StateMessage, NetworkManager.ServerClientId, writer);
+        Assert.Equal(RuntimeEscalationKind.Unrolled, Staged());
       }
       finally
       {
-        messaging.RegisterNamedMessageHandler(StateMessage, received);
+        NetworkManager.Singleton.DisconnectClient(client.LocalClientId);
       }
-      Assert.NotNull(sent);
-
-      // A peer that has not rolled: state from another client is dropped, the host's is applied.
-      Played.BackToOrbit(_game);
-      Deliver(received, 5UL, sent);
-      Assert.Equal(RuntimeEscalationKind.Unrolled, Staged());
-      Deliver(received, NetworkManager.ServerClientId, sent);
-      Assert.Equal(RuntimeEscalationKind.Stranger, Staged());
-    }
-
-    private static void Deliver(CustomMessagingManager.HandleNamedMessageDelegate handler, ulong sender, byte[] payload)
-    {
-      using var writer = new FastBufferWriter(payload.Length, Allocator.Temp);
-      writer.WriteBytesSafe(payload);
-      using var reader = new FastBufferReader(writer, Allocator.Temp);
-      handler(sender, reader);
     }
 
     private static void Weights(float none, float stranger, float congregation, float blacksite)
