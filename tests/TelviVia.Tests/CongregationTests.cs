@@ -33,8 +33,11 @@ namespace TelviVia.Tests
       Played.End(_game);
     }
 
+    // Job: the Congregation forced onto a played landing places its ritual on the moon's ground away from the ship,
+    // spawns its congregants by role and gathers them there, and drums the ceremony through its phases until the
+    // Seraphim is summoned.
     [Fact]
-    public void RitualIsPlacedOnTheNavMeshAwayFromTheShip()
+    public void RitualIsPlacedItsCongregantsGatherAndTheCeremonyDrumsUntilTheSeraphimIsSummoned()
     {
       Landed();
 
@@ -45,13 +48,8 @@ namespace TelviVia.Tests
       Assert.True(NavMesh.SamplePosition(drum.transform.position, out NavMeshHit hit, 0.5f, NavMesh.AllAreas));
       Assert.InRange(hit.position.y, -1f, 1f); // on the moon's ground, not in the facility below it
       Assert.True(Vector3.Distance(drum.transform.position, _game.Start.elevatorTransform.position) > 50f);
-    }
 
-    [Fact]
-    public void CongregantsSpawnByRoleAndGatherAtTheRitual()
-    {
-      Landed();
-
+      // The congregants spawn by role and walk to the ritual.
       int total = ContractsBootstrap.CultEscalationRedCount.Value + ContractsBootstrap.CultEscalationBlackCount.Value
         + ContractsBootstrap.CultEscalationWhiteCount.Value;
       Assert.True(_game.RunUntil(() => Object.FindObjectsOfType<CongregantAI>().Length == total, 15f));
@@ -61,20 +59,13 @@ namespace TelviVia.Tests
       Assert.Single(congregants, c => c.IsWhiteCultist);
       Assert.All(congregants, c => Assert.Contains(c, _game.Round.SpawnedEnemies));
       Assert.True(_game.RunUntil(() => Played.OnScreen("FIGURES GATHERING OUTSIDE"), 10f));
-
-      Vector3 ritual = GameObject.Find(Drum).transform.position;
+      Vector3 ritual = drum.transform.position;
       float before = congregants.Average(c => Vector3.Distance(c.transform.position, ritual));
       _game.Run(5f);
       Assert.True(congregants.Average(c => Vector3.Distance(c.transform.position, ritual)) < before - 5f);
-    }
-
-    [Fact]
-    public void CeremonyDrumsThroughItsPhasesUntilTheSeraphimIsSummoned()
-    {
-      Landed();
 
       Assert.True(_game.RunUntil(() => RitualPercent() != null, 120f));
-      Assert.Contains(GameObject.Find(Drum).GetComponentsInChildren<AudioSource>(), a => a.isPlaying && a.clip.name.StartsWith("Congregation"));
+      Assert.Contains(drum.GetComponentsInChildren<AudioSource>(), a => a.isPlaying && a.clip.name.StartsWith("Congregation"));
       Assert.NotNull(GameObject.Find(RitualFire));
 
       // The meter climbs over frames through the red prayer (33) and the all prayer (66) to the summon.

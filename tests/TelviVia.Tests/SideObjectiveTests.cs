@@ -12,7 +12,7 @@ namespace TelviVia.Tests
 {
   /// <summary>
   /// An interior made with Wesley's Interior Tools carries an optional objective: the card shows it once the local
-  /// player sights one of its props, its scan node is pinned on the HUD for a while, the props' triggers count its
+  /// player sights one of its props, its scan node is pinned on the HUD for six seconds, the props' triggers count its
   /// steps up to the reward case, and the round-end report counts it.
   /// </summary>
   [Collection("Host")]
@@ -31,6 +31,7 @@ namespace TelviVia.Tests
         Assert.True(game.RunUntil(() => HudRound.Shows("SURVEY"), 20f));
         game.Run(8f);
         Assert.False(HudRound.Shows("OPTIONAL"));
+        Assert.DoesNotContain(game.Hud.scanElements, e => e.gameObject.activeSelf);
 
         interior.LookAtValves(player);
         Assert.True(game.RunUntil(() => HudRound.Shows("Complete the objective 0/2"), 2f));
@@ -38,7 +39,16 @@ namespace TelviVia.Tests
         // The first sight draws a halo around the valve seen, on this player's screen only, for about two seconds.
         var halo = player.gameplayCamera.GetComponentInChildren<TelviVia.ShipSystems.Rendering.Outlines.OutlineEffect>();
         Assert.Contains(interior.Valves[0].GetComponentInParent<MeshRenderer>(), halo.Targets.Keys);
+        // No scan is pinged: once the card has revealed the objective, the HUD's scan display shows its node as if
+        // just scanned, for six seconds.
+        Assert.True(game.RunUntil(() => game.Hud.scanElements.Any(e => e.gameObject.activeSelf), 5f));
+        float pinned = UnityEngine.Time.time;
+        var shown = game.Hud.scanElements.Single(e => e.gameObject.activeSelf);
+        Assert.Equal(new[] { "OPTIONAL", "Complete the objective 0/2" },
+          shown.GetComponentsInChildren<TMPro.TMP_Text>(true).Select(t => t.text));
         Assert.True(game.RunUntil(() => halo == null, 3f));
+        Assert.True(game.RunUntil(() => !shown.gameObject.activeSelf, 7f));
+        Assert.InRange(UnityEngine.Time.time - pinned, 5.5f, 6.5f);
 
         interior.Turn(player, 0);
         Assert.True(game.RunUntil(() => HudRound.Shows("Complete the objective 1/2"), 3f));
@@ -53,31 +63,6 @@ namespace TelviVia.Tests
 
         game.Start.ShipLeave();
         Assert.True(game.RunUntil(() => HudRound.Shows("Optional objectives: 1 of 1 completed"), 30f));
-        HudRound.EndRound(game);
-      }
-    }
-
-    [Fact]
-    public void SightingTheObjectivePinsItsScanNodeOnTheHudForSixSeconds()
-    {
-      using (var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance"))
-      using (HudRound.Land(game, "experimentation", MoonContractType.Survey))
-      {
-        var interior = new Interior(game);
-        var player = interior.WalkIn();
-        Assert.True(game.RunUntil(() => HudRound.Shows("SURVEY"), 20f));
-        game.Run(8f);
-        Assert.DoesNotContain(game.Hud.scanElements, e => e.gameObject.activeSelf);
-
-        // No scan is pinged: once the card has revealed the objective, the HUD's scan display shows its node as if
-        // just scanned.
-        interior.LookAtValves(player);
-        Assert.True(game.RunUntil(() => game.Hud.scanElements.Any(e => e.gameObject.activeSelf), 5f));
-        var shown = game.Hud.scanElements.Single(e => e.gameObject.activeSelf);
-        Assert.Equal(new[] { "OPTIONAL", "Complete the objective 0/2" },
-          shown.GetComponentsInChildren<TMPro.TMP_Text>(true).Select(t => t.text));
-        Assert.False(game.RunUntil(() => !shown.gameObject.activeSelf, 5.5f));
-        Assert.True(game.RunUntil(() => !shown.gameObject.activeSelf, 1f));
         HudRound.EndRound(game);
       }
     }

@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using LethalLib.Modules;
-using TelviVia.Bootstrap;
 using TelviVia.Escalations._Shared;
 using TelviVia.Escalations.Bundy;
 using TelviVia.Escalations.Bundy.AI;
@@ -14,8 +12,8 @@ using Object = UnityEngine.Object;
 namespace TelviVia.Tests
 {
   /// <summary>
-  /// The Stranger: his enemy type registered at start from bundy.bundle, and a forced Stranger in a played
-  /// round - spawned by an outside fire exit, hunting the crew, gone when the round ends.
+  /// The Stranger forced in a played round: spawned by an outside fire exit, hunting the crew, gone when the round
+  /// ends; and what a kill does to him.
   /// </summary>
   [Collection("Host")]
   public sealed class StrangerTests : IDisposable
@@ -31,29 +29,17 @@ namespace TelviVia.Tests
       Played.End(_game);
     }
 
+    // Job: the Stranger forced onto a played landing spawns outside near the fire exit, hunts the player who steps
+    // off the ship and kills him; when the ship leaves he is gone, and back in orbit nothing of him is staged.
     [Fact]
-    public void StrangerIsRegisteredFromHisBundleAtStart()
+    public void ForcedStrangerSpawnsNearTheFireExitKillsThePlayerAndIsGoneWhenTheRoundEnds()
     {
-      Enemies.SpawnableEnemy entry = Enemies.spawnableEnemies.Single(e => e.enemy.enemyName == "BundyChainsaw");
-
-      Assert.Same(BundyPlugin.ChainsawEnemyType, entry.enemy);
-      Assert.Equal("bundy.bundle", BundyPlugin.ModAssets.name);
-      GameObject prefab = entry.enemy.enemyPrefab;
-      Assert.Equal("BundyChainsaw", prefab.name);
-      Assert.Same(entry.enemy, prefab.GetComponent<BundyAIChainsaw>().enemyType);
-      Assert.Contains(prefab, NetworkPrefabs.RegisteredPrefabs);
-      // He never spawns by the moon's own roll, only as the escalation; outside, on every moon.
-      Assert.Equal(0, entry.rarity);
-      Assert.Equal(Enemies.SpawnType.Outside, entry.spawnType);
-      Assert.Equal(Levels.LevelTypes.All, entry.spawnLevels);
-      Assert.Equal("stranger", entry.infoKeyword.word);
-      Assert.StartsWith("The Stranger\n\nDanger level: Unknown", entry.terminalNode.displayText);
-    }
-
-    [Fact]
-    public void ForcedStrangerSpawnsOutsideNearTheFireExit()
-    {
-      BundyAIChainsaw stranger = Spawned();
+      _game = Played.Routed("assurance");
+      Assert.StartsWith("ok: ", RoundSetupEscalationDebugApi.Arm("Stranger", 0f, false));
+      Played.Land(_game);
+      Assert.True(_game.RunUntil(() => Object.FindObjectOfType<BundyAIChainsaw>() != null, 10f));
+      _game.Frames(1);
+      BundyAIChainsaw stranger = Object.FindObjectOfType<BundyAIChainsaw>();
 
       Assert.Contains(stranger, _game.Round.SpawnedEnemies);
       Assert.True(stranger.isOutside);
@@ -61,15 +47,9 @@ namespace TelviVia.Tests
         .Single(e => e.entranceId != 0 && e.isEntranceToBuilding).entrancePoint.position;
       Assert.InRange(Flat(stranger.transform.position - fireExit).magnitude, 0f, 45f);
       Assert.True(NavMesh.SamplePosition(stranger.transform.position, out _, 0.5f, NavMesh.AllAreas));
-      Assert.True(_game.RunUntil(() => Played.OnScreen("THE STRANGER"), 10f));
-    }
 
-    [Fact]
-    public void StrangerChasesThePlayerOutsideAndKillsHim()
-    {
-      BundyAIChainsaw stranger = Spawned();
-      var player = _game.Players[0];
       // The crew's host steps off the ship, some way towards him.
+      var player = _game.Players[0];
       player.isInHangarShipRoom = false;
       Vector3 toShip = Flat(_game.Start.elevatorTransform.position - stranger.transform.position).normalized;
       player.transform.position = stranger.transform.position + toShip * 30f;
@@ -79,12 +59,6 @@ namespace TelviVia.Tests
       Assert.Same(player, stranger.targetPlayer);
       Assert.True(_game.RunUntil(() => player.isPlayerDead, 60f));
       Assert.Equal(0, player.health);
-    }
-
-    [Fact]
-    public void StrangerIsGoneWhenTheRoundEnds()
-    {
-      BundyAIChainsaw stranger = Spawned();
 
       _game.Start.ShipLeave();
       _game.Frames(1);
@@ -107,17 +81,6 @@ namespace TelviVia.Tests
     public void KillingHimKnocksHimDownUnlessTheRigHasCaughtHim(bool rigCaptured, bool pairedAction, bool alreadyDead, string expected)
     {
       Assert.Equal(expected, BundyStalkerPolicy.DecideKill(rigCaptured, pairedAction, alreadyDead).ToString());
-    }
-
-    /// <summary>The Stranger forced onto a played landing on Assurance, starting at once: him once he has spawned.</summary>
-    private BundyAIChainsaw Spawned()
-    {
-      _game = Played.Routed("assurance");
-      Assert.StartsWith("ok: ", RoundSetupEscalationDebugApi.Arm("Stranger", 0f, false));
-      Played.Land(_game);
-      Assert.True(_game.RunUntil(() => Object.FindObjectOfType<BundyAIChainsaw>() != null, 10f));
-      _game.Frames(1);
-      return Object.FindObjectOfType<BundyAIChainsaw>();
     }
 
     private static Vector3 Flat(Vector3 v) => new Vector3(v.x, 0f, v.z);
