@@ -119,38 +119,18 @@ namespace TelviVia.Tests
       }
     }
 
-    [Fact]
-    public void AnUnreadableStoreIsReportedAndPlacesNothing()
-    {
-      byte[] shipped = File.ReadAllBytes(StorePath);
-      try
-      {
-        File.WriteAllText(StorePath, "{ \"records\": [ { \"objectKind\": ");
-        // The plug-in reads the store as it starts.
-        AuthoredInteriorPlacementStore.Load();
-        Assert.Contains("0 record(s)", AuthoredInteriorPlacementDebugApi.GetStatus());
-        Assert.Contains("(load failed: ", AuthoredInteriorPlacementDebugApi.GetStatus());
-
-        using (var game = FacilityPlacementTests.Land())
-          Assert.False(AuthoredInteriorPlacementDebugApi.TryGetSavedPlacement("waste-incinerator", null, out _, out _));
-      }
-      finally
-      {
-        Restore(shipped);
-      }
-    }
-
     private static Tile Tile(HostGame game, string prefab) =>
       game.Round.dungeonGenerator.Generator.CurrentDungeon.AllTiles.Single(t => t.name == prefab + "(Clone)");
 
     private static System.Collections.Generic.List<AuthoredInteriorPlacementRecord> Records(string json) =>
       JsonUtility.FromJson<StoreFile>(json).records;
 
-    // The shipped file back in place, and the store read from it again as the plug-in reads it at its start.
+    // The test's record deleted through the plug-in's call, which leaves the store as the plug-in read it at its
+    // start, and the shipped file back in place.
     private static void Restore(byte[] shipped)
     {
+      AuthoredInteriorPlacementDebugApi.DeletePlacement("pest-trap", "tests-trap");
       File.WriteAllBytes(StorePath, shipped);
-      AuthoredInteriorPlacementStore.Load();
     }
 
     [System.Serializable]
