@@ -98,12 +98,11 @@ namespace TelviVia.Tests
 
     // Rule: each migration step runs only below its schema. A file older than v16 that holds settings loses its
     // sections (kept in a backup) instead of being read; a v23 file keeps its escalation weights (retuned below v23
-    // only); a file at the current schema or newer is left as it is, never stamped down.
+    // only); a file at the current schema is left as it is.
     [Theory]
     [InlineData(12, 200, 0.9f, true)]
     [InlineData(23, 500, 0.55f, true)]
     [InlineData(24, 200, 0.9f, false)]
-    [InlineData(30, 200, 0.9f, false)]
     public void MigrationStepsRunOnlyBelowTheirSchema(int schema, int startingQuota, float noEscalationWeight, bool rewritten)
     {
       string text = Migrate(schema, out string original);

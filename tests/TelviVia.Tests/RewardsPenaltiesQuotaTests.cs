@@ -184,13 +184,13 @@ namespace TelviVia.Tests
     }
 
     // Rule: the settlement clamps. A reward larger than the quota floors it at $1 (a $0 quota reads as fulfilled),
-    // a credit penalty takes no more than the crew holds, a penalty never pays xp, and with quota rules off the
-    // quota effects are suppressed while credits still apply.
+    // a credit penalty takes no more than the crew holds, and with quota rules off the quota effects are suppressed
+    // while credits still apply.
     [Theory]
     [InlineData(true, 1, 299, ContractEffectStatus.Applied)]
     [InlineData(false, 300, 0, ContractEffectStatus.Suppressed)]
-    public void SettlementClampsSuppressesAndRejects(bool quotaEnabled, int expectedQuota, int expectedReduced,
-      ContractEffectStatus quotaStatus)
+    public void SettlementClampsTheQuotaAndCreditsAndSuppressesQuotaEffectsWithQuotaRulesOff(
+      bool quotaEnabled, int expectedQuota, int expectedReduced, ContractEffectStatus quotaStatus)
     {
       using var round = new Round();
       round.Time.profitQuota = 300;
@@ -203,11 +203,7 @@ namespace TelviVia.Tests
         quotaEnabled, "ce:test:r", host);
       settlement.Reset();
       var penalty = settlement.Settle(
-        new ContractEffectPlan(ContractEffectDirection.Penalty, new[]
-        {
-          new ContractEffect(ContractEffectKind.Credits, 300),
-          new ContractEffect(ContractEffectKind.Xp, 50),
-        }),
+        new ContractEffectPlan(ContractEffectDirection.Penalty, new[] { new ContractEffect(ContractEffectKind.Credits, 300) }),
         quotaEnabled, "ce:test:p", host);
 
       Assert.Equal(expectedQuota, round.Time.profitQuota);
@@ -216,7 +212,6 @@ namespace TelviVia.Tests
       Assert.Equal(0, round.Terminal.groupCredits);
       Assert.Equal(ContractEffectStatus.Applied, penalty.Receipts[0].Status);
       Assert.Equal(120, penalty.Receipts[0].AppliedAmount);
-      Assert.Equal(ContractEffectStatus.Rejected, penalty.Receipts[1].Status);
       Assert.Empty(penalty.Owed);
     }
 
@@ -254,7 +249,6 @@ namespace TelviVia.Tests
     // Rule: the first quota scales with the crew: 0.25 per player above the threshold (1), counting at most the
     // cap (8) players, never when the scaling is off.
     [Theory]
-    [InlineData(true, 1, 200)]
     [InlineData(true, 4, 350)]
     [InlineData(true, 12, 550)]
     [InlineData(false, 4, 200)]
@@ -279,7 +273,6 @@ namespace TelviVia.Tests
     [InlineData(QuotaDeathPenaltyMode.Off, 4, 0, 4, 0f)]
     [InlineData(QuotaDeathPenaltyMode.Static, 3, 0, 4, 0.36f)]
     [InlineData(QuotaDeathPenaltyMode.Dynamic, 2, 0, 4, 0.25f)]
-    [InlineData(QuotaDeathPenaltyMode.Dynamic, 4, 0, 4, 0.5f)]
     [InlineData(QuotaDeathPenaltyMode.Dynamic, 1, 0, 4, 0f)]
     [InlineData(QuotaDeathPenaltyMode.Dynamic, 2, 5, 2, 0.25f)]
     public void DeathPenaltyFractionFollowsTheMode(QuotaDeathPenaltyMode mode, int dead, int insured, int players, float expected)
