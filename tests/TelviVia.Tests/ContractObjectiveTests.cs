@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
 using HarmonyLib;
+using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
 using TelviVia.Contracts.Whistleblower;
 using Unity.Collections;
@@ -28,6 +29,9 @@ namespace TelviVia.Tests
     [Fact]
     public void KillingTheWitnessCompletesTheWhistleblowerObjectiveAndTheReturnWaitsForTheShipToLeave()
     {
+      // The host's settings for the witness: 9 hit points on a moon of risk B (Assurance), and no roaming while hidden.
+      using var health = ContractTypeTests.Setting("Whistleblower", "Health By Risk", "C=20, B=9, A=36, S=45");
+      using var roam = ContractTypeTests.Setting("Whistleblower", "Roam While Hiding", false);
       using var round = new ContractRound("Whistleblower");
       Assert.Equal(MoonContractType.Whistleblower, MoonContractState.GetCurrentContract());
 
@@ -39,10 +43,21 @@ namespace TelviVia.Tests
         before.Select(o => o.Key));
       Assert.All(before, o => Assert.False(o.IsComplete));
 
-      // A player finds it; a blow that takes its last hit points kills it, and the kill reports to the contract.
+      // Unseen, he stands where he spawned; let roam, he walks off through the facility.
+      Vector3 spawned = ai.transform.position;
+      round.Game.Run(5f);
+      Assert.Equal(spawned, ai.transform.position);
+      ContractsBootstrap.WhistleblowerBalance.RoamWhileHiding.Value = true;
+      Assert.True(round.Game.RunUntil(() => Vector3.Distance(spawned, ai.transform.position) > 5f, 15f));
+
+      // A player finds him; he takes eight blows of force 1, and the ninth kills him and reports to the contract.
       round.EnterFacility();
       round.WalkTo(ai.transform.position + new Vector3(1.5f, 0f, 0f));
-      ai.HitEnemyOnLocalClient(ai.enemyHP, Vector3.forward, round.Player, false, 1);
+      for (int blow = 1; blow <= 9; blow++)
+      {
+        Assert.False(ai.isEnemyDead);
+        ai.HitEnemyOnLocalClient(1, Vector3.forward, round.Player, false, blow);
+      }
       Assert.True(ai.isEnemyDead);
 
       List<MoonContractObjective> landed = MoonContractState.GetCurrentObjectives();

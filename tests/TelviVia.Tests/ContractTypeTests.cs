@@ -470,7 +470,7 @@ namespace TelviVia.Tests
     private static Vector3 Flat(Vector3 direction) => Vector3.ProjectOnPlane(direction, Vector3.up).normalized;
 
     /// <summary>Sets one of the plug-in's config values for a test; disposing puts the old value back.</summary>
-    private static IDisposable Setting<T>(string section, string key, T value)
+    internal static IDisposable Setting<T>(string section, string key, T value)
     {
       Assert.True(Chainloader.PluginInfos[Plugin.Guid].Instance.Config.TryGetEntry(section, key, out BepInEx.Configuration.ConfigEntry<T> entry));
       T old = entry.Value;

@@ -2,6 +2,7 @@ using GameNetcodeStuff;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
 using TelviVia.Escalations.BlacksiteRetrieval;
+using TelviVia.Facility.Interior;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -31,6 +32,8 @@ namespace TelviVia.Contracts.Whistleblower
         private const float PunchCooldownSeconds = 2.2f;
         private const int PunchDamage = 12;
         private const float EscortFollowMeters = 1.6f;
+        /// <summary>Path metres that count as one tile of a run when the facility's tile graph is unavailable.</summary>
+        private const float MetersPerTile = 12f;
 
         private readonly NetworkVariable<ulong> _custodianId = new NetworkVariable<ulong>(NoCustodian);
         private readonly NetworkVariable<int> _escapeCount = new NetworkVariable<int>(0);
@@ -44,6 +47,8 @@ namespace TelviVia.Contracts.Whistleblower
         private float _nextPunchAt;
         private bool _punchLeft;
         private Vector3 _lastPosition;
+        private Vector3 _lastThreat;
+        private bool _runningToHide;
 
         /// <summary>The client whose hit last landed; ulong.MaxValue when no player hit it.</summary>
         internal ulong LastAttackerClientId { get; private set; } = ulong.MaxValue;
@@ -59,6 +64,9 @@ namespace TelviVia.Contracts.Whistleblower
 
         /// <summary>Its navigation agent is off or not standing on the NavMesh.</summary>
         internal bool IsAgentUnbound => agent == null || !agent.enabled || !agent.isOnNavMesh;
+
+        /// <summary>It has come within reach of where it was going.</summary>
+        private bool Arrived => !agent.pathPending && agent.remainingDistance <= agent.stoppingDistance + 0.5f;
 
         internal Vector3 MarkerPosition => eye != null ? eye.position : transform.position + Vector3.up * 1.6f;
 
@@ -134,6 +142,14 @@ namespace TelviVia.Contracts.Whistleblower
             base.Start();
             _animation = GetComponentInChildren<WhistleblowerAnimationDriver>();
             _lastPosition = transform.position;
+            // Until he is told otherwise he stands where he spawned.
+            destination = transform.position;
+            if (IsServer)
+            {
+                // On the host his agent, off in the prefab, comes on, and his hit points follow the moon's risk tier.
+                agent.enabled = true;
+                enemyHP = ContractsBootstrap.WhistleblowerBalance.ForRisk(MoonContractState.GetCurrentRiskTier()).Health.Value;
+            }
         }
 
         public override void Update()
@@ -181,6 +197,12 @@ namespace TelviVia.Contracts.Whistleblower
                     else
                     {
                         agent.speed = HideSpeed;
+                        // Roaming, he walks on to another AI node whenever he has reached the last one.
+                        if (ContractsBootstrap.WhistleblowerBalance.RoamWhileHiding.Value && Arrived
+                            && allAINodes != null && allAINodes.Length > 0)
+                        {
+                            SetDestinationToPosition(allAINodes[Random.Range(0, allAINodes.Length)].transform.position, checkForPath: true);
+                        }
                     }
 
                     break;
@@ -266,7 +288,8 @@ namespace TelviVia.Contracts.Whistleblower
 
         /// <summary>
         /// Runs for the AI node farthest from its nearest pursuer, throws a punch when cornered,
-        /// and counts an escape once it has been out of every player's sight for a while.
+        /// and counts an escape once it has been out of every player's sight for a while; then it
+        /// runs on through the set number of tiles and hides again where that run ends.
         /// </summary>
         private void Flee(PlayerControllerB nearest, float nearestDistance)
         {
@@ -275,12 +298,29 @@ namespace TelviVia.Contracts.Whistleblower
             {
                 if (Time.time - _lastSeenPlayerAt >= EscapeSeconds)
                 {
-                    RecordEscapeServer();
+                    if (!_runningToHide)
+                    {
+                        RecordEscapeServer();
+                        _runningToHide = RunToHidingPlace();
+                        if (_runningToHide)
+                        {
+                            return;
+                        }
+                    }
+                    else if (!Arrived)
+                    {
+                        return;
+                    }
+
+                    _runningToHide = false;
                     SwitchToBehaviourState(StateHiding);
                 }
 
                 return;
             }
+
+            _runningToHide = false;
+            _lastThreat = nearest.transform.position;
 
             if (nearestDistance <= PunchRange && Time.time >= _nextPunchAt)
             {
@@ -326,6 +366,46 @@ namespace TelviVia.Contracts.Whistleblower
             {
                 SetDestinationToPosition(best, checkForPath: true);
             }
+        }
+
+        /// <summary>
+        /// Heads for the AI node whose run from here comes nearest the "Flee Distance Tiles"
+        /// setting, in tiles over the facility's tile graph or, without one, in path metres; of
+        /// equal runs, the one farthest from the last pursuer. False when no node is known.
+        /// </summary>
+        private bool RunToHidingPlace()
+        {
+            int tiles = ContractsBootstrap.WhistleblowerBalance.FleeDistanceTiles.Value;
+            FacilityTileGraph graph = FacilityTileGraph.TryBuild();
+            int[] hops = graph?.HopsFrom(graph.FindTile(transform.position));
+            Vector3 best = transform.position;
+            int bestMiss = int.MaxValue;
+            float bestAway = -1f;
+            GameObject[] nodes = allAINodes;
+            for (int i = 0; nodes != null && i < nodes.Length; i++)
+            {
+                if (nodes[i] == null)
+                {
+                    continue;
+                }
+
+                Vector3 node = nodes[i].transform.position;
+                float run = graph != null
+                    ? graph.HopsTo(hops, node)
+                    : InteriorAnchorService.EstimateNearestPathDistance(new[] { transform.position }, node) / MetersPerTile;
+                int miss = Mathf.Abs(Mathf.RoundToInt(run) - tiles);
+                float away = Vector3.Distance(node, _lastThreat);
+                if (run < 0f || miss > bestMiss || (miss == bestMiss && away <= bestAway))
+                {
+                    continue;
+                }
+
+                bestMiss = miss;
+                bestAway = away;
+                best = node;
+            }
+
+            return bestMiss < int.MaxValue && SetDestinationToPosition(best, checkForPath: true);
         }
 
         private void RecordEscapeServer()
