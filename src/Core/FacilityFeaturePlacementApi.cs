@@ -10,7 +10,7 @@ namespace TelviVia.Core;
 /// External placement API for externally owned large back-wall fixtures.
 /// Callers supply typed dimensions.
 ///
-/// The caller owns reservation release on despawn/session cleanup.
+/// The volume placed stays reserved until the round's contract state is reset.
 /// </summary>
 public static class FacilityFeaturePlacementApi
 {
@@ -155,7 +155,7 @@ public static class FacilityFeaturePlacementApi
                     return;
                 }
 
-                // This reservation is the external caller's release handle.
+                // The caller gets no handle: the round's reset drops this reservation.
                 FixtureReservationHandle reservation =
                     default(FixtureReservationHandle);
                 bool ownsReservation = false;
@@ -185,8 +185,6 @@ public static class FacilityFeaturePlacementApi
 
                     ownsReservation = true;
                     transferredReservation = true;
-                    // The external contract owner releases this handle on
-                    // despawn/session cleanup.
                     onComplete(
                         true,
                         plan.Pose.Position,

@@ -11,7 +11,7 @@ namespace TelviVia.Tests
 {
   /// <summary>
   /// The facility placement call another plug-in makes for a large fixture against a wall: it hands back a pose in
-  /// the generated facility and reserves the volume until the caller releases it.
+  /// the generated facility and reserves the volume until the caller releases it or the round ends.
   /// </summary>
   [Collection("Host")]
   public class FacilityPlacementTests
@@ -39,10 +39,20 @@ namespace TelviVia.Tests
           Assert.Equal(tile, wall.collider.GetComponentInParent<Tile>());
           Assert.True(Vector3.Dot(placed.InteractionPoint - placed.Position, forward) > 1f);
           Assert.True(NavMesh.SamplePosition(placed.InteractionPoint, out _, 0.1f, NavMesh.AllAreas));
+
+          // A later day in the same facility: the first day's claim ended with its round, so another caller asking
+          // the same is given the same spot.
+          game.Start.ShipLeave();
+          Assert.True(game.RunUntil(() => game.Start.inShipPhase, 60f));
+          RouteAndLand(game);
+          Placement again = Request(game, "tests-fixture-later", 2f, 2.5f, 1f, 1.5f);
+          Assert.True(again.Ok, again.Tier);
+          Assert.Equal(placed.Position, again.Position);
         }
         finally
         {
           FixtureReservationRegistry.Release("external-large-fixture:tests-fixture");
+          FixtureReservationRegistry.Release("external-large-fixture:tests-fixture-later");
         }
       }
     }
@@ -85,17 +95,25 @@ namespace TelviVia.Tests
       var game = new HostGame("71 Gordion", "220 Assurance");
       try
       {
-        Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Assurance", "None", false));
-        game.Type("route assurance");
-        game.Type("confirm");
-        game.Start.StartGame();
-        Assert.True(game.RunUntil(() => game.Start.shipHasLanded, 30f));
+        RouteAndLand(game);
         return game;
       }
       catch
       {
         game.Dispose();
         throw;
+      }
+    }
+
+    private static void RouteAndLand(HostGame game)
+    {
+      try
+      {
+        Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Assurance", "None", false));
+        game.Type("route assurance");
+        game.Type("confirm");
+        game.Start.StartGame();
+        Assert.True(game.RunUntil(() => game.Start.shipHasLanded, 30f));
       }
       finally
       {

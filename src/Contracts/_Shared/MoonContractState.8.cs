@@ -222,6 +222,7 @@ namespace TelviVia.Contracts._Shared
             ContainmentWaveHunter.ResetRunState();
             ContainmentBreachDirector.ResetDirector();
             InteriorAnchorService.ResetRunState();
+            Facility.Interior.Placement.FixtureReservationRegistry.Clear();
             ShadowRaidContract.ResetRunState();
             AuthoredInteriorTileInjectionService.ResetRunState();
             AuthoredPlacementRoundReport.ResetRound();

@@ -230,6 +230,15 @@ namespace TelviVia.Facility.Interior.Placement
             return !string.IsNullOrEmpty(label) && Reservations.RemoveAll(r => r.Label == label) > 0;
         }
 
+        /// <summary>
+        /// Drops every claim as the round's contract state is reset. Ids keep counting, so a handle
+        /// kept from an earlier round releases nothing.
+        /// </summary>
+        internal static void Clear()
+        {
+            Reservations.Clear();
+        }
+
         internal static bool Release(FixtureReservationGroup group)
         {
             bool any = false;
