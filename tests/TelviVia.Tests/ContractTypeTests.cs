@@ -369,19 +369,22 @@ namespace TelviVia.Tests
 
         using (var bugs = new Monsters())
         {
-          for (int capture = 1; capture <= required; capture++)
+          int caught = 0;
+          for (int drop = 1; drop <= required; drop++)
           {
-            // A monster follows the crew onto the platform.
-            bugs.Spawn(game).transform.position = trap.transform.position;
+            // A monster follows the crew onto the platform; two come together to the last drop.
+            int lured = drop == required ? 2 : 1;
+            for (int i = 0; i < lured; i++) bugs.Spawn(game).transform.position = trap.transform.position;
             Assert.True(game.RunUntil(() => trap.SpecimenLured, 1f));
 
             // The pull holds the player in the lever throw for a moment.
             lever.Interact(round.Player.transform);
             game.Frames(1);
             Assert.True(round.Player.inSpecialInteractAnimation);
-            Assert.True(game.RunUntil(() => trap.CapturedTotal == capture, 15f));
+            caught += lured;
+            Assert.True(game.RunUntil(() => trap.CapturedTotal == caught, 15f));
             Assert.False(round.Player.inSpecialInteractAnimation);
-            if (capture == required) break;
+            if (drop == required) break;
 
             // The cage goes up again and the winch re-arms for the next one.
             lever.Interact(round.Player.transform);
@@ -392,6 +395,8 @@ namespace TelviVia.Tests
           round.LeaveFacility();
           Assert.True(game.RunUntil(() => round.CardRows().Any(row => row.Contains("[ ]") && row.Contains("Return to orbit")), 5f));
           round.LeaveAndExpectSuccess("PEST CONTROL");
+          // The report counts the specimens caught, not the drops.
+          Assert.True(game.RunUntil(() => HostGame.ScreenTexts().Any(t => t.Text.Contains($"Trapped {caught} specimens")), 5f));
         }
       }
     }

@@ -412,19 +412,21 @@ namespace TelviVia.Contracts._Shared
             }
 
             ContractProgressionEventKind kind = progressionEvent.Kind;
-            // Wave survival holds the highest wave reached, not a count of events. Waves 1, 2 and
-            // 3 arriving in any order leave Count at 3. Zero or negative counts are raised to 1.
+            // Wave survival holds the highest wave reached, and Pest Control the highest running
+            // total of specimens, not a count of events. Waves 1, 2 and 3 arriving in any order
+            // leave Count at 3. Zero or negative counts are raised to 1.
             if (IsHighWaterSubObjective(kind))
             {
-                SubObjectiveCredit existing = stats.SubObjectives.FirstOrDefault(credit => credit.Kinds.Contains(kind));
+                SubObjectiveCredit existing = stats.SubObjectives.FirstOrDefault(credit => string.Equals(credit.Key, mergeKey, System.StringComparison.OrdinalIgnoreCase));
                 int highWater = Mathf.Max(1, progressionEvent.Count);
                 if (existing == null)
                 {
                     stats.SubObjectives.Add(new SubObjectiveCredit(kind, auditLever, mergeKey, highWater, true));
                 }
-                else if (highWater > existing.Count)
+                else
                 {
-                    existing.Count = highWater;
+                    existing.Count = Mathf.Max(existing.Count, highWater);
+                    existing.Kinds.Add(kind);
                 }
                 return;
             }
@@ -448,7 +450,9 @@ namespace TelviVia.Contracts._Shared
 
         private static bool IsHighWaterSubObjective(ContractProgressionEventKind kind)
         {
-            return kind == ContractProgressionEventKind.ContainmentBreachWaveSurvived;
+            return kind == ContractProgressionEventKind.ContainmentBreachWaveSurvived
+                || kind == ContractProgressionEventKind.PestControlCapture
+                || kind == ContractProgressionEventKind.PestControlCompleted;
         }
 
         private static void RecordSideObjectiveEvent(ContractProgressionEvent progressionEvent)
