@@ -2,7 +2,6 @@ using GameNetcodeStuff;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
 using TelviVia.Escalations.BlacksiteRetrieval;
-using TelviVia.Facility.Interior;
 using Unity.Netcode;
 using UnityEngine;
 
@@ -32,8 +31,6 @@ namespace TelviVia.Contracts.Whistleblower
         private const float PunchCooldownSeconds = 2.2f;
         private const int PunchDamage = 12;
         private const float EscortFollowMeters = 1.6f;
-        /// <summary>Path metres that count as one tile of a run when the facility's tile graph is unavailable.</summary>
-        private const float MetersPerTile = 12f;
 
         private readonly NetworkVariable<ulong> _custodianId = new NetworkVariable<ulong>(NoCustodian);
         private readonly NetworkVariable<int> _escapeCount = new NetworkVariable<int>(0);
@@ -370,14 +367,19 @@ namespace TelviVia.Contracts.Whistleblower
 
         /// <summary>
         /// Heads for the AI node whose run from here comes nearest the "Flee Distance Tiles"
-        /// setting, in tiles over the facility's tile graph or, without one, in path metres; of
-        /// equal runs, the one farthest from the last pursuer. False when no node is known.
+        /// setting, in tiles over the facility's tile graph; of equal runs, the one farthest from
+        /// the last pursuer. False without a tile graph or a reachable node.
         /// </summary>
         private bool RunToHidingPlace()
         {
             int tiles = ContractsBootstrap.WhistleblowerBalance.FleeDistanceTiles.Value;
             FacilityTileGraph graph = FacilityTileGraph.TryBuild();
-            int[] hops = graph?.HopsFrom(graph.FindTile(transform.position));
+            if (graph == null)
+            {
+                return false;
+            }
+
+            int[] hops = graph.HopsFrom(graph.FindTile(transform.position));
             Vector3 best = transform.position;
             int bestMiss = int.MaxValue;
             float bestAway = -1f;
@@ -390,12 +392,10 @@ namespace TelviVia.Contracts.Whistleblower
                 }
 
                 Vector3 node = nodes[i].transform.position;
-                float run = graph != null
-                    ? graph.HopsTo(hops, node)
-                    : InteriorAnchorService.EstimateNearestPathDistance(new[] { transform.position }, node) / MetersPerTile;
-                int miss = Mathf.Abs(Mathf.RoundToInt(run) - tiles);
+                int run = graph.HopsTo(hops, node);
+                int miss = Mathf.Abs(run - tiles);
                 float away = Vector3.Distance(node, _lastThreat);
-                if (run < 0f || miss > bestMiss || (miss == bestMiss && away <= bestAway))
+                if (run < 0 || miss > bestMiss || (miss == bestMiss && away <= bestAway))
                 {
                     continue;
                 }
