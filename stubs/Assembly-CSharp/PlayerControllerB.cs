@@ -260,10 +260,20 @@ namespace GameNetcodeStuff
             dropObject.isPocketed = false;
             dropObject.heldByPlayerOnServer = false;
             dropObject.playerHeldBy = null;
-            dropObject.isInElevator = droppedInElevator;
-            dropObject.isInShipRoom = droppedInShipRoom;
+            SetItemInElevator(droppedInShipRoom, droppedInElevator, dropObject);
             dropObject.isInFactory = isInsideFactory;
             LetGo(dropObject);
+        }
+
+        /// <summary>Where the item now lies: brought into the ship's room it is collected; taken out again, its value no longer counts.</summary>
+        public void SetItemInElevator(bool droppedInShipRoom, bool droppedInElevator, GrabbableObject gObject)
+        {
+            gObject.isInElevator = droppedInElevator;
+            if (gObject.isInShipRoom == droppedInShipRoom) return;
+            gObject.isInShipRoom = droppedInShipRoom;
+            if (gObject.scrapPersistedThroughRounds || RoundManager.Instance == null) return;
+            if (droppedInShipRoom) RoundManager.Instance.CollectNewScrapForThisRound(gObject);
+            else RoundManager.Instance.scrapCollectedInLevel -= gObject.scrapValue;
         }
 
         /// <summary>The held item goes onto the given object (a shelf, a counter) at the offset.</summary>

@@ -193,6 +193,12 @@ public class RoundManager : NetworkBehaviour
         }
     }
 
+    /// <summary>Scrap brought into the ship's room: its value counts as collected this round.</summary>
+    public void CollectNewScrapForThisRound(GrabbableObject scrapObject)
+    {
+        scrapCollectedInLevel += scrapObject.scrapValue;
+    }
+
     /// <summary>
     /// The level's indoor hazards (breaker box, turrets, mines, ...): each as many times as its curve gives for a
     /// roll of the seed, at free spots of the facility that take its prefab.
