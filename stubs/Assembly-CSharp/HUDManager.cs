@@ -136,7 +136,7 @@ public class HUDManager : NetworkBehaviour
         profitQuotaDaysLeftText.text = daysLeft == 1 ? daysLeft + " Day Left" : daysLeft + " Days Left";
     }
 
-    /// <summary>The stats screen: each crew member's name and state, and the scrap collected out of the level's total.</summary>
+    /// <summary>The stats screen: each crew member's name, state and notes (the header alone, none kept here), and the scrap collected out of the level's total.</summary>
     public void FillEndGameStats(EndOfGameStats stats, int scrapCollected = 0)
     {
         if (statsUIElements == null) return;
@@ -148,6 +148,8 @@ public class HUDManager : NetworkBehaviour
             if (statsUIElements.playerNamesText[i] != null) statsUIElements.playerNamesText[i].text = present ? player.playerUsername : "";
             if (i < statsUIElements.playerStates.Length && statsUIElements.playerStates[i] != null)
                 statsUIElements.playerStates[i].sprite = !present ? null : player.isPlayerDead ? statsUIElements.deceasedIcon : statsUIElements.aliveIcon;
+            if (i < statsUIElements.playerNotesText.Length && statsUIElements.playerNotesText[i] != null)
+                statsUIElements.playerNotesText[i].text = present ? "Notes: \n" : "";
         }
         if (statsUIElements.quotaNumerator != null) statsUIElements.quotaNumerator.text = scrapCollected.ToString();
         if (statsUIElements.quotaDenominator != null && RoundManager.Instance != null)
