@@ -100,7 +100,10 @@ public class TimeOfDay : NetworkBehaviour
     public int profitQuota = 130;
     public int quotaFulfilled;
     public int timesFulfilledQuota;
-    public int daysUntilDeadline = 3;
+    public int daysUntilDeadline = DeadlineDaysAmount;
+
+    // The days a quota gives (the game's quota settings).
+    private const int DeadlineDaysAmount = 3;
 
     private void Awake()
     {
@@ -116,11 +119,13 @@ public class TimeOfDay : NetworkBehaviour
         SyncNewProfitQuotaClientRpc(profitQuota, 0, timesFulfilledQuota);
     }
 
+    /// <summary>Every peer: the new quota, and a new deadline for it.</summary>
     [ClientRpc]
     public void SyncNewProfitQuotaClientRpc(int newProfitQuota, int overtimeBonus, int fulfilledQuota)
     {
         profitQuota = newProfitQuota;
         timesFulfilledQuota = fulfilledQuota;
+        daysUntilDeadline = DeadlineDaysAmount;
     }
 }
 
