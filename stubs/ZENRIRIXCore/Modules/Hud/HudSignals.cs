@@ -1,6 +1,7 @@
 // Stands in for the ZENRIRIXCore shared library: HUD signals other modules read (gameplay UI visibility, HUD motion, the transit/report hide setting) and the presentation seams modules plug into.
 using System;
 using System.Collections.Generic;
+using BepInEx.Configuration;
 using UnityEngine;
 
 namespace ZENRIRIXCore.Modules.Hud
@@ -65,7 +66,10 @@ namespace ZENRIRIXCore.Modules.Hud
     /// <summary>Whether the HUD hides during ship transit and the round-end report.</summary>
     public static class TransitAndReportHudHideSignal
     {
-        public static bool Hide { get; private set; }
+        internal static ConfigEntry<bool> Setting;
+
+        /// <summary>The library's setting as it stands (off until the library has started).</summary>
+        public static bool Hide => Setting != null && Setting.Value;
     }
 
     /// <summary>Hooks other modules fill so the HUD module can reach them by delegate rather than by reference.</summary>
