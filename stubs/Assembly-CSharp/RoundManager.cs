@@ -89,6 +89,7 @@ public class RoundManager : NetworkBehaviour
             FinishGeneratingLevel();
         }
         dungeonFinishedGeneratingForAllPlayers = true;
+        mapPropsContainer = GameObject.FindGameObjectWithTag("MapPropsContainer");
         if (currentLevel.spawnEnemiesAndScrap)
         {
             SpawnScrapInLevel();

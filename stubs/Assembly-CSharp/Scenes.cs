@@ -5,8 +5,8 @@ using UnityEngine;
 
 /// <summary>
 /// What each moon's scene holds for a round: flat ground with a collider at y = 0, the facility's main entrance and a
-/// fire exit (the outside halves of the entrance pairs), the outside AI nodes, the item drop ship, and the dungeon
-/// generator whose root stands 200 units below the ground.
+/// fire exit (the outside halves of the entrance pairs), the outside AI nodes, the item drop ship, the dungeon
+/// generator whose root stands 200 units below the ground, and the container of the round's scrap and map objects.
 /// </summary>
 public static class MoonScene
 {
@@ -23,6 +23,7 @@ public static class MoonScene
         ground.size = new Vector3(400f, 1f, 400f);
         var generator = Child(root, "DungeonGenerator", Vector3.zero).AddComponent<RuntimeDungeon>();
         generator.Generator.Root = Child(root, "LevelGenerationRoot", new Vector3(0f, -200f, 0f));
+        Child(root, "MapPropsContainer", Vector3.zero).tag = "MapPropsContainer";
         if (level.spawnEnemiesAndScrap)
         {
             Entrance(root, "EntranceTeleportA", new Vector3(0f, 0f, 60f), new Vector3(0f, 0f, -2f), 0, true);
