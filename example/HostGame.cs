@@ -41,7 +41,6 @@ namespace TelviVia.Example
       round.AddComponent<NetworkObject>();
       Round = round.AddComponent<RoundManager>();
       Round.dungeonFlowTypes = new[] { new IndoorMapType { dungeonFlow = FacilityAssets.Level1Flow() } };
-      Round.mapPropsContainer = new GameObject("MapPropsContainer") { tag = "MapPropsContainer" };
 
       // The game's items are loaded before the round controller wakes.
       AllItemsList items = Items();
@@ -326,8 +325,9 @@ namespace TelviVia.Example
       return terminal;
     }
 
-    // The HUD canvas: the HUD container with its clock and weight, the tip panel, the scan elements, the days-left
-    // text, and the end-of-round stats screen with the crew's rows, the collected scrap and the grade.
+    // The HUD canvas: the HUD container with its groups (the player's info with the weight, the inventory, the chat,
+    // the control tips, the clock, the compass), the tip panel, the scan elements, the days-left text, and the
+    // end-of-round stats screen with the crew's rows, the collected scrap and the grade.
     private static HUDManager BuildHud()
     {
       var systems = new GameObject("Systems", typeof(RectTransform));
@@ -336,8 +336,18 @@ namespace TelviVia.Example
       var hud = new GameObject("HUDManager").AddComponent<HUDManager>();
       var container = Ui<RectTransform>("HUDContainer", systems.transform, new Vector2(1920f, 1080f), Vector2.zero);
       hud.HUDContainer = container.gameObject;
-      hud.clockNumber = Ui<TextMeshProUGUI>("ClockNumber", container, new Vector2(120f, 40f), new Vector2(-800f, 480f));
-      hud.weightCounter = Ui<TextMeshProUGUI>("WeightCounter", container, new Vector2(120f, 40f), new Vector2(-800f, -480f));
+      // Each group spans the container and fades through its canvas group.
+      HUDElement Group(string name) => new HUDElement { canvasGroup = Ui<CanvasGroup>(name, container, new Vector2(1920f, 1080f), Vector2.zero) };
+      hud.PlayerInfo = Group("PlayerInfo");
+      hud.Inventory = Group("Inventory");
+      hud.Chat = Group("Chat");
+      hud.Tooltips = Group("Tooltips");
+      hud.Clock = Group("Clock");
+      hud.Compass = Group("Compass");
+      hud.clockNumber = Ui<TextMeshProUGUI>("ClockNumber", hud.Clock.canvasGroup.transform, new Vector2(120f, 40f), new Vector2(-800f, 480f));
+      hud.weightCounter = Ui<TextMeshProUGUI>("WeightCounter", hud.PlayerInfo.canvasGroup.transform, new Vector2(120f, 40f), new Vector2(-800f, -480f));
+      hud.controlTipLines = Enumerable.Range(0, 4).Select(i =>
+        Ui<TextMeshProUGUI>("ControlTip" + i, hud.Tooltips.canvasGroup.transform, new Vector2(360f, 30f), new Vector2(760f, 440f - 30f * i))).ToArray();
       hud.tipsPanelHeader = Ui<TextMeshProUGUI>("TipsHeader", container, new Vector2(400f, 40f), new Vector2(700f, 200f));
       hud.tipsPanelBody = Ui<TextMeshProUGUI>("TipsBody", container, new Vector2(400f, 120f), new Vector2(700f, 120f));
       hud.profitQuotaDaysLeftText = Ui<TextMeshProUGUI>("DaysLeft", container, new Vector2(400f, 60f), new Vector2(0f, 300f));
