@@ -2,12 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
+using GameNetcodeStuff;
 using TMPro;
 using TelviVia.Contracts._Shared;
 using TelviVia.Example;
 using UnityEngine;
 using Xunit;
 using ZENRIRIXCore.Modules.Hud;
+using Object = UnityEngine.Object;
 
 namespace TelviVia.Tests
 {
@@ -138,35 +142,72 @@ namespace TelviVia.Tests
 
     // ---- Round-end performance report --------------------------------------------------------------------
 
+    // Two days in one game: each report reads its own day (the scrap brought aboard, the notes, the moon's props), and
+    // hides the HUD while it stands as long as the shared library's setting says so.
     [Fact]
     public void LeavingTheMoonShowsTheReportWithTheContractResultAndTheRevisedQuota()
     {
+      ConfigEntry<bool> hideHud = CoreHideHudSetting();
       using (var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance"))
-      using (HudRound.Land(game, "experimentation", MoonContractType.Survey))
       {
-        game.Time.profitQuota = 300;
-        game.Run(3f);
-        game.Start.ShipLeave();
+        int moonScrap;
+        using (HudRound.Land(game, "experimentation", MoonContractType.Survey))
+        {
+          game.Time.profitQuota = 300;
+          moonScrap = MoonScrap().Count();
+          Assert.Single(Object.FindObjectsOfType<BreakerBox>());
+          GrabbableObject aboard = HudRound.CarryAboard(game);
+          game.Run(3f);
+          game.Start.ShipLeave();
 
-        // No objective was done, so the contract failed and its penalty raised the quota by 20 %.
-        Assert.True(game.RunUntil(() => HudRound.Cells().GetValueOrDefault("GRADE", "") != "" && HudRound.Cells()["QUOTA"] == "360", 30f));
-        game.Run(1f); // the grade letter rolls before it settles
-        Assert.Equal(360, game.Time.profitQuota);
-        Assert.True(HudRound.Shows("SURVEY · FAILURE"));
-        var cells = HudRound.Cells();
-        Assert.Equal("FAILURE", cells["CONTRACT"]);
-        Assert.Equal("0", cells["DEATHS"]);
-        Assert.Equal("D", cells["GRADE"]);
-        var report = ContractPerformanceReportUi.PublishedReportOn(game.Hud);
-        Assert.NotNull(report);
-        Assert.Equal((300, 360), (report.RevisedQuota.StartAmount, report.RevisedQuota.Amount));
-        // Nothing was brought back to the ship: none of the level's scrap was collected.
-        var scrap = ContractPerformanceReportUi.RoundEndTheme.PublishedBoxes.Single(b => b.Heading == "SCRAP");
-        Assert.Equal((0, ((int)game.Round.totalScrapValueInLevel).ToString()), (scrap.Amount, scrap.SecondaryValue));
-        Assert.True(HudRound.Shows("QUOTA +20%"));
-        // The stock bottom row gives way to the report's row.
-        Assert.False(game.Hud.statsUIElements.quotaNumerator.gameObject.activeSelf);
-        HudRound.EndRound(game);
+          // No objective was done, so the contract failed and its penalty raised the quota by 20 %.
+          Assert.True(game.RunUntil(() => HudRound.Cells().GetValueOrDefault("GRADE", "") != "" && HudRound.Cells()["QUOTA"] == "360", 30f));
+          game.Run(1f); // the grade letter rolls before it settles
+          Assert.Equal(360, game.Time.profitQuota);
+          Assert.True(HudRound.Shows("SURVEY · FAILURE"));
+          var cells = HudRound.Cells();
+          Assert.Equal("FAILURE", cells["CONTRACT"]);
+          Assert.Equal("0", cells["DEATHS"]);
+          Assert.Equal("D", cells["GRADE"]);
+          var report = ContractPerformanceReportUi.PublishedReportOn(game.Hud);
+          Assert.NotNull(report);
+          Assert.Equal((300, 360), (report.RevisedQuota.StartAmount, report.RevisedQuota.Amount));
+          // The scrap carried into the ship's room counts as collected, out of the level's total.
+          var scrap = ContractPerformanceReportUi.RoundEndTheme.PublishedBoxes.Single(b => b.Heading == "SCRAP");
+          Assert.Equal((aboard.scrapValue, ((int)game.Round.totalScrapValueInLevel).ToString()), (scrap.Amount, scrap.SecondaryValue));
+          Assert.True(HudRound.Shows("$" + aboard.scrapValue + " scrap delivered"));
+          Assert.True(HudRound.Shows("QUOTA +20%"));
+          // The stock bottom row gives way to the report's row.
+          Assert.False(game.Hud.statsUIElements.quotaNumerator.gameObject.activeSelf);
+          // The HUD's groups and control tips are hidden while the report stands, and come back after it.
+          Assert.True(HudHidden(game));
+          HudRound.EndRound(game);
+          Assert.True(game.RunUntil(() => HudShown(game), 20f));
+        }
+
+        // Day 2, the library's setting off: the HUD stays; the report reads this day alone.
+        hideHud.Value = false;
+        try
+        {
+          using (HudRound.Land(game, "experimentation", MoonContractType.Survey))
+          {
+            // Yesterday's moon took its props with it.
+            Assert.Single(Object.FindObjectsOfType<BreakerBox>());
+            Assert.Equal(moonScrap, MoonScrap().Count());
+            game.Run(3f);
+            game.Start.ShipLeave();
+            Assert.True(game.RunUntil(() => HudRound.Cells().GetValueOrDefault("QUOTA") == "432", 40f));
+            game.Run(1f);
+            Assert.Equal(0, ContractPerformanceReportUi.RoundEndTheme.PublishedBoxes.Single(b => b.Heading == "SCRAP").Amount);
+            Assert.False(HudRound.Shows("scrap delivered"));
+            Assert.True(HudShown(game));
+            HudRound.EndRound(game);
+          }
+        }
+        finally
+        {
+          hideHud.Value = true;
+        }
       }
     }
 
@@ -205,6 +246,26 @@ namespace TelviVia.Tests
 
     private static TMP_Text Text(GameObject root, string name) =>
       root.GetComponentsInChildren<TMP_Text>(true).Single(t => t.name == name);
+
+    private static IEnumerable<GrabbableObject> MoonScrap() =>
+      Object.FindObjectsOfType<GrabbableObject>().Where(g => g.itemProperties.isScrap && !g.isInShipRoom);
+
+    private static HUDElement[] HudGroups(HostGame game) =>
+      new[] { game.Hud.PlayerInfo, game.Hud.Inventory, game.Hud.Chat, game.Hud.Tooltips, game.Hud.Clock, game.Hud.Compass };
+
+    private static bool HudHidden(HostGame game) => HudGroups(game).All(g => g.canvasGroup.alpha == 0f)
+      && game.Hud.controlTipLines.All(l => !l.gameObject.activeSelf);
+
+    private static bool HudShown(HostGame game) => HudGroups(game).All(g => g.canvasGroup.alpha == 1f)
+      && game.Hud.controlTipLines.All(l => l.gameObject.activeSelf);
+
+    // The shared library's own setting: whether the HUD hides during ship transit and the round-end report.
+    private static ConfigEntry<bool> CoreHideHudSetting()
+    {
+      Assert.True(Chainloader.PluginInfos["com.zenririx.core"].Instance.Config.TryGetEntry("HUD", "Hide HUD During Transit And Report", out ConfigEntry<bool> entry));
+      Assert.True(entry.Value);
+      return entry;
+    }
   }
 
   /// <summary>A played round for the HUD tests: the contract forced onto the routed moon, landed through the game's calls.</summary>
@@ -230,6 +291,31 @@ namespace TelviVia.Tests
     {
       if (!game.Start.shipIsLeaving) game.Start.ShipLeave();
       Assert.True(game.RunUntil(() => game.Start.inShipPhase, 60f));
+    }
+
+    /// <summary>
+    /// The host's player goes into the facility, takes a piece of its scrap, comes back out and lets it go in the
+    /// ship's room; returns the piece.
+    /// </summary>
+    public static GrabbableObject CarryAboard(HostGame game)
+    {
+      PlayerControllerB player = game.Players[0];
+      GrabbableObject scrap = Object.FindObjectsOfType<GrabbableObject>().First(g => g.itemProperties.isScrap && g.transform.position.y < -100f);
+      ContractRound.Entrance(0, true).TeleportPlayer();
+      player.transform.position = scrap.transform.position + Vector3.back;
+      game.Frames(2);
+      Transform eye = player.gameplayCamera.transform;
+      eye.rotation = Quaternion.LookRotation(scrap.transform.position - eye.position);
+      typeof(PlayerControllerB).GetMethod("BeginGrabObject", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(player, null);
+      game.Frames(1);
+      Assert.Same(scrap, player.currentlyHeldObjectServer);
+      ContractRound.Entrance(0, false).TeleportPlayer();
+      player.transform.position = game.Start.elevatorTransform.position;
+      game.Frames(2);
+      player.DiscardHeldObject();
+      game.Frames(1);
+      Assert.True(scrap.isInShipRoom);
+      return scrap;
     }
 
     /// <summary>Whether any text that stands on the screen (the terminal aside) holds the fragment.</summary>

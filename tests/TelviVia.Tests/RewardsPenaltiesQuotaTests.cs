@@ -223,7 +223,7 @@ namespace TelviVia.Tests
     // Job: the game sets a new profit quota once the deadline passes with the quota met (TimeOfDay.SetNewProfitQuota,
     // patched). A new run with the host alone (base $200); three players join, making 4 (first quota 200 x 1.75 =
     // $350); the crew has sold enough and plays its last day: the rollover raises the stored base by 25%:
-    // ceil(437.5) = $438.
+    // ceil(437.5) = $438, due in three days.
     [Fact]
     public void NewProfitQuotaRollsTheScaledBaseByTheIncreasePercent()
     {
@@ -243,6 +243,8 @@ namespace TelviVia.Tests
 
         Assert.True(game.RunUntil(() => game.Time.timesFulfilledQuota == 1, 40f));
         Assert.Equal(438, game.Time.profitQuota);
+        // The new quota comes with a new deadline.
+        Assert.Equal(3, game.Time.daysUntilDeadline);
       }
       finally
       {
