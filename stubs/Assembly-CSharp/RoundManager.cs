@@ -89,6 +89,7 @@ public class RoundManager : NetworkBehaviour
             FinishGeneratingLevel();
         }
         dungeonFinishedGeneratingForAllPlayers = true;
+        mapPropsContainer = GameObject.FindGameObjectWithTag("MapPropsContainer");
         if (currentLevel.spawnEnemiesAndScrap)
         {
             SpawnScrapInLevel();
@@ -191,6 +192,12 @@ public class RoundManager : NetworkBehaviour
             NetworkObject networkObject = spawned.GetComponent<NetworkObject>();
             if (networkObject != null) networkObject.Spawn();
         }
+    }
+
+    /// <summary>Scrap brought into the ship's room: its value counts as collected this round.</summary>
+    public void CollectNewScrapForThisRound(GrabbableObject scrapObject)
+    {
+        scrapCollectedInLevel += scrapObject.scrapValue;
     }
 
     /// <summary>
