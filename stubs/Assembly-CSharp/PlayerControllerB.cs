@@ -113,7 +113,22 @@ namespace GameNetcodeStuff
 
         private void Awake() { }
         private void Start() { }
-        private void Update() { }
+        /// <summary>
+        /// The owning, controlled player reads the "Move" action (nothing while in the terminal or a menu, or with
+        /// movement disabled) and walks by it at movementSpeed, along the body's facing.
+        /// </summary>
+        private void Update()
+        {
+            if ((!IsOwner || !isPlayerControlled || (IsServer && !isHostPlayerObject)) && !isTestingPlayer) return;
+            PlayerInput input = IngamePlayerSettings.Instance != null ? IngamePlayerSettings.Instance.playerInput : null;
+            InputAction move = input != null && input.actions != null ? input.actions.FindAction("Move", false) : null;
+            bool locked = inTerminalMenu || inSpecialMenu || isTypingChat || disableMoveInput || (quickMenuManager != null && quickMenuManager.isMenuOpen);
+            moveInputVector = locked || move == null ? Vector2.zero : move.ReadValue<Vector2>();
+            Transform body = thisPlayerBody != null ? thisPlayerBody : transform;
+            Vector3 walk = (body.right * moveInputVector.x + body.forward * moveInputVector.y) * movementSpeed * Time.deltaTime;
+            if (thisController != null && thisController.enabled) thisController.Move(walk);
+        }
+
         private void LateUpdate() { }
 
         private void PlayerLookInput() { }

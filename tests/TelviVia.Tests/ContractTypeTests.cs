@@ -156,7 +156,10 @@ namespace TelviVia.Tests
       }
     }
 
-    /// <summary>The pusher holds the stick forward, steering the cart's heading toward the target, until done.</summary>
+    /// <summary>
+    /// The pusher holds the stick forward, steering the cart's heading toward the target, until done. The cart holds
+    /// its driver: the game's move input, read from the stick, goes to the steer and is zeroed before it walks them.
+    /// </summary>
     private static void Push(HostGame game, Gamepad gamepad, PayloadCartController cart, Vector3 target, Func<bool> done)
     {
       for (float waited = 0f; !done(); waited += HostGame.FrameSeconds)
@@ -164,8 +167,11 @@ namespace TelviVia.Tests
         Assert.True(waited < 60f && cart.IsAttached);
         Vector3 heading = -Flat(cart.transform.forward);
         float turn = Vector3.SignedAngle(heading, Vector3.ProjectOnPlane(target - cart.transform.position, Vector3.up), Vector3.up);
-        InputState.Change(gamepad.leftStick, new Vector2(Mathf.Clamp(turn / 30f, -1f, 1f), 1f));
+        var stick = new Vector2(Mathf.Clamp(turn / 30f, -1f, 1f), 1f);
+        InputState.Change(gamepad.leftStick, stick);
         game.Frames(1);
+        Assert.Equal(Vector2.zero, game.Players[0].moveInputVector);
+        Assert.Equal(Mathf.Abs(stick.x) > 0.001f ? stick.x : 0f, PayloadPushPatches.LastPayloadSteerInput, 4);
       }
       InputState.Change(gamepad.leftStick, Vector2.zero);
     }
