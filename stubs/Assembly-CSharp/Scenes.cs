@@ -83,15 +83,20 @@ public static class FacilityAssets
 
     private static GameObject s_breakerBox;
 
-    /// <summary>The breaker box: five levers, each a trigger whose animator's bool is its lever's state (up is on).</summary>
+    /// <summary>
+    /// The breaker box: its body, and five levers, each a trigger whose animator's bool is its lever's state (up is on).
+    /// A prefab in no scene: it waits, active, under an inactive holder, so that its copies come out active.
+    /// </summary>
     public static GameObject BreakerBox
     {
         get
         {
             if (s_breakerBox != null) return s_breakerBox;
-            s_breakerBox = new GameObject("BreakerBox");
-            s_breakerBox.SetActive(false);
+            var holder = new GameObject("FacilityPrefabs");
+            holder.SetActive(false);
+            s_breakerBox = MoonScene.Child(holder, "BreakerBox", Vector3.zero);
             s_breakerBox.AddComponent<Unity.Netcode.NetworkObject>();
+            MoonScene.Child(s_breakerBox, "Body", Vector3.zero).AddComponent<MeshRenderer>().localBounds = new Bounds(new Vector3(0f, 1.2f, 0f), new Vector3(1f, 0.8f, 0.2f));
             var box = s_breakerBox.AddComponent<BreakerBox>();
             box.breakerSwitches = new Animator[5];
             for (int i = 0; i < 5; i++)

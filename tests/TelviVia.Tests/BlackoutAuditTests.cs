@@ -1,4 +1,6 @@
 using System.Linq;
+using BepInEx.Bootstrap;
+using BepInEx.Configuration;
 using UnityEngine;
 using Xunit;
 
@@ -13,32 +15,49 @@ namespace TelviVia.Tests
   {
     public BlackoutAuditTests(HostFixture fixture) { }
 
+    /// <summary>
+    /// Three boxes required (the setting for the moon's risk): the facility's two spots hold the game's boxes, the
+    /// third is the plug-in's own, mounted on a wall from the game's prefab.
+    /// </summary>
     [Fact]
     public void ResettingEveryBreakerBoxRestoresThePowerAndCompletesTheAudit()
     {
-      using var round = new ContractRound("BlackoutAudit");
-      RoundManager manager = round.Game.Round;
-      BreakerBox[] boxes = Object.FindObjectsOfType<BreakerBox>().OrderBy(b => b.transform.position.x).ToArray();
-      Assert.Equal(2, boxes.Length);
-      Assert.All(boxes, b => Assert.False(b.isPowerOn));
-      Assert.Equal(3, manager.allPoweredLights.Count);
-      Assert.All(manager.allPoweredLights, l => Assert.False(l.enabled));
-      round.AssertCard("Locate the breaker boxes 0/2");
+      Assert.True(Chainloader.PluginInfos[Plugin.Guid].Instance.Config.TryGetEntry("Blackout Audit", "Breakers Required By Risk", out ConfigEntry<string> required));
+      string before = required.Value;
+      required.Value = "C=1, B=3, A=3, S=3";
+      try
+      {
+        using var round = new ContractRound("BlackoutAudit");
+        RoundManager manager = round.Game.Round;
+        // The plug-in's box comes once its placement, spread over frames, has found a wall; then every box is cut off.
+        BreakerBox[] Boxes() => Object.FindObjectsOfType<BreakerBox>().OrderBy(b => b.transform.position.x).ToArray();
+        Assert.True(round.Game.RunUntil(() => Boxes().Length == 3 && Boxes().All(b => !b.isPowerOn), 150f));
+        BreakerBox[] boxes = Boxes();
+        Assert.Equal(3, manager.allPoweredLights.Count);
+        Assert.All(manager.allPoweredLights, l => Assert.False(l.enabled));
+        round.AssertCard("Locate the breaker boxes 0/3");
 
-      round.EnterFacility();
-      ResetBox(round, boxes[0]);
-      // One zone is back: its lights are on, the other box and its zone are still dark.
-      round.AssertCard("Locate the breaker boxes 1/2", "Reset the breaker boxes 1/2");
-      Assert.False(boxes[1].isPowerOn);
-      Assert.Contains(manager.allPoweredLights, l => l.enabled);
-      Assert.Contains(manager.allPoweredLights, l => !l.enabled);
+        round.EnterFacility();
+        ResetBox(round, boxes[0]);
+        // One zone is back: its lights are on, the other boxes and their zones are still dark.
+        round.AssertCard("Locate the breaker boxes 1/3", "Reset the breaker boxes 1/3");
+        Assert.False(boxes[1].isPowerOn);
+        Assert.Contains(manager.allPoweredLights, l => l.enabled);
+        Assert.Contains(manager.allPoweredLights, l => !l.enabled);
 
-      ResetBox(round, boxes[1]);
-      round.AssertCard("Return to orbit");
-      Assert.All(manager.allPoweredLights, l => Assert.True(l.enabled));
-      Assert.All(manager.allPoweredLightsAnimators, a => Assert.True(a.GetBool("on")));
+        ResetBox(round, boxes[1]);
+        round.AssertCard("Locate the breaker boxes 2/3", "Reset the breaker boxes 2/3");
+        ResetBox(round, boxes[2]);
+        round.AssertCard("Return to orbit");
+        Assert.All(manager.allPoweredLights, l => Assert.True(l.enabled));
+        Assert.All(manager.allPoweredLightsAnimators, a => Assert.True(a.GetBool("on")));
 
-      Assert.Equal("BLACKOUT AUDIT · SUCCESSFUL", round.LeaveAndReadReport());
+        Assert.Equal("BLACKOUT AUDIT · SUCCESSFUL", round.LeaveAndReadReport());
+      }
+      finally
+      {
+        required.Value = before;
+      }
     }
 
     /// <summary>

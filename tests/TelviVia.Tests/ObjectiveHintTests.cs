@@ -19,9 +19,10 @@ namespace TelviVia.Tests
     public ObjectiveHintTests(HostFixture fixture) { }
 
     [Theory]
-    [InlineData(true)]
-    [InlineData(false)] // hints turned off: nothing is outlined
-    public void StayingInsideWithTheIncineratorUnfoundOutlinesItForTheBlinkOnce(bool hintsOn)
+    [InlineData("WasteDisposal", true)]
+    [InlineData("WasteDisposal", false)] // hints turned off: nothing is outlined
+    [InlineData("BlackoutAudit", true)] // the breaker boxes' bodies
+    public void StayingInsideWithTheObjectiveUnfoundOutlinesItForTheBlinkOnce(string contract, bool hintsOn)
     {
       float delay = ContractsBootstrap.ObjectiveHintDelaySeconds.Value;
       ContractsBootstrap.ObjectiveHintDelaySeconds.Value = 2f;
@@ -29,16 +30,19 @@ namespace TelviVia.Tests
       try
       {
         using (var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance"))
-        using (HudRound.Land(game, "experimentation", MoonContractType.WasteDisposal))
+        using (HudRound.Land(game, "experimentation", System.Enum.Parse<MoonContractType>(contract)))
         {
           var player = game.Players[0];
           Object.FindObjectsOfType<EntranceTeleport>().Single(e => e.isEntranceToBuilding && e.entranceId == 0).TeleportPlayer();
-          Assert.True(game.RunUntil(() => Object.FindObjectOfType<WasteDisposalIncineratorController>() != null, 40f));
-          var incinerator = Object.FindObjectOfType<WasteDisposalIncineratorController>().GetComponentsInChildren<Renderer>();
+          Renderer[] Objective() => contract == "WasteDisposal"
+            ? Object.FindObjectOfType<WasteDisposalIncineratorController>()?.GetComponentsInChildren<Renderer>() ?? new Renderer[0]
+            : Object.FindObjectsOfType<BreakerBox>().SelectMany(b => b.GetComponentsInChildren<MeshRenderer>()).ToArray<Renderer>();
+          Assert.True(game.RunUntil(() => Objective().Length > 0, 40f));
+          var objective = Objective();
           Assert.Null(Outline(player));
 
           bool Outlined() => Outline(player) is OutlineEffect outline
-            && incinerator.All(r => outline.Targets.TryGetValue(r, out var target) && target.Value == 1f);
+            && objective.All(r => outline.Targets.TryGetValue(r, out var target) && target.Value == 1f);
           Assert.Equal(hintsOn, game.RunUntil(Outlined, 3f));
           if (hintsOn)
           {
