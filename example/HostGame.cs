@@ -229,6 +229,10 @@ namespace TelviVia.Example
       Start.playerSpawnPositions = Enumerable.Range(0, 4).Select(i => Child(ship, "PlayerSpawn" + i, new Vector3(i - 1.5f, 0f, 0f)).transform).ToArray();
       // The magnet on the hull's outer side at a cart's plate height, its field reaching away from the ship (toward the facility).
       Start.magnetPoint = Child(ship, "MagnetPoint", new Vector3(4f, 0.8f, 5f)).transform;
+      // The hull behind the magnet, the magnet standing 1.5 m out of it: a cart that rolls up to it stops in the field.
+      var hull = Child(ship, "Hull", new Vector3(4f, 0f, 3.25f)).AddComponent<BoxCollider>();
+      hull.center = new Vector3(0f, 1.5f, 0f);
+      hull.size = new Vector3(6f, 3f, 0.5f);
       var monitor = Ui<TextMeshProUGUI>("ScreenLevelDescription", Child(ship, "ShipMonitor", new Vector3(0f, 2f, -3f)).AddComponent<Canvas>().transform, new Vector2(400f, 200f), Vector2.zero);
       Start.screenLevelDescription = monitor;
       Start.mapScreen = Child(ship, "MapScreen", new Vector3(1f, 2f, -3f)).AddComponent<ManualCameraRenderer>();

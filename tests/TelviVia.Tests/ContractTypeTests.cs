@@ -123,8 +123,10 @@ namespace TelviVia.Tests
           round.EnterFacility();
           round.WalkTo(handle.transform.position + Vector3.down);
           handle.Interact(round.Player.transform);
-          game.Frames(2);
+          game.Run(1f);
+          // The cart holds its pusher where the handle stands.
           Assert.True(cart.IsAttachedToLocalPlayer);
+          Assert.True(Vector3.ProjectOnPlane(handle.transform.position - round.Player.transform.position, Vector3.up).magnitude < 0.1f);
           Assert.True(round.Objective(PayloadContract.LocateKey).IsComplete);
 
           // Pushed to the main entrance and through it; outside, on to the ship's magnet.
@@ -135,10 +137,10 @@ namespace TelviVia.Tests
           Assert.True(cart.IsOutside);
           Assert.True(round.Objective("payload.move").IsComplete);
           Transform magnet = game.Start.magnetPoint;
-          Vector3 field = magnet.position + magnet.forward * 3f;
-          Push(game, gamepad, cart, field, () => Vector3.ProjectOnPlane(cart.transform.position - field, Vector3.up).magnitude < 1.5f);
+          Push(game, gamepad, cart, magnet.position, () => Vector3.ProjectOnPlane(cart.transform.position - magnet.position, Vector3.up).magnitude < 1f);
 
-          // Let go by the ship with the magnet off, the cart stays where it is; the magnet lever on, it is pulled in.
+          // Let go at the magnet with the magnet off, the cart rolls on up to the ship's hull and stays there; the
+          // magnet lever on, it is pulled in.
           handle.Interact(round.Player.transform);
           game.Run(3f);
           Assert.False(cart.IsAttached);
