@@ -123,8 +123,10 @@ namespace TelviVia.Tests
           round.EnterFacility();
           round.WalkTo(handle.transform.position + Vector3.down);
           handle.Interact(round.Player.transform);
-          game.Frames(2);
+          game.Run(1f);
+          // The cart holds its pusher where the handle stands.
           Assert.True(cart.IsAttachedToLocalPlayer);
+          Assert.True(Vector3.ProjectOnPlane(handle.transform.position - round.Player.transform.position, Vector3.up).magnitude < 0.1f);
           Assert.True(round.Objective(PayloadContract.LocateKey).IsComplete);
 
           // Pushed to the main entrance and through it; outside, on to the ship's magnet.
@@ -135,10 +137,10 @@ namespace TelviVia.Tests
           Assert.True(cart.IsOutside);
           Assert.True(round.Objective("payload.move").IsComplete);
           Transform magnet = game.Start.magnetPoint;
-          Vector3 field = magnet.position + magnet.forward * 3f;
-          Push(game, gamepad, cart, field, () => Vector3.ProjectOnPlane(cart.transform.position - field, Vector3.up).magnitude < 1.5f);
+          Push(game, gamepad, cart, magnet.position, () => Vector3.ProjectOnPlane(cart.transform.position - magnet.position, Vector3.up).magnitude < 1f);
 
-          // Let go by the ship with the magnet off, the cart stays where it is; the magnet lever on, it is pulled in.
+          // Let go at the magnet with the magnet off, the cart rolls on up to the ship's hull and stays there; the
+          // magnet lever on, it is pulled in.
           handle.Interact(round.Player.transform);
           game.Run(3f);
           Assert.False(cart.IsAttached);
@@ -156,7 +158,10 @@ namespace TelviVia.Tests
       }
     }
 
-    /// <summary>The pusher holds the stick forward, steering the cart's heading toward the target, until done.</summary>
+    /// <summary>
+    /// The pusher holds the stick forward, steering the cart's heading toward the target, until done. The cart holds
+    /// its driver: the game's move input, read from the stick, goes to the steer and is zeroed before it walks them.
+    /// </summary>
     private static void Push(HostGame game, Gamepad gamepad, PayloadCartController cart, Vector3 target, Func<bool> done)
     {
       for (float waited = 0f; !done(); waited += HostGame.FrameSeconds)
@@ -164,8 +169,11 @@ namespace TelviVia.Tests
         Assert.True(waited < 60f && cart.IsAttached);
         Vector3 heading = -Flat(cart.transform.forward);
         float turn = Vector3.SignedAngle(heading, Vector3.ProjectOnPlane(target - cart.transform.position, Vector3.up), Vector3.up);
-        InputState.Change(gamepad.leftStick, new Vector2(Mathf.Clamp(turn / 30f, -1f, 1f), 1f));
+        var stick = new Vector2(Mathf.Clamp(turn / 30f, -1f, 1f), 1f);
+        InputState.Change(gamepad.leftStick, stick);
         game.Frames(1);
+        Assert.Equal(Vector2.zero, game.Players[0].moveInputVector);
+        Assert.Equal(Mathf.Abs(stick.x) > 0.001f ? stick.x : 0f, PayloadPushPatches.LastPayloadSteerInput, 4);
       }
       InputState.Change(gamepad.leftStick, Vector2.zero);
     }
