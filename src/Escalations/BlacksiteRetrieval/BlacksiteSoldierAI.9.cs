@@ -529,6 +529,9 @@ namespace TelviVia.Escalations.BlacksiteRetrieval {
         }
 
         private void ApplyReplicatedStun(BlacksiteSoldierSpawnState state) {
+            // The host stunned the guard itself; restunning it from the state it just wrote would
+            // stamp a new reaction and write the state again, without end.
+            if (IsServerAuthority()) return;
             if (!state.IsStunned) {
                 // Clearing the stun happens only while a stun timer is still running.
                 if (stunNormalizedTimer > 0f) SetEnemyStunned(false, 1f);
