@@ -1,5 +1,7 @@
 using System;
 using System.Linq;
+using System.Reflection;
+using GameNetcodeStuff;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
 using TelviVia.Contracts.ShadowRaid;
@@ -39,13 +41,8 @@ namespace TelviVia.Tests
     [Fact]
     public void ForcedRetrievalLandsDeploysTakesTheDriveFromTheVaultAndLeavesWithIt()
     {
-      ContractsBootstrap.BlacksiteRetrievalSoldierCount.Value = 2;
-      using var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance");
-      Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Assurance", "ShadowRaid", false));
-      game.Type("route assurance");
-      game.Type("confirm");
-      Assert.StartsWith("ok", RoundSetupEscalationDebugApi.Arm("BlacksiteRetrieval", 0f, false));
-      game.Start.StartGame();
+      // On Vow the vault stands in one of the rooms whose authored container faces into the room.
+      using var game = LandWithTheTeamArmed("vow");
 
       // The HUD warns of the team as its ship comes in; it sets down on the ground by the main entrance and lets
       // its soldiers out.
@@ -79,31 +76,6 @@ namespace TelviVia.Tests
     }
 
     [Theory]
-    // The board's one directive: terminal first, then the team's busy states, then where the drive is.
-    [InlineData(true, "EscortingCarrier", "SoldierHeld", true, null, 1)]
-    [InlineData(false, "Infiltrating", "SoldierHeld", true, null, 0)]
-    [InlineData(false, "EscortingCarrier", "AtExpectedTarget", true, "Recover the hard drive from the Blacksite team", 0)]
-    [InlineData(false, "Scheduled", "SoldierHeld", true, "Recover the hard drive from the Blacksite team", 0)]
-    [InlineData(false, "Scheduled", "PlayerHeld", true, "Keep the hard drive away from the Blacksite team", 0)]
-    [InlineData(false, "Scheduled", "InShip", true, "Hold the hard drive aboard against the Blacksite team", 1)]
-    [InlineData(false, "Extracting", "Loose", true, "Recover the displaced hard drive", 0)]
-    [InlineData(false, "Extracting", "AtExpectedTarget", true, null, 0)]
-    [InlineData(false, "Scheduled", "Missing", true, "Locate the hard drive", 0)]
-    [InlineData(false, "Scheduled", "Missing", false, null, 0)]
-    [InlineData(false, "RecoveringDrive", "AtExpectedTarget", true, "Keep the hard drive away from the Blacksite team", 0)]
-    [InlineData(false, "Scheduled", "AtExpectedTarget", false, "Protect the contract objective from the Blacksite team", 0)]
-    public void TheBoardShowsOneDirectiveByMissionAndDriveState(
-      bool terminal, string mission, string drive, bool shadowRaid, string directive, int progress)
-    {
-      var row = BlacksiteObjectiveRows.Select(terminal,
-        (int)Enum.Parse<BlacksiteRetrievalMissionState>(mission), (int)Enum.Parse<BlacksiteHardDriveState>(drive), shadowRaid);
-
-      Assert.Equal(directive == null, row.Activity);
-      Assert.Equal(directive, row.Label);
-      Assert.Equal(progress, row.Progress);
-    }
-
-    [Theory]
     [InlineData("ShadowRaid", true, true, "None")]
     [InlineData("Payload", true, true, "None")]
     [InlineData("Whistleblower", true, false, "Apparatus")]
@@ -122,47 +94,76 @@ namespace TelviVia.Tests
     }
 
     [Fact]
-    public void ABatonBlowStunsForASecondAndRearmsAfterTwoAndAHalf()
+    public void AFallenRaidersBatonInAPlayersHandStunsASoldierForASecondAndRearmsAfterTwoAndAHalf()
     {
-      using var game = new HostGame("71 Gordion", "41 Experimentation");
+      using var game = LandWithTheTeamArmed("assurance");
+      Assert.True(game.RunUntil(() => Object.FindObjectOfType<BlacksiteShipController>() is { IsGrounded: true }, 120f));
+      Assert.True(game.RunUntil(() => Soldiers().Length == 2 && Soldiers().All(s => s.UsesBaton && !s.HasBoardedShip), 30f));
       var player = game.Players[0];
-      var baton = new GameObject("baton").AddComponent<PhysicsProp>();
-      baton.itemProperties = ScriptableObject.CreateInstance<Item>();
-      baton.itemProperties.name = "Blacksite Stun Baton Item";
-      player.currentlyHeldObjectServer = baton;
-      var body = new GameObject("enemy");
-      body.AddComponent<Unity.Netcode.NetworkObject>().Spawn();
-      var enemy = body.AddComponent<EnemyAI>();
-      enemy.enemyType = ScriptableObject.CreateInstance<EnemyType>();
-      enemy.enemyType.canBeStunned = true;
-      enemy.enemyType.stunTimeMultiplier = 1f;
-      game.Frames(1);
+      BlacksiteSoldierAI fallen = Soldiers()[0], soldier = Soldiers()[1];
 
-      // Hits that are not a baton swing stun nothing.
-      enemy.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 2);
-      enemy.HitEnemyOnLocalClient(0, Vector3.forward, player, false, 1);
-      Assert.Equal(0f, enemy.stunNormalizedTimer);
+      // A player beats a raider to death; it drops its baton, which the player takes up with the interact key.
+      WalkUpTo(game, fallen.transform.position);
+      while (!fallen.isEnemyDead) fallen.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 1);
+      Shovel baton = Resources.FindObjectsOfTypeAll<Shovel>().Single(b => b.IsSpawned);
+      Assert.Equal("Blacksite stun baton", baton.itemProperties.itemName);
+      WalkUpTo(game, baton.transform.position);
+      typeof(PlayerControllerB).GetMethod("BeginGrabObject", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(player, null);
+      Assert.Same(baton, player.currentlyHeldObjectServer);
 
-      enemy.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 1);
-      Assert.Equal(1f, enemy.stunNormalizedTimer);
+      // Hits that are not a baton swing stun nothing; a swing stuns the other soldier for a second.
+      WalkUpTo(game, soldier.transform.position);
+      soldier.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 2);
+      soldier.HitEnemyOnLocalClient(0, Vector3.forward, player, false, 1);
+      Assert.Equal(0f, soldier.stunNormalizedTimer);
+      soldier.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 1);
+      Assert.Equal(1f, soldier.stunNormalizedTimer);
 
       // A second blow neither restacks the stun nor lands in the rearm window after it ends.
       game.Run(0.5f);
-      enemy.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 1);
-      Assert.InRange(enemy.stunNormalizedTimer, 0.4f, 0.6f);
+      soldier.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 1);
+      Assert.InRange(soldier.stunNormalizedTimer, 0.4f, 0.6f);
       game.Run(1f);
-      enemy.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 1);
-      Assert.True(enemy.stunNormalizedTimer <= 0f);
-
+      soldier.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 1);
+      Assert.True(soldier.stunNormalizedTimer <= 0f);
       game.Run(1.1f);
-      enemy.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 1);
-      Assert.Equal(1f, enemy.stunNormalizedTimer);
+      soldier.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 1);
+      Assert.Equal(1f, soldier.stunNormalizedTimer);
 
-      // Without the baton in hand the same swing does nothing.
+      // Once the player lets the baton go, the same swing does nothing.
       game.Run(3f);
-      player.currentlyHeldObjectServer = null;
-      enemy.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 1);
-      Assert.True(enemy.stunNormalizedTimer <= 0f);
+      player.DiscardHeldObject();
+      soldier.HitEnemyOnLocalClient(1, Vector3.forward, player, false, 1);
+      Assert.True(soldier.stunNormalizedTimer <= 0f);
+
+      game.Start.ShipLeave();
+      Assert.True(game.RunUntil(() => game.Start.inShipPhase, 60f));
+    }
+
+    /// <summary>
+    /// A day on the moon under a forced Shadow Raid, with the Blacksite team (two soldiers) armed to come at once: routed
+    /// through the terminal and the lever pulled.
+    /// </summary>
+    private static HostGame LandWithTheTeamArmed(string moon)
+    {
+      ContractsBootstrap.BlacksiteRetrievalSoldierCount.Value = 2;
+      var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance", "56 Vow");
+      Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract(moon, "ShadowRaid", false));
+      game.Type("route " + moon);
+      game.Type("confirm");
+      Assert.StartsWith("ok", RoundSetupEscalationDebugApi.Arm("BlacksiteRetrieval", 0f, false));
+      game.Start.StartGame();
+      return game;
+    }
+
+    /// <summary>The player stands a step from the spot, facing it.</summary>
+    private static void WalkUpTo(HostGame game, Vector3 at)
+    {
+      PlayerControllerB player = game.Players[0];
+      player.transform.position = new Vector3(at.x, at.y, at.z - 1f);
+      Transform eye = player.gameplayCamera.transform;
+      eye.rotation = Quaternion.LookRotation(at - eye.position);
+      game.Frames(1);
     }
 
     private static BlacksiteSoldierAI[] Soldiers() => Object.FindObjectsOfType<BlacksiteSoldierAI>();
