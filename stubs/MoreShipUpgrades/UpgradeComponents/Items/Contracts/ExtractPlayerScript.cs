@@ -8,6 +8,9 @@ namespace MoreShipUpgrades.UpgradeComponents.Items.Contracts.Extraction
             itemProperties = UnityEngine.ScriptableObject.CreateInstance<Item>();
             itemProperties.itemName = "Scavenger";
             grabbable = false;
+            // Taken with the interact key as the game's items are: a collider on the Props layer.
+            gameObject.layer = UnityEngine.LayerMask.NameToLayer("Props");
+            propColliders = new UnityEngine.Collider[] { gameObject.AddComponent<UnityEngine.BoxCollider>() };
         }
 
         /// <summary>A player treats the scavenger with a medkit; from then on it can be carried.</summary>
