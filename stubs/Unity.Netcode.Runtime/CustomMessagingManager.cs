@@ -41,8 +41,18 @@ namespace Unity.Netcode
             // The message reaches the handlers registered on the manager of that client, if it is connected.
             NetworkManager target = _manager.Peer(clientId);
             if (target == null || !target.CustomMessagingManager._handlers.TryGetValue(messageName, out HandleNamedMessageDelegate handler)) return;
-            using (var reader = new FastBufferReader(messageStream, Allocator.Temp))
-                handler(_manager.LocalClientId, reader);
+            // The handler runs on the receiving player's machine, where that player's manager is the Singleton.
+            NetworkManager local = NetworkManager.Singleton;
+            target.SetSingleton();
+            try
+            {
+                using (var reader = new FastBufferReader(messageStream, Allocator.Temp))
+                    handler(_manager.LocalClientId, reader);
+            }
+            finally
+            {
+                local.SetSingleton();
+            }
         }
     }
 }

@@ -67,6 +67,9 @@ namespace Unity.Netcode
             if (s_Singleton == null) s_Singleton = this;
         }
 
+        /// <summary>This manager becomes the Singleton: what runs from now on runs on its player's machine.</summary>
+        public void SetSingleton() => s_Singleton = this;
+
         public bool IsServer => IsListening && _host == null;
         public bool IsHost => IsServer;
         public bool IsClient => IsListening;
