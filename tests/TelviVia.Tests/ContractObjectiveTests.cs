@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Reflection;
-using HarmonyLib;
 using TelviVia.Contracts._Shared;
 using TelviVia.Contracts.Whistleblower;
 using Unity.Collections;
@@ -20,8 +20,6 @@ namespace TelviVia.Tests
   public class ContractObjectiveTests : IDisposable
   {
     private const string AssignmentMessage = "TelviVia.ContractAssignments.v3";
-
-    private readonly List<UnityEngine.Object> _created = new List<UnityEngine.Object>();
 
     public ContractObjectiveTests(HostFixture fixture) { }
 
@@ -77,28 +75,30 @@ namespace TelviVia.Tests
       Assert.DoesNotContain(level.Enemies, e => e.enemyType == witness);
     }
 
+    /// <summary>
+    /// A player's game joined to the host takes the host's contract table from the assignment snapshot that the host
+    /// sends it on its cadence: each moon's contract and the landed moon's route lock.
+    /// </summary>
     [Fact]
     public void AClientAppliesTheHostsAssignmentSnapshotAsSent()
     {
-      StartOfRound start = NewRound("Alpha", "Beta", "Gamma", "Delta");
-      Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Beta", "Whistleblower", false));
-      Assert.True(MoonContractState.LockContractForLevel(0, "test landing"));
-
-      // The next force overlays the table and broadcasts it; the bytes are taken off the wire.
-      byte[] sent = CaptureAssignmentSnapshot(() =>
-        Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Delta", "PestControl", false)));
-      var expected = start.levels.Select(l => (MoonContractState.GetContractForLevel(l), MoonContractState.IsContractLocked(l))).ToArray();
+      using var round = new CoreRound("71 Gordion", "41 Experimentation", "220 Assurance");
+      round.Force("experimentation", "Whistleblower");
+      round.Land("assurance");
+      var expected = Table(round.Game.Start);
       Assert.Equal(MoonContractType.Whistleblower, expected[1].Item1);
-      Assert.Equal(MoonContractType.PestControl, expected[3].Item1);
-      Assert.True(expected[0].Item2);
+      Assert.True(expected[2].Item2);
 
-      // The client starts with no table of its own and takes the host's.
-      MoonContractState.ResetLobbyState();
-      using (new ClientRole())
+      NetworkManager client = ConnectClient();
+      try
       {
-        Deliver(sent);
-        var received = start.levels.Select(l => (MoonContractState.GetContractForLevel(l), MoonContractState.IsContractLocked(l))).ToArray();
-        Assert.Equal(expected, received);
+        string printed = Printed(() => round.Game.Run(5.5f));
+        Assert.Contains("[MoonContracts] Applied host assignment snapshot (3 level entries", printed);
+        Assert.Equal(expected, Table(round.Game.Start));
+      }
+      finally
+      {
+        NetworkManager.Singleton.DisconnectClient(client.LocalClientId);
       }
     }
 
@@ -107,15 +107,15 @@ namespace TelviVia.Tests
     /// assignments instead of a half-cleared table.
     /// </summary>
     [Theory]
-    [InlineData(new int[0], 0)]           // no room for the entry count
-    [InlineData(new[] { 1025 }, 1025)]    // one row beyond the 1024-row limit
-    [InlineData(new[] { 3 }, 2)]          // three rows declared, two sent
-    public void AClientRefusesAMalformedSnapshotAndKeepsItsAssignments(int[] header, int rows)
+    [InlineData(new int[0], 0, "short read")]           // no room for the entry count
+    [InlineData(new[] { 1025 }, 1025, "bad count")]     // one row beyond the 1024-row limit
+    [InlineData(new[] { 3 }, 2, "short buffer")]        // three rows declared, two sent
+    public void AClientRefusesAMalformedSnapshotAndKeepsItsAssignments(int[] header, int rows, string reason)
     {
-      StartOfRound start = NewRound("Alpha", "Beta", "Gamma");
-      Assert.StartsWith("ok", RoundSetupContractDebugApi.ForceContract("Gamma", "Survey", false));
-      var kept = start.levels.Select(MoonContractState.GetContractForLevel).ToArray();
-      Assert.Equal(MoonContractType.Survey, kept[2]);
+      using var round = new CoreRound("71 Gordion", "41 Experimentation", "220 Assurance");
+      round.Force("assurance", "Survey");
+      var kept = Table(round.Game.Start);
+      Assert.Equal(MoonContractType.Survey, kept[2].Item1);
 
       var bytes = new List<byte>();
       foreach (int value in header) bytes.AddRange(BitConverter.GetBytes(value));
@@ -126,10 +126,18 @@ namespace TelviVia.Tests
         bytes.Add(0);
       }
 
-      using (new ClientRole())
+      NetworkManager client = ConnectClient();
+      try
       {
-        Deliver(bytes.ToArray());
-        Assert.Equal(kept, start.levels.Select(MoonContractState.GetContractForLevel).ToArray());
+        using var writer = new FastBufferWriter(bytes.Count, Allocator.Temp);
+        writer.WriteBytesSafe(bytes.ToArray());
+        string printed = Printed(() => NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(AssignmentMessage, client.LocalClientId, writer));
+        Assert.Contains($"Assignment message dropped ({reason})", printed);
+        Assert.Equal(kept, Table(round.Game.Start));
+      }
+      finally
+      {
+        NetworkManager.Singleton.DisconnectClient(client.LocalClientId);
       }
     }
 
@@ -138,103 +146,37 @@ namespace TelviVia.Tests
       RoundSetupContractDebugApi.ClearForcedContract("all");
       MoonContractState.ResetLobbyState();
       MoonContractState.ResetRunState();
-      foreach (UnityEngine.Object created in _created)
-      {
-        if (created != null) UnityEngine.Object.Destroy(created);
-      }
     }
 
-    private StartOfRound NewRound(params string[] planets)
+    /// <summary>Each moon's contract and route lock, as the plug-in's table holds them.</summary>
+    private static (MoonContractType, bool)[] Table(StartOfRound start) =>
+      start.levels.Select(l => (MoonContractState.GetContractForLevel(l), MoonContractState.IsContractLocked(l))).ToArray();
+
+    /// <summary>A player's game joins the host; the plug-in on it listens for the host's assignment snapshot.</summary>
+    private static NetworkManager ConnectClient()
     {
-      MoonContractState.ResetLobbyState();
-      var start = Track(new GameObject("StartOfRound")).AddComponent<StartOfRound>();
-      start.levels = planets.Select((name, i) =>
-      {
-        var level = ScriptableObject.CreateInstance<SelectableLevel>();
-        level.PlanetName = name;
-        level.levelID = i;
-        level.riskLevel = "B";
-        _created.Add(level);
-        return level;
-      }).ToArray();
-      start.currentLevel = start.levels[0];
-      start.randomMapSeed = 4711;
-      return start;
+      NetworkManager client = NetworkManager.Singleton.ConnectClient();
+      MethodInfo handler = typeof(MoonContractState).GetMethod("OnAssignmentSnapshot", BindingFlags.NonPublic | BindingFlags.Static);
+      client.CustomMessagingManager.RegisterNamedMessageHandler(AssignmentMessage, (CustomMessagingManager.HandleNamedMessageDelegate)
+        Delegate.CreateDelegate(typeof(CustomMessagingManager.HandleNamedMessageDelegate), handler));
+      return client;
     }
 
-    private T Track<T>(T created) where T : UnityEngine.Object
+    /// <summary>What the plug-in prints while <paramref name="run"/> runs.</summary>
+    private static string Printed(Action run)
     {
-      _created.Add(created);
-      return created;
-    }
-
-    /// <summary>The payload of the assignment snapshot the host sends while <paramref name="send"/> runs.</summary>
-    private static byte[] CaptureAssignmentSnapshot(Action send)
-    {
-      CustomMessagingManager messaging = NetworkManager.Singleton.CustomMessagingManager;
-      byte[] captured = null;
-      messaging.RegisterNamedMessageHandler(AssignmentMessage, (sender, reader) =>
-      {
-        byte[] bytes = new byte[reader.Length - reader.Position];
-        reader.ReadBytesSafe(ref bytes, bytes.Length);
-        captured = bytes;
-      });
+      TextWriter console = Console.Out;
+      var printed = new StringWriter();
+      Console.SetOut(printed);
       try
       {
-        send();
+        run();
       }
       finally
       {
-        messaging.RegisterNamedMessageHandler(AssignmentMessage, PluginHandler());
+        Console.SetOut(console);
       }
-
-      Assert.NotNull(captured);
-      return captured;
-    }
-
-    private static CustomMessagingManager.HandleNamedMessageDelegate PluginHandler()
-    {
-      MethodInfo handler = typeof(MoonContractState).GetMethod("OnAssignmentSnapshot", BindingFlags.NonPublic | BindingFlags.Static);
-      return (CustomMessagingManager.HandleNamedMessageDelegate)Delegate.CreateDelegate(
-        typeof(CustomMessagingManager.HandleNamedMessageDelegate), handler);
-    }
-
-    /// <summary>Sends the payload from the host to this machine; the stand-in hands it to the registered handler.</summary>
-    private static void Deliver(byte[] payload)
-    {
-      using var writer = new FastBufferWriter(payload.Length, Allocator.Temp);
-      writer.WriteBytesSafe(payload);
-      NetworkManager.Singleton.CustomMessagingManager.SendNamedMessage(
-        AssignmentMessage, NetworkManager.Singleton.LocalClientId, writer);
-    }
-
-    /// <summary>
-    /// While alive, the local netcode peer answers as a connected client rather than the host, so
-    /// the plug-in's client-side handlers apply what the host sent.
-    /// </summary>
-    internal sealed class ClientRole : IDisposable
-    {
-      private readonly Harmony _harmony = new Harmony("telvivia.tests.contract-objective.client-role");
-
-      public ClientRole()
-      {
-        _harmony.Patch(
-          AccessTools.PropertyGetter(typeof(NetworkManager), nameof(NetworkManager.IsServer)),
-          prefix: new HarmonyMethod(typeof(ClientRole), nameof(NotServer)));
-        if (NetworkManager.Singleton.IsServer)
-        {
-          Dispose();
-          throw new InvalidOperationException("the netcode peer still answers as the host");
-        }
-      }
-
-      private static bool NotServer(ref bool __result)
-      {
-        __result = false;
-        return false;
-      }
-
-      public void Dispose() => _harmony.UnpatchAll(_harmony.Id);
+      return printed.ToString();
     }
   }
 }

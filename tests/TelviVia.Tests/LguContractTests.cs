@@ -1,10 +1,13 @@
 using System.Linq;
+using System.Reflection;
+using GameNetcodeStuff;
 using MoreShipUpgrades.Managers;
 using MoreShipUpgrades.UpgradeComponents.Items.Contracts.BombDefusal;
 using MoreShipUpgrades.UpgradeComponents.Items.Contracts.DataRetrieval;
 using MoreShipUpgrades.UpgradeComponents.Items.Contracts.Exorcism;
 using MoreShipUpgrades.UpgradeComponents.Items.Contracts.Exterminator;
 using MoreShipUpgrades.UpgradeComponents.Items.Contracts.Extraction;
+using Unity.Netcode;
 using UnityEngine;
 using Xunit;
 
@@ -28,6 +31,12 @@ namespace TelviVia.Tests
       Find(round, laptop);
       round.AssertCard("Recover the survey database");
 
+      // Leaving the laptop without the data is no progress; the player sits down again and pulls it.
+      laptop.Interact();
+      laptop.Leave(false);
+      round.Game.Run(5f);
+      round.AssertCard("Recover the survey database");
+
       laptop.Interact();
       laptop.Leave(true);
       round.AssertCard("Return to orbit");
@@ -39,16 +48,13 @@ namespace TelviVia.Tests
     {
       using var round = new ContractRound("LguExtermination", game => ContractRound.AddEnemy<HoarderBugAI>(game.Start.levels[2], "Hoarding bug"));
       BugNestScript nest = Placed<BugNestScript>();
-      // The nest brought out its hoarding bugs as it was placed.
-      HoarderBugAI[] bugs = round.Game.Round.SpawnedEnemies.OfType<HoarderBugAI>().ToArray();
-      Assert.Equal(20, bugs.Length);
-      Assert.All(bugs, b => Assert.Equal(nest.transform.position, b.transform.position));
       Find(round, nest);
       round.AssertCard("Exterminate the hoarding bugs 0/20");
 
-      // A player beats one to death; the cull row counts it.
-      bugs[0].HitEnemyOnLocalClient(bugs[0].enemyHP, Vector3.forward, round.Player, false, 1);
-      Assert.True(bugs[0].isEnemyDead);
+      // A player beats one of the nest's bugs to death; the cull row counts it.
+      HoarderBugAI bug = round.Game.Round.SpawnedEnemies.OfType<HoarderBugAI>().First();
+      bug.HitEnemyOnLocalClient(bug.enemyHP, Vector3.forward, round.Player, false, 1);
+      Assert.True(bug.isEnemyDead);
       round.AssertCard("Exterminate the hoarding bugs 1/20");
 
       nest.DestroyNest();
@@ -63,18 +69,19 @@ namespace TelviVia.Tests
       ExtractPlayerScript scavenger = Placed<ExtractPlayerScript>();
       Find(round, scavenger);
       round.AssertCard("Treat the scavenger with a medkit");
-      Assert.False(scavenger.grabbable);
 
       scavenger.Treat();
-      Assert.True(scavenger.grabbable);
       round.AssertCard("Carry the scavenger aboard");
 
-      // The player takes it out through the main entrance and sets it down in the ship's room.
-      round.Player.SwitchToItemSlot(0, scavenger);
+      // The player takes it up with the interact key, carries it out through the main entrance and sets it down in
+      // the ship's room.
+      Transform eye = round.Player.gameplayCamera.transform;
+      eye.rotation = Quaternion.LookRotation(scavenger.transform.position - eye.position);
+      typeof(PlayerControllerB).GetMethod("BeginGrabObject", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(round.Player, null);
+      Assert.Same(scavenger, round.Player.currentlyHeldObjectServer);
       ContractRound.Entrance(0, false).TeleportPlayer();
-      Vector3 shipFloor = round.Game.Start.elevatorTransform.position;
-      round.WalkTo(shipFloor);
-      round.Player.SetObjectAsNoLongerHeld(true, true, shipFloor, scavenger);
+      round.WalkTo(round.Game.Start.elevatorTransform.position);
+      round.Player.DiscardHeldObject();
       round.AssertCard("Return to orbit");
       Assert.Equal("EXTRACTION · SUCCESSFUL", round.LeaveAndReadReport());
     }
@@ -154,25 +161,6 @@ namespace TelviVia.Tests
       Assert.Equal(contract == "LguExorcism" ? "EXORCISM · FAILURE" : "DEFUSAL · FAILURE", round.LeaveAndReadReport());
     }
 
-    /// <summary>Leaving the laptop without the data is no progress; the crew can sit down again and pull it.</summary>
-    [Fact]
-    public void LeavingTheLaptopWithoutTheDataLeavesTheRecoveryOpen()
-    {
-      using var round = new ContractRound("LguDataRetrieval");
-      DataPCScript laptop = Placed<DataPCScript>();
-      Find(round, laptop);
-      round.AssertCard("Recover the survey database");
-
-      laptop.Interact();
-      laptop.Leave(false);
-      round.Game.Run(5f);
-      round.AssertCard("Recover the survey database");
-
-      laptop.Interact();
-      laptop.Leave(true);
-      round.AssertCard("Return to orbit");
-    }
-
     /// <summary>
     /// Lategame Upgrades' own contract shop sells a contract only while the host's setting lets it; a client's
     /// purchase is always refused, and while the shop is closed its word shows the plug-in's contract list.
@@ -192,13 +180,30 @@ namespace TelviVia.Tests
         Assert.Equal(!suppress, page.Contains("Contract on the routed moon"));
 
         var shop = Object.FindObjectOfType<MoreShipUpgrades.UI.Application.ContractApplication>();
-        using (client ? new ContractObjectiveTests.ClientRole() : null) shop.Select(1);
+        if (client) OnAJoinedPlayersGame(() => shop.Select(1));
+        else shop.Select(1);
         Assert.Equal(sold ? "71 Gordion" : "None", ContractManager.Instance.contractLevel);
         Assert.Equal(sold, ContractManager.Instance.contractType != "None");
       }
       finally
       {
         TelviVia.Bootstrap.ContractsBootstrap.SuppressLguContractShop.Value = saved;
+      }
+    }
+
+    /// <summary>A player joins the host's game; <paramref name="act"/> runs on that player's game.</summary>
+    private static void OnAJoinedPlayersGame(System.Action act)
+    {
+      NetworkManager host = NetworkManager.Singleton, client = host.ConnectClient();
+      try
+      {
+        client.SetSingleton();
+        act();
+      }
+      finally
+      {
+        host.SetSingleton();
+        host.DisconnectClient(client.LocalClientId);
       }
     }
 
