@@ -167,7 +167,10 @@ namespace TelviVia.Tests
     private static (MoonContractType, bool)[] Table(StartOfRound start) =>
       start.levels.Select(l => (MoonContractState.GetContractForLevel(l), MoonContractState.IsContractLocked(l))).ToArray();
 
-    /// <summary>A player's game joins the host; the plug-in on it listens for the host's assignment snapshot.</summary>
+    /// <summary>
+    /// A player's game joins the host; the plug-in on it listens for the host's assignment snapshot. One process holds
+    /// one plug-in, whose registration follows the host's manager, so its handler is registered on the client's here.
+    /// </summary>
     private static NetworkManager ConnectClient()
     {
       NetworkManager client = NetworkManager.Singleton.ConnectClient();
