@@ -97,13 +97,14 @@ public class TimeOfDay : NetworkBehaviour
     public float globalTimeSpeedMultiplier = 1f;
     public float totalTime;
     public float currentDayTime;
-    public int profitQuota = 130;
+    public int profitQuota = StartingQuota;
     public int quotaFulfilled;
     public int timesFulfilledQuota;
     public int daysUntilDeadline = DeadlineDaysAmount;
 
-    // The days a quota gives (the game's quota settings).
-    private const int DeadlineDaysAmount = 3;
+    // The game's quota settings: the run's first quota, and the days a quota gives.
+    internal const int StartingQuota = 130;
+    internal const int DeadlineDaysAmount = 3;
 
     private void Awake()
     {

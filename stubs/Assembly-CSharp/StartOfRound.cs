@@ -235,9 +235,11 @@ public class StartOfRound : NetworkBehaviour
         if (group != null) group.alpha = shown ? 1f : 0f;
     }
 
+    /// <summary>The deadline passed with the quota unmet: the host resets the saved game values, and the run starts over.</summary>
     [ClientRpc]
     public void FirePlayersAfterDeadlineClientRpc(int[] endGameStats, bool abridgedVersion = false)
     {
+        if (IsServer && GameNetworkManager.Instance != null) GameNetworkManager.Instance.ResetSavedGameValues();
         ResetShip();
     }
 
@@ -257,7 +259,16 @@ public class StartOfRound : NetworkBehaviour
         livingPlayers = connectedPlayersAmount + 1;
     }
 
-    public void ResetShip() { }
+    /// <summary>The run's start: nothing fulfilled, no quota met yet, the starting quota and a full deadline.</summary>
+    public void ResetShip()
+    {
+        TimeOfDay time = TimeOfDay.Instance;
+        if (time == null) return;
+        time.quotaFulfilled = 0;
+        time.timesFulfilledQuota = 0;
+        time.profitQuota = TimeOfDay.StartingQuota;
+        time.daysUntilDeadline = TimeOfDay.DeadlineDaysAmount;
+    }
 
     /// <summary>A client joined: it takes the first free player slot.</summary>
     public void OnClientConnect(ulong clientId)

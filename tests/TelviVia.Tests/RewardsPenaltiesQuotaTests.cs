@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using TelviVia.Bootstrap;
 using TelviVia.Contracts._Shared;
 using TelviVia.Example;
@@ -218,15 +219,21 @@ namespace TelviVia.Tests
     // Job: the game sets a new profit quota once the deadline passes with the quota met (TimeOfDay.SetNewProfitQuota,
     // patched). A new run with the host alone (base $200); three players join, making 4 (first quota 200 x 1.75 =
     // $350); the crew has sold enough and plays its last day: the rollover raises the stored base by 25%:
-    // ceil(437.5) = $438, due in three days.
+    // ceil(437.5) = $438, due in three days. The crew, alone again, then misses that deadline with an item reward owed:
+    // the firing clears the owed item and starts a new run (base $200, three days, nothing fulfilled), whose first
+    // quota rises again as a player joins (200 x 1.25 = $250), and the next day is no firing.
     [Fact]
     public void NewProfitQuotaRollsTheScaledBaseByTheIncreasePercent()
     {
       using var round = new CoreRound("71 Gordion", "41 Experimentation");
+      round.Set(ContractsBootstrap.ContractRewardEffectsByTier, "next_landing_item:Shovel");
       HostGame game = round.Game;
       game.Start.ResetShip();
       Assert.Equal(200, game.Time.profitQuota);
       var clients = new[] { NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient() };
+      NetworkManager joined = null;
+      TextWriter console = Console.Out;
+      var printed = new StringWriter();
       try
       {
         Assert.Equal(350, game.Time.profitQuota);
@@ -240,10 +247,43 @@ namespace TelviVia.Tests
         Assert.Equal(438, game.Time.profitQuota);
         // The new quota comes with a new deadline.
         Assert.Equal(3, game.Time.daysUntilDeadline);
+
+        // The crew, alone again, plays the last day of the next quota with $120 sold and an item reward won.
+        foreach (NetworkManager client in clients) NetworkManager.Singleton.DisconnectClient(client.LocalClientId);
+        clients = new NetworkManager[0];
+        round.Force("Experimentation", "Whistleblower");
+        game.Time.daysUntilDeadline = 1;
+        game.Time.quotaFulfilled = 120;
+        round.Land("experimentation");
+        round.KillTheWitness();
+        Console.SetOut(printed);
+
+        game.Start.ShipLeave();
+
+        Assert.True(game.RunUntil(() => game.Time.timesFulfilledQuota == 0, 40f));
+        Console.SetOut(console);
+        Assert.Contains("Owed 1x Shovel NEXT LANDING", printed.ToString());
+        Assert.Contains("The crew was fired: cleared 1 owed contract effect(s).", printed.ToString());
+        // Fired: a new run, whose first quota rises with the crew again.
+        Assert.Equal(200, game.Time.profitQuota);
+        Assert.Equal(3, game.Time.daysUntilDeadline);
+        Assert.Equal(0, game.Time.quotaFulfilled);
+        joined = NetworkManager.Singleton.ConnectClient();
+        Assert.Equal(250, game.Time.profitQuota);
+
+        // The next day passes against the new run's deadline; no firing.
+        round.Land("gordion");
+        game.Start.ShipLeave();
+
+        Assert.True(game.RunUntil(() => game.Time.daysUntilDeadline == 2, 40f));
+        Assert.Equal(250, game.Time.profitQuota);
+        Assert.Equal(0, game.Time.timesFulfilledQuota);
       }
       finally
       {
+        Console.SetOut(console);
         foreach (NetworkManager client in clients) NetworkManager.Singleton.DisconnectClient(client.LocalClientId);
+        if (joined != null) NetworkManager.Singleton.DisconnectClient(joined.LocalClientId);
         game.Start.ResetShip();
       }
     }
