@@ -14,6 +14,8 @@ namespace TelviVia.Contracts._Shared
 {
     internal static partial class ContractPerformanceReportUi
     {
+        private static readonly HashSet<GameObject> InitiallyInactiveVanillaBottomRowObjects = new HashSet<GameObject>();
+
         private static void HideVanillaBottomRowGraphicsByBounds(RectTransform cleanupRoot, RectTransform coordinateRoot, LocalRectBounds lowerBounds, List<string> hiddenDescriptions)
         {
             if (cleanupRoot == null || coordinateRoot == null || !lowerBounds.HasAny)
@@ -143,6 +145,11 @@ namespace TelviVia.Contracts._Shared
 
             // Record the object before deactivating it so RestoreVanillaBottomRowBlock can always
             // find it.
+            if (!obj.activeSelf)
+            {
+                InitiallyInactiveVanillaBottomRowObjects.Add(obj);
+            }
+
             obj.SetActive(false);
             return true;
         }
@@ -154,16 +161,17 @@ namespace TelviVia.Contracts._Shared
             for (int i = HiddenVanillaBottomRowObjects.Count - 1; i >= 0; i--)
             {
                 GameObject obj = HiddenVanillaBottomRowObjects[i];
-                if (obj != null)
+                if (obj != null && !InitiallyInactiveVanillaBottomRowObjects.Contains(obj))
                 {
                     obj.SetActive(true);
                 }
             }
 
-            // Clear both sets so the next hide pass starts fresh and logs again, then put back the
+            // Clear the sets so the next hide pass starts fresh and logs again, then put back the
             // outline sheet.
             HiddenVanillaBottomRowObjects.Clear();
             ReassertedVanillaBottomRowObjects.Clear();
+            InitiallyInactiveVanillaBottomRowObjects.Clear();
             RestoreVanillaOutlineSheet();
         }
 
