@@ -608,6 +608,12 @@ namespace TelviVia.Contracts._Shared
 
         private static void UpdatePlayer(PlayerControllerB player, float deltaSeconds)
         {
+            // Unused lobby seats get no stats entry, matching the end-of-round capture.
+            if (player == null || (!player.isPlayerControlled && !player.isPlayerDead && !player.disconnectedMidGame))
+            {
+                return;
+            }
+
             PlayerRoundStats stats = GetOrCreatePlayerStats(player);
             if (stats == null || player == null || player.transform == null)
             {
