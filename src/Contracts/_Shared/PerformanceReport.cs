@@ -446,11 +446,12 @@ internal static class PerformanceReportCellLayout
         float floorY = float.NegativeInfinity,
         int footerLines = 1)
     {
-        var blockHeight = blockTop - blockBottom - footerReserve;
+        var footerHeight = FooterReserveFor(footerReserve, footerLines);
+        var blockHeight = blockTop - blockBottom - footerHeight;
         var height = Clamp(
             blockHeight < heightForWidth ? blockHeight : heightForWidth, rowHeightMin, rowHeightMax);
         // A top-anchored row may extend down to floorY rather than stopping at the block's bottom.
-        var availableHeight = centered ? blockHeight : blockTop - floorY - footerReserve;
+        var availableHeight = centered ? blockHeight : blockTop - floorY - footerHeight;
         if (height > availableHeight)
         {
             // The height never drops below 1, even when the room left is smaller.
@@ -458,7 +459,7 @@ internal static class PerformanceReportCellLayout
         }
 
         var top = centered
-            ? (blockTop + blockBottom) * 0.5f + (height + footerReserve) * 0.5f
+            ? (blockTop + blockBottom) * 0.5f + (height + footerHeight) * 0.5f
             : blockTop;
         return new ReportRowVerticalPlacement(
             top,
