@@ -536,11 +536,16 @@ namespace TelviVia.Contracts._Shared
                 _baseQuota = Mathf.Max(1, ES3.Load<int>(BaseQuotaKey, saveName, time != null ? time.profitQuota : 200));
                 _hasBaseQuota = true;
             }
+            else
+            {
+                _baseQuota = 0;
+                _hasBaseQuota = false;
+            }
 
             // The moon record is loaded no lower than the quota record, keeping moon >= quota
             // after every load.
-            _recordPlayersThisQuota = Mathf.Max(0, ES3.Load<int>(FirstQuotaPlayerCountKey, saveName, _recordPlayersThisQuota));
-            _recordPlayersThisMoon = Mathf.Max(_recordPlayersThisQuota, ES3.Load<int>(MoonPlayerCountKey, saveName, _recordPlayersThisMoon));
+            _recordPlayersThisQuota = Mathf.Max(0, ES3.Load<int>(FirstQuotaPlayerCountKey, saveName, 0));
+            _recordPlayersThisMoon = Mathf.Max(_recordPlayersThisQuota, ES3.Load<int>(MoonPlayerCountKey, saveName, 0));
         }
 
         /// <summary>
