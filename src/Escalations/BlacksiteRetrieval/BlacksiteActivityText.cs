@@ -93,7 +93,8 @@ internal static class BlacksiteActivityText
                 return witness
                     ? new BlacksiteActivityLine("EXTRACTING WITNESS", active: true)
                     : new BlacksiteActivityLine("HAULING THE " + noun);
-            // Loading has no case of its own and falls to the default "TEAM WITHDREW" line.
+            case BlacksiteActivityStatus.Loading:
+                return new BlacksiteActivityLine("LOADING THE " + noun);
             case BlacksiteActivityStatus.Loaded:
                 // Aboard is active only for a witness; for cargo, drive or payload it is a plain
                 // status.
