@@ -228,7 +228,7 @@ internal static class BlacksiteBoardingGeometry
         }
         Collider busy;
         if (!BlacksitePhysicalStep.CanOccupy(BlacksitePhysicalStep.ProbeTransform,
-            mount, mask, out busy))
+            mount, mask, out busy, Ignoring(ignoreRoot)))
         {
             reason = "ladder " + geometry.Name + " foot obstructed by " +
                 (busy != null ? busy.name : "saturated query");
