@@ -103,7 +103,7 @@ internal static class BlacksiteCargoLayout {
   if(!CableSiteClear(touchdown+rotation*footCenter,Diagonal(footHalf),lanes,out blocked)) { reason="the rope-foot cargo footprint blocks "+blocked;return false; }
   // Probes ground beneath the four footprint corners pushed outward by AccessRing; each needs a
   // hit within twice GroundSkin.
-  for(int i=0;i<4;i++) { RaycastHit hit;if(!BlacksiteLandingGeometry.Ground(touchdown+rotation*new Vector3(footCenter.x+((i&1)==0?-footHalf.x:footHalf.x)*AccessRing,0f,footCenter.z+((i&2)==0?-footHalf.z:footHalf.z)*AccessRing),GroundSkin*2f,mask,null,out hit)) { reason="shared cable touchdown does not support the cargo footprint";return false; } }
+  for(int i=0;i<4;i++) { RaycastHit hit;if(!BlacksiteLandingGeometry.Ground(touchdown+rotation*new Vector3(footCenter.x+((i&1)==0?-(footHalf.x+AccessRing):footHalf.x+AccessRing),0f,footCenter.z+((i&2)==0?-(footHalf.z+AccessRing):footHalf.z+AccessRing)),GroundSkin*2f,mask,null,out hit)) { reason="shared cable touchdown does not support the cargo footprint";return false; } }
   if(Physics.CheckBox(position+rotation*footCenter+Vector3.up*GroundSkin,footHalf+Vector3.one*.05f,rotation,mask,QueryTriggerInteraction.Ignore)) { reason="shared cable touchdown is occupied";return false; }
   return LoadingUsable(position,rotation,null,footCenter,footHalf,mask,rendezvous,true,out reason);
  }
