@@ -442,6 +442,7 @@ internal sealed class BlacksiteCombatController
 	internal void ConfigureServerLoadout()
 	{
 		_initialized = true;
+		_reserveMagazines = 4;
 		_deathDisabled = false;
 		_soldier.SetWeaponSnapshotServer(BlacksiteWeaponSnapshot.CreateReady(18, 0));
 		_repositionReason = BlacksiteRepositionReason.None;
