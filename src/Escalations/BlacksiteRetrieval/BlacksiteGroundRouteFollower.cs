@@ -97,12 +97,12 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             }
 
             // On the return route, the agent yields once it has passed the destination's
-            // projection, if the destination lies near the route. Outbound, it yields once it is
-            // at or past that projection.
+            // projection, if the destination lies near the route, and otherwise follows the route
+            // back. Outbound, it yields once it is at or past that projection.
             if (!outbound && destinationDistance <= advanceRadius * advanceRadius)
                 return currentProgress <= destinationProgress;
 
-            return !outbound || currentProgress >= destinationProgress;
+            return outbound && currentProgress >= destinationProgress;
         }
     }
 }
