@@ -76,10 +76,10 @@ internal readonly struct BlacksiteHazardFootprint
         // Parameter along the flattened segment of the closest approach, clamped to its ends; a
         // segment shorter than 1 cm is treated as its start point.
         float t = along.sqrMagnitude < 0.0001f ? 0f : Mathf.Clamp01(-Vector3.Dot(relative, along) / along.sqrMagnitude);
-        // A pass further than radius plus margin is refused before any sampling. Because Water has
-        // radius 0 and a centre at the origin, a Water route is sampled only if it passes within
-        // the margin of the vertical axis.
-        if ((relative + along * t).sqrMagnitude >= (Radius + margin) * (Radius + margin))
+        // A pass further than radius plus margin is refused before any sampling. Water is a plane
+        // rather than a disc, so a Water route is always sampled.
+        if (Kind != BlacksiteHazardFootprintKind.Water &&
+            (relative + along * t).sqrMagnitude >= (Radius + margin) * (Radius + margin))
         {
             return false;
         }
