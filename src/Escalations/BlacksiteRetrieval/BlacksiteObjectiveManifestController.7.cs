@@ -345,7 +345,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         private bool ProtectedEggPickup(BlacksiteObjectiveSnapshot record, GrabbableObject prop,
                                         BlacksiteSoldierAI carrier)
             => BlacksiteHazardAwareness.IsProtectedEgg(prop)
-               && PickupRejected(record, "sapsucker egg is never carried", carrier);
+               && !PickupRejected(record, "sapsucker egg is never carried", carrier);
 
         private static bool EligibleApparatus(LungProp lung)
             => lung != null && lung.NetworkObject != null && lung.NetworkObject.IsSpawned
