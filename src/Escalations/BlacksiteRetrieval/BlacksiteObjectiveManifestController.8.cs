@@ -228,6 +228,8 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 // order, block cause and follow. The planning block is removed too so the next
                 // plan starts unblocked.
                 reckoning.Assignment = default;
+                reckoning.HasTaskGoal = false;
+                reckoning.TaskGoal = Vector3.zero;
                 _assignments.Remove(reckonedMember);
                 reckoning.IdleGoal = BlacksiteIdleGoal.Observe;
                 reckoning.IdleBlocked = default;
