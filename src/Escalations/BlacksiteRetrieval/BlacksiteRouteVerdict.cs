@@ -206,8 +206,8 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
         internal static BlacksiteRouteVerdict Join(in BlacksiteRouteVerdict head, in BlacksiteRouteTransition transition, in BlacksiteRouteVerdict tail)
         {
-            // Reach, end, remaining distance and gap all come from the tail. Entry is also taken
-            // from the tail's first leg, not the head's.
+            // Reach, end, remaining distance and gap all come from the tail. Entry is taken
+            // from the head's first leg.
             var reach = tail.Reach;
             var planned = head.Planned && tail.Planned;
 
@@ -216,9 +216,9 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             var endY = tail.EndY;
             var endZ = tail.EndZ;
             var remaining = tail.EndToGoal;
-            var entryX = tail.EntryX;
-            var entryY = tail.EntryY;
-            var entryZ = tail.EntryZ;
+            var entryX = head.EntryX;
+            var entryY = head.EntryY;
+            var entryZ = head.EntryZ;
             // Keeps the earliest transition along the whole route, so callers can act on the next
             // crossing.
             var next = head.Next.Exists ? head.Next : transition;
