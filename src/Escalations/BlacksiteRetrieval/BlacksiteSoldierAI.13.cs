@@ -122,6 +122,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
         // adds one.
         int support = 1;
         var nearest = Vector3.zero;
+        float nearestDistance = float.PositiveInfinity;
         foreach (var spawned in enemies)
         {
             if (spawned == null || spawned.isEnemyDead || spawned == this ||
@@ -143,16 +144,27 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
             {
                 threats++;
                 // The nearest point favours players: a monster only sets it while no player has
-                // been counted, and a later player always overwrites it.
-                if (players == 0) nearest = monster.transform.position;
+                // been counted, and the first player always overwrites it; within each kind the
+                // closest one wins.
+                float distance = Vector3.Distance(transform.position, monster.transform.position);
+                if (players == 0 && distance < nearestDistance)
+                {
+                    nearest = monster.transform.position;
+                    nearestDistance = distance;
+                }
                 continue;
             }
             if (entry.Class == BlacksiteWorldClass.Player && entry.Subject is PlayerControllerB player &&
                 CanConsiderPlayer(player) &&
                 Vector3.Distance(transform.position, player.transform.position) < 18f)
             {
+                float distance = Vector3.Distance(transform.position, player.transform.position);
+                if (players == 0 || distance < nearestDistance)
+                {
+                    nearest = player.transform.position;
+                    nearestDistance = distance;
+                }
                 players++;
-                nearest = player.transform.position;
             }
         }
         int pressure = BlacksiteRaidPolicy.RegroupThreats(threats, players);
