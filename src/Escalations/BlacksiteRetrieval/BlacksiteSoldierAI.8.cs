@@ -287,6 +287,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
                     _batonMissingReported = true;
                     BlacksiteDiagnostics.Log("Equipment", $"Required baton assets missing; member={MemberIndex}");
                 }
+                _batonAnimator = null;
                 return false;
             }
             // The rifle controller and avatar are saved before any swap. Ladder climbing switches
@@ -298,6 +299,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
             var hipBone = bodies.FirstOrDefault(t => t.name == "spine_001");
             if (hand == null || hipBone == null)
             {
+                _batonAnimator = null;
                 return false;
             }
 
