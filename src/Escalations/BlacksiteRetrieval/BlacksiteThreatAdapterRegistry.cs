@@ -137,14 +137,14 @@ internal static class BlacksiteThreatAdapterRegistry
         // comes from the cache.
         state = ObserveState(enemy);
         var facts = ClassFacts(enemy);
-        // A cache hit skips MeasureBody, so the stored class keeps the body measured when it was
-        // stored.
-        if (cache.TryGet(enemy, facts, out threatClass))
-            return true;
-        threatClass = Describe(enemy);
+        // The cache holds the unmeasured class, so the body is measured on every call, hit or not.
+        if (!cache.TryGet(enemy, facts, out threatClass))
+        {
+            threatClass = Describe(enemy);
+            cache.Store(enemy, threatClass, facts);
+        }
         if (collider != null)
             MeasureBody(enemy, collider, observerFloorY, ref threatClass);
-        cache.Store(enemy, threatClass, facts);
         return true;
     }
 
