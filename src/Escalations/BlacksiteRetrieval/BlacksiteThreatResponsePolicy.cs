@@ -175,11 +175,12 @@ internal static class BlacksiteThreatResponsePolicy
             return Evading();
         }
 
-        // A watch-class body stops only its own observer; other members fall through to Ignore or
-        // Engage.
+        // A watch-class body stops only its own observer, and no one while an ally is captured;
+        // other members fall through to Ignore or Engage.
         if (squadContext.ContactInReactionRange
             && threatClass.ReactionIsWatch
-            && squadContext.IsObserverOfContact)
+            && squadContext.IsObserverOfContact
+            && !squadContext.AllyCaptured)
         {
             return Watching();
         }
