@@ -171,6 +171,11 @@ namespace TelviVia.Escalations.Bundy.AI
                 : GetCurrentHuntTarget();
             if (!IsLivingPlayer(target))
             {
+                if (agent != null && agent.enabled && !agent.updateRotation)
+                {
+                    agent.updateRotation = true;
+                }
+
                 return;
             }
 
