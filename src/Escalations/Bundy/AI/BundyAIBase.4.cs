@@ -265,6 +265,16 @@ public abstract partial class BundyAIBase : EnemyAI
         {
             SetReactionSuppressionClientRpc((byte)suppression);
         }
+        else
+        {
+            SetReactionSuppressionServerRpc((byte)suppression);
+        }
+    }
+
+    [ServerRpc]
+    private void SetReactionSuppressionServerRpc(byte mask)
+    {
+        SetReactionSuppressionClientRpc(mask);
     }
 
     [ClientRpc]
