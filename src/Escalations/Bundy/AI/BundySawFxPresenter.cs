@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace TelviVia.Escalations.Bundy.AI
@@ -87,7 +88,15 @@ namespace TelviVia.Escalations.Bundy.AI
                 _exhaust.Play(true);
             }
             _glow = InstantiateAtAnchor(BundySawFxAssets.EngineGlow, glowAnchor).GetComponent<ParticleSystem>();
-            _effectRenderers = prop.GetComponentsInChildren<ParticleSystemRenderer>(true);
+            List<ParticleSystemRenderer> renderers = new List<ParticleSystemRenderer>(prop.GetComponentsInChildren<ParticleSystemRenderer>(true));
+            for (int i = 0; i < _emitters.Length; i++)
+            {
+                if (_emitters[i] != null && _emitters[i].Root != null)
+                {
+                    renderers.AddRange(_emitters[i].Root.GetComponentsInChildren<ParticleSystemRenderer>(true));
+                }
+            }
+            _effectRenderers = renderers.ToArray();
         }
 
         internal static BundySawFxPresenter Create(Transform prop, ulong id)
