@@ -244,7 +244,7 @@ public sealed class BundyChainsawFootGrounding : MonoBehaviour
         // down to the rendered sole/bottom of the foot model.
         float groundedFootY = bestHit.point.y + groundClearance + footGroundHeight;
 
-        delta = groundedFootY - foot.position.y;
+        delta = groundedFootY - (foot.position.y - _appliedOffset);
         return true;
     }
 
