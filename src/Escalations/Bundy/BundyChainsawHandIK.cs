@@ -617,6 +617,7 @@ namespace TelviVia.Escalations.Bundy
             // With gating off, the locomotion weight applies in every state.
             if (!stateGatedIK || ikCategory == IkCategoryLocomotion)
             {
+                UpdateBasicAttackBlend(ikCategory);
                 weight = Mathf.Clamp01(rightHandPositionWeight);
             }
             else if (ikCategory == IkCategoryBasicAttack && !disableBasicAttackIK)
