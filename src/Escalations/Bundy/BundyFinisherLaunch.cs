@@ -161,7 +161,7 @@ internal sealed class BundyFinisherPlaybackSync
         string variant = VariantName(bodyIndex);
         int layer = victim != null ? victim.GetLayerIndex("BundyVictimFullBody") : -1;
         Track track;
-        if (!Track.TryCreate(victim, layer, variant, "BundyVictim_" + variant,
+        if (!Track.TryCreate(victim, layer, "BundyVictim_" + variant, "BundyVictim_" + variant,
                 "BundyVictim_" + variant, out track, out reason))
         {
             return false;
