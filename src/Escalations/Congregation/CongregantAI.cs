@@ -965,6 +965,8 @@ public sealed class CongregantAI : EnemyAI
                 DropLootServer();
             }
 
+            // The dead flag is not compared by SyncStateIfChanged, so the full state is sent again.
+            RequestStateResend();
             CongregationEscalationState.NotifyCultistKilled(this);
         }
 
