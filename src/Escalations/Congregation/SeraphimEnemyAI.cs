@@ -818,6 +818,15 @@ public sealed class SeraphimEnemyAI : EnemyAI
             ContractsBootstrap.Log?.LogDebug("[MoonContracts.Cult] Seraphim base KillEnemy skipped: " + ex.Message);
         }
         isEnemyDead = true;
+        if (_attackRoutine != null)
+        {
+            StopCoroutine(_attackRoutine);
+            // A congregant held in the execution lift would otherwise stay locked in the air.
+            if (IsServerAuthority() && _targetCultist != null && _targetCultist.IsSeraphimExecutionLocked)
+            {
+                _targetCultist.BeginFleeServer(transform.position, Vector3.zero);
+            }
+        }
         _attackRoutine = null;
         if (IsServerAuthority() && NetworkObject != null && NetworkObject.IsSpawned)
         {
