@@ -3,8 +3,8 @@ namespace UnityEngine.EventSystems
 {
     public abstract class UIBehaviour : MonoBehaviour
     {
-        public virtual void OnEnable() { }
-        public virtual void OnDisable() { }
+        protected virtual void OnEnable() { }
+        protected virtual void OnDisable() { }
 
         public virtual bool IsActive() => isActiveAndEnabled;
     }

@@ -50,12 +50,12 @@ namespace UnityEngine.UI
             }
         }
 
-        public override void OnEnable()
+        protected override void OnEnable()
         {
             if (graphic != null) graphic.SetVerticesDirty();
         }
 
-        public override void OnDisable()
+        protected override void OnDisable()
         {
             if (graphic != null) graphic.SetVerticesDirty();
         }

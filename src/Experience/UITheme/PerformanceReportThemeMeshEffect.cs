@@ -91,7 +91,7 @@ namespace TelviVia.Experience.UITheme
             }
         }
 
-        public override void OnEnable()
+        protected override void OnEnable()
         {
             base.OnEnable();
             // Subscriptions are paired with the removals in OnDisable so a disabled or destroyed
@@ -105,7 +105,7 @@ namespace TelviVia.Experience.UITheme
             Refresh();
         }
 
-        public override void OnDisable()
+        protected override void OnDisable()
         {
             UiTheme.ThemeChanged -= OnThemeChanged;
             HudThemePackages.Changed -= Refresh;
