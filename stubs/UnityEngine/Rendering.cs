@@ -218,6 +218,7 @@ namespace UnityEngine
         public Unity.Collections.NativeArray<byte> GetBonesPerVertex() => new Unity.Collections.NativeArray<byte>(m_bonesPerVertex, Unity.Collections.Allocator.None);
 
         public Bounds bounds { get; set; }
+        public UnityEngine.Rendering.IndexFormat indexFormat { get; set; }
         public bool isReadable => true;
         public int vertexCount => m_vertices.Length;
         public int blendShapeCount => 0;
@@ -870,6 +871,12 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
+    public enum IndexFormat
+    {
+        UInt16 = 0,
+        UInt32 = 1,
+    }
+
     public enum ShadowCastingMode
     {
         Off = 0,

@@ -123,7 +123,7 @@ namespace ZENRIRIX.Compatibility
                     submeshes[submesh] = source.GetTriangles(submesh);
                 }
 
-                var working = new Mesh { name = source.name + "_JambClipped" };
+                var working = new Mesh { name = source.name + "_JambClipped", indexFormat = UnityEngine.Rendering.IndexFormat.UInt32 };
                 // Marks the working mesh as frequently rewritten, since it may be rebuilt on every
                 // Apply while the leaf moves.
                 working.MarkDynamic();
