@@ -211,6 +211,30 @@ namespace TelviVia.Tests
       }
     }
 
+    // The host walks some 100 m off the ship and back: its notes count those steps. The lobby's three empty seats share
+    // its client id but are nobody's, so they neither take over its entry nor restart its count every frame.
+    [Fact]
+    public void TheReportCreditsTheHostsOwnWalkNotAnEmptySeats()
+    {
+      using (var game = new HostGame("71 Gordion", "41 Experimentation", "220 Assurance"))
+      using (HudRound.Land(game, "experimentation", MoonContractType.Survey))
+      {
+        PlayerControllerB host = game.Players[0];
+        for (int frame = 0; frame < 400; frame++)
+        {
+          host.transform.position += (frame < 200 ? Vector3.forward : Vector3.back) * 0.25f;
+          game.Frames(1);
+        }
+        game.Start.ShipLeave();
+
+        Assert.True(game.RunUntil(() => ContractPerformanceReportUi.PublishedReportOn(game.Hud) != null, 30f));
+        string notes = ContractPerformanceReportUi.PublishedReportOn(game.Hud).PlayerNotes[0];
+        Assert.Contains("131 steps surveyed", notes);
+        Assert.True(game.RunUntil(() => HudRound.Shows("131 steps surveyed"), 5f));
+        HudRound.EndRound(game);
+      }
+    }
+
     [Theory]
     [InlineData("experimentation", true)]  // an ordinary moon without a contract: the salvage report
     [InlineData("gordion", false)]         // a moon that never takes contracts: the stock screen stays
