@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using GameNetcodeStuff;
 using TelviVia.Bootstrap;
@@ -101,6 +102,33 @@ namespace TelviVia.Tests
       Assert.Null(GameObject.Find(RitualFire));
       Assert.DoesNotContain(Object.FindObjectsOfType<AudioSource>(), a => a.isPlaying && a.clip != null
         && new[] { "CongregationDrumLoop", "CongregationBlows", "CongregationTribalLoop" }.Contains(a.clip.name));
+    }
+
+    // Job: a Seraphim struck down while its beam holds a player ends the attack; the dead Seraphim no longer executes him.
+    [Fact]
+    public void ASeraphimKilledMidAttackNoLongerKillsItsTarget()
+    {
+      Landed();
+      Assert.True(_game.RunUntil(() => Object.FindObjectOfType<SeraphimEnemyAI>() != null, 400f));
+      SeraphimEnemyAI seraphim = Object.FindObjectOfType<SeraphimEnemyAI>();
+      PlayerControllerB player = _game.Players[0];
+      player.isInHangarShipRoom = false;
+      // The congregants it would execute first are struck down, so the player standing near it is its target.
+      foreach (CongregantAI congregant in Object.FindObjectsOfType<CongregantAI>().Where(c => !c.isEnemyDead))
+        StrikeUntilDead(player, congregant);
+      player.transform.position = new Vector3(seraphim.transform.position.x + 4f, 0f, seraphim.transform.position.z);
+      FieldInfo attack = typeof(SeraphimEnemyAI).GetField("_attackRoutine", BindingFlags.Instance | BindingFlags.NonPublic);
+      Assert.True(_game.RunUntil(() => seraphim.targetPlayer == player && attack.GetValue(seraphim) != null, 60f));
+
+      // The player strikes it (the game's hit on an enemy) until it falls, then the beam's hold runs out.
+      for (int blow = 0; blow < 30 && !seraphim.isEnemyDead; blow++)
+      {
+        seraphim.HitEnemyOnLocalClient(1, seraphim.transform.position - player.transform.position, player, true);
+        _game.Frames(1);
+      }
+      Assert.True(seraphim.isEnemyDead);
+      _game.Run(8f);
+      Assert.False(player.isPlayerDead);
     }
 
     [Theory]
