@@ -288,6 +288,36 @@ namespace TelviVia.Tests
       }
     }
 
+    // Job: each save keeps its own quota run. A first save starts a run with four players (first quota $350); the host
+    // then loads another save that holds none of the add-on's quota records (as one made without it): its round starts
+    // a new run of its own at the starting base ($200), its setup not skipped for the earlier save's base.
+    [Fact]
+    public void ASaveWithoutTheQuotaRecordsStartsItsOwnRunNotTheLastSavesBase()
+    {
+      string save;
+      using (var first = new CoreRound("71 Gordion", "41 Experimentation"))
+      {
+        first.Game.Start.ResetShip();
+        save = GameNetworkManager.Instance.currentSaveFileName;
+        var clients = new[] { NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient(), NetworkManager.Singleton.ConnectClient() };
+        try
+        {
+          Assert.Equal(350, first.Game.Time.profitQuota);
+        }
+        finally
+        {
+          foreach (NetworkManager client in clients) NetworkManager.Singleton.DisconnectClient(client.LocalClientId);
+        }
+      }
+      // The other save: the game's file without the add-on's keys.
+      foreach (string key in new[] { "BaseQuota", "FirstQuotaPlayerCount", "MoonPlayerCount" })
+        ES3.DeleteKey("ZENRIRIX_QuotaOverhaul" + key, save);
+
+      using var round = new CoreRound("71 Gordion", "41 Experimentation");
+
+      Assert.Equal(200, round.Game.Time.profitQuota);
+    }
+
     // Rule: the first quota scales with the crew: 0.25 per player above the threshold (1), counting at most the
     // cap (8) players, never when the scaling is off.
     [Theory]
