@@ -5,7 +5,7 @@ using TelviVia.Contracts._Shared;
 
 namespace TelviVia.Contracts.Payload
 {
-    // L26: cheap presentation-only cart juice. It animates only the rendered visual child: the root
+    // Cheap presentation-only cart juice. It animates only the rendered visual child: the root
     // keeps the collider, driver authority and authoritative motion.
     internal sealed class PayloadCartVisualJuice : MonoBehaviour
     {

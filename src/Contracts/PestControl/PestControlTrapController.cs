@@ -12,12 +12,12 @@ namespace TelviVia.Contracts.PestControl;
 
 /// <summary>
 /// Server-authoritative state for one Pest-Control trap, networked so every player sees
-/// the same cage, the same raised green platform, and the same capture light (GL-009.10).
+/// the same cage, the same raised green platform, and the same capture light.
 ///
 /// <para>The trap is a toggle, not a one-shot: a future visitor can pull the lever again to
 /// drop the cage and release whatever it has contained. A released specimen is left where
 /// it lands — it is not destroyed, lured, or counted — so the bounty stays a single
-/// "capture N" goal rather than a farming loop (GL-008.8/GL-009.3).</para>
+/// "capture N" goal rather than a farming loop.</para>
 /// </summary>
 internal sealed class PestControlTrapController : NetworkBehaviour
 {
@@ -26,7 +26,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
     // "Not posed" is NaN rather than zero, which is a perfectly valid lever position.
     private static readonly Vector3 UnsetLeverPosition = new Vector3(float.NaN, float.NaN, float.NaN);
 
-    // Bound once to avoid per-call delegate allocations on the hot paths (GL-008.44).
+    // Bound once to avoid per-call delegate allocations on the hot paths.
     private static readonly System.Func<ContainedSpecimen, EnemyAI> ContainedEnemy = entry => entry.Enemy;
     private static readonly System.Func<EnemyAI, bool> ZapTargetGone = IsZapTargetGone;
     private static readonly System.Func<EnemyAI, bool> CreditedEnemy = IsCreditedEnemy;
@@ -35,7 +35,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
         0f, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
 
     // Replicated so a late-joining client builds the cage the server validated, not a
-    // hardcoded one (GL-008.7).
+    // hardcoded one.
     private readonly NetworkVariable<float> _ceilingClearance = new NetworkVariable<float>(
         4.33f, NetworkVariableReadPermission.Everyone,
         NetworkVariableWritePermission.Server);
@@ -55,7 +55,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
         0, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
 
     // Replicated so every peer reads the difficulty-scaled requirement the host picked,
-    // not a hardcoded three (GL-009.10).
+    // not a hardcoded three.
     private readonly NetworkVariable<int> _capturesRequired = new NetworkVariable<int>(
         0, NetworkVariableReadPermission.Everyone, NetworkVariableWritePermission.Server);
 
@@ -399,7 +399,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
 
     /// <summary>
     /// Advances the trap's phase for one lever pull. Armed lowers the cage and records the
-    /// winch visitor **at that moment** (GL-008.47, tightened); Dropped releases whatever
+    /// winch visitor **at that moment**; Dropped releases whatever
     /// the cage holds and raises it.
     /// </summary>
     internal bool ServerHandlePull(ulong initiatorClientId)
@@ -584,7 +584,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
 
     /// <summary>
     /// Holds the enemies inside the volume long enough for the cage, light, slam, and bell to
-    /// read as one event — then credits them and hands them to the zap cycle (GL-009.10).
+    /// read as one event — then credits them and hands them to the zap cycle.
     /// </summary>
     private IEnumerator ServerResolveCapture()
     {
@@ -607,7 +607,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
         yield return new WaitForSeconds(CaptureBeatSeconds);
 
         // A specimen can die during the containment beat after being corralled. A dead
-        // body is not a capture (GL-008.47), so it is not counted.
+        // body is not a capture, so it is not counted.
         if (PestControlZapLedger<EnemyAI>.KeepCredited(captured, CreditedEnemy) == 0)
         {
             _captureRoutine = null;
@@ -680,7 +680,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
 
     /// <summary>
     /// Keeps a captured enemy pacing a small pen inside the cage instead of leaving it
-    /// standing still (GL-008.47). The enemy is clamped inside a square inset from the
+    /// standing still. The enemy is clamped inside a square inset from the
     /// cage footprint, so it cannot drift out of the cylinder. While it still has a live
     /// target it is not paced, so the cage never fights a chase in progress.
     /// </summary>
@@ -943,7 +943,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
     /// <summary>
     /// Removes a scrap enemy without awarding player death score, bestiary kill credit,
     /// or an enemy-death sound. Third-party creatures whose vanilla despawn counts as a
-    /// death (GL-008.36) reach this path instead of DespawnEnemyOnServer / KillEnemy.
+    /// death reach this path instead of DespawnEnemyOnServer / KillEnemy.
     /// </summary>
     private static void ServerDespawnUndying(EnemyAI enemy)
     {
@@ -973,15 +973,15 @@ internal sealed class PestControlTrapController : NetworkBehaviour
 
     /// <summary>
     /// Drives the local visual/audible zap beat from the server's recorded duration
-    /// (GL-009.11) instead of the third-party mod owning a UnityEvent. Vanilla stun
+    /// instead of the third-party mod owning a UnityEvent. Vanilla stun
     /// animator parameters are applied for every enemy; Bundy additionally drives its
-    /// release-cancelable capture driver directly (GL-008.41a).
+    /// release-cancelable capture driver directly.
     /// </summary>
     [ClientRpc]
     private void PlayZapClientRpc(NetworkObjectReference enemyRef, float durationSeconds)
     {
         // NetworkObject cannot serialize enemy.stunNormalizedTimer, so stun the vanilla way:
-        // vanilla zap audio, vanilla timer, vanilla creature audio release (GL-008.41).
+        // vanilla zap audio, vanilla timer, vanilla creature audio release.
         EnsureAssembled();
         // The enemy may already be despawned on this peer by the time the RPC arrives; the zap is
         // then dropped quietly.
@@ -996,7 +996,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
             return;
         }
 
-        // Own the zap early (GL-008.41a): an EL-007 lifecycle shift can land in the same beat
+        // Own the zap early: a lifecycle shift can land in the same beat
         // as capture, and only the capture claim may cancel or release this stun.
         if (enemy is BundyAIBase bundy)
         {
@@ -1016,7 +1016,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
         else if (!_loggedZapSkipped)
         {
             // A client that never assembled gets the cage and the zap beat invisibly. Name
-            // the prerequisite once, so this failure class cannot recur silently (GL-008.45).
+            // the prerequisite once, so this failure class cannot recur silently.
             _loggedZapSkipped = true;
             ContractsBootstrap.Log?.LogWarning(
                 "[MoonContracts.PestControl] PEST_ZAP_FX skipped: trap not assembled on this peer "
