@@ -804,12 +804,12 @@ namespace TelviVia.Contracts.PestControl
 
         private static void Log(string message)
         {
-            ContractsBootstrap.Log?.LogInfo((object)("[MoonContracts.PestControl] " + message));
+            ContractsBootstrap.Log?.LogInfo("[MoonContracts.PestControl] " + message);
         }
 
         private static void Warn(string message)
         {
-            ContractsBootstrap.Log?.LogWarning((object)("[MoonContracts.PestControl] " + message));
+            ContractsBootstrap.Log?.LogWarning("[MoonContracts.PestControl] " + message);
         }
     }
 }

@@ -445,7 +445,7 @@ internal sealed class PestControlLeverPlayerAnimation : MonoBehaviour
         }
 
         _player.inSpecialInteractAnimation = false;
-        _player.UpdateSpecialAnimationValue(false, (short)0, 0f, false);
+        _player.UpdateSpecialAnimationValue(false, 0, 0f, false);
     }
 
     /// <summary>

@@ -582,7 +582,7 @@ namespace TelviVia.Contracts._Shared
 
             // A node whose asset name contains both "moon" and "catalog" counts as the catalogue.
             // Failing that, the node must be the special result of the "moons" keyword.
-            var name = ((UnityEngine.Object)node).name ?? string.Empty;
+            var name = node.name ?? string.Empty;
             if (name.IndexOf("moon", StringComparison.OrdinalIgnoreCase) >= 0 &&
                 name.IndexOf("catalog", StringComparison.OrdinalIgnoreCase) >= 0)
             {

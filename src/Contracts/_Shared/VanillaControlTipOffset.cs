@@ -191,5 +191,5 @@ internal sealed class VanillaControlTipOffset
     }
 
     private static UnityEngine.RectTransform? RectOf(TextMeshProUGUI line)
-        => line != null ? ((TMP_Text)line).rectTransform : null;
+        => line != null ? line.rectTransform : null;
 }
