@@ -133,8 +133,7 @@ namespace TelviVia.Contracts._Shared
 
             rows.Add(Row(ContractHudObjectivePresentation.WithStatusContext(
                 selected.Value, objectives)));
-            var typedStep = selected.Value;
-            return Step(typedStep, objectives);
+            return Step(selected.Value, objectives);
         }
 
         /// <summary>

@@ -520,8 +520,7 @@ namespace TelviVia.Contracts._Shared
                 return null;
             }
 
-            TextMeshProUGUI title = FindPerformanceReportTitleText(hud);
-            return title;
+            return FindPerformanceReportTitleText(hud);
         }
 
         /// <summary>
@@ -797,9 +796,7 @@ namespace TelviVia.Contracts._Shared
         private static bool TryGetLocalRectBounds(RectTransform rect, RectTransform canvasRoot, out LocalRectBounds bounds)
         {
             bounds = default(LocalRectBounds);
-            bool hasBounds = TryEncapsulateRect(rect, canvasRoot, ref bounds);
-
-            return hasBounds;
+            return TryEncapsulateRect(rect, canvasRoot, ref bounds);
         }
 
         /// <summary>

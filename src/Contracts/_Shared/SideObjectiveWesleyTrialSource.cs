@@ -278,8 +278,7 @@ internal static class SideObjectiveWesleyTrialSource
                 added++;
             }
         }
-        BepInEx.Logging.ManualLogSource log = ContractsBootstrap.Log;
-        log?.LogDebug($"[MoonContracts.Side] Sight targets for trial '{definition.Key}': {added} of {definition.SightTargets.Length} prop(s).");
+        ContractsBootstrap.Log?.LogDebug($"[MoonContracts.Side] Sight targets for trial '{definition.Key}': {added} of {definition.SightTargets.Length} prop(s).");
     }
 
     internal static bool TryResolvePinSubject(Vector3 near, out Transform subject, out Vector3 point)
