@@ -1490,7 +1490,7 @@ internal static class ShadowRaidContract
         if (Time.time < _nextDrillSpawnAttemptAt && !doorEvent)
             return false;
         // Failed spawns from polling are retried no sooner than every 1.5 seconds.
-        _nextDrillSpawnAttemptAt = Time.time + CdrRetrySeconds;
+        _nextDrillSpawnAttemptAt = Time.time + DrillSpawnRetrySeconds;
 
         LogDropshipSpawnState(dropship, reason);
         var spawned = SpawnDrillAtPositions(dropship.itemSpawnPositions, StartOfRound.Instance?.propsContainer);
@@ -1502,7 +1502,7 @@ internal static class ShadowRaidContract
         return spawned;
     }
 
-    private const float CdrRetrySeconds = 1.5f;
+    private const float DrillSpawnRetrySeconds = 1.5f;
 
     private static bool SpawnDrillAtPositions(IList<Transform> spawnPositions, Transform parent)
     {

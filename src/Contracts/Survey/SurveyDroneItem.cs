@@ -107,9 +107,9 @@ internal class SurveyDroneItem : MonoBehaviour
         UpdateScanNode();
 
         // A client copy spawned inside the ship skips the landing.
-        StartOfRound som = StartOfRound.Instance;
+        StartOfRound round = StartOfRound.Instance;
         if (_grabbable != null && !NetworkRole.IsServerOrNotListening() &&
-            som != null && som.shipBounds != null && som.shipBounds.bounds.Contains(transform.position))
+            round != null && round.shipBounds != null && round.shipBounds.bounds.Contains(transform.position))
         {
             _grabbable.hasHitGround = true;
         }
