@@ -230,7 +230,7 @@ namespace TelviVia.Contracts._Shared
         {
             // The drone count is clamped to 1..8, so the survey always has at least one target to
             // plant.
-            return Mathf.Clamp(TelviVia.Bootstrap.ContractsBootstrap.SurveyBalance.DroneCount(GetCurrentRiskTier()), 1, 8);
+            return Mathf.Clamp(TelviVia.Bootstrap.ContractsBootstrap.SurveyBalance.DroneCount(GetCurrentRiskTier()), 1, MaxSurveyDrones);
         }
         private static List<MoonContractObjective> GetSurveyObjectives()
         {

@@ -118,7 +118,7 @@ namespace TelviVia.Contracts._Shared
 
             var bounds = start.shipInnerRoomBounds.bounds;
             var ship = start.elevatorTransform;
-            var columns = Mathf.Min(count, 4);
+            var columns = Mathf.Min(count, ShipBeaconsPerRow);
             var rows = (count - 1) / columns + 1;
             var column = index % columns;
             var row = index / columns;
@@ -265,7 +265,7 @@ namespace TelviVia.Contracts._Shared
                 Time.time >= _surveyExteriorEntranceRetryAt &&
                 round != null && round.dungeonCompletedGenerating)
             {
-                _surveyExteriorEntranceRetryAt = Time.time + 2f;
+                _surveyExteriorEntranceRetryAt = Time.time + SurveyExteriorEntranceRetrySeconds;
                 var entrances = RoundEntranceCache.TryGet(out var cached)
                     ? cached
                     : RoundEntranceCache.Rescan();
@@ -384,7 +384,7 @@ namespace TelviVia.Contracts._Shared
                 line.Append(' ');
                 line.Append(MechanicsStepNames[i]);
                 // Step 5 carries the label of the branch that ran.
-                if (i == 5 && !string.IsNullOrEmpty(_mechanicsBranchLabel))
+                if (i == MechanicsStepContractBranch && !string.IsNullOrEmpty(_mechanicsBranchLabel))
                 {
                     line.Append('(');
                     line.Append(_mechanicsBranchLabel);
@@ -597,7 +597,7 @@ namespace TelviVia.Contracts._Shared
             if (!runtimeContractChanged && now < _nextWhistleblowerGuardSweepAt)
                 return false;
 
-            _nextWhistleblowerGuardSweepAt = now + 2f;
+            _nextWhistleblowerGuardSweepAt = now + WhistleblowerGuardSweepIntervalSeconds;
             return true;
         }
 
@@ -617,7 +617,7 @@ namespace TelviVia.Contracts._Shared
             var now = Time.time;
             if (now < _nextWhistleblowerEnemyScanAt)
                 return false;
-            _nextWhistleblowerEnemyScanAt = now + 0.5f;
+            _nextWhistleblowerEnemyScanAt = now + WhistleblowerEnemyScanIntervalSeconds;
             scanned = true;
 
             var enemies = RoundManager.Instance?.SpawnedEnemies;

@@ -685,7 +685,7 @@ internal static partial class MoonContractState
         // pending are dropped rather than queued.
         if (report != null && Time.unscaledTime >= _nextInitWarningAt)
         {
-            _nextInitWarningAt = Time.unscaledTime + 5f;
+            _nextInitWarningAt = Time.unscaledTime + BlackoutInitWarningIntervalSeconds;
             ContractsBootstrap.Log?.LogWarning(report);
         }
     }

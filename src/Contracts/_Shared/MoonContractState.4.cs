@@ -284,7 +284,7 @@ namespace TelviVia.Contracts._Shared
         private static void ResolveBlackoutBreakerDistressAnchor(BreakerBox breaker, out Vector3 anchor, out Vector3 faceForward)
         {
             faceForward = ResolveBlackoutBreakerFaceForward(breaker);
-            Vector3 fallback = breaker.transform.position + faceForward * 0.2f + Vector3.up * BlackoutBreakerDistressFallbackUp;
+            Vector3 fallback = breaker.transform.position + faceForward * BlackoutBreakerDistressFallbackForward + Vector3.up * BlackoutBreakerDistressFallbackUp;
 
             if (!TryGetBlackoutBreakerBodyBounds(breaker.gameObject, out Bounds bounds, out string rendererNames))
             {
@@ -309,7 +309,7 @@ namespace TelviVia.Contracts._Shared
             // already flat, so this cross product is non-zero.
             Vector3 right = Vector3.Cross(Vector3.up, faceForward).normalized;
             float lateral = Mathf.Clamp(Vector3.Dot(delta, right), -BlackoutBreakerDistressMaxLateral, BlackoutBreakerDistressMaxLateral);
-            float vertical = Mathf.Clamp(delta.y, -0.5f, 0.5f);
+            float vertical = Mathf.Clamp(delta.y, -BlackoutBreakerDistressMaxVertical, BlackoutBreakerDistressMaxVertical);
             anchor = breaker.transform.position + faceForward * forward + right * lateral + Vector3.up * vertical;
 
             ContractsBootstrap.Log?.LogDebug(
@@ -717,7 +717,7 @@ namespace TelviVia.Contracts._Shared
                 // Restart the stagger for a brand-new batch so the first zone's physical flicker
                 // fires after a short lead, not instantly into the big multi-zone flicker event.
                 _blackoutRestoreFlickerBatch = 0;
-                _blackoutRestoreFlickerNextTime = Time.time + 0.2f;
+                _blackoutRestoreFlickerNextTime = Time.time + BlackoutRestoreFlickerDelaySeconds;
             }
             _blackoutRestoreFlickerZones.Add(zone.Index);
         }

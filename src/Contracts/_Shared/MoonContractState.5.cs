@@ -38,8 +38,8 @@ namespace TelviVia.Contracts._Shared
                 int total = zone.Fixtures.Count;
                 // Batch 0 must start at 0 explicitly; the formula would divide by 5 and skip the
                 // first fixtures.
-                int start = (batch == 0) ? 0 : total / (4 - (batch - 1));
-                int end = total / (4 - batch);
+                int start = (batch == 0) ? 0 : total / (BlackoutRestoreFlickerBatches - (batch - 1));
+                int end = total / (BlackoutRestoreFlickerBatches - batch);
                 for (int i = start; i < end && i < total; i++)
                 {
                     Animator? animator = zone.Fixtures[i]?.Animator;
@@ -53,7 +53,7 @@ namespace TelviVia.Contracts._Shared
             // After the fourth batch the flicker state is cleared, so this pump does nothing until
             // new zones are queued.
             _blackoutRestoreFlickerBatch++;
-            if (_blackoutRestoreFlickerBatch >= 4)
+            if (_blackoutRestoreFlickerBatch >= BlackoutRestoreFlickerBatches)
             {
                 ContractsBootstrap.Log?.LogDebug($"[MoonContracts] Blackout restore flicker played for zone(s) {string.Join(", ", _blackoutRestoreFlickerZones.Select(i => i + 1))}.");
                 ClearBlackoutRestoreFlicker();
@@ -297,7 +297,7 @@ namespace TelviVia.Contracts._Shared
                 return;
             }
 
-            int sweepCount = Mathf.Min(4, players.Length);
+            int sweepCount = Mathf.Min(BlackoutNightVisionSlotsPerPass, players.Length);
             for (int i = 0; i < sweepCount; i++)
             {
                 // The cursor persists between calls and wraps here, so a shrinking player array

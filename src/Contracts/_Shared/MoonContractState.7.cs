@@ -525,7 +525,7 @@ namespace TelviVia.Contracts._Shared {
     }
 
     private static void SpawnContainmentWave(int waveNumber) {
-      LethalCctvCompat.BeginContainmentWavePulse(7f);
+      LethalCctvCompat.BeginContainmentWavePulse(ContainmentWaveAlarmPulseSeconds);
       // Waves beyond the third reuse the wave-3 voice line. Only the first wave plays the gate
       // slam.
       switch (Mathf.Clamp(waveNumber, 1, 3)) {

@@ -365,16 +365,16 @@ namespace TelviVia.Contracts._Shared
             TryRegisterAssignmentSnapshotHandler();
             // MarkMechanicsStep returns a new timestamp. Each step is timed from the previous
             // mark, so the step numbers must stay in order.
-            cursor = MarkMechanicsStep(0, cursor);
+            cursor = MarkMechanicsStep(MechanicsStepRegisterHandler, cursor);
             EnsureBlacksiteDepartureHandler();
             EnsureSurveyBeaconsInShipHandler();
             ContractProgressionNetwork.EnsureNetworkHandlers();
-            cursor = MarkMechanicsStep(1, cursor);
+            cursor = MarkMechanicsStep(MechanicsStepProgressionHandlers, cursor);
 
             MoonContractRoundEndState.TickPendingRoundEndBroadcast();
 
             ContractEffectRuntime.Tick();
-            cursor = MarkMechanicsStep(2, cursor);
+            cursor = MarkMechanicsStep(MechanicsStepRoundEndBroadcast, cursor);
 
             // Periodic replication for the host.
             if ((Unity.Netcode.NetworkManager.Singleton?.IsServer ?? false)
@@ -385,7 +385,7 @@ namespace TelviVia.Contracts._Shared
                 _nextAssignmentSnapshotAt = Time.realtimeSinceStartup + 5f;
                 SendAssignmentSnapshot();
                 SendBlackoutZoneSnapshot();
-                cursor = MarkMechanicsStep(3, cursor);
+                cursor = MarkMechanicsStep(MechanicsStepSnapshotBroadcast, cursor);
             }
 
             if (!IsContractRuntimeActive())
@@ -406,7 +406,7 @@ namespace TelviVia.Contracts._Shared
 
             MoonContractType currentContract = GetCurrentContract();
             HandleRuntimeContractTransition(currentContract);
-            cursor = MarkMechanicsStep(4, cursor);
+            cursor = MarkMechanicsStep(MechanicsStepContractTransition, cursor);
             _mechanicsBranchLabel = currentContract.ToString();
 
             switch (currentContract)
@@ -458,7 +458,7 @@ namespace TelviVia.Contracts._Shared
                     break;
             }
 
-            MarkMechanicsStep(5, cursor);
+            MarkMechanicsStep(MechanicsStepContractBranch, cursor);
         }
 
         private static void HandleRuntimeContractTransition(MoonContractType currentContract)

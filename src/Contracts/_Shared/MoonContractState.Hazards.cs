@@ -485,7 +485,7 @@ internal static partial class MoonContractState
             }
 
             Vector3 position = source.transform.position;
-            if (HasBlackoutBreakerNear(breakers, position, 2.0f))
+            if (HasBlackoutBreakerNear(breakers, position, BlackoutBreakerMarkerMatchRadius))
             {
                 continue;
             }
@@ -942,7 +942,7 @@ internal static partial class MoonContractState
             }
 
             Vector3 position = transform.position;
-            bool live = liveBreakers != null && HasBlackoutBreakerNear(liveBreakers, position, 2f);
+            bool live = liveBreakers != null && HasBlackoutBreakerNear(liveBreakers, position, BlackoutBreakerMarkerMatchRadius);
             DunGen.Tile? tile = FindBlackoutTileForPosition(position);
             entries.Add(
                 $"[{i}] pos=({position.x:0.0},{position.y:0.0},{position.z:0.0}) tile='{(tile != null ? tile.name : "<none>")}' live={live}");
