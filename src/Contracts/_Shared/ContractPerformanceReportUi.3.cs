@@ -535,7 +535,7 @@ internal static partial class ContractPerformanceReportUi
             // A candidate must span the row horizontally within 1 unit and be at least twice the
             // row's height. Of those, the smallest area wins.
             bool horizontallyCoversRow = bounds.MinX <= lowerBounds.MinX + 1f && bounds.MaxX >= lowerBounds.MaxX - 1f;
-            if (!horizontallyCoversRow || bounds.Height < lowerBounds.Height * 2f)
+            if (!horizontallyCoversRow || bounds.Height < lowerBounds.Height * PanelMinimumHeightInLowerBoxHeights)
             {
                 continue;
             }

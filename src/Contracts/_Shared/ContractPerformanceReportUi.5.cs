@@ -519,7 +519,7 @@ namespace TelviVia.Contracts._Shared
                         // shortened.
                         _delayDaysLeftUntilRealtime = Mathf.Max(
                             _delayDaysLeftUntilRealtime,
-                            now + 1.5f
+                            now + PostXpDaysLeftBufferSeconds
                         );
                     }
 
@@ -615,7 +615,7 @@ namespace TelviVia.Contracts._Shared
             _holdChromeForQueuedDaysLeft = ReleaseEndgameStatsSpeed("XP window handed back");
             _delayDaysLeftUntilRealtime = Mathf.Max(
                 _delayDaysLeftUntilRealtime,
-                Time.realtimeSinceStartup + 1.5f
+                Time.realtimeSinceStartup + PostXpDaysLeftBufferSeconds
             );
             // HUD chrome stays suppressed for a fixed close-hold after hand-back so it does not
             // flash in as the level box leaves.
@@ -706,7 +706,7 @@ namespace TelviVia.Contracts._Shared
             {
                 // Holding the chrome for 4 seconds covers the popup sequence, while the control
                 // tips are restored right away either way.
-                HoldRoundEndHudChrome(hud, 4f);
+                HoldRoundEndHudChrome(hud, DaysLeftPopupHudChromeHoldSeconds);
             }
             RestoreControlTipLinesAfterReportClose(hud);
         }
@@ -894,7 +894,7 @@ namespace TelviVia.Contracts._Shared
 
             // Failed searches are limited to one every 0.5 seconds, because FindObjectsOfTypeAll
             // scans every object, inactive and asset ones included.
-            _levelUpBoxLookupRetryAtRealtime = now + 0.5f;
+            _levelUpBoxLookupRetryAtRealtime = now + RoundEndLookupRetrySeconds;
             var canonical = GameObject.Find(
                 "/Systems/UI/Canvas/EndgameStats/LevelUp/LevelUpBox"
             );
@@ -1010,7 +1010,7 @@ namespace TelviVia.Contracts._Shared
                 return false;
             }
 
-            _upgradeTokenStripLookupRetryAtRealtime = now + 0.5f;
+            _upgradeTokenStripLookupRetryAtRealtime = now + RoundEndLookupRetrySeconds;
             // A new scan rebuilds the cache from scratch. Every strip is cached whether or not it
             // is active, so later calls can check it cheaply.
             CachedUpgradeTokenStrips.Clear();

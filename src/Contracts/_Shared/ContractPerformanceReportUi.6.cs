@@ -66,7 +66,7 @@ namespace TelviVia.Contracts._Shared
                             // the game's time scale is zero at round end.
                             hudMissingSince = Time.realtimeSinceStartup;
                         }
-                        else if (Time.realtimeSinceStartup - hudMissingSince > 2f)
+                        else if (Time.realtimeSinceStartup - hudMissingSince > HudMissingKeepAliveGiveUpSeconds)
                         {
                             ContractsBootstrap.Log?.LogWarning($"[MoonContracts.ReportDiag] Round-end HUD keep-alive gave up: no HUDManager for {2f:0.#}s; force-restoring suppressed chrome.");
                             // Cleared before the force-restore so that method does not try to stop

@@ -223,7 +223,7 @@ namespace TelviVia.Contracts._Shared
             // Outside the stats state the panel is settled; inside it, at least 0.05 s of the clip
             // must have played so the first frame of a fresh open does not count as settled.
             return !IsEndgameStatsState(animator.GetCurrentAnimatorStateInfo(0))
-                || (TryGetEndgameStatsClipSeconds(hud, out seconds) && seconds >= 0.05f);
+                || (TryGetEndgameStatsClipSeconds(hud, out seconds) && seconds >= IntroSettleSeconds);
         }
 
         internal static bool IsEndgameStatsBodyShowing(HUDManager hud)
@@ -422,9 +422,9 @@ namespace TelviVia.Contracts._Shared
         {
             // Values of 1 or more, and NaN (the negated comparison lets NaN through), become 1;
             // anything lower is raised to at least MinReportSpeed.
-            if (!(value < 1f))
+            if (!(value < MaxReportSpeed))
             {
-                return 1f;
+                return MaxReportSpeed;
             }
 
             return value > MinReportSpeed ? value : MinReportSpeed;
@@ -572,7 +572,7 @@ namespace TelviVia.Contracts._Shared
             // A final quota always counts for 1.5 s, however far it moves.
             if (box.IsFinalQuota)
             {
-                return 1.5f;
+                return QuotaCountSeconds;
             }
 
             int distance = Math.Abs(GetTargetAmount(box) - GetStartAmount(box));

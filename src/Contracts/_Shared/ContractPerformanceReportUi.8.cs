@@ -413,7 +413,7 @@ namespace TelviVia.Contracts._Shared {
 
             private System.Collections.IEnumerator WaitForIntro() {
                 // Gives up after three real seconds in case the stats trigger never arrives.
-                float giveUpAt = _host.Realtime + 3f;
+                float giveUpAt = _host.Realtime + ReportIntroTimeoutSeconds;
                 while (!IsIntroOver(_host.ReadEndgameStats()) && _host.Realtime < giveUpAt) {
                     yield return null;
                 }
@@ -424,7 +424,7 @@ namespace TelviVia.Contracts._Shared {
                     case EndgameStatsClipState.AwaitingTrigger: return false;
                     // Waits until the clip has visibly started, not just entered the playing
                     // state.
-                    case EndgameStatsClipState.Playing: return reading.ClipSeconds >= 0.05f;
+                    case EndgameStatsClipState.Playing: return reading.ClipSeconds >= IntroSettleSeconds;
                     default: return true;
                 }
             }
@@ -507,8 +507,8 @@ namespace TelviVia.Contracts._Shared {
             private System.Collections.IEnumerator RevealCell(int index) {
                 if (!_cells.Reveal(index)) yield break;
                 float elapsed = 0f;
-                while (elapsed < 0.05f) {
-                    _cells.Fade(index, UnityEngine.Mathf.Clamp01(elapsed / 0.05f));
+                while (elapsed < CellRevealSeconds) {
+                    _cells.Fade(index, UnityEngine.Mathf.Clamp01(elapsed / CellRevealSeconds));
                     elapsed += TweenStep;
                     yield return NextFrame();
                 }
@@ -545,9 +545,9 @@ namespace TelviVia.Contracts._Shared {
             private System.Collections.IEnumerator AnimateGradeLetter(int index, ContractPerformanceReportBox box) {
                 string finalGrade = FormatGradeLetter(box);
                 float elapsed = 0f;
-                while (elapsed < 0.2f) {
+                while (elapsed < GradeFlickerSeconds) {
                     int step = UnityEngine.Mathf.Clamp((int)System.Math.Floor(
-                        elapsed / 0.2f * GradeFlicker.Length), 0, GradeFlicker.Length - 1);
+                        elapsed / GradeFlickerSeconds * GradeFlicker.Length), 0, GradeFlicker.Length - 1);
                     _cells.SetValue(index, GradeFlicker[step]);
                     elapsed += TweenStep;
                     yield return NextFrame();
@@ -563,7 +563,7 @@ namespace TelviVia.Contracts._Shared {
             /// </summary>
             private System.Collections.IEnumerator FlashCellConfirm(int index, bool strong) {
                 if (!_cells.Confirm(index, strong)) yield break;
-                float duration = strong ? 0.2f : ConfirmFlashSeconds;
+                float duration = strong ? StrongConfirmFlashSeconds : ConfirmFlashSeconds;
                 float elapsed = 0f;
                 while (elapsed < duration) {
                     _cells.Flash(index, 1f - UnityEngine.Mathf.Clamp01(elapsed / duration), strong);
