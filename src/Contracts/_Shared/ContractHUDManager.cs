@@ -1406,8 +1406,8 @@ namespace TelviVia.Contracts._Shared
         }
         // Sits 6 units below the title band and spans the inner width. A negative width clamps to
         // zero.
-        _titleRuleRect.anchoredPosition = new Vector2(_stackLayout.InnerLeft, -(_stackLayout.TitleBottom + 6f));
-        _titleRuleRect.sizeDelta = new Vector2(Mathf.Max(0f, _stackLayout.InnerRight - _stackLayout.InnerLeft), 2f);
+        _titleRuleRect.anchoredPosition = new Vector2(_stackLayout.InnerLeft, -(_stackLayout.TitleBottom + ContractHudCardMetrics.RuleOffset));
+        _titleRuleRect.sizeDelta = new Vector2(Mathf.Max(0f, _stackLayout.InnerRight - _stackLayout.InnerLeft), ContractHudCardMetrics.RuleThickness);
     }
 
     /// <summary>
@@ -1518,7 +1518,7 @@ namespace TelviVia.Contracts._Shared
     private void BuildStyleChrome()
     {
         _titleRule = ContractHudStyleGraphics.Create<ContractHudRuleGraphic>(_cardRect, "TitleRule");
-        _titleRule.Thickness = 2f;
+        _titleRule.Thickness = ContractHudCardMetrics.RuleThickness;
         _titleRuleRect = _titleRule.rectTransform;
         _titleRuleRect.anchorMin = new Vector2(0f, 1f);
         _titleRuleRect.anchorMax = new Vector2(0f, 1f);
@@ -1537,8 +1537,8 @@ namespace TelviVia.Contracts._Shared
     private ContractHudBracketGraphic CreateBracketGraphic(string name)
     {
         var graphic = ContractHudStyleGraphics.Create<ContractHudBracketGraphic>(_cardRect, name);
-        graphic.LineThickness = 2f;
-        graphic.EndTickLength = 8f;
+        graphic.LineThickness = ContractHudStyleMotion.BracketLineUnits;
+        graphic.EndTickLength = ContractHudStyleMotion.BracketEndTickUnits;
         var rect = graphic.rectTransform;
         rect.anchorMin = Vector2.zero;
         rect.anchorMax = Vector2.one;
@@ -4341,7 +4341,7 @@ namespace TelviVia.Contracts._Shared
             _cardRect.sizeDelta.y,
             1f);
         var elapsed = 0f;
-        while (elapsed < 1.2f)
+        while (elapsed < ContractHudArrival.FlightSeconds)
         {
             elapsed += Time.unscaledDeltaTime;
             // The destination is re-read every frame, so the flight follows HUD motion.
@@ -4354,7 +4354,7 @@ namespace TelviVia.Contracts._Shared
             _headerExpansion = pose.HeaderPose;
             ApplyCardLayout(new Vector2(pose.Width, pose.Height));
             // No yield on the last step, so docking happens on the same frame as the final pose.
-            if (elapsed < 1.2f)
+            if (elapsed < ContractHudArrival.FlightSeconds)
             {
                 yield return null;
             }
@@ -4539,8 +4539,8 @@ namespace TelviVia.Contracts._Shared
 
         _headerExpansion = 1f;
         // Centred arrival card: scale 1.35 at 600 by 190 units.
-        _cardRect.localScale = Vector3.one * 1.35f;
-        ApplyCardLayout(new Vector2(600f, 190f));
+        _cardRect.localScale = Vector3.one * ContractHudArrival.IntroScale;
+        ApplyCardLayout(new Vector2(ContractHudArrival.IntroWidth, ContractHudArrival.IntroHeight));
         _themeBinding.RefreshLayout();
         _cardRect.anchoredPosition = GetCenteredPosition();
 
@@ -4583,10 +4583,10 @@ namespace TelviVia.Contracts._Shared
         var flashFrames = 0;
         var arrivalCueAttempted = false;
         // Runs at least 0.3 seconds, and longer if the cue's flash frame count needs it.
-        while (elapsed < 0.3f || flashFrames < stockFlashFrames)
+        while (elapsed < ContractHudArrival.WipeSeconds || flashFrames < stockFlashFrames)
         {
             elapsed += Time.unscaledDeltaTime;
-            var reveal = Mathf.Clamp01(elapsed / 0.3f);
+            var reveal = Mathf.Clamp01(elapsed / ContractHudArrival.WipeSeconds);
             _arrivalMask.padding = new Vector4(0f, _arrivalMask.canvasRect.height * (1f - reveal), 0f, 0f);
             if (!arrivalCueAttempted && reveal > 0f)
             {
@@ -4611,7 +4611,7 @@ namespace TelviVia.Contracts._Shared
         }
 
         ClearArrivalReveal();
-        yield return new WaitForSecondsRealtime(0.65f);
+        yield return new WaitForSecondsRealtime(ContractHudArrival.HoldSeconds);
 
         _isCompact = true;
         yield return FlyToDocked(dockedSize);
