@@ -152,8 +152,8 @@ internal static class DefuseElevatedBombPlacer
         }
 
         // Height band above the room floor for an acceptable surface.
-        const float minHeight = 0.65f;
-        const float maxHeight = 1.3f;
+        const float minHeight = _Shared.DefuseBalanceConfig.ElevatedMinHeightMeters;
+        const float maxHeight = _Shared.DefuseBalanceConfig.ElevatedMaxHeightMeters;
         TileClearanceGridSettings settings = new()
         {
             MinCeilingMeters = MinRoomCeilingMeters,

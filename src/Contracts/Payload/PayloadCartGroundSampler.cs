@@ -86,8 +86,8 @@ internal static class PayloadCartGroundSampler
             Right = FlattenNormalized(right, Vector3.right);
             // These floors equal MinWheelBase and MinTrackWidth, so Atan2 and the grade divisions
             // never divide by zero.
-            WheelBase = Mathf.Max(0.35f, wheelBase);
-            TrackWidth = Mathf.Max(0.25f, trackWidth);
+            WheelBase = Mathf.Max(MinWheelBase, wheelBase);
+            TrackWidth = Mathf.Max(MinTrackWidth, trackWidth);
             FrontLeftY = frontLeftY;
             FrontRightY = frontRightY;
             RearLeftY = rearLeftY;
@@ -189,8 +189,8 @@ internal static class PayloadCartGroundSampler
             Right = FlattenNormalized(right, Vector3.right);
             // Measured between the midpoints of the front and rear edges, with the same floor as
             // GroundSample, so the two always agree.
-            WheelBase = Mathf.Max(0.35f, Vector3.Distance((frontLeft + frontRight) * 0.5f, (rearLeft + rearRight) * 0.5f));
-            TrackWidth = Mathf.Max(0.25f, Vector3.Distance((frontLeft + rearLeft) * 0.5f, (frontRight + rearRight) * 0.5f));
+            WheelBase = Mathf.Max(MinWheelBase, Vector3.Distance((frontLeft + frontRight) * 0.5f, (rearLeft + rearRight) * 0.5f));
+            TrackWidth = Mathf.Max(MinTrackWidth, Vector3.Distance((frontLeft + rearLeft) * 0.5f, (frontRight + rearRight) * 0.5f));
         }
 
         internal static CartFootprint FromLocalExtents(Vector3 rootPosition, Quaternion rootRotation, Vector3 localCenter, float halfWidth, float halfLength)

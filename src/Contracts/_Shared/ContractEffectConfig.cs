@@ -261,9 +261,9 @@ namespace TelviVia.Contracts._Shared
 
         // What no list names: a 25 percent quota effect on every tier.
         private static readonly ContractEffectOffer FallbackReward = ContractEffectOffer.Single(
-            new ContractEffectPlan(ContractEffectDirection.Reward, new[] { new ContractEffect(ContractEffectKind.QuotaPercent, 25) }));
+            new ContractEffectPlan(ContractEffectDirection.Reward, new[] { new ContractEffect(ContractEffectKind.QuotaPercent, FallbackQuotaPercent) }));
         private static readonly ContractEffectOffer FallbackPenalty = ContractEffectOffer.Single(
-            new ContractEffectPlan(ContractEffectDirection.Penalty, new[] { new ContractEffect(ContractEffectKind.QuotaPercent, 25) }));
+            new ContractEffectPlan(ContractEffectDirection.Penalty, new[] { new ContractEffect(ContractEffectKind.QuotaPercent, FallbackQuotaPercent) }));
 
         private static ContractEffectOffer ParseOffer(string list, ContractEffectDirection direction, char tier, ICollection<string> warnings, ref List<string> penaltyPackageTiers)
         {

@@ -145,7 +145,7 @@ internal static class SideObjectiveNetwork
             return;
         }
 
-        _nextSightingSendAt = now + 2f;
+        _nextSightingSendAt = now + SideObjectivePolicy.SightingResendSeconds;
 
         var writer = new FastBufferWriter(WriterCapacity, Allocator.Temp);
         try

@@ -303,7 +303,7 @@ namespace TelviVia.Contracts._Shared {
             float sqr = bounds.SqrDistance(eye);
             // The limit is compared against the squared distance from the eye to the nearest point
             // of the bounds, so this is 25 m to the surface, not to the centre.
-            const float MaxSightSqr = 25f * 25f;
+            const float MaxSightSqr = SideObjectivePolicy.SightRangeMeters * SideObjectivePolicy.SightRangeMeters;
             if (sqr > MaxSightSqr || !GeometryUtility.TestPlanesAABB(FrustumPlanes, bounds)) {
                 return;
             }
