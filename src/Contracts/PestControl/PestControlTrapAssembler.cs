@@ -799,7 +799,7 @@ namespace TelviVia.Contracts.PestControl
         {
             DeriveCageMetrics(
                 ceilingClearanceMeters, out float cageHeight, out float restBottom, out float postHeight);
-            float side = Mathf.Clamp(footprintMeters, 1.5f, 6f);
+            float side = Mathf.Clamp(footprintMeters, 1.5f, PestControlTrapPlacer.MaxFootprintMeters);
             float half = side * 0.5f;
             Quaternion yawRotation = Quaternion.Euler(0f, yaw, 0f);
 

@@ -152,7 +152,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
         _hasPendingSpawn = true;
         // Footprint is kept within 1.5–6 m, e.g. a request of 8 becomes 6, so capture volume and
         // pen math never see a zero or huge cage.
-        _pendingFootprint = Mathf.Clamp(footprintMeters, 1.5f, 6f);
+        _pendingFootprint = Mathf.Clamp(footprintMeters, 1.5f, PestControlTrapPlacer.MaxFootprintMeters);
         // Headroom never drops below the 4.33 m default the variable was registered with, e.g. 3
         // becomes 4.33.
         _pendingCeilingClearance = Mathf.Max(4.33f, ceilingClearanceMeters);
@@ -816,12 +816,12 @@ internal sealed class PestControlTrapController : NetworkBehaviour
             var canDie = !gone && enemy.enemyType != null && enemy.enemyType.canDie;
             // The 2.4 s duration recorded in the ledger is also what clients stun for, so server
             // removal and client effect end together.
-            if (_zaps.TryBegin(enemy, gone, canDie, now, 2.4f, out var removal))
+            if (_zaps.TryBegin(enemy, gone, canDie, now, PestControlZapTimeline.ZapDurationSeconds, out var removal))
             {
                 HaltNavigation(enemy);
                 PlayZapClientRpc(
                     new NetworkObjectReference(enemy.NetworkObject),
-                    2.4f);
+                    PestControlZapTimeline.ZapDurationSeconds);
                 ContractsBootstrap.Log?.LogInfo(
                     $"[MoonContracts.PestControl] PEST_ZAP begin enemy={ResolveEnemyName(enemy)} id={enemy.NetworkObjectId} "
                     + $"removal={removal} duration={2.4f:0.0#}");

@@ -1516,7 +1516,7 @@ namespace TelviVia.Contracts.PestControl
                         Vector3.forward,
                         Vector3.back,
                         Vector3.up,
-                        new Vector3(FloorTileProbeLengthMeters, 2.1f, FloorTileProbeLengthMeters),
+                        new Vector3(PestControlTrapAssembler.LeverReservationSideMeters, PestControlTrapAssembler.LeverReservationHeightMeters, PestControlTrapAssembler.LeverReservationSideMeters),
                         0f,
                         0f,
                         PlugBlockedFraction,
@@ -1534,7 +1534,7 @@ namespace TelviVia.Contracts.PestControl
                         Vector3.forward,
                         Vector3.back,
                         Vector3.up,
-                        new Vector3(.7f, .65f, .7f),
+                        new Vector3(PestControlTrapAssembler.CeilingLampReservationSideMeters, PestControlTrapAssembler.CeilingLampReservationHeightMeters, PestControlTrapAssembler.CeilingLampReservationSideMeters),
                         0f,
                         -.65f,
                         .2f,
@@ -1663,10 +1663,10 @@ namespace TelviVia.Contracts.PestControl
 
         private static Tile FindTileUnder(Vector3 point)
         {
-            const float probeReach = 1.5f;
+            const float probeReach = FloorTileProbeLengthMeters;
             InteriorAnchorService.RecordPhysicsQuery();
             if (!Physics.Raycast(
-                    point + Vector3.up * 0.5f,
+                    point + Vector3.up * FloorTileProbeLiftMeters,
                     Vector3.down,
                     out RaycastHit hit,
                     probeReach,

@@ -392,7 +392,7 @@ internal sealed class PestControlTrapPreview : MonoBehaviour
         // or raising.
         var dropping = state is TrapMotionState.Dropped or TrapMotionState.Dropping;
         // Both 0.05 and the rest height are heights on the fence's local Y axis.
-        SetFenceHeight(dropping ? 0.05f : _restBottom);
+        SetFenceHeight(dropping ? PestControlTrapAssembler.FenceDroppedBottom : _restBottom);
         _fence.localRotation = Quaternion.identity;
         State = dropping ? TrapMotionState.Dropped : TrapMotionState.Rest;
         SetSealed(dropping);
@@ -451,10 +451,10 @@ internal sealed class PestControlTrapPreview : MonoBehaviour
             elapsed += Time.deltaTime;
             var t = Mathf.Clamp01(elapsed / DropSeconds);
             // The squared curve starts slowly and speeds up, so the fence accelerates as it falls.
-            SetFenceHeight(Mathf.Lerp(from, 0.05f, t * t));
+            SetFenceHeight(Mathf.Lerp(from, PestControlTrapAssembler.FenceDroppedBottom, t * t));
             yield return null;
         }
-        SetFenceHeight(0.05f);
+        SetFenceHeight(PestControlTrapAssembler.FenceDroppedBottom);
         _fence.localRotation = Quaternion.identity;
         State = TrapMotionState.Dropped;
         // The seal comes on only after the fence is flush, so a body is never blocked while the
@@ -467,7 +467,7 @@ internal sealed class PestControlTrapPreview : MonoBehaviour
         {
             elapsed += Time.deltaTime;
             var t = Mathf.Clamp01(elapsed / BounceUpSeconds);
-            SetFenceHeight(0.05f + BounceHeight * Mathf.Sin(t * Mathf.PI * 0.5f));
+            SetFenceHeight(PestControlTrapAssembler.FenceDroppedBottom + BounceHeight * Mathf.Sin(t * Mathf.PI * 0.5f));
             yield return null;
         }
 
@@ -476,11 +476,11 @@ internal sealed class PestControlTrapPreview : MonoBehaviour
         {
             elapsed += Time.deltaTime;
             var t = Mathf.Clamp01(elapsed / BounceDownSeconds);
-            SetFenceHeight(Mathf.Lerp(0.19f, 0.05f, t * t));
+            SetFenceHeight(Mathf.Lerp(0.19f, PestControlTrapAssembler.FenceDroppedBottom, t * t));
             yield return null;
         }
 
-        SetFenceHeight(0.05f);
+        SetFenceHeight(PestControlTrapAssembler.FenceDroppedBottom);
         _motion = null;
     }
 
