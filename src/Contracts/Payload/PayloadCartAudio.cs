@@ -455,7 +455,7 @@ internal sealed class PayloadCartAudio : MonoBehaviour
             emitter = new GameObject("PayloadCart_" + label + "Sfx");
             emitter.transform.position = position;
             AudioSource source = emitter.AddComponent<AudioSource>();
-            ConfigureSpatialSource(source, maxDistance, minDistance: 4f, AudioRolloffMode.Logarithmic);
+            ConfigureSpatialSource(source, maxDistance, minDistance: OneShotMinDistance, AudioRolloffMode.Logarithmic);
             // Pitch is clamped to 0.65–1.35, whatever the caller passes.
             source.pitch = Mathf.Clamp(pitch, 0.65f, 1.35f);
             // Source volume is fixed at 1, so the clamped PlayOneShot scale alone sets the

@@ -19,9 +19,9 @@ namespace TelviVia.Contracts.Payload
         private int _npcPusherMember = -1;
 
         private readonly PayloadCartRouteScratch _npcStuckRouteScratch = new PayloadCartRouteScratch();
-        private readonly Vector3[] _npcPlanPositions = new Vector3[16];
-        private readonly float[] _npcPlanYaws = new float[16];
-        private readonly float[] _npcPlanRuns = new float[16];
+        private readonly Vector3[] _npcPlanPositions = new Vector3[NpcPlanCapacity];
+        private readonly float[] _npcPlanYaws = new float[NpcPlanCapacity];
+        private readonly float[] _npcPlanRuns = new float[NpcPlanCapacity];
         private readonly NpcPoseNode[] _npcSearchNodes = new NpcPoseNode[48];
         private float _npcPlanSearchedAt = -10f;
         private PayloadCartMotionMath.WheelContacts _npcPoseResultWheels = PayloadCartMotionMath.WheelContacts.Unread;

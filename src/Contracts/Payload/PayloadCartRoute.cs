@@ -91,8 +91,8 @@ internal static class PayloadCartRoute
         walkGoal = to;
         scratch.Blocker = null;
         scratch.RefusedAt = from;
-        if (!NavMesh.SamplePosition(from, out NavMeshHit start, 1f, cartMask)) return Refuse(scratch, RefuseStart, from, out refusal);
-        if (!NavMesh.SamplePosition(to, out NavMeshHit destination, 2f, cartMask)) return Refuse(scratch, RefuseGoal, to, out refusal);
+        if (!NavMesh.SamplePosition(from, out NavMeshHit start, StartSampleMetres, cartMask)) return Refuse(scratch, RefuseStart, from, out refusal);
+        if (!NavMesh.SamplePosition(to, out NavMeshHit destination, GoalSampleMetres, cartMask)) return Refuse(scratch, RefuseGoal, to, out refusal);
         scratch.Path ??= new NavMeshPath();
         var verdict = TelviVia.Escalations.BlacksiteRetrieval.BlacksiteReachability.Route(
             TelviVia.Escalations.BlacksiteRetrieval.BlacksiteTraveller.Cart(cartMask, mayRide), start.position, destination.position, scratch.Path);
@@ -211,16 +211,16 @@ internal static class PayloadCartRoute
         // A near-vertical segment counts as leaving the mesh only if it rises or falls more than
         // the 0.28 m step limit.
         if (span < 0.01f) return Mathf.Abs(b.y - a.y) > 0.28f;
-        int strides = Mathf.Max(2, Mathf.CeilToInt(span / 0.25f));
+        int strides = Mathf.Max(2, Mathf.CeilToInt(span / StrideMetres));
         // Each probe uses the previous hit's height, so slopes are followed instead of sampling at
         // the start height.
         float y = a.y;
         for (int i = 1; i < strides; i++)
         {
             var probe = new Vector3(a.x + dx * i / strides, y, a.z + dz * i / strides);
-            if (!NavMesh.SamplePosition(probe, out NavMeshHit hit, 1f, cartMask)) return true;
+            if (!NavMesh.SamplePosition(probe, out NavMeshHit hit, LinkProbeReachMetres, cartMask)) return true;
             float lx = hit.position.x - probe.x, lz = hit.position.z - probe.z;
-            if (lx * lx + lz * lz > 0.25f * 0.25f) return true;
+            if (lx * lx + lz * lz > LinkGapMetres * LinkGapMetres) return true;
             y = hit.position.y;
         }
         return false;
@@ -266,7 +266,7 @@ internal static class PayloadCartRoute
             {
                 direction = leg / leg.magnitude;
                 var onLine = position;
-                int divisions = Mathf.CeilToInt(distance / 0.25f);
+                int divisions = Mathf.CeilToInt(distance / StrideMetres);
                 for (int j = 1; j <= divisions; j++)
                 {
                     // Caps total strides at 2400, roughly 600 m, so very long routes are refused
