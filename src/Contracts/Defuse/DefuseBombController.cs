@@ -444,7 +444,7 @@ namespace TelviVia.Contracts.Defuse
             int digit = Mathf.Clamp(button, 0, 9);
             // A fifth digit starts a fresh entry instead of growing past four digits. Each
             // completed entry is also submitted and cleared at once.
-            if (_localKeypadDigitCount >= 4)
+            if (_localKeypadDigitCount >= DefuseRules.CodeDigits)
                 ResetLocalKeypadEntry();
             // Digits shift in from the right. Pressing 0, 4, 2 gives the value 42 with a count of
             // 3.
@@ -452,7 +452,7 @@ namespace TelviVia.Contracts.Defuse
             _localKeypadDigitCount++;
             // The fourth digit submits at once; Enter is only needed for a short entry, which then
             // asks for the missing digits.
-            if (_localKeypadDigitCount >= 4)
+            if (_localKeypadDigitCount >= DefuseRules.CodeDigits)
             {
                 SubmitLocalKeypadEntry();
                 return;
@@ -474,7 +474,7 @@ namespace TelviVia.Contracts.Defuse
 
         private void SubmitLocalKeypadEntry()
         {
-            if (_localKeypadDigitCount < 4)
+            if (_localKeypadDigitCount < DefuseRules.CodeDigits)
             {
                 // With one digit entered, this shows "NEED 3".
                 ShowKeypadStatus($"NEED {4 - _localKeypadDigitCount}", DefuseKeypadDisplayState.Warning, KeypadStatusHoldSeconds);

@@ -57,7 +57,7 @@ namespace TelviVia.Contracts.ObjectiveHints
 
         private static List<TargetEntry>[] CreateOwnerLists()
         {
-            var owners = new List<TargetEntry>[2];
+            var owners = new List<TargetEntry>[ObjectiveOutlineOwners.Count];
             for (int i = 0; i < owners.Length; i++) owners[i] = new List<TargetEntry>();
             return owners;
         }
@@ -341,7 +341,7 @@ namespace TelviVia.Contracts.ObjectiveHints
             {
                 Renderer renderer = renderers[i];
                 if (renderer != null)
-                    effect.SetTarget(renderer, 2, entry.Opacity);
+                    effect.SetTarget(renderer, ObjectiveOutlineOwners.HintChannel, entry.Opacity);
             }
         }
 

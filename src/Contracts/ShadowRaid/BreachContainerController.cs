@@ -1204,8 +1204,8 @@ internal sealed class BreachContainerController : NetworkBehaviour
         CreateShellBox("RightWall", new Vector3(halfWidth, colliderCenterY, centerZ), new Vector3(ShellThickness, wallHeight, length), carve: true);
         CreateShellBox("BackWall", new Vector3(0f, colliderCenterY, backZ), new Vector3(width, wallHeight, ShellThickness), carve: true);
         // The floor is 0.18 m thick, centred at -0.09, so its top face sits at y = 0.
-        CreateShellBox("Floor", new Vector3(0f, -0.09f, centerZ), new Vector3(width, 0.18f, length), carve: false);
-        CreateShellBox("Roof", new Vector3(0f, height, centerZ), new Vector3(width, 0.18f, length), carve: false);
+        CreateShellBox("Floor", new Vector3(0f, -0.09f, centerZ), new Vector3(width, ShellThickness, length), carve: false);
+        CreateShellBox("Roof", new Vector3(0f, height, centerZ), new Vector3(width, ShellThickness, length), carve: false);
         _doorBlocker = CreateShellBox("DoorBlocker", new Vector3(0f, colliderCenterY, frontZ), new Vector3(width, wallHeight, ShellThickness), carve: true);
         // The blocker is closed only while the doors are shut. An open container rebuilt after a
         // size change stays passable.
@@ -1290,7 +1290,7 @@ internal sealed class BreachContainerController : NetworkBehaviour
             // The obstacle extends 0.5 m further down than the collider while keeping the same
             // top, so the carve reaches the navmesh under the floor line.
             obstacle.center = new Vector3(0f, -0.25f, 0f);
-            obstacle.size = new Vector3(size.x, size.y + 0.5f, size.z);
+            obstacle.size = new Vector3(size.x, size.y + CarveSink, size.z);
             obstacle.carving = true;
             // Carve only once the wall has stopped moving.
             obstacle.carveOnlyStationary = true;

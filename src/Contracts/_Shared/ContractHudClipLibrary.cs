@@ -164,8 +164,8 @@ namespace TelviVia.Contracts._Shared
         // The host exists only during an async load and is never a retained
         // owner: once its single local load operation has finished, it is cleared;
         // destroyed loaders no longer wedge the cache with a stale reference.
-        private static readonly AudioClip[] Clips = new AudioClip[13];
-        private static readonly bool[] Unavailable = new bool[13];
+        private static readonly AudioClip[] Clips = new AudioClip[ContractHudAudioPolicy.ClipCount];
+        private static readonly bool[] Unavailable = new bool[ContractHudAudioPolicy.ClipCount];
         private static MonoBehaviour _loadHost;
         private static bool _loaded;
     }

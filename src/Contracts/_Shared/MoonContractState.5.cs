@@ -180,7 +180,7 @@ namespace TelviVia.Contracts._Shared
 
             // A zone counts as occupied when a living, controlled player inside the facility is
             // within 14 units of any of its fixtures. The squared distance avoids a square root.
-            float playerRadiusSq = 14f * 14f;
+            float playerRadiusSq = BlackoutSurgePlayerBiasRadius * BlackoutSurgePlayerBiasRadius;
             foreach (PlayerControllerB player in players)
             {
                 if (player == null || !player.isPlayerControlled || player.isPlayerDead || !player.isInsideFactory)
