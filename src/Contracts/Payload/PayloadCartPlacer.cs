@@ -80,7 +80,7 @@ namespace TelviVia.Contracts.Payload
         // pusher strip that keeps the cart placeable where a tile runs short.
         private static readonly PayloadCartFitTier[] Tiers =
         {
-            new PayloadCartFitTier("full", CellsFor(PusherStripMeters), CellsFor(PusherStripMeters)),
+            new PayloadCartFitTier("full", CellsFor(PusherStripMeters), CellsFor(TravelLaneMeters)),
             new PayloadCartFitTier("no-lane", CellsFor(PusherStripMeters), 0),
             new PayloadCartFitTier("tight-pusher", CellsFor(TightPusherStripMeters), 0)
         };
