@@ -434,7 +434,7 @@ namespace TelviVia.Contracts.Payload
                 }
                 _remotePush.Stop("cart delivered");
                 PayloadContract.NotifyDelivered(this);
-                UnsealCask();
+                LightDeliveredStatus();
             }
             // The handle state is refreshed on both transitions, so the prompt follows the
             // delivered flag either way.
@@ -445,14 +445,14 @@ namespace TelviVia.Contracts.Payload
         /// Runs at most once per cart. It recolors only the material slots whose name contains
         /// "Cart_StatusLight", and it uses property blocks so the shared materials are not changed.
         /// </summary>
-        private void UnsealCask()
+        private void LightDeliveredStatus()
         {
-            if (_caskUnsealed)
+            if (_deliveredStatusLit)
             {
                 return;
             }
 
-            _caskUnsealed = true;
+            _deliveredStatusLit = true;
             // The green channel is well above 1, so the status light reads as HDR emissive glow.
             Color glow = new Color(0.05f, 4f, 0.1f);
             Color blue = new Color(0.1f, 0.7f, DriveCarrySpeed);

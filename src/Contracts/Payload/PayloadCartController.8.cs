@@ -81,7 +81,7 @@ namespace TelviVia.Contracts.Payload
 
         private bool _subscribed;
         private bool _deliveryStarted;
-        private bool _caskUnsealed;
+        private bool _deliveredStatusLit;
         private PayloadCartVisualJuice _visualJuice;
         private PayloadHandleInteractable _handleInteractable;
         private Transform _handleGrab;
