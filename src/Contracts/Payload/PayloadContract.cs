@@ -225,7 +225,7 @@ namespace TelviVia.Contracts.Payload
             _located = false;
             _outside = false;
             _blacksiteDeparted = false;
-            // L29e: the cart does not outlive its round. Clear ActiveCart, then despawn the previous cart.
+            // The cart does not outlive its round. Clear ActiveCart, then despawn the previous cart.
             var cart = ActiveCart;
             // ActiveCart is cleared before despawning so callbacks during the despawn cannot see
             // the old cart as active.
@@ -235,7 +235,7 @@ namespace TelviVia.Contracts.Payload
             // null here.
             PayloadCartPlacer.ReleaseReservation(_placement);
             _placement = null;
-            // L27c: the placement scan re-arms per round. A previous round's exhausted
+            // The placement scan re-arms per round. A previous round's exhausted
             // (or capped) scan must not make the next round end without the contract's own cart.
             PayloadCartPlacer.ResetScanState();
             // The controls tip fires once per round.
@@ -244,7 +244,7 @@ namespace TelviVia.Contracts.Payload
             PayloadCartGroundSampler.ResetSessionCaches();
         }
 
-        // L29e: despawn the round boundary's cart through the network path. Idempotent - a
+        // Despawn the round boundary's cart through the network path. Idempotent - a
         // second call finds IsSpawned=false and does nothing.
         private static void DespawnCartServer(PayloadCartController cart)
         {

@@ -291,7 +291,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
         ApplyLeverTip((TrapState)_state.Value);
     }
 
-    /// <summary>Loads the shipped trap sounds the first time a preview exists (spec §14).</summary>
+    /// <summary>Loads the shipped trap sounds the first time a preview exists.</summary>
     private void BuildAudio()
     {
         if (_sound != null)
@@ -538,7 +538,7 @@ internal sealed class PestControlTrapController : NetworkBehaviour
             return;
         }
 
-        // PlayAudibleNoise is NetworkBehaviour.IsServer-gated, so only the host may call it (spec §14.2).
+        // PlayAudibleNoise is NetworkBehaviour.IsServer-gated, so only the host may call it.
         RoundManager.Instance?.PlayAudibleNoise(transform.position, SlamNoiseRange, SlamNoiseLoudness);
         // Dropped is set before the capture coroutine starts so a lever pull can reach the release
         // branch during the capture beat.

@@ -1770,7 +1770,7 @@ internal static class ShadowRaidContract
         {
             // A drill without a NetworkObject silently never replicates to clients, leaving
             // the dropship empty for everyone else. Refuse the spawn instead of shipping a
-            // host-only drill that looks delivered (#266).
+            // host-only drill that looks delivered.
             ContractsBootstrap.Log?.LogError("[MoonContracts.ShadowRaid] Shadow Raid drill prefab has no NetworkObject; the drill would exist on the host only. Aborting spawn.");
             UnityEngine.Object.Destroy(instance);
             return false;

@@ -65,7 +65,7 @@ namespace TelviVia.Contracts._Shared
                 Voided = ContractHudObjectivePresentation.AppendsVoidedLine(
                     selected.Value);
                 // The departed craft runs no drive clock; and its title already
-                // carries the bid the viewer must be told.  (#201)
+                // carries the bid the viewer must be told.
                 if (TitleStruck)
                     return;
             }

@@ -99,7 +99,7 @@ namespace TelviVia.Contracts._Shared
                 : ContractHudStackMarker.Checkbox;
         }
 
-        /// Ink is data: the `[!]` a peril died still carved in (`Failed`, #215)
+        /// Ink is data: the `[!]` a peril died still carved in (`Failed`)
         /// keeps its amber though it reads dead; a brief window's peril down
         /// dims with it (`Lost`).
         internal static string MainTint(

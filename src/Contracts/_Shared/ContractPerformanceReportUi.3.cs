@@ -46,7 +46,7 @@ internal static partial class ContractPerformanceReportUi
             return false;
         }
 
-        // The strip and boxes are centred using one shared centre. #747: the
+        // The strip and boxes are centred using one shared centre. The
         // full quota panel (text band PLUS the stock artwork's wood plate) is
         // the outer horizontal cap, so the two blocks share ONE framed width.
         bool hasFullPanel = FindFullReportPanelBounds(hud, coordinateRoot, lowerBounds, out LocalRectBounds fullPanelBounds, out string fullPanelSource);
@@ -64,7 +64,7 @@ internal static partial class ContractPerformanceReportUi
         float footerCapY = float.NegativeInfinity;
         if (TryGetVanillaGridPlacement(hud, coordinateRoot, out VanillaGridPlacement grid))
         {
-            // #747 (field-corrected): one grid column -> BOTH ends from the
+            // One grid column -> BOTH ends from the
             // asset, never the text band. Slot C (score) owns the stock slot
             // TOP; the lower frozen region owns the stock block BOTTOM  -
             // exactly the block the vanilla scoreboard is drawn into.

@@ -74,7 +74,7 @@ namespace TelviVia.Contracts._Shared
             return manager.IsServer;
         }
 
-        // #517: a quota of $0 makes the terminal read "quota already fulfilled" and refuse
+        // A quota of $0 makes the terminal read "quota already fulfilled" and refuse
         // payouts, so every quota assignment is floored at $1.
         internal static int ClampQuotaTarget(int quota, string context)
         {
