@@ -301,7 +301,7 @@ internal static class MoonContractsTerminalCommand
     // may be unable to reach.
     private enum LevelLoaderBinding { Unresolved, Absent, Ready, Broken }
 
-    private static LevelLoaderBinding _lll;
+    private static LevelLoaderBinding _levelLoaderBinding;
     private static MethodInfo _getExtendedLevel;
     private static PropertyInfo _routeHidden;
     private static PropertyInfo _routeLocked;
@@ -344,12 +344,12 @@ internal static class MoonContractsTerminalCommand
     private static LevelLoaderBinding BindLethalLevelLoader()
     {
         // Resolved once per process; an Absent or Broken result is never retried.
-        if (_lll != LevelLoaderBinding.Unresolved)
-            return _lll;
+        if (_levelLoaderBinding != LevelLoaderBinding.Unresolved)
+            return _levelLoaderBinding;
 
         var type = TypeLookup.Find("LethalLevelLoader.LevelManager");
         if (type == null)
-            return _lll = LevelLoaderBinding.Absent;
+            return _levelLoaderBinding = LevelLoaderBinding.Absent;
 
         // Route visibility is read from LevelManager.GetExtendedLevel(SelectableLevel).
         _getExtendedLevel = type.GetMethod("GetExtendedLevel", BindingFlags.Public | BindingFlags.Static,
@@ -369,13 +369,13 @@ internal static class MoonContractsTerminalCommand
         // property exists.
         if (_routeHidden != null && _routeLocked != null && _routeRemoved != null
             && _externalContentType != null)
-            return _lll = LevelLoaderBinding.Ready;
+            return _levelLoaderBinding = LevelLoaderBinding.Ready;
 
         ContractsBootstrap.Log?.LogWarning(
             "[MoonContracts.TerminalCompat] LethalLevelLoader route visibility (LevelManager.GetExtendedLevel, " +
             "ExtendedLevel.IsRouteHidden/IsRouteLocked/IsRouteRemoved, ContentType.External) not found; " +
             "the contract list stays empty rather than name concealed moons.");
-        return _lll = LevelLoaderBinding.Broken;
+        return _levelLoaderBinding = LevelLoaderBinding.Broken;
     }
 
     private static PropertyInfo BoolProperty(Type type, string name)
