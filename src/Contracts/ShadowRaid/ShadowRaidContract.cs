@@ -1490,7 +1490,7 @@ internal static class ShadowRaidContract
         if (Time.time < _nextDrillSpawnAttemptAt && !doorEvent)
             return false;
         // Failed spawns from polling are retried no sooner than every 1.5 seconds.
-        _nextDrillSpawnAttemptAt = Time.time + CdrRetrySeconds;
+        _nextDrillSpawnAttemptAt = Time.time + DrillSpawnRetrySeconds;
 
         LogDropshipSpawnState(dropship, reason);
         var spawned = SpawnDrillAtPositions(dropship.itemSpawnPositions, StartOfRound.Instance?.propsContainer);
@@ -1502,7 +1502,7 @@ internal static class ShadowRaidContract
         return spawned;
     }
 
-    private const float CdrRetrySeconds = 1.5f;
+    private const float DrillSpawnRetrySeconds = 1.5f;
 
     private static bool SpawnDrillAtPositions(IList<Transform> spawnPositions, Transform parent)
     {
@@ -1770,7 +1770,7 @@ internal static class ShadowRaidContract
         {
             // A drill without a NetworkObject silently never replicates to clients, leaving
             // the dropship empty for everyone else. Refuse the spawn instead of shipping a
-            // host-only drill that looks delivered (#266).
+            // host-only drill that looks delivered.
             ContractsBootstrap.Log?.LogError("[MoonContracts.ShadowRaid] Shadow Raid drill prefab has no NetworkObject; the drill would exist on the host only. Aborting spawn.");
             UnityEngine.Object.Destroy(instance);
             return false;

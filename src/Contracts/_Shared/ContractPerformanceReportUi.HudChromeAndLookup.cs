@@ -66,7 +66,7 @@ namespace TelviVia.Contracts._Shared
                             // the game's time scale is zero at round end.
                             hudMissingSince = Time.realtimeSinceStartup;
                         }
-                        else if (Time.realtimeSinceStartup - hudMissingSince > 2f)
+                        else if (Time.realtimeSinceStartup - hudMissingSince > HudMissingKeepAliveGiveUpSeconds)
                         {
                             ContractsBootstrap.Log?.LogWarning($"[MoonContracts.ReportDiag] Round-end HUD keep-alive gave up: no HUDManager for {2f:0.#}s; force-restoring suppressed chrome.");
                             // Cleared before the force-restore so that method does not try to stop
@@ -520,8 +520,7 @@ namespace TelviVia.Contracts._Shared
                 return null;
             }
 
-            TextMeshProUGUI title = FindPerformanceReportTitleText(hud);
-            return title;
+            return FindPerformanceReportTitleText(hud);
         }
 
         /// <summary>
@@ -797,9 +796,7 @@ namespace TelviVia.Contracts._Shared
         private static bool TryGetLocalRectBounds(RectTransform rect, RectTransform canvasRoot, out LocalRectBounds bounds)
         {
             bounds = default(LocalRectBounds);
-            bool hasBounds = TryEncapsulateRect(rect, canvasRoot, ref bounds);
-
-            return hasBounds;
+            return TryEncapsulateRect(rect, canvasRoot, ref bounds);
         }
 
         /// <summary>
