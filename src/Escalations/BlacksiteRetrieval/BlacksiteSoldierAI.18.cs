@@ -40,7 +40,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             internal BlacksiteSquadDirector Director;
             internal BlacksiteMemberOrder Order;
             internal bool HasAssignment;
-            // E6e The standing formation post this frame, by slot (coordination.synthesize).
+            // The standing formation post this frame, by slot.
             internal BlacksiteSquadAssignment Assignment;
             internal int AssignmentSequence;
 
@@ -130,7 +130,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     float speed = _soldier.GetAgentMoveSpeed(out _, out _nav._commandedSpeedOwner);
                     if (_follow.HasValue)
                     {
-                        // E8b A latching anchor raises no NavMesh obstacle: the GAP alone
+                        // A latching anchor raises no NavMesh obstacle: the GAP alone
                         // setting the body's speed is what drove it through the anchor.
                         float capped = BlacksiteMotionPolicy.FollowSpeed(speed, FollowAnchorMoving,
                             _followAnchorSpeed, FollowGap, _follow.Band);
@@ -140,7 +140,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                             _nav._commandedSpeedOwner = BlacksiteSpeedOwner.Follow;
                         }
                     }
-                    // E3e The attack-form's own slow, still owned here and taken last.
+                    // The attack-form's own slow, still owned here and taken last.
                     if (_soldier._combatController != null && _soldier._combatController.SlowsForFiring
                         && ApproachSlowdownDistance < speed)
                     {
@@ -185,8 +185,8 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 internal void ClearPath()
                 {
                     _hasHeld = false;
-                    // INV-L4 — every path-discard route releases the destination claim,
-                    // so the slot vanishes from the slot set at once (slot-path-discard-release).
+                    // Every path-discard route releases the destination claim,
+                    // so the slot vanishes from the slot set at once.
                     _nav.ReleaseDestinationClaim();
                     NavMeshAgent agent = Agent;
                     if (agent == null || !agent.enabled || !agent.isOnNavMesh)
@@ -203,7 +203,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     }
                 }
 
-                // INV-E — Expire: discard the held answer with no path work, for the routes
+                // Expire: discard the held answer with no path work, for the routes
                 // that already cleared the motor's path on their own (Commit).
                 internal void ForgetHeldRequest()
                 {
@@ -211,7 +211,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     _nav.ReleaseWorldLadderWait();
                 }
 
-                // INV-D4 — the atomic two-write transact for the warp-don't-walk mutations,
+                // The atomic two-write transact for the warp-don't-walk mutations,
                 // folding the agent.ResetPath() + agent.Warp() pair. Owned: a body with any
                 // writer refuses the move.
                 internal bool WarpResetAndMove(Vector3 target)
@@ -233,7 +233,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     return agent.Warp(target);
                 }
 
-                // E24 — The carry owns the body: the agent stops writing the transform.
+                // The carry owns the body: the agent stops writing the transform.
                 internal bool SuspendAgentPosition()
                 {
                     NavMeshAgent agent = Agent;
@@ -248,7 +248,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     return true;
                 }
 
-                // E24 The write the suspension exists for: the transform alone, with the
+                // The write the suspension exists for: the transform alone, with the
                 // soldier's own sync — a warp would move a body the caller is moving.
                 internal bool CarryCoupledBody(Vector3 position)
                 {
@@ -268,8 +268,8 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     return true;
                 }
 
-                // INV-H — Only a warp that STICKS moves the transform; otherwise the write
-                // fails and the body stands where it stood (states-transitions-table T21).
+                // Only a warp that STICKS moves the transform; otherwise the write
+                // fails and the body stands where it stood.
                 internal bool WarpCoupledBody(Vector3 position)
                 {
                     NavMeshAgent agent = Agent;
@@ -306,7 +306,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     return true;
                 }
 
-                // INV-K — Re-bind the carried body's agent to the mesh under it without moving
+                // Re-bind the carried body's agent to the mesh under it without moving
                 // the body: nextPosition first, a warp only where that cannot cover it.
                 internal void FollowCarriedBody(float bindRadius)
                 {
@@ -347,7 +347,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     }
                 }
 
-                // INV-J — the direct issue seam: a destination straight to the agent,
+                // The direct issue seam: a destination straight to the agent,
                 // bypassing the ladder.
                 internal bool IssueDirect(Vector3 resolved, string issuer)
                 {
@@ -356,8 +356,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     {
                         return false;
                     }
-                    // INV-1 — an owned body refuses the issue unless the payload is coupled
-                    // (states-transitions-table T1).
+                    // An owned body refuses the issue unless the payload is coupled.
                     if (_nav.BodyWriter != BlacksiteBodyWriter.Agent && !_nav.IsPayloadCoupled)
                     {
                         return false;
@@ -370,7 +369,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     _soldier.movingTowardsTargetPlayer = false;
                     _soldier.moveTowardsDestination = true;
                     _soldier.destination = resolved;
-                    // The single NavMeshAgent owner (doctrine-audit): destination still
+                    // The single NavMeshAgent owner: destination still
                     // mirrors it for the framework reads.
                     if (!agent.SetDestination(resolved))
                     {
@@ -400,7 +399,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     return Hold(in request, Ladder(in request));
                 }
 
-                // INVARIANT H — The refresh rule. Identical request, owner still ruling,
+                // The refresh rule. Identical request, owner still ruling,
                 // nothing changed: answer with the HELD record (same Outcome, same Reason,
                 // issues nothing); re-derive only when the owner retires or the situation
                 // changes (flood-state change, path end).
@@ -434,7 +433,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         BeginFollow(in request);
                     }
                     BlacksiteBodyWriter owner = _nav.BodyWriter;
-                    // INVARIANT D — the owned receipt. A seated or crossing body belongs to
+                    // The owned receipt. A seated or crossing body belongs to
                     // its motor: the goal is noted, nothing is issued.
                     if (owner == BlacksiteBodyWriter.Seated
                         || (owner == BlacksiteBodyWriter.Crossing && !_nav.IsPayloadCoupled))
@@ -446,7 +445,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     }
 
                     Vector3 goal = request.Position;
-                    // A Follower's position is DERIVED, never supplied (INVARIANT A).
+                    // A Follower's position is DERIVED, never supplied.
                     Vector3 goalRaw = goal;
                     string legSource = null;
                     if (follow && TryDeriveFollow(out goalRaw, out goal))
@@ -455,7 +454,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     }
                     else if (follow)
                     {
-                        // E11i The anchor vanished: fall back to the supplied position.
+                        // The anchor vanished: fall back to the supplied position.
                         follow = false;
                         EndFollow();
                         goalRaw = goal = request.Position;
@@ -463,8 +462,8 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     BlacksiteArrivalContract contract = _nav.ArrivalContract;
                     _nav.NoteGoalTest(goalRaw, contract.ArrivalTolerance, contract.StopDistance);
 
-                    // INVARIANT H — a ground-arrival intent routes along the ship's ground
-                    // route while a waypoint is found (E0o05).
+                    // A ground-arrival intent routes along the ship's ground
+                    // route while a waypoint is found.
                     Vector3 leg = goal;
                     bool? groundRoute = request.GroundRouteOutbound;
                     bool routeEnd = false;
@@ -543,7 +542,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                                 BlacksiteMotionResult.Dropped, issuer, "identicalIssue");
                         }
                     }
-                    // E9e The smart driver owns the leg's route first.
+                    // The smart driver owns the leg's route first.
                     if (_nav.TrySetSmartDestination(current, issuer))
                     {
                         NoteGoal(in request);
@@ -551,7 +550,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         return Report(BlacksiteMotionOutcome.OwnedByMotor,
                             BlacksiteMotionResult.OwnedByMotor, issuer, InteractionLeg);
                     }
-                    // Only the fallback leg claims the terminal shared slot (owns-path.decide).
+                    // Only the fallback leg claims the terminal shared slot.
                     if (_nav._interactionCoordinator != null)
                     {
                         Vector3 preClaim = current;
@@ -684,7 +683,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     return true;
                 }
 
-                // E7i Re-ask once per decision at the route end, unless the same path end and
+                // Re-ask once per decision at the route end, unless the same path end and
                 // goal were already asked.
                 private bool RouteEndReaskDue()
                 {
@@ -708,7 +707,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     return true;
                 }
 
-                // E7i One check, 1.45m: the path end and the issued goal must both still sit
+                // One check, 1.45m: the path end and the issued goal must both still sit
                 // where they were asked.
                 internal bool RouteEndAsked(BlacksitePathState path, Vector3 end) =>
                     _routeEndAskedDecision != int.MinValue && path == _routeEndAskedPath
@@ -782,9 +781,9 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     NoteRouteOwner(in request);
                 }
 
-                // B7e / INV-H/INV-I — The authored-route advance: the old leg is replaced by an
+                // The authored-route advance: the old leg is replaced by an
                 // advance test, never by a re-bake. The test's reach comes from the preset's
-                // GroundRouteArrivalContract.AdvanceRadius (E5v).
+                // GroundRouteArrivalContract.AdvanceRadius.
                 internal bool GroundRouteAdvanceDue
                 {
                     get
@@ -818,7 +817,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     }
                 }
 
-                // INVARIANT G — flood refusal: flood metric, held answer, refusal memory.
+                // Flood refusal: flood metric, held answer, refusal memory.
                 private BlacksiteMotionVerdict ReportFloodRefusal(string issuer)
                 {
                     BlacksiteMotionVerdict verdict = Report(BlacksiteMotionOutcome.Blocked,
@@ -828,8 +827,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     return verdict;
                 }
 
-                // INVARIANT G — disc refusal (brain.hazard-response): hold, allowance, log
-                // (states-transitions-table T12/T13).
+                // Disc refusal: hold, allowance, log.
                 private BlacksiteMotionVerdict ReportHazardRefusal(string issuer,
                     in BlacksiteHazardFootprint disc)
                 {
@@ -862,7 +860,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     _hazardBlock = default;
                 }
 
-                // INVARIANT G — disc ledger reaction (brain.hazard-response): clear standing,
+                // Disc ledger reaction: clear standing,
                 // re-plan a held leg, detour a body with no path, else report blocked.
                 internal void ObserveHazardDiscs(BlacksiteWorldModel world)
                 {
@@ -886,7 +884,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         return;
                     }
                     // A held decision re-answers itself: its ladder refuses the route the
-                    // moment it is consulted again (states-transitions-table T11).
+                    // moment it is consulted again.
                     if (_hasHeld)
                     {
                         BlacksiteGoal held = _held;
@@ -916,7 +914,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     _refusedGoal = position;
                 }
 
-                // INVARIANT G — the block stands while its disc has barely moved or still
+                // The block stands while its disc has barely moved or still
                 // refuses the refused goal.
                 private bool BlockStands(List<BlacksiteHazardFootprint> discs)
                 {
@@ -956,7 +954,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                                                       string issuer, string reason)
                 {
                     var verdict = new BlacksiteMotionVerdict(outcome, result, reason);
-                    // OUTCOME (states-transitions-table T20): the soldier's own standing
+                    // OUTCOME: the soldier's own standing
                     // problem changed — the brain is asked to decide again.
                     bool blocked = outcome == BlacksiteMotionOutcome.Blocked
                         && (_lastVerdict.Outcome != BlacksiteMotionOutcome.Blocked
@@ -979,7 +977,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 }
 
                 // A claim flows in with the task and flows out with it — every lifetime
-                // reset the aggregate has, nothing else (INVARIANT F).
+                // reset the aggregate has, nothing else.
                 internal void Clear()
                 {
                     _routeOwner = null;
@@ -992,7 +990,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     EndFollow();
                 }
 
-                // E24 The carry's ownership entry: every goal the body's owners supplied
+                // The carry's ownership entry: every goal the body's owners supplied
                 // is spent, while the route owner and duty attempt are kept.
                 internal void DiscardGoals()
                 {

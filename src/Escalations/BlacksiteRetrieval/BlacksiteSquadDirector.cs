@@ -124,7 +124,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         {
             get
             {
-                // A re-docked ship is the same destination wearing a new address (ADR-0026).
+                // A re-docked ship is the same destination wearing a new address.
                 return _mission.Objectives.Ship != null ? _mission.Objectives.Ship.MissionRallyPosition : _shipPosition;
             }
         }
@@ -173,7 +173,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
         /// <summary>
         /// Only one ingress may grade future motion as a counted shortcut, and every owned
-        /// member learns the same coordinates through the routine mission RPC (ADR-0026).
+        /// member learns the same coordinates through the routine mission RPC.
         /// </summary>
         internal int EntranceGeneration { get; private set; }
         internal int ChosenEntranceId { get; private set; }
@@ -632,7 +632,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
         /// <summary>True when departure must still move this member into the ship. A member
         /// already inside does not pull the reservation to whatever interior spot it happens
-        /// to hold, and does not repeat the short in-place close for every mate (ADR-0012).</summary>
+        /// to hold, and does not repeat the short in-place close for every mate.</summary>
         internal bool MemberRequiresInteriorTraversal(BlacksiteSoldierAI soldier)
         {
             return soldier != null && soldier.isOutside && _mission.Objectives.RequiresInterior(soldier);
@@ -848,7 +848,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             // casualty dedupes to one escalation.
             int escalationToken = casualty != null ? casualty.MemberIndex + 1 : NextVoiceTransitionToken();
             RequestVoice(BlacksiteVoiceEvent.CasualtyEscalation, null, true, true, escalationToken, 0.84f);
-            // The order-of-succession promise (ADR-0012): roles follow who is
+            // The order-of-succession promise: roles follow who is
             // alive in member order, so the casualty's place passes rather than staying vacant.
             ReassignRolesOverSurvivors();
             ReleaseDestinationClaim(casualty);
@@ -1128,7 +1128,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 return false;
             }
 
-            // Arrival is the forgetting moment (ADR-0023): the lease stops at the door, but
+            // Arrival is the forgetting moment: the lease stops at the door, but
             // the serving refresh below is what would have blocked the room beyond it.
             column?.Serve(ownerToken, Time.time);
 
@@ -1146,7 +1146,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 ownerToken, Time.time, "reservation:" + task.Kind);
             if (!verdict.Admitted)
             {
-                // [ADR-0026] A full lane is waiting, not the end of the ownership contract.
+                // A full lane is waiting, not the end of the ownership contract.
                 // Keep choosing/keeping this task and keep its lease alive; acquiring
                 // independent cover here would either let that task expire or create the
                 // second container projection that the shared mission now prevents.
@@ -1474,7 +1474,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 return true;
             }
 
-            // ADR-0029: a substitute outside the acceptance radius is refused and reported,
+            // A substitute outside the acceptance radius is refused and reported,
             // so the requested place is not silently moved.
             BlacksiteSoldierAI.BlacksiteNavigator navigator = soldier != null ? soldier.Navigator : null;
             navigator?.ReportSubstitutionRefused(

@@ -2,7 +2,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval;
 
 internal readonly struct BlacksiteSquadContext
 {
-    // The squad's own scoping for blind stun reactions (README sprint 6):
+    // The squad's own scoping for blind stun reactions:
     // an evidenced-asleep target stops every body EXCEPT the rifle carrier
     // answering an active capture somewhere else, and sound evidence stops
     // exactly one observer — never a whole squad from a single report.
@@ -192,8 +192,8 @@ internal static class BlacksiteThreatResponsePolicy
     }
 
     // Acquired-target priority pools reason about any contact they hold, so
-    // a held contact always answers as within reaction range (README sprint
-    // 6). Distinct reasons back the Tier 0 dwell proof's live targets
+    // a held contact always answers as within reaction range.
+    // Distinct reasons back the Tier 0 dwell proof's live targets
     // playbook — gone contacts must close as "dead" or "weapons-excluded",
     // and an unclassified class must close as "unclassified", never inert.
     internal static BlacksiteThreatResponse DecideAcquired(

@@ -29,7 +29,7 @@ internal static class BlacksiteTraversalPresentation
     internal const string RifleLadderTopOut = "LadderTopOut";
     internal const string Fallback = "StandingPatrol";
     internal const float LadderPlaybackSpeed = 1f;
-    // C5.5.c measured: the two proven Sprinting-backed crossings span 1.3765-
+    // Measured: the two proven Sprinting-backed crossings span 1.3765-
     // 2.1438 s, and the fallback no longer skates — it matches their feel.
     internal const float CrossingSpeedMin = 0.7f;
     internal const float CrossingSpeedMax = 1.6f;

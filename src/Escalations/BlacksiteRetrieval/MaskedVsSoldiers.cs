@@ -10,7 +10,7 @@ using TelviVia.Escalations._Shared;
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {
     /// <summary>
-    /// #1702: a Masked may grab a soldier of the rifle squad and hold it still in its
+    /// A Masked may grab a soldier of the rifle squad and hold it still in its
     /// kill pose. The mask glows early, then floods with the kill sound, and once the
     /// kill delay has passed the soldier is turned into a new Masked spawned where it
     /// died. Each soldier converts at most once per round, and never past the

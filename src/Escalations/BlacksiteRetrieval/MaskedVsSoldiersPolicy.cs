@@ -3,7 +3,7 @@ using UnityEngine;
 namespace TelviVia.Escalations.BlacksiteRetrieval
 {
     /// <summary>
-    /// Pure decisions for #1702, kept apart from the Unity classes that apply them.
+    /// Pure decisions for MaskedVsSoldiers, kept apart from the Unity classes that apply them.
     /// </summary>
     internal static class MaskedVsSoldiersPolicy
     {
