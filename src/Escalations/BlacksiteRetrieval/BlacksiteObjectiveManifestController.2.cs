@@ -31,10 +31,10 @@ internal sealed partial class BlacksiteObjectiveManifestController
 			return false;
 		}
 		bool retainedCargoDelivery = RetainedCargoDelivery(r);
-		Vector3 vector = CargoDeliveryPoint(r);
+		Vector3 deliveryPoint = CargoDeliveryPoint(r);
 		// Outside the reach distance nothing is dropped. Without a cart, it needs either a
 		// grounded container or retained cargo to load into.
-		if (((cart == null && !Ship.ContainerOnGround) && !Ship.CargoRetained) || Vector3.Distance(carrier.transform.position, vector) > CargoLoadReachDistance)
+		if (((cart == null && !Ship.ContainerOnGround) && !Ship.CargoRetained) || Vector3.Distance(carrier.transform.position, deliveryPoint) > CargoLoadReachDistance)
 		{
 			return false;
 		}
@@ -82,7 +82,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 		{
 			return;
 		}
-		bool flag = false;
+		bool loadedAny = false;
 		for (int i = 0; i < Records.Count; i++)
 		{
 			BlacksiteObjectiveSnapshot blacksiteObjectiveSnapshot = Records[i];
@@ -103,17 +103,17 @@ internal sealed partial class BlacksiteObjectiveManifestController
 			{
 				continue;
 			}
-			bool flag2 = RetainedCargoDelivery(blacksiteObjectiveSnapshot);
-			Transform transform = (flag2 ? Ship.ContainerSlot(blacksiteObjectiveSnapshot.Slot) : Ship.CargoAnchor(blacksiteObjectiveSnapshot.Slot, blacksiteObjectiveSnapshot.Kind));
+			bool retainedCargoDelivery = RetainedCargoDelivery(blacksiteObjectiveSnapshot);
+			Transform transform = (retainedCargoDelivery ? Ship.ContainerSlot(blacksiteObjectiveSnapshot.Slot) : Ship.CargoAnchor(blacksiteObjectiveSnapshot.Slot, blacksiteObjectiveSnapshot.Kind));
 			// With no anchor for this slot, the record stays Carried.
 			if (!(transform == null))
 			{
-				ReleaseCarriedRecord(i, carrier, transform.position, transform.position, loading: true, flag2, "loaded aboard with its carrier", ", boarded with its carrier.");
-				flag = true;
+				ReleaseCarriedRecord(i, carrier, transform.position, transform.position, loading: true, retainedCargoDelivery, "loaded aboard with its carrier", ", boarded with its carrier.");
+				loadedAny = true;
 			}
 		}
 		// The announcement is made once, after the loop, however many records were loaded.
-		if (flag)
+		if (loadedAny)
 		{
 			carrier.AnnounceCargo();
 		}
@@ -143,7 +143,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 	internal int CargoRole(BlacksiteSoldierAI soldier, out bool lever)
 	{
 		lever = false;
-		int num = -1;
+		int payloadIndex = -1;
 		for (int i = 0; i < Records.Count; i++)
 		{
 			BlacksiteObjectiveSnapshot blacksiteObjectiveSnapshot = Records[i];
@@ -176,18 +176,18 @@ internal sealed partial class BlacksiteObjectiveManifestController
 					break;
 				}
 			}
-			else if (num < 0 && blacksiteObjectiveSnapshot.Kind == BlacksiteObjectiveKind.Payload && CargoOwed(blacksiteObjectiveSnapshot))
+			else if (payloadIndex < 0 && blacksiteObjectiveSnapshot.Kind == BlacksiteObjectiveKind.Payload && CargoOwed(blacksiteObjectiveSnapshot))
 			{
-				num = i;
+				payloadIndex = i;
 			}
 		}
 		BlacksiteShipController ship = Ship;
 		// The lever role is offered only with the ship grounded, not hovering, and with a magnet
 		// point present, and only to the planner's chosen lever puller.
-		if (num >= 0 && ship != null && ship.IsGrounded && !ship.IsHovering && !(ship.MagnetPoint == null) && Planner.LeverPuller() == soldier)
+		if (payloadIndex >= 0 && ship != null && ship.IsGrounded && !ship.IsHovering && !(ship.MagnetPoint == null) && Planner.LeverPuller() == soldier)
 		{
 			lever = true;
-			return num;
+			return payloadIndex;
 		}
 		return -1;
 	}
@@ -195,22 +195,22 @@ internal sealed partial class BlacksiteObjectiveManifestController
 	internal bool TryCargoOrder(BlacksiteSoldierAI soldier, out BlacksiteMemberOrder order)
 	{
 		bool lever;
-		int num = CargoRole(soldier, out lever);
+		int index = CargoRole(soldier, out lever);
 		order = default(BlacksiteMemberOrder);
-		if (num < 0)
+		if (index < 0)
 		{
 			return false;
 		}
-		BlacksiteObjectiveSnapshot blacksiteObjectiveSnapshot = Records[num];
+		BlacksiteObjectiveSnapshot blacksiteObjectiveSnapshot = Records[index];
 		if (lever)
 		{
 			Pose leverPose = Ship.MagnetLeverPose;
 			// The approach target is one unit in front of the lever, along the lever's forward
 			// direction.
-			Vector3 vector5 = leverPose.position + leverPose.forward;
+			Vector3 leverApproach = leverPose.position + leverPose.forward;
 			// Ensures access before the soldier is sent toward the lever.
 			Ship.EnsureAccessServer();
-			order = BlacksiteSquadPlanner.MakeOrder(BlacksiteSquadOrderKind.RecoverDrive, leverPose.position, vector5, new BlacksiteApproachProfile(0.8f, 1.5f, vector5, requiresFacing: true, operatorLane: true));
+			order = BlacksiteSquadPlanner.MakeOrder(BlacksiteSquadOrderKind.RecoverDrive, leverPose.position, leverApproach, new BlacksiteApproachProfile(0.8f, 1.5f, leverApproach, requiresFacing: true, operatorLane: true));
 			return true;
 		}
 		if (blacksiteObjectiveSnapshot.Phase == BlacksiteObjectivePhase.Reserved)
@@ -233,32 +233,32 @@ internal sealed partial class BlacksiteObjectiveManifestController
 		{
 			cartLeg = default(PayloadCartLeg);
 		}
-		Vector3 vector = ((payloadCartController != null) ? cartLeg.OrderGoal : CargoDeliveryPoint(blacksiteObjectiveSnapshot));
+		Vector3 goal = ((payloadCartController != null) ? cartLeg.OrderGoal : CargoDeliveryPoint(blacksiteObjectiveSnapshot));
 		// A leg that crosses gets the default approach profile. Other legs use a
 		// lateral-preferring profile aimed at the goal.
-		order = BlacksiteSquadPlanner.MakeOrder(blacksiteObjectiveSnapshot.ContainerCargo ? BlacksiteSquadOrderKind.RecoverDrive : BlacksiteSquadOrderKind.Extract, vector, blacksiteObjectiveSnapshot.Position, cartLeg.Crosses ? default(BlacksiteApproachProfile) : new BlacksiteApproachProfile(0.8f, 1.5f, vector, requiresFacing: false, operatorLane: true));
+		order = BlacksiteSquadPlanner.MakeOrder(blacksiteObjectiveSnapshot.ContainerCargo ? BlacksiteSquadOrderKind.RecoverDrive : BlacksiteSquadOrderKind.Extract, goal, blacksiteObjectiveSnapshot.Position, cartLeg.Crosses ? default(BlacksiteApproachProfile) : new BlacksiteApproachProfile(0.8f, 1.5f, goal, requiresFacing: false, operatorLane: true));
 		return true;
 	}
 
 	private BlacksiteMemberOrder PickupOrder(BlacksiteObjectiveSnapshot r, BlacksiteSoldierAI soldier)
 	{
 		PayloadCartController cart = (r.Kind == BlacksiteObjectiveKind.Payload) ? Resolve(r.ObjectId)?.GetComponent<PayloadCartController>() : null;
-		Vector3 item;
-		BlacksiteApproachProfile item2 = default(BlacksiteApproachProfile);
+		Vector3 approachPoint;
+		BlacksiteApproachProfile profile = default(BlacksiteApproachProfile);
 		if (cart == null)
 		{
 			// Loose items get a tight approach (0.3 to 0.8) that is validated against the item's
 			// position. Carts use the handle approach instead.
-			item = PickupApproach(r, soldier);
-			item2 = new BlacksiteApproachProfile(0.3f, 0.8f, r.Position, requiresFacing: true, operatorLane: true);
+			approachPoint = PickupApproach(r, soldier);
+			profile = new BlacksiteApproachProfile(0.3f, 0.8f, r.Position, requiresFacing: true, operatorLane: true);
 		}
-		else if (TryHandleApproach(r, cart, soldier, out item) == HandleApproach.Pose)
+		else if (TryHandleApproach(r, cart, soldier, out approachPoint) == HandleApproach.Pose)
 		{
 			// If the handle approach result is not Approach, the default profile is kept along
 			// with whatever point TryHandleApproach gave back.
-			item2 = HandleProfile(cart.transform.position, IsHandleApproachRelocated(cart, item));
+			profile = HandleProfile(cart.transform.position, IsHandleApproachRelocated(cart, approachPoint));
 		}
-		return BlacksiteSquadPlanner.MakeOrder(BlacksiteSquadOrderKind.RecoverDrive, item, r.Position, item2);
+		return BlacksiteSquadPlanner.MakeOrder(BlacksiteSquadOrderKind.RecoverDrive, approachPoint, r.Position, profile);
 	}
 
 	/// <summary>
@@ -294,10 +294,10 @@ internal sealed partial class BlacksiteObjectiveManifestController
 			{
 				continue;
 			}
-			bool flag = RetainedCargoDelivery(r);
+			bool retainedCargoDelivery = RetainedCargoDelivery(r);
 			// While cargo is retained, only records meant for the retained container get a loader.
 			// This keeps other staged items from being reassigned.
-			if (flag || !Ship.CargoRetained)
+			if (retainedCargoDelivery || !Ship.CargoRetained)
 			{
 				// A soldier already named as carrier on any snapshot is excluded, so each soldier
 				// takes at most one objective.
@@ -313,7 +313,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 					BeginAttempt(r, blacksiteSoldierAI.NetworkObjectId);
 					// Clears any pending pickup timer so the new reservation starts fresh.
 					_pickupAt.Remove(r.ObjectId);
-					BlacksiteDiagnostics.Log("Cargo", $"container loader member={blacksiteSoldierAI.MemberIndex}, original={r.ObjectId}, attempt={_jobs[r.ObjectId].Generation}" + (flag ? ", walking the original aboard to the retained container." : "."));
+					BlacksiteDiagnostics.Log("Cargo", $"container loader member={blacksiteSoldierAI.MemberIndex}, original={r.ObjectId}, attempt={_jobs[r.ObjectId].Generation}" + (retainedCargoDelivery ? ", walking the original aboard to the retained container." : "."));
 				}
 			}
 		}
@@ -362,8 +362,8 @@ internal sealed partial class BlacksiteObjectiveManifestController
 			}
 			// Progress is measured as the horizontal distance from the cart's magnet point to the
 			// dock. Height changes do not count as progress.
-			Vector3 vector = Vector3.ProjectOnPlane(ship.DockPose.position - cart.MagnetPoint.position, Vector3.up);
-			value.Tick(Time.time, BlacksiteJobPhase.Load, vector.magnitude, 0.05f);
+			Vector3 toDock = Vector3.ProjectOnPlane(ship.DockPose.position - cart.MagnetPoint.position, Vector3.up);
+			value.Tick(Time.time, BlacksiteJobPhase.Load, toDock.magnitude, 0.05f);
 			// After 16 observations without at least 0.05 of progress, the cart is written off.
 			if (value.ObservesWithoutProgress >= 16f)
 			{
@@ -409,7 +409,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 	internal bool TryNextCableLift(Vector3 foot, out ulong objectId)
 	{
 		objectId = ulong.MaxValue;
-		float num = float.PositiveInfinity;
+		float nearestDistance = float.PositiveInfinity;
 		for (int i = 0; i < Records.Count; i++)
 		{
 			BlacksiteObjectiveSnapshot r = Records[i];
@@ -423,10 +423,10 @@ internal sealed partial class BlacksiteObjectiveManifestController
 				PayloadCartController component = networkObject.GetComponent<PayloadCartController>();
 				if (!(component != null) || !component.IsNpcAttached)
 				{
-					float num2 = Vector3.Distance(networkObject.transform.position, foot);
-					if (num2 < num)
+					float distance = Vector3.Distance(networkObject.transform.position, foot);
+					if (distance < nearestDistance)
 					{
-						num = num2;
+						nearestDistance = distance;
 						objectId = r.ObjectId;
 					}
 				}
@@ -439,12 +439,12 @@ internal sealed partial class BlacksiteObjectiveManifestController
 	{
 		slot = 0;
 		kind = BlacksiteObjectiveKind.ShadowDrive;
-		int num = RecordIndex(objectId);
-		if (num < 0)
+		int index = RecordIndex(objectId);
+		if (index < 0)
 		{
 			return false;
 		}
-		BlacksiteObjectiveSnapshot value = Records[num];
+		BlacksiteObjectiveSnapshot value = Records[index];
 		if (value.Phase != BlacksiteObjectivePhase.Staged)
 		{
 			return false;
@@ -475,7 +475,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 			value.Phase = BlacksiteObjectivePhase.Loaded;
 			value.ContainerCargo = false;
 			value.CarrierId = ulong.MaxValue;
-			Records[num] = value;
+			Records[index] = value;
 		}
 		BlacksiteDiagnostics.Log("Cargo", $"hooked {value.Kind} object={objectId} on the ship's cable at {networkObject.transform.position}.");
 		return true;
@@ -483,8 +483,8 @@ internal sealed partial class BlacksiteObjectiveManifestController
 
 	internal bool CableLiftValid(ulong objectId)
 	{
-		int num = RecordIndex(objectId);
-		if (num < 0)
+		int index = RecordIndex(objectId);
+		if (index < 0)
 		{
 			return false;
 		}
@@ -497,7 +497,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 		// A loose item stays a valid lift only until a player takes it.
 		if (!(component != null))
 		{
-			if (Records[num].Phase == BlacksiteObjectivePhase.Loaded)
+			if (Records[index].Phase == BlacksiteObjectivePhase.Loaded)
 			{
 				return !PlayerHeld(networkObject.GetComponent<GrabbableObject>());
 			}
@@ -506,15 +506,15 @@ internal sealed partial class BlacksiteObjectiveManifestController
 		// A cart is valid only while it hangs on the cable and its record is still Staged.
 		if (component.IsOnBlacksiteCable)
 		{
-			return Records[num].Phase == BlacksiteObjectivePhase.Staged;
+			return Records[index].Phase == BlacksiteObjectivePhase.Staged;
 		}
 		return false;
 	}
 
 	internal void CompleteCableLiftServer(ulong objectId)
 	{
-		int num = RecordIndex(objectId);
-		if (num < 0)
+		int index = RecordIndex(objectId);
+		if (index < 0)
 		{
 			return;
 		}
@@ -524,12 +524,12 @@ internal sealed partial class BlacksiteObjectiveManifestController
 			// If seating fails, the cart's record stays Staged.
 			if (component.SeatOnBlacksiteDeckServer(Ship))
 			{
-				LoadCartRecord(num, component, "up the ship's cable onto the deck");
+				LoadCartRecord(index, component, "up the ship's cable onto the deck");
 			}
 		}
 		else
 		{
-			BlacksiteDiagnostics.Log("Cargo", $"loaded {Records[num].Kind} object={objectId} up the ship's cable into its rack slot.");
+			BlacksiteDiagnostics.Log("Cargo", $"loaded {Records[index].Kind} object={objectId} up the ship's cable into its rack slot.");
 		}
 	}
 
@@ -549,30 +549,30 @@ internal sealed partial class BlacksiteObjectiveManifestController
 	/// </summary>
 	private void WriteOffUnhauledCargo()
 	{
-		bool flag = false;
-		bool flag2 = false;
+		bool anyCanLoad = false;
+		bool nonGuardCanLoad = false;
 		foreach (BlacksiteSoldierAI member in _members)
 		{
 			if (CouldEverLoad(member))
 			{
-				flag = true;
+				anyCanLoad = true;
 				if (!member.IsShipGuard)
 				{
-					flag2 = true;
+					nonGuardCanLoad = true;
 					break;
 				}
 			}
 		}
-		if (flag2)
+		if (nonGuardCanLoad)
 		{
 			return;
 		}
 		for (int i = 0; i < Records.Count; i++)
 		{
 			BlacksiteObjectiveSnapshot r = Records[i];
-			if ((r.Phase == BlacksiteObjectivePhase.Available || (!flag && r.Phase == BlacksiteObjectivePhase.Staged && r.Kind != BlacksiteObjectiveKind.Payload && !Ship.IsHovering)) && CargoOwed(r))
+			if ((r.Phase == BlacksiteObjectivePhase.Available || (!anyCanLoad && r.Phase == BlacksiteObjectivePhase.Staged && r.Kind != BlacksiteObjectiveKind.Payload && !Ship.IsHovering)) && CargoOwed(r))
 			{
-				AbandonCargo(i, BlacksiteObjectiveCloseCause.Abandoned, flag ? "no living member can be reserved to haul it" : "no living member can load it");
+				AbandonCargo(i, BlacksiteObjectiveCloseCause.Abandoned, anyCanLoad ? "no living member can be reserved to haul it" : "no living member can load it");
 			}
 		}
 	}
