@@ -553,10 +553,10 @@ internal sealed class BlacksiteCombatController
 		RefreshFiringWalkSpeed();
 		if (mayAttack)
 		{
-			Vector3 currentAimPoint2 = GetCurrentAimPoint();
-			if (FacesAimPointAt(currentAimPoint2))
+			Vector3 aimPoint = GetCurrentAimPoint();
+			if (FacesAimPointAt(aimPoint))
 			{
-				_soldier.FaceCombatPoint(currentAimPoint2, 240f);
+				_soldier.FaceCombatPoint(aimPoint, 240f);
 			}
 		}
 		switch (CurrentState)
@@ -1018,11 +1018,10 @@ internal sealed class BlacksiteCombatController
 		{
 			return false;
 		}
-		// This is not a direction but the end of a 16 m segment along the sample line. SegmentGap
-		// therefore returns "along" as a fraction of 16 m, which is why the spread term multiplies
-		// along by 16.
-		Vector3 direction = origin + delta * (16f / distance);
-		float gap = SegmentGap(origin, direction, bottom, top, out var along);
+		// The end of a 16 m segment along the sample line. SegmentGap therefore returns "along" as
+		// a fraction of 16 m, which is why the spread term multiplies along by 16.
+		Vector3 segmentEnd = origin + delta * (16f / distance);
+		float gap = SegmentGap(origin, segmentEnd, bottom, top, out var along);
 		// The sample clears only if the line passes the victim capsule with room for its radius,
 		// the 0.14 m lane radius and the first-round spread at the distance reached. Example:
 		// along 0.5 at 8 m gives 8 × (0.008 + 0.004) × motion multiplier ≈ 0.096 m extra margin. A
@@ -1055,9 +1054,9 @@ internal sealed class BlacksiteCombatController
 		// The capsule's half-height minus the radius gives the segment extent. It is clamped at 0
 		// so a sphere-like capsule becomes a point.
 		Vector3 extent = bodyTransform.up * Mathf.Max(0f, body.height * 0.5f * Mathf.Abs(scale.y) - radius);
-		Vector3 center2 = bodyTransform.TransformPoint(body.center);
-		bottom = center2 - extent;
-		top = center2 + extent;
+		Vector3 bodyCenter = bodyTransform.TransformPoint(body.center);
+		bottom = bodyCenter - extent;
+		top = bodyCenter + extent;
 	}
 
 	/// <summary>

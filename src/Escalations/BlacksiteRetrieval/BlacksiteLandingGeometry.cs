@@ -105,9 +105,9 @@ internal static class BlacksiteLandingGeometry
         for (var index = 0; index < feet.Length; index++)
         {
             var foot = feet[index];
-            // Despite the names, "low" collects the highest hit of the patch and "high" the
-            // lowest; their difference is the vertical spread across the patch.
-            float low = float.NegativeInfinity, high = float.PositiveInfinity;
+            // The highest and lowest hits of the patch; their difference is the vertical spread
+            // across the patch.
+            float highest = float.NegativeInfinity, lowest = float.PositiveInfinity;
             var contacts = 0;
             var anchor = new Vector3(foot.X, -BlacksiteLandingGearPolicy.FootDepths[index], foot.Z);
             foreach (var patch in PatchOffsets)
@@ -122,21 +122,21 @@ internal static class BlacksiteLandingGeometry
                 // Surfaces steeper than about 37 degrees (normal.y below 0.8) give no footing.
                 if (probeHit.normal.y < 0.8f) continue;
                 contacts++;
-                low = Mathf.Max(low, probeHit.point.y);
-                high = Mathf.Min(high, probeHit.point.y);
+                highest = Mathf.Max(highest, probeHit.point.y);
+                lowest = Mathf.Min(lowest, probeHit.point.y);
             }
             // A foot needs at least two of its three probes on ground, all within 0.3 m of each
             // other; otherwise it sits over a step or a gap.
-            if (contacts < 2 || low - high > 0.3f) { reason = "gear patch " + foot.Name + " lacks continuous support"; return false; }
-            SupportHeights[index] = low;
+            if (contacts < 2 || highest - lowest > 0.3f) { reason = "gear patch " + foot.Name + " lacks continuous support"; return false; }
+            SupportHeights[index] = highest;
             // Where this foot's anchor ends up below the origin at this rotation. Subtracting it
             // turns ground height into the origin height this foot would demand.
             var anchorLow = (rotation * anchor).y;
-            heights[index] = low - anchorLow;
+            heights[index] = highest - anchorLow;
             // The foot demanding the highest origin decides the deck. Every other foot then hangs
             // at or above its ground, never inside it.
             deck = Mathf.Max(deck, heights[index]);
-            debug += (index == 0 ? "" : " ") + foot.Name + " " + low.ToString("0.00");
+            debug += (index == 0 ? "" : " ") + foot.Name + " " + highest.ToString("0.00");
         }
         origin.y = deck;
         var contactSet = new List<int>();

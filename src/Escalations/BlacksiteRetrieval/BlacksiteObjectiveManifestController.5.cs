@@ -525,12 +525,12 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (attempts < 16f ||
                 !cart.NpcAtLegGoal(carrier)) return false;
 
-            bool sealed1 = BlacksiteEntranceInteraction.SealedByLockdown;
-            string evidence = $"no crossing at the approach in {attempts} observes, entrance={leg.EntranceId}, sealed={sealed1}";
+            bool lockdownSealed = BlacksiteEntranceInteraction.SealedByLockdown;
+            string evidence = $"no crossing at the approach in {attempts} observes, entrance={leg.EntranceId}, sealed={lockdownSealed}";
             // When the entrance is sealed by lockdown, the objective returns to Available with a
             // door blocker at the leg goal so that it can be retried. Otherwise it is released as
             // unreachable.
-            if (sealed1)
+            if (lockdownSealed)
             {
                 // Closed by facility lockdown.
                 Release(

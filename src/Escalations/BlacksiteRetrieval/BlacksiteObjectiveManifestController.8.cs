@@ -546,13 +546,13 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 int releasedIndex = _duties.TryGetValue(member, out var releasedDuty) ? releasedDuty.MemberIndex : -1;
                 // Checked before the removals below, which would otherwise hide whether anything
                 // was held.
-                bool releasedDuty2 = releasedDuty != null || _assignments.ContainsKey(member);
+                bool heldAny = releasedDuty != null || _assignments.ContainsKey(member);
                 for (int i = 0; i < _manifest._members.Count; i++)
                 {
                     if (_manifest._members[i] != null && _manifest._members[i].NetworkObjectId == member)
                     {
                         _manifest._members[i].Navigator.EndPatrolAlert();
-                        if (releasedDuty2)
+                        if (heldAny)
                         {
                             _manifest._members[i].RequestDecision(BlacksiteDecisionCause.Order);
                         }
@@ -561,7 +561,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 // Forget comes before MarkAll: the other members are marked dirty, while the
                 // released member's own mark is forgotten first.
                 _dirty.Forget(member);
-                if (releasedDuty2)
+                if (heldAny)
                 {
                     _dirty.MarkAll();
                 }

@@ -544,14 +544,13 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 var focusBias = 0f;
                 var any_tile_planner = tileFilter >= 0 ? _manifest.RoutePlanner : null;
                 // Nearest-first order, kept in two persistent arrays that grow with the node count.
-                var order_keys = _searchOrder;
-                var order_indices = _searchKeys;
+                var order_nodes = _searchOrder;
+                var order_distances = _searchKeys;
                 // The sort buffers only ever grow, so they are reused across calls and node sets.
-                // Keys and distances are swapped in their field names, but are used consistently.
-                if (order_keys == null || order_keys.Length < nodes.Length)
+                if (order_nodes == null || order_nodes.Length < nodes.Length)
                 {
-                    order_keys = _searchOrder = new int[nodes.Length];
-                    order_indices = _searchKeys = new float[nodes.Length];
+                    order_nodes = _searchOrder = new int[nodes.Length];
+                    order_distances = _searchKeys = new float[nodes.Length];
                 }
                 var order_count = 0;
                 for (int index = 0; index < nodes.Length; index++)
@@ -562,18 +561,18 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     var i = order_count++;
                     // This is an insertion sort by distance over non-null nodes, O(n²) in the
                     // worst case, feeding a nearest-first scan.
-                    while (i > 0 && order_indices[i - 1] > distance)
+                    while (i > 0 && order_distances[i - 1] > distance)
                     {
-                        order_keys[i] = order_keys[i - 1];
-                        order_indices[i] = order_indices[i - 1];
+                        order_nodes[i] = order_nodes[i - 1];
+                        order_distances[i] = order_distances[i - 1];
                         i--;
                     }
-                    order_keys[i] = index;
-                    order_indices[i] = distance;
+                    order_nodes[i] = index;
+                    order_distances[i] = distance;
                 }
                 for (int rank = 0; rank < order_count; rank++)
                 {
-                    var index = order_keys[rank];
+                    var index = order_nodes[rank];
                     var node = nodes[index];
                     if (node == null) continue;
                     // A node close to a live hazard is skipped.

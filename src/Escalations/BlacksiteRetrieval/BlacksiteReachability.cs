@@ -289,18 +289,18 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
             var approach = Walk(in traveller, from, gate.position, null);
             if (!approach.Planned ||
-                !BlacksiteDoorInteraction.TryGetOperableDoor(new Vector3(approach.EndX, approach.EndY, approach.EndZ), DoorFrontierMetres, out var door, out var doorway2, out var beyond))
+                !BlacksiteDoorInteraction.TryGetOperableDoor(new Vector3(approach.EndX, approach.EndY, approach.EndZ), DoorFrontierMetres, out var door, out var nearSide, out var beyond))
             {
                 return direct;
             }
 
             // The door may be reported the wrong way round from this side, so the ends are swapped
             // once and the walk is tried again.
-            var first = Walk(in traveller, from, doorway2, null);
+            var first = Walk(in traveller, from, nearSide, null);
             if (!first.Reachable)
             {
-                (doorway2, beyond) = (beyond, doorway2);
-                first = Walk(in traveller, from, doorway2, null);
+                (nearSide, beyond) = (beyond, nearSide);
+                first = Walk(in traveller, from, nearSide, null);
                 if (!first.Reachable)
                 {
                     return direct;
@@ -308,7 +308,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             }
 
             var second = Walk(in traveller, beyond, to, null);
-            var via = new BlacksiteRouteTransition(BlacksiteRouteLegKind.OperableDoor, doorway2.x, doorway2.y, doorway2.z, beyond.x, beyond.y, beyond.z, 0f, door);
+            var via = new BlacksiteRouteTransition(BlacksiteRouteLegKind.OperableDoor, nearSide.x, nearSide.y, nearSide.z, beyond.x, beyond.y, beyond.z, 0f, door);
             var total = BlacksiteRouteVerdict.Join(in first, in via, in second);
             if (!second.Planned || !BlacksiteRouteVerdict.Better(in total, in direct))
             {

@@ -145,7 +145,7 @@ internal sealed class BlacksiteRiflePose
         var hint = ClipHint(_upper, _forearm, _left,
             Vector3.Lerp(_root.right * -0.3f - _root.up,
                 _forearm.position - _upper.position, 0.35f));
-        var hint2 = _rightUpper == null || _rightForearm == null ? Vector3.zero
+        var rightHint = _rightUpper == null || _rightForearm == null ? Vector3.zero
             : ClipHint(_rightUpper, _rightForearm, _right,
                 _root.right * 0.3f - _root.up);
         var modelRotation = _model.rotation;
@@ -175,9 +175,9 @@ internal sealed class BlacksiteRiflePose
         // At zero weight the left arm keeps its animated pose, so this also skips a wrist
         // measurement while released.
         if (_supportWeight <= 0f) return;
-        // This is the left hand's start position, despite the name; Lerp pulls the target from
-        // here toward the grip as weight rises.
-        var shoulder = _left.position;
+        // The left hand's start position; Lerp pulls the target from here toward the grip as
+        // weight rises.
+        var handStart = _left.position;
         var gripRotation = _grip ? GripRotation(0f) : support * _left.rotation;
         var supportTarget = _model.TransformPoint(SupportPalm) - gripRotation * _palmOffset;
         if (handsOnWeapon && _rightUpper != null && _rightForearm != null)
@@ -193,7 +193,7 @@ internal sealed class BlacksiteRiflePose
                 var toTarget = supportTarget - _upper.position;
                 if (toTarget.magnitude <= armReach) break;
                 var excess = toTarget.normalized * (armReach - toTarget.magnitude) * _supportWeight;
-                SolveArm(_rightUpper, _rightForearm, _right, _right.position + excess, hint2);
+                SolveArm(_rightUpper, _rightForearm, _right, _right.position + excess, rightHint);
                 // Only the right arm's position should change; the hand's rotation is restored so
                 // the rifle orientation holds.
                 _right.rotation = savedRight;
@@ -203,7 +203,7 @@ internal sealed class BlacksiteRiflePose
             }
             DominantError = Vector3.Distance(Palm(_right, _rightFinger), _model.TransformPoint(DominantPalm));
         }
-        var target = Vector3.Lerp(shoulder, supportTarget, _supportWeight);
+        var target = Vector3.Lerp(handStart, supportTarget, _supportWeight);
         SolveArm(_upper, _forearm, _left, target, hint);
         var wrapDegrees = 0f;
         var swivelDegrees = 0f;
@@ -219,7 +219,7 @@ internal sealed class BlacksiteRiflePose
                 // Wrap turns the palm around the grip, so the palm offset and IK target change and
                 // the arm must be solved again.
                 supportTarget = _model.TransformPoint(SupportPalm) - gripRotation * _palmOffset;
-                target = Vector3.Lerp(shoulder, supportTarget, _supportWeight);
+                target = Vector3.Lerp(handStart, supportTarget, _supportWeight);
                 SolveArm(_upper, _forearm, _left, target, Swivelled(hint, target, swivelDegrees));
             }
         }

@@ -4044,9 +4044,9 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
             return false;
         }
 
-        StationMagnet(out var position2, out var outward);
+        StationMagnet(out var magnetPosition, out var outward);
         return MagnetRule.InField(
-            position2, outward, 10f,
+            magnetPosition, outward, 10f,
             position);
     }
 

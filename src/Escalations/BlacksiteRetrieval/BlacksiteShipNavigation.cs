@@ -493,7 +493,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         internal static bool AdvanceCandidateDeck(Quaternion rotation, in BlacksiteLandingAccess access,
             out bool complete, out string reason, out float lipNavGap)
         {
-            using var API = new MoonContractTimingScope("Blacksite.Deck.Proof");
+            using var proofScope = new MoonContractTimingScope("Blacksite.Deck.Proof");
             complete = true;
             reason = "ship geometry not configured";
             lipNavGap = float.NaN;
@@ -507,7 +507,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 // again.
                 if (_searchDeck == null || _searchSource != source)
                 {
-                    using var API2 = new MoonContractTimingScope("Blacksite.Deck.PrepareShell");
+                    using var prepareScope = new MoonContractTimingScope("Blacksite.Deck.PrepareShell");
                     if (_searchDeck != null)
                     {
                         _searchDeck.gameObject.SetActive(false);
@@ -533,7 +533,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
                 if (SearchCopies.Count > 0)
                 {
-                    using var API3 = new MoonContractTimingScope("Blacksite.Deck.CopyGeometry");
+                    using var copyScope = new MoonContractTimingScope("Blacksite.Deck.CopyGeometry");
                     // At most 12 queued nodes are copied per call, so a deep hierarchy is spread
                     // over several calls instead of one long frame.
                     for (var i = 0; i < 12 && SearchCopies.Count > 0; i++)
@@ -656,7 +656,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         }
                         else complete = true;
                     }
-                    using var API4 = new MoonContractTimingScope("Blacksite.Deck.Cleanup");
+                    using var cleanupScope = new MoonContractTimingScope("Blacksite.Deck.Cleanup");
                     // The cache stops growing at 128 entries. Later rotations are still checked
                     // but are not stored.
                     if (DeckProofs.Count < 128)

@@ -1524,11 +1524,11 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (nearest == null && !enemy.isEnemyDead && enemy is not SpringManAI
                 && enemy is not MouthDogAI && enemy is not JesterAI
                 && !Captures.ContainsKey(enemy)) SetState(enemy, 0);
-            if (enemy is CrawlerAI mom)
+            if (enemy is CrawlerAI crawler)
             {
                 // The crawler keeps chasing only a real player.
-                mom.moveTowardsDestination = false;
-                mom.movingTowardsTargetPlayer = nearest != null;
+                crawler.moveTowardsDestination = false;
+                crawler.movingTowardsTargetPlayer = nearest != null;
                 return;
             }
             enemy.movingTowardsTargetPlayer = false;
@@ -1608,16 +1608,16 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         private static void BeginLease(EnemyAI enemy)
         {
             StopSearches(enemy);
-            if (enemy is CrawlerAI mom)
+            if (enemy is CrawlerAI crawler)
             {
                 // The crawler's native chase entry, without its player-only reads.
-                Write(mom, "hasEnteredChaseMode", true);
-                Write(mom, "lostPlayerInChase", false);
-                mom.noticePlayerTimer = 0f;
-                mom.useSecondaryAudiosOnAnimatedObjects = true;
-                mom.openDoorSpeedMultiplier = 1.5f;
+                Write(crawler, "hasEnteredChaseMode", true);
+                Write(crawler, "lostPlayerInChase", false);
+                crawler.noticePlayerTimer = 0f;
+                crawler.useSecondaryAudiosOnAnimatedObjects = true;
+                crawler.openDoorSpeedMultiplier = 1.5f;
                 // A tighter stopping distance so it closes to striking range.
-                if (mom.agent != null) mom.agent.stoppingDistance = 0.5f;
+                if (crawler.agent != null) crawler.agent.stoppingDistance = 0.5f;
             }
         }
         private static void StopSearches(EnemyAI enemy)
@@ -1785,7 +1785,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (!NavMesh.SamplePosition(position, out var snapped, 1.5f, enemy.agent.areaMask)
                 || Mathf.Abs(snapped.position.y - position.y) > 1.5f) return;
             enemy.moveTowardsDestination = true;
-            using var match = new MoonContractTimingScope("Blacksite.Monsters.PathSolve");
+            using var pathSolve = new MoonContractTimingScope("Blacksite.Monsters.PathSolve");
             enemy.SetDestinationToPosition(snapped.position, true);
         }
         private static void TickPursuit(EnemyAI enemy, Pursuit state, float delta)
