@@ -682,7 +682,7 @@ internal sealed class BlacksiteCombatController
 		if (rememberedContact && BlacksiteDiagnostics.Enabled)
 		{
 			PlayerControllerB contactPlayer = _acquisition.Target as PlayerControllerB;
-			BlacksitePerceptionDiagnostics.NoteContact(_soldier.MemberIndex, ((NetworkBehaviour)_soldier).NetworkObjectId, ((object)contactPlayer != null) ? BlacksiteDiagnosticFormat.Target(contactPlayer) : ((_acquisition.Target == DroneTargetIdentity) ? "drone" : BlacksiteDiagnosticFormat.Target(_acquisition.Target as EnemyAI)), "memory", Vector3.Distance(((Component)_soldier).transform.position, row.Position), false);
+			BlacksitePerceptionDiagnostics.NoteContact(_soldier.MemberIndex, _soldier.NetworkObjectId, ((object)contactPlayer != null) ? BlacksiteDiagnosticFormat.Target(contactPlayer) : ((_acquisition.Target == DroneTargetIdentity) ? "drone" : BlacksiteDiagnosticFormat.Target(_acquisition.Target as EnemyAI)), "memory", Vector3.Distance(_soldier.transform.position, row.Position), false);
 		}
 		bool explicitHold = CurrentState == BlacksiteWeaponState.FiringBurst || CurrentState == BlacksiteWeaponState.GrenadeCommitted;
 		bool movementActive = IsRepositionActive;
@@ -705,7 +705,7 @@ internal sealed class BlacksiteCombatController
 			Vector3 searchPoint = SearchPoint(row);
 			if (!OffGuardPost(searchPoint, row.Outside))
 			{
-				if (UpdateTacticalMovement(searchPoint, Vector3.Distance(((Component)_soldier).transform.position, searchPoint), visible: false, out var searchBlocked))
+				if (UpdateTacticalMovement(searchPoint, Vector3.Distance(_soldier.transform.position, searchPoint), visible: false, out var searchBlocked))
 				{
 					TraceDecision(BlacksiteFireReadiness.Repositioning);
 					return true;
@@ -737,7 +737,7 @@ internal sealed class BlacksiteCombatController
 				// so 0.8 is used here as a distance in metres. The move counts as active only
 				// while the commit window is open and the soldier is still more than 0.8 m from
 				// the destination.
-				return HorizontalDistance(((Component)_soldier).transform.position, _repositionDestination) > BurstRecoverySeconds;
+				return HorizontalDistance(_soldier.transform.position, _repositionDestination) > BurstRecoverySeconds;
 			}
 			return false;
 		}
@@ -761,7 +761,7 @@ internal sealed class BlacksiteCombatController
 		_nextDecisionTraceAt = Time.time + 2f;
 		PlayerControllerB player = currentTarget as PlayerControllerB;
 		EnemyAI enemy = currentTarget as EnemyAI;
-		string target = ((player != null) ? $"player:{player.actualClientId}" : ((enemy != null) ? $"enemy:{((NetworkBehaviour)enemy).NetworkObjectId}" : ((currentTarget == DroneTargetIdentity) ? "drone" : "none")));
+		string target = ((player != null) ? $"player:{player.actualClientId}" : ((enemy != null) ? $"enemy:{enemy.NetworkObjectId}" : ((currentTarget == DroneTargetIdentity) ? "drone" : "none")));
 		string details = "aimPoint=" + BlacksiteDiagnosticFormat.V(GetCurrentAimPoint()) + ", sightPoint=" + BlacksiteDiagnosticFormat.V(_soldier.LastCombatSightPoint) + $", impact={_lastImpactKind}";
 		if (IsAllyAttachedTarget() && !_hasCaptorShot)
 		{
@@ -897,7 +897,7 @@ internal sealed class BlacksiteCombatController
 			TraceDecision(BlacksiteFireReadiness.NoTarget);
 			return;
 		}
-		float rawDistance = Vector3.Distance(((Component)_soldier).transform.position, EngagementPoint(aimPoint));
+		float rawDistance = Vector3.Distance(_soldier.transform.position, EngagementPoint(aimPoint));
 		bool visible = InOwnSight;
 		// Line of sight is tested only within 22 m. Farther targets count as having no line.
 		bool hasLineOfSight = rawDistance <= 22f && _soldier.HasCombatLineOfSight(aimPoint, _playerTarget, _enemyTarget);
@@ -1036,19 +1036,19 @@ internal sealed class BlacksiteCombatController
 
 	private static void VictimBody(BlacksiteSoldierAI victim, out Vector3 bottom, out Vector3 top, out float radius)
 	{
-		CapsuleCollider body = BlacksiteBodyCollision.Find(((Component)victim).gameObject);
+		CapsuleCollider body = BlacksiteBodyCollision.Find(victim.gameObject);
 		if (body == null)
 		{
 			radius = 0.38f;
 			// Without a body collider, a fallback capsule 1.8 m tall with radius 0.38 is centred 1
 			// m above the feet.
 			float half = 0.9f - radius;
-			Vector3 center = ((Component)victim).transform.position + Vector3.up * 1f;
+			Vector3 center = victim.transform.position + Vector3.up * 1f;
 			bottom = center - Vector3.up * half;
 			top = center + Vector3.up * half;
 			return;
 		}
-		Transform bodyTransform = ((Component)body).transform;
+		Transform bodyTransform = body.transform;
 		Vector3 scale = bodyTransform.lossyScale;
 		radius = body.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z));
 		// The capsule's half-height minus the radius gives the segment extent. It is clamped at 0
@@ -1195,7 +1195,7 @@ internal sealed class BlacksiteCombatController
 		{
 			// Players and enemies are keyed by network object id. The drone uses ulong.MaxValue -
 			// 1, and IsDroneRound compares against that same value.
-			_targetKey = ((player != null) ? ((NetworkBehaviour)player).NetworkObjectId : ((NetworkBehaviour)enemy).NetworkObjectId);
+			_targetKey = ((player != null) ? player.NetworkObjectId : enemy.NetworkObjectId);
 			_aimSettleUntil = 0f;
 			// A new target delays the first strafe by 1.2 s and restarts aim settling and the
 			// no-effect count.
@@ -1227,7 +1227,7 @@ internal sealed class BlacksiteCombatController
 			_nextStrafeAt = Time.time + 1.2f;
 			_hasCaptorShot = false;
 			_roundsWithoutEffect = 0;
-			float distance = (BlacksiteCourierDroneBridge.TryGetDrone(out var worldPoint, out var _, out var _, out var _) ? Vector3.Distance(((Component)_soldier).transform.position, worldPoint) : float.PositiveInfinity);
+			float distance = (BlacksiteCourierDroneBridge.TryGetDrone(out var worldPoint, out var _, out var _, out var _) ? Vector3.Distance(_soldier.transform.position, worldPoint) : float.PositiveInfinity);
 			ContractsBootstrap.Log?.LogInfo($"[MoonContracts.Blacksite] Soldier {_soldier.MemberIndex} targets the courier drone at {distance:0.0} m (priority {priority}).");
 		}
 	}
@@ -1243,7 +1243,7 @@ internal sealed class BlacksiteCombatController
 		{
 			// Drone priority depends on its distance, infinite when its position is unknown. It
 			// also rises while the drone has recently attacked this soldier or the squad.
-			return BlacksiteCombatPolicy.DroneTargetPriority(BlacksiteCourierDroneBridge.TryGetDrone(out var point, out var _, out var _, out var _) ? Vector3.Distance(((Component)_soldier).transform.position, point) : float.PositiveInfinity, Time.time <= _immediateDroneAttackerUntil || _soldier.DroneAttackedSquad);
+			return BlacksiteCombatPolicy.DroneTargetPriority(BlacksiteCourierDroneBridge.TryGetDrone(out var point, out var _, out var _, out var _) ? Vector3.Distance(_soldier.transform.position, point) : float.PositiveInfinity, Time.time <= _immediateDroneAttackerUntil || _soldier.DroneAttackedSquad);
 		}
 		// Order matters: the rescue priority of 520 wins over refusal checks and over the drive
 		// carrier's 500. Refused or already-rescued captors drop to 0 before any player or
@@ -1282,7 +1282,7 @@ internal sealed class BlacksiteCombatController
 		}
 		// Enemies within 6 m rank 340, above ordinary players at 220 but below immediate attackers
 		// at 420.
-		if (Vector3.Distance(((Component)_soldier).transform.position, ((Component)enemy).transform.position) <= 6f)
+		if (Vector3.Distance(_soldier.transform.position, enemy.transform.position) <= 6f)
 		{
 			return 340;
 		}
@@ -1469,7 +1469,7 @@ internal sealed class BlacksiteCombatController
 		// already fired in the burst, plus up to 0.012 as range goes from 4 m to 16 m, all scaled
 		// by target motion. Example: the third round at 16 m is 0.008 + 0.012 + 0.012 = 0.032
 		// against a still target, and 0.08 against one moving 7 m/s or faster.
-		return (0.008f + (float)shotIndex * 0.006f + Mathf.InverseLerp(4f, 16f, targetDistance) * 0.012f) * GetTargetMotionSpreadMultiplier();
+		return (0.008f + shotIndex * 0.006f + Mathf.InverseLerp(4f, 16f, targetDistance) * 0.012f) * GetTargetMotionSpreadMultiplier();
 	}
 
 	private float GetTargetMotionSpreadMultiplier()
@@ -1485,7 +1485,7 @@ internal sealed class BlacksiteCombatController
 		{
 			return BlacksiteSoldierAI.GetPlanarSpeed(_playerTarget);
 		}
-		if (IsValidEnemy(_enemyTarget) && _enemyTarget.agent != null && ((Behaviour)_enemyTarget.agent).enabled && _enemyTarget.agent.isOnNavMesh)
+		if (IsValidEnemy(_enemyTarget) && _enemyTarget.agent != null && _enemyTarget.agent.enabled && _enemyTarget.agent.isOnNavMesh)
 		{
 			Vector3 velocity = _enemyTarget.agent.velocity;
 			velocity.y = 0f;
@@ -1510,11 +1510,11 @@ internal sealed class BlacksiteCombatController
 			RaycastHit hit = _rayHits[i];
 			Collider collider = hit.collider;
 			// Skips the shooter's own colliders so a round never stops on its own body.
-			if (collider == null || ((Component)collider).transform.IsChildOf(((Component)_soldier).transform))
+			if (collider == null || collider.transform.IsChildOf(_soldier.transform))
 			{
 				continue;
 			}
-			switch (BlacksiteCombatPolicy.RoundHitStep(targetingDrone, hasProxy && ((Component)collider).transform == proxyHitbox, targetingDrone ? ((Component)collider).gameObject.layer : 0))
+			switch (BlacksiteCombatPolicy.RoundHitStep(targetingDrone, hasProxy && collider.transform == proxyHitbox, targetingDrone ? collider.gameObject.layer : 0))
 			{
 			case BlacksiteRoundHitStep.Drone:
 				return new ShotResolution(hit.point, BlacksiteShotImpactKind.Drone, null, null);
@@ -1523,12 +1523,12 @@ internal sealed class BlacksiteCombatController
 			default:
 				// A squadmate is checked before player and enemy, so a round whose first solid
 				// contact is an ally becomes FriendlySuppressed instead of passing through.
-				if (((Component)collider).GetComponentInParent<BlacksiteSoldierAI>() != null)
+				if (collider.GetComponentInParent<BlacksiteSoldierAI>() != null)
 				{
 					return new ShotResolution(hit.point, BlacksiteShotImpactKind.FriendlySuppressed, null, null);
 				}
 				{
-					PlayerControllerB player = ((Component)collider).GetComponentInParent<PlayerControllerB>();
+					PlayerControllerB player = collider.GetComponentInParent<PlayerControllerB>();
 					if (player != null)
 					{
 						return new ShotResolution(hit.point, BlacksiteShotImpactKind.Player, player, null);
@@ -1626,16 +1626,16 @@ internal sealed class BlacksiteCombatController
 		for (int i = 0; i < laneHitCount; i++)
 		{
 			Collider collider = _laneHits[i].collider;
-			if (collider != null && !((Component)collider).transform.IsChildOf(((Component)_soldier).transform))
+			if (collider != null && !collider.transform.IsChildOf(_soldier.transform))
 			{
-				BlacksiteSoldierAI squadmate = ((Component)collider).GetComponentInParent<BlacksiteSoldierAI>();
+				BlacksiteSoldierAI squadmate = collider.GetComponentInParent<BlacksiteSoldierAI>();
 				if (squadmate != null)
 				{
 					return squadmate;
 				}
 				// The lane is open past the first player, enemy or solid collider. Only a
 				// squadmate before that point blocks it.
-				if (((Component)collider).GetComponentInParent<PlayerControllerB>() != null || ResolveEnemy(collider) != null)
+				if (collider.GetComponentInParent<PlayerControllerB>() != null || ResolveEnemy(collider) != null)
 				{
 					break;
 				}
@@ -1702,7 +1702,7 @@ internal sealed class BlacksiteCombatController
 	private void BeginReloadReposition()
 	{
 		Vector3 point = GetCurrentAimPoint();
-		if (point != Vector3.zero && TryFindCombatPosition(point, Vector3.Distance(((Component)_soldier).transform.position, point), requireLine: false, out var destination, useFormationSlot: true))
+		if (point != Vector3.zero && TryFindCombatPosition(point, Vector3.Distance(_soldier.transform.position, point), requireLine: false, out var destination, useFormationSlot: true))
 		{
 			// Mathf.Min(1.78, 1.1) is always 1.1, so the reload move uses the standard commit
 			// time.
@@ -1722,7 +1722,7 @@ internal sealed class BlacksiteCombatController
 		// The commit lasts half the travel distance plus commitSeconds, clamped to 1.1–5 s.
 		// Example: a destination 6 m away with commitSeconds 1.1 gives 3 + 1.1 = 4.1 s, while 12 m
 		// would give 7.1 s and is cut to 5 s.
-		_repositionCommittedUntil = Time.time + Mathf.Clamp(Vector3.Distance(((Component)_soldier).transform.position, destination) / 2f + commitSeconds, 1.1f, 5f);
+		_repositionCommittedUntil = Time.time + Mathf.Clamp(Vector3.Distance(_soldier.transform.position, destination) / 2f + commitSeconds, 1.1f, 5f);
 		// Cover search stays blocked until 1.45 s after the commit ends, so the soldier does not
 		// pick a new position straight after arriving.
 		_nextCoverSearchAt = _repositionCommittedUntil + 1.45f;
@@ -1892,7 +1892,7 @@ internal sealed class BlacksiteCombatController
 		// The first candidate that succeeds wins, in order: cover, then a flank when a settled
 		// ally blocks the lane, then an approach. When peeking, the approach point must itself
 		// give a clear captor shot.
-		if (coverFound || flankFound || (closeDistance && TryFindApproachPoint(searchAnchor, out coverDestination) && (!peeking || TryFindCaptorShot(coverDestination + (CombatShotOrigin - ((Component)_soldier).transform.position), out var _))))
+		if (coverFound || flankFound || (closeDistance && TryFindApproachPoint(searchAnchor, out coverDestination) && (!peeking || TryFindCaptorShot(coverDestination + (CombatShotOrigin - _soldier.transform.position), out var _))))
 		{
 			if (reason == BlacksiteRepositionReason.NoEffect)
 			{
@@ -1951,7 +1951,7 @@ internal sealed class BlacksiteCombatController
 	private bool TryFindApproachPoint(Vector3 observed, out Vector3 destination)
 	{
 		destination = default(Vector3);
-		Vector3 start = ((Component)_soldier).transform.position;
+		Vector3 start = _soldier.transform.position;
 		if (observed == Vector3.zero || !NavMesh.SamplePosition(observed, out var observedOnMesh, 3f, -1))
 		{
 			return false;
@@ -1997,17 +1997,17 @@ internal sealed class BlacksiteCombatController
 		int collidersAndRooms = ((StartOfRound.Instance != null) ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : (-1));
 		Vector3[] routePoints;
 		string reason;
-		return BlacksiteLandingGeometry.WalkRoute(((Component)_soldier).transform, start, destination, collidersAndRooms, out routePoints, out reason);
+		return BlacksiteLandingGeometry.WalkRoute(_soldier.transform, start, destination, collidersAndRooms, out routePoints, out reason);
 	}
 
 	private Vector3 ResolveTargetRelativeCenter(Vector3 targetPoint, float distance)
 	{
-		Vector3 position = ((Component)_soldier).transform.position;
+		Vector3 position = _soldier.transform.position;
 		Vector3 outward = position - targetPoint;
 		outward.y = 0f;
 		if (outward.sqrMagnitude < 0.01f)
 		{
-			outward = -((Component)_soldier).transform.forward;
+			outward = -_soldier.transform.forward;
 		}
 		outward.Normalize();
 		// The desired offset pushes the search centre 4.5 m outward when closer than 4.5 m, and
@@ -2019,7 +2019,7 @@ internal sealed class BlacksiteCombatController
 	private bool TryFindBoundedCombatPosition(Vector3 targetPoint, Vector3 center, float maximumPathLength, bool requireLine, out Vector3 best)
 	{
 		best = Vector3.zero;
-		Vector3 position = ((Component)_soldier).transform.position;
+		Vector3 position = _soldier.transform.position;
 		Vector3 outward = center - targetPoint;
 		outward.y = 0f;
 		if (outward.sqrMagnitude < 0.01f)
@@ -2029,7 +2029,7 @@ internal sealed class BlacksiteCombatController
 		}
 		if (outward.sqrMagnitude < 0.01f)
 		{
-			outward = -((Component)_soldier).transform.forward;
+			outward = -_soldier.transform.forward;
 		}
 		outward.Normalize();
 		Vector3 right = Vector3.Cross(Vector3.up, outward).normalized;
@@ -2046,7 +2046,7 @@ internal sealed class BlacksiteCombatController
 			else
 			{
 				float sign = ((i - 1) % 2 == 0) ? 1f : (-1f);
-				float lateral = 2.4f + (float)((i - 1) / 2) * 0.9f;
+				float lateral = 2.4f + ((i - 1) / 2) * 0.9f;
 				raw = center + right * sign * lateral;
 			}
 			ConsiderCombatPosition(raw, targetPoint, right * ((i == 0 || (i - 1) % 2 == 0) ? 0.72f : (-0.72f)), maximumPathLength, requireLine, ref best, ref bestScore);
@@ -2059,11 +2059,11 @@ internal sealed class BlacksiteCombatController
 	private bool TryFindFlankPosition(Vector3 targetPoint, float distance, out Vector3 best)
 	{
 		best = Vector3.zero;
-		Vector3 toSoldier = ((Component)_soldier).transform.position - targetPoint;
+		Vector3 toSoldier = _soldier.transform.position - targetPoint;
 		toSoldier.y = 0f;
 		if (toSoldier.sqrMagnitude < 0.01f)
 		{
-			toSoldier = -((Component)_soldier).transform.forward;
+			toSoldier = -_soldier.transform.forward;
 		}
 		toSoldier.Normalize();
 		float radius = Mathf.Clamp(distance, 4.5f, 11f);
@@ -2087,7 +2087,7 @@ internal sealed class BlacksiteCombatController
 
 	private void ConsiderCombatPosition(Vector3 raw, Vector3 targetPoint, Vector3 peekOffset, float maximumPathLength, bool requireLine, ref Vector3 best, ref float bestScore)
 	{
-		Vector3 position = ((Component)_soldier).transform.position;
+		Vector3 position = _soldier.transform.position;
 		if (!NavMesh.SamplePosition(raw, out var hit, 2.2f, -1))
 		{
 			return;
@@ -2401,12 +2401,12 @@ internal sealed class BlacksiteCombatController
 		{
 			return null;
 		}
-		EnemyAICollisionDetect detector = ((Component)collider).GetComponent<EnemyAICollisionDetect>();
+		EnemyAICollisionDetect detector = collider.GetComponent<EnemyAICollisionDetect>();
 		if (detector != null && detector.mainScript != null)
 		{
 			return detector.mainScript;
 		}
-		return ((Component)collider).GetComponentInParent<EnemyAI>();
+		return collider.GetComponentInParent<EnemyAI>();
 	}
 
 	private bool IsValidPlayer(PlayerControllerB player)
@@ -2446,7 +2446,7 @@ internal sealed class BlacksiteCombatController
 			{
 				return BlacksiteThreatProximity.None;
 			}
-			float distance = Vector3.Distance(((Component)_soldier).transform.position, ((Component)_immediatePlayerAttacker).transform.position);
+			float distance = Vector3.Distance(_soldier.transform.position, _immediatePlayerAttacker.transform.position);
 			// Bands: within 2.04 m is melee reach, within 12 m is the threat radius, and beyond
 			// that nothing.
 			if (!(distance <= 2.04f))
@@ -2493,7 +2493,7 @@ internal sealed class BlacksiteCombatController
 		Vector3 aimPoint = GetCurrentAimPoint();
 		if (BlacksiteDiagnostics.AllowLine())
 		{
-			string target = ((object)_playerTarget != null) ? _playerTarget.actualClientId.ToString() : ((_enemyTarget != null) ? ((NetworkBehaviour)_enemyTarget).NetworkObjectId.ToString() : (_droneTarget ? "drone" : "memory"));
+			string target = ((object)_playerTarget != null) ? _playerTarget.actualClientId.ToString() : ((_enemyTarget != null) ? _enemyTarget.NetworkObjectId.ToString() : (_droneTarget ? "drone" : "memory"));
 			BlacksiteDiagnostics.Log("WeaponState", $"member={_soldier.MemberIndex}, from={snapshot.State}, to={state}, magazine={snapshot.Magazine}, target={target}, point={aimPoint}.");
 		}
 		BlacksiteWeaponState previousState = snapshot.State;

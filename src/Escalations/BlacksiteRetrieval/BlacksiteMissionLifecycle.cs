@@ -328,9 +328,9 @@ internal sealed class BlacksiteSquadBlackboard
     internal bool TryGetPrimaryObjective(out BlacksiteObjectiveSnapshot record)
     {
         record = default;
-        // The UnityEngine.Object casts use Unity's overloaded equality, so a destroyed mission
-        // controller counts as null here and not just a null reference.
-        NetworkList<BlacksiteObjectiveSnapshot>? snapshots = (UnityEngine.Object)_mission != (UnityEngine.Object)null ? _mission.ObjectiveSnapshots : null;
+        // The comparison uses Unity's overloaded equality, so a destroyed mission controller
+        // counts as null here and not just a null reference.
+        NetworkList<BlacksiteObjectiveSnapshot>? snapshots = _mission != null ? _mission.ObjectiveSnapshots : null;
         if (snapshots == null) return false;
         bool haveFallback = false;
         // Loot entries never qualify. The first Reserved or Carried entry wins at once; otherwise
@@ -356,7 +356,7 @@ internal sealed class BlacksiteSquadBlackboard
     }
 
     private BlacksiteSquadRoutePlanner? Planner =>
-        (UnityEngine.Object)_mission != (UnityEngine.Object)null ? _mission.RoutePlanner : null;
+        _mission != null ? _mission.RoutePlanner : null;
 
     /// <summary>
     /// Without a planner (mission gone or no planner yet) this gives an empty route, tile -1, a
@@ -457,7 +457,7 @@ internal sealed class BlacksiteSquadBlackboard
         // The map is rebuilt from scratch on every call, so members who died or despawned drop out
         // and their ids fall back to raw numbers in Label.
         _memberIndices.Clear();
-        BlacksiteSquadDirector? director = (UnityEngine.Object)_mission != (UnityEngine.Object)null ? _mission.SquadDirector : null;
+        BlacksiteSquadDirector? director = _mission != null ? _mission.SquadDirector : null;
         if (director == null) return;
         _memberScratch.Clear();
         director.CollectLivingMembers(_memberScratch);
@@ -466,13 +466,13 @@ internal sealed class BlacksiteSquadBlackboard
             BlacksiteSoldierAI candidate = _memberScratch[index];
             // Unspawned or destroyed members are skipped because their NetworkObjectId is not a
             // stable key.
-            if ((UnityEngine.Object)candidate == (UnityEngine.Object)null)
+            if (candidate == null)
                 continue;
-            if ((UnityEngine.Object)((NetworkBehaviour)candidate).NetworkObject == (UnityEngine.Object)null)
+            if (candidate.NetworkObject == null)
                 continue;
-            if (!((NetworkBehaviour)candidate).NetworkObject.IsSpawned)
+            if (!candidate.NetworkObject.IsSpawned)
                 continue;
-            _memberIndices[((NetworkBehaviour)candidate).NetworkObject.NetworkObjectId] = candidate.MemberIndex;
+            _memberIndices[candidate.NetworkObject.NetworkObjectId] = candidate.MemberIndex;
         }
 
         // The scratch list is emptied so it holds no member references between refreshes.

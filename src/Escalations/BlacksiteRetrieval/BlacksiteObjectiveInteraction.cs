@@ -188,7 +188,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     _soldier != null && _soldier.isOutside)
                 : soldierPosition;
             // With no mission the id is zero, which gives an empty attempt history key.
-            var missionId = (ulong)(mission != null ? mission.DriveNetworkId : 0);
+            var missionId = mission != null ? mission.DriveNetworkId : 0;
             var outcomes = mission != null && mission.Objectives != null
                 ? mission.Objectives.ObjectiveAttemptHistory(missionId) : null;
             if (BlacksiteObjectiveApproach.TryResolve(

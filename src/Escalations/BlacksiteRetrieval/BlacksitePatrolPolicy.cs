@@ -223,7 +223,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             // Reduces the hash to one of 1001 steps in [0, 1]; for example a remainder of 500
             // gives 0.5 and a dwell of 10 + 0.5 * 5 = 12.5 s, within
             // MinDwellSeconds..MaxDwellSeconds.
-            float unit = (float)((uint)(step ^ (int)((uint)step >> 13)) % 1001u) / 1000f;
+            float unit = ((uint)(step ^ (int)((uint)step >> 13)) % 1001u) / 1000f;
             return 10f + unit * 5f;
         }
 
@@ -327,7 +327,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         {
             // Phase value 0 is treated like Look and Dwell, keeping the leg's own pace; every
             // other phase is forced to Normal.
-            if ((byte)duty.Phase != 0 && duty.Phase != BlacksiteGuardPhase.Look && duty.Phase != BlacksiteGuardPhase.Dwell)
+            if (duty.Phase != 0 && duty.Phase != BlacksiteGuardPhase.Look && duty.Phase != BlacksiteGuardPhase.Dwell)
             {
                 return BlacksiteOrderPace.Normal;
             }
@@ -766,7 +766,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
         internal string Describe()
         {
-            return ((Reason == null) ? "no step attempted" : Reason) + " (" + ((Blocker != null) ? ((UnityEngine.Object)Blocker).name : "no collider") + ")";
+            return ((Reason == null) ? "no step attempted" : Reason) + " (" + ((Blocker != null) ? Blocker.name : "no collider") + ")";
         }
     }
 }

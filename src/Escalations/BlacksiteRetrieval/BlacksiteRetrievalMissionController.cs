@@ -411,7 +411,7 @@ internal sealed class BlacksiteRetrievalMissionController : NetworkBehaviour
         // A witness is held when it is in custody or a snapshot with its network id is in the
         // Loaded phase.
         if (witness.IsInCustody) return true;
-        var network = ((NetworkBehaviour)witness).NetworkObjectId;
+        var network = witness.NetworkObjectId;
         for (int i = 0; i < ObjectiveSnapshots.Count; i++)
             if (ObjectiveSnapshots[i].ObjectId == network
                 && ObjectiveSnapshots[i].Phase == BlacksiteObjectivePhase.Loaded) return true;

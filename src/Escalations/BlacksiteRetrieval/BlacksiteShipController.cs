@@ -3738,7 +3738,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
     {
         if (HookBusy)
         {
-            ulong hooked = (ulong)_hookObject.Value;
+            ulong hooked = _hookObject.Value;
             if (!IsHovering || !IsGrounded || !_mission.Objectives.CableLiftValid(hooked))
             {
                 EndCableHookTrip(hooked, false);

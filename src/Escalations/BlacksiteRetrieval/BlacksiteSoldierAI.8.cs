@@ -762,7 +762,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
         {
             return;
         }
-        var cableTop = ((Component)ship).transform.TransformPoint(BlacksiteRappelGeometry.CableTopLocal);
+        var cableTop = ship.transform.TransformPoint(BlacksiteRappelGeometry.CableTopLocal);
         if (_ropeLeftHand == null || _ropeRightHand == null)
         {
             var bones = _animator.GetComponentsInChildren<Transform>(true);

@@ -198,7 +198,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
             // The dropped magazine is clamped to 0–30 rounds whatever the soldier's current value
             // is.
-            int rounds = Mathf.Clamp((int)soldier.WeaponSnapshot.Magazine, 0, MaximumDroppedMagazine);
+            int rounds = Mathf.Clamp(soldier.WeaponSnapshot.Magazine, 0, MaximumDroppedMagazine);
             BlacksiteUpgradesWeaponBridge.InitializeDroppedWeapon(instance, rounds, safetyOn: true);
 
             // The object is spawned before it is reparented, because a network object can only be

@@ -201,7 +201,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         internal static float IdleVariantAfterSeconds(int seed)
         {
             // The uint cast keeps negative seeds non-negative; the result is always 4, 5, 6 or 7.
-            return 4.0f + (float)((uint)seed % 4u);
+            return 4.0f + ((uint)seed % 4u);
         }
 
         internal static bool IdleVariantDue(

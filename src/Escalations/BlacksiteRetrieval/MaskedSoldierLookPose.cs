@@ -851,7 +851,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             // the offset between the two faces. Otherwise it keeps its head-local point and is scaled by the
             // ratio of the two head scales.
             Matrix4x4 soldierHeadInVisual = soldierRoot.worldToLocalMatrix
-                * ((Component)headSource.Renderer).transform.localToWorldMatrix;
+                * headSource.Renderer.transform.localToWorldMatrix;
             // A non-short-circuit & is used so both calls run and soldierFace is always assigned.
             bool anchored = TryFacePoint(maskedMesh, maskedHeadIndex, maskedFrame, out Vector3 maskedFace)
                 & TryFacePoint(headSource.Renderer.sharedMesh, headSlot, soldierHeadInVisual, out Vector3 soldierFace);
