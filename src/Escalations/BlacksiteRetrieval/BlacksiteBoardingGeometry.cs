@@ -297,8 +297,7 @@ internal static class BlacksiteBoardingGeometry
         {
             return true;
         }
-        BlacksiteLandingAccess access0 = access;
-        if (!access0.HasLadder) return false;
+        if (!access.HasLadder) return false;
         Vector3 relative = local - access.LadderMountLocal;
         // Within 3.5 m horizontally and 0.8 m vertically of the ladder foot.
         if (Mathf.Abs(relative.y) < 0.8f &&
