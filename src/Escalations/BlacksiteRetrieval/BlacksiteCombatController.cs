@@ -434,7 +434,7 @@ internal sealed class BlacksiteCombatController
 			_initialized = true;
 			if (_soldier.WeaponSnapshot.Sequence == 0)
 			{
-				_soldier.SetWeaponSnapshotServer(BlacksiteWeaponSnapshot.CreateReady(18, 0));
+				_soldier.SetWeaponSnapshotServer(BlacksiteWeaponSnapshot.CreateReady(MagazineCapacity, 0));
 			}
 		}
 	}
@@ -444,7 +444,7 @@ internal sealed class BlacksiteCombatController
 		_initialized = true;
 		_reserveMagazines = 4;
 		_deathDisabled = false;
-		_soldier.SetWeaponSnapshotServer(BlacksiteWeaponSnapshot.CreateReady(18, 0));
+		_soldier.SetWeaponSnapshotServer(BlacksiteWeaponSnapshot.CreateReady(MagazineCapacity, 0));
 		_repositionReason = BlacksiteRepositionReason.None;
 		_tooCloseFiringWalk = false;
 		RefreshFiringWalkSpeed();
@@ -461,7 +461,7 @@ internal sealed class BlacksiteCombatController
 		_formationSlotSetAt = float.NegativeInfinity;
 	}
 
-	private bool HasLiveFormationSlot => Time.time - _formationSlotSetAt <= 1.2f;
+	private bool HasLiveFormationSlot => Time.time - _formationSlotSetAt <= FormationSlotLifetimeSeconds;
 
 	private Vector3 CombatShotOrigin => _soldier.CombatBoreOrigin;
 
@@ -795,7 +795,7 @@ internal sealed class BlacksiteCombatController
 	{
 		// A magazine-release event counts only after 0.12 s into the reload, so an event left over
 		// from an earlier animation is ignored.
-		if (CurrentState == BlacksiteWeaponState.Reloading && !(Time.time < _reloadStartedAt + 0.12f))
+		if (CurrentState == BlacksiteWeaponState.Reloading && !(Time.time < _reloadStartedAt + MagazineReleaseMinimumSeconds))
 		{
 			_magazineReleased = true;
 		}
@@ -873,7 +873,7 @@ internal sealed class BlacksiteCombatController
 		{
 			_pendingKillCheckPlayer = player;
 			_pendingKillCheckHealth = healthBefore;
-			_pendingKillCheckUntil = Time.time + 2.5f;
+			_pendingKillCheckUntil = Time.time + PlayerKillConfirmSeconds;
 		}
 	}
 
@@ -912,7 +912,7 @@ internal sealed class BlacksiteCombatController
 			BeginReload();
 			TraceDecision(BlacksiteFireReadiness.Reloading);
 		}
-		else if (rawDistance > 16f)
+		else if (rawDistance > MaximumShotRange)
 		{
 			TraceDecision(repositionActive ? BlacksiteFireReadiness.Repositioning : (approachBlocked ? BlacksiteFireReadiness.ApproachBlocked : BlacksiteFireReadiness.OutOfRange));
 		}
@@ -952,7 +952,7 @@ internal sealed class BlacksiteCombatController
 				Vector3 origin = CombatShotOrigin;
 				Vector3 shotDirection = aimPoint - origin;
 				// Shots shorter than 0.2 m (squared 0.04) skip the lane test.
-				if (shotDirection.sqrMagnitude > 0.04f && IsFriendlyLaneBlocked(origin, shotDirection.normalized, Mathf.Min(16f, shotDirection.magnitude)))
+				if (shotDirection.sqrMagnitude > 0.04f && IsFriendlyLaneBlocked(origin, shotDirection.normalized, Mathf.Min(MaximumShotRange, shotDirection.magnitude)))
 				{
 					TraceDecision(BlacksiteFireReadiness.FriendlyLane);
 				}
@@ -1014,19 +1014,19 @@ internal sealed class BlacksiteCombatController
 	{
 		Vector3 delta = sample - origin;
 		float distance = delta.magnitude;
-		if (distance < 0.2f || distance > 16f)
+		if (distance < 0.2f || distance > MaximumShotRange)
 		{
 			return false;
 		}
 		// The end of a 16 m segment along the sample line. SegmentGap therefore returns "along" as
 		// a fraction of 16 m, which is why the spread term multiplies along by 16.
-		Vector3 segmentEnd = origin + delta * (16f / distance);
+		Vector3 segmentEnd = origin + delta * (MaximumShotRange / distance);
 		float gap = SegmentGap(origin, segmentEnd, bottom, top, out var along);
 		// The sample clears only if the line passes the victim capsule with room for its radius,
 		// the 0.14 m lane radius and the first-round spread at the distance reached. Example:
 		// along 0.5 at 8 m gives 8 × (0.008 + 0.004) × motion multiplier ≈ 0.096 m extra margin. A
 		// world occluder also rejects the sample.
-		if (gap < radius + 0.14f + along * 16f * RoundSpread(0, distance) || IsWorldOccluded(origin, sample))
+		if (gap < radius + FriendlyLaneRadius + along * MaximumShotRange * RoundSpread(0, distance) || IsWorldOccluded(origin, sample))
 		{
 			return false;
 		}
@@ -1152,7 +1152,7 @@ internal sealed class BlacksiteCombatController
 			// While a baton swing is in flight, a lower-priority, non-forced new target is
 			// remembered instead of taken. The swing then keeps its current victim. Priority 420
 			// matches an immediate attacker.
-			if (!forcePriority && priority < 420 && ((player ?? ((object)enemy)) != _acquisition.Target) && HasValidTarget())
+			if (!forcePriority && priority < ImmediateAttackerPriority && ((player ?? ((object)enemy)) != _acquisition.Target) && HasValidTarget())
 			{
 				_swingDeferredPlayer = player;
 				_swingDeferredEnemy = enemy;
@@ -1189,7 +1189,7 @@ internal sealed class BlacksiteCombatController
 		_lastPlayerContact = player;
 		_enemyTarget = enemy;
 		_droneTarget = false;
-		_targetStickyUntil = BlacksiteCombatPolicy.NextTargetStickyDeadline(sameTarget, Time.time, _targetStickyUntil, 3f);
+		_targetStickyUntil = BlacksiteCombatPolicy.NextTargetStickyDeadline(sameTarget, Time.time, _targetStickyUntil, TargetStickSeconds);
 		_acquisition.Select(target);
 		if (!sameTarget)
 		{
@@ -1218,7 +1218,7 @@ internal sealed class BlacksiteCombatController
 		_lastPlayerContact = null;
 		_enemyTarget = null;
 		_droneTarget = true;
-		_targetStickyUntil = BlacksiteCombatPolicy.NextTargetStickyDeadline(sameTarget, Time.time, _targetStickyUntil, 3f);
+		_targetStickyUntil = BlacksiteCombatPolicy.NextTargetStickyDeadline(sameTarget, Time.time, _targetStickyUntil, TargetStickSeconds);
 		_acquisition.Select(DroneTargetIdentity);
 		if (!sameTarget)
 		{
@@ -1250,11 +1250,11 @@ internal sealed class BlacksiteCombatController
 		// distance rule is applied.
 		if (enemy != null && _soldier.IsRescueTarget(enemy))
 		{
-			return 520;
+			return RescuePriority;
 		}
 		if (enemy != null && _soldier.UsesBaton && BlacksiteVanillaMonsters.RescuedByAnother(enemy, _soldier))
 		{
-			return 0;
+			return OtherRescuersCaptorPriority;
 		}
 		if (enemy != null && BlacksiteThreatAdapterRegistry.EngagementRefusedFor(enemy))
 		{
@@ -1270,7 +1270,7 @@ internal sealed class BlacksiteCombatController
 			{
 				return 220;
 			}
-			return 420;
+			return ImmediateAttackerPriority;
 		}
 		if (enemy == null)
 		{
@@ -1278,7 +1278,7 @@ internal sealed class BlacksiteCombatController
 		}
 		if (enemy == _immediateAttacker && Time.time <= _immediateAttackerUntil)
 		{
-			return 420;
+			return ImmediateAttackerPriority;
 		}
 		// Enemies within 6 m rank 340, above ordinary players at 220 but below immediate attackers
 		// at 420.
@@ -1318,7 +1318,7 @@ internal sealed class BlacksiteCombatController
 		}
 		// Suppression fires only at a row this soldier saw within the last second. Attempts are
 		// spaced 0.25 s apart.
-		if (Time.time - row.MemberSawAt(_soldier.PerceptionSlot) > 1f)
+		if (Time.time - row.MemberSawAt(_soldier.PerceptionSlot) > SuppressionStaleSeconds)
 		{
 			TraceDecision(BlacksiteFireReadiness.SuppressionStale);
 			return;
@@ -1327,13 +1327,13 @@ internal sealed class BlacksiteCombatController
 		{
 			return;
 		}
-		_nextSuppressionAttemptAt = Time.time + 0.25f;
+		_nextSuppressionAttemptAt = Time.time + SuppressionRetrySeconds;
 		Vector3 point = RememberedAimPoint(row);
 		if (_soldier.HasCombatAimAlignment(point) && _soldier.HasCombatLineOfSight(point, null, null))
 		{
 			Vector3 origin = CombatShotOrigin;
 			Vector3 delta = point - origin;
-			float distance = Mathf.Min(16f, delta.magnitude);
+			float distance = Mathf.Min(MaximumShotRange, delta.magnitude);
 			if (!(distance < 0.2f) && !IsFriendlyLaneBlocked(origin, delta.normalized, distance))
 			{
 				_burstSize = 1;
@@ -1357,7 +1357,7 @@ internal sealed class BlacksiteCombatController
 		Vector3 origin = CombatShotOrigin;
 		Vector3 aimPoint = GetCurrentAimPoint();
 		Vector3 rawDirection = aimPoint - origin;
-		float maxDistance = Mathf.Min(16f, rawDirection.magnitude);
+		float maxDistance = Mathf.Min(MaximumShotRange, rawDirection.magnitude);
 		if (maxDistance < 0.2f)
 		{
 			FinishFiring();
@@ -1375,8 +1375,8 @@ internal sealed class BlacksiteCombatController
 			float deferred = 0f;
 			if (!lineAtRelease)
 			{
-				deferred = 1.5f;
-				_nextSuppressionAttemptAt = Time.time + 1.5f;
+				deferred = SuppressionCancelDeferSeconds;
+				_nextSuppressionAttemptAt = Time.time + SuppressionCancelDeferSeconds;
 			}
 			if (BlacksiteDiagnostics.AllowLine())
 			{
@@ -1453,7 +1453,7 @@ internal sealed class BlacksiteCombatController
 				// into reload through recovery.
 				if (_shotsRemaining > 0 && Magazine > 0)
 				{
-					_nextShotAt = Time.time + 0.12f;
+					_nextShotAt = Time.time + BurstCadenceSeconds;
 				}
 				else
 				{
@@ -1476,7 +1476,7 @@ internal sealed class BlacksiteCombatController
 	{
 		// The motion multiplier ramps from 1 at 1.5 m/s planar speed to 2.5 at 7 m/s. It is
 		// clamped outside that range.
-		return Mathf.Lerp(1f, 2.5f, Mathf.InverseLerp(1.5f, 7f, GetTargetPlanarSpeed()));
+		return Mathf.Lerp(1f, SprintSpreadMultiplier, Mathf.InverseLerp(1.5f, 7f, GetTargetPlanarSpeed()));
 	}
 
 	private float GetTargetPlanarSpeed()
@@ -1497,7 +1497,7 @@ internal sealed class BlacksiteCombatController
 	private ShotResolution ResolveAuthoritativeShot(Vector3 origin, Vector3 direction)
 	{
 		BlacksiteHitchTracer.CountPhysicsQuery();
-		int hitCount = Physics.RaycastNonAlloc(origin, direction, _rayHits, 16f, -1, QueryTriggerInteraction.Collide);
+		int hitCount = Physics.RaycastNonAlloc(origin, direction, _rayHits, MaximumShotRange, -1, QueryTriggerInteraction.Collide);
 		// RaycastNonAlloc does not order its results, so the first hits are sorted by distance.
 		// The loop can then stop at the nearest blocking collider. Hits beyond the 32-entry buffer
 		// are dropped.
@@ -1549,7 +1549,7 @@ internal sealed class BlacksiteCombatController
 			}
 		}
 		// A miss ends at full range, 16 m along the spread direction.
-		return new ShotResolution(origin + direction * 16f, BlacksiteShotImpactKind.None, null, null);
+		return new ShotResolution(origin + direction * MaximumShotRange, BlacksiteShotImpactKind.None, null, null);
 	}
 
 	private void ApplyShotDamage(ShotResolution resolution, bool burst)
@@ -1560,7 +1560,7 @@ internal sealed class BlacksiteCombatController
 			_soldier.ApplyAuthoritativePlayerDamage(resolution.Player, burst ? 6 : 4, CauseOfDeath.Gunshots);
 			_pendingKillCheckPlayer = resolution.Player;
 			_pendingKillCheckHealth = healthBefore;
-			_pendingKillCheckUntil = Time.time + 2.5f;
+			_pendingKillCheckUntil = Time.time + PlayerKillConfirmSeconds;
 			return;
 		}
 		if (resolution.ImpactKind == BlacksiteShotImpactKind.Drone)
@@ -1621,7 +1621,7 @@ internal sealed class BlacksiteCombatController
 		BlacksiteHitchTracer.CountPhysicsQuery();
 		// The lane test sweeps a 0.14 m sphere. Its distance is floored at 0.1 m so a near-zero
 		// lane still casts.
-		int laneHitCount = Physics.SphereCastNonAlloc(origin, 0.14f, direction, _laneHits, Mathf.Max(0.1f, distance), -1, QueryTriggerInteraction.Collide);
+		int laneHitCount = Physics.SphereCastNonAlloc(origin, FriendlyLaneRadius, direction, _laneHits, Mathf.Max(0.1f, distance), -1, QueryTriggerInteraction.Collide);
 		Array.Sort(_laneHits, 0, laneHitCount, HitComparer);
 		for (int i = 0; i < laneHitCount; i++)
 		{
@@ -1651,7 +1651,7 @@ internal sealed class BlacksiteCombatController
 	private void FinishFiring()
 	{
 		_shotsRemaining = 0;
-		_stateEndsAt = Time.time + ((_burstSize > 1) ? 0.8f : 0.55f);
+		_stateEndsAt = Time.time + ((_burstSize > 1) ? BurstRecoverySeconds : SingleRecoverySeconds);
 		SetState(BlacksiteWeaponState.Recovering);
 	}
 
@@ -1689,7 +1689,7 @@ internal sealed class BlacksiteCombatController
 			_shotsRemaining = 0;
 			_reloadStartedAt = Time.time;
 			_magazineReleased = false;
-			_reloadInsertAt = Time.time + _soldier.GetActionMarkerDelay("WalkingReload", "CrouchReload", "OnBlacksiteMagazineInsert", 1.78f);
+			_reloadInsertAt = Time.time + _soldier.GetActionMarkerDelay("WalkingReload", "CrouchReload", "OnBlacksiteMagazineInsert", ReloadSeconds);
 			// The state timer fires 0.15 s after the expected insert. This is a fallback that ends
 			// the reload if no animation event arrives.
 			_stateEndsAt = _reloadInsertAt + 0.15f;
@@ -1706,7 +1706,7 @@ internal sealed class BlacksiteCombatController
 		{
 			// Mathf.Min(1.78, 1.1) is always 1.1, so the reload move uses the standard commit
 			// time.
-			CommitReposition(destination, Mathf.Min(1.78f, 1.1f));
+			CommitReposition(destination, Mathf.Min(ReloadSeconds, RepositionCommitSeconds));
 		}
 		else
 		{
@@ -1725,7 +1725,7 @@ internal sealed class BlacksiteCombatController
 		_repositionCommittedUntil = Time.time + Mathf.Clamp(Vector3.Distance(_soldier.transform.position, destination) / 2f + commitSeconds, 1.1f, 5f);
 		// Cover search stays blocked until 1.45 s after the commit ends, so the soldier does not
 		// pick a new position straight after arriving.
-		_nextCoverSearchAt = _repositionCommittedUntil + 1.45f;
+		_nextCoverSearchAt = _repositionCommittedUntil + CoverSearchInterval;
 		_soldier.Navigator.ApplyCombatApproachProfile(new BlacksiteApproachProfile(0.2f, 0.8f, Vector3.zero, requiresFacing: false, operatorLane: false));
 		_soldier.SetCombatDestination(destination);
 		RefreshFiringWalkSpeed();
@@ -1762,7 +1762,7 @@ internal sealed class BlacksiteCombatController
 				return;
 			}
 			_reserveMagazines--;
-			SetMagazine(18);
+			SetMagazine(MagazineCapacity);
 			SetState(BlacksiteWeaponState.Ready);
 			_aimSettleUntil = 0f;
 			_reloadStartedAt = 0f;
@@ -1836,7 +1836,7 @@ internal sealed class BlacksiteCombatController
 		}
 		EndReposition();
 		Vector3 shotDirection = targetPoint - CombatShotOrigin;
-		BlacksiteSoldierAI squadmate = ((visible && shotDirection.sqrMagnitude > 0.04f) ? SquadmateInLane(CombatShotOrigin, shotDirection.normalized, Mathf.Min(16f, shotDirection.magnitude)) : null);
+		BlacksiteSoldierAI squadmate = ((visible && shotDirection.sqrMagnitude > 0.04f) ? SquadmateInLane(CombatShotOrigin, shotDirection.normalized, Mathf.Min(MaximumShotRange, shotDirection.magnitude)) : null);
 		bool blocked = squadmate != null;
 		bool peeking = visible && IsAllyAttachedTarget() && !_hasCaptorShot;
 		if (!blocked)
@@ -1853,7 +1853,7 @@ internal sealed class BlacksiteCombatController
 		BlacksiteRepositionReason reason = BlacksiteCombatPolicy.RepositionReason(distance, visible, peeking ? 0.7f : ((!blocked) ? 0f : (Time.time - _laneBlockedSince)), _roundsWithoutEffect, strafeDue);
 		// A visible target within shot range with a clear lane needs no move even if the policy
 		// reports OutOfRange.
-		if (reason == BlacksiteRepositionReason.OutOfRange && visible && !blocked && !peeking && distance <= 16f)
+		if (reason == BlacksiteRepositionReason.OutOfRange && visible && !blocked && !peeking && distance <= MaximumShotRange)
 		{
 			reason = BlacksiteRepositionReason.None;
 		}
@@ -1868,7 +1868,7 @@ internal sealed class BlacksiteCombatController
 			_nextStrafeAt = Time.time + 1.2f;
 			if (TryFindCombatPosition(targetPoint, distance, requireLine: true, out var destination, useFormationSlot: false))
 			{
-				CommitReposition(destination, 1.1f);
+				CommitReposition(destination, RepositionCommitSeconds);
 				_repositionReason = reason;
 				TraceMovement(reason, visible, distance, moving: true);
 				return true;
@@ -1902,7 +1902,7 @@ internal sealed class BlacksiteCombatController
 			{
 				BlacksiteDiagnostics.Log("CombatMovement", $"member={_soldier.MemberIndex}, event={(flankFound ? "flank" : "approach")}, reason={reason}, visible={visible}, distance={distance:0.0}" + ", anchor=" + BlacksiteDiagnosticFormat.V(flankFound ? targetPoint : searchAnchor) + ", destination=" + BlacksiteDiagnosticFormat.V(coverDestination) + ".");
 			}
-			CommitReposition(coverDestination, 1.1f);
+			CommitReposition(coverDestination, RepositionCommitSeconds);
 			_repositionReason = reason;
 			TraceMovement(reason, visible, distance, moving: true);
 			return true;
@@ -1911,9 +1911,9 @@ internal sealed class BlacksiteCombatController
 		{
 			TrySwitchToClearLane();
 		}
-		if (visible && distance <= 16f)
+		if (visible && distance <= MaximumShotRange)
 		{
-			_nextCoverSearchAt = Time.time + 1.45f;
+			_nextCoverSearchAt = Time.time + CoverSearchInterval;
 			_soldier.HoldForCombatAction(0.18f);
 		}
 		else
@@ -1935,17 +1935,17 @@ internal sealed class BlacksiteCombatController
 		{
 			return;
 		}
-		_nextMovementTraceAt = Time.time + 1f;
+		_nextMovementTraceAt = Time.time + MovementTraceSeconds;
 		BlacksiteDiagnostics.Log("CombatMovement", $"member={_soldier.MemberIndex}, reason={reason}, visible={visible}, distance={distance:0.0}, state={CurrentState}" + $", moving={moving}, speed={_soldier.CombatPlanarSpeed:0.00}, moveGoal={(moving ? BlacksiteDiagnosticFormat.V(_repositionDestination) : "none")}.");
 	}
 
 	private bool TryFindCombatPosition(Vector3 targetPoint, float distance, bool requireLine, out Vector3 best, bool useFormationSlot = true)
 	{
-		if (useFormationSlot && HasLiveFormationSlot && TryFindBoundedCombatPosition(targetPoint, _formationSlot, 12f, requireLine, out best))
+		if (useFormationSlot && HasLiveFormationSlot && TryFindBoundedCombatPosition(targetPoint, _formationSlot, SlotSearchMaximumPathLength, requireLine, out best))
 		{
 			return true;
 		}
-		return TryFindBoundedCombatPosition(targetPoint, ResolveTargetRelativeCenter(targetPoint, distance), 8f, requireLine, out best);
+		return TryFindBoundedCombatPosition(targetPoint, ResolveTargetRelativeCenter(targetPoint, distance), TacticalSearchMaximumPathLength, requireLine, out best);
 	}
 
 	private bool TryFindApproachPoint(Vector3 observed, out Vector3 destination)
@@ -1986,7 +1986,7 @@ internal sealed class BlacksiteCombatController
 			}
 			travel -= segment;
 		}
-		if (HorizontalDistance(start, destination) < 1.5f)
+		if (HorizontalDistance(start, destination) < MinimumRepositionDistance)
 		{
 			return false;
 		}
@@ -2012,7 +2012,7 @@ internal sealed class BlacksiteCombatController
 		outward.Normalize();
 		// The desired offset pushes the search centre 4.5 m outward when closer than 4.5 m, and
 		// pulls it 3.5 m inward when beyond 11 m. Inside that band it nudges it 0.8 m outward.
-		float desiredDistance = ((distance < 4.5f) ? 4.5f : ((distance > 11f) ? (-3.5f) : 0.8f));
+		float desiredDistance = ((distance < MinimumEngagementDistance) ? 4.5f : ((distance > MaximumEngagementDistance) ? (-3.5f) : 0.8f));
 		return position + outward * desiredDistance;
 	}
 
@@ -2066,7 +2066,7 @@ internal sealed class BlacksiteCombatController
 			toSoldier = -_soldier.transform.forward;
 		}
 		toSoldier.Normalize();
-		float radius = Mathf.Clamp(distance, 4.5f, 11f);
+		float radius = Mathf.Clamp(distance, MinimumEngagementDistance, MaximumEngagementDistance);
 		float bestScore = float.NegativeInfinity;
 		for (int i = 0; i < FlankBearings.Length * 2; i++)
 		{
@@ -2092,7 +2092,7 @@ internal sealed class BlacksiteCombatController
 		{
 			return;
 		}
-		if (HorizontalDistance(hit.position, position) < 1.5f)
+		if (HorizontalDistance(hit.position, position) < MinimumRepositionDistance)
 		{
 			return;
 		}
@@ -2113,12 +2113,12 @@ internal sealed class BlacksiteCombatController
 			// Distance outside the 4.5–11 m band costs 3.5 per metre, on top of the general pull
 			// toward 8 m at 0.22 per metre. Example: a point 13 m away loses 7 + 1.1 = 8.1, plus
 			// 0.08 per metre of path.
-			float desiredBandPenalty = ((currentDistance < 4.5f) ? ((4.5f - currentDistance) * 3.5f) : ((currentDistance > 11f) ? ((currentDistance - 11f) * 3.5f) : 0f));
+			float desiredBandPenalty = ((currentDistance < MinimumEngagementDistance) ? ((MinimumEngagementDistance - currentDistance) * 3.5f) : ((currentDistance > MaximumEngagementDistance) ? ((currentDistance - MaximumEngagementDistance) * 3.5f) : 0f));
 			// The shot origin is moved to the candidate with the same offset from the feet. That
 			// lets the lane and line tests run as if the soldier already stood there.
 			Vector3 candidateShotOrigin = hit.position + (CombatShotOrigin - position);
 			Vector3 candidateShotDirection = targetPoint - candidateShotOrigin;
-			if (candidateShotDirection.sqrMagnitude > 0.04f && IsFriendlyLaneBlocked(candidateShotOrigin, candidateShotDirection.normalized, Mathf.Min(16f, candidateShotDirection.magnitude)))
+			if (candidateShotDirection.sqrMagnitude > 0.04f && IsFriendlyLaneBlocked(candidateShotOrigin, candidateShotDirection.normalized, Mathf.Min(MaximumShotRange, candidateShotDirection.magnitude)))
 			{
 				return;
 			}
@@ -2144,7 +2144,7 @@ internal sealed class BlacksiteCombatController
 		Vector3 shotOrigin = CombatShotOrigin;
 		int slot = _soldier.PerceptionSlot;
 		EnemyAI replacement = null;
-		float replacementDistance = 16f;
+		float replacementDistance = MaximumShotRange;
 		IReadOnlyList<BlacksiteWorldRow> rows = world.Rows;
 		for (int i = 0; i < rows.Count; i++)
 		{
@@ -2344,7 +2344,7 @@ internal sealed class BlacksiteCombatController
 		}
 		float eyeHeight = Mathf.Max(0f, eye.y - feet.y);
 		// Example: an eye 5 m above the feet aims 2 m up, not 2.5 m.
-		return feet + Vector3.up * Mathf.Min(eyeHeight * 0.5f, 2f);
+		return feet + Vector3.up * Mathf.Min(eyeHeight * 0.5f, EnemyAimCeiling);
 	}
 
 	private Vector3 EngagementPoint(Vector3 aimPoint)
@@ -2514,7 +2514,7 @@ internal sealed class BlacksiteCombatController
 	{
 		BlacksiteWeaponSnapshot snapshot = _soldier.WeaponSnapshot;
 		// The magazine is clamped to 0–18 before the byte cast, so negative values never wrap.
-		snapshot.Magazine = (byte)Mathf.Clamp(magazine, 0, 18);
+		snapshot.Magazine = (byte)Mathf.Clamp(magazine, 0, MagazineCapacity);
 		snapshot.Sequence++;
 		_soldier.SetWeaponSnapshotServer(snapshot);
 	}
