@@ -175,7 +175,7 @@ private void DisableImportedSceneComponents()
             _extractingToShip = false;
             _boardedShip = false;
             if (IsServerAuthority())
-                _poseFlags.Value = (byte)(_poseFlags.Value & ~16);
+                _poseFlags.Value = (byte)(_poseFlags.Value & ~BoardedPoseFlag);
             ApplyBoardedVisualState(false);
             RequestImmediateDestinationRefresh();
         }

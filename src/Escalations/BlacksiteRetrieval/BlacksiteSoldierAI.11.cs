@@ -357,9 +357,9 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             _combatController?.HoldFireForTravel();
             // Bit 16 of the pose flags marks the member as boarded. The flag is written only when
             // the bit is clear, which avoids setting the network variable again to the same value.
-            if ((_poseFlags.Value & 16) == 0)
+            if ((_poseFlags.Value & BoardedPoseFlag) == 0)
             {
-                _poseFlags.Value = (byte)(_poseFlags.Value | 16);
+                _poseFlags.Value = (byte)(_poseFlags.Value | BoardedPoseFlag);
             }
 
             ApplyBoardedVisualState(true);
@@ -769,7 +769,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 // A known threat or combat intent widens the vision cone.
                 float threshold = world.HasThreat
                         || (_combatController != null && _combatController.HasCombatIntent)
-                    ? 0.35f
+                    ? AlertedVisionDotThreshold
                     : VisionDotThreshold;
                 PerceivePlayers(world, slot, threshold, now);
                 PerceiveEnemies(world, slot, threshold, now);
@@ -911,7 +911,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
                 float distance = Vector3.Distance(myPosition, enemy.transform.position);
                 // Monsters are considered only within 15 m.
-                if (distance > 15f)
+                if (distance > EnemyVisionRange)
                 {
                     continue;
                 }

@@ -176,9 +176,9 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             // Voice carries 15 units, but only for listeners already within 15 units. The result
             // is the same either way; the distance check only skips the reflection lookup for far
             // players.
-            if (distance <= 15f && PlayerIsSpeaking(player))
+            if (distance <= VoiceNoiseRange && PlayerIsSpeaking(player))
             {
-                noiseRange = Mathf.Max(noiseRange, 15f);
+                noiseRange = Mathf.Max(noiseRange, VoiceNoiseRange);
             }
 
             // Players slower than CrouchedMoveSpeedMultiplier make no footstep noise, so only
@@ -190,15 +190,15 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             }
             if (player.isCrouching)
             {
-                return Mathf.Max(noiseRange, 5f);
+                return Mathf.Max(noiseRange, CrouchNoiseRange);
             }
             // Running is 15 units, walking 8, and moving crouched 5. Sprinting counts as running
             // even below 4.8 units per second.
             if (player.isSprinting || horizontalSpeed > 4.8f)
             {
-                return Mathf.Max(noiseRange, 15f);
+                return Mathf.Max(noiseRange, SprintNoiseRange);
             }
-            return Mathf.Max(noiseRange, 8f);
+            return Mathf.Max(noiseRange, WalkNoiseRange);
         }
 
         private static float GetPlayerHorizontalSpeed(PlayerControllerB player)
@@ -631,7 +631,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 // Crouch is left only after the minimum hold, and then either when the sidearm is
                 // no longer ready or after moving faster than 2 for
                 // CrouchFastMoveExitDelaySeconds. Slowing down resets the fast-move timer.
-                if (speed > 2f)
+                if (speed > CrouchExitSpeedThreshold)
                 {
                     if (float.IsNegativeInfinity(_crouchFastMoveStartedAt))
                     {
@@ -676,7 +676,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 }
                 else
                 {
-                    _crouchReentryAllowedAt = Time.time + 2f;
+                    _crouchReentryAllowedAt = Time.time + CrouchReentryCooldownSeconds;
                     _crouchFastMoveStartedAt = float.NegativeInfinity;
                 }
                 // Move speed depends on crouch state, so it is reapplied only when crouch actually
@@ -687,19 +687,19 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             byte flags = 0;
             if (sidearmReady)
             {
-                flags |= 1;
+                flags |= AimingPoseFlag;
             }
             if (_serverCrouched)
             {
-                flags |= 2;
+                flags |= CrouchedPoseFlag;
             }
             // The stance is shifted into bits 2 and 3. For example, stunned (2) becomes 8. The &
             // 12 mask keeps it from spilling into other bits.
-            flags |= (byte)((ResolveServerAnimationStance(standard, stunned) << 2)
-                & 12);
+            flags |= (byte)((ResolveServerAnimationStance(standard, stunned) << StancePoseShift)
+                & StancePoseMask);
             if (_boardedShip)
             {
-                flags |= 16;
+                flags |= BoardedPoseFlag;
             }
 
             BlacksiteShipCrossingKind? shipCrossing = alive
@@ -710,7 +710,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         shipCrossing.Value, _navigator.LadderPhase))
                 || climbing)
             {
-                flags |= 64;
+                flags |= ClimbingPoseFlag;
             }
 
             // A ship crossing suppresses the jump flag, so rope and ladder crossings are never
@@ -719,7 +719,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 && _navigator?.IsJumping == true;
             if (jumping)
             {
-                flags |= 128;
+                flags |= JumpingPoseFlag;
             }
 
             byte traversalKind = alive
@@ -797,7 +797,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             return IsServerAuthority()
                 ? ResolveServerAnimationStance(isEnemyDead || _spawnState.Value.IsDead,
                     _spawnState.Value.IsStunned || stunNormalizedTimer > 0f)
-                : (_poseFlags.Value & 12) >> 2;
+                : (_poseFlags.Value & StancePoseMask) >> StancePoseShift;
         }
 
         private int ResolveServerAnimationStance(bool dead, bool stunned)

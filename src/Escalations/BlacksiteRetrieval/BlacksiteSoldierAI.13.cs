@@ -535,7 +535,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
     {
         if (_guardTraversalActive || HeldStill) return;
         if (!BlacksiteCombatPolicy.AllowHitPose(hardStun,
-            (_poseFlags.Value & 1) != 0 || (_combatController?.HasCombatIntent ?? false),
+            (_poseFlags.Value & AimingPoseFlag) != 0 || (_combatController?.HasCombatIntent ?? false),
             now, _lastCombatHitPoseAt)) return;
         _lastCombatHitPoseAt = now;
         TryTrigger(HitHash);
@@ -610,7 +610,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
         if (outward.sqrMagnitude < 1f) return entrance;
         // Rallies 6 m back from the entrance toward the anchor, snapped to the NavMesh within 4 m,
         // or the entrance if no NavMesh is found.
-        if (!NavMesh.SamplePosition(entrance - outward.normalized * 6f, out var sample, 4f, NavMesh.AllAreas))
+        if (!NavMesh.SamplePosition(entrance - outward.normalized * GroundRallySetback, out var sample, 4f, NavMesh.AllAreas))
             return entrance;
         return sample.position;
     }

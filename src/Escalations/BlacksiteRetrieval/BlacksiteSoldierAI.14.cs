@@ -127,7 +127,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         {
             // A member stranded for under 5s never re-attaches, so a brief loss of transport does
             // not flip squad membership back and forth.
-            if (Time.time - _strandedSince < 5f)
+            if (Time.time - _strandedSince < ReattachDelaySeconds)
             {
                 return;
             }

@@ -58,7 +58,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
                     return _combatApproach.HasValue ? _combatApproach.StopDistance
                         : _approach.HasValue ? _approach.StopDistance
-                        : 1.1f;
+                        : DefaultStoppingDistance;
                 }
             }
 

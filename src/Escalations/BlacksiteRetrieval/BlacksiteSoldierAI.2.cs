@@ -380,7 +380,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
         if (!IsGestureParameter(parameter)) return true;
         // Bit 0 of the replicated pose flags carries combat intent to clients that have no combat
         // controller.
-        bool hasCombatIntent = (_poseFlags.Value & 1) != 0 || _combatController?.HasCombatIntent == true;
+        bool hasCombatIntent = (_poseFlags.Value & AimingPoseFlag) != 0 || _combatController?.HasCombatIntent == true;
         return BlacksiteStancePolicy.AllowsGesture(signal, UsesBaton, CurrentHandOwner, hasCombatIntent, _normalizedMoveSpeed);
     }
     // Gestures raised while disallowed are dropped rather than queued, identical on every peer.
@@ -415,7 +415,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
         // Snap writes the value directly, which is used when LOD skips frames so the damping does
         // not lag behind.
         if (snap) TrySetFloat(parameterHash, value);
-        else TrySetFloatDamped(parameterHash, value, 0.12f, presentedDelta);
+        else TrySetFloatDamped(parameterHash, value, AnimationFloatDampTime, presentedDelta);
     }
     private void TrySetBool(int parameterHash, bool value)
     {

@@ -963,8 +963,8 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (Time.time >= _burstCadenceCommittedUntil)
             {
                 float chance = _tacticalRole == BlacksiteSoldierTacticalRole.Support ?
-                    0.70f :
-                    _tacticalRole == BlacksiteSoldierTacticalRole.Rifleman ? 0.53f : 0.45f;
+                    SupportBurstFireChance :
+                    _tacticalRole == BlacksiteSoldierTacticalRole.Rifleman ? 0.53f : BurstFireChance;
                 _burstCadenceCommitment = UnityEngine.Random.value < chance;
                 _burstCadenceCommittedUntil = Time.time +
                     BlacksiteRetrievalTuning.GetBurstCadenceWindowSeconds(_animationSeed);

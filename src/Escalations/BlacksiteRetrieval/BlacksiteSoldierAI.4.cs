@@ -104,7 +104,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             }
             // Bit 2 of the pose flags selects the crouch clip. The first clip with a matching name
             // and a matching event decides the result.
-            string clipName = (_poseFlags.Value & 2) != 0 ? crouchClip : standingClip;
+            string clipName = (_poseFlags.Value & CrouchedPoseFlag) != 0 ? crouchClip : standingClip;
             foreach (AnimationClip clip in _animator.runtimeAnimatorController.animationClips)
             {
                 if (clip == null || clip.name != clipName)
@@ -133,7 +133,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             {
                 return 0.20f;
             }
-            string clipName = (_poseFlags.Value & 2) != 0
+            string clipName = (_poseFlags.Value & CrouchedPoseFlag) != 0
                 ? "CrouchRapidFire"
                 : "StandingFire";
             foreach (AnimationClip clip in _animator.runtimeAnimatorController.animationClips)
@@ -483,7 +483,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         {
             // Bit 16 of the pose flags marks the soldier as boarded on every peer. The local flag
             // covers the time before that value has replicated.
-            get { return (_poseFlags.Value & 16) != 0 || _boardedVisualsApplied; }
+            get { return (_poseFlags.Value & BoardedPoseFlag) != 0 || _boardedVisualsApplied; }
         }
 
         internal BlacksiteLifecycleState EffectiveLifecycle
@@ -499,7 +499,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     destroyed,
                     _monsterCaptured,
                     ReplicatedBoarded,
-                    (_poseFlags.Value & 64) != 0);
+                    (_poseFlags.Value & ClimbingPoseFlag) != 0);
             }
         }
 

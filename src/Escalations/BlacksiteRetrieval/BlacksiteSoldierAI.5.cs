@@ -399,7 +399,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, TelviV
                 _runtimeComponentsReady = false;
                 return;
             }
-            _nextRigBindAttemptTime = Time.time + 1f;
+            _nextRigBindAttemptTime = Time.time + RigBindRetryInterval;
             if (!BlacksiteSoldierRigBinding.TryBind(
                     gameObject,
                     out BlacksiteSoldierRigBinding binding,
@@ -411,7 +411,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, TelviV
                         "appears more than once")
                 )
                     _rigContractFailedHard = true;
-                else if (++_rigBindFailureCount >= 5)
+                else if (++_rigBindFailureCount >= MaximumRigBindAttempts)
                     _rigContractFailedHard = true;
                 // The rig failure is logged only once per guard, however many attempts fail.
                 if (!_rigFailureLogged)
@@ -450,7 +450,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, TelviV
         // guard's own constants.
         openDoorSpeedMultiplier = VanillaDoorOpenSpeedMultiplier;
         syncMovementSpeed = AgentSyncMovementSpeed;
-        updatePositionThreshold = 0.35f;
+        updatePositionThreshold = AgentUpdatePositionThreshold;
         ResolveAttachmentAnchors();
         AttachMuzzleEffects();
         EnsureScanNode();

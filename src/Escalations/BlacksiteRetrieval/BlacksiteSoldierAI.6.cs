@@ -384,7 +384,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (_animator != null && _animator.runtimeAnimatorController != null && Time.time >= _nextGaitSampleAt &&
                 IsServerAuthority())
             {
-                _nextGaitSampleAt = Time.time + 0.2f;
+                _nextGaitSampleAt = Time.time + GaitSampleIntervalSeconds;
                 BlacksiteHitchTracer.CountUatLine();
             }
 
@@ -600,7 +600,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 return;
             }
 
-            _nextGaitSampleAt = now + 0.2f;
+            _nextGaitSampleAt = now + GaitSampleIntervalSeconds;
             int layerCount;
             float animatorSpeed;
             int stateHash = 0;
@@ -676,7 +676,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 .Append(_gaitSampleIndex++)
                 .Append(", dt=").Append(delta.ToString("0.0000"))
                 .Append(", role=").Append(maxSpeed.ToString("0.00"))
-                .Append(", damp=").Append(0.12f.ToString("0.000"));
+                .Append(", damp=").Append(AnimationFloatDampTime.ToString("0.000"));
             line.Append(", vRaw=").Append(Vector3.ProjectOnPlane(rawVelocity, Vector3.up).ToString("0.00"))
                 .Append(", v=").Append(planarVelocity.ToString("0.00"))
                 .Append(", speed=").Append(planarVelocity.magnitude.ToString("0.000"))

@@ -45,12 +45,12 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             _carryHoldUntil = Mathf.Max(_carryHoldUntil, Time.time + seconds);
             // The release window always outlasts the hold by 0.12 s, so CarryClipHeld drops before
             // the owner returns to Weapon.
-            _carryReleaseUntil = Mathf.Max(_carryReleaseUntil, _carryHoldUntil + 0.12f);
+            _carryReleaseUntil = Mathf.Max(_carryReleaseUntil, _carryHoldUntil + CarryHandbackSeconds);
         }
 
         void BeginTraversalHandback()
         {
-            _carryReleaseUntil = Mathf.Max(_carryReleaseUntil, Time.time + 0.16f);
+            _carryReleaseUntil = Mathf.Max(_carryReleaseUntil, Time.time + TraversalHandbackSeconds);
         }
 
         static bool IsCarryState(AnimatorStateInfo info)
@@ -594,7 +594,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             // and the contact has moved no more than 0.2 m.
             if (_baton.Value.Phase != BlacksiteBatonPhase.Swing
                 && _baton.Value.Sequence == _batonEngagedSequence
-                && (currentOffset - _batonEngagedOffset).sqrMagnitude <= 0.2f * 0.2f)
+                && (currentOffset - _batonEngagedOffset).sqrMagnitude <= BatonReissueMetres * BatonReissueMetres)
                 return;
             _combatController.ContinueBatonEngagement();
         }
@@ -604,7 +604,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             return LastBatonReadiness
                    == BlacksiteFireReadiness.ApproachBlocked
                    && ReferenceEquals(_batonVelocityContact, captor)
-                   && Time.time - _batonContactTrackedAt <= 1f;
+                   && Time.time - _batonContactTrackedAt <= MeleeContactFreshSeconds;
         }
 
         Vector3 MeasureBatonContact(Component owner, Vector3 root)

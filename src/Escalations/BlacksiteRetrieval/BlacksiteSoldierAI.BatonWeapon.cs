@@ -453,7 +453,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, TelviV
     // ---------------------------------------------------------------------------
     // Idle facing
 
-    private void FacePoint(Vector3 point) => FacePoint(point, 0.5f);
+    private void FacePoint(Vector3 point) => FacePoint(point, FacingRequestHoldSeconds);
 
     private void FacePoint(Vector3 point, float holdSeconds)
     {
@@ -493,7 +493,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, TelviV
         float heldFor = notStationary ? 0f : Time.time - _stationarySince;
         bool restStance = !UsesBaton && _restStanceAuthored
             && _hasStance && _stance.Reason == BlacksiteStanceReason.Rest
-            && (_poseFlags.Value & 2) == 0;
+            && (_poseFlags.Value & CrouchedPoseFlag) == 0;
         BlacksiteIdleFacingMode mode = BlacksiteStancePolicy.IdleFacingMode(
             notStationary, heldFor, restStance, out float rate);
         // Once per facing target, when the stance cannot turn at full rate, the expiry is pushed
@@ -553,8 +553,8 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, TelviV
             if (!_facingSweeping || _facingSweepCount <= 0) return "none";
             return _facingSweepKinds[_facingSweepIndex] switch
             {
-                1 => "corner",
-                2 => "entrance",
+                FacingSweepCornerKind => "corner",
+                FacingSweepEntranceKind => "entrance",
                 _ => "doorway"
             };
         }

@@ -588,7 +588,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 _worldLadderFootAdmitted = true;
                 // After admission the soldier walks to the foot. The climb starts only within
                 // 0.35m of it.
-                if (Vector3.Distance(_soldier.transform.position, points[0]) > 0.35f)
+                if (Vector3.Distance(_soldier.transform.position, points[0]) > WorldLadderMountRadius)
                     return false;
                 if (!ladder.Validate(PhysicalMask, out Vector3[] validated, out string invalid))
                 {
@@ -605,7 +605,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 if (points[3].y < points[0].y)
                     Array.Reverse(validated);
                 points = validated;
-                if (Vector3.Distance(_soldier.transform.position, points[0]) > 0.35f)
+                if (Vector3.Distance(_soldier.transform.position, points[0]) > WorldLadderMountRadius)
                 {
                     destination = points[0];
                     return false;

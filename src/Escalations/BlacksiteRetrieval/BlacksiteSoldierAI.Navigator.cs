@@ -89,7 +89,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
             var queued = _worldLadderQueued && _worldLadder.Queue.Request(_soldier.NetworkObjectId, Time.time);
             // Standing within 0.35 m of the admitted foot counts as arrival.
             var atFoot = _worldLadderFootAdmitted &&
-                Vector3.Distance(_soldier.transform.position, _worldLadderFoot) <= 0.35f;
+                Vector3.Distance(_soldier.transform.position, _worldLadderFoot) <= WorldLadderMountRadius;
             var retryExpired = _worldLadderRetryHeld && Time.time >= _worldLadderRetry;
             // A decision is requested only on an edge (newly admitted to the queue, newly standing
             // at the foot, or the retry delay just ran out), never every tick while the state
@@ -205,7 +205,7 @@ public sealed partial class BlacksiteSoldierAI : EnemyAI, IVisibleThreat, ISwitc
         }
 
         private static readonly BlacksiteChangeGate MotionRequestGate = new BlacksiteChangeGate();
-        private static readonly BlacksiteWindowGate MotionRequestWindow = new BlacksiteWindowGate(5f);
+        private static readonly BlacksiteWindowGate MotionRequestWindow = new BlacksiteWindowGate(MotionRequestRepeatSeconds);
 
         private static readonly BlacksiteChangeGate FootprintGate = new BlacksiteChangeGate();
 
