@@ -231,7 +231,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                             // A leg that crosses the boundary gets no approach profile, so the
                             // member walks to the crossing goal with the default reach.
                             if (leg.Crosses) break;
-                            approach = new BlacksiteApproachProfile(0.8f, CargoLoadReachDistance, aim, false, true);
+                            approach = new BlacksiteApproachProfile(CargoLoadStopDistance, CargoLoadReachDistance, aim, false, true);
                             break;
                         }
 
@@ -280,7 +280,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         {
                             // The last flag is true only within 6 metres of the barrier; beyond
                             // that the approach is treated as far.
-                            approach = new BlacksiteApproachProfile(0.3f, ContainerLockReachDistance,
+                            approach = new BlacksiteApproachProfile(ContainerLockStopDistance, ContainerLockReachDistance,
                                 barrierPos, true,
                                 Vector3.Distance(soldier.transform.position, barrierPos)
                                     <= 6f);
@@ -292,7 +292,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         }
                         else if (soldier.isOutside == objectiveOutside)
                         {
-                            approach = new BlacksiteApproachProfile(0.3f, 0.8f,
+                            approach = new BlacksiteApproachProfile(PickupStopDistance, PickupReachDistance,
                                 shared.Position, true,
                                 Vector3.Distance(soldier.transform.position, shared.Position)
                                     <= 6f);

@@ -210,7 +210,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 			Vector3 leverApproach = leverPose.position + leverPose.forward;
 			// Ensures access before the soldier is sent toward the lever.
 			Ship.EnsureAccessServer();
-			order = BlacksiteSquadPlanner.MakeOrder(BlacksiteSquadOrderKind.RecoverDrive, leverPose.position, leverApproach, new BlacksiteApproachProfile(0.8f, 1.5f, leverApproach, requiresFacing: true, operatorLane: true));
+			order = BlacksiteSquadPlanner.MakeOrder(BlacksiteSquadOrderKind.RecoverDrive, leverPose.position, leverApproach, new BlacksiteApproachProfile(CargoLoadStopDistance, CargoLoadReachDistance, leverApproach, requiresFacing: true, operatorLane: true));
 			return true;
 		}
 		if (blacksiteObjectiveSnapshot.Phase == BlacksiteObjectivePhase.Reserved)
@@ -236,7 +236,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 		Vector3 goal = ((payloadCartController != null) ? cartLeg.OrderGoal : CargoDeliveryPoint(blacksiteObjectiveSnapshot));
 		// A leg that crosses gets the default approach profile. Other legs use a
 		// lateral-preferring profile aimed at the goal.
-		order = BlacksiteSquadPlanner.MakeOrder(blacksiteObjectiveSnapshot.ContainerCargo ? BlacksiteSquadOrderKind.RecoverDrive : BlacksiteSquadOrderKind.Extract, goal, blacksiteObjectiveSnapshot.Position, cartLeg.Crosses ? default(BlacksiteApproachProfile) : new BlacksiteApproachProfile(0.8f, 1.5f, goal, requiresFacing: false, operatorLane: true));
+		order = BlacksiteSquadPlanner.MakeOrder(blacksiteObjectiveSnapshot.ContainerCargo ? BlacksiteSquadOrderKind.RecoverDrive : BlacksiteSquadOrderKind.Extract, goal, blacksiteObjectiveSnapshot.Position, cartLeg.Crosses ? default(BlacksiteApproachProfile) : new BlacksiteApproachProfile(CargoLoadStopDistance, CargoLoadReachDistance, goal, requiresFacing: false, operatorLane: true));
 		return true;
 	}
 
@@ -250,7 +250,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 			// Loose items get a tight approach (0.3 to 0.8) that is validated against the item's
 			// position. Carts use the handle approach instead.
 			approachPoint = PickupApproach(r, soldier);
-			profile = new BlacksiteApproachProfile(0.3f, 0.8f, r.Position, requiresFacing: true, operatorLane: true);
+			profile = new BlacksiteApproachProfile(PickupStopDistance, PickupReachDistance, r.Position, requiresFacing: true, operatorLane: true);
 		}
 		else if (TryHandleApproach(r, cart, soldier, out approachPoint) == HandleApproach.Pose)
 		{
@@ -344,7 +344,7 @@ internal sealed partial class BlacksiteObjectiveManifestController
 		if (!ship.LeverOn)
 		{
 			BlacksiteSoldierAI blacksiteSoldierAI = ((!ship.IsGrounded) ? null : Planner.LeverPuller());
-			if (!(blacksiteSoldierAI == null) && !(Vector3.Distance(blacksiteSoldierAI.transform.position, ship.MagnetLeverPose.position) > 1.5f))
+			if (!(blacksiteSoldierAI == null) && !(Vector3.Distance(blacksiteSoldierAI.transform.position, ship.MagnetLeverPose.position) > CargoLoadReachDistance))
 			{
 				ship.PullMagnetLeverServer();
 				// The log is written only if the pull actually switched the lever on.

@@ -375,7 +375,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
             // Storage loot spawns one item per tick while the ship is grounded, stopping once four
             // have been spawned.
-            if (Ship != null && Ship.IsGrounded && _lootSpawned < 4)
+            if (Ship != null && Ship.IsGrounded && _lootSpawned < StorageLootCount)
             {
                 using var sample = new MoonContractTimingScope("Blacksite.Mission.Objectives.StorageLoot");
                 SpawnNextStorageLoot();

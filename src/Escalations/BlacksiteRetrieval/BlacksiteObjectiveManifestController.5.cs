@@ -599,6 +599,6 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 : (false, Vector3.zero);
         }
         private static bool BarrierChanged(bool had, (bool, Vector3) was, (bool, Vector3) now) =>
-            !had || was.Item1 != now.Item1 || (now.Item1 && Vector3.Distance(was.Item2, now.Item2) > 0.35f);
+            !had || was.Item1 != now.Item1 || (now.Item1 && Vector3.Distance(was.Item2, now.Item2) > BarrierIdentityMetres);
     }
 }

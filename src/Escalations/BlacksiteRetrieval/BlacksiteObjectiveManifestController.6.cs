@@ -149,7 +149,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             var squad = new BlacksiteSquadOrder(row.Revision, row.InSight ? BlacksiteSquadOrderKind.Contact : BlacksiteSquadOrderKind.SearchLastKnown,
                 BlacksiteFormationKind.LooseWedge, row.Position, facing - point, row.Confidence(Time.time),
                 Mathf.Min(24f, row.Age(Time.time) * 0.8f));
-            var approach = new BlacksiteApproachProfile(0.5f, 0.8f, facing, false, false);
+            var approach = new BlacksiteApproachProfile(BlacksitePlayerResponseStopDistance, PlayerResponseReachDistance, facing, false, false);
             return new BlacksiteMemberOrder(squad, point, facing, 1.8f, 0.8f, false, true, row.Outside, approach,
                 false, BlacksiteJobKind.Objective, default(BlacksiteOrderPace));
         }

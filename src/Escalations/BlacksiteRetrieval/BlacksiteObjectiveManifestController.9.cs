@@ -71,17 +71,17 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         // a body that never crosses a region boundary with nothing
                         // happening around it would otherwise never be told to look
                         // again.
-                        duty.NextPlan = Mathf.Min(duty.NextPlan, now + 4f);
+                        duty.NextPlan = Mathf.Min(duty.NextPlan, now + IdleReviewSeconds);
                     }
                     return;
                 }
                 // Until the body has stood still for 4 s, the old options stand. The next plan is
                 // pulled to the moment that wait ends, for example IdleSince 10.0 gives NextPlan
                 // no later than 14.0.
-                if (now - duty.IdleSince < 4f)
+                if (now - duty.IdleSince < IdleReviewSeconds)
                 {
                     Publish(soldier, duty, duty.Assignment.Successors);
-                    duty.NextPlan = Mathf.Min(duty.NextPlan, duty.IdleSince + 4f);
+                    duty.NextPlan = Mathf.Min(duty.NextPlan, duty.IdleSince + IdleReviewSeconds);
                     return;
                 }
 
@@ -112,7 +112,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     duty.IdleHeldTile = tile;
                     duty.IdleHeldAt = here;
                 }
-                duty.NextPlan = Mathf.Min(duty.NextPlan, now + 4f);
+                duty.NextPlan = Mathf.Min(duty.NextPlan, now + IdleReviewSeconds);
 
                 // The routeless leg is published to all bodies; the choice between
                 // attaching to the committed route and standing free remains per body.

@@ -43,7 +43,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 && i.spawnPrefab.GetComponent<SurveyDroneItem>() == null && i.spawnPrefab.GetComponent<BreachHardDriveItem>() == null).ToArray() ?? Array.Empty<Item>();
             // With no eligible loot, the counter jumps to 4 so callers that stop at that count
             // stop asking, and nothing is spawned.
-            if (_lootChoices.Length == 0) { _lootSpawned = 4; return; }
+            if (_lootChoices.Length == 0) { _lootSpawned = StorageLootCount; return; }
             // The slot is taken before the spawn can fail, so a prefab without NetworkObject or
             // GrabbableObject still uses up its storage anchor.
             int slot = _lootSpawned++;
@@ -172,7 +172,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         /// Allows at most one observation per object every 0.5 seconds. The first call always
         /// passes and arms the timer.
         /// </summary>
-        private bool ObserveNow(ulong objectId) { if (_jobObserveAt.TryGetValue(objectId, out float at) && Time.time < at) return false; _jobObserveAt[objectId] = Time.time + 0.5f; return true; }
+        private bool ObserveNow(ulong objectId) { if (_jobObserveAt.TryGetValue(objectId, out float at) && Time.time < at) return false; _jobObserveAt[objectId] = Time.time + ObserveSeconds; return true; }
         private BlacksiteObjectiveAttempts Attempts(ulong objectId) { if(!_attempts.TryGetValue(objectId,out var attempts)) _attempts[objectId]=attempts=new BlacksiteObjectiveAttempts(); return attempts; }
         internal BlacksiteObjectiveAttempts ObjectiveAttemptHistory(ulong objectId) => _attempts.TryGetValue(objectId, out var attempts) ? attempts : null;
         /// <summary>

@@ -242,17 +242,17 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         /// m.
         /// </summary>
         internal static BlacksiteApproachProfile HandleProfile(Vector3 facing, bool relocated) =>
-            new BlacksiteApproachProfile(relocated ? HandleRelocationStopDistance : 0.35f,
+            new BlacksiteApproachProfile(relocated ? HandleRelocationStopDistance : HandleStopDistance,
                 0.85f, facing, true, true);
 
         internal static bool IsHandleApproachRelocated(TelviVia.Contracts.Payload.PayloadCartController cart,
             Vector3 point) => cart != null &&
-                Vector3.Distance(point, cart.NpcHandlePosition) > 0.3f;
+                Vector3.Distance(point, cart.NpcHandlePosition) > HandleSettledBudget;
 
         // The outer ring may move the stance up to the relocation budget from Handle;
         // nearer rings stay strict.
         private static float HandleRingRadius(int ring) =>
-            ring > 1 ? HandleRelocationBudget : 0.3f;
+            ring > 1 ? HandleRelocationBudget : HandleSettledBudget;
 
         internal static BlacksiteApproachProfile CustodyProfile(Vector3 facing) =>
             new BlacksiteApproachProfile(CustodyStopDistance, CustodyReachDistance, facing, false, true);
@@ -300,8 +300,8 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             bool sawImpede = false;
             Vector3 impedePoint = origin;
             // Prefer the answer at Handle.
-            for (var ring = 0; ring < 3; ring++)
-                for (var candidate = 0; candidate < (ring == 0 ? 1 : 8); candidate++)
+            for (var ring = 0; ring < HandleRings; ring++)
+                for (var candidate = 0; candidate < (ring == 0 ? 1 : HandleHeadings); candidate++)
                 {
                     // A sample more than 0.8 m vertically from the handle is on another level and
                     // is refused.

@@ -668,7 +668,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
                 // At most three path queries per call, and fewer if the shared path budget runs
                 // out first.
-                if (queried >= 3 || !SpendCandidatePath(soldier.NetworkObjectId))
+                if (queried >= NodeRouteQueries || !SpendCandidatePath(soldier.NetworkObjectId))
                 {
                     return false;
                 }
