@@ -12,7 +12,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval;
 
 internal sealed class BlacksiteDoorInteraction : IRouteGateReader
 {
-    private static readonly Vector3[] PathCorners = new Vector3[32];
+    private static readonly Vector3[] PathCorners = new Vector3[MaxPathCorners];
     private static readonly List<DoorLock> RoundDoors = new List<DoorLock>();
 
     private const float PartialPathProbeExtension = 0.78999996f;

@@ -489,7 +489,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             // it is off the mesh.
             if (NavMesh.SamplePosition(threshold, out NavMeshHit nearest, 1.9f, -1)
                 && HorizontalDistance(nearest.position, threshold) <= 1.78f
-                && Mathf.Abs(nearest.position.y - threshold.y) <= 1.25f)
+                && Mathf.Abs(nearest.position.y - threshold.y) <= BlacksiteEntrancePolicy.HeightTolerance)
             {
                 return nearest.position;
             }

@@ -267,7 +267,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         /// <summary>
         /// Matches DropCeilingAbove added to the foot depth.
         /// </summary>
-        internal static float DropCeiling(float footToDeck) { return footToDeck + 0.8f; }
+        internal static float DropCeiling(float footToDeck) { return footToDeck + DropCeilingAbove; }
         internal static float BellyDepth(float footToDeck) { return footToDeck + CatwalkUnderside - BellySkin; }
 
         /// <summary>

@@ -178,7 +178,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             var roomCenter = anchor;
             // The room query uses the anchor's x and z with the floor height. This keeps a lock
             // mounted above the floor from being sampled in mid-air; the search radius is 4 m.
-            if (NavMesh.SamplePosition(anchor, out var surface, 4f, NavMesh.AllAreas))
+            if (NavMesh.SamplePosition(anchor, out var surface, AnchorSampleRadius, NavMesh.AllAreas))
                 roomCenter = new Vector3(anchor.x, surface.position.y, anchor.z);
             var attemptIndex = mission != null && mission.Objectives != null
                 ? mission.Objectives.ObjectiveAttemptIndex(mission.DriveNetworkId) : 0;

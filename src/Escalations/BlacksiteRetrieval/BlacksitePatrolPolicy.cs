@@ -36,7 +36,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
         internal static bool InsideLeash(float routeMetres)
         {
-            return 0f <= routeMetres && routeMetres <= 12f;
+            return 0f <= routeMetres && routeMetres <= LeashMetres;
         }
 
         internal static bool ArrivedForDwell(bool latched, float bodyRange)
@@ -75,7 +75,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 {
                     // The cap of 8 matches MaxWaypoints and keeps every index below 31, which the
                     // int bitmasks used for dead and held waypoints rely on.
-                    if (loop.Count >= 8)
+                    if (loop.Count >= MaxWaypoints)
                     {
                         break;
                     }
@@ -92,7 +92,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
             // Fewer than 2 spaced points cannot form a loop; the list is emptied so callers never
             // see a partial result.
-            if (loop.Count < 2)
+            if (loop.Count < MinWaypoints)
             {
                 loop.Clear();
                 return 0;
@@ -122,7 +122,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         {
             // Compares squared distances to avoid a square root: 9.3 * 9.3 = 86.49, so two points
             // 9 m apart (81) are rejected and 9.5 m apart (90.25) accepted.
-            float min = 9.3f * 9.3f;
+            float min = WaypointSpacingMetres * WaypointSpacingMetres;
             for (int i = 0; i < taken.Count; i++)
             {
                 BlacksitePatrolCandidate o = candidates[taken[i]];
@@ -144,7 +144,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
 
         internal static bool NeedsReprove(int count, int deadMask)
         {
-            return LiveCount(count, deadMask) < 2;
+            return LiveCount(count, deadMask) < MinWaypoints;
         }
 
         internal static bool MarkDead(ref int index, ref float dwellLeft, int count, ref int deadMask, int heldMask = 0)
@@ -174,7 +174,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         {
             if (!unreachable)
             {
-                return now + 20f;
+                return now + TransientDeathSeconds;
             }
 
             // Unreachable points never expire, which IsDurable detects; others come back after 20
@@ -224,7 +224,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             // gives 0.5 and a dwell of 10 + 0.5 * 5 = 12.5 s, within
             // MinDwellSeconds..MaxDwellSeconds.
             float unit = ((uint)(step ^ (int)((uint)step >> 13)) % 1001u) / 1000f;
-            return 10f + unit * 5f;
+            return MinDwellSeconds + unit * 5f;
         }
 
         internal static bool IsLive(int index, int deadMask)
@@ -417,7 +417,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             {
                 duty.AlertSpent = true;
                 duty.Alerted = true;
-                duty.AlertUntil = now + 6f;
+                duty.AlertUntil = now + AlertScanSeconds;
                 if (!duty.Dwelling)
                 {
                     duty.LegPace = BlacksiteOrderPace.Normal;
@@ -621,7 +621,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             Key key = new Key(memberToken, target);
             // Reports within 5 s of the last one extend the same contact without logging, so
             // latency is measured from the first report.
-            if (Contacts.TryGetValue(key, out var existing) && now - existing.LastReportedAt <= 5f)
+            if (Contacts.TryGetValue(key, out var existing) && now - existing.LastReportedAt <= ContactIdleSeconds)
             {
                 existing.LastReportedAt = now;
                 Contacts[key] = existing;
@@ -690,7 +690,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                 foreach (KeyValuePair<Key, Contact> item in Contacts)
                 {
                     // Contacts with no response after 5 s are closed and logged with no latency.
-                    if (item.Value.AwaitingResponse && now - item.Value.ContactAt >= 5f)
+                    if (item.Value.AwaitingResponse && now - item.Value.ContactAt >= ResponseWindowSeconds)
                     {
                         Scratch.Add(item.Key);
                     }

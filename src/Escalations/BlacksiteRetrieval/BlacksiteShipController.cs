@@ -3760,7 +3760,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
                     transform.TransformPoint(BlacksiteRappelGeometry.CableTopLocal).y
                     - _hookFrom.Value.y);
                 float raised = Mathf.Max(0f,
-                    (float)(CargoNow - _hookMotionAt.Value) * 9f);
+                    (float)(CargoNow - _hookMotionAt.Value) * ContainerTravelSpeed);
                 var pose = Quaternion.Slerp(
                     _hookRotation, transform.rotation,
                     Mathf.Clamp01((raised - climb) / Mathf.Max(1f, climb)));
@@ -4025,7 +4025,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
     private Vector3? _dockApproach;
 
     internal bool WithinCableHookReach(Vector3 position) =>
-        Vector3.Distance(position, CargoLoadingPosition) <= 8f;
+        Vector3.Distance(position, CargoLoadingPosition) <= CableHookReachMetres;
 
     internal const float CableHookReachMetres = 8f;
 
@@ -4558,7 +4558,7 @@ internal sealed class BlacksiteShipController : NetworkBehaviour, IMagnetHost
         // Clamped at zero so a start stamp slightly ahead of the local server-time estimate holds
         // the point at a rather than extrapolating backwards.
         float travelled = Mathf.Max(
-            0f, (float)(now - startedAt) * 9f);
+            0f, (float)(now - startedAt) * ContainerTravelSpeed);
         // Complete is decided before clamping, so callers see it the same frame the point reaches
         // d.
         complete = travelled >= vertical + traverse + descent;
