@@ -58,14 +58,14 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         {
             switch (outcome)
             {
-                case 1: return BlacksiteActivityStatus.Extracted;
-                case 2: return BlacksiteActivityStatus.Denied;
-                case 3: return BlacksiteActivityStatus.Aborted;
+                case BlacksiteActivityWire.OutcomeRecovered: return BlacksiteActivityStatus.Extracted;
+                case BlacksiteActivityWire.OutcomeDenied: return BlacksiteActivityStatus.Denied;
+                case BlacksiteActivityWire.OutcomeAborted: return BlacksiteActivityStatus.Aborted;
             }
 
             // Any of these conditions means the squad is leaving, which overrides every
             // in-progress state.
-            if (returning || missionState == 10 || shipPhase == 2 || shipPhase == 3 || shipPhase == 4)
+            if (returning || missionState == BlacksiteActivityWire.MissionExtracting || shipPhase == BlacksiteActivityWire.ShipBoarding || shipPhase == BlacksiteActivityWire.ShipDeparting || shipPhase == BlacksiteActivityWire.ShipDeparted)
                 return BlacksiteActivityStatus.Withdrawing;
 
             if (snapshots.Loaded) return BlacksiteActivityStatus.Loaded;
@@ -74,8 +74,8 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             if (objectiveSlipped) return BlacksiteActivityStatus.Slipped;
             if (snapshots.Reserved) return BlacksiteActivityStatus.Closing;
 
-            if (driveState == 3) return BlacksiteActivityStatus.Taken;
-            if (driveState == 2 || driveState == 4) return BlacksiteActivityStatus.Contested;
+            if (driveState == BlacksiteActivityWire.DriveSoldierHeld) return BlacksiteActivityStatus.Taken;
+            if (driveState == BlacksiteActivityWire.DrivePlayerHeld || driveState == BlacksiteActivityWire.DriveInShip) return BlacksiteActivityStatus.Contested;
 
             BlacksiteActivityStatus execution = FromMissionState(missionState);
             // A recall order forces Withdrawing even when the mission state still shows progress.
@@ -99,16 +99,16 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
         {
             switch (missionState)
             {
-                case 5: return BlacksiteActivityStatus.Overriding;
-                case 6: return BlacksiteActivityStatus.AtObjective;
-                case 4: return BlacksiteActivityStatus.Closing;
-                case 7:
-                case 8: return BlacksiteActivityStatus.Searching;
-                case 9: return BlacksiteActivityStatus.Taken;
-                case 3: return BlacksiteActivityStatus.Breaching;
-                case 2: return BlacksiteActivityStatus.Deploying;
-                case 0:
-                case 1: return BlacksiteActivityStatus.Inbound;
+                case BlacksiteActivityWire.MissionOverriding: return BlacksiteActivityStatus.Overriding;
+                case BlacksiteActivityWire.MissionInspecting: return BlacksiteActivityStatus.AtObjective;
+                case BlacksiteActivityWire.MissionApproachingExpectedDrive: return BlacksiteActivityStatus.Closing;
+                case BlacksiteActivityWire.MissionTrackingMissingDrive:
+                case BlacksiteActivityWire.MissionRecoveringDrive: return BlacksiteActivityStatus.Searching;
+                case BlacksiteActivityWire.MissionEscortingCarrier: return BlacksiteActivityStatus.Taken;
+                case BlacksiteActivityWire.MissionInfiltrating: return BlacksiteActivityStatus.Breaching;
+                case BlacksiteActivityWire.MissionDeploying: return BlacksiteActivityStatus.Deploying;
+                case BlacksiteActivityWire.MissionScheduled:
+                case BlacksiteActivityWire.MissionInbound: return BlacksiteActivityStatus.Inbound;
                 default: return BlacksiteActivityStatus.None;
             }
         }

@@ -27,7 +27,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     && _manifest._patrolPoints.TryGetValue(soldier.NetworkObjectId, out var guardPoint))
                 {
                     AddIdleSweepTarget(soldier.PatrolLookPoint(
-                        guardPoint, PatrolOutward(ship.RendezvousPosition, guardPoint, soldier.transform.forward)), 1);
+                        guardPoint, PatrolOutward(ship.RendezvousPosition, guardPoint, soldier.transform.forward)), BlacksiteSoldierAI.FacingSweepCornerKind);
                     soldier.BeginFacingSweep(_idleSweepPoints, _idleSweepKinds);
                     return;
                 }
@@ -59,18 +59,18 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     // Only near-exact duplicates vanish: a faintly different mouth is another
                     // angle. Corner targets belong to the unsurveyed floor, so a member back on
                     // swept ground scans just the doorways.
-                    if (entrance) AddIdleSweepTarget(RoomSide(leadPoint, centre), 0);
+                    if (entrance) AddIdleSweepTarget(RoomSide(leadPoint, centre), BlacksiteSoldierAI.FacingSweepDoorwayKind);
                     // Doorways matching the lead doorway or the entry doorway are skipped here, so
                     // each of them is added once, in its own slot.
                     for (var d = 0; d < doorways.Count; d++) if (!entrance || !NearIdleSweepTarget(doorways[d], leadPoint))
                         if (!ownEntrance || !NearIdleSweepTarget(doorways[d], ownDoorway))
-                            AddIdleSweepTarget(RoomSide(doorways[d], centre), 0);
+                            AddIdleSweepTarget(RoomSide(doorways[d], centre), BlacksiteSoldierAI.FacingSweepDoorwayKind);
                     // The entry doorway is added after the other doorways, unless it is the lead
                     // doorway already added first.
                     if (ownEntrance && (!entrance || !NearIdleSweepTarget(ownDoorway, leadPoint)))
-                        AddIdleSweepTarget(RoomSide(ownDoorway, centre), 0);
+                        AddIdleSweepTarget(RoomSide(ownDoorway, centre), BlacksiteSoldierAI.FacingSweepDoorwayKind);
                     if (!complete) for (var c = 0; c < corners.Count; c++)
-                        AddIdleSweepTarget(RoomSide(corners[c], centre), 1);
+                        AddIdleSweepTarget(RoomSide(corners[c], centre), BlacksiteSoldierAI.FacingSweepCornerKind);
                 }
                 else
                 {
@@ -79,11 +79,11 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     var centre = soldier.isOutside
                         ? _manifest._mission.SquadDirector.OutsideMainEntrance
                         : _manifest._mission.SquadDirector.InsideMainEntrance;
-                    AddIdleSweepTarget(centre, 2);
+                    AddIdleSweepTarget(centre, BlacksiteSoldierAI.FacingSweepEntranceKind);
                     var heading = duty.Order.SquadOrder.Forward;
                     // A heading too short to normalize is dropped, so only the entrance is swept.
                     if (heading.sqrMagnitude > RouteSlotForwardFloor)
-                        AddIdleSweepTarget(soldier.transform.position + heading.normalized * CargoLoadReachDistance, 2);
+                        AddIdleSweepTarget(soldier.transform.position + heading.normalized * CargoLoadReachDistance, BlacksiteSoldierAI.FacingSweepEntranceKind);
                 }
 
                 // The rear guard sweeps the targets in reverse order.

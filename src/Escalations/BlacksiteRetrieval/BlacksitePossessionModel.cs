@@ -57,15 +57,15 @@ internal static class BlacksitePossessionPolicy
     {
         switch (phase)
         {
-            case 1:
+            case BlacksitePossessionWire.PhaseReserved:
                 return BlacksitePossession.Claimed;
-            case 2:
+            case BlacksitePossessionWire.PhaseCarried:
                 return BlacksitePossession.Held;
-            case 6:
+            case BlacksitePossessionWire.PhaseStaged:
                 return BlacksitePossession.Staged;
-            case 3:
+            case BlacksitePossessionWire.PhaseLoaded:
                 return BlacksitePossession.Aboard;
-            case 4:
+            case BlacksitePossessionWire.PhaseExtracted:
                 return BlacksitePossession.Gone;
             default:
                 return BlacksitePossession.None;

@@ -56,7 +56,7 @@ internal sealed class BlacksiteWorldRow
     // Live truth is certainty; every other source fades completely over the
     // memory time.
     internal float Confidence(float now)
-        => Source == BlacksiteWorldSource.Live ? 1 : Mathf.Clamp01(1 - Age(now) / 14);
+        => Source == BlacksiteWorldSource.Live ? 1 : Mathf.Clamp01(1 - Age(now) / BlacksiteWorldModel.MemorySeconds);
 
     /// <summary>
     /// The extrapolation time comes from BlacksiteSightPolicy, not from raw age.
