@@ -193,8 +193,7 @@ internal static class BlacksiteThreatResponsePolicy
 
     // Acquired-target priority pools reason about any contact they hold, so
     // a held contact always answers as within reaction range.
-    // Distinct reasons back the Tier 0 dwell proof's live targets
-    // playbook — gone contacts must close as "dead" or "weapons-excluded",
+    // The reasons stay distinct: gone contacts must close as "dead" or "weapons-excluded",
     // and an unclassified class must close as "unclassified", never inert.
     internal static BlacksiteThreatResponse DecideAcquired(
         in BlacksiteThreatClass threatClass,
