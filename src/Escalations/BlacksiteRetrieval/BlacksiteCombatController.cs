@@ -434,7 +434,7 @@ internal sealed class BlacksiteCombatController
 			_initialized = true;
 			if (_soldier.WeaponSnapshot.Sequence == 0)
 			{
-				_soldier.SetWeaponSnapshotServer(BlacksiteWeaponSnapshot.CreateReady(18, 0));
+				_soldier.SetWeaponSnapshotServer(BlacksiteWeaponSnapshot.CreateReady(MagazineCapacity, 0));
 			}
 		}
 	}
@@ -444,7 +444,7 @@ internal sealed class BlacksiteCombatController
 		_initialized = true;
 		_reserveMagazines = 4;
 		_deathDisabled = false;
-		_soldier.SetWeaponSnapshotServer(BlacksiteWeaponSnapshot.CreateReady(18, 0));
+		_soldier.SetWeaponSnapshotServer(BlacksiteWeaponSnapshot.CreateReady(MagazineCapacity, 0));
 		_repositionReason = BlacksiteRepositionReason.None;
 		_tooCloseFiringWalk = false;
 		RefreshFiringWalkSpeed();
@@ -461,7 +461,7 @@ internal sealed class BlacksiteCombatController
 		_formationSlotSetAt = float.NegativeInfinity;
 	}
 
-	private bool HasLiveFormationSlot => Time.time - _formationSlotSetAt <= 1.2f;
+	private bool HasLiveFormationSlot => Time.time - _formationSlotSetAt <= FormationSlotLifetimeSeconds;
 
 	private Vector3 CombatShotOrigin => _soldier.CombatBoreOrigin;
 
@@ -553,10 +553,10 @@ internal sealed class BlacksiteCombatController
 		RefreshFiringWalkSpeed();
 		if (mayAttack)
 		{
-			Vector3 currentAimPoint2 = GetCurrentAimPoint();
-			if (FacesAimPointAt(currentAimPoint2))
+			Vector3 aimPoint = GetCurrentAimPoint();
+			if (FacesAimPointAt(aimPoint))
 			{
-				_soldier.FaceCombatPoint(currentAimPoint2, 240f);
+				_soldier.FaceCombatPoint(aimPoint, 240f);
 			}
 		}
 		switch (CurrentState)
@@ -682,7 +682,7 @@ internal sealed class BlacksiteCombatController
 		if (rememberedContact && BlacksiteDiagnostics.Enabled)
 		{
 			PlayerControllerB contactPlayer = _acquisition.Target as PlayerControllerB;
-			BlacksitePerceptionDiagnostics.NoteContact(_soldier.MemberIndex, ((NetworkBehaviour)_soldier).NetworkObjectId, ((object)contactPlayer != null) ? BlacksiteDiagnosticFormat.Target(contactPlayer) : ((_acquisition.Target == DroneTargetIdentity) ? "drone" : BlacksiteDiagnosticFormat.Target(_acquisition.Target as EnemyAI)), "memory", Vector3.Distance(((Component)_soldier).transform.position, row.Position), false);
+			BlacksitePerceptionDiagnostics.NoteContact(_soldier.MemberIndex, _soldier.NetworkObjectId, ((object)contactPlayer != null) ? BlacksiteDiagnosticFormat.Target(contactPlayer) : ((_acquisition.Target == DroneTargetIdentity) ? "drone" : BlacksiteDiagnosticFormat.Target(_acquisition.Target as EnemyAI)), "memory", Vector3.Distance(_soldier.transform.position, row.Position), false);
 		}
 		bool explicitHold = CurrentState == BlacksiteWeaponState.FiringBurst || CurrentState == BlacksiteWeaponState.GrenadeCommitted;
 		bool movementActive = IsRepositionActive;
@@ -705,7 +705,7 @@ internal sealed class BlacksiteCombatController
 			Vector3 searchPoint = SearchPoint(row);
 			if (!OffGuardPost(searchPoint, row.Outside))
 			{
-				if (UpdateTacticalMovement(searchPoint, Vector3.Distance(((Component)_soldier).transform.position, searchPoint), visible: false, out var searchBlocked))
+				if (UpdateTacticalMovement(searchPoint, Vector3.Distance(_soldier.transform.position, searchPoint), visible: false, out var searchBlocked))
 				{
 					TraceDecision(BlacksiteFireReadiness.Repositioning);
 					return true;
@@ -737,7 +737,7 @@ internal sealed class BlacksiteCombatController
 				// so 0.8 is used here as a distance in metres. The move counts as active only
 				// while the commit window is open and the soldier is still more than 0.8 m from
 				// the destination.
-				return HorizontalDistance(((Component)_soldier).transform.position, _repositionDestination) > BurstRecoverySeconds;
+				return HorizontalDistance(_soldier.transform.position, _repositionDestination) > BurstRecoverySeconds;
 			}
 			return false;
 		}
@@ -761,7 +761,7 @@ internal sealed class BlacksiteCombatController
 		_nextDecisionTraceAt = Time.time + 2f;
 		PlayerControllerB player = currentTarget as PlayerControllerB;
 		EnemyAI enemy = currentTarget as EnemyAI;
-		string target = ((player != null) ? $"player:{player.actualClientId}" : ((enemy != null) ? $"enemy:{((NetworkBehaviour)enemy).NetworkObjectId}" : ((currentTarget == DroneTargetIdentity) ? "drone" : "none")));
+		string target = ((player != null) ? $"player:{player.actualClientId}" : ((enemy != null) ? $"enemy:{enemy.NetworkObjectId}" : ((currentTarget == DroneTargetIdentity) ? "drone" : "none")));
 		string details = "aimPoint=" + BlacksiteDiagnosticFormat.V(GetCurrentAimPoint()) + ", sightPoint=" + BlacksiteDiagnosticFormat.V(_soldier.LastCombatSightPoint) + $", impact={_lastImpactKind}";
 		if (IsAllyAttachedTarget() && !_hasCaptorShot)
 		{
@@ -795,7 +795,7 @@ internal sealed class BlacksiteCombatController
 	{
 		// A magazine-release event counts only after 0.12 s into the reload, so an event left over
 		// from an earlier animation is ignored.
-		if (CurrentState == BlacksiteWeaponState.Reloading && !(Time.time < _reloadStartedAt + 0.12f))
+		if (CurrentState == BlacksiteWeaponState.Reloading && !(Time.time < _reloadStartedAt + MagazineReleaseMinimumSeconds))
 		{
 			_magazineReleased = true;
 		}
@@ -873,7 +873,7 @@ internal sealed class BlacksiteCombatController
 		{
 			_pendingKillCheckPlayer = player;
 			_pendingKillCheckHealth = healthBefore;
-			_pendingKillCheckUntil = Time.time + 2.5f;
+			_pendingKillCheckUntil = Time.time + PlayerKillConfirmSeconds;
 		}
 	}
 
@@ -897,7 +897,7 @@ internal sealed class BlacksiteCombatController
 			TraceDecision(BlacksiteFireReadiness.NoTarget);
 			return;
 		}
-		float rawDistance = Vector3.Distance(((Component)_soldier).transform.position, EngagementPoint(aimPoint));
+		float rawDistance = Vector3.Distance(_soldier.transform.position, EngagementPoint(aimPoint));
 		bool visible = InOwnSight;
 		// Line of sight is tested only within 22 m. Farther targets count as having no line.
 		bool hasLineOfSight = rawDistance <= 22f && _soldier.HasCombatLineOfSight(aimPoint, _playerTarget, _enemyTarget);
@@ -912,7 +912,7 @@ internal sealed class BlacksiteCombatController
 			BeginReload();
 			TraceDecision(BlacksiteFireReadiness.Reloading);
 		}
-		else if (rawDistance > 16f)
+		else if (rawDistance > MaximumShotRange)
 		{
 			TraceDecision(repositionActive ? BlacksiteFireReadiness.Repositioning : (approachBlocked ? BlacksiteFireReadiness.ApproachBlocked : BlacksiteFireReadiness.OutOfRange));
 		}
@@ -952,7 +952,7 @@ internal sealed class BlacksiteCombatController
 				Vector3 origin = CombatShotOrigin;
 				Vector3 shotDirection = aimPoint - origin;
 				// Shots shorter than 0.2 m (squared 0.04) skip the lane test.
-				if (shotDirection.sqrMagnitude > 0.04f && IsFriendlyLaneBlocked(origin, shotDirection.normalized, Mathf.Min(16f, shotDirection.magnitude)))
+				if (shotDirection.sqrMagnitude > 0.04f && IsFriendlyLaneBlocked(origin, shotDirection.normalized, Mathf.Min(MaximumShotRange, shotDirection.magnitude)))
 				{
 					TraceDecision(BlacksiteFireReadiness.FriendlyLane);
 				}
@@ -1014,20 +1014,19 @@ internal sealed class BlacksiteCombatController
 	{
 		Vector3 delta = sample - origin;
 		float distance = delta.magnitude;
-		if (distance < 0.2f || distance > 16f)
+		if (distance < 0.2f || distance > MaximumShotRange)
 		{
 			return false;
 		}
-		// This is not a direction but the end of a 16 m segment along the sample line. SegmentGap
-		// therefore returns "along" as a fraction of 16 m, which is why the spread term multiplies
-		// along by 16.
-		Vector3 direction = origin + delta * (16f / distance);
-		float gap = SegmentGap(origin, direction, bottom, top, out var along);
+		// The end of a 16 m segment along the sample line. SegmentGap therefore returns "along" as
+		// a fraction of 16 m, which is why the spread term multiplies along by 16.
+		Vector3 segmentEnd = origin + delta * (MaximumShotRange / distance);
+		float gap = SegmentGap(origin, segmentEnd, bottom, top, out var along);
 		// The sample clears only if the line passes the victim capsule with room for its radius,
 		// the 0.14 m lane radius and the first-round spread at the distance reached. Example:
 		// along 0.5 at 8 m gives 8 × (0.008 + 0.004) × motion multiplier ≈ 0.096 m extra margin. A
 		// world occluder also rejects the sample.
-		if (gap < radius + 0.14f + along * 16f * RoundSpread(0, distance) || IsWorldOccluded(origin, sample))
+		if (gap < radius + FriendlyLaneRadius + along * MaximumShotRange * RoundSpread(0, distance) || IsWorldOccluded(origin, sample))
 		{
 			return false;
 		}
@@ -1037,27 +1036,27 @@ internal sealed class BlacksiteCombatController
 
 	private static void VictimBody(BlacksiteSoldierAI victim, out Vector3 bottom, out Vector3 top, out float radius)
 	{
-		CapsuleCollider body = BlacksiteBodyCollision.Find(((Component)victim).gameObject);
+		CapsuleCollider body = BlacksiteBodyCollision.Find(victim.gameObject);
 		if (body == null)
 		{
 			radius = 0.38f;
 			// Without a body collider, a fallback capsule 1.8 m tall with radius 0.38 is centred 1
 			// m above the feet.
 			float half = 0.9f - radius;
-			Vector3 center = ((Component)victim).transform.position + Vector3.up * 1f;
+			Vector3 center = victim.transform.position + Vector3.up * 1f;
 			bottom = center - Vector3.up * half;
 			top = center + Vector3.up * half;
 			return;
 		}
-		Transform bodyTransform = ((Component)body).transform;
+		Transform bodyTransform = body.transform;
 		Vector3 scale = bodyTransform.lossyScale;
 		radius = body.radius * Mathf.Max(Mathf.Abs(scale.x), Mathf.Abs(scale.z));
 		// The capsule's half-height minus the radius gives the segment extent. It is clamped at 0
 		// so a sphere-like capsule becomes a point.
 		Vector3 extent = bodyTransform.up * Mathf.Max(0f, body.height * 0.5f * Mathf.Abs(scale.y) - radius);
-		Vector3 center2 = bodyTransform.TransformPoint(body.center);
-		bottom = center2 - extent;
-		top = center2 + extent;
+		Vector3 bodyCenter = bodyTransform.TransformPoint(body.center);
+		bottom = bodyCenter - extent;
+		top = bodyCenter + extent;
 	}
 
 	/// <summary>
@@ -1153,7 +1152,7 @@ internal sealed class BlacksiteCombatController
 			// While a baton swing is in flight, a lower-priority, non-forced new target is
 			// remembered instead of taken. The swing then keeps its current victim. Priority 420
 			// matches an immediate attacker.
-			if (!forcePriority && priority < 420 && ((player ?? ((object)enemy)) != _acquisition.Target) && HasValidTarget())
+			if (!forcePriority && priority < ImmediateAttackerPriority && ((player ?? ((object)enemy)) != _acquisition.Target) && HasValidTarget())
 			{
 				_swingDeferredPlayer = player;
 				_swingDeferredEnemy = enemy;
@@ -1190,13 +1189,13 @@ internal sealed class BlacksiteCombatController
 		_lastPlayerContact = player;
 		_enemyTarget = enemy;
 		_droneTarget = false;
-		_targetStickyUntil = BlacksiteCombatPolicy.NextTargetStickyDeadline(sameTarget, Time.time, _targetStickyUntil, 3f);
+		_targetStickyUntil = BlacksiteCombatPolicy.NextTargetStickyDeadline(sameTarget, Time.time, _targetStickyUntil, TargetStickSeconds);
 		_acquisition.Select(target);
 		if (!sameTarget)
 		{
 			// Players and enemies are keyed by network object id. The drone uses ulong.MaxValue -
 			// 1, and IsDroneRound compares against that same value.
-			_targetKey = ((player != null) ? ((NetworkBehaviour)player).NetworkObjectId : ((NetworkBehaviour)enemy).NetworkObjectId);
+			_targetKey = ((player != null) ? player.NetworkObjectId : enemy.NetworkObjectId);
 			_aimSettleUntil = 0f;
 			// A new target delays the first strafe by 1.2 s and restarts aim settling and the
 			// no-effect count.
@@ -1219,7 +1218,7 @@ internal sealed class BlacksiteCombatController
 		_lastPlayerContact = null;
 		_enemyTarget = null;
 		_droneTarget = true;
-		_targetStickyUntil = BlacksiteCombatPolicy.NextTargetStickyDeadline(sameTarget, Time.time, _targetStickyUntil, 3f);
+		_targetStickyUntil = BlacksiteCombatPolicy.NextTargetStickyDeadline(sameTarget, Time.time, _targetStickyUntil, TargetStickSeconds);
 		_acquisition.Select(DroneTargetIdentity);
 		if (!sameTarget)
 		{
@@ -1228,7 +1227,7 @@ internal sealed class BlacksiteCombatController
 			_nextStrafeAt = Time.time + 1.2f;
 			_hasCaptorShot = false;
 			_roundsWithoutEffect = 0;
-			float distance = (BlacksiteCourierDroneBridge.TryGetDrone(out var worldPoint, out var _, out var _, out var _) ? Vector3.Distance(((Component)_soldier).transform.position, worldPoint) : float.PositiveInfinity);
+			float distance = (BlacksiteCourierDroneBridge.TryGetDrone(out var worldPoint, out var _, out var _, out var _) ? Vector3.Distance(_soldier.transform.position, worldPoint) : float.PositiveInfinity);
 			ContractsBootstrap.Log?.LogInfo($"[MoonContracts.Blacksite] Soldier {_soldier.MemberIndex} targets the courier drone at {distance:0.0} m (priority {priority}).");
 		}
 	}
@@ -1244,18 +1243,18 @@ internal sealed class BlacksiteCombatController
 		{
 			// Drone priority depends on its distance, infinite when its position is unknown. It
 			// also rises while the drone has recently attacked this soldier or the squad.
-			return BlacksiteCombatPolicy.DroneTargetPriority(BlacksiteCourierDroneBridge.TryGetDrone(out var point, out var _, out var _, out var _) ? Vector3.Distance(((Component)_soldier).transform.position, point) : float.PositiveInfinity, Time.time <= _immediateDroneAttackerUntil || _soldier.DroneAttackedSquad);
+			return BlacksiteCombatPolicy.DroneTargetPriority(BlacksiteCourierDroneBridge.TryGetDrone(out var point, out var _, out var _, out var _) ? Vector3.Distance(_soldier.transform.position, point) : float.PositiveInfinity, Time.time <= _immediateDroneAttackerUntil || _soldier.DroneAttackedSquad);
 		}
 		// Order matters: the rescue priority of 520 wins over refusal checks and over the drive
 		// carrier's 500. Refused or already-rescued captors drop to 0 before any player or
 		// distance rule is applied.
 		if (enemy != null && _soldier.IsRescueTarget(enemy))
 		{
-			return 520;
+			return RescuePriority;
 		}
 		if (enemy != null && _soldier.UsesBaton && BlacksiteVanillaMonsters.RescuedByAnother(enemy, _soldier))
 		{
-			return 0;
+			return OtherRescuersCaptorPriority;
 		}
 		if (enemy != null && BlacksiteThreatAdapterRegistry.EngagementRefusedFor(enemy))
 		{
@@ -1271,7 +1270,7 @@ internal sealed class BlacksiteCombatController
 			{
 				return 220;
 			}
-			return 420;
+			return ImmediateAttackerPriority;
 		}
 		if (enemy == null)
 		{
@@ -1279,11 +1278,11 @@ internal sealed class BlacksiteCombatController
 		}
 		if (enemy == _immediateAttacker && Time.time <= _immediateAttackerUntil)
 		{
-			return 420;
+			return ImmediateAttackerPriority;
 		}
 		// Enemies within 6 m rank 340, above ordinary players at 220 but below immediate attackers
 		// at 420.
-		if (Vector3.Distance(((Component)_soldier).transform.position, ((Component)enemy).transform.position) <= 6f)
+		if (Vector3.Distance(_soldier.transform.position, enemy.transform.position) <= 6f)
 		{
 			return 340;
 		}
@@ -1319,7 +1318,7 @@ internal sealed class BlacksiteCombatController
 		}
 		// Suppression fires only at a row this soldier saw within the last second. Attempts are
 		// spaced 0.25 s apart.
-		if (Time.time - row.MemberSawAt(_soldier.PerceptionSlot) > 1f)
+		if (Time.time - row.MemberSawAt(_soldier.PerceptionSlot) > SuppressionStaleSeconds)
 		{
 			TraceDecision(BlacksiteFireReadiness.SuppressionStale);
 			return;
@@ -1328,13 +1327,13 @@ internal sealed class BlacksiteCombatController
 		{
 			return;
 		}
-		_nextSuppressionAttemptAt = Time.time + 0.25f;
+		_nextSuppressionAttemptAt = Time.time + SuppressionRetrySeconds;
 		Vector3 point = RememberedAimPoint(row);
 		if (_soldier.HasCombatAimAlignment(point) && _soldier.HasCombatLineOfSight(point, null, null))
 		{
 			Vector3 origin = CombatShotOrigin;
 			Vector3 delta = point - origin;
-			float distance = Mathf.Min(16f, delta.magnitude);
+			float distance = Mathf.Min(MaximumShotRange, delta.magnitude);
 			if (!(distance < 0.2f) && !IsFriendlyLaneBlocked(origin, delta.normalized, distance))
 			{
 				_burstSize = 1;
@@ -1358,7 +1357,7 @@ internal sealed class BlacksiteCombatController
 		Vector3 origin = CombatShotOrigin;
 		Vector3 aimPoint = GetCurrentAimPoint();
 		Vector3 rawDirection = aimPoint - origin;
-		float maxDistance = Mathf.Min(16f, rawDirection.magnitude);
+		float maxDistance = Mathf.Min(MaximumShotRange, rawDirection.magnitude);
 		if (maxDistance < 0.2f)
 		{
 			FinishFiring();
@@ -1376,8 +1375,8 @@ internal sealed class BlacksiteCombatController
 			float deferred = 0f;
 			if (!lineAtRelease)
 			{
-				deferred = 1.5f;
-				_nextSuppressionAttemptAt = Time.time + 1.5f;
+				deferred = SuppressionCancelDeferSeconds;
+				_nextSuppressionAttemptAt = Time.time + SuppressionCancelDeferSeconds;
 			}
 			if (BlacksiteDiagnostics.AllowLine())
 			{
@@ -1454,7 +1453,7 @@ internal sealed class BlacksiteCombatController
 				// into reload through recovery.
 				if (_shotsRemaining > 0 && Magazine > 0)
 				{
-					_nextShotAt = Time.time + 0.12f;
+					_nextShotAt = Time.time + BurstCadenceSeconds;
 				}
 				else
 				{
@@ -1470,14 +1469,14 @@ internal sealed class BlacksiteCombatController
 		// already fired in the burst, plus up to 0.012 as range goes from 4 m to 16 m, all scaled
 		// by target motion. Example: the third round at 16 m is 0.008 + 0.012 + 0.012 = 0.032
 		// against a still target, and 0.08 against one moving 7 m/s or faster.
-		return (0.008f + (float)shotIndex * 0.006f + Mathf.InverseLerp(4f, 16f, targetDistance) * 0.012f) * GetTargetMotionSpreadMultiplier();
+		return (0.008f + shotIndex * 0.006f + Mathf.InverseLerp(4f, 16f, targetDistance) * 0.012f) * GetTargetMotionSpreadMultiplier();
 	}
 
 	private float GetTargetMotionSpreadMultiplier()
 	{
 		// The motion multiplier ramps from 1 at 1.5 m/s planar speed to 2.5 at 7 m/s. It is
 		// clamped outside that range.
-		return Mathf.Lerp(1f, 2.5f, Mathf.InverseLerp(1.5f, 7f, GetTargetPlanarSpeed()));
+		return Mathf.Lerp(1f, SprintSpreadMultiplier, Mathf.InverseLerp(1.5f, 7f, GetTargetPlanarSpeed()));
 	}
 
 	private float GetTargetPlanarSpeed()
@@ -1486,7 +1485,7 @@ internal sealed class BlacksiteCombatController
 		{
 			return BlacksiteSoldierAI.GetPlanarSpeed(_playerTarget);
 		}
-		if (IsValidEnemy(_enemyTarget) && _enemyTarget.agent != null && ((Behaviour)_enemyTarget.agent).enabled && _enemyTarget.agent.isOnNavMesh)
+		if (IsValidEnemy(_enemyTarget) && _enemyTarget.agent != null && _enemyTarget.agent.enabled && _enemyTarget.agent.isOnNavMesh)
 		{
 			Vector3 velocity = _enemyTarget.agent.velocity;
 			velocity.y = 0f;
@@ -1498,7 +1497,7 @@ internal sealed class BlacksiteCombatController
 	private ShotResolution ResolveAuthoritativeShot(Vector3 origin, Vector3 direction)
 	{
 		BlacksiteHitchTracer.CountPhysicsQuery();
-		int hitCount = Physics.RaycastNonAlloc(origin, direction, _rayHits, 16f, -1, QueryTriggerInteraction.Collide);
+		int hitCount = Physics.RaycastNonAlloc(origin, direction, _rayHits, MaximumShotRange, -1, QueryTriggerInteraction.Collide);
 		// RaycastNonAlloc does not order its results, so the first hits are sorted by distance.
 		// The loop can then stop at the nearest blocking collider. Hits beyond the 32-entry buffer
 		// are dropped.
@@ -1511,11 +1510,11 @@ internal sealed class BlacksiteCombatController
 			RaycastHit hit = _rayHits[i];
 			Collider collider = hit.collider;
 			// Skips the shooter's own colliders so a round never stops on its own body.
-			if (collider == null || ((Component)collider).transform.IsChildOf(((Component)_soldier).transform))
+			if (collider == null || collider.transform.IsChildOf(_soldier.transform))
 			{
 				continue;
 			}
-			switch (BlacksiteCombatPolicy.RoundHitStep(targetingDrone, hasProxy && ((Component)collider).transform == proxyHitbox, targetingDrone ? ((Component)collider).gameObject.layer : 0))
+			switch (BlacksiteCombatPolicy.RoundHitStep(targetingDrone, hasProxy && collider.transform == proxyHitbox, targetingDrone ? collider.gameObject.layer : 0))
 			{
 			case BlacksiteRoundHitStep.Drone:
 				return new ShotResolution(hit.point, BlacksiteShotImpactKind.Drone, null, null);
@@ -1524,12 +1523,12 @@ internal sealed class BlacksiteCombatController
 			default:
 				// A squadmate is checked before player and enemy, so a round whose first solid
 				// contact is an ally becomes FriendlySuppressed instead of passing through.
-				if (((Component)collider).GetComponentInParent<BlacksiteSoldierAI>() != null)
+				if (collider.GetComponentInParent<BlacksiteSoldierAI>() != null)
 				{
 					return new ShotResolution(hit.point, BlacksiteShotImpactKind.FriendlySuppressed, null, null);
 				}
 				{
-					PlayerControllerB player = ((Component)collider).GetComponentInParent<PlayerControllerB>();
+					PlayerControllerB player = collider.GetComponentInParent<PlayerControllerB>();
 					if (player != null)
 					{
 						return new ShotResolution(hit.point, BlacksiteShotImpactKind.Player, player, null);
@@ -1550,7 +1549,7 @@ internal sealed class BlacksiteCombatController
 			}
 		}
 		// A miss ends at full range, 16 m along the spread direction.
-		return new ShotResolution(origin + direction * 16f, BlacksiteShotImpactKind.None, null, null);
+		return new ShotResolution(origin + direction * MaximumShotRange, BlacksiteShotImpactKind.None, null, null);
 	}
 
 	private void ApplyShotDamage(ShotResolution resolution, bool burst)
@@ -1561,7 +1560,7 @@ internal sealed class BlacksiteCombatController
 			_soldier.ApplyAuthoritativePlayerDamage(resolution.Player, burst ? 6 : 4, CauseOfDeath.Gunshots);
 			_pendingKillCheckPlayer = resolution.Player;
 			_pendingKillCheckHealth = healthBefore;
-			_pendingKillCheckUntil = Time.time + 2.5f;
+			_pendingKillCheckUntil = Time.time + PlayerKillConfirmSeconds;
 			return;
 		}
 		if (resolution.ImpactKind == BlacksiteShotImpactKind.Drone)
@@ -1622,21 +1621,21 @@ internal sealed class BlacksiteCombatController
 		BlacksiteHitchTracer.CountPhysicsQuery();
 		// The lane test sweeps a 0.14 m sphere. Its distance is floored at 0.1 m so a near-zero
 		// lane still casts.
-		int laneHitCount = Physics.SphereCastNonAlloc(origin, 0.14f, direction, _laneHits, Mathf.Max(0.1f, distance), -1, QueryTriggerInteraction.Collide);
+		int laneHitCount = Physics.SphereCastNonAlloc(origin, FriendlyLaneRadius, direction, _laneHits, Mathf.Max(0.1f, distance), -1, QueryTriggerInteraction.Collide);
 		Array.Sort(_laneHits, 0, laneHitCount, HitComparer);
 		for (int i = 0; i < laneHitCount; i++)
 		{
 			Collider collider = _laneHits[i].collider;
-			if (collider != null && !((Component)collider).transform.IsChildOf(((Component)_soldier).transform))
+			if (collider != null && !collider.transform.IsChildOf(_soldier.transform))
 			{
-				BlacksiteSoldierAI squadmate = ((Component)collider).GetComponentInParent<BlacksiteSoldierAI>();
+				BlacksiteSoldierAI squadmate = collider.GetComponentInParent<BlacksiteSoldierAI>();
 				if (squadmate != null)
 				{
 					return squadmate;
 				}
 				// The lane is open past the first player, enemy or solid collider. Only a
 				// squadmate before that point blocks it.
-				if (((Component)collider).GetComponentInParent<PlayerControllerB>() != null || ResolveEnemy(collider) != null)
+				if (collider.GetComponentInParent<PlayerControllerB>() != null || ResolveEnemy(collider) != null)
 				{
 					break;
 				}
@@ -1652,7 +1651,7 @@ internal sealed class BlacksiteCombatController
 	private void FinishFiring()
 	{
 		_shotsRemaining = 0;
-		_stateEndsAt = Time.time + ((_burstSize > 1) ? 0.8f : 0.55f);
+		_stateEndsAt = Time.time + ((_burstSize > 1) ? BurstRecoverySeconds : SingleRecoverySeconds);
 		SetState(BlacksiteWeaponState.Recovering);
 	}
 
@@ -1690,7 +1689,7 @@ internal sealed class BlacksiteCombatController
 			_shotsRemaining = 0;
 			_reloadStartedAt = Time.time;
 			_magazineReleased = false;
-			_reloadInsertAt = Time.time + _soldier.GetActionMarkerDelay("WalkingReload", "CrouchReload", "OnBlacksiteMagazineInsert", 1.78f);
+			_reloadInsertAt = Time.time + _soldier.GetActionMarkerDelay("WalkingReload", "CrouchReload", "OnBlacksiteMagazineInsert", ReloadSeconds);
 			// The state timer fires 0.15 s after the expected insert. This is a fallback that ends
 			// the reload if no animation event arrives.
 			_stateEndsAt = _reloadInsertAt + 0.15f;
@@ -1703,11 +1702,11 @@ internal sealed class BlacksiteCombatController
 	private void BeginReloadReposition()
 	{
 		Vector3 point = GetCurrentAimPoint();
-		if (point != Vector3.zero && TryFindCombatPosition(point, Vector3.Distance(((Component)_soldier).transform.position, point), requireLine: false, out var destination, useFormationSlot: true))
+		if (point != Vector3.zero && TryFindCombatPosition(point, Vector3.Distance(_soldier.transform.position, point), requireLine: false, out var destination, useFormationSlot: true))
 		{
 			// Mathf.Min(1.78, 1.1) is always 1.1, so the reload move uses the standard commit
 			// time.
-			CommitReposition(destination, Mathf.Min(1.78f, 1.1f));
+			CommitReposition(destination, Mathf.Min(ReloadSeconds, RepositionCommitSeconds));
 		}
 		else
 		{
@@ -1723,10 +1722,10 @@ internal sealed class BlacksiteCombatController
 		// The commit lasts half the travel distance plus commitSeconds, clamped to 1.1–5 s.
 		// Example: a destination 6 m away with commitSeconds 1.1 gives 3 + 1.1 = 4.1 s, while 12 m
 		// would give 7.1 s and is cut to 5 s.
-		_repositionCommittedUntil = Time.time + Mathf.Clamp(Vector3.Distance(((Component)_soldier).transform.position, destination) / 2f + commitSeconds, 1.1f, 5f);
+		_repositionCommittedUntil = Time.time + Mathf.Clamp(Vector3.Distance(_soldier.transform.position, destination) / 2f + commitSeconds, 1.1f, 5f);
 		// Cover search stays blocked until 1.45 s after the commit ends, so the soldier does not
 		// pick a new position straight after arriving.
-		_nextCoverSearchAt = _repositionCommittedUntil + 1.45f;
+		_nextCoverSearchAt = _repositionCommittedUntil + CoverSearchInterval;
 		_soldier.Navigator.ApplyCombatApproachProfile(new BlacksiteApproachProfile(0.2f, 0.8f, Vector3.zero, requiresFacing: false, operatorLane: false));
 		_soldier.SetCombatDestination(destination);
 		RefreshFiringWalkSpeed();
@@ -1763,7 +1762,7 @@ internal sealed class BlacksiteCombatController
 				return;
 			}
 			_reserveMagazines--;
-			SetMagazine(18);
+			SetMagazine(MagazineCapacity);
 			SetState(BlacksiteWeaponState.Ready);
 			_aimSettleUntil = 0f;
 			_reloadStartedAt = 0f;
@@ -1837,7 +1836,7 @@ internal sealed class BlacksiteCombatController
 		}
 		EndReposition();
 		Vector3 shotDirection = targetPoint - CombatShotOrigin;
-		BlacksiteSoldierAI squadmate = ((visible && shotDirection.sqrMagnitude > 0.04f) ? SquadmateInLane(CombatShotOrigin, shotDirection.normalized, Mathf.Min(16f, shotDirection.magnitude)) : null);
+		BlacksiteSoldierAI squadmate = ((visible && shotDirection.sqrMagnitude > 0.04f) ? SquadmateInLane(CombatShotOrigin, shotDirection.normalized, Mathf.Min(MaximumShotRange, shotDirection.magnitude)) : null);
 		bool blocked = squadmate != null;
 		bool peeking = visible && IsAllyAttachedTarget() && !_hasCaptorShot;
 		if (!blocked)
@@ -1854,7 +1853,7 @@ internal sealed class BlacksiteCombatController
 		BlacksiteRepositionReason reason = BlacksiteCombatPolicy.RepositionReason(distance, visible, peeking ? 0.7f : ((!blocked) ? 0f : (Time.time - _laneBlockedSince)), _roundsWithoutEffect, strafeDue);
 		// A visible target within shot range with a clear lane needs no move even if the policy
 		// reports OutOfRange.
-		if (reason == BlacksiteRepositionReason.OutOfRange && visible && !blocked && !peeking && distance <= 16f)
+		if (reason == BlacksiteRepositionReason.OutOfRange && visible && !blocked && !peeking && distance <= MaximumShotRange)
 		{
 			reason = BlacksiteRepositionReason.None;
 		}
@@ -1869,7 +1868,7 @@ internal sealed class BlacksiteCombatController
 			_nextStrafeAt = Time.time + 1.2f;
 			if (TryFindCombatPosition(targetPoint, distance, requireLine: true, out var destination, useFormationSlot: false))
 			{
-				CommitReposition(destination, 1.1f);
+				CommitReposition(destination, RepositionCommitSeconds);
 				_repositionReason = reason;
 				TraceMovement(reason, visible, distance, moving: true);
 				return true;
@@ -1893,7 +1892,7 @@ internal sealed class BlacksiteCombatController
 		// The first candidate that succeeds wins, in order: cover, then a flank when a settled
 		// ally blocks the lane, then an approach. When peeking, the approach point must itself
 		// give a clear captor shot.
-		if (coverFound || flankFound || (closeDistance && TryFindApproachPoint(searchAnchor, out coverDestination) && (!peeking || TryFindCaptorShot(coverDestination + (CombatShotOrigin - ((Component)_soldier).transform.position), out var _))))
+		if (coverFound || flankFound || (closeDistance && TryFindApproachPoint(searchAnchor, out coverDestination) && (!peeking || TryFindCaptorShot(coverDestination + (CombatShotOrigin - _soldier.transform.position), out var _))))
 		{
 			if (reason == BlacksiteRepositionReason.NoEffect)
 			{
@@ -1903,7 +1902,7 @@ internal sealed class BlacksiteCombatController
 			{
 				BlacksiteDiagnostics.Log("CombatMovement", $"member={_soldier.MemberIndex}, event={(flankFound ? "flank" : "approach")}, reason={reason}, visible={visible}, distance={distance:0.0}" + ", anchor=" + BlacksiteDiagnosticFormat.V(flankFound ? targetPoint : searchAnchor) + ", destination=" + BlacksiteDiagnosticFormat.V(coverDestination) + ".");
 			}
-			CommitReposition(coverDestination, 1.1f);
+			CommitReposition(coverDestination, RepositionCommitSeconds);
 			_repositionReason = reason;
 			TraceMovement(reason, visible, distance, moving: true);
 			return true;
@@ -1912,9 +1911,9 @@ internal sealed class BlacksiteCombatController
 		{
 			TrySwitchToClearLane();
 		}
-		if (visible && distance <= 16f)
+		if (visible && distance <= MaximumShotRange)
 		{
-			_nextCoverSearchAt = Time.time + 1.45f;
+			_nextCoverSearchAt = Time.time + CoverSearchInterval;
 			_soldier.HoldForCombatAction(0.18f);
 		}
 		else
@@ -1936,23 +1935,23 @@ internal sealed class BlacksiteCombatController
 		{
 			return;
 		}
-		_nextMovementTraceAt = Time.time + 1f;
+		_nextMovementTraceAt = Time.time + MovementTraceSeconds;
 		BlacksiteDiagnostics.Log("CombatMovement", $"member={_soldier.MemberIndex}, reason={reason}, visible={visible}, distance={distance:0.0}, state={CurrentState}" + $", moving={moving}, speed={_soldier.CombatPlanarSpeed:0.00}, moveGoal={(moving ? BlacksiteDiagnosticFormat.V(_repositionDestination) : "none")}.");
 	}
 
 	private bool TryFindCombatPosition(Vector3 targetPoint, float distance, bool requireLine, out Vector3 best, bool useFormationSlot = true)
 	{
-		if (useFormationSlot && HasLiveFormationSlot && TryFindBoundedCombatPosition(targetPoint, _formationSlot, 12f, requireLine, out best))
+		if (useFormationSlot && HasLiveFormationSlot && TryFindBoundedCombatPosition(targetPoint, _formationSlot, SlotSearchMaximumPathLength, requireLine, out best))
 		{
 			return true;
 		}
-		return TryFindBoundedCombatPosition(targetPoint, ResolveTargetRelativeCenter(targetPoint, distance), 8f, requireLine, out best);
+		return TryFindBoundedCombatPosition(targetPoint, ResolveTargetRelativeCenter(targetPoint, distance), TacticalSearchMaximumPathLength, requireLine, out best);
 	}
 
 	private bool TryFindApproachPoint(Vector3 observed, out Vector3 destination)
 	{
 		destination = default(Vector3);
-		Vector3 start = ((Component)_soldier).transform.position;
+		Vector3 start = _soldier.transform.position;
 		if (observed == Vector3.zero || !NavMesh.SamplePosition(observed, out var observedOnMesh, 3f, -1))
 		{
 			return false;
@@ -1987,7 +1986,7 @@ internal sealed class BlacksiteCombatController
 			}
 			travel -= segment;
 		}
-		if (HorizontalDistance(start, destination) < 1.5f)
+		if (HorizontalDistance(start, destination) < MinimumRepositionDistance)
 		{
 			return false;
 		}
@@ -1998,29 +1997,29 @@ internal sealed class BlacksiteCombatController
 		int collidersAndRooms = ((StartOfRound.Instance != null) ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : (-1));
 		Vector3[] routePoints;
 		string reason;
-		return BlacksiteLandingGeometry.WalkRoute(((Component)_soldier).transform, start, destination, collidersAndRooms, out routePoints, out reason);
+		return BlacksiteLandingGeometry.WalkRoute(_soldier.transform, start, destination, collidersAndRooms, out routePoints, out reason);
 	}
 
 	private Vector3 ResolveTargetRelativeCenter(Vector3 targetPoint, float distance)
 	{
-		Vector3 position = ((Component)_soldier).transform.position;
+		Vector3 position = _soldier.transform.position;
 		Vector3 outward = position - targetPoint;
 		outward.y = 0f;
 		if (outward.sqrMagnitude < 0.01f)
 		{
-			outward = -((Component)_soldier).transform.forward;
+			outward = -_soldier.transform.forward;
 		}
 		outward.Normalize();
 		// The desired offset pushes the search centre 4.5 m outward when closer than 4.5 m, and
 		// pulls it 3.5 m inward when beyond 11 m. Inside that band it nudges it 0.8 m outward.
-		float desiredDistance = ((distance < 4.5f) ? 4.5f : ((distance > 11f) ? (-3.5f) : 0.8f));
+		float desiredDistance = ((distance < MinimumEngagementDistance) ? 4.5f : ((distance > MaximumEngagementDistance) ? (-3.5f) : 0.8f));
 		return position + outward * desiredDistance;
 	}
 
 	private bool TryFindBoundedCombatPosition(Vector3 targetPoint, Vector3 center, float maximumPathLength, bool requireLine, out Vector3 best)
 	{
 		best = Vector3.zero;
-		Vector3 position = ((Component)_soldier).transform.position;
+		Vector3 position = _soldier.transform.position;
 		Vector3 outward = center - targetPoint;
 		outward.y = 0f;
 		if (outward.sqrMagnitude < 0.01f)
@@ -2030,7 +2029,7 @@ internal sealed class BlacksiteCombatController
 		}
 		if (outward.sqrMagnitude < 0.01f)
 		{
-			outward = -((Component)_soldier).transform.forward;
+			outward = -_soldier.transform.forward;
 		}
 		outward.Normalize();
 		Vector3 right = Vector3.Cross(Vector3.up, outward).normalized;
@@ -2047,7 +2046,7 @@ internal sealed class BlacksiteCombatController
 			else
 			{
 				float sign = ((i - 1) % 2 == 0) ? 1f : (-1f);
-				float lateral = 2.4f + (float)((i - 1) / 2) * 0.9f;
+				float lateral = 2.4f + ((i - 1) / 2) * 0.9f;
 				raw = center + right * sign * lateral;
 			}
 			ConsiderCombatPosition(raw, targetPoint, right * ((i == 0 || (i - 1) % 2 == 0) ? 0.72f : (-0.72f)), maximumPathLength, requireLine, ref best, ref bestScore);
@@ -2060,14 +2059,14 @@ internal sealed class BlacksiteCombatController
 	private bool TryFindFlankPosition(Vector3 targetPoint, float distance, out Vector3 best)
 	{
 		best = Vector3.zero;
-		Vector3 toSoldier = ((Component)_soldier).transform.position - targetPoint;
+		Vector3 toSoldier = _soldier.transform.position - targetPoint;
 		toSoldier.y = 0f;
 		if (toSoldier.sqrMagnitude < 0.01f)
 		{
-			toSoldier = -((Component)_soldier).transform.forward;
+			toSoldier = -_soldier.transform.forward;
 		}
 		toSoldier.Normalize();
-		float radius = Mathf.Clamp(distance, 4.5f, 11f);
+		float radius = Mathf.Clamp(distance, MinimumEngagementDistance, MaximumEngagementDistance);
 		float bestScore = float.NegativeInfinity;
 		for (int i = 0; i < FlankBearings.Length * 2; i++)
 		{
@@ -2088,12 +2087,12 @@ internal sealed class BlacksiteCombatController
 
 	private void ConsiderCombatPosition(Vector3 raw, Vector3 targetPoint, Vector3 peekOffset, float maximumPathLength, bool requireLine, ref Vector3 best, ref float bestScore)
 	{
-		Vector3 position = ((Component)_soldier).transform.position;
+		Vector3 position = _soldier.transform.position;
 		if (!NavMesh.SamplePosition(raw, out var hit, 2.2f, -1))
 		{
 			return;
 		}
-		if (HorizontalDistance(hit.position, position) < 1.5f)
+		if (HorizontalDistance(hit.position, position) < MinimumRepositionDistance)
 		{
 			return;
 		}
@@ -2114,12 +2113,12 @@ internal sealed class BlacksiteCombatController
 			// Distance outside the 4.5–11 m band costs 3.5 per metre, on top of the general pull
 			// toward 8 m at 0.22 per metre. Example: a point 13 m away loses 7 + 1.1 = 8.1, plus
 			// 0.08 per metre of path.
-			float desiredBandPenalty = ((currentDistance < 4.5f) ? ((4.5f - currentDistance) * 3.5f) : ((currentDistance > 11f) ? ((currentDistance - 11f) * 3.5f) : 0f));
+			float desiredBandPenalty = ((currentDistance < MinimumEngagementDistance) ? ((MinimumEngagementDistance - currentDistance) * 3.5f) : ((currentDistance > MaximumEngagementDistance) ? ((currentDistance - MaximumEngagementDistance) * 3.5f) : 0f));
 			// The shot origin is moved to the candidate with the same offset from the feet. That
 			// lets the lane and line tests run as if the soldier already stood there.
 			Vector3 candidateShotOrigin = hit.position + (CombatShotOrigin - position);
 			Vector3 candidateShotDirection = targetPoint - candidateShotOrigin;
-			if (candidateShotDirection.sqrMagnitude > 0.04f && IsFriendlyLaneBlocked(candidateShotOrigin, candidateShotDirection.normalized, Mathf.Min(16f, candidateShotDirection.magnitude)))
+			if (candidateShotDirection.sqrMagnitude > 0.04f && IsFriendlyLaneBlocked(candidateShotOrigin, candidateShotDirection.normalized, Mathf.Min(MaximumShotRange, candidateShotDirection.magnitude)))
 			{
 				return;
 			}
@@ -2145,7 +2144,7 @@ internal sealed class BlacksiteCombatController
 		Vector3 shotOrigin = CombatShotOrigin;
 		int slot = _soldier.PerceptionSlot;
 		EnemyAI replacement = null;
-		float replacementDistance = 16f;
+		float replacementDistance = MaximumShotRange;
 		IReadOnlyList<BlacksiteWorldRow> rows = world.Rows;
 		for (int i = 0; i < rows.Count; i++)
 		{
@@ -2345,7 +2344,7 @@ internal sealed class BlacksiteCombatController
 		}
 		float eyeHeight = Mathf.Max(0f, eye.y - feet.y);
 		// Example: an eye 5 m above the feet aims 2 m up, not 2.5 m.
-		return feet + Vector3.up * Mathf.Min(eyeHeight * 0.5f, 2f);
+		return feet + Vector3.up * Mathf.Min(eyeHeight * 0.5f, EnemyAimCeiling);
 	}
 
 	private Vector3 EngagementPoint(Vector3 aimPoint)
@@ -2402,12 +2401,12 @@ internal sealed class BlacksiteCombatController
 		{
 			return null;
 		}
-		EnemyAICollisionDetect detector = ((Component)collider).GetComponent<EnemyAICollisionDetect>();
+		EnemyAICollisionDetect detector = collider.GetComponent<EnemyAICollisionDetect>();
 		if (detector != null && detector.mainScript != null)
 		{
 			return detector.mainScript;
 		}
-		return ((Component)collider).GetComponentInParent<EnemyAI>();
+		return collider.GetComponentInParent<EnemyAI>();
 	}
 
 	private bool IsValidPlayer(PlayerControllerB player)
@@ -2447,7 +2446,7 @@ internal sealed class BlacksiteCombatController
 			{
 				return BlacksiteThreatProximity.None;
 			}
-			float distance = Vector3.Distance(((Component)_soldier).transform.position, ((Component)_immediatePlayerAttacker).transform.position);
+			float distance = Vector3.Distance(_soldier.transform.position, _immediatePlayerAttacker.transform.position);
 			// Bands: within 2.04 m is melee reach, within 12 m is the threat radius, and beyond
 			// that nothing.
 			if (!(distance <= 2.04f))
@@ -2494,7 +2493,7 @@ internal sealed class BlacksiteCombatController
 		Vector3 aimPoint = GetCurrentAimPoint();
 		if (BlacksiteDiagnostics.AllowLine())
 		{
-			string target = ((object)_playerTarget != null) ? _playerTarget.actualClientId.ToString() : ((_enemyTarget != null) ? ((NetworkBehaviour)_enemyTarget).NetworkObjectId.ToString() : (_droneTarget ? "drone" : "memory"));
+			string target = ((object)_playerTarget != null) ? _playerTarget.actualClientId.ToString() : ((_enemyTarget != null) ? _enemyTarget.NetworkObjectId.ToString() : (_droneTarget ? "drone" : "memory"));
 			BlacksiteDiagnostics.Log("WeaponState", $"member={_soldier.MemberIndex}, from={snapshot.State}, to={state}, magazine={snapshot.Magazine}, target={target}, point={aimPoint}.");
 		}
 		BlacksiteWeaponState previousState = snapshot.State;
@@ -2515,7 +2514,7 @@ internal sealed class BlacksiteCombatController
 	{
 		BlacksiteWeaponSnapshot snapshot = _soldier.WeaponSnapshot;
 		// The magazine is clamped to 0–18 before the byte cast, so negative values never wrap.
-		snapshot.Magazine = (byte)Mathf.Clamp(magazine, 0, 18);
+		snapshot.Magazine = (byte)Mathf.Clamp(magazine, 0, MagazineCapacity);
 		snapshot.Sequence++;
 		_soldier.SetWeaponSnapshotServer(snapshot);
 	}

@@ -178,7 +178,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
             var roomCenter = anchor;
             // The room query uses the anchor's x and z with the floor height. This keeps a lock
             // mounted above the floor from being sampled in mid-air; the search radius is 4 m.
-            if (NavMesh.SamplePosition(anchor, out var surface, 4f, NavMesh.AllAreas))
+            if (NavMesh.SamplePosition(anchor, out var surface, AnchorSampleRadius, NavMesh.AllAreas))
                 roomCenter = new Vector3(anchor.x, surface.position.y, anchor.z);
             var attemptIndex = mission != null && mission.Objectives != null
                 ? mission.Objectives.ObjectiveAttemptIndex(mission.DriveNetworkId) : 0;
@@ -188,7 +188,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     _soldier != null && _soldier.isOutside)
                 : soldierPosition;
             // With no mission the id is zero, which gives an empty attempt history key.
-            var missionId = (ulong)(mission != null ? mission.DriveNetworkId : 0);
+            var missionId = mission != null ? mission.DriveNetworkId : 0;
             var outcomes = mission != null && mission.Objectives != null
                 ? mission.Objectives.ObjectiveAttemptHistory(missionId) : null;
             if (BlacksiteObjectiveApproach.TryResolve(

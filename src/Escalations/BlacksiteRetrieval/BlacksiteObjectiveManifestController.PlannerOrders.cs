@@ -27,7 +27,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     && _manifest._patrolPoints.TryGetValue(soldier.NetworkObjectId, out var guardPoint))
                 {
                     AddIdleSweepTarget(soldier.PatrolLookPoint(
-                        guardPoint, PatrolOutward(ship.RendezvousPosition, guardPoint, soldier.transform.forward)), 1);
+                        guardPoint, PatrolOutward(ship.RendezvousPosition, guardPoint, soldier.transform.forward)), BlacksiteSoldierAI.FacingSweepCornerKind);
                     soldier.BeginFacingSweep(_idleSweepPoints, _idleSweepKinds);
                     return;
                 }
@@ -59,18 +59,18 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     // Only near-exact duplicates vanish: a faintly different mouth is another
                     // angle. Corner targets belong to the unsurveyed floor, so a member back on
                     // swept ground scans just the doorways.
-                    if (entrance) AddIdleSweepTarget(RoomSide(leadPoint, centre), 0);
+                    if (entrance) AddIdleSweepTarget(RoomSide(leadPoint, centre), BlacksiteSoldierAI.FacingSweepDoorwayKind);
                     // Doorways matching the lead doorway or the entry doorway are skipped here, so
                     // each of them is added once, in its own slot.
                     for (var d = 0; d < doorways.Count; d++) if (!entrance || !NearIdleSweepTarget(doorways[d], leadPoint))
                         if (!ownEntrance || !NearIdleSweepTarget(doorways[d], ownDoorway))
-                            AddIdleSweepTarget(RoomSide(doorways[d], centre), 0);
+                            AddIdleSweepTarget(RoomSide(doorways[d], centre), BlacksiteSoldierAI.FacingSweepDoorwayKind);
                     // The entry doorway is added after the other doorways, unless it is the lead
                     // doorway already added first.
                     if (ownEntrance && (!entrance || !NearIdleSweepTarget(ownDoorway, leadPoint)))
-                        AddIdleSweepTarget(RoomSide(ownDoorway, centre), 0);
+                        AddIdleSweepTarget(RoomSide(ownDoorway, centre), BlacksiteSoldierAI.FacingSweepDoorwayKind);
                     if (!complete) for (var c = 0; c < corners.Count; c++)
-                        AddIdleSweepTarget(RoomSide(corners[c], centre), 1);
+                        AddIdleSweepTarget(RoomSide(corners[c], centre), BlacksiteSoldierAI.FacingSweepCornerKind);
                 }
                 else
                 {
@@ -79,11 +79,11 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                     var centre = soldier.isOutside
                         ? _manifest._mission.SquadDirector.OutsideMainEntrance
                         : _manifest._mission.SquadDirector.InsideMainEntrance;
-                    AddIdleSweepTarget(centre, 2);
+                    AddIdleSweepTarget(centre, BlacksiteSoldierAI.FacingSweepEntranceKind);
                     var heading = duty.Order.SquadOrder.Forward;
                     // A heading too short to normalize is dropped, so only the entrance is swept.
                     if (heading.sqrMagnitude > RouteSlotForwardFloor)
-                        AddIdleSweepTarget(soldier.transform.position + heading.normalized * CargoLoadReachDistance, 2);
+                        AddIdleSweepTarget(soldier.transform.position + heading.normalized * CargoLoadReachDistance, BlacksiteSoldierAI.FacingSweepEntranceKind);
                 }
 
                 // The rear guard sweeps the targets in reverse order.
@@ -231,7 +231,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                             // A leg that crosses the boundary gets no approach profile, so the
                             // member walks to the crossing goal with the default reach.
                             if (leg.Crosses) break;
-                            approach = new BlacksiteApproachProfile(0.8f, CargoLoadReachDistance, aim, false, true);
+                            approach = new BlacksiteApproachProfile(CargoLoadStopDistance, CargoLoadReachDistance, aim, false, true);
                             break;
                         }
 
@@ -280,7 +280,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         {
                             // The last flag is true only within 6 metres of the barrier; beyond
                             // that the approach is treated as far.
-                            approach = new BlacksiteApproachProfile(0.3f, ContainerLockReachDistance,
+                            approach = new BlacksiteApproachProfile(ContainerLockStopDistance, ContainerLockReachDistance,
                                 barrierPos, true,
                                 Vector3.Distance(soldier.transform.position, barrierPos)
                                     <= 6f);
@@ -292,7 +292,7 @@ namespace TelviVia.Escalations.BlacksiteRetrieval
                         }
                         else if (soldier.isOutside == objectiveOutside)
                         {
-                            approach = new BlacksiteApproachProfile(0.3f, 0.8f,
+                            approach = new BlacksiteApproachProfile(PickupStopDistance, PickupReachDistance,
                                 shared.Position, true,
                                 Vector3.Distance(soldier.transform.position, shared.Position)
                                     <= 6f);
