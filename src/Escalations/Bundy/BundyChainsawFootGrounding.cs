@@ -115,9 +115,9 @@ public sealed class BundyChainsawFootGrounding : MonoBehaviour
             int motionState = animator.GetInteger("MotionState");
             // Only MotionState 0, 1 and 2 are grounded; every other state plays at its authored
             // height.
-            return motionState == 0
-                || motionState == 1
-                || motionState == 2;
+            return motionState == BundyAnimatorParams.MotionIdle
+                || motionState == BundyAnimatorParams.MotionWalk
+                || motionState == BundyAnimatorParams.MotionRun;
         }
         catch
         {

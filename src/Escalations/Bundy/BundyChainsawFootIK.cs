@@ -128,9 +128,9 @@ public sealed class BundyChainsawFootIK : MonoBehaviour
             // Must keep the same MotionState set as the grounding component so the two switch on
             // and off together.
             int motionState = animator.GetInteger("MotionState");
-            return motionState == 0
-                || motionState == 1
-                || motionState == 2;
+            return motionState == BundyAnimatorParams.MotionIdle
+                || motionState == BundyAnimatorParams.MotionWalk
+                || motionState == BundyAnimatorParams.MotionRun;
         }
         catch
         {

@@ -603,7 +603,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // Index 2 is a turn-around at 135 degrees or more; otherwise 0 turns left (negative
             // yaw) and 1 turns right.
-            int turnIndex = Mathf.Abs(signedYaw) >= 135f ? 2 : signedYaw < 0f ? 0 : 1;
+            int turnIndex = Mathf.Abs(signedYaw) >= 135f ? BundyAnimatorParams.Turn180 : signedYaw < 0f ? BundyAnimatorParams.TurnLeft90 : BundyAnimatorParams.TurnRight90;
             _nextTurnClipAllowedAt = Time.time + Mathf.Max(0.1f, TurnClipCooldownSeconds);
             BeginTurnClipRootSync(direction, turnIndex);
             SetAnimatorIntegerThenTrigger("TurnIndex", turnIndex, "DoTurn");
@@ -700,7 +700,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
 
             UpdateLocomotionSpeedMultiplier(false, false);
-            SetMotionStateIfChanged(0);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
         }
 
         private void UpdateActiveTurnClipRootSync()
@@ -733,7 +733,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
 
             UpdateLocomotionSpeedMultiplier(false, false);
-            SetMotionStateIfChanged(0);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
 
             if (alpha >= 1f)
             {
@@ -781,7 +781,7 @@ namespace TelviVia.Escalations.Bundy.AI
             if (IsTurnClipRootLockActive())
             {
                 UpdateLocomotionSpeedMultiplier(false, false);
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 return;
             }
 
@@ -794,7 +794,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 if (distance <= StopDistance && !intended)
                 {
                     UpdateLocomotionSpeedMultiplier(false, false);
-                    SetMotionStateIfChanged(0);
+                    SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                     return;
                 }
 
@@ -808,7 +808,7 @@ namespace TelviVia.Escalations.Bundy.AI
                     agent.updateRotation = !ManualPursuitControlsAgentRotation;
                 }
                 UpdateLocomotionSpeedMultiplier(true, batterySprint);
-                SetMotionStateIfChanged(batterySprint ? 2 : 1);
+                SetMotionStateIfChanged(batterySprint ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
                 return;
             }
 
@@ -816,7 +816,7 @@ namespace TelviVia.Escalations.Bundy.AI
             if (!RoundReady() || !AgentReadyForMovement() || !IsLivingPlayer(target))
             {
                 UpdateLocomotionSpeedMultiplier(false, false);
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 return;
             }
 
@@ -833,7 +833,7 @@ namespace TelviVia.Escalations.Bundy.AI
             if (distanceToTarget <= StopDistance && !locomotionIntended)
             {
                 UpdateLocomotionSpeedMultiplier(false, false);
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 return;
             }
 
@@ -846,7 +846,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 agent.updateRotation = !ManualPursuitControlsAgentRotation;
             }
             UpdateLocomotionSpeedMultiplier(true, running);
-            SetMotionStateIfChanged(running ? 2 : 1);
+            SetMotionStateIfChanged(running ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
         }
 
         protected void ApplyGaitSpeed(bool running)

@@ -43,7 +43,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             UpdateLocomotionSpeedMultiplierFromSpeed(moving, running, observedSpeed);
             // Motion state is 0 for idle, 1 for walk and 2 for run.
-            SetMotionStateIfChanged(moving ? (running ? 2 : 1) : 0);
+            SetMotionStateIfChanged(moving ? (running ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk) : BundyAnimatorParams.MotionIdle);
             UpdateDirectionalLocomotionFromWorldVelocity(observedWorldVelocity, false);
         }
 
@@ -183,7 +183,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 targetBlend = new Vector2(0f, targetBlend.magnitude);
             }
-            float axisYawDegrees = _lastMotionState == 2 ? DirectionalRunLocomotionAxisYawDegrees : DirectionalLocomotionAxisYawDegrees;
+            float axisYawDegrees = _lastMotionState == BundyAnimatorParams.MotionRun ? DirectionalRunLocomotionAxisYawDegrees : DirectionalLocomotionAxisYawDegrees;
             if (Mathf.Abs(axisYawDegrees) > 0.001f)
             {
                 targetBlend = RotatePlanarBlend(targetBlend, axisYawDegrees);
@@ -257,7 +257,7 @@ namespace TelviVia.Escalations.Bundy.AI
             _pendingObservedVelocityMotionState = _lastMotionState;
             _observedVelocityIdleDemotionActive = true;
             UpdateLocomotionSpeedMultiplier(false, false);
-            SetMotionStateIfChanged(0);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
         }
 
         private void ClearObservedVelocityIdleDemotionState()
@@ -298,7 +298,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 return currentPlanarBlend;
             }
 
-            float fallbackCadence = _lastMotionState == 2
+            float fallbackCadence = _lastMotionState == BundyAnimatorParams.MotionRun
                 ? LocomotionRunClipCadence
                 : LocomotionWalkClipCadence;
             var fallbackForward = new Vector2(0f, Mathf.Max(DirectionalMoveDeadband, fallbackCadence));
@@ -314,7 +314,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
         private static bool IsDirectionalLocomotionMotionState(int motionState)
         {
-            return motionState == 1 || motionState == 2;
+            return motionState == BundyAnimatorParams.MotionWalk || motionState == BundyAnimatorParams.MotionRun;
         }
 
         /// <summary>

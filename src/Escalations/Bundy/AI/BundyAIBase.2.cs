@@ -233,7 +233,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 if (!wasSiege && DebugLogs) LogInfo("[BundySiege] route engaged destination=" + FormatVector(destination));
                 StopMovement();
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 return;
             }
 
@@ -252,7 +252,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 StopMovement();
                 FaceActionPoint(routeDest);
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 return;
             }
 
@@ -278,7 +278,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // checkForPath is false because the destination was already resolved above.
             SetDestinationToPosition(routeDest, checkForPath: false);
             SetLocalBehaviourState(1);
-            SetMotionStateIfChanged(shouldRun ? 2 : 1);
+            SetMotionStateIfChanged(shouldRun ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
         }
 
         /// <summary>

@@ -188,7 +188,7 @@ public abstract partial class BundyAIBase : EnemyAI
         BeginTimedAction(ActionKind.DoorSaw, null, 0f, actionSeconds, actionSeconds);
         _doorSawFacePoint = facePoint;
         StopMovement();
-        SetMotionStateIfChanged(0);
+        SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
         FaceActionPoint(facePoint);
         PlayAttack(DoorSawAttack(kind));
         // The running-saw window is stretched to cover the whole cut, so the saw cannot lapse

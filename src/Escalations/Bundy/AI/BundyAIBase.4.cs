@@ -138,7 +138,7 @@ public abstract partial class BundyAIBase : EnemyAI
         }
 
         _stunHoldActive = true;
-        SetMotionStateIfChanged(0);
+        SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
         LogInfo(
             BundyLogCategory.Combat,
             1,
@@ -170,7 +170,7 @@ public abstract partial class BundyAIBase : EnemyAI
         }
 
         HoldAgentForStagger();
-        SetMotionStateIfChanged(0);
+        SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
 
         // While held, the fallback completion clock must not be able to fire.
         _actionRecoverFallbackAt = Mathf.Max(

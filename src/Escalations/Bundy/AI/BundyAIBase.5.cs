@@ -964,7 +964,7 @@ public abstract partial class BundyAIBase : EnemyAI
             return false;
         // A MotionState value of 2 means sprinting. The Sprinting bool is only checked when that
         // parameter exists, and its lookup result is cached in the ref field.
-        if (creatureAnimator.GetInteger("MotionState") == 2)
+        if (creatureAnimator.GetInteger("MotionState") == BundyAnimatorParams.MotionRun)
             return true;
         return HasAnimatorBoolParameter("Sprinting", ref _hasSprintingParameter)
             && creatureAnimator.GetBool("Sprinting");

@@ -374,7 +374,7 @@ namespace TelviVia.Escalations.Bundy.AI
         /// Turn index 2 gets a longer root sync, 0.75 s instead of 0.55 s.
         /// </summary>
         protected virtual float GetTurnClipRootSyncSeconds(int turnIndex) =>
-            turnIndex == 2 ? 0.75f : 0.55f;
+            turnIndex == BundyAnimatorParams.Turn180 ? 0.75f : 0.55f;
 
         protected virtual bool RequiresPhysicalBasicAttackContact => false;
 

@@ -123,7 +123,7 @@ public abstract partial class BundyAIBase : EnemyAI
             ConfigureAgent();
             ApplyVisualYawCorrection();
             SetLocalBehaviourState(0);
-            SetMotionStateIfChanged(0);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
             ResetDialogueTimer();
             LogInfo(
                 $"Spawn audit: pos={transform.position}, IsServer={IsServer}, IsHost={IsHost}, IsOwner={IsOwner}, " +
@@ -306,7 +306,7 @@ public abstract partial class BundyAIBase : EnemyAI
             if (!RoundReady())
             {
                 StopMovement();
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 RunBaseAIIntervalIfSafe();
                 return;
             }
@@ -317,7 +317,7 @@ public abstract partial class BundyAIBase : EnemyAI
             if (!AgentReadyForMovement())
             {
                 StopMovement();
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 return;
             }
 
@@ -343,7 +343,7 @@ public abstract partial class BundyAIBase : EnemyAI
             if (!IsActionLocked() && !forcedWindow && UnityEngine.Time.time < _smartInteractionHoldUntil)
             {
                 HoldAgentWithoutReset();
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 return;
             }
 
@@ -355,7 +355,7 @@ public abstract partial class BundyAIBase : EnemyAI
             if (!forcedWindow && !TryPrepareStrangerSnapshotTarget())
             {
                 StopMovement();
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 RunBaseAIIntervalIfSafe();
                 return;
             }
@@ -393,7 +393,7 @@ public abstract partial class BundyAIBase : EnemyAI
             if (!IsReachableHuntTarget(huntTarget))
             {
                 StopMovement();
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 RunBaseAIIntervalIfSafe();
                 return;
             }
@@ -407,7 +407,7 @@ public abstract partial class BundyAIBase : EnemyAI
             {
                 HoldAgentWithoutReset();
                 UpdateLocomotionSpeedMultiplier(false, false);
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 UpdateDirectionalLocomotion();
                 return;
             }

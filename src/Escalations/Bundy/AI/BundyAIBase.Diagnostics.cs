@@ -761,7 +761,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 HoldAgentWithoutReset();
             }
             UpdateLocomotionSpeedMultiplier(false, false);
-            SetMotionStateIfChanged(0);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
 
             if (DebugLogs)
             {
@@ -1114,8 +1114,8 @@ namespace TelviVia.Escalations.Bundy.AI
                 return;
             }
 
-            bool movementWantsLoopAudio = _lastMotionState == 1
-                || _lastMotionState == 2;
+            bool movementWantsLoopAudio = _lastMotionState == BundyAnimatorParams.MotionWalk
+                || _lastMotionState == BundyAnimatorParams.MotionRun;
             // If the loop was already playing when an attack began, it keeps playing through the
             // action lock until the basic attack's impact.
             bool keepLoopUntilImpact = KeepMovementLoopAudioUntilBasicAttackImpact

@@ -583,17 +583,17 @@ public abstract partial class BundyAIBase
 
     protected void SetMotionIdle()
     {
-        SetMotionState(0);
+        SetMotionState(BundyAnimatorParams.MotionIdle);
     }
 
     protected void SetMotionWalk()
     {
-        SetMotionState(1);
+        SetMotionState(BundyAnimatorParams.MotionWalk);
     }
 
     protected void SetMotionRun()
     {
-        SetMotionState(2);
+        SetMotionState(BundyAnimatorParams.MotionRun);
     }
 
     protected void SetMotionState(int motionState)
