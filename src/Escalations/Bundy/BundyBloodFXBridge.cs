@@ -4,15 +4,15 @@ using System.Text;
 using BepInEx.Bootstrap;
 using GameNetcodeStuff;
 using UnityEngine;
-using BefxBootstrap = TelviVia.Experience.BloodFX.BloodFXBootstrap;
-using BefxAssets = TelviVia.Experience.BloodFX.BloodFXAssets;
-using BefxDecalRegistry = TelviVia.Experience.BloodFX.BloodFXDecalRegistry;
-using BefxBodyDecals = TelviVia.Experience.BloodFX.BloodFXBodyDecals;
-using BefxDecalSurfaces = TelviVia.Experience.BloodFX.BloodFXDecalSurfaces;
-using BefxDirector = TelviVia.Experience.BloodFX.BloodFXDirector;
-using BefxFinisherTargets = TelviVia.Experience.BloodFX.BloodFXFinisherTargets;
-using BefxGibApi = TelviVia.Experience.BloodFX.BloodFXGibApi;
-using BefxWoundPose = TelviVia.Experience.BloodFX.BloodFXWoundPose;
+using BloodFXBootstrap = TelviVia.Experience.BloodFX.BloodFXBootstrap;
+using BloodFXAssets = TelviVia.Experience.BloodFX.BloodFXAssets;
+using BloodFXDecalRegistry = TelviVia.Experience.BloodFX.BloodFXDecalRegistry;
+using BloodFXBodyDecals = TelviVia.Experience.BloodFX.BloodFXBodyDecals;
+using BloodFXDecalSurfaces = TelviVia.Experience.BloodFX.BloodFXDecalSurfaces;
+using BloodFXDirector = TelviVia.Experience.BloodFX.BloodFXDirector;
+using BloodFXFinisherTargets = TelviVia.Experience.BloodFX.BloodFXFinisherTargets;
+using BloodFXGibApi = TelviVia.Experience.BloodFX.BloodFXGibApi;
+using BloodFXWoundPose = TelviVia.Experience.BloodFX.BloodFXWoundPose;
 
 namespace TelviVia.Escalations.Bundy
 {
@@ -48,43 +48,43 @@ namespace TelviVia.Escalations.Bundy
 
         private const string FinisherGibSourceKey = "Bundy.Chainsaw";
 
-        [MethodImpl(MethodImplOptions.NoInlining)] private static bool DamageBloodEnabledImpl() { return BefxBootstrap.BloodFXEnabled && BefxBootstrap.BundyDamageBloodEnabled; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool DamageBloodEnabledImpl() { return BloodFXBootstrap.BloodFXEnabled && BloodFXBootstrap.BundyDamageBloodEnabled; }
         internal static bool DamageBloodEnabled { get { return Available && DamageBloodEnabledImpl(); } }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] private static bool BodyDecalsReadyImpl() { return BefxBootstrap.BloodFXEnabled && BefxAssets.IsAvailable && BefxAssets.HasBodyPrefabs; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool BodyDecalsReadyImpl() { return BloodFXBootstrap.BloodFXEnabled && BloodFXAssets.IsAvailable && BloodFXAssets.HasBodyPrefabs; }
         internal static bool BodyDecalsReady { get { return Available && BodyDecalsReadyImpl(); } }
-        [MethodImpl(MethodImplOptions.NoInlining)] private static bool BodyPrefabsAvailableImpl() { return BefxAssets.IsAvailable && BefxAssets.HasBodyPrefabs; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool BodyPrefabsAvailableImpl() { return BloodFXAssets.IsAvailable && BloodFXAssets.HasBodyPrefabs; }
         internal static bool BodyPrefabsAvailable { get { return Available && BodyPrefabsAvailableImpl(); } }
-        [MethodImpl(MethodImplOptions.NoInlining)] private static int CreatureBodyDecalCapImpl() { return BefxBootstrap.CreatureBodyDecalCapValue; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static int CreatureBodyDecalCapImpl() { return BloodFXBootstrap.CreatureBodyDecalCapValue; }
         /// <summary>
         /// With BloodFX absent the cap is 0.
         /// </summary>
         internal static int CreatureBodyDecalCap { get { return Available ? CreatureBodyDecalCapImpl() : 0; } }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] private static bool FinisherGoreReadyImpl() { return BefxDirector.FinisherGoreReady; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool FinisherGoreReadyImpl() { return BloodFXDirector.FinisherGoreReady; }
         internal static bool FinisherGoreReady { get { return Available && FinisherGoreReadyImpl(); } }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] private static bool VerboseImpl() { return BefxBootstrap.Verbose; }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static bool VerboseImpl() { return BloodFXBootstrap.Verbose; }
         internal static bool Verbose { get { return Available && VerboseImpl(); } }
-        [MethodImpl(MethodImplOptions.NoInlining)] private static void TraceImpl(string message) { BefxBootstrap.Trace(message); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static void TraceImpl(string message) { BloodFXBootstrap.Trace(message); }
         internal static void Trace(string message) { if (Available) TraceImpl(message); }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] private static string FormatImpl(Vector3 value) { return BefxDirector.Format(value); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static string FormatImpl(Vector3 value) { return BloodFXDirector.Format(value); }
         /// <summary>
         /// Without BloodFX this falls back to Unity formatting with up to three decimals, so traces
         /// still read sensibly.
         /// </summary>
         internal static string Format(Vector3 value) { return Available ? FormatImpl(value) : value.ToString("0.###"); }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] private static long CreatureChannelForImpl(int ownerKey) { return BefxDecalRegistry.ChannelFor(ownerKey, TelviVia.Experience.BloodFX.BodyChannel.Creature); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static long CreatureChannelForImpl(int ownerKey) { return BloodFXDecalRegistry.ChannelFor(ownerKey, TelviVia.Experience.BloodFX.BodyChannel.Creature); }
         /// <summary>
         /// 0 is returned when BloodFX is absent, so callers get no real channel.
         /// </summary>
         internal static long CreatureChannelFor(int ownerKey) { return Available ? CreatureChannelForImpl(ownerKey) : 0L; }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] private static int BodyCountImpl(long channelKey) { return BefxDecalRegistry.BodyCount(channelKey); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static int BodyCountImpl(long channelKey) { return BloodFXDecalRegistry.BodyCount(channelKey); }
         internal static int BodyCount(long channelKey) { return Available ? BodyCountImpl(channelKey) : 0; }
-        [MethodImpl(MethodImplOptions.NoInlining)] private static void ClearBodyChannelImpl(long channelKey) { BefxDecalRegistry.ClearBodyChannel(channelKey); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static void ClearBodyChannelImpl(long channelKey) { BloodFXDecalRegistry.ClearBodyChannel(channelKey); }
         internal static void ClearBodyChannel(long channelKey) { if (Available) ClearBodyChannelImpl(channelKey); }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -92,14 +92,14 @@ namespace TelviVia.Escalations.Bundy
             long channelKey, Transform anchor, Vector3 surface, Vector3 direction,
             in BundyBloodProfile profile, bool final, int cap, string label)
         {
-            var v = new BefxBodyDecals.Profile(
+            var v = new BloodFXBodyDecals.Profile(
                 profile.Radius,
                 profile.MinWidth,
                 profile.MaxWidth,
                 profile.Depth,
                 profile.FrontMargin,
                 profile.HeavyScale);
-            BefxBodyDecals.PlaceAt(
+            BloodFXBodyDecals.PlaceAt(
                 channelKey, anchor, surface, direction, ref v, final: final, cap: cap,
                 label: label, victimRoot: null);
         }
@@ -120,7 +120,7 @@ namespace TelviVia.Escalations.Bundy
             int ownerKey, Transform anchor, Vector3 outward,
             float size, float standoff, float depth, string label)
         {
-            return BefxDirector.PlaceGateProbeDecal(ownerKey, anchor, outward, size, standoff, depth, label) != null;
+            return BloodFXDirector.PlaceGateProbeDecal(ownerKey, anchor, outward, size, standoff, depth, label) != null;
         }
         internal static bool PlaceGateProbeDecal(
             int ownerKey, Transform anchor, Vector3 outward,
@@ -133,11 +133,11 @@ namespace TelviVia.Escalations.Bundy
         private static BundyDecalReception MakeInstanceMaterialReceiveDecalsImpl(Material material, StringBuilder verbose)
         {
             // Any reception value BloodFX adds beyond these two maps to Blocked.
-            switch (BefxDecalSurfaces.MakeInstanceMaterialReceiveDecals(material, verbose))
+            switch (BloodFXDecalSurfaces.MakeInstanceMaterialReceiveDecals(material, verbose))
             {
-                case BefxDecalSurfaces.DecalReception.OpaqueDecalBand:
+                case BloodFXDecalSurfaces.DecalReception.OpaqueDecalBand:
                     return BundyDecalReception.OpaqueDecalBand;
-                case BefxDecalSurfaces.DecalReception.Transparent:
+                case BloodFXDecalSurfaces.DecalReception.Transparent:
                     return BundyDecalReception.Transparent;
                 default:
                     return BundyDecalReception.Blocked;
@@ -151,17 +151,17 @@ namespace TelviVia.Escalations.Bundy
         [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool BeginFinisherGoreImpl(int key, Transform sourceRoot, BundyWoundPose pose, PlayerControllerB victim, Transform bodyAnchor, int bodyIndex, float scale, string label)
         {
-            var targets = new BefxFinisherTargets(victim, bodyAnchor, bodyIndex);
+            var targets = new BloodFXFinisherTargets(victim, bodyAnchor, bodyIndex);
             // The Bundy pose delegate is wrapped in the BloodFX delegate type through its Invoke
             // method.
-            return BefxDirector.BeginFinisherGore(key, sourceRoot, new BefxWoundPose(pose.Invoke), ref targets, scale, label);
+            return BloodFXDirector.BeginFinisherGore(key, sourceRoot, new BloodFXWoundPose(pose.Invoke), ref targets, scale, label);
         }
         internal static bool BeginFinisherGore(int key, Transform sourceRoot, BundyWoundPose pose, PlayerControllerB victim, Transform bodyAnchor, int bodyIndex, float scale, string label)
         {
             return Available && BeginFinisherGoreImpl(key, sourceRoot, pose, victim, bodyAnchor, bodyIndex, scale, label);
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)] private static void EndFinisherGoreImpl(int key, string reason) { BefxDirector.EndFinisherGore(key, reason); }
+        [MethodImpl(MethodImplOptions.NoInlining)] private static void EndFinisherGoreImpl(int key, string reason) { BloodFXDirector.EndFinisherGore(key, reason); }
         internal static void EndFinisherGore(int key, string reason) { if (Available) EndFinisherGoreImpl(key, reason); }
 
         /// <summary>
@@ -237,19 +237,19 @@ namespace TelviVia.Escalations.Bundy
         private static bool RequestFinisherGibImpl(
             PlayerControllerB victim, int bodyIndex, out int kind, out string failure)
         {
-            int mask = BefxGibApi.AuthorizedKindMask(FinisherGibSourceKey);
+            int mask = BloodFXGibApi.AuthorizedKindMask(FinisherGibSourceKey);
             int selected = BundyFinisherGibKind.Select(bodyIndex, mask);
             // A request is still sent for the preferred kind even when nothing is authorized. The
             // call still reports failure and kind stays 0.
             if (selected == 0)
             {
-                BefxGibApi.RequestGib(victim, FinisherGibSourceKey, BundyFinisherGibKind.Preferred(bodyIndex));
+                BloodFXGibApi.RequestGib(victim, FinisherGibSourceKey, BundyFinisherGibKind.Preferred(bodyIndex));
                 kind = 0;
                 failure = "no kind authorized for " + FinisherGibSourceKey +
                     " (the host's source is Off, or gib deaths are unavailable)";
                 return false;
             }
-            if (BefxGibApi.RequestGib(victim, FinisherGibSourceKey, selected))
+            if (BloodFXGibApi.RequestGib(victim, FinisherGibSourceKey, selected))
             {
                 kind = selected;
                 failure = null;
@@ -265,7 +265,7 @@ namespace TelviVia.Escalations.Bundy
             PlayerControllerB victim, out int kind, out string failure)
         {
             // The legacy path always asks for kind 1, whatever the body index.
-            if (BefxGibApi.RequestGib(victim, FinisherGibSourceKey, 1))
+            if (BloodFXGibApi.RequestGib(victim, FinisherGibSourceKey, 1))
             {
                 kind = 1;
                 failure = null;
