@@ -85,8 +85,8 @@ namespace TelviVia.Experience.Diagnostics
             {
                 // Seed the landing edge detector with the current state,
                 // otherwise an already landed ship looks like a rising edge.
-                StartOfRound sor0 = StartOfRound.Instance;
-                _shipWasLanded = sor0 != null && sor0.shipHasLanded;
+                StartOfRound sor = StartOfRound.Instance;
+                _shipWasLanded = sor != null && sor.shipHasLanded;
                 _harmony!.Patch(_rmUpdate,
                     postfix: new HarmonyMethod(AccessTools.Method(typeof(EnemyPathLosCallerCapture), nameof(RoundManagerUpdatePostfix))));
                 _landingHookPatched = true;

@@ -580,7 +580,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // When the saw reach is still zero (escalation has not run yet), the saw layers fall back
         // to AttackVocalDedupSeconds as their inverse-distance bound; otherwise the bound is half
         // the current reach, e.g. a 60 m reach gives 30 m.
-        var fDistAtk = _currentSawAudioMaxDistance > 0f ? _currentSawAudioMaxDistance * 0.5f : AttackVocalDedupSeconds;
+        var sawInverseHalf = _currentSawAudioMaxDistance > 0f ? _currentSawAudioMaxDistance * 0.5f : AttackVocalDedupSeconds;
         // The voice bound is half of the current voice reach, so an outdoor listener also gets the
         // scaled range.
         var voiceInverseHalf = RangeExtensionEnabled ? CurrentVoiceMaxDistance() * 0.5f : AttackVocalDedupSeconds;
@@ -597,11 +597,11 @@ public abstract partial class BundyAIBase : EnemyAI
         ApplyAirAbsorption(
             _sfxOcclude, distance, staticCeiling: 20000f,
             restHeadroomKhzPerMeter: 8f, maxRelaxationHz: 4500f,
-            inverseDistanceMax: fDistAtk, occludedStaticCeiling: 4000f, engineMuffle01: sawMuffle01);
+            inverseDistanceMax: sawInverseHalf, occludedStaticCeiling: 4000f, engineMuffle01: sawMuffle01);
         ApplyAirAbsorption(
             _loopOcclude, distance, staticCeiling: 20000f,
             restHeadroomKhzPerMeter: 8f, maxRelaxationHz: 4500f,
-            inverseDistanceMax: fDistAtk, occludedStaticCeiling: 4000f, engineMuffle01: sawMuffle01);
+            inverseDistanceMax: sawInverseHalf, occludedStaticCeiling: 4000f, engineMuffle01: sawMuffle01);
         ApplyAirAbsorption(
             _nearLoopOcclude, distance, staticCeiling: 20000f,
             restHeadroomKhzPerMeter: 8f, maxRelaxationHz: 4500f,
