@@ -69,8 +69,8 @@ namespace TelviVia.Escalations.Congregation
                 return false;
             }
 
-            float horizontal = (float)Math.Sqrt((double)((offsetX * offsetX) + (offsetZ * offsetZ)));
-            float facing = (float)Math.Sqrt((double)((forwardX * forwardX) + (forwardZ * forwardZ)));
+            float horizontal = (float)Math.Sqrt((offsetX * offsetX) + (offsetZ * offsetZ));
+            float facing = (float)Math.Sqrt((forwardX * forwardX) + (forwardZ * forwardZ));
             // A target straight above or below, or a facing with no horizontal part, has no usable
             // direction and counts as in front.
             if (horizontal < 0.001f || facing < 0.001f)

@@ -660,7 +660,7 @@ public abstract partial class BundyAIBase : EnemyAI
             snapshot.VictimIndex >= 0 && snapshot.VictimIndex < allPlayers.Length
             ? allPlayers[snapshot.VictimIndex]
             : null;
-        int bodyIndex = Mathf.Clamp((int)snapshot.BodyIndex, 0, 2);
+        int bodyIndex = Mathf.Clamp(snapshot.BodyIndex, 0, 2);
         string pairedActionId = ChainsawFinisherActionId(bodyIndex);
         BundyFinisherTimeline timeline = ResolveFinisherTimeline(bodyIndex, snapshot.Start);
         double presentationNow = FinisherClockNow();
@@ -737,7 +737,7 @@ public abstract partial class BundyAIBase : EnemyAI
             return;
 
         _finisherLocalPresentationActive = false;
-        int bodyIndex = Mathf.Clamp((int)_finisherLocalSnapshot.BodyIndex, 0, 2);
+        int bodyIndex = Mathf.Clamp(_finisherLocalSnapshot.BodyIndex, 0, 2);
         GameNetcodeStuff.PlayerControllerB[] allPlayers = StartOfRound.Instance?.allPlayerScripts;
         int victimIndex = _finisherLocalSnapshot.VictimIndex;
         GameNetcodeStuff.PlayerControllerB victim = allPlayers != null &&

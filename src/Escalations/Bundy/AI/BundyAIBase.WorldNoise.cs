@@ -593,7 +593,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // clustering them at the target.
             float distance = Mathf.Sqrt(UnityEngine.Random.value) * noise;
             Vector3 offset = Quaternion.Euler(0f, angle, 0f) * Vector3.forward * distance;
-            Vector3 estimate = ((Component)_strangerTarget).transform.position + offset;
+            Vector3 estimate = _strangerTarget.transform.position + offset;
             _strangerLastKnownPosition = ResolveSnapshotToNavMesh(estimate);
             _strangerLastKnownAt = Time.time;
             _hasStrangerLastKnownPosition = true;
@@ -875,7 +875,7 @@ namespace TelviVia.Escalations.Bundy.AI
             foreach (PlayerControllerB player in players)
             {
                 if (!IsLivingPlayer(player)) continue;
-                float distance = Vector3.Distance(position, ((Component)player).transform.position);
+                float distance = Vector3.Distance(position, player.transform.position);
                 if (distance <= bestDistance)
                 {
                     found = player;
