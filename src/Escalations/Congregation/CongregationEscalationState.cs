@@ -149,10 +149,10 @@ internal static class CongregationEscalationState
     private static NavMeshPath _spawnPath;
     private static readonly SpawnTier[] SpawnTiers =
     {
-        new(60f, 150f, true),
-        new(60f, 150f, false),
-        new(30f, 60f, true),
-        new(30f, 60f, false)
+        new(FarSpawnMinDistance, FarSpawnMaxDistance, true),
+        new(FarSpawnMinDistance, FarSpawnMaxDistance, false),
+        new(NearSpawnMinDistance, FarSpawnMinDistance, true),
+        new(NearSpawnMinDistance, FarSpawnMinDistance, false)
     };
     private static readonly Vector3[] SpawnPathCorners = new Vector3[64];
     private static int _pathCheckFrame = -1;

@@ -2924,7 +2924,7 @@ public sealed class SeraphimEnemyAI : EnemyAI
 
         // Rises 8m over the 3s hold, matching ExecutionLiftMeters. Only the victim's own client
         // moves it, since that client owns the player position.
-        var lift = Vector3.up * (8f / ExecutionHoldSeconds) * Time.deltaTime;
+        var lift = Vector3.up * (ExecutionLiftMeters / ExecutionHoldSeconds) * Time.deltaTime;
         try
         {
             // Moving through the CharacterController keeps collision. When the controller is
