@@ -296,7 +296,7 @@ namespace TelviVia.Escalations.Bundy.AI
             _localForcedCriticalBackstopInstance = this;
             // The backstop deadline sits 2 s past the window, so the normal per-frame expiry
             // always runs first.
-            _localForcedCriticalBackstopDeadline = Time.timeAsDouble + durationSeconds + 2.0;
+            _localForcedCriticalBackstopDeadline = Time.timeAsDouble + durationSeconds + ForcedCriticalBackstopGraceSeconds;
             ReassertVanillaCriticalInjury(victim);
         }
 

@@ -293,7 +293,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 return;
             }
-            _nextStrangerBoundaryRouteLogAt = Time.time + 1.5f;
+            _nextStrangerBoundaryRouteLogAt = Time.time + StrangerBoundaryRouteLogIntervalSeconds;
             LogInfo(
                 $"Stranger boundary pursuit: target={PlayerLabel(target)}, bundyOutside={isOutside}, " +
                 $"targetInside={target != null && target.isInsideFactory}, mode={mode}, " +
@@ -388,7 +388,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 _pendingSmartEntranceReason = "assigned stranger crossing";
                 _pendingSmartEntranceStartedAt = Time.time;
                 _pendingSmartEntrancePauseUntil = 0f;
-                _pendingSmartEntranceDeadline = Time.time + 2.5f;
+                _pendingSmartEntranceDeadline = Time.time + SmartEntranceThresholdFallbackSeconds;
                 _nextPendingSmartEntranceApproachAt = 0f;
                 _pendingSmartEntranceHoldingAtThreshold = false;
                 LogInfo(
@@ -404,11 +404,11 @@ namespace TelviVia.Escalations.Bundy.AI
             // 3 m, or when no complete path to the door exists, it switches to the pause phase.
             if (!_pendingSmartEntranceHoldingAtThreshold && !deadlineReached)
             {
-                if (distance > 3f)
+                if (distance > SmartEntranceThresholdCloseDistance)
                 {
                     if (Time.time >= _nextPendingSmartEntranceApproachAt)
                     {
-                        _nextPendingSmartEntranceApproachAt = Time.time + 0.25f;
+                        _nextPendingSmartEntranceApproachAt = Time.time + SmartEntranceThresholdApproachRefreshSeconds;
                         // The NavMesh point nearest the door is preferred. The route's approach
                         // point is the fallback.
                         if (TryResolveSmartEntranceThresholdApproach(_pendingSmartEntrancePoint, entranceDestination, out Vector3 thresholdStrikeApproach))
@@ -481,10 +481,10 @@ namespace TelviVia.Escalations.Bundy.AI
         private void BeginSmartEntranceThresholdHold(float distance, string mode)
         {
             _pendingSmartEntranceHoldingAtThreshold = true;
-            _pendingSmartEntrancePauseUntil = Time.time + 0.7f;
+            _pendingSmartEntrancePauseUntil = Time.time + SmartEntranceThresholdPauseSeconds;
             HoldAgentWithoutReset();
             FaceActionPoint(_pendingSmartEntrancePoint);
-            PauseForSmartInteraction(0.7f);
+            PauseForSmartInteraction(SmartEntranceThresholdPauseSeconds);
             LogInfo(
                 $"Assigned Stranger crossing holding threshold: entranceId={(_pendingSmartEntrance != null ? _pendingSmartEntrance.entranceId : -1)}, " +
                 $"mode={mode}, distance={distance:F1}m, hold={0.7f:F2}s.");
@@ -862,7 +862,7 @@ namespace TelviVia.Escalations.Bundy.AI
         {
             // Timestamp ticks are converted to milliseconds. The budget is 2 ms.
             return (System.Diagnostics.Stopwatch.GetTimestamp() - started) * 1000.0
-                / System.Diagnostics.Stopwatch.Frequency >= 2.0;
+                / System.Diagnostics.Stopwatch.Frequency >= EntranceApproachMillisecondsPerSweep;
         }
 
         private bool ShouldUseAssignedStrangerEntrance(float entranceDistance, bool reachedApproach, bool stalledNearEntrance)
@@ -874,7 +874,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 return true;
             }
-            if (entranceDistance <= 9f && reachedApproach)
+            if (entranceDistance <= AssignedStrangerEntranceReachedUseDistance && reachedApproach)
             {
                 return true;
             }
@@ -886,7 +886,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // Either a 3 m plan distance or 3 m of remaining path counts as arrival.
             // remainingDistance is read only once no path is pending, since it is not meaningful
             // while a path is still being computed.
-            if (PlanarDistance(transform.position, routeDestination) <= 3f)
+            if (PlanarDistance(transform.position, routeDestination) <= AssignedStrangerEntranceReachedDestinationDistance)
             {
                 return true;
             }
@@ -894,7 +894,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 return false;
             }
-            return agent.remainingDistance <= 3f;
+            return agent.remainingDistance <= AssignedStrangerEntranceReachedDestinationDistance;
         }
 
         private bool IsAssignedStrangerEntranceApproachStalled(
@@ -908,11 +908,11 @@ namespace TelviVia.Escalations.Bundy.AI
             }
             // Stalls further than 30 m from the door never count, so a distant blockage cannot
             // trigger door use.
-            if (PlanarDistance(transform.position, entrancePoint) > 30f)
+            if (PlanarDistance(transform.position, entrancePoint) > AssignedStrangerEntranceStalledUseDistance)
             {
                 return false;
             }
-            bool notMovingLocally = agent.velocity.magnitude <= 0.2f;
+            bool notMovingLocally = agent.velocity.magnitude <= AssignedStrangerEntranceStalledVelocity;
             bool terminalPath = !agent.pathPending
                 && (agent.pathStatus == NavMeshPathStatus.PathPartial || agent.pathStatus == NavMeshPathStatus.PathInvalid);
             bool withinDestinationStop = PlanarDistance(transform.position, routeDestination) <= Mathf.Max(3f, StopDistance + 0.75f);

@@ -80,9 +80,9 @@ public abstract partial class BundyAIBase : EnemyAI
         Vector3 searchStart = _hasLastKnownPursuitPosition ? _lastKnownPursuitPosition : desiredStart;
         // Without an AI node within 55m the search is skipped and blocked for 4s, so the area is
         // not rescanned every tick.
-        if (!HasSearchNodeCandidateNear(searchStart, 55f))
+        if (!HasSearchNodeCandidateNear(searchStart, PursuitSearchWidth))
         {
-            _nextPursuitSearchAllowedAt = Time.time + 4f;
+            _nextPursuitSearchAllowedAt = Time.time + PursuitSearchFailureCooldownSeconds;
             StopPursuitSearchIfActive();
             LogWarning(
                 $"Pursuit search skipped: no AI nodes within {55f:F0}m of start; " +
@@ -93,7 +93,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // An active search is restarted only when its anchor has drifted by more than 6m; smaller
         // shifts keep the current search running.
         if (_pursuitSearch.inProgress &&
-            Vector3.Distance(_pursuitSearch.currentSearchStartPosition, searchStart) > 6f)
+            Vector3.Distance(_pursuitSearch.currentSearchStartPosition, searchStart) > NavigationSearchRestartDistance)
         {
             StopSearch(_pursuitSearch);
         }
@@ -101,8 +101,8 @@ public abstract partial class BundyAIBase : EnemyAI
         if (!_pursuitSearch.inProgress)
         {
             ResetPursuitSearchRoutine();
-            _pursuitSearch.searchWidth = 55f;
-            _pursuitSearch.searchPrecision = 5f;
+            _pursuitSearch.searchWidth = PursuitSearchWidth;
+            _pursuitSearch.searchPrecision = PursuitSearchPrecision;
             _pursuitSearch.randomized = true;
             _pursuitSearch.onlySearchNodesInLOS = false;
             StartSearch(searchStart, _pursuitSearch);
@@ -176,7 +176,7 @@ public abstract partial class BundyAIBase : EnemyAI
             && _strangerPerceptionState == StrangerPerceptionState.Track
             && Time.time >= _nextBlockedPursuitRecoveryPingAt)
         {
-            _nextBlockedPursuitRecoveryPingAt = Time.time + 6f;
+            _nextBlockedPursuitRecoveryPingAt = Time.time + BlockedPursuitRecoveryPingIntervalSeconds;
             BeginStrangerPings("blocked pursuit destination -- re-anchoring on a fresh ping");
             restartedPings = true;
         }
@@ -187,7 +187,7 @@ public abstract partial class BundyAIBase : EnemyAI
             return;
         }
 
-        _nextBlockedPursuitRecoveryLogAt = Time.time + 10f;
+        _nextBlockedPursuitRecoveryLogAt = Time.time + BlockedPursuitRecoveryLogIntervalSeconds;
         LogWarning(
             $"[BundyPursuitStall] blocked pursuit destination with no recovery available: " +
             $"target={PlayerLabel(target)}, state={_strangerPerceptionState.ToString().ToUpperInvariant()}, " +
@@ -269,7 +269,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // A gap of more than 2s since the last tick is treated as a new episode: the timer
         // restarts and all warp and roam escalation is cleared.
         if (_blockedPursuitTarget == target
-            && now - _blockedPursuitLastTickAt > 2f)
+            && now - _blockedPursuitLastTickAt > BlockedPursuitEpisodeGapSeconds)
         {
             _blockedPursuitStartedAt = now;
             _blockedPursuitEpisodeSameSide = IsBlockedPursuitTargetSameSide(target);
@@ -378,7 +378,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // At most four candidates are examined per tick; the cursor persists, so a long list is
         // worked through over several ticks.
         int teleportsThisTick = 0;
-        while (teleportsThisTick < 4
+        while (teleportsThisTick < BlockedPursuitWarpCandidatesPerTick
             && _blockedPursuitWarpCursor < _blockedPursuitWarpCandidateCount)
         {
             teleportsThisTick++;
@@ -394,7 +394,7 @@ public abstract partial class BundyAIBase : EnemyAI
 
             // Candidates were filtered for nearby players when the sweep was built, but players
             // may have moved since, so the landing is checked again here.
-            if (CountLivingPlayersNear(warpPosition, 12f) > 0
+            if (CountLivingPlayersNear(warpPosition, BlockedPursuitWarpMinPlayerDistance) > 0
                 || IsPositionObservedByAnyLivingPlayer(warpPosition))
             {
                 continue;
@@ -447,7 +447,7 @@ public abstract partial class BundyAIBase : EnemyAI
         }
 
         // No landing connects to the destination: back off before sweeping again.
-        _nextBlockedPursuitWarpAttemptAt = Time.time + 5f;
+        _nextBlockedPursuitWarpAttemptAt = Time.time + BlockedPursuitWarpNoLandingRetrySeconds;
         if (Time.time >= _nextBlockedPursuitWarpLogAt)
         {
             _nextBlockedPursuitWarpLogAt =
@@ -486,7 +486,7 @@ public abstract partial class BundyAIBase : EnemyAI
         }
 
         Vector3 currentPosition = transform.position;
-        float minimumDistanceSq = 4f * 4f;
+        float minimumDistanceSq = BlockedPursuitWarpMinSelfDistance * BlockedPursuitWarpMinSelfDistance;
         for (int i = 0; i < nodes.Length; i++)
         {
             GameObject node = nodes[i];
@@ -512,7 +512,7 @@ public abstract partial class BundyAIBase : EnemyAI
                 continue;
             }
 
-            if (CountLivingPlayersNear(candidatePosition, 12f) > 0)
+            if (CountLivingPlayersNear(candidatePosition, BlockedPursuitWarpMinPlayerDistance) > 0)
             {
                 continue;
             }
@@ -576,7 +576,7 @@ public abstract partial class BundyAIBase : EnemyAI
 
     private void DeferBlockedPursuitWarp(PlayerControllerB target, float blockedFor, string observed)
     {
-        _nextBlockedPursuitWarpAttemptAt = Time.time + 2f;
+        _nextBlockedPursuitWarpAttemptAt = Time.time + BlockedPursuitWarpObservedRetrySeconds;
         if (Time.time >= _nextBlockedPursuitWarpLogAt)
         {
             _nextBlockedPursuitWarpLogAt =
@@ -718,7 +718,7 @@ public abstract partial class BundyAIBase : EnemyAI
             return true;
         }
 
-        _nextBlockedEntranceFallbackRetryAt = Time.time + 3f;
+        _nextBlockedEntranceFallbackRetryAt = Time.time + BlockedEntranceFallbackRetrySeconds;
         MaybeLogBlockedEntranceFallbackProgress(target, entrance, entranceDistance, "crossing-declined");
         HoldAgentWithoutReset();
         FaceActionPoint(entrancePoint);
@@ -737,7 +737,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // frame.
         if (Time.time >= _nextBlockedEntranceFallbackIssueAt)
         {
-            _nextBlockedEntranceFallbackIssueAt = Time.time + 1f;
+            _nextBlockedEntranceFallbackIssueAt = Time.time + BlockedEntranceFallbackReissueSeconds;
             Vector3 sampled = entrancePoint;
             // Sampling uses the agent's own area mask when available, so the point lands on a
             // surface this agent can use.

@@ -52,7 +52,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // near the same spot therefore never restarts the 30 s clock. The NegativeInfinity
             // check seeds the first sample after a reset: best becomes the current distance and
             // the clock starts now.
-            if (distance < _boundaryEntryBestEntranceDistance - 2f ||
+            if (distance < _boundaryEntryBestEntranceDistance - BoundaryEntryFailsafeProgressMeters ||
                 float.IsNegativeInfinity(_boundaryEntryLastProgressAt))
             {
                 _boundaryEntryBestEntranceDistance =
@@ -63,7 +63,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // Within 6 m of the entrance, Bundy is treated as arriving rather than stalled, even
             // if the best distance stopped improving.
-            if (distance <= 6f)
+            if (distance <= BoundaryEntryFailsafeMinEntranceDistance)
             {
                 _boundaryEntryLastProgressAt = Time.time;
                 return;
@@ -74,7 +74,7 @@ namespace TelviVia.Escalations.Bundy.AI
             float stuckFor = Time.time - _boundaryEntryLastProgressAt;
             // The retry time spaces out attempts after a deferred or failed pick, resolve or
             // commit. It is reset to 0 only by ResetBoundaryEntryFailsafe.
-            if (stuckFor < 30f || Time.time < _nextBoundaryEntryFailsafeRetryAt)
+            if (stuckFor < BoundaryEntryFailsafeSeconds || Time.time < _nextBoundaryEntryFailsafeRetryAt)
             {
                 return;
             }
@@ -85,7 +85,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 // The stall clock is not reset, so once the 2 s back-off passes the attempt
                 // repeats immediately.
-                _nextBoundaryEntryFailsafeRetryAt = Time.time + 2f;
+                _nextBoundaryEntryFailsafeRetryAt = Time.time + BoundaryEntryFailsafeRetrySeconds;
                 return;
             }
 
@@ -94,7 +94,7 @@ namespace TelviVia.Escalations.Bundy.AI
             if (!TryResolveSmartEntranceLanding(entrance, "boundary-entry failsafe (#317)",
                     out Vector3 landing))
             {
-                _nextBoundaryEntryFailsafeRetryAt = Time.time + 2f;
+                _nextBoundaryEntryFailsafeRetryAt = Time.time + BoundaryEntryFailsafeRetrySeconds;
                 return;
             }
 
@@ -106,7 +106,7 @@ namespace TelviVia.Escalations.Bundy.AI
             bool seenLanding = !seenOrigin && IsPositionObservedByAnyLivingPlayer(landing);
             if (!BundyUnseenWarpPolicy.MayWarp(seenOrigin, seenLanding))
             {
-                _nextBoundaryEntryFailsafeRetryAt = Time.time + 2f;
+                _nextBoundaryEntryFailsafeRetryAt = Time.time + BoundaryEntryFailsafeRetrySeconds;
                 // The warning is throttled separately from the 2 s retry, so deferrals repeat
                 // quietly between log lines.
                 if (Time.time >= _nextBoundaryEntryFailsafeLogAt)
@@ -141,7 +141,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 // Landing not committed this try — keep trying on the cadence rather than
                 // leaving the failsafe wedged.
-                _nextBoundaryEntryFailsafeRetryAt = Time.time + 2f;
+                _nextBoundaryEntryFailsafeRetryAt = Time.time + BoundaryEntryFailsafeRetrySeconds;
             }
         }
 
@@ -242,7 +242,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // Two samples at 0.5 m and head height are taken so a low cover edge hiding one of
             // them does not hide the whole body.
-            Vector3 footSample = groundPosition + Vector3.up * 0.5f;
+            Vector3 footSample = groundPosition + Vector3.up * BundyUnseenWarpPolicy.ObserverLowSampleHeight;
             Vector3 headSample = groundPosition + Vector3.up * StrangerSightHeadFallbackHeight;
             for (int i = 0; i < players.Length; i++)
             {
@@ -584,12 +584,12 @@ namespace TelviVia.Escalations.Bundy.AI
         {
             // 65 m is used both as the target-distance gate and as the player-proximity radius.
             // Recovery is deferred only when both are far.
-            if (huntTargetDistance <= 65f)
+            if (huntTargetDistance <= MovementRecoveryActivePlayerRange)
             {
                 return false;
             }
 
-            return CountLivingPlayersNear(transform.position, 65f) <= 0;
+            return CountLivingPlayersNear(transform.position, MovementRecoveryActivePlayerRange) <= 0;
         }
 
         private bool TryRecoverStuckMovement(PlayerControllerB huntTarget)
@@ -645,7 +645,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // recovery search it must also have escaped the search, so shuffling in place does not
             // end recovery.
             if (!velocityStalled &&
-                PlanarDistance(position, _lastMovementProgressPosition) >= 0.18f &&
+                PlanarDistance(position, _lastMovementProgressPosition) >= MovementStuckMinProgress &&
                 (!_stuckRecoverySearchActive || StuckRecoverySearchEscaped()))
             {
                 CancelStuckRecoverySearch();
@@ -657,7 +657,7 @@ namespace TelviVia.Escalations.Bundy.AI
             float stuckFor = Time.time - _lastMovementProgressAt;
             // A velocity stall (wanting speed but barely moving) is trusted sooner: 0.75 s instead
             // of 1.5 s.
-            float stuckThreshold = velocityStalled ? 0.75f : 1.5f;
+            float stuckThreshold = velocityStalled ? MovementVelocityStallCheckSeconds : MovementStuckCheckSeconds;
             if (stuckFor < stuckThreshold ||
                 (!_stuckRecoverySearchActive && Time.time < _nextStuckRecoveryAt))
             {
@@ -686,7 +686,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             CancelStuckRecoverySearch();
             // A 1.25 s cooldown between completed searches stops back-to-back reroutes or warps.
-            _nextStuckRecoveryAt = Time.time + 1.25f;
+            _nextStuckRecoveryAt = Time.time + MovementStuckRecoveryCooldownSeconds;
             if (outcome == StuckRecoverySearchOutcome.Rerouted)
             {
                 agent.ResetPath();
@@ -787,7 +787,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 return false;
             }
 
-            return Time.time - _movementVelocityStallSince >= 0.5f;
+            return Time.time - _movementVelocityStallSince >= MovementVelocityStallSeconds;
         }
 
         private bool TryLocalSidestepRecovery(PlayerControllerB huntTarget, float stuckFor)
@@ -803,7 +803,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // A collision normal from the last 1.5 s is preferred; otherwise Bundy's facing stands
             // in for the blocking direction.
-            Vector3 blockNormal = Time.time - _lastMovementClampHitAt <= 1.5f
+            Vector3 blockNormal = Time.time - _lastMovementClampHitAt <= MovementClampHitMemorySeconds
                 ? _lastMovementClampHitNormal
                 : transform.forward;
             blockNormal.y = 0f;
@@ -826,16 +826,16 @@ namespace TelviVia.Escalations.Bundy.AI
             bool found = false;
             Vector3 bestPosition = origin;
             float bestDistance = float.PositiveInfinity;
-            for (int i = 0; i < 6; i++)
+            for (int i = 0; i < MovementSidestepSampleCount; i++)
             {
                 // Alternate sides, reaching a little further every pair of probes.
                 float sign = i % 2 == 0 ? 1f : -1f;
                 // Integer division pairs the probes: reaches are 1, 1, 1.25, 1.25, 1.5, 1.5 m,
                 // alternating left and right.
-                float reach = Mathf.Lerp(1f, 1.5f, (i / 2) / 2f);
+                float reach = Mathf.Lerp(MovementSidestepMinDistance, MovementSidestepMaxDistance, (i / 2) / 2f);
                 // A probe counts only if it snaps to the navmesh within 0.6 m and a straight
                 // navmesh line reaches it from where Bundy stands.
-                if (!NavMesh.SamplePosition(origin + side * (sign * reach), out NavMeshHit hit, 0.6f, areaMask) ||
+                if (!NavMesh.SamplePosition(origin + side * (sign * reach), out NavMeshHit hit, MovementSidestepSampleRadius, areaMask) ||
                     NavMesh.Raycast(origin, hit.position, out _, areaMask))
                 {
                     continue;
@@ -854,7 +854,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // The cooldown is applied whether or not a spot was found, so failed probing is not
             // repeated every tick.
-            _nextMovementSidestepAt = Time.time + 2.5f;
+            _nextMovementSidestepAt = Time.time + MovementSidestepCooldownSeconds;
             if (!found)
             {
                 return false;
@@ -864,8 +864,8 @@ namespace TelviVia.Escalations.Bundy.AI
             movingTowardsTargetPlayer = false;
             moveTowardsDestination = true;
             SetDestinationToPosition(bestPosition);
-            HoldLocomotionIntent(0.4f);
-            _movementSidestepHoldUntil = Time.time + 0.4f;
+            HoldLocomotionIntent(MovementSidestepHoldSeconds);
+            _movementSidestepHoldUntil = Time.time + MovementSidestepHoldSeconds;
             _movementVelocityStallSince = 0f;
             ResetMovementProgressTracker();
             LogMovementRecoveryWarning(

@@ -82,7 +82,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // With no catalog entry for the body index, an unpaired timeline is built from fixed
             // timings starting at the same network start.
-            return BundyFinisherTimeline.Unpaired(start, 10d, 14d, 1.5);
+            return BundyFinisherTimeline.Unpaired(start, FinisherImpactFallbackSeconds, BundyFinisherTimeline.FallbackRecoverSeconds, BundyFinisherTimeline.GrabFallbackSeconds);
         }
         private bool TryStartChainsawVictimInteractionsLocal(
             PlayerControllerB victim,
@@ -290,7 +290,7 @@ namespace TelviVia.Escalations.Bundy.AI
                     now,
                     blood,
                     _finisherLocalTimeline.At(BundyFinisherMilestone.Kill),
-                    0.35);
+                    BundyFinisherClock.OneShotGraceSeconds);
             // Deferred returns before any flag is set, so the next timeline tick re-evaluates the
             // onset.
             if (onset == BundyFinisherBloodOnset.NotYet)

@@ -93,7 +93,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // Converts raw Stopwatch ticks to milliseconds; the pursuit fallback search stops once
             // 2 ms have passed since the given start timestamp.
             double elapsed = (Stopwatch.GetTimestamp() - started) * 1000d / Stopwatch.Frequency;
-            return elapsed >= 2d;
+            return elapsed >= PursuitFallbackMillisecondsPerInterval;
         }
 
         private PursuitReachabilityStatus CompletePursuitFallbackSearch(bool succeeded, Vector3 result, string mode, out Vector3 resolved, out string navigationMode)
@@ -155,7 +155,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
             // For example, a ping interval of 0.4 is clamped to 1 and gives a 2 s limit; an
             // interval of 3 gives 6 s.
-            float limit = Mathf.Max(1f, GetEffectiveStrangerPingInterval()) * 2f;
+            float limit = Mathf.Max(1f, GetEffectiveStrangerPingInterval()) * PursuitFallbackContinuationPingIntervals;
             return Time.time - _pursuitFallbackSearchStartedAt > limit;
         }
 
@@ -192,17 +192,17 @@ namespace TelviVia.Escalations.Bundy.AI
             // position each stay within tolerance of when the entry was stored. 1.25 units is
             // allowed for the first two and 2.5 for self.
             Vector3 targetPosition = GetPursuitCacheTargetPosition(target, desired);
-            if (Vector3.Distance(targetPosition, _cachedPursuitFallbackTargetPosition) > 1.25f)
+            if (Vector3.Distance(targetPosition, _cachedPursuitFallbackTargetPosition) > NavigationPathCacheTargetMoveTolerance)
             {
                 return false;
             }
 
-            if (Vector3.Distance(desired, _cachedPursuitFallbackDesired) > 1.25f)
+            if (Vector3.Distance(desired, _cachedPursuitFallbackDesired) > NavigationPathCacheTargetMoveTolerance)
             {
                 return false;
             }
 
-            if (Vector3.Distance(transform.position, _cachedPursuitFallbackOrigin) > 2.5f)
+            if (Vector3.Distance(transform.position, _cachedPursuitFallbackOrigin) > NavigationPathCacheSelfMoveTolerance)
             {
                 return false;
             }
@@ -224,7 +224,7 @@ namespace TelviVia.Escalations.Bundy.AI
             _cachedPursuitFallbackDesired = desired;
             _cachedPursuitFallbackResolved = resolved;
             _cachedPursuitFallbackMode = navigationMode;
-            _pursuitFallbackCacheUntil = Time.time + (succeeded ? 0.75f : 1.5f);
+            _pursuitFallbackCacheUntil = Time.time + (succeeded ? NavigationFallbackSuccessCacheSeconds : NavigationFallbackFailureCacheSeconds);
         }
 
         private Vector3 GetPursuitCacheTargetPosition(PlayerControllerB target, Vector3 desired)
@@ -292,14 +292,14 @@ namespace TelviVia.Escalations.Bundy.AI
         {
             // Each step is capped at 2 ms and at what is left of the per-frame budget shared by
             // all searches. It evaluates at most 4 candidates.
-            double available = Math.Min(2d, NavSearchBudgetRemainingMilliseconds());
+            double available = Math.Min(ReachableNavPointMillisecondsPerInterval, NavSearchBudgetRemainingMilliseconds());
             if (available <= 0d)
             {
                 return;
             }
             long budgetStarted = Stopwatch.GetTimestamp();
             int evaluated = 0;
-            while (evaluated < 4 && _reachableNavPointSearchRadiusIndex < PursuitFallbackSearchRadii.Length)
+            while (evaluated < ReachableNavPointCandidatesPerInterval && _reachableNavPointSearchRadiusIndex < PursuitFallbackSearchRadii.Length)
             {
                 EvaluateNextReachableNavPointCandidate();
                 evaluated++;
@@ -394,7 +394,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 }
                 // A different request may replace a running search only after it has run 3 s. This
                 // keeps alternating callers from restarting each other forever.
-                if (Time.time - _reachableNavPointSearchStartedAt < 3f)
+                if (Time.time - _reachableNavPointSearchStartedAt < ReachableNavPointSearchStealSeconds)
                 {
                     return false;
                 }
@@ -440,7 +440,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 Origin = transform.position,
                 Result = bestPoint,
                 Mode = mode,
-                Until = Time.time + (found ? 0.75f : 1.5f),
+                Until = Time.time + (found ? NavigationFallbackSuccessCacheSeconds : NavigationFallbackFailureCacheSeconds),
             });
             // Cancel runs after the cache store, so the next query for this center hits the cache
             // instead of starting a new search.
@@ -610,7 +610,7 @@ namespace TelviVia.Escalations.Bundy.AI
         {
             // Counts as escaped once the creature has moved 0.75 units on the horizontal plane
             // from where the search began.
-            return _stuckRecoverySearchActive && PlanarDistance(transform.position, _stuckRecoverySearchStartPosition) >= 0.75f;
+            return _stuckRecoverySearchActive && PlanarDistance(transform.position, _stuckRecoverySearchStartPosition) >= StuckRecoveryCancelProgressMeters;
         }
 
         private void BeginStuckRecoverySearchStage(StuckRecoverySearchStage stage)
@@ -666,10 +666,10 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // Fixed from the stuck time recorded when the search began; later stuck time does not
             // unlock warping.
-            bool allowWarpStage = _stuckRecoverySearchStartStuckFor >= 3.25f;
+            bool allowWarpStage = _stuckRecoverySearchStartStuckFor >= MovementStuckWarpAfterSeconds;
             _stuckRecoverySearchAdvancedFrame = Time.frameCount;
             RefreshStuckRecoveryScoringAnchors();
-            double available = Math.Min(2d, NavSearchBudgetRemainingMilliseconds());
+            double available = Math.Min(StuckRecoveryMillisecondsPerInterval, NavSearchBudgetRemainingMilliseconds());
             if (available <= 0d)
             {
                 return StuckRecoverySearchOutcome.Pending;
@@ -693,7 +693,7 @@ namespace TelviVia.Escalations.Bundy.AI
             int evaluated = 0;
             // Stage transitions don't count toward the 4 evaluations. A null or empty warp list
             // then ends as Exhausted in the same call.
-            while (evaluated < 4)
+            while (evaluated < StuckRecoveryCandidatesPerInterval)
             {
                 GameObject[] nodes = _stuckRecoverySearchNodes;
                 // A null list is treated as exhausted, so the index is never out of range.

@@ -647,7 +647,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 BundySawContactMaterial.Flesh,
                 point,
                 outward.sqrMagnitude > 0.0001f ? outward.normalized : -transform.forward,
-                0.35f,
+                BundySawContactSender.FleshHoldSeconds,
                 BundySawContactFlags.None);
         }
 
@@ -747,7 +747,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 return;
             }
 
-            _nextSawSweepProbeAt = Time.time + 0.1f;
+            _nextSawSweepProbeAt = Time.time + BundySawContactSender.SweepProbeIntervalSeconds;
             if (!_chainsawBladeHitbox.TryGetBladeSegment(
                     out Vector3 segmentStart,
                     out Vector3 segmentEnd,
@@ -815,7 +815,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 _sawSweepMaterial,
                 nearestPoint,
                 nearestNormal,
-                0.25f,
+                BundySawContactSender.SweepReleaseSeconds,
                 BundySawContactFlags.None);
         }
 

@@ -923,7 +923,7 @@ namespace TelviVia.Escalations.Bundy.AI
             _activeChainsawFinisherUsesInteractions = false;
             _activePairedActionId = null;
             // Conservative lock until the clip's structured finisher keys are applied below.
-            BeginTimedAction(ActionKind.Finisher, victim, 10f, 14f, 14f, 1.5);
+            BeginTimedAction(ActionKind.Finisher, victim, FinisherImpactFallbackSeconds, FinisherEndFallbackSeconds, FinisherEndFallbackSeconds, BundyFinisherTimeline.GrabFallbackSeconds);
             _grabbedTarget = victim;
             PreparePairedFinisherMovement(victim);
             bool victimReady = IsPairedFinisherVictimReady(victim, entryIndex, bodyIndex);

@@ -23,7 +23,7 @@ public abstract partial class BundyAIBase : EnemyAI
             return false;
         }
 
-        float pullStartAnimSeconds = 3.25f;
+        float pullStartAnimSeconds = PullStartFallbackSeconds;
         BeginTimedAction(ActionKind.PullStart, target, 0f, pullStartAnimSeconds, pullStartAnimSeconds);
         // These flags are reset for every pull start so UpdatePullStartCompletion can retime and
         // detect the new clip.
@@ -55,7 +55,7 @@ public abstract partial class BundyAIBase : EnemyAI
     /// Hinge cuts reuse attack index 4 and other cuts use index 3, so door timing follows those
     /// basic attacks' impact and recover delays.
     /// </summary>
-    private static int DoorSawAttack(BundyDoorSawKind kind) => kind == BundyDoorSawKind.Hinge ? 4 : 3;
+    private static int DoorSawAttack(BundyDoorSawKind kind) => kind == BundyDoorSawKind.Hinge ? HingeSawAttackIndex : DoorSawAttackIndex;
 
     internal float DoorSawSeconds(BundyDoorSawKind kind) =>
         GetBasicAttackRecoverDelay(DoorSawAttack(kind));
@@ -152,7 +152,7 @@ public abstract partial class BundyAIBase : EnemyAI
 
         // A near-zero stopping distance brings the agent onto the stand point itself.
         // RestoreStopDistance must undo this afterwards.
-        agent.stoppingDistance = 0.1f;
+        agent.stoppingDistance = DoorSawApproachStopMetres;
         IssueRawAgentDestination(standPoint);
     }
 
@@ -253,7 +253,7 @@ public abstract partial class BundyAIBase : EnemyAI
                 _pullStartRetimed = true;
                 // The deadline counts from the action start, not now; the clip length plus 0.15s
                 // is capped at 6s. For example, a 2.8s clip started at t=10 ends at t=12.95.
-                float clipEnd = _actionStartedAt + Mathf.Min(clipLength + 0.15f, 6f);
+                float clipEnd = _actionStartedAt + Mathf.Min(clipLength + PullStartClipEndTailSeconds, PullStartMaxRetimedSeconds);
                 LogInfo($"PullStart retimed to clip: length={clipLength:F2}s, "
                         + $"ends in {clipEnd - Time.time:F2}s (dead {3.25f:F2}s fallback window bypassed).");
                 _actionRecoverFallbackAt = clipEnd;

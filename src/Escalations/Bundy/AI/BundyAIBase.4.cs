@@ -875,7 +875,7 @@ public abstract partial class BundyAIBase : EnemyAI
         }
 
         // Watchdog: apart from capture, a knockdown lasting more than 18 seconds is force-ended.
-        if (!_rigCaptured && Time.time - _staggerKnockdownStartedAt > 18f)
+        if (!_rigCaptured && Time.time - _staggerKnockdownStartedAt > KnockdownMaxTotalSeconds)
         {
             ExitStaggerKnockdown("watchdog timeout");
             return;

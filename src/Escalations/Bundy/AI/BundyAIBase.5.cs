@@ -78,7 +78,7 @@ public abstract partial class BundyAIBase : EnemyAI
             PlayKnockdownScream();
             // The hold lasts 8 to 10 seconds. It is sent in the RPC below, and clients clamp it to
             // the same range.
-            _knockdownHoldOverrideSeconds = UnityEngine.Random.Range(8.0f, 10.0f);
+            _knockdownHoldOverrideSeconds = UnityEngine.Random.Range(KnockdownHoldMinSeconds, KnockdownHoldMaxSeconds);
             SetKnockdownHoldClientRpc(_knockdownHoldOverrideSeconds);
         }
 
@@ -192,14 +192,14 @@ public abstract partial class BundyAIBase : EnemyAI
     private float CurrentKnockdownHoldSeconds() =>
         _knockdownHoldOverrideSeconds > 0.0f
             ? _knockdownHoldOverrideSeconds
-            : 8.0f;
+            : KnockdownHoldMinSeconds;
 
     [ClientRpc]
     private void SetKnockdownHoldClientRpc(float holdSeconds)
     {
         // Clamped to the same 8-10s range the server rolls in, so a stray value cannot stretch or
         // shorten the hold.
-        _knockdownHoldOverrideSeconds = Mathf.Clamp(holdSeconds, 8.0f, 10.0f);
+        _knockdownHoldOverrideSeconds = Mathf.Clamp(holdSeconds, KnockdownHoldMinSeconds, KnockdownHoldMaxSeconds);
     }
 
     private void ExitStaggerKnockdown(string reason)
@@ -278,7 +278,7 @@ public abstract partial class BundyAIBase : EnemyAI
         if (Time.time < _nextKnockdownRecoveryTauntAt)
             return;
 
-        _nextKnockdownRecoveryTauntAt = Time.time + 8.0f;
+        _nextKnockdownRecoveryTauntAt = Time.time + KnockdownRecoveryTauntCooldownSeconds;
         _tauntPending = true;
         // A sprint follows the taunt only when this enemy uses an overhead sprint and the option
         // is on.

@@ -253,7 +253,7 @@ namespace TelviVia.Escalations.Bundy.AI
             UpdateSwingWhoosh(speed);
             // Pitch is read from a smoothed speed.
             _loopModSmoothedSpeed = Mathf.Lerp(_loopModSmoothedSpeed, speed,
-                1f - Mathf.Exp(-dt / 0.07f));
+                1f - Mathf.Exp(-dt / LoopModulationSmoothingSeconds));
             var proximity = UpdateBladeProximity(dt);
             UpdateSawBog(dt);
             if (_loopLayeredActive)
@@ -264,10 +264,10 @@ namespace TelviVia.Escalations.Bundy.AI
             // Held blade contact bites harder the closer you are: the swell scales with proximity.
             var swellTarget = Time.time < _loopSwellUntil ? 1f : 0f;
             var effectiveSwell = BladeProximityModulationEnabled
-                ? swellTarget * Mathf.Lerp(0.3f, 1f, proximity)
+                ? swellTarget * Mathf.Lerp(SwingSwellProximityFloor, 1f, proximity)
                 : swellTarget;
             _loopSwellCurrent = Mathf.Lerp(_loopSwellCurrent, effectiveSwell,
-                1f - Mathf.Exp(-dt / 0.12f));
+                1f - Mathf.Exp(-dt / LoopSwellLerpSeconds));
 
             // Speech ducking, smoothed so transitions stay click-free.
             var duckTarget = Time.time < _movementLoopSpeechDuckUntil ? LoopSpeechDuckGain : 1f;
@@ -276,7 +276,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 duckTarget = Mathf.Lerp(duckTarget, 1f, _loopSwellCurrent);
             }
             _loopDuckGainCurrent = Mathf.Lerp(_loopDuckGainCurrent, duckTarget,
-                1f - Mathf.Exp(-dt / 0.05f));
+                1f - Mathf.Exp(-dt / LoopDuckLerpSeconds));
 
             var effectivePitch = 1f;
             var pitchWithToneBoost = 0f;
@@ -287,24 +287,24 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 // Each m/s adds 0.06 to pitch, e.g. 5 m/s gives 1.3 before the cap; the tone boost
                 // is capped at 0.3.
-                effectivePitch = Mathf.Min(LoopModulationMaxPitch, 1f + _loopModSmoothedSpeed * 0.06f);
-                pitchWithToneBoost = Mathf.Min(0.3f, _loopModSmoothedSpeed * 0.06f);
+                effectivePitch = Mathf.Min(LoopModulationMaxPitch, 1f + _loopModSmoothedSpeed * LoopModulationPitchPerSpeed);
+                pitchWithToneBoost = Mathf.Min(LoopModulationMaxVolumeBoost, _loopModSmoothedSpeed * LoopModulationVolumePerSpeed);
                 // The held-contact strain climb: upward only, capped.
-                effectivePitch = Mathf.Min(LoopModulationAbsoluteMaxPitch, effectivePitch + 0.16f * _loopSwellCurrent);
-                pitchWithToneBoost += 0.25f * _loopSwellCurrent;
+                effectivePitch = Mathf.Min(LoopModulationAbsoluteMaxPitch, effectivePitch + LoopSwellPitchBoost * _loopSwellCurrent);
+                pitchWithToneBoost += LoopSwellVolumeBoost * _loopSwellCurrent;
                 // An adjacent blade gets a slightly higher idle.
                 if (BladeProximityModulationEnabled)
                 {
-                    effectivePitch = Mathf.Min(LoopModulationAbsoluteMaxPitch, effectivePitch + 0.05f * proximity);
+                    effectivePitch = Mathf.Min(LoopModulationAbsoluteMaxPitch, effectivePitch + BladeProximityPitchBoost * proximity);
                 }
 
                 // Taunt throttle-play: a slow throb over the taunt plus a sharper kick on each stomp.
                 if (TauntLoopOscillationEnabled && IsTauntClipPlaying())
                 {
                     // Sine at 0.55 Hz, remapped from -1..1 to 0..1.
-                    var pump = Mathf.Sin(Time.time * 0.55f * Mathf.PI * 2f) * 0.5f + 0.5f;
-                    effectivePitch = Mathf.Min(LoopModulationAbsoluteMaxPitch, effectivePitch + 0.05f * pump);
-                    pitchWithToneBoost += 0.07f * pump;
+                    var pump = Mathf.Sin(Time.time * TauntLoopIdleOscillationHz * Mathf.PI * 2f) * 0.5f + 0.5f;
+                    effectivePitch = Mathf.Min(LoopModulationAbsoluteMaxPitch, effectivePitch + TauntLoopIdleOscillationPitch * pump);
+                    pitchWithToneBoost += TauntLoopIdleOscillationVolume * pump;
                     var sinceStomp = Time.time - _tauntLoopStompBlipAt;
                     if (sinceStomp >= 0f && sinceStomp < TauntLoopStompBlipSeconds)
                     {
@@ -312,15 +312,15 @@ namespace TelviVia.Escalations.Bundy.AI
                         // full.
                         var stompKick = 1f - sinceStomp / TauntLoopStompBlipSeconds;
                         stompKick *= stompKick;
-                        effectivePitch = Mathf.Min(LoopModulationAbsoluteMaxPitch, effectivePitch + 0.12f * stompKick);
-                        pitchWithToneBoost += 0.16f * stompKick;
+                        effectivePitch = Mathf.Min(LoopModulationAbsoluteMaxPitch, effectivePitch + TauntLoopStompBlipPitch * stompKick);
+                        pitchWithToneBoost += TauntLoopStompBlipVolume * stompKick;
                     }
                 }
             }
 
             if (BladeProximityModulationEnabled)
             {
-                pitchWithToneBoost += 0.4f * proximity;
+                pitchWithToneBoost += BladeProximityCarryVolumeBoost * proximity;
             }
 
             if (swingModulationEnabled)
@@ -330,7 +330,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 {
                     _loopWobbleSeed = (GetInstanceID() & 1023) * 0.117f + 0.313f;
                 }
-                var wobble = (Mathf.PerlinNoise(Time.time * 1.1f, _loopWobbleSeed) - 0.5f) * 2f * LoopWobbleDepth;
+                var wobble = (Mathf.PerlinNoise(Time.time * LoopWobbleRate, _loopWobbleSeed) - 0.5f) * 2f * LoopWobbleDepth;
                 // The lower clamp bound is FinisherGoreBedVolume, a volume setting, not a pitch
                 // constant; the floor therefore moves with that value.
                 effectivePitch = Mathf.Clamp(effectivePitch + wobble, FinisherGoreBedVolume, LoopModulationAbsoluteMaxPitch);
@@ -343,7 +343,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // Negative infinity marks the ramp as idle; it is reset once the ramp completes.
             if (!float.IsNegativeInfinity(_loopStartRampBeginAt))
             {
-                var t = (Time.time - _loopStartRampBeginAt) / 0.6f;
+                var t = (Time.time - _loopStartRampBeginAt) / LoopStartRampSeconds;
                 if (t >= 1f)
                 {
                     _loopStartRampBeginAt = float.NegativeInfinity;
@@ -351,27 +351,27 @@ namespace TelviVia.Escalations.Bundy.AI
                 else
                 {
                     t = Mathf.Clamp01(t);
-                    startGainScale = Mathf.Lerp(0.6f, 1f, t);
-                    awayGainScale = Mathf.Lerp(0.4f, 1f, t);
+                    startGainScale = Mathf.Lerp(LoopStartRampPitchStart, 1f, t);
+                    awayGainScale = Mathf.Lerp(LoopStartRampVolumeStart, 1f, t);
                 }
             }
             if (!float.IsNegativeInfinity(_loopEntryFadeBeginAt))
             {
-                var t = (Time.time - _loopEntryFadeBeginAt) / 0.3f;
+                var t = (Time.time - _loopEntryFadeBeginAt) / LoopEntryFadeSeconds;
                 if (t >= 1f)
                 {
                     _loopEntryFadeBeginAt = float.NegativeInfinity;
                 }
                 else
                 {
-                    awayGainScale *= Mathf.Lerp(0.45f, 1f, Mathf.Clamp01(t));
+                    awayGainScale *= Mathf.Lerp(LoopEntryFadeVolumeStart, 1f, Mathf.Clamp01(t));
                 }
             }
             // Only startGainScale reaches pitch; the away scale affects only volume.
             effectivePitch *= startGainScale;
 
             // Bog dip is the final pitch factor.
-            effectivePitch *= 1f - 0.16f * _sawBogCurrent;
+            effectivePitch *= 1f - SawBogPitchDrop * _sawBogCurrent;
             source.pitch = effectivePitch;
             // The tone boost is applied inside Clamp01, so boosts cannot push the base past 1;
             // ducking and fades then scale it further down.
@@ -462,7 +462,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 var distance = Vector3.Distance(listener.position, anchor.transform.position);
                 // Distances of 1.2 m or less give 1, and 7 m or more give 0. Squaring bends the
                 // curve, e.g. at 4.1 m the raw value is 0.5, which becomes 0.25.
-                raw = 1f - Mathf.InverseLerp(1.2f, 7f, distance);
+                raw = 1f - Mathf.InverseLerp(BladeProximityFullMeters, BladeProximityZeroMeters, distance);
                 raw *= raw;
             }
             _bladeProximity01 = Mathf.Lerp(_bladeProximity01, raw,

@@ -679,7 +679,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // Duplicate guard: the same force at almost the same point (within 1 cm, 0.0001 is 0.01
         // squared) within 0.12 s is skipped, so one hit reported through two paths leaves one
         // decal.
-        if (now - _lastDamageBloodLocalAt < 0.12f && force == _lastDamageBloodLocalForce &&
+        if (now - _lastDamageBloodLocalAt < BundyBloodFXBridge.DuplicateSuppressionSeconds && force == _lastDamageBloodLocalForce &&
             (point - _lastDamageBloodLocalPoint).sqrMagnitude <= 0.0001f)
         {
             return;

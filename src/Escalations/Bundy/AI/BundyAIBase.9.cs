@@ -486,7 +486,7 @@ public abstract partial class BundyAIBase : EnemyAI
 
         // A beat up to 0.35 s late can still be played or seeked into; the verdict decides, and a
         // Drop leaves the beat unfired for a later tick.
-        var beatTolerance = 0.35;
+        var beatTolerance = BundyFinisherClock.OneShotGraceSeconds;
         if (!_finisherGoreImpactFired)
         {
             var impact = BundyFinisherClock.OneShot(
@@ -974,11 +974,11 @@ public abstract partial class BundyAIBase : EnemyAI
 
                 // The swell window is shortened by how late the cue is, keeping its end fixed
                 // relative to the kill.
-                _loopSwellUntil = Mathf.Max(_loopSwellUntil, Time.time + 0.55f - (float)offset);
+                _loopSwellUntil = Mathf.Max(_loopSwellUntil, Time.time + ContactSwellSeconds - (float)offset);
                 if (IsSawCuttingActive)
                 {
                     _sawBogPulseUntil = _finisherLocalTimeline.At(BundyFinisherMilestone.Kill)
-                                        + 0.6f;
+                                        + SawBogPulseSeconds;
                 }
 
                 if (RoundManager.Instance != null)

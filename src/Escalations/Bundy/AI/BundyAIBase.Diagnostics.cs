@@ -529,7 +529,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 material,
                 hitPoint,
                 hitNormal,
-                _sawStalled ? 0f : 0.45f,
+                _sawStalled ? 0f : BundySawContactSender.WallHoldSecondsWithoutStall,
                 flags);
             EnterAttackPhase(AttackPhase.Recovery, "chainsaw wall impact");
             LogAnimEvent(
@@ -788,7 +788,7 @@ namespace TelviVia.Escalations.Bundy.AI
             if ((_strangerPerceptionState == StrangerPerceptionState.Search
                  || _strangerPerceptionState == StrangerPerceptionState.Track)
                 && _hasStrangerLastKnownPosition
-                && UnityEngine.Time.time - _strangerLastKnownAt <= 45f)
+                && UnityEngine.Time.time - _strangerLastKnownAt <= SearchChatterRecentKnowledgeSeconds)
             {
                 interval = BundyPlugin.ModConfig?.SearchChatterActiveIntervalSeconds?.Value ?? 13.5f;
             }
@@ -892,7 +892,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 _queuedDialogueAt = float.PositiveInfinity;
                 PlayRandomVocal(_queuedVocalCue);
                 // After a queued vocal plays, idle chatter waits at least 4 s.
-                _nextDialogueAt = Mathf.Max(_nextDialogueAt, now + 4f);
+                _nextDialogueAt = Mathf.Max(_nextDialogueAt, now + PostEventVocalChatterGapSeconds);
                 return;
             }
 
@@ -902,7 +902,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 && _pursuitMode != PursuitMode.None
                 && _strangerPerceptionState == StrangerPerceptionState.None)
             {
-                _nextDialogueAt = Mathf.Max(_nextDialogueAt, now + 5f);
+                _nextDialogueAt = Mathf.Max(_nextDialogueAt, now + HuntExitChatterGraceSeconds);
                 return;
             }
 
@@ -956,7 +956,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 return;
             }
 
-            _nextMaskedScanAt = now + 1f;
+            _nextMaskedScanAt = now + MaskedReactionScanIntervalSeconds;
             if (RoundManager.Instance == null || RoundManager.Instance.SpawnedEnemies == null)
             {
                 return;
@@ -969,7 +969,7 @@ namespace TelviVia.Escalations.Bundy.AI
                     continue;
                 }
 
-                if (Vector3.Distance(transform.position, enemy.transform.position) > 14f)
+                if (Vector3.Distance(transform.position, enemy.transform.position) > MaskedReactionRangeMeters)
                 {
                     continue;
                 }
@@ -977,7 +977,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 Vector3 maskTarget = enemy.transform.position + (Vector3.up * StrangerSightHeadFallbackHeight);
                 if (CheckLineOfSightForPosition(maskTarget, BoundaryEntryFailsafeObserverConeDegrees, 14, -1f, null))
                 {
-                    _nextMaskedReactionAt = now + 45f;
+                    _nextMaskedReactionAt = now + MaskedReactionCooldownSeconds;
                     PlayRandomVocal(BundyAudioCue.Reaction);
                     LogAnimEvent("UpdateMaskedReaction", "reacted to masked '" + enemy.name + "'");
                     break;
@@ -999,13 +999,13 @@ namespace TelviVia.Escalations.Bundy.AI
 
         internal void PlayDoorReleaseSounds(string doorName, float secondsSinceSawStart)
         {
-            PlayDoorSound(BundyAudioCue.DoorKick, 1f, doorName, secondsSinceSawStart);
-            PlayDoorSound(BundyAudioCue.DoorBreakaway, 0.7f, doorName, secondsSinceSawStart);
+            PlayDoorSound(BundyAudioCue.DoorKick, DoorKickVolume, doorName, secondsSinceSawStart);
+            PlayDoorSound(BundyAudioCue.DoorBreakaway, DoorBreakawayVolume, doorName, secondsSinceSawStart);
         }
 
         internal void PlayDoorLandSound(string doorName, float secondsSinceRelease)
         {
-            PlayDoorSound(BundyAudioCue.DoorLand, 0.9f, doorName, secondsSinceRelease);
+            PlayDoorSound(BundyAudioCue.DoorLand, DoorLandVolume, doorName, secondsSinceRelease);
         }
 
         /// <summary>
@@ -1064,7 +1064,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
 
             BundyDoorLeafCopy leaf;
-            if (!BundyDoorBreakaway.TryGetCopyNear(_doorKickPoint, 1.5f, out leaf))
+            if (!BundyDoorBreakaway.TryGetCopyNear(_doorKickPoint, DoorLandKickRadiusMetres, out leaf))
             {
                 return null;
             }

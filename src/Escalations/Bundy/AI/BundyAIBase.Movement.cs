@@ -858,7 +858,7 @@ public abstract partial class BundyAIBase
         int evaluated = 0;
         // Each call evaluates at most 8 candidates and also stops early on the time budget. The
         // cursor state carries the search across frames.
-        while (evaluated < 8)
+        while (evaluated < PursuitFallbackCandidatesPerInterval)
         {
             switch (_pursuitFallbackSearchStage)
             {

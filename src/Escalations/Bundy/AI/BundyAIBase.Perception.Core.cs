@@ -42,7 +42,7 @@ public abstract partial class BundyAIBase
             // while no anchor resolves.
             if (Time.time >= _nextStrangerShipSiegeLogAt)
             {
-                _nextStrangerShipSiegeLogAt = Time.time + 5f;
+                _nextStrangerShipSiegeLogAt = Time.time + StrangerShipSiegeLogIntervalSeconds;
                 LogInfo(
                     BundyLogCategory.Siege,
                     1,
@@ -62,7 +62,7 @@ public abstract partial class BundyAIBase
 
         if (Time.time >= _nextStrangerShipSiegeLogAt)
         {
-            _nextStrangerShipSiegeLogAt = Time.time + 5f;
+            _nextStrangerShipSiegeLogAt = Time.time + StrangerShipSiegeLogIntervalSeconds;
             LogInfo(
                 BundyLogCategory.Siege,
                 1,
@@ -110,7 +110,7 @@ public abstract partial class BundyAIBase
             _shipSiegePoundHoldUntil = float.NegativeInfinity;
             _shipSiegePoundDueSince = -1f;
             _nextShipSiegePoundAt = Time.time + ShipSiegePoundIntervalSeconds;
-            _nextShipSiegeOrbitFlipAt = Time.time + 4.5f;
+            _nextShipSiegeOrbitFlipAt = Time.time + ShipSiegeOrbitFlipSeconds;
             LogInfo(
                 BundyLogCategory.Siege,
                 1,
@@ -165,7 +165,7 @@ public abstract partial class BundyAIBase
             bool closeEnoughToStrike = distance <= Mathf.Max(BasicAttackRange, StopDistance + 0.5f);
             // After 6 seconds of being due, the pound fires from any distance, so an anchor the
             // agent cannot quite reach still gets hit.
-            bool lingered = Time.time - _shipSiegePoundDueSince >= 6f;
+            bool lingered = Time.time - _shipSiegePoundDueSince >= ShipSiegePoundApproachTimeoutSeconds;
             if ((closeEnoughToStrike || lingered) && TryPoundShipSiegeAnchor(anchor))
             {
                 return true;
@@ -202,14 +202,14 @@ public abstract partial class BundyAIBase
 
         // Same target as the held anchor: only re-evaluate the nav path on the revalidate cadence.
         if (_hasShipSiegeAnchor
-            && Vector3.Distance(targetPosition, _shipSiegeAnchorTargetPosition) <= 3f)
+            && Vector3.Distance(targetPosition, _shipSiegeAnchorTargetPosition) <= ShipSiegeAnchorTargetMoveTolerance)
         {
             if (Time.time < _nextShipSiegeAnchorRevalidateAt)
             {
                 return true;
             }
 
-            _nextShipSiegeAnchorRevalidateAt = Time.time + 4f;
+            _nextShipSiegeAnchorRevalidateAt = Time.time + ShipSiegeAnchorRevalidateSeconds;
             // Revalidation only checks a complete nav path. The anchor is kept while one exists,
             // even if a better point has appeared.
             if (TryCalculateCompletePath(_shipSiegeAnchor, out _))
@@ -219,7 +219,7 @@ public abstract partial class BundyAIBase
             // The held anchor is no longer reachable: fall through to search a new one.
         }
 
-        _nextShipSiegeAnchorRevalidateAt = Time.time + 4f;
+        _nextShipSiegeAnchorRevalidateAt = Time.time + ShipSiegeAnchorRevalidateSeconds;
         // The target position is recorded before searching, so the 3 m reuse test compares against
         // where this search began.
         _shipSiegeAnchorTargetPosition = targetPosition;
@@ -300,7 +300,7 @@ public abstract partial class BundyAIBase
         float impactDelay = GetBasicAttackImpactDelay(_lastBatterySiegeSwingAttackIndex);
 
         // Hold until the impact delay has passed, plus 0.55s of settle time between pounds.
-        _shipSiegePoundHoldUntil = Time.time + impactDelay + 0.55f;
+        _shipSiegePoundHoldUntil = Time.time + impactDelay + ShipSiegePoundRecoverSeconds;
         // The gap after the hold is floored at 0.5 s, so a zero or tiny configured interval cannot
         // chain pounds back to back.
         _nextShipSiegePoundAt = _shipSiegePoundHoldUntil + Mathf.Max(0.5f, ShipSiegePoundIntervalSeconds);
@@ -323,7 +323,7 @@ public abstract partial class BundyAIBase
         string moveMode;
         // The 1.25 m margin past the prowl radius keeps the creature from switching between
         // approach and orbit at the radius edge.
-        if (closeOnAnchor || distance > prowlRadius + 1.25f)
+        if (closeOnAnchor || distance > prowlRadius + ShipSiegeArrivePaddingMeters)
         {
             destination = anchor;
             moveMode = closeOnAnchor ? "close" : "approach";
@@ -332,7 +332,7 @@ public abstract partial class BundyAIBase
         {
             if (Time.time >= _nextShipSiegeOrbitFlipAt)
             {
-                _nextShipSiegeOrbitFlipAt = Time.time + 4.5f;
+                _nextShipSiegeOrbitFlipAt = Time.time + ShipSiegeOrbitFlipSeconds;
                 _shipSiegeOrbitDirection = -_shipSiegeOrbitDirection;
             }
 
@@ -346,7 +346,7 @@ public abstract partial class BundyAIBase
             // Turning the outward vector 55 degrees about the vertical axis puts the prowl point
             // to one side on the ring. The turn's sign flips every 4.5 seconds, making the
             // creature pace back and forth.
-            Vector3 orbitDirection = Quaternion.Euler(0f, 55f * _shipSiegeOrbitDirection, 0f) * outwardDirection;
+            Vector3 orbitDirection = Quaternion.Euler(0f, ShipSiegeOrbitStepDegrees * _shipSiegeOrbitDirection, 0f) * outwardDirection;
 
             // A prowl point that misses the nav mesh would strand the agent; if it does, hold ON
             // the anchor instead of walking off into space.
@@ -393,7 +393,7 @@ public abstract partial class BundyAIBase
 
         if (Time.time >= _nextShipSiegeProwlLogAt)
         {
-            _nextShipSiegeProwlLogAt = Time.time + 3f;
+            _nextShipSiegeProwlLogAt = Time.time + ShipSiegeProwlLogIntervalSeconds;
             LogDiagnostic(
                 BundyLogCategory.Siege,
                 2,
@@ -414,7 +414,7 @@ public abstract partial class BundyAIBase
         }
 
         // Only expire once the fallback has gone more than 0.75s without a tick.
-        if (Time.time - _shipSiegeFallbackLastTickAt <= 0.75f)
+        if (Time.time - _shipSiegeFallbackLastTickAt <= ShipSiegeFallbackStaleSeconds)
         {
             return;
         }

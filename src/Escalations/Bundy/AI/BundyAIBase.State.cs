@@ -110,8 +110,8 @@ public abstract partial class BundyAIBase : EnemyAI
         new Dictionary<PlayerControllerB, Collider[]>();
 
     private readonly NavMeshPath _blockedPursuitWarpPath = new NavMeshPath();
-    private readonly Vector3[] _blockedPursuitWarpCandidates = new Vector3[32];
-    private readonly float[] _blockedPursuitWarpCandidateDistanceSq = new float[32];
+    private readonly Vector3[] _blockedPursuitWarpCandidates = new Vector3[BlockedPursuitWarpMaxCandidates];
+    private readonly float[] _blockedPursuitWarpCandidateDistanceSq = new float[BlockedPursuitWarpMaxCandidates];
     private readonly NavMeshPath _pursuitFallbackSearchPath = new NavMeshPath();
     private readonly NavMeshPath _reachableNavPointSearchPath = new NavMeshPath();
     private readonly NavMeshPath _stuckRecoverySearchPath = new NavMeshPath();

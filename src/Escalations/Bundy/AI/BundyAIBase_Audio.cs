@@ -95,7 +95,7 @@ public abstract partial class BundyAIBase
             cue == BundyAudioCue.ChainsawRunningLoop
             && (_loopEntryUnderPullStartTail
                 || (!float.IsNegativeInfinity(_pullStartLoopEntryAt)
-                    && Time.time < _pullStartLoopEntryAt + 1.5f));
+                    && Time.time < _pullStartLoopEntryAt + PullStartTailGraceSeconds));
 
         bool startAtLowPitch = UsesMovementLoopSwingModulation
                                && cue == BundyAudioCue.ChainsawRunningLoop
@@ -125,9 +125,9 @@ public abstract partial class BundyAIBase
         // A loop entering under the pull-start tail starts at 0.45 of its volume so it can fade in
         // under the one-shot. A loop entering at low pitch starts at 0.4 of its volume. Any other
         // start plays at full volume.
-        float startMul = startAtLowPitch ? 0.4f : (!float.IsNegativeInfinity(_loopEntryFadeBeginAt) && usePullStartChainRamp ? 0.45f : 1f);
+        float startMul = startAtLowPitch ? LoopStartRampVolumeStart : (!float.IsNegativeInfinity(_loopEntryFadeBeginAt) && usePullStartChainRamp ? LoopEntryFadeVolumeStart : 1f);
         source.volume = Mathf.Clamp01(volume) * startMul;
-        source.pitch = startAtLowPitch ? 0.6f : 1f;
+        source.pitch = startAtLowPitch ? LoopStartRampPitchStart : 1f;
         source.Play();
         StartNearFieldLoopPlayback(near, targetClip, loopSource, volume, restart: true);
         SyncLoopLayerExtras(layerSwing, loopSource, restart: true);
@@ -136,7 +136,7 @@ public abstract partial class BundyAIBase
         if (startAtLowPitch && near != null && near.isPlaying)
         {
             near.pitch = source.pitch;
-            near.volume *= 0.4f;
+            near.volume *= LoopStartRampVolumeStart;
         }
     }
 
@@ -212,34 +212,34 @@ public abstract partial class BundyAIBase
     {
         // The chain layer mix stays between 0.45 and 1.0, so the chain layer is always partly
         // audible.
-        return 0.45f + 0.55f * _loopThrottleSmoothed;
+        return LayerChainMixFloor + 0.55f * _loopThrottleSmoothed;
     }
 
     private float HighLayerMix()
     {
         // The high layer mix runs from 0.10 to 1.0, so the high layer mostly comes in as the
         // throttle rises.
-        return 0.10f + 0.90f * _loopThrottleSmoothed;
+        return LayerHighMixFloor + 0.90f * _loopThrottleSmoothed;
     }
 
     private void UpdateLoopThrottle(float dt, float bladeProximity)
     {
         // Speed is normalised so that 6 units/s or more gives full drive. The swell and 60 % of
         // the blade proximity can raise the drive further, and the largest of the three wins.
-        float speedNorm = Mathf.Clamp01(_loopModSmoothedSpeed / 6f);
+        float speedNorm = Mathf.Clamp01(_loopModSmoothedSpeed / LoopThrottleSpeedFullMetersPerSecond);
         float driver = Mathf.Max(speedNorm, _loopSwellCurrent);
-        driver = Mathf.Max(driver, bladeProximity * 0.6f);
+        driver = Mathf.Max(driver, bladeProximity * LoopThrottleProximityDrive);
 
         // A stalled saw targets zero throttle. Otherwise the throttle sits between 0.3 at idle and
         // 1.0 at full drive. Bog load pulls the target down towards at most 0.3. For example, a
         // target of 1.0 with bog 0.55 gives a target of about 0.615.
-        float target = _sawStalled ? 0f : (0.3f + 0.7f * driver);
-        target = Mathf.Lerp(target, Mathf.Min(target, 0.3f), _sawBogCurrent);
+        float target = _sawStalled ? 0f : (LoopThrottleFloor + 0.7f * driver);
+        target = Mathf.Lerp(target, Mathf.Min(target, CuttingThrottleCeiling), _sawBogCurrent);
 
         // This is frame-rate independent smoothing with a 0.12 s time constant. At dt = 0.016 it
         // moves about 12.5 % of the way to the target each frame.
         _loopThrottleSmoothed = Mathf.Lerp(_loopThrottleSmoothed, target,
-            1f - Mathf.Exp(-dt / 0.12f));
+            1f - Mathf.Exp(-dt / LoopThrottleSmoothingSeconds));
     }
 
     private void SyncLoopLayerExtras(bool layered, bool loopSource, bool restart)
@@ -330,9 +330,9 @@ public abstract partial class BundyAIBase
     {
         // Cutting stays active for at most 12 s after the timeline start, unless it is ended
         // earlier.
-        _sawCuttingUntil = timeline.Start + 12.0;
+        _sawCuttingUntil = timeline.Start + SawCuttingMaxSeconds;
 
-        _sawBogPulseUntil = timeline.Start + 0.6f;
+        _sawBogPulseUntil = timeline.Start + SawBogPulseSeconds;
 
         BeginFinisherGoreAudioLocal(in timeline, bodyIndex, pairedActionId, victim);
     }
@@ -352,12 +352,12 @@ public abstract partial class BundyAIBase
         {
             // For the first 0.6 s of a cut, or after a finisher damage hit, the bog target is
             // full. After that it holds at 0.55 until the cut ends.
-            sawBogTarget = FinisherClockNow() < _sawBogPulseUntil ? 1f : 0.55f;
+            sawBogTarget = FinisherClockNow() < _sawBogPulseUntil ? 1f : SawBogBaseline;
         }
 
         // The bog load rises with a 0.06 s time constant and falls with a 0.4 s time constant, so
         // it hits fast and recovers slowly.
-        float tau = sawBogTarget > _sawBogCurrent ? 0.06f : 0.4f;
+        float tau = sawBogTarget > _sawBogCurrent ? SawBogAttackSeconds : SawBogReleaseSeconds;
         _sawBogCurrent = Mathf.Lerp(_sawBogCurrent, sawBogTarget,
             1f - Mathf.Exp(-dt / tau));
     }
@@ -388,7 +388,7 @@ public abstract partial class BundyAIBase
         {
             // The resistance volume follows the bog load, up to 0.9, and is multiplied by the loop
             // duck gain, so it ducks together with the engine loop.
-            _cutResistanceSource.volume = Mathf.Clamp01(0.9f * _sawBogCurrent) * _loopDuckGainCurrent;
+            _cutResistanceSource.volume = Mathf.Clamp01(CutResistanceVolume * _sawBogCurrent) * _loopDuckGainCurrent;
         }
     }
 
@@ -432,7 +432,7 @@ public abstract partial class BundyAIBase
         }
 
         // Rising edge across the motion threshold.
-        if (previousRawSpeed >= 4.5f || rawSpeed < 4.5f)
+        if (previousRawSpeed >= SwingWhooshSpeedThreshold || rawSpeed < SwingWhooshSpeedThreshold)
         {
             return;
         }
@@ -445,11 +445,11 @@ public abstract partial class BundyAIBase
 
         // The cooldown is taken before the delayed playback, so no second whoosh can be scheduled
         // while one is pending.
-        _nextSwingWhooshAllowedAt = Time.time + 0.55f;
+        _nextSwingWhooshAllowedAt = Time.time + SwingWhooshDedupSeconds;
 
         // The whoosh is delayed so that its peak lands about 0.12 s after the speed crossing. A
         // clip whose peak is later than that plays immediately.
-        float delay = Mathf.Max(0f, 0.12f - BundyAudioCatalog.GetSawWhooshPeakSeconds(index));
+        float delay = Mathf.Max(0f, SwingWhooshApexLeadSeconds - BundyAudioCatalog.GetSawWhooshPeakSeconds(index));
         StartCoroutine(PlaySwingWhooshAfter(delay, index));
     }
 
@@ -472,7 +472,7 @@ public abstract partial class BundyAIBase
             yield break;
         }
 
-        float volume = SwingWhooshVolume * Mathf.Lerp(0.35f, 1f, _bladeProximity01);
+        float volume = SwingWhooshVolume * Mathf.Lerp(SwingWhooshProximityFloor, 1f, _bladeProximity01);
         source.pitch = UnityEngine.Random.Range(PullStartClipCompleteNormalizedTime, 1.04f);
         source.PlayOneShot(clip, Mathf.Clamp01(volume));
     }
@@ -593,12 +593,12 @@ public abstract partial class BundyAIBase
             {
                 // Impact and attack cues extend the engine swell by at least 0.55 s. The swell is
                 // never shortened.
-                _loopSwellUntil = Mathf.Max(_loopSwellUntil, Time.time + 0.55f);
+                _loopSwellUntil = Mathf.Max(_loopSwellUntil, Time.time + ContactSwellSeconds);
             }
 
             if (cue == BundyAudioCue.ChainsawFinisherDamage && IsSawCuttingActive)
             {
-                _sawBogPulseUntil = FinisherClockNow() + 0.6f;
+                _sawBogPulseUntil = FinisherClockNow() + SawBogPulseSeconds;
             }
         }
 

@@ -66,9 +66,9 @@ namespace TelviVia.Escalations.Bundy.AI
         /// <summary>
         /// Run and sprint cadences match the authored run and sprint speeds, 3.6 and 7.65.
         /// </summary>
-        protected override float LocomotionRunClipCadence => 3.6f;
+        protected override float LocomotionRunClipCadence => AuthoredChainsawRunSpeed;
 
-        protected override float LocomotionSprintClipCadence => 7.65f;
+        protected override float LocomotionSprintClipCadence => AuthoredChainsawSprintSpeed;
 
         protected override float SprintSpeed => BundyPlugin.ModConfig?.ChainsawSprintSpeed?.Value ?? AuthoredChainsawSprintSpeed;
 
