@@ -87,7 +87,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // The custom curve is read over 0 to 1 of maxDistance: full volume out to about 2.5 m,
             // half at about 10 m, and silence at 24 m.
             source.SetCustomCurve(AudioSourceCurveType.CustomRolloff, BuildFinisherGoreFalloffCurve());
-            source.spatialBlend = _finisherGoreLocalVictim ? 0.2f : 1f;
+            source.spatialBlend = _finisherGoreLocalVictim ? FinisherGoreLocalVictimSpatialBlend : 1f;
         }
 
         private static AnimationCurve BuildFinisherGoreFalloffCurve()
@@ -177,7 +177,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 // Pre-increment means generation 0 never names a real window and always means
                 // "none".
                 generation = ++_forcedCriticalGeneration;
-                durationSeconds = 6f;
+                durationSeconds = ForcedCriticalFinisherDurationSeconds;
                 _forcedCriticalPlayerIndex = playerIndex;
                 _forcedCriticalWindowIsDummy = BundyDummyVictims.IsLivingHostDummy(victim);
                 _forcedCriticalExpiresAt = Time.timeAsDouble + durationSeconds;
@@ -223,7 +223,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // The dummy fallback index is kept separately, so it lasts after the window ends and
             // is cleared only on teardown or when that player is gone.
             _dummyFinisherFallbackPlayerIndex = playerIndex;
-            _forcedCriticalExpiresAt = Time.timeAsDouble + 6d;
+            _forcedCriticalExpiresAt = Time.timeAsDouble + ForcedCriticalFinisherDurationSeconds;
             WriteInfoLine(
                 "BundyForcedCritical begin: victim=" + PlayerLabel(victim) + ", generation=" + generation +
                 ", dummy=true, reason=first attack opportunity, duration=" + 6f.ToString("F1") + "s.");
@@ -547,7 +547,7 @@ namespace TelviVia.Escalations.Bundy.AI
         {
             if (!UsesForcedCriticalFinisherGate)
             {
-                return 0.35f;
+                return PairedFinisherRootBackoff;
             }
 
             // With the gate on, the backoff follows the chainsaw victim offset depth, with a floor
@@ -557,7 +557,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
         private float GetPairedFinisherMaxRootSnapDistance()
         {
-            return UsesForcedCriticalFinisherGate ? 0.75f : 4f;
+            return UsesForcedCriticalFinisherGate ? ForcedCriticalFinisherPositionTolerance : PairedFinisherMaxRootSnapDistance;
         }
 
         private void TryPlayPursuitTurnClip(PlayerControllerB target, float distanceToTarget, bool allowMovementDirectionFallback = false)
@@ -652,7 +652,7 @@ namespace TelviVia.Escalations.Bundy.AI
             heading.y = 0f;
             // A steering point closer than 0.75 m gives too unsteady a heading, so the direct
             // direction to the target is used instead.
-            return heading.sqrMagnitude >= 0.75f * 0.75f;
+            return heading.sqrMagnitude >= TurnClipPathHeadingMinReach * TurnClipPathHeadingMinReach;
         }
 
         private bool TryUseTurnDirection(Vector3 candidate, out Vector3 direction, out float signedYaw)

@@ -342,7 +342,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 return false;
             }
 
-            return Time.time - _smartPathHoldStartedAt > 0.75f;
+            return Time.time - _smartPathHoldStartedAt > SmartPathPendingHoldMaxSeconds;
         }
 
         private void ClearSmartPathHoldClock()
@@ -529,7 +529,7 @@ namespace TelviVia.Escalations.Bundy.AI
         private bool ShouldDeferLongRangePathCheckToAsync(float straightLineDistance)
         {
             return LongRangeAsyncReachabilityEnabled &&
-                   straightLineDistance > 40f &&
+                   straightLineDistance > LongRangeAsyncPathCheckMeters &&
                    (BundySmartPathingBridge.IsAvailable || AnimatedElevatorRideCoordinator.HasAvailableElevator());
         }
 
@@ -596,7 +596,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // Moves longer than 3.5 units (squared compared against 12.25) are treated as
             // teleports. They are accepted without a cast so warps and transitions are never
             // pulled back.
-            if (attemptedMove.sqrMagnitude > 3.5f * 3.5f)
+            if (attemptedMove.sqrMagnitude > MovementWallClampMaxStep * MovementWallClampMaxStep)
             {
                 _lastMovementWallClampPosition = currentPosition;
                 return;
@@ -615,13 +615,13 @@ namespace TelviVia.Escalations.Bundy.AI
 
             Vector3 moveDirection = horizontalMove / horizontalDistance;
             // The cast starts 0.9 units up so that floor bumps and steps do not register as walls.
-            Vector3 castOrigin = previousPosition + (Vector3.up * 0.9f);
+            Vector3 castOrigin = previousPosition + (Vector3.up * MovementWallClampProbeHeight);
             // The radius is 90% of the agent radius, clamped to 0.24..0.42. For example, an agent
             // radius of 0.5 gives 0.45, which is clamped to 0.42.
             float radius = agent != null ? Mathf.Clamp(agent.radius * 0.9f, 0.24f, 0.42f) : 0.32f;
             // The 0.18 margin lets the cast see a wall just beyond the move. The same margin is
             // subtracted from the hit distance to place the contact point short of the surface.
-            float castDistance = horizontalDistance + 0.18f;
+            float castDistance = horizontalDistance + MovementWallClampPadding;
             if (!Physics.SphereCast(castOrigin, radius, moveDirection, out RaycastHit movementHit, castDistance, GetWorldCollisionMask(), QueryTriggerInteraction.Ignore) || !IsBundyMovementBlockingSurface(movementHit))
             {
                 _lastMovementWallClampPosition = currentPosition;
@@ -632,7 +632,7 @@ namespace TelviVia.Escalations.Bundy.AI
             Vector3 normal = movementHit.normal.sqrMagnitude > 0.001f ? movementHit.normal.normalized : -moveDirection;
             _lastMovementClampHitNormal = normal;
             _lastMovementClampHitAt = Time.time;
-            Vector3 contactPosition = previousPosition + moveDirection * Mathf.Max(0f, movementHit.distance - 0.18f);
+            Vector3 contactPosition = previousPosition + moveDirection * Mathf.Max(0f, movementHit.distance - MovementWallClampPadding);
             DoorLock directlyHitDoor = movementHit.collider.GetComponentInParent<DoorLock>();
             // The hold applies only to doors that are closed and unlocked. Locked doors fall
             // through to the normal slide.
@@ -643,13 +643,13 @@ namespace TelviVia.Escalations.Bundy.AI
                 // seconds have passed since the last hold began on this door. Within that window,
                 // holding is limited to the first second. After that the monster slides instead of
                 // waiting forever.
-                if (_movementClampDoorHoldDoorId != hitDoorId || Time.time - _movementClampDoorHoldStartedAt > 3f)
+                if (_movementClampDoorHoldDoorId != hitDoorId || Time.time - _movementClampDoorHoldStartedAt > MovementWallClampDoorHoldRearmSeconds)
                 {
                     _movementClampDoorHoldDoorId = hitDoorId;
                     _movementClampDoorHoldStartedAt = Time.time;
                 }
 
-                if (Time.time - _movementClampDoorHoldStartedAt <= 1f)
+                if (Time.time - _movementClampDoorHoldStartedAt <= MovementWallClampDoorHoldMaxSeconds)
                 {
                     Vector3 heldPosition = contactPosition;
                     // The current height is kept so the hold only cancels horizontal progress.
@@ -671,10 +671,10 @@ namespace TelviVia.Escalations.Bundy.AI
 
                     transform.position = heldPosition;
                     _lastMovementWallClampPosition = heldPosition;
-                    PauseForSmartInteraction(0.25f);
+                    PauseForSmartInteraction(MovementWallClampDoorHoldPauseSeconds);
                     if (Time.time >= _nextMovementWallClampLogAt && ShouldLog(BundyLogCategory.Movement, 1))
                     {
-                        _nextMovementWallClampLogAt = Time.time + 2f;
+                        _nextMovementWallClampLogAt = Time.time + MovementWallClampDiagnosticIntervalSeconds;
                         LogDiagnostic(BundyLogCategory.Movement, 1,
                             "Movement wall clamp door hold: door=" + ColliderLabel(movementHit.collider) + ", " +
                             $"layer={movementHit.collider.gameObject.layer}, held={FormatVector(heldPosition)}.");
@@ -738,7 +738,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
             if (Time.time >= _nextMovementWallClampLogAt)
             {
-                _nextMovementWallClampLogAt = Time.time + 2f;
+                _nextMovementWallClampLogAt = Time.time + MovementWallClampDiagnosticIntervalSeconds;
                 LogDiagnostic(
                     "Movement wall clamp slide: " +
                     $"collider={ColliderLabel(movementHit.collider)}, from={FormatVector(previousPosition)}, " +

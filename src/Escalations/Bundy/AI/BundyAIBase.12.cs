@@ -597,7 +597,7 @@ namespace TelviVia.Escalations.Bundy.AI
             if (_cachedEntranceTeleports != null
                 && _entranceTeleportCacheLevelId == levelId
                 && now >= _entranceTeleportCacheResolvedAt
-                && now - _entranceTeleportCacheResolvedAt < 10f
+                && now - _entranceTeleportCacheResolvedAt < EntranceTeleportCacheSeconds
                 && !CachedEntranceTeleportsStale())
             {
                 return _cachedEntranceTeleports;

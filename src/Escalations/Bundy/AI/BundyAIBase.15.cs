@@ -97,7 +97,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // line-of-sight test for every player each frame is costly.
         if (Time.time < _nextFarSprintEvaluationAt)
             return _farSprintActive;
-        _nextFarSprintEvaluationAt = Time.time + 0.4f;
+        _nextFarSprintEvaluationAt = Time.time + FarSprintEvaluationIntervalSeconds;
 
         var allPlayers = StartOfRound.Instance?.allPlayerScripts;
         if (allPlayers == null)
@@ -107,7 +107,7 @@ public abstract partial class BundyAIBase : EnemyAI
         }
 
         // Hysteresis: an active far-sprint releases 12 m closer than it engages.
-        float threshold = Mathf.Max(1f, FarSprintMinDistanceMeters) - (_farSprintActive ? 12f : 0f);
+        float threshold = Mathf.Max(1f, FarSprintMinDistanceMeters) - (_farSprintActive ? FarSprintDistanceHysteresisMeters : 0f);
         var origin = transform.position;
         bool anyLiving = false;
         bool allUnobserved = true;

@@ -804,7 +804,7 @@ namespace TelviVia.Escalations.Bundy.AI
                     KnockbackGuardSphereRadius,
                     moved / distance,
                     out hit,
-                    distance + 0.18f,
+                    distance + KnockbackGuardWallPadding,
                     GetWorldCollisionMask(),
                     QueryTriggerInteraction.Ignore) ||
                 !IsThrowImpactDamageSurface(victim, hit.collider))
@@ -813,7 +813,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
 
             Vector3 safeProbe =
-                previousProbe + ((moved / distance) * Mathf.Max(0.0f, hit.distance - 0.18f));
+                previousProbe + ((moved / distance) * Mathf.Max(0.0f, hit.distance - KnockbackGuardWallPadding));
             // The probe height offset is removed to turn the probe point back into a root
             // position, matching the probe function below, then the root steps back 0.03 against
             // the knockback.
@@ -954,7 +954,7 @@ namespace TelviVia.Escalations.Bundy.AI
             _pairedFinisherVictimPelvis = ResolveVictimPelvis(victim);
             // The retry time is set 2 s after the start for pelvis bones that could not be
             // resolved yet.
-            _pairedFinisherPelvisRetryAt = Time.time + 2.0f;
+            _pairedFinisherPelvisRetryAt = Time.time + PairedFinisherPelvisRetryInterval;
 
             LogPairedFinisherSeparation("begin", 0.0f);
         }

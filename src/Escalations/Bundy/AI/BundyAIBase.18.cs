@@ -197,8 +197,8 @@ public abstract partial class BundyAIBase
         // m and the target no more than 1.25 m.
         if (_hasCompletePathCache
             && Time.time <= _completePathCacheUntil
-            && Vector3.Distance(origin, _cachedCompletePathOrigin) <= 2.5f
-            && Vector3.Distance(targetPosition, _cachedCompletePathTargetPosition) <= 1.25f)
+            && Vector3.Distance(origin, _cachedCompletePathOrigin) <= NavigationPathCacheSelfMoveTolerance
+            && Vector3.Distance(targetPosition, _cachedCompletePathTargetPosition) <= NavigationPathCacheTargetMoveTolerance)
         {
             pathLength = _cachedCompletePathLength;
             return _cachedCompletePathSucceeded;
@@ -218,7 +218,7 @@ public abstract partial class BundyAIBase
 
         // Far targets (over 65 m) are cached 1.25 s and near ones 0.35 s; failures are held at
         // least 1.5 s so repeated unreachable probes stay cheap.
-        float ttl = Vector3.Distance(origin, targetPosition) > 65f ? 1.25f : 0.35f;
+        float ttl = Vector3.Distance(origin, targetPosition) > 65f ? NavigationCompletePathCacheFarSeconds : NavigationCompletePathCacheNearSeconds;
         if (!calculated)
         {
             ttl = Mathf.Max(ttl, 1.5f);
@@ -331,7 +331,7 @@ public abstract partial class BundyAIBase
         }
 
         // Detour diagnostics are rate-limited to one every 2 s.
-        _nextObstacleDetourLogAt = Time.time + 2f;
+        _nextObstacleDetourLogAt = Time.time + ObstacleDetourDiagnosticIntervalSeconds;
         return true;
     }
 
@@ -392,8 +392,8 @@ public abstract partial class BundyAIBase
         // Uses the game's collision mask when available, otherwise a fixed fallback mask.
         int obstacleMask = StartOfRound.Instance != null ? StartOfRound.Instance.collidersAndRoomMaskAndDefault : -5;
         float radius = agent != null ? Mathf.Max(0.3f, agent.radius * 1.1f) : 0.45f;
-        Vector3 origin = from + Vector3.up * 0.75f;
-        Vector3 direction = destination + Vector3.up * 0.75f - origin;
+        Vector3 origin = from + Vector3.up * NavigationObstacleProbeHeight;
+        Vector3 direction = destination + Vector3.up * NavigationObstacleProbeHeight - origin;
         float distance = direction.magnitude;
         if (distance <= 0.35f)
         {
@@ -473,7 +473,7 @@ public abstract partial class BundyAIBase
             for (int forwardIndex = 0; forwardIndex < forwardOffsets.Length; forwardIndex++)
             {
                 Vector3 candidateRaw = obstaclePoint + side * (sideStep * sideMultipliers[sideIndex]) + forward * forwardOffsets[forwardIndex];
-                if (!NavMesh.SamplePosition(candidateRaw, out NavMeshHit candidateHit, 5f, NavMesh.AllAreas))
+                if (!NavMesh.SamplePosition(candidateRaw, out NavMeshHit candidateHit, NavigationObstacleMaxSampleDistance, NavMesh.AllAreas))
                 {
                     continue;
                 }
@@ -492,7 +492,7 @@ public abstract partial class BundyAIBase
 
                 // A detour must end closer to the desired point than the monster is now, by up to
                 // 2 m (20% of the distance when shorter), so it never backtracks.
-                float overshootTolerance = Mathf.Min(2f, pathDistance * 0.2f);
+                float overshootTolerance = Mathf.Min(NavigationObstacleDetourMinProgress, pathDistance * 0.2f);
                 float candidateDistanceToDesired = PlanarDistance(candidate, desired);
                 if (candidateDistanceToDesired > pathDistance - overshootTolerance)
                 {
@@ -866,7 +866,7 @@ public abstract partial class BundyAIBase
             if (this._hasStrangerDestinationOverride || this._hasStrangerLastKnownPosition)
             {
                 Vector3 roamDestination = GetStrangerSnapshotDestination();
-                if (Vector3.Distance(transform.position, roamDestination) <= StopDistance + 0.75f)
+                if (Vector3.Distance(transform.position, roamDestination) <= StopDistance + StrangerDestinationReachedPadding)
                 {
                     this.TrySetNextStrangerSearchRoamPoint();
                 }
@@ -887,7 +887,7 @@ public abstract partial class BundyAIBase
                 ? predictedPosition
                 : this._strangerLastKnownPosition;
             float trackDistance = Vector3.Distance(transform.position, trackDestination);
-            if (trackDistance <= StopDistance + 0.75f)
+            if (trackDistance <= StopDistance + StrangerDestinationReachedPadding)
             {
                 this.BeginStrangerSearch(trackDestination, "last-known position reached");
                 return;
@@ -931,7 +931,7 @@ public abstract partial class BundyAIBase
                         this._strangerTrackMetricSwitchSince = Time.time;
                     }
 
-                    if (Time.time - this._strangerTrackMetricSwitchSince >= 2f)
+                    if (Time.time - this._strangerTrackMetricSwitchSince >= StrangerTrackMetricSwitchHoldSeconds)
                     {
                         this._strangerTrackBestFromPath = trackPathOk;
                         this._strangerTrackBestDistance = trackMetric;
@@ -942,7 +942,7 @@ public abstract partial class BundyAIBase
                 else
                 {
                     this._strangerTrackMetricSwitchSince = float.NegativeInfinity;
-                    if (trackMetric < this._strangerTrackBestDistance - 1.5f)
+                    if (trackMetric < this._strangerTrackBestDistance - StrangerTrackProgressEpsilon)
                     {
                         this._strangerTrackBestDistance = trackMetric;
                         this._strangerTrackBestDistanceAt = Time.time;
@@ -950,7 +950,7 @@ public abstract partial class BundyAIBase
                 }
 
                 // Age recovery measures time without progress, not time in state.
-                if (Time.time - this._strangerTrackBestDistanceAt >= 12f)
+                if (Time.time - this._strangerTrackBestDistanceAt >= StrangerTrackNoProgressSeconds)
                 {
                     // Baseline ages only on a real improvement of more than 1.5 m, so creeping a
                     // few centimetres closer does not keep TRACK alive forever; 12 s without such
@@ -967,7 +967,7 @@ public abstract partial class BundyAIBase
 
             // Hard TRACK ceiling: time in TRACK regardless of progress,
             // excluding time spent riding an elevator.
-            if (Time.time - this._strangerTrackStartedAt - this._strangerTrackElevatorHeldSeconds >= 45f)
+            if (Time.time - this._strangerTrackStartedAt - this._strangerTrackElevatorHeldSeconds >= StrangerTrackMaxSeconds)
             {
                 BeginStrangerSearch(
                     GetStrangerSearchSeedPosition(),
@@ -1000,7 +1000,7 @@ public abstract partial class BundyAIBase
         // cannot credit a large elevator suspension in one step.
         float tickSeconds = float.IsNegativeInfinity(this._elevatorSuspensionTickAt)
             ? 0f
-            : Mathf.Clamp(now - this._elevatorSuspensionTickAt, 0f, 1f);
+            : Mathf.Clamp(now - this._elevatorSuspensionTickAt, 0f, ElevatorSuspensionMaxTickSeconds);
         this._elevatorSuspensionTickAt = now;
         if (this._smartPathing == null || !this._smartPathing.ElevatorRideInProgress)
         {

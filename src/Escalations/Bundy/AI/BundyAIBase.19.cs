@@ -381,7 +381,7 @@ namespace TelviVia.Escalations.Bundy.AI
         /// </summary>
         private void FaceActionTarget(PlayerControllerB target)
         {
-            FaceActionTarget(target, 720f);
+            FaceActionTarget(target, ActionTurnSpeedDegrees);
         }
 
         private void FaceActionPoint(Vector3 point)
@@ -544,7 +544,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
             else
             {
-                agent.speed = Mathf.Max(1f, IsSpinAdvanceActive() ? WalkSpeed : WalkSpeed * 0.75f);
+                agent.speed = Mathf.Max(1f, IsSpinAdvanceActive() ? WalkSpeed : WalkSpeed * ActionApproachSpeedMultiplier);
             }
 
             agent.angularSpeed = AgentAngularSpeedDegrees;
@@ -972,7 +972,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 // zero volume, and is stopped on the step after that.
                 if (_sawCutEnvelope.VoiceMaterial(voice) != BundySawContactMaterial.None)
                 {
-                    source.volume = 0.5f * _sawCutEnvelope.VoiceGain(voice);
+                    source.volume = SawCutLoopVolume * _sawCutEnvelope.VoiceGain(voice);
                 }
                 else if (source.volume > 0f)
                 {

@@ -108,7 +108,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // siege continues.
             if (forced && (!wasSiege || Time.time >= _nextBatterySabotageForcedLogAt))
             {
-                _nextBatterySabotageForcedLogAt = Time.time + 5f;
+                _nextBatterySabotageForcedLogAt = Time.time + BatterySabotageDiagnosticIntervalSeconds;
                 LogInfo("Battery sabotage forced: target " + PlayerLabel(target) + " is at the ship with no direct access line.");
             }
             return forced;
@@ -621,7 +621,7 @@ namespace TelviVia.Escalations.Bundy.AI
         private void LogAttackGateDiagnostic(string message)
         {
             if (!ShouldLog(BundyLogCategory.Combat, 1) || Time.time < _nextAttackGateDiagnosticAt) return;
-            _nextAttackGateDiagnosticAt = Time.time + 1f;
+            _nextAttackGateDiagnosticAt = Time.time + AttackGateDiagnosticIntervalSeconds;
             LogDiagnostic(BundyLogCategory.Combat, 1, message);
         }
 
@@ -701,7 +701,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 "impactDelay={0:F2}s, lunge={1}", impactDelay, _lungeActive));
             if (IsServer)
             {
-                QueueVocal(BundyAudioCue.AttackVocal, 0.45f, "attack windup underway");
+                QueueVocal(BundyAudioCue.AttackVocal, AttackVocalWindupDelaySeconds, "attack windup underway");
             }
             if (IsServer && UsesMovementLoopSwingModulation && !_sawStalled)
             {
@@ -852,7 +852,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // toward the victim's facing to dot 0.25, with a side weight of sqrt(1 - 0.0625) ≈
             // 0.968.
             float dot = Vector3.Dot(preferred, current);
-            if (dot >= 0.25f)
+            if (dot >= ForcedCriticalFinisherFrontArcMinDot)
             {
                 _forcedCriticalApproachForward = current;
             }
@@ -869,8 +869,8 @@ namespace TelviVia.Escalations.Bundy.AI
                 else
                 {
                     side.Normalize();
-                    float allowedSide = Mathf.Sqrt(Mathf.Max(0f, 1f - 0.25f * 0.25f));
-                    _forcedCriticalApproachForward = (preferred * 0.25f + side * allowedSide).normalized;
+                    float allowedSide = Mathf.Sqrt(Mathf.Max(0f, 1f - ForcedCriticalFinisherFrontArcMinDot * ForcedCriticalFinisherFrontArcMinDot));
+                    _forcedCriticalApproachForward = (preferred * ForcedCriticalFinisherFrontArcMinDot + side * allowedSide).normalized;
                 }
             }
             _hasForcedCriticalApproachForward = true;

@@ -739,11 +739,11 @@ public abstract partial class BundyAIBase : EnemyAI
         // Outdoors the cap equals the close value of 45, so indoors spread reaches 65 while
         // outdoors it stops at 45.
         const float closeSpread = 45f;
-        var insideCap = inside ? 65f : closeSpread;
+        var insideCap = inside ? VoiceSpreadFarInside : closeSpread;
         // At 2 m or closer spread is 12; at 25 m or beyond it is the cap. For example, 13.5 m is
         // halfway, giving 38.5 indoors or 28.5 outdoors.
-        var t = Mathf.InverseLerp(2f, 25f, distance);
-        creatureVoice.spread = Mathf.Lerp(12f, insideCap, t);
+        var t = Mathf.InverseLerp(VoiceSpreadNearMeters, VoiceSpreadFarMeters, distance);
+        creatureVoice.spread = Mathf.Lerp(VoiceSpreadNear, insideCap, t);
     }
 
     /// <summary>

@@ -37,7 +37,7 @@ namespace TelviVia.Escalations.Bundy.AI
             float dist = Vector3.Distance(listener.position, creatureVoice.transform.position);
             // Maps listener distance onto 0..1 between 3 m and 28 m. At 15.5 m distT is 0.5, and
             // closer than 3 m it stays at 0.
-            float distT = Mathf.Clamp01(Mathf.InverseLerp(3f, 28f, dist));
+            float distT = Mathf.Clamp01(Mathf.InverseLerp(VoiceReverbDryMeters, VoiceReverbWetMeters, dist));
             bool insideFactory = IsLocalListenerInsideFactory();
             _voiceReverb.enabled = true;
             // The User preset is required, because the individual room and decay values below only

@@ -128,7 +128,7 @@ public abstract partial class BundyAIBase : EnemyAI
         }
 
         // Alternate the two small-stagger clips for reaction variety.
-        var staggerType = _lastSmallStaggerType == 0 ? 1 : 0;
+        var staggerType = _lastSmallStaggerType == StaggerSmall01Type ? StaggerSmall02Type : StaggerSmall01Type;
         _lastSmallStaggerType = staggerType;
         BeginStaggerInternal(staggerType, false);
 
@@ -198,7 +198,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // Only loud noises from within hearing range are used, and only by the owner while
         // pursuing a living stranger target and not staggered.
         if (!IsOwner || !_strangerTargetingActive || _pursuitMode == PursuitMode.None ||
-            _actionKind == ActionKind.Stagger || noiseLoudness < 0.55f ||
+            _actionKind == ActionKind.Stagger || noiseLoudness < StrangerPlayerNoiseMinLoudness ||
             !IsLivingPlayer(_strangerTarget) ||
             Vector3.Distance(transform.position, noisePosition) > HearingRadiusMeters)
         {
@@ -207,7 +207,7 @@ public abstract partial class BundyAIBase : EnemyAI
 
         // The noise counts only when the nearest living player within 3m of it is the current
         // target; noise near anyone else is ignored.
-        var nearTarget = FindLivingPlayerNearPosition(noisePosition, 3f);
+        var nearTarget = FindLivingPlayerNearPosition(noisePosition, StrangerNoisePlayerMatchRadius);
         if (nearTarget != _strangerTarget)
         {
             return;
@@ -404,12 +404,12 @@ public abstract partial class BundyAIBase : EnemyAI
         int staggerType;
         if (broken)
         {
-            staggerType = fromBehind ? 3 : 2;
+            staggerType = fromBehind ? StaggerLargeFromBehindType : StaggerLargeType;
         }
         else
         {
             // Small staggers alternate between clips 0 and 1, with the state shared by stun holds.
-            staggerType = _lastSmallStaggerType == 0 ? 1 : 0;
+            staggerType = _lastSmallStaggerType == StaggerSmall01Type ? StaggerSmall02Type : StaggerSmall01Type;
             _lastSmallStaggerType = staggerType;
         }
 
@@ -498,7 +498,7 @@ public abstract partial class BundyAIBase : EnemyAI
         var trapId = trap != null ? trap.GetInstanceID() : 0;
         // Repeated slams from the same trap within 1.5 seconds are ignored, so one trap closing
         // counts once.
-        if (trapId == _lastSpikeTrapSlamTrapId && Time.time - _lastSpikeTrapSlamAt < 1.5f)
+        if (trapId == _lastSpikeTrapSlamTrapId && Time.time - _lastSpikeTrapSlamAt < SpikeTrapSlamDedupSeconds)
         {
             return;
         }

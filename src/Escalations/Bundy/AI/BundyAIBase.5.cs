@@ -307,7 +307,7 @@ public abstract partial class BundyAIBase : EnemyAI
         }
 
         _tauntPending = false;
-        PlayEmote(0);
+        PlayEmote(TauntEmoteIndex);
         LogInfo("Taunt: playing Taunt_Stomp (first attack / kill).");
         return true;
     }
@@ -377,7 +377,7 @@ public abstract partial class BundyAIBase : EnemyAI
     /// <summary>
     /// Seconds until the fallback impact fires when no animation event arrives.
     /// </summary>
-    protected virtual float GetBasicAttackImpactDelay(int attackIndex) => 3.5f;
+    protected virtual float GetBasicAttackImpactDelay(int attackIndex) => AttackImpactFallbackSeconds;
 
     protected virtual float GetBasicAttackRecoverDelay(int attackIndex) => AttackRecoverFallbackSeconds;
 
@@ -524,7 +524,7 @@ public abstract partial class BundyAIBase : EnemyAI
             victim,
             impactPosition,
             directionToVictim,
-            0.7f,
+            KnockbackGuardSeconds,
             wallImpactDamage: 0));
         if (killingBlow)
             StartCoroutine(ConfirmBasicAttackKill(victim));
@@ -926,13 +926,13 @@ public abstract partial class BundyAIBase : EnemyAI
             return;
 
         // The cooldown and last index are only updated once a clip has actually played.
-        _nextFootstepAudioAt = Time.time + 0.18f;
+        _nextFootstepAudioAt = Time.time + FootstepAudioMinInterval;
         _lastFootstepClipIndex = startIndex;
 
         // Vanilla's volumes: 0.9 while sprinting, 0.6 while walking.
         float volume = tauntStomp
             ? Mathf.Clamp01(0.9f * TauntStompVolumeScale)
-            : IsFootstepSprinting() ? 0.9f : 0.6f;
+            : IsFootstepSprinting() ? SprintFootstepVolume : WalkFootstepVolume;
         // Slight random pitch so footsteps aren't identical repeats.
         float pitch = UnityEngine.Random.Range(0.93f, 1.07f) * (tauntStomp ? TauntStompPitchScale : 1f);
         source.pitch = pitch;

@@ -522,8 +522,8 @@ namespace TelviVia.Escalations.Bundy.AI
             var noiseScale = heavy ? HeavyGaitFootstepNoiseScale : 1f;
             RoundManager.Instance.PlayAudibleNoise(
                 position,
-                8f * noiseScale,
-                Mathf.Clamp01(0.4f * noiseScale),
+                FootstepNoiseRange * noiseScale,
+                Mathf.Clamp01(FootstepNoiseLoudness * noiseScale),
                 0,
                 false,
                 0);
@@ -717,7 +717,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 _chainAttackRepsLunge = true;
                 _chainAttackLabel = "BundyChainAttack";
                 _chainAttackNextRepAt = Time.time
-                    + Mathf.Max(0.2f, ResolvedChainAttackHandoffFraction
+                    + Mathf.Max(ChainAttackMinHandoffSeconds, ResolvedChainAttackHandoffFraction
                         * GetBasicAttackClipLengthSeconds(openerAttackIndex));
             }
             else

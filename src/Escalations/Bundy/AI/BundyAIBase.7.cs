@@ -65,7 +65,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 // Impact and recover delays are authored from clip start, so the entry offset is
                 // subtracted from them. The impact floor of 0.1 s keeps a late entry from landing
                 // at or before the rep begins.
-                repImpactSeconds = Mathf.Max(0.1f, GetBasicAttackImpactDelay(attackIndex) - repEntryOffsetSeconds);
+                repImpactSeconds = Mathf.Max(ChainAttackMinRepImpactSeconds, GetBasicAttackImpactDelay(attackIndex) - repEntryOffsetSeconds);
                 // Recover is forced to be at least 0.1 s after impact, so the two fallback timers
                 // below always fire in order.
                 repRecoverSeconds = Mathf.Max(repImpactSeconds + 0.1f, GetBasicAttackRecoverDelay(attackIndex) - repEntryOffsetSeconds);
@@ -78,7 +78,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 // point. Example: handoff 0.7 minus entry 0.25 on a 1.2 s clip gives a 0.54 s
                 // step. A handoff at or below the entry fraction falls back to the 0.2 s floor.
                 var repStep = (ResolvedChainAttackHandoffFraction - ResolvedChainAttackEntryOffsetFraction) * repClipDuration;
-                _chainAttackNextRepAt = Time.time + Mathf.Max(0.2f, repStep);
+                _chainAttackNextRepAt = Time.time + Mathf.Max(ChainAttackMinHandoffSeconds, repStep);
             }
             else
             {
@@ -318,15 +318,15 @@ namespace TelviVia.Escalations.Bundy.AI
         /// The facing distance sits just outside the stop distance, capped at 12 m. Example: a 2 m
         /// stop distance gives 2.75 m.
         /// </summary>
-        protected virtual float ManualPursuitFacingDistance => Mathf.Min(12f, StopDistance + 0.75f);
+        protected virtual float ManualPursuitFacingDistance => Mathf.Min(ManualFacingCloseRange, StopDistance + 0.75f);
 
         protected virtual float ManualPursuitTurnSpeedDegrees => AgentAngularSpeedDegrees;
 
-        protected virtual float ManualActionTurnSpeedDegrees => 720f;
+        protected virtual float ManualActionTurnSpeedDegrees => ActionTurnSpeedDegrees;
 
-        protected virtual float AgentAngularSpeedDegrees => 720f;
+        protected virtual float AgentAngularSpeedDegrees => DefaultAgentAngularSpeedDegrees;
 
-        protected virtual float AgentAcceleration => 18f;
+        protected virtual float AgentAcceleration => DefaultAgentAcceleration;
 
         protected virtual bool TurnClipsEnabled => false;
 

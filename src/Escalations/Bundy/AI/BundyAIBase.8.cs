@@ -515,7 +515,7 @@ public abstract partial class BundyAIBase : EnemyAI
             case BundyKillOutcome.KnockDown:
                 // A converted kill is debounced to once every 1.5 s on the server, so repeated
                 // kill calls from one hit do not chain knockdowns.
-                if (!IsServer || !IsSpawned || UnityEngine.Time.time - _lastConvertedKillAt < 1.5f)
+                if (!IsServer || !IsSpawned || UnityEngine.Time.time - _lastConvertedKillAt < ConvertedKillDedupSeconds)
                 {
                     return;
                 }
@@ -822,11 +822,11 @@ public abstract partial class BundyAIBase : EnemyAI
     {
         switch (motionState)
         {
-            case 0:
+            case BundyAnimatorParams.MotionIdle:
                 return "Idle";
-            case 1:
+            case BundyAnimatorParams.MotionWalk:
                 return "Walk";
-            case 2:
+            case BundyAnimatorParams.MotionRun:
                 return "Run";
             default:
                 return "Unknown";

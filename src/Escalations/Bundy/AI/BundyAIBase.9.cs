@@ -134,7 +134,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // The clearance result is trusted only if it came from this generation within the last
         // 0.25 s.
         var refreshed = _finisherClearanceGeneration == _forcedCriticalGeneration &&
-                        Time.time - _finisherClearanceCheckedAt < 0.25f;
+                        Time.time - _finisherClearanceCheckedAt < FinisherClearanceRefreshSeconds;
         var accepted = BundyFinisherClearancePolicy.ResolveBeginVariant(preferred, _finisherClearanceFits, refreshed);
         if (accepted != preferred)
         {
@@ -159,7 +159,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // cached fits.
         if (_finisherClearanceGeneration == _forcedCriticalGeneration
             && _finisherClearancePlayerIndex == playerIndex
-            && Time.time - _finisherClearanceCheckedAt < 0.25f)
+            && Time.time - _finisherClearanceCheckedAt < FinisherClearanceRefreshSeconds)
         {
             return;
         }
@@ -321,7 +321,7 @@ public abstract partial class BundyAIBase : EnemyAI
         {
             var configured = BundyPlugin.ModConfig?.ChainsawFinisherGoreVolume?.Value ?? 1.8f;
             // The configured gain defaults to 1.8 and is clamped to 0–4.
-            return Mathf.Clamp(configured * 1f, 0f, 4f);
+            return Mathf.Clamp(configured * 1f, 0f, FinisherGoreMaxGain);
         }
     }
 
@@ -338,7 +338,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // The muffle closes in about 0.15 s and opens over about 0.30 s. The exponential step
         // makes the result independent of frame rate: at dt 0.15 s closing moves about 63% of the
         // remaining distance.
-        var timeConstant = target > _sawMuffleCurrent ? 0.15f : 0.30f;
+        var timeConstant = target > _sawMuffleCurrent ? FinisherGoreMuffleAttackSeconds : FinisherGoreMuffleReleaseSeconds;
         _sawMuffleCurrent = Mathf.Lerp(
             _sawMuffleCurrent,
             target,
@@ -424,7 +424,7 @@ public abstract partial class BundyAIBase : EnemyAI
             if (double.IsPositiveInfinity(_finisherGoreBedFadeOutFrom))
             {
                 _finisherGoreBedFadeOutFrom = FinisherClockNow();
-                _finisherGoreBedFadeSeconds = hardStop ? 0.12f : 0.25f;
+                _finisherGoreBedFadeSeconds = hardStop ? FinisherGoreBedInterruptFadeSeconds : FinisherGoreBedFadeOutSeconds;
             }
         }
         else
@@ -578,13 +578,13 @@ public abstract partial class BundyAIBase : EnemyAI
 
         // The bed begins its 0.25 s fade that far before the cut ends, so it reaches silence as
         // the window closes. The schedule itself ends 0.25 s after the cut.
-        var fadeAt = _finisherGoreSchedule.CutEnd - 0.25;
+        var fadeAt = _finisherGoreSchedule.CutEnd - FinisherGoreBedFadeOutSeconds;
         if (double.IsPositiveInfinity(_finisherGoreBedFadeOutFrom) && now >= fadeAt)
         {
             // The fade is anchored at the planned time, not at the current frame, so a late frame
             // resumes partway through the fade.
             _finisherGoreBedFadeOutFrom = fadeAt;
-            _finisherGoreBedFadeSeconds = 0.25f;
+            _finisherGoreBedFadeSeconds = FinisherGoreBedFadeOutSeconds;
         }
     }
 
@@ -614,7 +614,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // Rising gain ramps at a fixed 0.1 s per unit, and falling gain uses the current fade
         // length, so a hard stop at 0.12 s drops faster than the 0.25 s normal fade.
         var rate = targetGain > _finisherGoreBedGain
-            ? 0.1f
+            ? FinisherGoreBedFadeInSeconds
             : Mathf.Max(0.01f, _finisherGoreBedFadeSeconds);
         _finisherGoreBedGain = Mathf.MoveTowards(_finisherGoreBedGain, targetGain, dt / rate);
         _finisherGoreBedSource.volume = Mathf.Clamp01(
@@ -683,7 +683,7 @@ public abstract partial class BundyAIBase : EnemyAI
 
         _finisherGoreBedGain = 0f;
         _finisherGoreBedFadeOutFrom = double.PositiveInfinity;
-        _finisherGoreBedFadeSeconds = 0.25f;
+        _finisherGoreBedFadeSeconds = FinisherGoreBedFadeOutSeconds;
         StartLoopLayer(_finisherGoreBedSource, clip, windowed, true);
         if (_finisherGoreBedSource != null)
         {

@@ -483,7 +483,7 @@ namespace TelviVia.Escalations.Bundy.AI
                    RequiresPhysicalBasicAttackContact &&
                    _lungeActive &&
                    UnityEngine.Time.time >= _actionStartedAt + 0.08f &&
-                   UnityEngine.Time.time >= _lastChainsawWallImpactAt + 0.45f;
+                   UnityEngine.Time.time >= _lastChainsawWallImpactAt + ChainsawWallImpactCooldownSeconds;
         }
 
         /// <summary>

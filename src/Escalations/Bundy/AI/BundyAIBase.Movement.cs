@@ -29,7 +29,7 @@ public abstract partial class BundyAIBase
             // once every 2 seconds rather than every frame.
             if (Time.time >= _pairedFinisherPelvisRetryAt)
             {
-                _pairedFinisherPelvisRetryAt = Time.time + 2f;
+                _pairedFinisherPelvisRetryAt = Time.time + PairedFinisherPelvisRetryInterval;
                 if (_pairedFinisherAttackerPelvis == null)
                 {
                     _pairedFinisherAttackerPelvis = ResolveAttackerPelvis();
@@ -86,7 +86,7 @@ public abstract partial class BundyAIBase
         {
             // The baseline waits 0.15 s after the action starts so the animation has posed both
             // pelvises before the separation is measured and frozen as the target.
-            if (Time.time - _pairedFinisherAlignmentStartedAt < 0.15f)
+            if (Time.time - _pairedFinisherAlignmentStartedAt < PairedFinisherAlignmentBaselineDelay)
             {
                 return;
             }
@@ -109,7 +109,7 @@ public abstract partial class BundyAIBase
         if (errorMagnitude > PairedFinisherAlignmentDeadZone)
         {
             // Move the shared fixed pin at 2.5 m/s. Do not scale by error size.
-            float maxStep = 2.5f * Mathf.Max(0f, Time.deltaTime);
+            float maxStep = PairedFinisherAlignmentMaxSpeed * Mathf.Max(0f, Time.deltaTime);
             // Correction is capped at 2.5 m/s times frame time. At 60 fps the step is about 0.042
             // m, so a 0.3 m error closes in roughly 7 frames instead of one snap.
             Vector3 correction = errorMagnitude > maxStep ? error * (maxStep / errorMagnitude) : error;
@@ -119,9 +119,9 @@ public abstract partial class BundyAIBase
             // action started.
             Vector3 travel = desiredPin - _pairedFinisherAlignmentOrigin;
             travel.y = 0f;
-            if (travel.magnitude > 1.25f)
+            if (travel.magnitude > PairedFinisherAlignmentMaxTotal)
             {
-                travel = travel.normalized * 1.25f;
+                travel = travel.normalized * PairedFinisherAlignmentMaxTotal;
             }
 
             // Only X and Z come from the clamped travel; height stays at the origin's Y so
@@ -323,7 +323,7 @@ public abstract partial class BundyAIBase
         if (_hasBoundarySmartLinkCache &&
             Time.time <= _boundarySmartLinkCacheUntil &&
             _boundarySmartLinkCacheOutside == isOutside &&
-            Vector3.Distance(finalDestination, _boundarySmartLinkCacheDestination) <= 6f)
+            Vector3.Distance(finalDestination, _boundarySmartLinkCacheDestination) <= BoundarySmartLinkCacheMoveTolerance)
         {
             return _boundarySmartLinkCacheAllowed;
         }
@@ -345,7 +345,7 @@ public abstract partial class BundyAIBase
         _boundarySmartLinkCacheAllowed = allowed;
         _boundarySmartLinkCacheOutside = isOutside;
         _boundarySmartLinkCacheDestination = finalDestination;
-        _boundarySmartLinkCacheUntil = Time.time + 1.0f;
+        _boundarySmartLinkCacheUntil = Time.time + BoundarySmartLinkCacheSeconds;
         return allowed;
     }
 
@@ -460,8 +460,8 @@ public abstract partial class BundyAIBase
 
     private void BeginSmartEntranceSettlePause(string reason)
     {
-        PauseForSmartInteraction(0.75f);
-        _smartEntranceSettleUntil = Time.time + 0.75f;
+        PauseForSmartInteraction(SmartEntrancePostTeleportSettleSeconds);
+        _smartEntranceSettleUntil = Time.time + SmartEntrancePostTeleportSettleSeconds;
         _smartEntranceSettleLogPending = true;
         LogInfo($"Smart entrance settle start: reason={reason}, hold={0.75f:F2}s, position={FormatVector(transform.position)}.");
     }

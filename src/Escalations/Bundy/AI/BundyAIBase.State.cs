@@ -234,7 +234,7 @@ public abstract partial class BundyAIBase : EnemyAI
     private static readonly Vector3 FinisherGoreEmitterFallbackLocal = new Vector3(0f, 1.2f, 0f);
     private int _finisherGoreRemoveIndex = -1;
     private double _finisherGoreBedFadeOutFrom = double.PositiveInfinity;
-    private float _finisherGoreBedFadeSeconds = 0.25f;
+    private float _finisherGoreBedFadeSeconds = FinisherGoreBedFadeOutSeconds;
     #endregion
 
     #region Audio

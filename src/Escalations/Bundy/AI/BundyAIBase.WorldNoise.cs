@@ -214,7 +214,7 @@ namespace TelviVia.Escalations.Bundy.AI
             float elapsed = Time.time - _strangerLastKnownAt;
             // Gaps under 0.05 s amplify position noise and gaps over 2 s are too stale, so both
             // yield zero velocity.
-            if (elapsed <= 0.05f || elapsed > 2f)
+            if (elapsed <= StrangerVelocityMinSampleSeconds || elapsed > StrangerVelocityMaxSampleSeconds)
             {
                 _strangerLastKnownVelocity = Vector3.zero;
                 return;
@@ -241,7 +241,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 return true;
             // The NavMesh-resolved prediction is cached for 0.1 s to limit repeated sampling;
             // AcquireStrangerContact invalidates it by setting the timestamp to negative infinity.
-            if (Time.time - _strangerPredictedPursuitAt <= 0.1f)
+            if (Time.time - _strangerPredictedPursuitAt <= PursuitPredictionCacheSeconds)
             {
                 predicted = _strangerPredictedPursuitPosition;
                 return true;
@@ -250,7 +250,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // Extrapolation is capped at 1.5 s, so at 4 m/s the predicted point is never more than
             // 6 m ahead of the snapshot.
             float aheadSeconds = Mathf.Clamp(Time.time - _strangerLastKnownAt,
-                0f, 1.5f);
+                0f, PursuitPredictionMaxExtrapolationSeconds);
             predicted = ResolveSnapshotToNavMesh(
                 _strangerLastKnownPosition + _strangerLastKnownVelocity * aheadSeconds);
             _strangerPredictedPursuitPosition = predicted;
@@ -270,7 +270,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             if (Time.time < _nextStrangerSightRefreshAt) return;
             // Sight checks are throttled to ten per second regardless of frame rate.
-            _nextStrangerSightRefreshAt = Time.time + 0.1f;
+            _nextStrangerSightRefreshAt = Time.time + StrangerSightRefreshIntervalSeconds;
 
             TryRefreshStrangerLiveTargetKnowledge(_strangerTarget);
         }
@@ -497,7 +497,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // so a long frame hitch cannot trip the 2 s limit alone.
             float deltaTime = float.IsNegativeInfinity(_searchRoamWatchdogTickAt)
                 ? 0f
-                : Mathf.Clamp(now - _searchRoamWatchdogTickAt, 0f, 0.5f);
+                : Mathf.Clamp(now - _searchRoamWatchdogTickAt, 0f, SearchRoamWatchdogMaxTickSeconds);
             _searchRoamWatchdogTickAt = now;
 
             bool onRoamOverride = _hasStrangerDestinationOverride
@@ -505,7 +505,7 @@ namespace TelviVia.Escalations.Bundy.AI
                     || _strangerDestinationOverrideKind == "search-roam-recentered");
             bool pointsRemaining = _strangerSearchRoamPointsRemaining > 0;
             bool arrived = onRoamOverride && Vector3.Distance(transform.position,
-                GetStrangerSnapshotDestination()) <= StopDistance + 0.75f;
+                GetStrangerSnapshotDestination()) <= StopDistance + StrangerDestinationReachedPadding;
             // A pathing resolution that is still pending within max(1 s, three AI intervals)
             // counts as progress, not as a missing path.
             bool deferring = now - _lastPursuitResolutionAt <=
@@ -527,7 +527,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             _searchRoamPathlessSeconds += deltaTime;
             float pathlessSeconds = _searchRoamPathlessSeconds;
-            if (pathlessSeconds < 2f)
+            if (pathlessSeconds < SearchRoamUnpathableSeconds)
                 return false;
             _searchRoamPathlessSeconds = 0f;
 

@@ -550,7 +550,7 @@ public abstract partial class BundyAIBase
             // pitch. Interrupting adds the 0.07 s fade-out. For example, a 2 s clip at pitch 1.25
             // reserves 1.6 s.
             _vocalChannelEndsAt =
-                Time.time + clip.length / finalPitch + (interrupting ? 0.07f : 0f);
+                Time.time + clip.length / finalPitch + (interrupting ? VocalInterruptFadeSeconds : 0f);
 
             _movementLoopSpeechDuckUntil = Time.time + clip.length / finalPitch;
 
@@ -646,20 +646,20 @@ public abstract partial class BundyAIBase
             case BundyAudioCue.Spot:
             case BundyAudioCue.FinisherVocal:
             case BundyAudioCue.Rant:
-                return 1.25f;
+                return VoiceAudioDedupSeconds;
             case BundyAudioCue.Hurt:
-                return 2.5f;
+                return HurtVocalDedupSeconds;
             case BundyAudioCue.AttackVocal:
                 return AttackVocalDedupSeconds;
             case BundyAudioCue.ChainsawRev:
             case BundyAudioCue.ChainsawPullStart:
-                return 0.5f;
+                return ChainsawRevDedupSeconds;
             case BundyAudioCue.ChainsawWallImpact:
-                return 0.45f;
+                return ChainsawWallImpactCooldownSeconds;
             // Any cue not listed gets a short 0.08 s guard. This stops duplicate plays within a
             // few frames without limiting repeats.
             default:
-                return 0.08f;
+                return ShortAudioDedupSeconds;
         }
     }
 
@@ -738,10 +738,10 @@ public abstract partial class BundyAIBase
         float yVelocity = (height - lastHeight) / dt;
         lastHeight = height;
 
-        bool nowDescending = yVelocity < -0.35f;
+        bool nowDescending = yVelocity < -TauntFootDescendSpeed;
         // A plant is counted when a foot that was descending faster than 0.35 units/s stops
         // descending within 0.32 units of the owner's height.
-        bool plant = descending && !nowDescending && height <= 0.32f;
+        bool plant = descending && !nowDescending && height <= TauntFootPlantMaxHeight;
         descending = nowDescending;
         return plant;
     }

@@ -648,7 +648,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // Targets within 0.75 m horizontally give an unreliable bearing, so they fall back to
             // his facing.
-            if (toTarget.sqrMagnitude >= 0.75f * 0.75f)
+            if (toTarget.sqrMagnitude >= DropJumpMinHorizontalMeters * DropJumpMinHorizontalMeters)
             {
                 toTarget.Normalize();
             }
@@ -672,7 +672,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // landing that passes wins, so straight-ahead landings are always preferred.
             for (int lateralIndex = 0; lateralIndex < 3; lateralIndex++)
             {
-                float lateralDegrees = lateralIndex == 0 ? 0f : (lateralIndex == 1 ? 25f : -25f);
+                float lateralDegrees = lateralIndex == 0 ? 0f : (lateralIndex == 1 ? DropJumpLedgeProbeFanDegrees : -DropJumpLedgeProbeFanDegrees);
 
                 Vector3 direction = lateralDegrees == 0f
                     ? toTarget
@@ -680,7 +680,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
                 for (int probeIndex = 0; probeIndex < 2; probeIndex++)
                 {
-                    float forwardMeters = probeIndex == 0 ? 1.1f : DropJumpLedgeProbeFarMeters;
+                    float forwardMeters = probeIndex == 0 ? DropJumpLedgeProbeForwardMeters : DropJumpLedgeProbeFarMeters;
 
                     if (TryResolveDropLandingAlong(
                             origin, targetPosition, direction, forwardMeters, forced, mask,
@@ -710,10 +710,10 @@ namespace TelviVia.Escalations.Bundy.AI
             landing = Vector3.zero;
             rejection = "none";
 
-            Vector3 edgeProbe = origin + Vector3.up * 0.5f + direction * forwardMeters;
+            Vector3 edgeProbe = origin + Vector3.up * DropJumpGroundProbeUpOffset + direction * forwardMeters;
             // The cast starts 0.5 m above his feet, so it must reach the maximum drop plus that
             // lift plus margin to find floor at the deepest allowed landing.
-            float castDistance = (forced ? 40f : DropDownFollowMaxHeightMeters) + 0.5f + 0.6f + 1f;
+            float castDistance = (forced ? DropJumpForcedProbeMaxHeightMeters : DropDownFollowMaxHeightMeters) + DropJumpGroundProbeUpOffset + DropJumpLedgeProbeFloorTolerance + 1f;
 
             if (!Physics.Raycast(edgeProbe, Vector3.down, out RaycastHit ledgeHit, castDistance, mask, QueryTriggerInteraction.Ignore))
             {
@@ -728,7 +728,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 // A drop of 0.6 m or less is read as level ground ahead rather than an edge.
                 // Anything between that and the minimum is a ledge that is too shallow.
-                rejection = verticalDelta <= 0.6f
+                rejection = verticalDelta <= DropJumpLedgeProbeFloorTolerance
                     ? "no ledge in front of him"
                     : "drop below the minimum band";
                 return false;
@@ -741,7 +741,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // The landing is moved onto the mesh, within 3 m, before the closing-distance check,
             // so that check measures the point the agent will actually stand on.
-            if (!NavMesh.SamplePosition(landingPoint, out NavMeshHit navHit, 3f, -1))
+            if (!NavMesh.SamplePosition(landingPoint, out NavMeshHit navHit, DropJumpLandingSampleRadius, -1))
             {
                 rejection = "no NavMesh below the ledge";
                 return false;
@@ -752,7 +752,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // A landing that barely closes the horizontal gap to the target
             // is not worth the drop.
-            if (!forced && horizontalBefore - horizontalAfter < 1f && horizontalAfter > 1f)
+            if (!forced && horizontalBefore - horizontalAfter < DropJumpMinHorizontalGainMeters && horizontalAfter > 1f)
             {
                 rejection = "landing does not close on the target";
                 return false;
@@ -895,8 +895,8 @@ namespace TelviVia.Escalations.Bundy.AI
             // Sweep the full swept segment only while actually falling. Checking
             // while still rising at the ledge can instantly "land" on its own face.
             if (descending && stepDistance > 0.01f && Physics.SphereCast(
-                    _dropJumpPreviousPosition + Vector3.up * 0.35f,
-                    0.35f,
+                    _dropJumpPreviousPosition + Vector3.up * DropJumpSweepRadius,
+                    DropJumpSweepRadius,
                     step / stepDistance,
                     out RaycastHit hit,
                     stepDistance,
@@ -966,12 +966,12 @@ namespace TelviVia.Escalations.Bundy.AI
                 // The actual contact point is tried first, then the planned landing. Both use a 3
                 // m search radius on all areas. If neither is on the mesh, the body stays at the
                 // contact point and the agent is left to recover.
-                if (NavMesh.SamplePosition(position, out NavMeshHit hit, 3f, -1))
+                if (NavMesh.SamplePosition(position, out NavMeshHit hit, DropJumpLandingSampleRadius, -1))
                 {
                     transform.position = hit.position;
                     reacquired = true;
                 }
-                else if (NavMesh.SamplePosition(_dropJumpLanding, out NavMeshHit landingHit, 3f, -1))
+                else if (NavMesh.SamplePosition(_dropJumpLanding, out NavMeshHit landingHit, DropJumpLandingSampleRadius, -1))
                 {
                     transform.position = landingHit.position;
                     reacquired = true;
