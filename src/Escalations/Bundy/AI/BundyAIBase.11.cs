@@ -830,7 +830,7 @@ namespace TelviVia.Escalations.Bundy.AI
             moveTowardsDestination = false;
             movingTowardsTargetPlayer = false;
             _locomotionIntentHoldUntil = 0f;
-            SetLocalBehaviourState(0);
+            SetLocalBehaviourState(BehaviourStateIdle);
             if (agent == null || !agent.enabled || !agent.isOnNavMesh)
             {
                 return;

@@ -192,7 +192,7 @@ namespace TelviVia.Escalations.Bundy.AI
                         movingTowardsTargetPlayer = false;
                         moveTowardsDestination = true;
                         SetDestinationToPosition(destination, checkForPath: false);
-                        SetLocalBehaviourState(1);
+                        SetLocalBehaviourState(BehaviourStateTracking);
                     }
 
                     HoldLocomotionIntent(CombatManeuverArrivalHoldSeconds);
@@ -223,7 +223,7 @@ namespace TelviVia.Escalations.Bundy.AI
             moveTowardsDestination = true;
             SetDestinationToPosition(destination, checkForPath: false);
             HoldLocomotionIntent(0.4f);
-            SetLocalBehaviourState(1);
+            SetLocalBehaviourState(BehaviourStateTracking);
             SetMotionStateIfChanged(shouldRun ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
             if (usingMeasuredLiveTarget)
             {
@@ -273,7 +273,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 movingTowardsTargetPlayer = false;
                 moveTowardsDestination = true;
                 HoldLocomotionIntent(0.25f);
-                SetLocalBehaviourState(1);
+                SetLocalBehaviourState(BehaviourStateTracking);
                 SetMotionStateIfChanged(shouldRun ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
                 return;
             }

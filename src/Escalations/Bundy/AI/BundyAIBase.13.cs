@@ -39,7 +39,7 @@ public abstract partial class BundyAIBase : EnemyAI
         SetMovingTowardsTargetPlayer(target);
         NavigateTowardsTargetPlayer();
         HoldLocomotionIntent(0.4f);
-        SetLocalBehaviourState(1);
+        SetLocalBehaviourState(BehaviourStateTracking);
         SetMotionStateIfChanged(run ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
         TryPlayPursuitTurnClip(target, pathDistance, !UsesManualTargetFacing);
 
@@ -132,7 +132,7 @@ public abstract partial class BundyAIBase : EnemyAI
         movingTowardsTargetPlayer = false;
         moveTowardsDestination = true;
         HoldLocomotionIntent(0.4f);
-        SetLocalBehaviourState(1);
+        SetLocalBehaviourState(BehaviourStateTracking);
         SetMotionStateIfChanged(run ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
         return true;
     }
@@ -789,7 +789,7 @@ public abstract partial class BundyAIBase : EnemyAI
         movingTowardsTargetPlayer = false;
         moveTowardsDestination = true;
         HoldLocomotionIntent(0.4f);
-        SetLocalBehaviourState(1);
+        SetLocalBehaviourState(BehaviourStateTracking);
         SetMotionStateIfChanged(run ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
     }
 

@@ -488,7 +488,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 // next recovery out by 8 s or more.
                 _nextStuckRecoveryAt = Mathf.Max(
                     _nextStuckRecoveryAt,
-                    Time.time + 8f);
+                    Time.time + MovementRecoveryFarPlayerCooldownSeconds);
                 return;
             }
 

@@ -17,9 +17,9 @@ public abstract partial class BundyAIBase : EnemyAI
         destination = transform.position;
         // Step back to 1.2 times the engage range. Example: range 5 at distance 4 gives a 2 m step
         // back; a step shorter than max(1, StopDistance + 0.4) is not worth taking.
-        float retreatDistance = engageRange * 1.2f - distance;
+        float retreatDistance = engageRange * CombatManeuverBackstepLeashScale - distance;
         if (retreatDistance <
-            Mathf.Max(1f, StopDistance + 0.4f))
+            Mathf.Max(CombatManeuverMinBackstepMeters, StopDistance + 0.4f))
             return false;
 
         Vector3 retreatDestination =
@@ -29,7 +29,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // The line check goes 0.75 m past the destination at chest height, so a wall just behind
         // the end point also blocks the step back.
         Vector3 end = retreatDestination +
-            dirFromPlayer * 0.75f +
+            dirFromPlayer * CombatManeuverBackstepClearanceMargin +
             Vector3.up * 0.9f;
         // Both the world line and the navmesh line must be clear; NavMesh.Raycast returns true
         // when it hits an edge.

@@ -20,7 +20,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // A null node, a node with no nav mesh within 8 units, or a node the agent can't reach
             // by a complete path is skipped. The node index has already advanced, so the node is
             // never retried.
-            if (node == null || !NavMesh.SamplePosition(node.transform.position, out var hit, 8f, NavMesh.AllAreas) || !TryCalculatePursuitFallbackPath(hit.position))
+            if (node == null || !NavMesh.SamplePosition(node.transform.position, out var hit, NavigationNodeRouteSampleDistance, NavMesh.AllAreas) || !TryCalculatePursuitFallbackPath(hit.position))
             {
                 return;
             }
@@ -41,7 +41,7 @@ namespace TelviVia.Escalations.Bundy.AI
             float candidateTargetDistance = PlanarDistance(hit.position, targetScoringPoint);
             // Allows a detour of at most 8 units farther from the target than the creature is now.
             // For example, at 10 units away a candidate 19 units from the target is dropped.
-            if (candidateTargetDistance > currentTargetDistance + 8f)
+            if (candidateTargetDistance > currentTargetDistance + NavigationNodeRouteMaxTargetRegression)
             {
                 return;
             }
@@ -494,7 +494,7 @@ namespace TelviVia.Escalations.Bundy.AI
             Vector3 candidate = _reachableNavPointSearchCenter + offset;
 
             // The center sample uses a tighter 3.25 snap radius, and the rings use 4.
-            float sampleDistance = radius <= 0.01f ? 3.25f : 4f;
+            float sampleDistance = radius <= 0.01f ? NavigationDirectSampleDistance : NavigationTargetApproachSampleDistance;
             if (!NavMesh.SamplePosition(candidate, out var hit, sampleDistance, NavMesh.AllAreas))
             {
                 return;
@@ -502,7 +502,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // When the center is more than stop distance + 1.25 away, points within 1.25 of the
             // creature are rejected so it doesn't settle in place.
-            if (_reachableNavPointSearchCenterDistance > StopDistance + 1.25f && Vector3.Distance(transform.position, hit.position) < 1.25f)
+            if (_reachableNavPointSearchCenterDistance > StopDistance + NavigationTargetApproachMinProgress && Vector3.Distance(transform.position, hit.position) < NavigationTargetApproachMinProgress)
             {
                 return;
             }
@@ -755,7 +755,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 return;
             }
-            if (!NavMesh.SamplePosition(node.transform.position, out var hit, 8f, NavMesh.AllAreas))
+            if (!NavMesh.SamplePosition(node.transform.position, out var hit, NavigationNodeRouteSampleDistance, NavMesh.AllAreas))
             {
                 return;
             }
@@ -774,7 +774,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
 
             float candidateTargetDistance = PlanarDistance(hit.position, _stuckRecoverySearchScoringTarget);
-            if (candidateTargetDistance > _stuckRecoverySearchCurrentTargetDistance + 8f)
+            if (candidateTargetDistance > _stuckRecoverySearchCurrentTargetDistance + NavigationNodeRouteMaxTargetRegression)
             {
                 return;
             }
@@ -804,7 +804,7 @@ namespace TelviVia.Escalations.Bundy.AI
             {
                 return;
             }
-            if (!NavMesh.SamplePosition(node.transform.position, out var hit, 8f, NavMesh.AllAreas))
+            if (!NavMesh.SamplePosition(node.transform.position, out var hit, NavigationNodeRouteSampleDistance, NavMesh.AllAreas))
             {
                 return;
             }
@@ -899,7 +899,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 {
                     continue;
                 }
-                if (!NavMesh.SamplePosition(node.transform.position, out var hit, 8f, NavMesh.AllAreas))
+                if (!NavMesh.SamplePosition(node.transform.position, out var hit, NavigationNodeRouteSampleDistance, NavMesh.AllAreas))
                 {
                     continue;
                 }

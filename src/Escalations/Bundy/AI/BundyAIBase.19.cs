@@ -47,7 +47,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             moveTowardsDestination = false;
             movingTowardsTargetPlayer = false;
-            SetLocalBehaviourState(0);
+            SetLocalBehaviourState(BehaviourStateIdle);
             if (creatureAnimator != null)
             {
                 creatureAnimator.applyRootMotion = false;
@@ -566,7 +566,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // A lunge holds the locomotion intent longer than normal walking, at 0.35 s against
             // 0.2 s.
             HoldLocomotionIntent(_lungeActive || _finisherLungeActive ? 0.35f : 0.2f);
-            SetLocalBehaviourState(1);
+            SetLocalBehaviourState(BehaviourStateTracking);
         }
 
 
@@ -766,7 +766,7 @@ namespace TelviVia.Escalations.Bundy.AI
             Vector3 direction = delta / distance;
             int hitCount = Physics.SphereCastNonAlloc(
                 segmentStart,
-                0.08f,
+                SawSweepProbeRadius,
                 direction,
                 SawSweepHits,
                 distance,
@@ -850,7 +850,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // The ray starts 0.25 m behind the cast start plus one cast length and runs the full
             // span, so it enters the collider from outside.
-            float rayStart = castDistance + 0.25f;
+            float rayStart = castDistance + CastHitBackOffMetres;
             if (collider.Raycast(new Ray(start - direction * rayStart, direction), out RaycastHit collidingHit, rayStart + castDistance))
             {
                 point = collidingHit.point;

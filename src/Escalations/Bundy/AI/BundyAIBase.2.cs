@@ -277,7 +277,7 @@ namespace TelviVia.Escalations.Bundy.AI
             moveTowardsDestination = true;
             // checkForPath is false because the destination was already resolved above.
             SetDestinationToPosition(routeDest, checkForPath: false);
-            SetLocalBehaviourState(1);
+            SetLocalBehaviourState(BehaviourStateTracking);
             SetMotionStateIfChanged(shouldRun ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
         }
 
@@ -906,7 +906,7 @@ namespace TelviVia.Escalations.Bundy.AI
             moveTowardsDestination = true;
             SetDestinationToPosition(frontSlot, checkForPath: false);
             HoldLocomotionIntent(0.25f);
-            SetLocalBehaviourState(1);
+            SetLocalBehaviourState(BehaviourStateTracking);
         }
 
         private void BeginFinisher(PlayerControllerB victim)

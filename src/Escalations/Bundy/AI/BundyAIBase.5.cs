@@ -180,7 +180,7 @@ public abstract partial class BundyAIBase : EnemyAI
         if (!IsOwner || _actionKind != ActionKind.Stagger)
             return;
 
-        float candidateRecoverAt = Time.time + 0.75f;
+        float candidateRecoverAt = Time.time + KnockdownActionWindowLeadSeconds;
         if (_actionRecoverFallbackAt < candidateRecoverAt)
             _actionRecoverFallbackAt = candidateRecoverAt;
     }

@@ -122,7 +122,7 @@ public abstract partial class BundyAIBase : EnemyAI
 
             ConfigureAgent();
             ApplyVisualYawCorrection();
-            SetLocalBehaviourState(0);
+            SetLocalBehaviourState(BehaviourStateIdle);
             SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
             ResetDialogueTimer();
             LogInfo(
@@ -716,7 +716,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // placed. Near the cap, or for force 4 and up, the heavier scale is used so fewer, larger
         // decals still cover the body.
         bool nearCap = BundyBloodFXBridge.BodyCount(channel) >= cap - 1;
-        float scale = nearCap || force >= 4 ? match.Profile.HeavyScale : 1f;
+        float scale = nearCap || force >= HeavyDamageBloodForce ? match.Profile.HeavyScale : 1f;
         BundyBloodProfile profile = new(
             match.Profile.Radius,
             match.Profile.MinWidth,

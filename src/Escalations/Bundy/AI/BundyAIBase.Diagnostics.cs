@@ -695,7 +695,7 @@ namespace TelviVia.Escalations.Bundy.AI
             float facing = Vector3.Dot(
                 horizontalNormal.normalized,
                 -horizontalDirection.normalized);
-            if (facing < 0.15f)
+            if (facing < ChainsawWallImpactMinFacingDot)
             {
                 return false;
             }

@@ -363,7 +363,7 @@ public abstract partial class BundyAIBase
         // caller decides reachability.
         SetDestinationToPosition(resolved, checkForPath: false);
         HoldLocomotionIntent(0.35f);
-        SetLocalBehaviourState(1);
+        SetLocalBehaviourState(BehaviourStateTracking);
     }
 
     internal void PauseForSmartInteraction(float seconds)
@@ -951,7 +951,7 @@ public abstract partial class BundyAIBase
             ? _pursuitFallbackSearchTargetPosition
             : _pursuitFallbackSearchDesired;
         Vector3 candidate = center + offset;
-        float sampleRadius = radius <= 0.01f ? 3.25f : 4f;
+        float sampleRadius = radius <= 0.01f ? NavigationDirectSampleDistance : NavigationTargetApproachSampleDistance;
         if (!NavMesh.SamplePosition(candidate, out NavMeshHit sample, sampleRadius, NavMesh.AllAreas))
         {
             return;
@@ -959,8 +959,8 @@ public abstract partial class BundyAIBase
 
         // When still far from the centre, points within 1.25 m of the creature are skipped so
         // pursuit does not settle where it already stands.
-        if (Vector3.Distance(transform.position, center) > StopDistance + 1.25f &&
-            Vector3.Distance(transform.position, sample.position) < 1.25f)
+        if (Vector3.Distance(transform.position, center) > StopDistance + NavigationTargetApproachMinProgress &&
+            Vector3.Distance(transform.position, sample.position) < NavigationTargetApproachMinProgress)
         {
             return;
         }

@@ -388,7 +388,7 @@ public abstract partial class BundyAIBase
         moveTowardsDestination = true;
         SetDestinationToPosition(destination, false);
 
-        SetLocalBehaviourState(1);
+        SetLocalBehaviourState(BehaviourStateTracking);
         SetMotionStateIfChanged(runThisPass ? BundyAnimatorParams.MotionRun : BundyAnimatorParams.MotionWalk);
 
         if (Time.time >= _nextShipSiegeProwlLogAt)

@@ -602,12 +602,12 @@ public abstract partial class BundyAIBase
         groundY = 0f;
         // The ray starts 2.5 m above the point and travels 7 m, so it samples from 2.5 m above
         // down to 4.5 m below.
-        Vector3 origin = new(position.x, position.y + 2.5f, position.z);
+        Vector3 origin = new(position.x, position.y + PairedGroundProbeHeight, position.z);
         int hitCount = Physics.RaycastNonAlloc(
             origin,
             Vector3.down,
             PairedGroundHitBuffer,
-            7f,
+            PairedGroundProbeDistance,
             PayloadCartGroundSampler.SurfaceMask,
             QueryTriggerInteraction.Ignore);
         if (hitCount <= 0)
