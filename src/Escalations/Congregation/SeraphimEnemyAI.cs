@@ -1464,10 +1464,6 @@ public sealed class SeraphimEnemyAI : EnemyAI
     private bool TrySampleGroundHeight(Vector3 position, out float groundY)
     {
         float now = Time.time;
-        const float flightGroundProbeHeight = FlightGroundProbeHeight;
-        const float flightGroundProbeDistance = FlightGroundProbeDistance;
-        const float flightGroundProbeIntervalSeconds = FlightGroundProbeIntervalSeconds;
-        const float flightGroundProbeReuseRadius = FlightGroundProbeReuseRadius;
 
         // Recent nearby samples are reused outside the rise; during the rise every call probes.
         if (!_rising)
@@ -1476,13 +1472,13 @@ public sealed class SeraphimEnemyAI : EnemyAI
             {
                 GroundProbeSample cached = _groundProbeSamples[i];
                 if (cached.Valid
-                    && now - cached.Time < flightGroundProbeIntervalSeconds)
+                    && now - cached.Time < FlightGroundProbeIntervalSeconds)
                 {
                     float sampleDeltaX = cached.X - position.x;
                     float sampleDeltaZ = cached.Z - position.z;
                     // A cached sample is reused only when it is under 0.1s old and within 2m
                     // horizontally. Two slots are filled round-robin.
-                    if (sampleDeltaX * sampleDeltaX + sampleDeltaZ * sampleDeltaZ <= flightGroundProbeReuseRadius * flightGroundProbeReuseRadius)
+                    if (sampleDeltaX * sampleDeltaX + sampleDeltaZ * sampleDeltaZ <= FlightGroundProbeReuseRadius * FlightGroundProbeReuseRadius)
                     {
                         groundY = cached.GroundY;
                         return cached.Hit;
@@ -1491,7 +1487,7 @@ public sealed class SeraphimEnemyAI : EnemyAI
             }
         }
 
-        bool terrainHit = Physics.Raycast(position + Vector3.up * flightGroundProbeHeight, Vector3.down, out RaycastHit hit, flightGroundProbeDistance, GetGroundProbeMask(), QueryTriggerInteraction.Ignore);
+        bool terrainHit = Physics.Raycast(position + Vector3.up * FlightGroundProbeHeight, Vector3.down, out RaycastHit hit, FlightGroundProbeDistance, GetGroundProbeMask(), QueryTriggerInteraction.Ignore);
         // A miss stores ground height 0 with Hit=false; callers then skip clearance entirely.
         groundY = terrainHit ? hit.point.y : 0f;
         _groundProbeSamples[_groundProbeNextSlot] = new GroundProbeSample
