@@ -3597,7 +3597,7 @@ internal static class CongregationEscalationState
             _localBlowsHandled = true;
             // The horn blows play only in the first 11.98 s and join mid-clip for late arrivals.
             // After that they are skipped for good.
-            if (sinceStart < 11.98 && _blowsSource != null && _blowsSource.clip != null)
+            if (sinceStart < CongregationProgress.BlowsSeconds && _blowsSource != null && _blowsSource.clip != null)
             {
                 _blowsSource.timeSamples = ClipOffsetSamples(_blowsSource.clip, sinceStart);
                 _blowsSource.Play();

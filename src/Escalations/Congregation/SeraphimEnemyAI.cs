@@ -2200,7 +2200,7 @@ public sealed class SeraphimEnemyAI : EnemyAI
         float now = Time.time;
         // Light pulses update at most every 0.05s. Enabling a light forces an immediate update so
         // it does not light up with stale values.
-        bool tickPulse = SeraphimFrameBudget.IsTickDue(now, _lightPulseTickTime, 0.05f);
+        bool tickPulse = SeraphimFrameBudget.IsTickDue(now, _lightPulseTickTime, SeraphimFrameBudget.LightPulseIntervalSeconds);
         if (tickPulse)
         {
             _lightPulseTickTime = now;
@@ -2520,7 +2520,7 @@ public sealed class SeraphimEnemyAI : EnemyAI
     {
         if (_sharedAuraMaterial == null)
         {
-            _sharedAuraMaterial = CreateGlowLineMaterial("SeraphimVisibilityAuraMaterial", AuraRingColor, 1.1f);
+            _sharedAuraMaterial = CreateGlowLineMaterial("SeraphimVisibilityAuraMaterial", AuraRingColor, AuraRingEmission);
             if (_sharedAuraMaterial != null && _sharedAuraMaterial.HasProperty("_UnlitColor"))
             {
                 _sharedAuraMaterial.SetColor("_UnlitColor", AuraRingColor);
@@ -2795,7 +2795,7 @@ public sealed class SeraphimEnemyAI : EnemyAI
         }
 
         float now = Time.time;
-        if (SeraphimFrameBudget.IsTickDue(now, _auraTickTime, 0.05f))
+        if (SeraphimFrameBudget.IsTickDue(now, _auraTickTime, SeraphimFrameBudget.AuraUpdateIntervalSeconds))
         {
             _auraTickTime = now;
             if (TryGetLocalCameraPosition(out Vector3 camPos))

@@ -214,7 +214,7 @@ internal static partial class MoonEscalationState
     private static bool ShouldYieldStrangerSpawnCacheFrame(Stopwatch frame)
     {
         // A null stopwatch makes the lifted comparison false, so the build then never yields.
-        return frame?.Elapsed.TotalMilliseconds >= 2d;
+        return frame?.Elapsed.TotalMilliseconds >= StrangerSpawnCacheFrameBudgetMilliseconds;
     }
 
     private static void TryAddStrangerNodeCandidate(StrangerSpawnPlacementCache cache, Vector3 nodePosition, StrangerSpawnPerfContext perf)
@@ -479,7 +479,7 @@ internal static partial class MoonEscalationState
             int frames = _sustainedFrames[kind];
             // Only kinds averaging over 0.5 ms per frame are logged, but every slot is reset each
             // window.
-            if (frames > 0 && _sustainedMilliseconds[kind] / frames > 0.5)
+            if (frames > 0 && _sustainedMilliseconds[kind] / frames > SustainedRuntimeReportMillisecondsPerFrame)
             {
                 ContractsBootstrap.Log?.LogInfo(
                     $"[MoonContracts.Timing] sustained MoonEscalationState.UpdateRuntime kind={SustainedKindNames[kind]} " +
