@@ -2732,7 +2732,7 @@ public sealed class CongregantAI : EnemyAI
         }
 
         // Per-role reference speed for the walk clip; the flee clip covers more ground.
-        float baseSpeed = _role == CultistRole.Black ? 1.172f : 1.08f;
+        float baseSpeed = _role == CultistRole.Black ? CongregantLocomotion.BlackWalkStrideSpeed : CongregantLocomotion.WalkStrideSpeed;
         bool fleeing = _phase == CultistRitualPhase.Fleeing;
         if (fleeing)
         {
@@ -2740,15 +2740,15 @@ public sealed class CongregantAI : EnemyAI
         }
 
         // The run cycle comes from its own clip, which has a different stride.
-        float walkCycleSeconds = _role == CultistRole.Black ? 3.42f : _role == CultistRole.White ? 3.242f : 3.108f;
+        float runStrideSpeed = _role == CultistRole.Black ? CongregantLocomotion.BlackRunStrideSpeed : _role == CultistRole.White ? CongregantLocomotion.WhiteRunStrideSpeed : CongregantLocomotion.RedRunStrideSpeed;
         // 0.8 s is the flee cycle and 1.3333334 s the walk cycle, matching the footstep clock
         // below.
-        float minimumClipSeconds = fleeing ? 0.8f : 1.3333334f;
+        float walkClipSeconds = fleeing ? CongregantLocomotion.FleeClipSeconds : CongregantLocomotion.WalkClipSeconds;
         float referenceSpeed = CongregantLocomotion.GaitReferenceSpeed(
 
             baseSpeed,
-            minimumClipSeconds,
-            walkCycleSeconds,
+            walkClipSeconds,
+            runStrideSpeed,
             _runBlend);
         float gait = normalizedMoveSpeed > 0.01f && !isEnemyDead
             ? Mathf.Clamp(worldSpeed / referenceSpeed, 0.65f, 3f)
@@ -2782,7 +2782,7 @@ public sealed class CongregantAI : EnemyAI
         _footstepEmitting = true;
 
         float cycleSeconds = CongregantLocomotion.CycleSeconds(
-            _phase == CultistRitualPhase.Fleeing ? 0.8f : 1.3333334f,
+            _phase == CultistRitualPhase.Fleeing ? CongregantLocomotion.FleeClipSeconds : CongregantLocomotion.WalkClipSeconds,
             _runBlend);
         if (CongregantLocomotion.AdvanceFootfall(ref _footfallPhase, delta, cycleSeconds, gait))
         {
