@@ -177,7 +177,7 @@ public abstract partial class BundyAIBase : EnemyAI
         float sawSeconds = DoorSawSeconds(kind);
         // One extra second past the saw clip keeps the action locked while the swing settles
         // before the fallback end fires.
-        float actionSeconds = sawSeconds + 1f;
+        float actionSeconds = sawSeconds + BundyDoorSawRules.ActionFallbackMarginSeconds;
         // Only hinge cuts snap the agent onto the stand point before the lock, so the swing lines
         // up with the hinge.
         if (kind == BundyDoorSawKind.Hinge)

@@ -145,7 +145,7 @@ namespace TelviVia.Escalations.Bundy.AI
             plan.Stand = navHit.position;
             // PlanHinge set the contact height from the body's feet. It is rebased here on the
             // snapped floor height, keeping the 1.54 m offset.
-            plan.Contact.y = plan.Stand.y + 1.54f;
+            plan.Contact.y = plan.Stand.y + BundyDoorSawRules.HingeSawContactHeightMetres;
 
             Transform root = NetworkRoot(door);
             survey.BodyRoom = HasBodyRoom(in plan, root, body);
@@ -160,9 +160,9 @@ namespace TelviVia.Escalations.Bundy.AI
             // tumbles about a horizontal axis at 2.5 rad/s, with a 0.6 rad/s yaw whose sign
             // follows the hinge side.
             Vector3 swing = -plan.Normal;
-            velocity = swing * 4.2f + Vector3.up * 1f;
-            angularVelocity = Vector3.Cross(Vector3.up, swing) * 2.5f +
-                Vector3.up * (plan.HingesOnLeft ? 0.6f : -0.6f);
+            velocity = swing * BundyDoorSawRules.LeafLaunchForwardMetresPerSecond + Vector3.up * BundyDoorSawRules.LeafLaunchUpMetresPerSecond;
+            angularVelocity = Vector3.Cross(Vector3.up, swing) * BundyDoorSawRules.LeafLaunchTipRadiansPerSecond +
+                Vector3.up * (plan.HingesOnLeft ? BundyDoorSawRules.LeafLaunchYawRadiansPerSecond : -BundyDoorSawRules.LeafLaunchYawRadiansPerSecond);
         }
 
         internal static void LeafBox(
@@ -442,8 +442,8 @@ namespace TelviVia.Escalations.Bundy.AI
         {
             // Thresholds are 1 degree of rotation or 1 cm of position. Smaller drift counts as
             // unmoved.
-            return Quaternion.Angle(shadow.localRotation, localRotation) > 1f ||
-                Vector3.Distance(shadow.localPosition, localPosition) > 0.01f;
+            return Quaternion.Angle(shadow.localRotation, localRotation) > BundyDoorSawRules.LeafPoseToleranceDegrees ||
+                Vector3.Distance(shadow.localPosition, localPosition) > BundyDoorSawRules.LeafPoseToleranceMetres;
         }
 
         internal static bool IsLeafGeometry(Renderer renderer)
@@ -522,13 +522,13 @@ namespace TelviVia.Escalations.Bundy.AI
             }
 
             Vector3 pull = -swing;
-            Vector3 useSide = side * 0.15f;
+            Vector3 useSide = side * BundyDoorSawRules.HingeSawStandInsetMetres;
             Vector3 leafPoint = pivot + useSide;
             // The stand point lies 1.9 m out from a point 0.15 m along the panel from the pivot,
             // at the body's current height.
-            Vector3 stand = leafPoint + swing * 1.9f;
+            Vector3 stand = leafPoint + swing * BundyDoorSawRules.HingeSawStandOffMetres;
             stand.y = body.y;
-            leafPoint.y = body.y + 1.54f;
+            leafPoint.y = body.y + BundyDoorSawRules.HingeSawContactHeightMetres;
             return new BundyDoorHingePlan
             {
                 Normal = swing,
@@ -585,7 +585,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 -plan.Normal,
                 FlightHits,
                 orientation,
-                1.5f,
+                BundyDoorSawRules.HingeSawFlightClearMetres,
                 LevelLayers,
                 QueryTriggerInteraction.Ignore);
             for (int i = 0; i < hits; i++)

@@ -294,7 +294,7 @@ namespace TelviVia.Escalations.Bundy.AI
             float liveDistance = HorizontalDistance(bodyPosition,
                 hinge ? _sawPlan.Stand : doorPoint);
             bool reached = liveDistance <= (hinge
-                ? 0.15f
+                ? BundyDoorSawRules.HingeSawStartToleranceMetres
                 : _bundy.DoorSawReachMetres);
             // Once set, this stays set for the rest of the run. It records that the door was
             // reached at some point, and the retry delay depends on it.
@@ -386,7 +386,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
 
             // A hinge saw's blade contact ends after a fixed span; a swing saw's never does.
-            float contactEndSeconds = hinge ? 3.67f : float.PositiveInfinity;
+            float contactEndSeconds = hinge ? BundyDoorSawRules.HingeSawContactEndSeconds : float.PositiveInfinity;
             if (!BundyDoorSawRules.ContactActive(now, _sawPhaseStartedAt,
                     _bundy.DoorSawContactStartSeconds(_sawKind),
                     contactEndSeconds))
@@ -1101,14 +1101,14 @@ namespace TelviVia.Escalations.Bundy.AI
                             return;
                         }
                         // The walk to the stand has 20 s before the control counts as not reached.
-                        if (now - _switchPhaseStartedAt >= 20f)
+                        if (now - _switchPhaseStartedAt >= SwitchGates.ApproachSeconds)
                         {
                             EndSwitchTask("confirm", "controlNotReached");
                             return;
                         }
                         if (now >= _nextSwitchStandIssueAt)
                         {
-                            _nextSwitchStandIssueAt = now + 0.22f;
+                            _nextSwitchStandIssueAt = now + SwitchGates.StandIssueSeconds;
                             _bundy.DriveStandApproach(_switchStand);
                             // A complete path to the stand is set only when the agent has no path
                             // of its own and none pending. A path that is already live is never
@@ -1143,7 +1143,7 @@ namespace TelviVia.Escalations.Bundy.AI
                     }
                     // The leaf has 10 s to clear after the switch is worked before the task gives
                     // up.
-                    if (now - _switchPhaseStartedAt >= 10f)
+                    if (now - _switchPhaseStartedAt >= SwitchGates.ConfirmSeconds)
                     {
                         EndSwitchTask("confirm", "leafStillShut");
                     }
