@@ -286,7 +286,7 @@ internal static class ContractsBootstrap
         // Weights, not probabilities: with no-escalation at 0.9 and three chances of 0.05, the sum
         // is 1.05, so about 0.15 / 1.05, or 14%, escalates when all three are on. The
         // description's 10% holds only while Congregation stays at its default off.
-        EscalationNoneChance = Config.Bind("Escalations", "No Escalation Weight", 0.9f,
+        EscalationNoneChance = Config.Bind("Escalations", "No Escalation Weight", EscalationConfigDefaults.NoneWeight,
             new ConfigDescription("Host only. Selection weight for landing with no escalation, weighed against each escalation's Chance. With the defaults (0.90 against three chances of 0.05) 10% of landings escalate.", new AcceptableValueRange<float>(0f, 1f)));
 
         _strangerEnabledEntry = Config.Bind("Escalations", "Stranger Enabled", true,
@@ -294,7 +294,7 @@ internal static class ContractsBootstrap
         // Each escalation needs both the master switch and its own switch. Both are read live on
         // every access, so turning the master off also blocks escalations already chosen to be on.
         StrangerEscalationEnabled = new DerivedSetting<bool>(() => EscalationsEnabled.Value && _strangerEnabledEntry.Value);
-        StrangerEscalationChance = Config.Bind("Escalations", "Stranger Chance", 0.05f,
+        StrangerEscalationChance = Config.Bind("Escalations", "Stranger Chance", EscalationConfigDefaults.StrangerChance,
             new ConfigDescription("Host only. Selection weight for The Stranger; 0.05 is 5% of landings when the weights add up to 1.", new AcceptableValueRange<float>(0f, 1f)));
         StrangerEscalationForce = Config.Bind("Escalations", "Stranger Force Every Round", false,
             "Testing only. When true, The Stranger is selected on every valid moon.");
@@ -308,7 +308,7 @@ internal static class ContractsBootstrap
         _blacksiteEnabledEntry = Config.Bind("Escalations", "Blacksite Retrieval Enabled", true,
             "Host only. If true, Blacksite Retrieval can occur on valid moons. The team retrieves supported contract objectives; on other contracts it raids facility scrap or the apparatus.");
         BlacksiteRetrievalEnabled = new DerivedSetting<bool>(() => EscalationsEnabled.Value && _blacksiteEnabledEntry.Value);
-        BlacksiteRetrievalChance = Config.Bind("Escalations", "Blacksite Retrieval Chance", 0.05f,
+        BlacksiteRetrievalChance = Config.Bind("Escalations", "Blacksite Retrieval Chance", EscalationConfigDefaults.BlacksiteRetrievalChance,
             new ConfigDescription("Host only. Selection weight for Blacksite Retrieval during an eligible contract; 0.05 is 5% of landings when the weights add up to 1.", new AcceptableValueRange<float>(0f, 1f)));
         BlacksiteRetrievalForce = Config.Bind("Escalations", "Blacksite Retrieval Force Every Round", false,
             "Testing only. Bypasses chance and delay, but never the contract mode table (Containment Breach is never raided) and never an unresolved contract reading.");
@@ -325,7 +325,7 @@ internal static class ContractsBootstrap
         _congregationEnabledEntry = Config.Bind("Escalations", "Congregation Enabled", false,
             "Host only. If true, The Congregation cult escalation can occur on valid moons. Off by default.");
         CultEscalationEnabled = new DerivedSetting<bool>(() => EscalationsEnabled.Value && _congregationEnabledEntry.Value);
-        CultEscalationChance = Config.Bind("Escalations", "Congregation Chance", 0.05f,
+        CultEscalationChance = Config.Bind("Escalations", "Congregation Chance", EscalationConfigDefaults.CongregationChance,
             new ConfigDescription("Host only. Selection weight for The Congregation; 0.05 is 5% of landings when the weights add up to 1 and Congregation Enabled is true.", new AcceptableValueRange<float>(0f, 1f)));
         CultEscalationBannedWeathers = Config.Bind("Escalations", "Congregation Banned Weathers", "Flooded",
             "Host only. Comma-separated weather names that block The Congregation; it is not rolled under them, and it is skipped if the weather turns to one before it starts. Names ignore case, spaces, '-' and '_' and match WeatherRegistry names (for example Meteor Shower). Empty allows every weather.");
