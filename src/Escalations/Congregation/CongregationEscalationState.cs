@@ -149,10 +149,10 @@ internal static class CongregationEscalationState
     private static NavMeshPath _spawnPath;
     private static readonly SpawnTier[] SpawnTiers =
     {
-        new(60f, 150f, true),
-        new(60f, 150f, false),
-        new(30f, 60f, true),
-        new(30f, 60f, false)
+        new(FarSpawnMinDistance, FarSpawnMaxDistance, true),
+        new(FarSpawnMinDistance, FarSpawnMaxDistance, false),
+        new(NearSpawnMinDistance, FarSpawnMinDistance, true),
+        new(NearSpawnMinDistance, FarSpawnMinDistance, false)
     };
     private static readonly Vector3[] SpawnPathCorners = new Vector3[64];
     private static int _pathCheckFrame = -1;
@@ -3597,7 +3597,7 @@ internal static class CongregationEscalationState
             _localBlowsHandled = true;
             // The horn blows play only in the first 11.98 s and join mid-clip for late arrivals.
             // After that they are skipped for good.
-            if (sinceStart < 11.98 && _blowsSource != null && _blowsSource.clip != null)
+            if (sinceStart < CongregationProgress.BlowsSeconds && _blowsSource != null && _blowsSource.clip != null)
             {
                 _blowsSource.timeSamples = ClipOffsetSamples(_blowsSource.clip, sinceStart);
                 _blowsSource.Play();

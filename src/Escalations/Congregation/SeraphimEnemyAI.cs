@@ -1464,10 +1464,6 @@ public sealed class SeraphimEnemyAI : EnemyAI
     private bool TrySampleGroundHeight(Vector3 position, out float groundY)
     {
         float now = Time.time;
-        const float flightGroundProbeHeight = FlightGroundProbeHeight;
-        const float flightGroundProbeDistance = FlightGroundProbeDistance;
-        const float flightGroundProbeIntervalSeconds = FlightGroundProbeIntervalSeconds;
-        const float flightGroundProbeReuseRadius = FlightGroundProbeReuseRadius;
 
         // Recent nearby samples are reused outside the rise; during the rise every call probes.
         if (!_rising)
@@ -1476,13 +1472,13 @@ public sealed class SeraphimEnemyAI : EnemyAI
             {
                 GroundProbeSample cached = _groundProbeSamples[i];
                 if (cached.Valid
-                    && now - cached.Time < flightGroundProbeIntervalSeconds)
+                    && now - cached.Time < FlightGroundProbeIntervalSeconds)
                 {
                     float sampleDeltaX = cached.X - position.x;
                     float sampleDeltaZ = cached.Z - position.z;
                     // A cached sample is reused only when it is under 0.1s old and within 2m
                     // horizontally. Two slots are filled round-robin.
-                    if (sampleDeltaX * sampleDeltaX + sampleDeltaZ * sampleDeltaZ <= flightGroundProbeReuseRadius * flightGroundProbeReuseRadius)
+                    if (sampleDeltaX * sampleDeltaX + sampleDeltaZ * sampleDeltaZ <= FlightGroundProbeReuseRadius * FlightGroundProbeReuseRadius)
                     {
                         groundY = cached.GroundY;
                         return cached.Hit;
@@ -1491,7 +1487,7 @@ public sealed class SeraphimEnemyAI : EnemyAI
             }
         }
 
-        bool terrainHit = Physics.Raycast(position + Vector3.up * flightGroundProbeHeight, Vector3.down, out RaycastHit hit, flightGroundProbeDistance, GetGroundProbeMask(), QueryTriggerInteraction.Ignore);
+        bool terrainHit = Physics.Raycast(position + Vector3.up * FlightGroundProbeHeight, Vector3.down, out RaycastHit hit, FlightGroundProbeDistance, GetGroundProbeMask(), QueryTriggerInteraction.Ignore);
         // A miss stores ground height 0 with Hit=false; callers then skip clearance entirely.
         groundY = terrainHit ? hit.point.y : 0f;
         _groundProbeSamples[_groundProbeNextSlot] = new GroundProbeSample
@@ -2204,7 +2200,7 @@ public sealed class SeraphimEnemyAI : EnemyAI
         float now = Time.time;
         // Light pulses update at most every 0.05s. Enabling a light forces an immediate update so
         // it does not light up with stale values.
-        bool tickPulse = SeraphimFrameBudget.IsTickDue(now, _lightPulseTickTime, 0.05f);
+        bool tickPulse = SeraphimFrameBudget.IsTickDue(now, _lightPulseTickTime, SeraphimFrameBudget.LightPulseIntervalSeconds);
         if (tickPulse)
         {
             _lightPulseTickTime = now;
@@ -2524,7 +2520,7 @@ public sealed class SeraphimEnemyAI : EnemyAI
     {
         if (_sharedAuraMaterial == null)
         {
-            _sharedAuraMaterial = CreateGlowLineMaterial("SeraphimVisibilityAuraMaterial", AuraRingColor, 1.1f);
+            _sharedAuraMaterial = CreateGlowLineMaterial("SeraphimVisibilityAuraMaterial", AuraRingColor, AuraRingEmission);
             if (_sharedAuraMaterial != null && _sharedAuraMaterial.HasProperty("_UnlitColor"))
             {
                 _sharedAuraMaterial.SetColor("_UnlitColor", AuraRingColor);
@@ -2799,7 +2795,7 @@ public sealed class SeraphimEnemyAI : EnemyAI
         }
 
         float now = Time.time;
-        if (SeraphimFrameBudget.IsTickDue(now, _auraTickTime, 0.05f))
+        if (SeraphimFrameBudget.IsTickDue(now, _auraTickTime, SeraphimFrameBudget.AuraUpdateIntervalSeconds))
         {
             _auraTickTime = now;
             if (TryGetLocalCameraPosition(out Vector3 camPos))
@@ -2924,7 +2920,7 @@ public sealed class SeraphimEnemyAI : EnemyAI
 
         // Rises 8m over the 3s hold, matching ExecutionLiftMeters. Only the victim's own client
         // moves it, since that client owns the player position.
-        var lift = Vector3.up * (8f / ExecutionHoldSeconds) * Time.deltaTime;
+        var lift = Vector3.up * (ExecutionLiftMeters / ExecutionHoldSeconds) * Time.deltaTime;
         try
         {
             // Moving through the CharacterController keeps collision. When the controller is

@@ -78,7 +78,7 @@ public abstract partial class BundyAIBase : EnemyAI
             PlayKnockdownScream();
             // The hold lasts 8 to 10 seconds. It is sent in the RPC below, and clients clamp it to
             // the same range.
-            _knockdownHoldOverrideSeconds = UnityEngine.Random.Range(8.0f, 10.0f);
+            _knockdownHoldOverrideSeconds = UnityEngine.Random.Range(KnockdownHoldMinSeconds, KnockdownHoldMaxSeconds);
             SetKnockdownHoldClientRpc(_knockdownHoldOverrideSeconds);
         }
 
@@ -180,7 +180,7 @@ public abstract partial class BundyAIBase : EnemyAI
         if (!IsOwner || _actionKind != ActionKind.Stagger)
             return;
 
-        float candidateRecoverAt = Time.time + 0.75f;
+        float candidateRecoverAt = Time.time + KnockdownActionWindowLeadSeconds;
         if (_actionRecoverFallbackAt < candidateRecoverAt)
             _actionRecoverFallbackAt = candidateRecoverAt;
     }
@@ -192,14 +192,14 @@ public abstract partial class BundyAIBase : EnemyAI
     private float CurrentKnockdownHoldSeconds() =>
         _knockdownHoldOverrideSeconds > 0.0f
             ? _knockdownHoldOverrideSeconds
-            : 8.0f;
+            : KnockdownHoldMinSeconds;
 
     [ClientRpc]
     private void SetKnockdownHoldClientRpc(float holdSeconds)
     {
         // Clamped to the same 8-10s range the server rolls in, so a stray value cannot stretch or
         // shorten the hold.
-        _knockdownHoldOverrideSeconds = Mathf.Clamp(holdSeconds, 8.0f, 10.0f);
+        _knockdownHoldOverrideSeconds = Mathf.Clamp(holdSeconds, KnockdownHoldMinSeconds, KnockdownHoldMaxSeconds);
     }
 
     private void ExitStaggerKnockdown(string reason)
@@ -278,7 +278,7 @@ public abstract partial class BundyAIBase : EnemyAI
         if (Time.time < _nextKnockdownRecoveryTauntAt)
             return;
 
-        _nextKnockdownRecoveryTauntAt = Time.time + 8.0f;
+        _nextKnockdownRecoveryTauntAt = Time.time + KnockdownRecoveryTauntCooldownSeconds;
         _tauntPending = true;
         // A sprint follows the taunt only when this enemy uses an overhead sprint and the option
         // is on.
@@ -307,7 +307,7 @@ public abstract partial class BundyAIBase : EnemyAI
         }
 
         _tauntPending = false;
-        PlayEmote(0);
+        PlayEmote(TauntEmoteIndex);
         LogInfo("Taunt: playing Taunt_Stomp (first attack / kill).");
         return true;
     }
@@ -377,7 +377,7 @@ public abstract partial class BundyAIBase : EnemyAI
     /// <summary>
     /// Seconds until the fallback impact fires when no animation event arrives.
     /// </summary>
-    protected virtual float GetBasicAttackImpactDelay(int attackIndex) => 3.5f;
+    protected virtual float GetBasicAttackImpactDelay(int attackIndex) => AttackImpactFallbackSeconds;
 
     protected virtual float GetBasicAttackRecoverDelay(int attackIndex) => AttackRecoverFallbackSeconds;
 
@@ -524,7 +524,7 @@ public abstract partial class BundyAIBase : EnemyAI
             victim,
             impactPosition,
             directionToVictim,
-            0.7f,
+            KnockbackGuardSeconds,
             wallImpactDamage: 0));
         if (killingBlow)
             StartCoroutine(ConfirmBasicAttackKill(victim));
@@ -926,13 +926,13 @@ public abstract partial class BundyAIBase : EnemyAI
             return;
 
         // The cooldown and last index are only updated once a clip has actually played.
-        _nextFootstepAudioAt = Time.time + 0.18f;
+        _nextFootstepAudioAt = Time.time + FootstepAudioMinInterval;
         _lastFootstepClipIndex = startIndex;
 
         // Vanilla's volumes: 0.9 while sprinting, 0.6 while walking.
         float volume = tauntStomp
             ? Mathf.Clamp01(0.9f * TauntStompVolumeScale)
-            : IsFootstepSprinting() ? 0.9f : 0.6f;
+            : IsFootstepSprinting() ? SprintFootstepVolume : WalkFootstepVolume;
         // Slight random pitch so footsteps aren't identical repeats.
         float pitch = UnityEngine.Random.Range(0.93f, 1.07f) * (tauntStomp ? TauntStompPitchScale : 1f);
         source.pitch = pitch;
@@ -964,7 +964,7 @@ public abstract partial class BundyAIBase : EnemyAI
             return false;
         // A MotionState value of 2 means sprinting. The Sprinting bool is only checked when that
         // parameter exists, and its lookup result is cached in the ref field.
-        if (creatureAnimator.GetInteger("MotionState") == 2)
+        if (creatureAnimator.GetInteger("MotionState") == BundyAnimatorParams.MotionRun)
             return true;
         return HasAnimatorBoolParameter("Sprinting", ref _hasSprintingParameter)
             && creatureAnimator.GetBool("Sprinting");

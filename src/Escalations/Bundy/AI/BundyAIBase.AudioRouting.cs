@@ -580,7 +580,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // When the saw reach is still zero (escalation has not run yet), the saw layers fall back
         // to AttackVocalDedupSeconds as their inverse-distance bound; otherwise the bound is half
         // the current reach, e.g. a 60 m reach gives 30 m.
-        var fDistAtk = _currentSawAudioMaxDistance > 0f ? _currentSawAudioMaxDistance * 0.5f : AttackVocalDedupSeconds;
+        var sawInverseHalf = _currentSawAudioMaxDistance > 0f ? _currentSawAudioMaxDistance * 0.5f : AttackVocalDedupSeconds;
         // The voice bound is half of the current voice reach, so an outdoor listener also gets the
         // scaled range.
         var voiceInverseHalf = RangeExtensionEnabled ? CurrentVoiceMaxDistance() * 0.5f : AttackVocalDedupSeconds;
@@ -597,11 +597,11 @@ public abstract partial class BundyAIBase : EnemyAI
         ApplyAirAbsorption(
             _sfxOcclude, distance, staticCeiling: 20000f,
             restHeadroomKhzPerMeter: 8f, maxRelaxationHz: 4500f,
-            inverseDistanceMax: fDistAtk, occludedStaticCeiling: 4000f, engineMuffle01: sawMuffle01);
+            inverseDistanceMax: sawInverseHalf, occludedStaticCeiling: 4000f, engineMuffle01: sawMuffle01);
         ApplyAirAbsorption(
             _loopOcclude, distance, staticCeiling: 20000f,
             restHeadroomKhzPerMeter: 8f, maxRelaxationHz: 4500f,
-            inverseDistanceMax: fDistAtk, occludedStaticCeiling: 4000f, engineMuffle01: sawMuffle01);
+            inverseDistanceMax: sawInverseHalf, occludedStaticCeiling: 4000f, engineMuffle01: sawMuffle01);
         ApplyAirAbsorption(
             _nearLoopOcclude, distance, staticCeiling: 20000f,
             restHeadroomKhzPerMeter: 8f, maxRelaxationHz: 4500f,
@@ -739,11 +739,11 @@ public abstract partial class BundyAIBase : EnemyAI
         // Outdoors the cap equals the close value of 45, so indoors spread reaches 65 while
         // outdoors it stops at 45.
         const float closeSpread = 45f;
-        var insideCap = inside ? 65f : closeSpread;
+        var insideCap = inside ? VoiceSpreadFarInside : closeSpread;
         // At 2 m or closer spread is 12; at 25 m or beyond it is the cap. For example, 13.5 m is
         // halfway, giving 38.5 indoors or 28.5 outdoors.
-        var t = Mathf.InverseLerp(2f, 25f, distance);
-        creatureVoice.spread = Mathf.Lerp(12f, insideCap, t);
+        var t = Mathf.InverseLerp(VoiceSpreadNearMeters, VoiceSpreadFarMeters, distance);
+        creatureVoice.spread = Mathf.Lerp(VoiceSpreadNear, insideCap, t);
     }
 
     /// <summary>

@@ -47,7 +47,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             moveTowardsDestination = false;
             movingTowardsTargetPlayer = false;
-            SetLocalBehaviourState(0);
+            SetLocalBehaviourState(BehaviourStateIdle);
             if (creatureAnimator != null)
             {
                 creatureAnimator.applyRootMotion = false;
@@ -381,7 +381,7 @@ namespace TelviVia.Escalations.Bundy.AI
         /// </summary>
         private void FaceActionTarget(PlayerControllerB target)
         {
-            FaceActionTarget(target, 720f);
+            FaceActionTarget(target, ActionTurnSpeedDegrees);
         }
 
         private void FaceActionPoint(Vector3 point)
@@ -544,7 +544,7 @@ namespace TelviVia.Escalations.Bundy.AI
             }
             else
             {
-                agent.speed = Mathf.Max(1f, IsSpinAdvanceActive() ? WalkSpeed : WalkSpeed * 0.75f);
+                agent.speed = Mathf.Max(1f, IsSpinAdvanceActive() ? WalkSpeed : WalkSpeed * ActionApproachSpeedMultiplier);
             }
 
             agent.angularSpeed = AgentAngularSpeedDegrees;
@@ -566,7 +566,7 @@ namespace TelviVia.Escalations.Bundy.AI
             // A lunge holds the locomotion intent longer than normal walking, at 0.35 s against
             // 0.2 s.
             HoldLocomotionIntent(_lungeActive || _finisherLungeActive ? 0.35f : 0.2f);
-            SetLocalBehaviourState(1);
+            SetLocalBehaviourState(BehaviourStateTracking);
         }
 
 
@@ -647,7 +647,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 BundySawContactMaterial.Flesh,
                 point,
                 outward.sqrMagnitude > 0.0001f ? outward.normalized : -transform.forward,
-                0.35f,
+                BundySawContactSender.FleshHoldSeconds,
                 BundySawContactFlags.None);
         }
 
@@ -747,7 +747,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 return;
             }
 
-            _nextSawSweepProbeAt = Time.time + 0.1f;
+            _nextSawSweepProbeAt = Time.time + BundySawContactSender.SweepProbeIntervalSeconds;
             if (!_chainsawBladeHitbox.TryGetBladeSegment(
                     out Vector3 segmentStart,
                     out Vector3 segmentEnd,
@@ -766,7 +766,7 @@ namespace TelviVia.Escalations.Bundy.AI
             Vector3 direction = delta / distance;
             int hitCount = Physics.SphereCastNonAlloc(
                 segmentStart,
-                0.08f,
+                SawSweepProbeRadius,
                 direction,
                 SawSweepHits,
                 distance,
@@ -815,7 +815,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 _sawSweepMaterial,
                 nearestPoint,
                 nearestNormal,
-                0.25f,
+                BundySawContactSender.SweepReleaseSeconds,
                 BundySawContactFlags.None);
         }
 
@@ -850,7 +850,7 @@ namespace TelviVia.Escalations.Bundy.AI
 
             // The ray starts 0.25 m behind the cast start plus one cast length and runs the full
             // span, so it enters the collider from outside.
-            float rayStart = castDistance + 0.25f;
+            float rayStart = castDistance + CastHitBackOffMetres;
             if (collider.Raycast(new Ray(start - direction * rayStart, direction), out RaycastHit collidingHit, rayStart + castDistance))
             {
                 point = collidingHit.point;
@@ -972,7 +972,7 @@ namespace TelviVia.Escalations.Bundy.AI
                 // zero volume, and is stopped on the step after that.
                 if (_sawCutEnvelope.VoiceMaterial(voice) != BundySawContactMaterial.None)
                 {
-                    source.volume = 0.5f * _sawCutEnvelope.VoiceGain(voice);
+                    source.volume = SawCutLoopVolume * _sawCutEnvelope.VoiceGain(voice);
                 }
                 else if (source.volume > 0f)
                 {

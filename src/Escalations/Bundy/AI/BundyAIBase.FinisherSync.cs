@@ -17,9 +17,9 @@ public abstract partial class BundyAIBase : EnemyAI
         destination = transform.position;
         // Step back to 1.2 times the engage range. Example: range 5 at distance 4 gives a 2 m step
         // back; a step shorter than max(1, StopDistance + 0.4) is not worth taking.
-        float retreatDistance = engageRange * 1.2f - distance;
+        float retreatDistance = engageRange * CombatManeuverBackstepLeashScale - distance;
         if (retreatDistance <
-            Mathf.Max(1f, StopDistance + 0.4f))
+            Mathf.Max(CombatManeuverMinBackstepMeters, StopDistance + 0.4f))
             return false;
 
         Vector3 retreatDestination =
@@ -29,7 +29,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // The line check goes 0.75 m past the destination at chest height, so a wall just behind
         // the end point also blocks the step back.
         Vector3 end = retreatDestination +
-            dirFromPlayer * 0.75f +
+            dirFromPlayer * CombatManeuverBackstepClearanceMargin +
             Vector3.up * 0.9f;
         // Both the world line and the navmesh line must be clear; NavMesh.Raycast returns true
         // when it hits an edge.
@@ -97,7 +97,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // line-of-sight test for every player each frame is costly.
         if (Time.time < _nextFarSprintEvaluationAt)
             return _farSprintActive;
-        _nextFarSprintEvaluationAt = Time.time + 0.4f;
+        _nextFarSprintEvaluationAt = Time.time + FarSprintEvaluationIntervalSeconds;
 
         var allPlayers = StartOfRound.Instance?.allPlayerScripts;
         if (allPlayers == null)
@@ -107,7 +107,7 @@ public abstract partial class BundyAIBase : EnemyAI
         }
 
         // Hysteresis: an active far-sprint releases 12 m closer than it engages.
-        float threshold = Mathf.Max(1f, FarSprintMinDistanceMeters) - (_farSprintActive ? 12f : 0f);
+        float threshold = Mathf.Max(1f, FarSprintMinDistanceMeters) - (_farSprintActive ? FarSprintDistanceHysteresisMeters : 0f);
         var origin = transform.position;
         bool anyLiving = false;
         bool allUnobserved = true;
@@ -660,7 +660,7 @@ public abstract partial class BundyAIBase : EnemyAI
             snapshot.VictimIndex >= 0 && snapshot.VictimIndex < allPlayers.Length
             ? allPlayers[snapshot.VictimIndex]
             : null;
-        int bodyIndex = Mathf.Clamp((int)snapshot.BodyIndex, 0, 2);
+        int bodyIndex = Mathf.Clamp(snapshot.BodyIndex, 0, 2);
         string pairedActionId = ChainsawFinisherActionId(bodyIndex);
         BundyFinisherTimeline timeline = ResolveFinisherTimeline(bodyIndex, snapshot.Start);
         double presentationNow = FinisherClockNow();
@@ -737,7 +737,7 @@ public abstract partial class BundyAIBase : EnemyAI
             return;
 
         _finisherLocalPresentationActive = false;
-        int bodyIndex = Mathf.Clamp((int)_finisherLocalSnapshot.BodyIndex, 0, 2);
+        int bodyIndex = Mathf.Clamp(_finisherLocalSnapshot.BodyIndex, 0, 2);
         GameNetcodeStuff.PlayerControllerB[] allPlayers = StartOfRound.Instance?.allPlayerScripts;
         int victimIndex = _finisherLocalSnapshot.VictimIndex;
         GameNetcodeStuff.PlayerControllerB victim = allPlayers != null &&

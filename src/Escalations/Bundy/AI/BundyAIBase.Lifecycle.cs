@@ -122,8 +122,8 @@ public abstract partial class BundyAIBase : EnemyAI
 
             ConfigureAgent();
             ApplyVisualYawCorrection();
-            SetLocalBehaviourState(0);
-            SetMotionStateIfChanged(0);
+            SetLocalBehaviourState(BehaviourStateIdle);
+            SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
             ResetDialogueTimer();
             LogInfo(
                 $"Spawn audit: pos={transform.position}, IsServer={IsServer}, IsHost={IsHost}, IsOwner={IsOwner}, " +
@@ -306,7 +306,7 @@ public abstract partial class BundyAIBase : EnemyAI
             if (!RoundReady())
             {
                 StopMovement();
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 RunBaseAIIntervalIfSafe();
                 return;
             }
@@ -317,7 +317,7 @@ public abstract partial class BundyAIBase : EnemyAI
             if (!AgentReadyForMovement())
             {
                 StopMovement();
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 return;
             }
 
@@ -343,7 +343,7 @@ public abstract partial class BundyAIBase : EnemyAI
             if (!IsActionLocked() && !forcedWindow && UnityEngine.Time.time < _smartInteractionHoldUntil)
             {
                 HoldAgentWithoutReset();
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 return;
             }
 
@@ -355,7 +355,7 @@ public abstract partial class BundyAIBase : EnemyAI
             if (!forcedWindow && !TryPrepareStrangerSnapshotTarget())
             {
                 StopMovement();
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 RunBaseAIIntervalIfSafe();
                 return;
             }
@@ -393,7 +393,7 @@ public abstract partial class BundyAIBase : EnemyAI
             if (!IsReachableHuntTarget(huntTarget))
             {
                 StopMovement();
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 RunBaseAIIntervalIfSafe();
                 return;
             }
@@ -407,7 +407,7 @@ public abstract partial class BundyAIBase : EnemyAI
             {
                 HoldAgentWithoutReset();
                 UpdateLocomotionSpeedMultiplier(false, false);
-                SetMotionStateIfChanged(0);
+                SetMotionStateIfChanged(BundyAnimatorParams.MotionIdle);
                 UpdateDirectionalLocomotion();
                 return;
             }
@@ -515,7 +515,7 @@ public abstract partial class BundyAIBase : EnemyAI
             case BundyKillOutcome.KnockDown:
                 // A converted kill is debounced to once every 1.5 s on the server, so repeated
                 // kill calls from one hit do not chain knockdowns.
-                if (!IsServer || !IsSpawned || UnityEngine.Time.time - _lastConvertedKillAt < 1.5f)
+                if (!IsServer || !IsSpawned || UnityEngine.Time.time - _lastConvertedKillAt < ConvertedKillDedupSeconds)
                 {
                     return;
                 }
@@ -679,7 +679,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // Duplicate guard: the same force at almost the same point (within 1 cm, 0.0001 is 0.01
         // squared) within 0.12 s is skipped, so one hit reported through two paths leaves one
         // decal.
-        if (now - _lastDamageBloodLocalAt < 0.12f && force == _lastDamageBloodLocalForce &&
+        if (now - _lastDamageBloodLocalAt < BundyBloodFXBridge.DuplicateSuppressionSeconds && force == _lastDamageBloodLocalForce &&
             (point - _lastDamageBloodLocalPoint).sqrMagnitude <= 0.0001f)
         {
             return;
@@ -716,7 +716,7 @@ public abstract partial class BundyAIBase : EnemyAI
         // placed. Near the cap, or for force 4 and up, the heavier scale is used so fewer, larger
         // decals still cover the body.
         bool nearCap = BundyBloodFXBridge.BodyCount(channel) >= cap - 1;
-        float scale = nearCap || force >= 4 ? match.Profile.HeavyScale : 1f;
+        float scale = nearCap || force >= HeavyDamageBloodForce ? match.Profile.HeavyScale : 1f;
         BundyBloodProfile profile = new(
             match.Profile.Radius,
             match.Profile.MinWidth,
@@ -822,11 +822,11 @@ public abstract partial class BundyAIBase : EnemyAI
     {
         switch (motionState)
         {
-            case 0:
+            case BundyAnimatorParams.MotionIdle:
                 return "Idle";
-            case 1:
+            case BundyAnimatorParams.MotionWalk:
                 return "Walk";
-            case 2:
+            case BundyAnimatorParams.MotionRun:
                 return "Run";
             default:
                 return "Unknown";

@@ -110,8 +110,8 @@ public abstract partial class BundyAIBase : EnemyAI
         new Dictionary<PlayerControllerB, Collider[]>();
 
     private readonly NavMeshPath _blockedPursuitWarpPath = new NavMeshPath();
-    private readonly Vector3[] _blockedPursuitWarpCandidates = new Vector3[32];
-    private readonly float[] _blockedPursuitWarpCandidateDistanceSq = new float[32];
+    private readonly Vector3[] _blockedPursuitWarpCandidates = new Vector3[BlockedPursuitWarpMaxCandidates];
+    private readonly float[] _blockedPursuitWarpCandidateDistanceSq = new float[BlockedPursuitWarpMaxCandidates];
     private readonly NavMeshPath _pursuitFallbackSearchPath = new NavMeshPath();
     private readonly NavMeshPath _reachableNavPointSearchPath = new NavMeshPath();
     private readonly NavMeshPath _stuckRecoverySearchPath = new NavMeshPath();
@@ -234,7 +234,7 @@ public abstract partial class BundyAIBase : EnemyAI
     private static readonly Vector3 FinisherGoreEmitterFallbackLocal = new Vector3(0f, 1.2f, 0f);
     private int _finisherGoreRemoveIndex = -1;
     private double _finisherGoreBedFadeOutFrom = double.PositiveInfinity;
-    private float _finisherGoreBedFadeSeconds = 0.25f;
+    private float _finisherGoreBedFadeSeconds = FinisherGoreBedFadeOutSeconds;
     #endregion
 
     #region Audio
