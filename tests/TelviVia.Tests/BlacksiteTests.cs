@@ -140,6 +140,31 @@ namespace TelviVia.Tests
       Assert.True(game.RunUntil(() => game.Start.inShipPhase, 60f));
     }
 
+    [Fact]
+    public void ASquadsThreatReadingTakesAKiwisBoundAndAButlersPatrolForNoStun()
+    {
+      // A kiwi that attacked a soldier is hostile, though its bound holds its stun timer at zero.
+      var kiwi = new GameObject("GiantKiwi").AddComponent<GiantKiwiAI>();
+      // A butler on patrol holds its special animation, and no stun runs.
+      var butler = new GameObject("Butler").AddComponent<ButlerEnemyAI>();
+      try
+      {
+        BlacksiteKiwiThreatState.NotifyAttacked(kiwi);
+        Assert.Equal(BlacksiteThreatState.Hostile, BlacksiteThreatAdapterRegistry.ObserveState(kiwi));
+
+        butler.stunNormalizedTimer = -1f;
+        butler.inSpecialAnimation = true;
+        butler.currentBehaviourStateIndex = 1;
+        Assert.NotEqual(BlacksiteThreatState.Stunned, BlacksiteThreatAdapterRegistry.ObserveState(butler));
+      }
+      finally
+      {
+        BlacksiteKiwiThreatState.Reset();
+        Object.Destroy(kiwi.gameObject);
+        Object.Destroy(butler.gameObject);
+      }
+    }
+
     /// <summary>
     /// A day on the moon under a forced Shadow Raid, with the Blacksite team (two soldiers) armed to come at once: routed
     /// through the terminal and the lever pulled.

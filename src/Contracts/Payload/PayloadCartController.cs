@@ -931,7 +931,7 @@ public partial class PayloadCartController : NetworkBehaviour
             {
                 Vector3 direction = Quaternion.AngleAxis(NpcCorridorBearings[i] * side, Vector3.up) * awayDir;
                 Vector3 probe = actorPosition + direction * lateral;
-                if (!NavMesh.SamplePosition(probe, out NavMeshHit hit, NpcPushSpeedMultiplier, legMask))
+                if (!NavMesh.SamplePosition(probe, out NavMeshHit hit, 1.5f, legMask))
                 {
                     continue;
                 }

@@ -685,7 +685,7 @@ internal static partial class MoonContractState
         Vector3 planResolvedFloorPoint = default;
         // The floor probe starts above the plan point so a point sitting slightly below the floor
         // still resolves.
-        if (!InteriorAnchorService.TryResolveFloorPosition(pose.Position + Vector3.up * BlackoutSurgePlayerBiasChance, out planResolvedFloorPoint))
+        if (!InteriorAnchorService.TryResolveFloorPosition(pose.Position + Vector3.up * 0.75f, out planResolvedFloorPoint))
         {
             rejectReason = "plan-pose-floor-resolve-miss";
             return false;

@@ -55,7 +55,7 @@ internal static partial class MoonContractState
             bool modSpawned = breaker.name != null && breaker.name.StartsWith(BlackoutFallbackBreakerNamePrefix, StringComparison.Ordinal);
             // The probe starts above the breaker so the floor is found beneath it; aboveFloor is
             // the breaker's height over that floor.
-            string aboveFloor = InteriorAnchorService.TryResolveFloorPosition(position + Vector3.up * BlackoutSurgePlayerBiasChance, out Vector3 floorTruth)
+            string aboveFloor = InteriorAnchorService.TryResolveFloorPosition(position + Vector3.up * 0.75f, out Vector3 floorTruth)
                 ? $"{position.y - floorTruth.y:0.00}"
                 : "<no-floor>";
             parts.Add($"[{index}] name='{breaker.name}' pos=({position.x:0.0},{position.y:0.0},{position.z:0.0}) tile='{(tile != null ? tile.name : "<none>")}' aboveFloor={aboveFloor} modSpawned={modSpawned}");

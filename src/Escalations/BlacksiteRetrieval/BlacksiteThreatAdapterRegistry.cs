@@ -331,8 +331,8 @@ internal static class BlacksiteThreatAdapterRegistry
     // per-contact pass never linear-scans a soldier per observer.
     private static BlacksiteThreatState ObserveState(EnemyAI? enemy, BlacksiteSoldierAI? captive)
     {
-        // The checks are ordered by priority: death, then capture, ceiling grip and stun, before
-        // any movement-based state.
+        // The checks are ordered by priority: death, then capture, ceiling grip, class hostility
+        // and stun, before any movement-based state.
         if (enemy == null || enemy.isEnemyDead)
             return BlacksiteThreatState.Dead;
         if (BlacksiteVanillaMonsters.HasNativePlayerCapture(enemy))
@@ -341,14 +341,14 @@ internal static class BlacksiteThreatAdapterRegistry
             return BlacksiteThreatState.AttachedToAlly;
         if (enemy is CentipedeAI { clingingToCeiling: true })
             return BlacksiteThreatState.CeilingHeld;
-        // inSpecialAnimation reads as Stunned here. That is why a butler patrolling in a special
-        // animation never reaches the hostile check below.
-        if (enemy.stunNormalizedTimer >= 0f || enemy.inSpecialAnimation)
-            return BlacksiteThreatState.Stunned;
         if (enemy is ButlerEnemyAI && enemy.currentBehaviourStateIndex == 2)
             return BlacksiteThreatState.Hostile;
+        // The hostile kiwi is read before the stun, since its bound holds the stun timer.
         if (enemy is GiantKiwiAI && !BlacksiteKiwiThreatState.IsAvoided(enemy))
             return BlacksiteThreatState.Hostile;
+        // A butler's special animation is its patrol, not a stun.
+        if (enemy.stunNormalizedTimer >= 0f || enemy.inSpecialAnimation && enemy is not ButlerEnemyAI)
+            return BlacksiteThreatState.Stunned;
         if (enemy.movingTowardsTargetPlayer || enemy.moveTowardsDestination)
             return BlacksiteThreatState.Chasing;
         if (enemy.currentBehaviourStateIndex > 0)

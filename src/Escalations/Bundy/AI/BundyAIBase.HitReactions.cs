@@ -441,9 +441,8 @@ public abstract partial class BundyAIBase : EnemyAI
             _lungeActive = false;
             _finisherLungeActive = false;
 
-            // Large staggers take their base length from StrangerSightHeadFallbackHeight as it
-            // stands; small ones last 1 second.
-            var staggerSeconds = large ? StrangerSightHeadFallbackHeight : 1f;
+            // Large staggers take a base length of 1.6 seconds; small ones last 1 second.
+            var staggerSeconds = large ? 1.6f : 1f;
             var slowdown = StaggerKnockdownImpactSlowdown;
             if (large && slowdown < 1f && slowdown > 0f)
             {
